@@ -1,0 +1,45 @@
+using SolvoZo.Betta.Data;
+using System;
+
+namespace SolvoZo.Goldfish.Data
+{
+    /// <summary>
+    /// Flags enumaration for measurement types.
+    /// </summary>
+    [Flags]
+    public enum GoldfishMeasurementType
+    {
+        /// <summary> The input was a basic level measurement </summary>
+        BasicFlag            = 0x0001,
+        /// <summary> The input was an octave spectra </summary>
+        OctaveFlag           = 0x0002,
+        /// <summary> The input was an third octave spectra </summary>
+        ThirdOctaveFlag      = 0x0004,
+        /// <summary> The input was a dosimeter noise badge </summary>
+        doseBadgeFlag        = 0x0008,
+        /// <summary> The input was a dosimeter noise badge from a NoiseBadge 2 </summary>
+        doseBadge2Flag       = 0x0010,
+        /// <summary> A flag indicating the audio was also imported. </summary>
+        AudioFlag            = 0x0020,
+
+        /// <summary>
+        /// Every combined kind includes BasicFlag, so HasFlag(BasicFlag) holds for all of them. For
+        /// example, OctaveAudio is 0x0023.
+        /// </summary>
+        Basic                = 0x0001,
+        Octave               = 0x0002 | 0x0001,
+        ThirdOctave          = 0x0004 | 0x0001,
+        Audio                = 0x0020 | 0x0001,
+        OctaveAudio          = 0x0020 | 0x0002 | 0x0001,
+        ThirdOctaveAudio     = 0x0020 | 0x0004 | 0x0001,
+        doseBadge            = 0x0008 | 0x0001,
+        doseBadge2           = 0x0010 | 0x0001,
+        doseBadge2Octave     = 0x0010 | 0x0002 | 0x0001,
+
+        /// <summary>
+        /// NoisePen has the same value as doseBadge2 (0x0011), so the two compare equal and cannot
+        /// be told apart when read back.
+        /// </summary>
+        NoisePen             = 0x0010 | 0x0001
+    }
+}

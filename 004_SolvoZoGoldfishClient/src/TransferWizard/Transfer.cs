@@ -1,0 +1,11 @@
+using SolvoZo.Goldfish.Client.NoiseTools.Communications;
+
+namespace SolvoZo.Goldfish.Client.TransferWizard
+{
+    public class Transfer
+    {
+        public DatabaseType source;
+
+        public DatabaseType Destination;
+    }
+}

@@ -1,0 +1,74 @@
+using System.ServiceModel;
+using System.ServiceModel.Discovery;
+using SolvoZo.Betta.Core;
+using SolvoZo.Betta.Data;
+using SolvoZo.Betta.Database;
+using SolvoZo.Betta.ThirdParty;
+using SolvoZo.Goldfish.Data;
+using SolvoZo.Goldfish.Data.Calculations;
+using SolvoZo.Goldfish.Data.Calculations.AcousticalClassification;
+using SolvoZo.Goldfish.Data.Calculations.Background;
+using SolvoZo.Goldfish.Data.Calculations.DesignRating;
+using SolvoZo.Goldfish.Data.Calculations.Metrics;
+using SolvoZo.Goldfish.Data.Calculations.ShapeCurves;
+using SolvoZo.Goldfish.Data.Calculations.Speech;
+using SolvoZo.Goldfish.Data.ImportExport;
+using SolvoZo.Goldfish.Data.ImportExport.CSV;
+using SolvoZo.Goldfish.Data.ImportExport.MTP;
+using SolvoZo.Goldfish.Data.ImportExport.MTP2;
+using SolvoZo.Goldfish.Data.ImportExport.MTPDemo.Import;
+using SolvoZo.Goldfish.Data.ImportExport.XLS;
+using SolvoZo.Goldfish.Data.Filters;
+
+namespace SolvoZo.Goldfish.Client.Transferring
+{
+    /// <summary>
+    /// Holds an id, an uploaded flag and one active filter. Each setter overwrites the filter code,
+    /// so only the last filter set is in effect.
+    /// </summary>
+    class Controller
+    {
+        public int id;
+        public bool uploaded;
+
+        public char filter;
+        public string startDate;
+        public string endDate;
+        public string person;
+        public string place;
+        public string project;
+
+        public Controller(int i, bool up)
+        {
+            id = i;
+            uploaded = up;
+        }
+
+        public void SetDates(string start, string end)
+        {
+            startDate = start;
+            endDate = end;
+            // 'd' marks a date range filter. The other setters use 'e' for person, 'l' for place
+            // and 'r' for project.
+            filter = 'd';
+        }
+
+        public void SetPerson(string per)
+        {
+            person = per;
+            filter = 'e';
+        }
+
+        public void SetPlace(string pla)
+        {
+            place = pla;
+            filter = 'l';
+        }
+
+        public void SetProject(string pro)
+        {
+            project = pro;
+            filter = 'r';
+        }
+    }
+}

@@ -1,0 +1,384 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.ServiceModel;
+using System.Threading;
+using System.IO;
+using System.Windows;
+using System.Windows.Forms;
+using System.Data;
+using System.Net;
+
+using SolvoZo.Goldfish;
+using SolvoZo.Goldfish.Data;
+using SolvoZo.Goldfish.Data.ImportExport;
+using SolvoZo.Goldfish.Client.ViewModels;
+using SolvoZo.Goldfish.Client.Reports;
+
+using BettaDB = SolvoZo.Betta.Database;
+using SolvoZo.Betta;
+using SolvoZo.Betta.Data;
+
+using MessageBox = System.Windows.MessageBox;
+
+namespace SolvoZo.Goldfish.Client.Transferring
+{
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, UseSynchronizationContext = false)]
+    [DataContract]
+    public class Service1 : IService1
+    {
+        [DataMember]
+        private String path = "";
+        [DataMember]
+        private List<String> attemptoingConect = new List<String>();
+        [DataMember]
+        private List<String> computersAllowedToConect = new List<string>();
+        [DataMember]
+        private String hostNmae = Environment.MachineName;
+        [DataMember]
+        private AdapterDatabase ad = new AdapterDatabase();
+        public void generateId(string name)
+        {
+            path = name;
+        }
+
+
+        public void test()
+        {
+            List<TransferMeasurementDisplay> l = new List<TransferMeasurementDisplay>();
+            SolvoZo.Betta.Database.DBConnection db = new SolvoZo.Betta.Database.DBConnection(path);
+            db.Open();
+            BettaDB.DBCommand dbComm = new BettaDB.DBCommand();
+            dbComm.CommandText = "SELECT * FROM Measurement";
+            BettaDB.DBReader reader = db.ExecuteReader(dbComm);
+
+            //the reference is from the last time the data adapter was set up, since it may be different for each set up, the AD will need to be set up again.
+            ForeignReferenceObtainer fro = new ForeignReferenceObtainer(path);
+            this.ad.SetUp(path, fro.GetMeasurementTableRefereace(), "*");
+            DataTable s = this.ad.GetCompleteTable(reader);
+            DataRow[] r = s.Select();
+
+
+            reader.Dispose();
+            for (int i = 0; i < r.Length; i++)
+            {
+
+                DateTime startT = (DateTime)r[i].ItemArray[1];
+                DateTime endT = (DateTime)r[i].ItemArray[2];
+                String dType = (String)(r[i].ItemArray[3] + "");
+                DateTime cDate = (DateTime)r[i].ItemArray[4];
+                String nots = r[i].ItemArray[6] + "";
+                String title = r[i].ItemArray[8] + "";
+                int id = Convert.ToInt32(r[i].ItemArray[0] + "");
+                TransferMeasurementDisplay omd = new TransferMeasurementDisplay(title, dType, startT, endT, id, cDate, nots);
+
+                l.Add(omd);
+            }
+        }
+
+        public void addAttempingToConnect(String computerName)
+        {
+            attemptoingConect.Add(computerName);
+        }
+
+
+        public void removeAttempingToConnect(String computerName)
+        {
+            attemptoingConect.Remove(computerName);
+        }
+
+
+
+        public String getAttempingToConnect()
+        {
+            if (attemptoingConect.Count > 0)
+            {
+                return attemptoingConect[0];
+            }
+            return "";
+        }
+
+
+        public Boolean checkToSeeIfStillWaitingOnResopnce(String computerName)
+        {
+            try
+            {
+                if (attemptoingConect.Contains(computerName))
+                {
+                    return true;
+                }
+            }
+            catch (Exception exception)
+            {
+                SMS.Error.Logger.Exception(exception, "wcf Check to see if still waiting");
+                SMS.Error.Logger.Information(Convert.ToString(exception.InnerException), "wcf Check to see if still waiting", Convert.ToString(exception.InnerException));
+            }
+
+            return false;
+        }
+
+
+        public void setHostName(String hn)
+        {
+            hostNmae = hn;
+        }
+
+        public String GetHostName()
+        {
+            return hostNmae;
+        }
+
+        public String getHostName(int id)
+        {
+            return hostNmae;
+        }
+
+        public string GetBase()
+        {
+            return "http://" + Dns.GetHostName() + ":" + 7015 + "/NoiseToolsMeasurementTransferWCF/";
+        }
+
+
+        /// <summary>
+        /// Check if a computer is alowed access to transfer measuerment - according to the users preferences
+        /// </summary>
+        /// <param name="computerName"></param>
+        /// <returns></returns>
+        public bool checkToSeeIfAlowedAccess(string computerName)
+        {
+            try
+            {
+                foreach (String cn in computersAllowedToConect)
+                {
+                    if (cn == computerName)
+                        return true;
+
+                }
+            }
+            catch (Exception exception)
+            {
+                SMS.Error.Logger.Exception(exception, "wcf checkToSeeIfAlowedAccess");
+                SMS.Error.Logger.Information(Convert.ToString(exception.InnerException), "wcf checkToSeeIfAlowedAccess", Convert.ToString(exception.InnerException));
+            }
+            return false;
+
+        }
+
+        public void addComputerToAllowedListIfNotAlreadyInThere(string computerName)
+        {
+            try
+            {
+                foreach (String cn in computersAllowedToConect)
+                {
+                    if (cn == computerName)
+                        return;
+                }
+                computersAllowedToConect.Add(computerName);
+            }
+            catch (Exception exception)
+            {
+                SMS.Error.Logger.Exception(exception, "wcf addComputerToAllowedListIfNotAlreadyInThere");
+                SMS.Error.Logger.Information(Convert.ToString(exception.InnerException), "wcf addComputerToAllowedListIfNotAlreadyInThere", Convert.ToString(exception.InnerException));
+            }
+
+        }
+
+
+        public DataTable ListBoxMeasurementDetailsOther(string table, string value)
+        {
+            DataTable t = new DataTable();
+            SolvoZo.Betta.Database.DBConnection db = new SolvoZo.Betta.Database.DBConnection(path);
+            db.Open();
+            BettaDB.DBCommand dbComm = new BettaDB.DBCommand();
+            BettaDB.DBReader reader;
+
+            ForeignReferenceObtainer fro = new ForeignReferenceObtainer(path);
+            
+            if (table == "Person")
+            {
+                this.ad.SetUp(path, fro.GetPersonReferance(),"*");
+
+                dbComm.CommandText = "select * from " + table + " where CHARINDEX('" + value.Trim().Replace("'", "''") + "',FirstNames )>0 or CHARINDEX('" + value.Trim().Replace("'", "''") + "',LastName )>0";// contact name                
+            }            
+            if (table == "project")
+            {
+                this.ad.SetUp(path, fro.GetProjectReferance(),"*");
+
+                dbComm.CommandText = "select * from " + table + " where CHARINDEX('" + value.Trim().Replace("'", "''") + "',Name )>0";// measurement position name
+            }            
+            if (table == "Place")
+            {
+                this.ad.SetUp(path, fro.GetPlaceReferance(),"*");
+                dbComm.CommandText = "select * from " + table + " where CHARINDEX('" + value.Trim().Replace("'", "''") + "',Name )>0";//place name;
+            }            
+            reader = db.ExecuteReader(dbComm);            
+            int id = Convert.ToInt32((this.ad.GetCompleteTable(reader).Select()[0]).ItemArray[0] + "");
+            reader.Dispose();
+
+            dbComm = new BettaDB.DBCommand();
+            dbComm.CommandText = "SELECT * FROM Measurement where " + table + " = " + id;
+            reader = db.ExecuteReader(dbComm);
+            fro = new ForeignReferenceObtainer(path);
+            this.ad.SetUp(path, fro.GetMeasurementTableRefereace(),"*");
+            DataTable dt = this.ad.GetCompleteTable(reader);
+            db.Close();
+            reader.Dispose();
+            dt.TableName = "tab";
+            return dt;
+        }
+
+        public DataTable ListBoxMeasurementDetailsDates(DateTime date1, DateTime date2)
+        {
+            DataTable t = new DataTable();
+            SolvoZo.Betta.Database.DBConnection db = new SolvoZo.Betta.Database.DBConnection(path);
+            db.Open();
+            BettaDB.DBCommand dbComm;
+            BettaDB.DBReader reader;
+
+            dbComm = new BettaDB.DBCommand();
+            dbComm.CommandText = "SELECT * FROM Measurement where StartTime > Convert(DateTime ,'" + date1 + "') and EndTime < Convert(DateTime, '" + date2 + "' )";
+            reader = db.ExecuteReader(dbComm);
+
+            //this is from the last time the data adapter was set up, since it may be different for each set up, the AD will need to be set up again.
+            ForeignReferenceObtainer fro = new ForeignReferenceObtainer(path);
+            this.ad.SetUp(path, fro.GetMeasurementTableRefereace(),"*");
+            DataTable dt = this.ad.GetCompleteTable(reader);
+            db.Close();
+            reader.Dispose();
+            dt.TableName = "tab";
+            return dt;
+        }
+
+
+        public RemoteTransfer DownloadFile(intAsContract iac)
+        {
+
+            RemoteTransfer rt = new RemoteTransfer();
+
+            
+            try
+            {
+
+                SolvoZo.Betta.Database.DBConnection db = new SolvoZo.Betta.Database.DBConnection(path);
+                db.Open();
+                BettaDB.DBCommand dbComm = new BettaDB.DBCommand();
+                dbComm.CommandText = "SELECT * FROM Measurement where ID = " + iac.measId;
+                BettaDB.DBReader reader = db.ExecuteReader(dbComm);
+                ForeignReferenceObtainer fro = new ForeignReferenceObtainer(path);
+                
+
+                this.ad.SetUp(path, fro.GetMeasurementTableRefereace(),"*");
+                 DataRow[] r = this.ad.GetCompleteTable(reader).Select();                
+
+                db.Close();
+                reader.Dispose();
+                db.Dispose();
+                List<TransferMeasurementDisplay> l = new List<TransferMeasurementDisplay>();
+
+                for (int i = 0; i < r.Length; i++)
+                {
+
+                    DateTime startT = (DateTime)r[i].ItemArray[1];
+                    DateTime endT = (DateTime)r[i].ItemArray[2];
+                    String dType = (String)(r[i].ItemArray[3]+"");
+                    DateTime cDate = (DateTime)r[i].ItemArray[4];
+                    String nots = r[i].ItemArray[6]+"";
+                    String title = r[i].ItemArray[8]+"";
+
+                    int id = Convert.ToInt32(r[i].ItemArray[0]+"");
+                    TransferMeasurementDisplay omd = new TransferMeasurementDisplay(title, dType, startT, endT, id, cDate, nots);
+
+                    l.Add(omd);
+                }
+                SolvoZo.Betta.Database.DBConnection db1 = new SolvoZo.Betta.Database.DBConnection(path);
+
+                ToFile tf = new ToFile((GoldfishCore)Betta.Core.CurrentCore);
+
+                List<GoldfishMeasurement> dmlist = new List<GoldfishMeasurement>();
+                foreach (TransferMeasurementDisplay amd in l)
+                {
+                    dmlist.Add(((GoldfishCore)Betta.Core.CurrentCore).LoadMeasurement(amd.id, db1));
+                }
+
+                string sSubDirectoryName = Path.GetTempFileName();
+                string sFileName = Path.Combine(Path.GetTempPath(), sSubDirectoryName);
+
+
+                tf.export(sFileName, db1, dmlist);
+
+
+
+                FileInfo toBeMailed = new FileInfo(sFileName);
+                if (!toBeMailed.Exists)
+                {
+                    throw new System.IO.FileNotFoundException("Transfer Failed");
+                }
+
+                FileStream rb = new FileStream(sFileName, FileMode.Open, FileAccess.Read);
+
+                rt.FileName = sSubDirectoryName;
+                rt.Length = toBeMailed.Length;
+                rt.FileByteStream = rb;
+
+            }
+            catch (Exception exception)
+            {
+                SMS.Error.Logger.Exception(exception, "wcf download file");
+                SMS.Error.Logger.Information(Convert.ToString(exception.InnerException), "wcf download file", Convert.ToString(exception.InnerException));
+            }
+
+
+            return rt;
+
+
+
+        }
+    }
+
+
+
+    //to the file
+
+    public class ToFile
+    {
+        // so here is the objects that needs to be exported:
+        SolvoZo.Goldfish.Data.ImportExport.MTP2File mtp;
+        GoldfishCore core;
+
+        public ToFile(GoldfishCore pcore)
+        {
+            mtp = new MTP2File();
+            core = pcore;
+        }
+
+        public bool export(string filename, SolvoZo.Betta.Database.DBConnection db, List<GoldfishMeasurement> measurement)
+        {
+            bool finished = false;
+
+            var settings = new System.Collections.Hashtable();
+            settings.Add("Measurements", measurement.ToArray());
+            settings.Add("FileName", filename);
+
+            settings.Add("IncludeGroup", true);
+            settings.Add("IncludeOrg", true);
+            settings.Add("IncludeAudio", true);
+            settings.Add("AudioPath", core.AudioPath);
+                       
+            if (db.DatabaseFile != "")
+            {
+                settings.Add("Database", db);
+            }
+            this.mtp.SetupExport(settings);
+            this.mtp.DoExport(() => finished = true);
+
+            while (finished == false)
+            {
+                Thread.Sleep(100);
+            }
+
+            return finished;
+        }
+    }
+
+}

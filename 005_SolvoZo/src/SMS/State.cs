@@ -1,0 +1,5 @@
+namespace SolvoZo.SMS {
+  class State {
+    public int Counter { get; set; } = 0;
+  }
+}

@@ -1,0 +1,55 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+
+namespace SolvoZo.SMS.Update
+{
+	public static class CertificateChecker
+	{
+		public static bool CertificatesMatch(string exePath)
+		{
+			try
+			{
+				byte[] bytes;
+				
+				using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SolvoZo.SMS.Resources.solvozo.cer"))
+				{
+					bytes = new byte[stream.Length];
+					stream.Read(bytes,0,bytes.Length);
+				}
+
+				X509Certificate fileToCheck = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(exePath);
+				X509Certificate myCert = new X509Certificate(bytes);
+
+
+				if (fileToCheck.Equals(myCert))
+				{
+					return true;
+				}
+				//When I used iutools to get the cert from the signatures executable, the subject matched but the effective and expiration dates did not.  I think this is when expiration and thumbprint were updated.
+				//A renewed certificate is only accepted when it also chains to a trusted root for code signing.
+				if (fileToCheck.GetEffectiveDateString() != myCert.GetEffectiveDateString() && fileToCheck.GetExpirationDateString() != myCert.GetExpirationDateString() && fileToCheck.Subject == myCert.Subject)
+				{
+					using (X509Certificate2 signer = new X509Certificate2(fileToCheck))
+					using (X509Chain chain = new X509Chain())
+					{
+						chain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.3"));
+						return chain.Build(signer);
+					}
+				}
+
+				return false;
+			}
+			catch(CryptographicException)
+			{
+				return false;
+			}
+			catch(System.NullReferenceException)
+			{
+				//Solves each of the three cases where the file is missing a cert.
+				return false;
+			}
+		}
+	}
+}

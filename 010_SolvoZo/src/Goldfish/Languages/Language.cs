@@ -1,0 +1,6 @@
+namespace SolvoZo.Goldfish.Languages
+{
+    public partial class Language
+    {
+    }
+}
