@@ -54,7 +54,7 @@ namespace Goldfish.Tests
             Assert.Equal(36000, back.criterionTime);
             Assert.Equal(FrequencyWeighting.C, back.freqWeighting);
             Assert.Equal(120, back.ultLevel);
-            Assert.Equal(10, back.CriterionTimeHours, 6);
+            Assert.Equal(10, back.CriterionTimeHours);
             Assert.DoesNotContain(";", custom.ToDBParamData());
 
             // No integrator in the parameter data: ISO.
@@ -152,6 +152,34 @@ namespace Goldfish.Tests
             nc[4] = 42.5f;
             Assert.Equal(37.5, OctaveHelper.FindNC(out top, nc, octaves), 1);
             Assert.Same(octaves[4], top);
+        }
+            [Fact]
+        public void Marker_StoredTypeString_ComesBackAsTheSameKind()
+        {
+            var overload = new Marker(DateTime.Today, DateTime.Today.AddSeconds(5), "Overload", Marker.Type.Label, Marker.SubType.Overload);
+            var loaded = new Marker { StoredTypeString = overload.StoredTypeString };
+            Assert.Equal("Data:Overload", overload.StoredTypeString);
+            Assert.Equal(Marker.SubType.TypeOverload, loaded.MarkerSubType);
+            // The instruments' other spellings of a pause are stored as one.
+            Assert.Equal("Data:Pause", new Marker(DateTime.Today, DateTime.Today, "", Marker.Type.MISC, Marker.SubType.MISC_PAUSE).StoredTypeString);
+            Assert.Equal(Marker.Type.MarkerTrigger, new Marker { StoredTypeString = new Marker(DateTime.Today, DateTime.Today, "", Marker.Type.Trigger, Marker.SubType.None).StoredTypeString }.MarkerType);
+            Assert.Equal(Marker.Type.UserMarker, new Marker { StoredTypeString = "Whatever" }.MarkerType);
+        }
+
+        [Fact]
+        public void InvertMarkers_GivesTheUnmarkedPeriods()
+        {
+            DateTime t0 = new DateTime(2020, 1, 1, 10, 0, 0);
+            var markers = new[]
+            {
+                new Marker(t0.AddSeconds(40), t0.AddSeconds(50), "b", Marker.Type.UserMarker, Marker.SubType.None),
+                new Marker(t0.AddSeconds(10), t0.AddSeconds(20), "a", Marker.Type.UserMarker, Marker.SubType.None),
+                new Marker(t0.AddSeconds(15), t0.AddSeconds(30), "c", Marker.Type.UserMarker, Marker.SubType.None),
+            };
+            var gaps = Marker.InvertMarkers(markers, t0, t0.AddSeconds(60));
+            Assert.Equal(new[] { 0, 30, 50 }, gaps.Select(g => (int)(g.Start - t0).TotalSeconds));
+            Assert.Equal(new[] { 10, 40, 60 }, gaps.Select(g => (int)(g.End - t0).TotalSeconds));
+            Assert.Empty(Marker.InvertMarkers(markers, t0.AddSeconds(10), t0.AddSeconds(30)));
         }
     }
 }

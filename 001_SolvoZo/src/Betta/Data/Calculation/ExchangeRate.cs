@@ -11,3 +11,17 @@ namespace SolvoZo.Betta.Data.Calculation
         Five_dB = 5,
     }
 }
+
+namespace SolvoZo.Betta.Data.Calculation
+{
+    public static class ExchangeRateExtensions
+    {
+        /// <summary>
+        /// The exchange rate Q in dB (3, 4 or 5).
+        /// </summary>
+        public static int ToBigQ(this ExchangeRate rate)
+        {
+            return (int)rate;
+        }
+    }
+}

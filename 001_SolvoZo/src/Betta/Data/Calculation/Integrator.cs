@@ -96,9 +96,12 @@ namespace SolvoZo.Betta.Data.Calculation
             get { return !IsLeqIntegrator; }
         }
 
-        public double CriterionTimeHours
+        /// <summary>
+        /// The criterion time in whole hours.
+        /// </summary>
+        public int CriterionTimeHours
         {
-            get { return criterionTime / 3600.0; }
+            get { return criterionTime / 3600; }
         }
 
         /// <summary>
@@ -157,7 +160,7 @@ namespace SolvoZo.Betta.Data.Calculation
             get
             {
                 return string.Format(CultureInfo.InvariantCulture, "Q={0}, TH={1} dB, CL={2} dB, CT={3} h",
-                    ExchangeRateFriendlyName, threshold, criterionLevel, Math.Round(CriterionTimeHours, 2));
+                    ExchangeRateFriendlyName, threshold, criterionLevel, Math.Round(criterionTime / 3600.0, 2));
             }
         }
 
