@@ -48,7 +48,7 @@ namespace SolvoZo.SMS
             lstSoftware.Columns.Add("Version", 80);
             lstSoftware.Columns.Add("Channel", 70);
             lstSoftware.Columns.Add(AutoUpdateLanguage.Update, 110);
-            lstSoftware.Columns.Add(AutoUpdateLanguage.Finished, 110);
+            lstSoftware.Columns.Add("Last updated", 110);
 
             Button btnCheck = MakeButton(AutoUpdateLanguage.CheckNow, 28, CheckNow);
             Button btnUpdate = MakeButton(AutoUpdateLanguage.UpdateNow, 60, UpdateNow);
