@@ -80,11 +80,10 @@ namespace SolvoZo.SMS {
           SoftwareInfo sw = SMSManager.GetSoftwareInfo(Guid.Parse(args[1]));
           using (SMSTaskClient tc = new SMSTaskClient()) {
             if (tc.Connect()) {
-              // Handlers are attached after Install returns, so events raised before then are not
-              // seen.
-              if (tc.Install(sw)) {
-                UpdateProgress up = new UpdateProgress(sw);
-                tc.InstallComplete += (x, y) => {
+              // Handlers are attached before Install, which starts listening for the service's
+              // events, so none is missed.
+              UpdateProgress up = new UpdateProgress(sw);
+              tc.InstallComplete += (x, y) => {
                   up.Finished(y.Successful);
                   if (y.Successful) {
                     if (y.RestartRequired) {
@@ -108,6 +107,7 @@ namespace SolvoZo.SMS {
                 tc.StatusChanged += (x, y) => {
                   up.SetStatus(y.Status);
                 };
+              if (tc.Install(sw)) {
                 // The progress window runs inside the using block, so the client stays alive while
                 // events arrive.
                 Application.Run(up);
