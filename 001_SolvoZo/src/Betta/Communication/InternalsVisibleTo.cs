@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The connection types are internal; the tests drive them directly.
+[assembly: InternalsVisibleTo("Goldfish.Tests")]
