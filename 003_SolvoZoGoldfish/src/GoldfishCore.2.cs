@@ -7,26 +7,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using SolvoZo.Betta;
-using SolvoZo.Betta.Audiographic;
-using SolvoZo.Betta.Collections;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.Extensions;
 using SolvoZo.Betta.Extra;
-using SolvoZo.Betta.Web;
-using SolvoZo.Goldfish.Analysers;
-using SolvoZo.Goldfish.Analysis;
-using SolvoZo.Goldfish.Chartography;
-using SolvoZo.Goldfish.Chartography.OctaveGraphs;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Editor;
-using SolvoZo.Goldfish.Export;
-using SolvoZo.Goldfish.Import;
-using SolvoZo.Goldfish.Import.Devices;
-using SolvoZo.Goldfish.Measurements;
-using SolvoZo.Goldfish.Options;
-using SolvoZo.Goldfish.Personnel;
-using SolvoZo.Goldfish.Profiling;
-using SolvoZo.Goldfish.Profiling.Properties;
 using SolvoZo.Squid.Languages;
 
 namespace SolvoZo.Goldfish

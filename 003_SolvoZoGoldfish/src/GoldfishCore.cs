@@ -22,18 +22,12 @@ using SolvoZo.SMS.Clock.Helpers;
 using SolvoZo.SMS.Clock;
 using Newtonsoft.Json;
 using System.IO.Compression;
-using SolvoZo.Betta.Command;
 using SolvoZo.SMS.Time.Location;
 using System.Reflection;
 using SolvoZo.SMS.Time;
 using SolvoZo.Betta.Database;
-using SolvoZo.Goldfish.Database;
-using SolvoZo.Goldfish.Data.ResultParsers;
 using SolvoZo.SMS.Time.Helpers;
 using System.Windows.Documents;
-using SolvoZo.Goldfish.Audio;
-using SolvoZo.Betta.Command.Commands.Modem;
-using SolvoZo.Betta.Command.Commands.AudioRecorder;
 
 namespace SolvoZo.Goldfish
 {

@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.Betta.Extra;
 using SolvoZo.GUILibrary.Helper;
-using SolvoZo.GUILibrary.Applications;
 using SolvoZo.Betta;
 using SolvoZo.Goldfish.Client;
 using SolvoZo.Goldfish.Instrument;

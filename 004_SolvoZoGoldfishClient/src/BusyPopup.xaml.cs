@@ -5,10 +5,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using System.Threading;
-using SolvoZo.Goldfish.Astoria.Client;
 using SolvoZo.SMS.Database;
-using SolvoZo.Goldfish.Data.Structure;
-using SolvoZo.Goldfish.Astoria.Client.ModeX;
 using Gibraltar.Agent;
 
 namespace SolvoZo.Goldfish.Client

@@ -17,7 +17,6 @@ using SolvoZo.Goldfish.Languages;
 using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Localisation;
-using SolvoZo.Mole.Database;
 using SolvoZo.Squid.Languages;
 using SolvoZo.Betta.GUI;
 using Telerik.Windows.Controls.ChartView;

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Forms;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Filters;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.Measurements;
 using Telerik.Windows.Controls;
 
 namespace SolvoZo.Goldfish.Client

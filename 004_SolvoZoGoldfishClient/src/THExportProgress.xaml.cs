@@ -3,7 +3,6 @@ using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.GUI;
 using SolvoZo.Betta.GUI.Drawing;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.GUILibrary.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;

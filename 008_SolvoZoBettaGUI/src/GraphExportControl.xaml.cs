@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.Betta.Drawing;
 using SolvoZo.Goldfish;
 using SolvoZo.GUILibrary.Resources;
 using Microsoft.Win32;

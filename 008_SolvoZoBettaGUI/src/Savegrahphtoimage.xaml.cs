@@ -6,7 +6,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Forms;
 using System.IO;
-using SolvoZo.Betta.Drawing;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Squid.Languages;
 using SolvoZo.GUILibrary;

@@ -5,12 +5,10 @@ using System.Text;
 
 using SolvoZo.Betta.Data;
 
-using SolvoZo.Squid.UtilityFunctions;
 
 using SolvoZo.Goldfish.Client.Analysis;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.Goldfish.MainData;
 
 using SolvoZo.Squid;
 
@@ -22,7 +20,6 @@ using System.Windows.Controls;
 
 using Telerik.Windows.Controls;
 
-using SolvoZo.Squid.Windows.View;
 using NoiseTools.Strings;
 using Telerik.Windows.Controls.ChartView;
 using System.Windows.Media.Animation;

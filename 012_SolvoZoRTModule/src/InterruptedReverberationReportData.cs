@@ -1,9 +1,6 @@
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Data.Reverberation;
-using SolvoZo.Goldfish.MathFit;
-using SolvoZo.Goldfish.Reporting;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

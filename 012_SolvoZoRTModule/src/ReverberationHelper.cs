@@ -1,10 +1,7 @@
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Extra;
-using SolvoZo.Betta.Interfaces;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Data.Reverberation;
-using SolvoZo.Goldfish.MathFit;
 using System;
 using System.Collections.Generic;
 using System.IO;

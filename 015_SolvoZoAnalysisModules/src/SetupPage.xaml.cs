@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media.Imaging;
-using SolvoZo.AnalysisModules.Languages;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Goldfish.Client.Analysis;
 using SolvoZo.Goldfish.Data;

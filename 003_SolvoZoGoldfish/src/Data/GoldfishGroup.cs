@@ -8,7 +8,6 @@ using System.Text;
 using System.Windows;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.Resources;
 using SolvoZo.GUILibrary.Resources;
 
 namespace SolvoZo.Goldfish.Data

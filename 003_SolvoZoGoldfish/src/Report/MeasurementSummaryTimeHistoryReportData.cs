@@ -3,7 +3,6 @@ using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Report;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.Goldfish.Resources;
 using SolvoZo.Localisation;
 using Newtonsoft.Json;
 using System;

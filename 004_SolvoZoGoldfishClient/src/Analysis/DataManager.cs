@@ -10,7 +10,6 @@ using SolvoZo.SMS.Error;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Extra;
-using SolvoZo.Goldfish.ExtensionMethods;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Data.TestResource;
 

@@ -1,4 +1,3 @@
-using SolvoZo.BettaToNet;
 using SolvoZo.Goldfish.Languages;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,4 @@
-using SolvoZo.BettaToNet;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.GUILibrary.GlobalVariables;
 using System;
 using System.Collections.Generic;
 using System.Linq;

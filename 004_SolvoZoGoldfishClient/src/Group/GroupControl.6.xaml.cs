@@ -13,7 +13,6 @@ using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Data.Import;
 using g = SolvoZo.Squid.Languages.Language;
 
 namespace SolvoZo.Goldfish.Client.Group

@@ -3,34 +3,19 @@ using Newtonsoft.Json;
 using System;
 using System.Windows.Controls;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Meter;
-using SolvoZo.Squid.GeneralTools;
 using SolvoZo.Betta.Data.Serialization;
 using System.Collections.Generic;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Betta.Drawing;
 using SolvoZo.Squid.Languages;
 using System.Windows;
-using SolvoZo.Betta.Device;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Data.Mediasite;
-using SolvoZo.Goldfish.Client.DownloadMeasurements;
 using SolvoZo.GUILibrary;
-using SolvoZo.GUILibrary.Controls.ColourHelpers;
-using SolvoZo.GUILibrary.Controls.Graph.Export;
-using SolvoZo.GUILibrary.Controls.Graph.SettingsControl;
-using SolvoZo.GUILibrary.Controls.SettingsControl;
 using SolvoZo.GUILibrary.Resources;
 using System.Runtime.InteropServices;
-using SolvoZo.Betta.Drawing.Events;
 using System.Windows.Markup;
 using System.Windows.Threading;
 using System.Threading.Tasks;
-using SolvoZo.Goldfish.Data.Tags;
-using SolvoZo.Goldfish.Hardware.Trigger;
-using SolvoZo.Goldfish.Dtos;
-using static SolvoZo.Goldfish.Client.Group.Groups;
-using Group = SolvoZo.Goldfish.Client.Groups.Groups.Group;
 
 namespace SolvoZo.Goldfish.Client.Group
 {

@@ -1,15 +1,9 @@
-using SolvoZo.Aviation.BUI.Drawing;
 using SolvoZo.Betta;
-using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database.Queries;
-using SolvoZo.Betta.Drawing;
-using SolvoZo.Betta.GUI.Controls.Buttons;
 using SolvoZo.Betta.GUI.Drawing;
-using SolvoZo.Betta.GUI.Windows;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Exceptions;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Goldfish.Settings;
 using SolvoZo.SMS.Error;
@@ -31,9 +25,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;
 using GF = SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Tag;
 using SolvoZo.Betta.Database;
-using SolvoZo.Goldfish.Measurement;
 using SolvoZo.Betta.Core.Calibration;
 using SolvoZo.Goldfish.Client.Settings;
 

@@ -7,7 +7,6 @@ using System.Windows.Shapes;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Controls.TreeListView;
-using SolvoZo.Goldfish.Client.Data;
 using Telerik.Windows.Controls.ChartView;
 using System.Windows.Controls.DataVirtualization;
 using System.Windows.Controls.Primitives;
@@ -15,28 +14,20 @@ using SolvoZo.SMS.Error;
 using Telerik.Windows.Documents.Flow.Model.Styles;
 using System.Windows.Forms.Integration;
 using SolvoZo.Betta.Data;
-using SolvoZo.Goldfish.Client.Measurement.Reporting;
 using Point = System.Windows.Point;
 using Path = System.IO.Path;
 using Application = System.Windows.Application;
 using ComboBox = System.Windows.Controls.ComboBox;
 using MenuItem = System.Windows.Controls.MenuItem;
-using SolvoZo.Goldfish.Client.Measurement.Calc;
 using LB_Data= SolvoZo.Goldfish.Client.Measurement.Octave3D;
 using System.Windows.Forms.Integration;
 using SolvoZo.Betta.GUI.PeriodicCalculation;
 using PointD = System.Windows.Point;
 using RectangleD = System.Windows.Rect;
 using SolvoZo.Localisation;
-using SolvoZo.GUILibrary.Audio;
 
-using SolvoZo.GUILibrary.Data;
 using SolvoZo.GUILibrary.Graphs;
-using SolvoZo.WpfMath.Controls;
-using SolvoZo.WpfMath.Data;
 using System.IO;
-using SolvoZo.GUILibrary.Graphs.GraphMod;
-using SolvoZo.GUILibrary.Reports;
 
 namespace SolvoZo.Goldfish.Client.Measurement {
     /// <summary>

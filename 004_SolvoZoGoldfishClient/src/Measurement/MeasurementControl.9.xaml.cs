@@ -1,4 +1,3 @@
-using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Database;

@@ -4,7 +4,6 @@ using SolvoZo.GUILibrary;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SolvoZo.Goldfish.Configuration;
 using System.IO;
 using System.ComponentModel;
 using System.Threading;

@@ -1,5 +1,4 @@
 using SolvoZo.Betta.Data;
-using SolvoZo.Goldfish.Client.Controls;
 using SolvoZo.GUILibrary.Resources;
 using System;
 using System.Collections.Generic;

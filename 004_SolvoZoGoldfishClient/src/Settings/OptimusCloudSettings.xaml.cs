@@ -14,17 +14,13 @@ using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Extra;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.SMS.Error;
-using SolvoZo.BettaGUI;
-using SolvoZo.Betta.Measurements;
 using SolvoZo.Betta.Cloud.Search;
 using SolvoZo.Localisation;
 using System.Xml.Serialization;
 using SolvoZo.GUILibrary;
 using SolvoZo.Betta.Data.Audio;
 using SolvoZo.Betta.Data.Audio.Persistence;
-using SolvoZo.Goldfish.Audio;
 using SolvoZo.Betta.Data.Audio.Editors;
-using SolvoZo.Goldfish.Applications.Audio;
 
 namespace SolvoZo.Goldfish.Client.Settings
 {

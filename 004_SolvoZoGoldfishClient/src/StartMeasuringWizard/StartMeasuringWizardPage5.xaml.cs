@@ -4,7 +4,6 @@ using Ionic.Zip;
 using Newtonsoft.Json;
 using System.Windows;
 using System.Windows.Controls;
-using SolvoZo.Squid.GeneralTools;
 using SolvoZo.Goldfish.Languages;
 
 namespace SolvoZo.Goldfish.Client.StartMeasuringWizard

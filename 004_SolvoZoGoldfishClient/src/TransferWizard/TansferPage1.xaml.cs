@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media.Imaging;
-using SolvoZo.Goldfish.Client.NoiseTools.Communications;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Squid.Languages;
 using System.ServiceModel;

@@ -9,8 +9,6 @@ using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Squid.Languages;
 using Telerik.Windows.Controls;
-using SolvoZo.GUILibrary.ComboBoxes;
-using SolvoZo.GUILibrary.Translate;
 
 namespace SolvoZo.Goldfish.Client.TransferWizard
 {

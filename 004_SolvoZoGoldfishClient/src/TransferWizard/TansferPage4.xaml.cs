@@ -14,7 +14,6 @@ using SolvoZo.Betta.Data.ImportExport.Zip;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Data.ImportExport;
 
-using SolvoZo.GUILibrary.Controls;
 
 namespace SolvoZo.Goldfish.Client.TransferWizard
 {

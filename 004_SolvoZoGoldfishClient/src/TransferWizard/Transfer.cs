@@ -1,4 +1,3 @@
-using SolvoZo.Goldfish.Client.NoiseTools.Communications;
 
 namespace SolvoZo.Goldfish.Client.TransferWizard
 {

@@ -8,12 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Navigation;
 
-using SolvoZo.Goldfish.Client.AppLogic;
 
-using SolvoZo.Betta.Gui;
 using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Resources;
-using SolvoZo.Goldfish.Old;
 using System.ServiceModel;
 
 namespace SolvoZo.Goldfish.Client.TransferWizard

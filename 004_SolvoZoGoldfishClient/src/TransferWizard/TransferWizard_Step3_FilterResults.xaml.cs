@@ -1,10 +1,7 @@
 using SolvoZo.Betta;
-using SolvoZo.Betta.Connection;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.GUI;
-using SolvoZo.Betta.GUI.Dialog;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.ExtensionMethods;
 using SolvoZo.SMS.Error;
 using SolvoZo.SMS.Extra;
 using SolvoZo.SMS.Interface;

@@ -9,9 +9,7 @@ using SolvoZo.Goldfish.Languages;
 using System.ServiceModel;
 using System.ServiceModel.Discovery;
 using Microsoft.Win32;
-using SolvoZo.Betta.GUI.DrawingEngine;
 using SolvoZo.Betta.Communication;
-using SolvoZo.Goldfish.Client.RGLib;
 using System.Drawing;
 using System.Drawing.Imaging;
 

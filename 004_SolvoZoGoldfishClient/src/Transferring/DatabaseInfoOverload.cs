@@ -1,7 +1,6 @@
 using System.IO;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.ThirdParty;
 
 namespace SolvoZo.Goldfish.Client.Transferring
 {

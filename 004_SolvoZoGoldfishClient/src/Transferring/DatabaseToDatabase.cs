@@ -6,8 +6,6 @@ using SolvoZo.Betta.Core;
 using SolvoZo.Goldfish.Data;
 using System.IO;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.ThirdParty;
-using SolvoZo.Goldfish.Data.Filters;
 
 namespace SolvoZo.Goldfish.Client.Transferring
 {

@@ -3,24 +3,8 @@ using System.Linq;
 using SolvoZo.Betta.Core;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.ThirdParty;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Data.Calculations;
-using SolvoZo.Goldfish.Data.Calculations.AcousticalClassification;
-using SolvoZo.Goldfish.Data.Calculations.Background;
-using SolvoZo.Goldfish.Data.Calculations.DesignRating;
-using SolvoZo.Goldfish.Data.Calculations.Metrics;
-using SolvoZo.Goldfish.Data.Calculations.ShapeCurves;
-using SolvoZo.Goldfish.Data.Calculations.Speech;
 using SolvoZo.Goldfish.Data.ImportExport;
-using SolvoZo.Goldfish.Data.ImportExport.CSV;
-using SolvoZo.Goldfish.Data.ImportExport.MTP;
-using SolvoZo.Goldfish.Data.ImportExport.MTP2;
-using SolvoZo.Goldfish.Data.ImportExport.MTPDemo.Export;
-using SolvoZo.Goldfish.Data.ImportExport.MTPDemo.Import;
-using SolvoZo.Goldfish.Data.ImportExport.XLS;
-using SolvoZo.Goldfish.Data.Filters;
-using SolvoZo.Betta.Image;
 
 namespace SolvoZo.Goldfish.Client.Transferring
 {

@@ -13,7 +13,6 @@ using System.Net;
 using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Data.ImportExport;
-using SolvoZo.Goldfish.Client.ViewModels;
 using SolvoZo.Goldfish.Client.Reports;
 
 using BettaDB = SolvoZo.Betta.Database;

@@ -14,7 +14,6 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Audio;
 using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.GUILibrary.Icons;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Squid;
 using System.Windows.Threading;
@@ -27,7 +26,6 @@ using UserControl = System.Windows.Controls.UserControl;
 using MenuItem = System.Windows.Controls.MenuItem;
 using Cursors = System.Windows.Input.Cursors;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using SolvoZo.Betta.Drawing;
 
 namespace SolvoZo.Betta.GUI.Drawing
 {

@@ -1,5 +1,4 @@
 using SolvoZo.Betta.GUI.Helper;
-using SolvoZo.Betta.GUI.RHTech;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.GUILibrary;
 using System;

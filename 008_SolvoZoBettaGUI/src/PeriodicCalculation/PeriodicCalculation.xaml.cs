@@ -2,8 +2,6 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Data.Mapping;
 using SolvoZo.Betta.PeriodicCalculation;
-using SolvoZo.GUILibrary.BettaComponents;
-using SolvoZo.GUILibrary.Controls.Wizard.Page;
 using SolvoZo.Localisation;
 using System;
 using System.Collections.Generic;

@@ -4,10 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
-using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.Schemas;
 
 namespace SolvoZo.Betta.GUI.Triggers
 {

@@ -10,7 +10,6 @@ using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Squid.TypeConverters;
 using GFLanguage = SolvoZo.Goldfish.Languages.Language;
 using SquidLanguage = SolvoZo.Squid.Languages.Language;
 using System.Xml.Serialization;

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Goldfish.Languages;
 using System.Windows.Media.Imaging;
-using SolvoZo.Goldfish.Publics;
 
 namespace SolvoZo.Betta.GUI.Triggers
 {

@@ -3,22 +3,10 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using SolvoZo.Betta.Audio;
-using SolvoZo.Betta.Forms;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.GUI;
-using SolvoZo.Betta.IO;
-using SolvoZo.Goldfish.CloudConnectivity;
-using SolvoZo.Goldfish.Controls;
-using SolvoZo.Goldfish.Controls.Converters;
-using SolvoZo.Goldfish.Controls.Extensions;
-using SolvoZo.Goldfish.Controls.Forms;
-using SolvoZo.Goldfish.Interfaces;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.Goldfish.Logging;
-using SolvoZo.Goldfish.Models;
 using SolvoZo.Goldfish.Settings;
-using SolvoZo.Goldfish.Statistics;
-using SolvoZo.GSM;
 using Telerik.Windows.Controls;
 
 namespace SolvoZo.Betta.Instrument

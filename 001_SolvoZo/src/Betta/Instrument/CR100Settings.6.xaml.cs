@@ -1,4 +1,3 @@
-using SolvoZo.GUILibrary.Instruments.Helpers;
 using System;
 using System.ComponentModel;
 using System.Windows;

@@ -1,7 +1,5 @@
 using CirrusSMS;
 using SolvoZo.Betta.Extra;
-using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.IO;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.SMS.Languages;
 using SolvoZo.SMS.Update;

@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using SolvoZo.API;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Report;
 using Newtonsoft.Json;
 
 namespace SolvoZo.Betta.Instrument

@@ -1,7 +1,6 @@
 using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.GFData.Extra;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using SolvoZo.Betta.Communication;
-using BitConverter = SolvoZo.Betta.UnitParse.BitConverter;
-using Convert = SolvoZo.Betta.UnitParse.Convert;
 using ThreadState = System.Threading.ThreadState;
 
 namespace SolvoZo.Betta.Instrument

@@ -11,15 +11,11 @@ using System.Windows.Forms;
 
 using SolvoZo.API;
 using SolvoZo.Betta;
-using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.File;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.Type;
 using SolvoZo.Ics.Data;
 using SolvoZo.Ics.Hubs;
-using SolvoZo.SL;
 using SolvoZo.SMS.Data;
 using SolvoZo.SMS.Error;
 using SolvoZo.SMS.Settings;

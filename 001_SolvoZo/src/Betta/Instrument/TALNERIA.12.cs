@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.Resources;
 using SolvoZo.API;
 
 namespace SolvoZo.Betta.Instrument

@@ -10,15 +10,12 @@ using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Setup;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.Security;
 using SolvoZo.API;
 using System.IO;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Ics.Data;
 using SolvoZo.Ics.Hubs;
 using System.Reflection;
-using SolvoZo.Betta.GFData.Code;
-using SolvoZo.Betta.Events;
 using SolvoZo.SMS.Error;
 using SolvoZo.Betta.Data.ImportExport;
 
