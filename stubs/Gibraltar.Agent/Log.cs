@@ -20,7 +20,7 @@ namespace Gibraltar.Agent
         /// The file that messages are written to; set by StartSession, else named after the entry
         /// assembly on the first message.
         /// </summary>
-        public static string LogFile
+        internal static string LogFile
         {
             get
             {

@@ -13,19 +13,6 @@ namespace Gibraltar.Agent.Metrics
     }
 
     /// <summary>
-    /// One value column of an event metric.
-    /// </summary>
-    public class EventMetricValueDefinition
-    {
-        public string Name { get; internal set; }
-        public Type Type { get; internal set; }
-        public SummaryFunction SummaryFunction { get; internal set; }
-        public string UnitCaption { get; internal set; }
-        public string Caption { get; internal set; }
-        public string Description { get; internal set; }
-    }
-
-    /// <summary>
     /// Names an event metric (system, category, counter) and the values its samples carry.
     /// Registered definitions are kept for the process and found again by TryGetValue.
     /// </summary>
@@ -33,7 +20,7 @@ namespace Gibraltar.Agent.Metrics
     {
         private static readonly Dictionary<string, EventMetricDefinition> registered = new Dictionary<string, EventMetricDefinition>();
 
-        internal readonly Dictionary<string, EventMetricValueDefinition> values = new Dictionary<string, EventMetricValueDefinition>();
+        internal readonly Dictionary<string, Type> values = new Dictionary<string, Type>();
         internal readonly Dictionary<string, EventMetric> metrics = new Dictionary<string, EventMetric>();
 
         public EventMetricDefinition(string metricsSystem, string categoryName, string counterName)
@@ -47,22 +34,15 @@ namespace Gibraltar.Agent.Metrics
         public string CategoryName { get; }
         public string CounterName { get; }
 
-        public EventMetricValueDefinition AddValue(string name, Type type, SummaryFunction summaryFunction, string unitCaption, string caption, string description)
+        /// <summary>
+        /// Adds a value that the samples carry; only its name and type are kept.
+        /// </summary>
+        public void AddValue(string name, Type type, SummaryFunction summaryFunction, string unitCaption, string caption, string description)
         {
-            EventMetricValueDefinition value = new EventMetricValueDefinition
-            {
-                Name = name,
-                Type = type,
-                SummaryFunction = summaryFunction,
-                UnitCaption = unitCaption,
-                Caption = caption,
-                Description = description
-            };
             lock (values)
             {
-                values[name] = value;
+                values[name] = type;
             }
-            return value;
         }
 
         public static bool TryGetValue(string metricsSystem, string categoryName, string counterName, out EventMetricDefinition definition)
@@ -109,8 +89,8 @@ namespace Gibraltar.Agent.Metrics
             InstanceName = instanceName;
         }
 
-        public EventMetricDefinition Definition { get; }
-        public string InstanceName { get; }
+        internal EventMetricDefinition Definition { get; }
+        internal string InstanceName { get; }
 
         public IList<EventMetricSample> Samples
         {
