@@ -147,6 +147,45 @@ namespace Goldfish.Tests
             }
         }
 
+        [Fact]
+        public void Service_InstallsForSMSTaskClientAndRecordsTheDate()
+        {
+            byte[] installer = MakeInstaller(0);
+            using (ServeUpdate("ServiceTool", installer, Sha256(installer)))
+            {
+                SoftwareInfo software = Register("ServiceTool");
+                DateTime before = DateTime.Now.AddSeconds(-1);
+
+                Service service = new Service();
+                service.StartListening();
+                try
+                {
+                    using (SMSTaskClient client = new SMSTaskClient())
+                    using (ManualResetEventSlim done = new ManualResetEventSlim())
+                    {
+                        List<string> statuses = new List<string>();
+                        SMSTaskClient.InstallCompleteEventArgs complete = null;
+                        client.StatusChanged += (x, y) => statuses.Add(y.Status);
+                        client.InstallComplete += (x, y) => { complete = y; done.Set(); };
+
+                        Assert.True(client.Connect());
+                        Assert.True(client.Install(software));
+                        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+
+                        Assert.True(complete.Successful);
+                        Assert.False(complete.RestartRequired);
+                        Assert.Contains(SolvoZo.AutoUpdate.Languages.AutoUpdate.BeginUpdate, statuses);
+                        Assert.Equal("installed", File.ReadAllText(marker));
+                        Assert.True(client.LastUpdated(software) > before);
+                    }
+                }
+                finally
+                {
+                    service.StopListening();
+                }
+            }
+        }
+
         /// <summary>
         /// (The restart-required exit code 3010 cannot be tested here: Linux keeps 8 bits of an
         /// exit code.)
