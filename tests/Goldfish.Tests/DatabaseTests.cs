@@ -112,6 +112,32 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void DatabaseSchemaCatalogue_GivesTheTransferTheMeasurementColumnsInOrder()
+        {
+            using (var db = new DBConnection(NewStore("data.piapd")))
+            {
+                DBCommand cmd = new DBCommand();
+                cmd.CommandText = "select foreignReference from [database schema] where typeid=3 order by  foreignReference , objectId asc";
+                var values = new List<int>();
+                foreach (object[] row in Rows(db, cmd))
+                    if (!values.Contains(Convert.ToInt32(row[0]))) values.Add(Convert.ToInt32(row[0]));
+                Assert.Equal(16, values.Count);
+
+                int typeId = 3;
+                cmd.CommandText = "select name from [database schema] where typeid=" + typeId + " and foreignReference=" + values[15] + " order by  objectId asc";
+                var columns = Rows(db, cmd).ConvertAll(r => (string)r[0]);
+                db.Execute(new DBCommand("INSERT INTO Measurement (Name) VALUES ('m')"));
+                using (DBReader reader = db.ExecuteReader(new DBCommand("SELECT * FROM Measurement WHERE ID > 0")))
+                {
+                    Assert.Equal(columns.Count, reader.ColumnCount);
+                    for (int i = 0; i < columns.Count; i++) Assert.Equal(columns[i], reader.GetName(i));
+                }
+                cmd.CommandText = "select name from [database schema] where typeid=" + typeId + " and foreignReference=" + values[14] + " order by  objectId asc";
+                Assert.Contains("FirstNames", Rows(db, cmd).ConvertAll(r => (string)r[0]));
+            }
+        }
+
+        [Fact]
         public void InsertWithoutInto_SeedsADefenderWithItsFlag()
         {
             using (var db = new DBConnection(NewStore("settings.goldfish")))

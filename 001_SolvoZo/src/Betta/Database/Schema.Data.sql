@@ -1,6 +1,52 @@
 -- Database schema script: the data store (data.piapd beside the executable; every measurement database).
 -- The build copies this file beside the executable as data.piapd; a copy becomes a database the
 -- first time DBConnection opens it. Columns are those the program's statements read and write.
+-- The tables are created in the order of their object IDs in the engine's catalogue, which the
+-- transfer code relies on (ForeignReferenceObtainer).
+
+CREATE TABLE Audio (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    Measurement INTEGER NOT NULL,
+    StartTime DATETIME,
+    EndTime DATETIME,
+    FileName TEXT,
+    Thumbnail BLOB,
+    BitDepth INTEGER,
+    SampleRate INTEGER);
+
+CREATE TABLE Calibration (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    Instrument TEXT,
+    [Time] DATETIME,
+    LastFactoryCal DATETIME,
+    Place INTEGER,
+    Notes TEXT);
+
+CREATE TABLE CalibrationValue (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    Measurement INTEGER NOT NULL,
+    Name TEXT,
+    Value REAL);
+
+CREATE TABLE GroupLink (GroupID INTEGER NOT NULL, Measurement INTEGER NOT NULL);
+
+CREATE TABLE GroupLink_Old (GroupID INTEGER NOT NULL, Measurement INTEGER NOT NULL);
+
+CREATE TABLE GroupTab (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    Notes TEXT,
+    Favourite BOOLEAN NOT NULL DEFAULT 0,
+    Previous INTEGER,
+    UniqueId BLOB);
+
+-- Deleted groups, kept with their former ID.
+CREATE TABLE GroupTab_Old (
+    ID INTEGER,
+    Name TEXT,
+    Notes TEXT,
+    Favourite BOOLEAN NOT NULL DEFAULT 0,
+    Previous INTEGER);
 
 CREATE TABLE Info (Name TEXT NOT NULL, Value TEXT);
 
@@ -13,15 +59,13 @@ CREATE TABLE Instrument (
     IDChar TEXT,
     Name TEXT);
 
-CREATE TABLE Person (
+CREATE TABLE MeasurementValue (
     ID INTEGER PRIMARY KEY AUTOINCREMENT,
-    Identifier TEXT,
-    FirstNames TEXT,
-    LastName TEXT,
-    JobTitle TEXT,
-    Department TEXT,
-    Notes TEXT,
-    Picture BLOB);
+    Measurement INTEGER NOT NULL,
+    Name TEXT,
+    Value TEXT,
+    Units TEXT,
+    ParameterData TEXT);
 
 CREATE TABLE Place (
     ID INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -40,41 +84,36 @@ CREATE TABLE Project (
     ParentProject INTEGER,
     Picture BLOB);
 
-CREATE TABLE GroupTab (
-    ID INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT,
-    Notes TEXT,
-    Favourite BOOLEAN NOT NULL DEFAULT 0,
-    Previous INTEGER,
-    UniqueId BLOB);
-
--- Deleted groups, kept with their former ID.
-CREATE TABLE GroupTab_Old (
-    ID INTEGER,
-    Name TEXT,
-    Notes TEXT,
-    Favourite BOOLEAN NOT NULL DEFAULT 0,
-    Previous INTEGER);
-
-CREATE TABLE GroupLink (GroupID INTEGER NOT NULL, Measurement INTEGER NOT NULL);
-CREATE INDEX GroupLink_GroupID ON GroupLink (GroupID);
-CREATE INDEX GroupLink_Measurement ON GroupLink (Measurement);
-
-CREATE TABLE GroupLink_Old (GroupID INTEGER NOT NULL, Measurement INTEGER NOT NULL);
-
-CREATE TABLE Calibration (
-    ID INTEGER PRIMARY KEY AUTOINCREMENT,
-    Instrument TEXT,
-    [Time] DATETIME,
-    LastFactoryCal DATETIME,
-    Place INTEGER,
-    Notes TEXT);
-
-CREATE TABLE CalibrationValue (
+CREATE TABLE TimeHistory (
     ID INTEGER PRIMARY KEY AUTOINCREMENT,
     Measurement INTEGER NOT NULL,
+    StartTime DATETIME,
+    EndTime DATETIME,
     Name TEXT,
-    Value REAL);
+    Units TEXT,
+    ParameterData TEXT,
+    StorageRate REAL,
+    Data BLOB);
+
+CREATE TABLE THAudioMarker (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    Measurement INTEGER NOT NULL,
+    StartTime DATETIME,
+    EndTime DATETIME,
+    Type TEXT,
+    Label TEXT,
+    Name TEXT,
+    Exclude BOOLEAN NOT NULL DEFAULT 0);
+
+CREATE TABLE Person (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    Identifier TEXT,
+    FirstNames TEXT,
+    LastName TEXT,
+    JobTitle TEXT,
+    Department TEXT,
+    Notes TEXT,
+    Picture BLOB);
 
 CREATE TABLE Measurement (
     ID INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -106,49 +145,21 @@ CREATE TABLE Measurement (
     AttachedFileData BLOB,
     LastUsed DATETIME,
     LastModified DATETIME);
+
+CREATE INDEX Audio_Measurement ON Audio (Measurement);
+CREATE INDEX GroupLink_GroupID ON GroupLink (GroupID);
+CREATE INDEX GroupLink_Measurement ON GroupLink (Measurement);
+CREATE INDEX MeasurementValue_Measurement ON MeasurementValue (Measurement);
+CREATE INDEX TimeHistory_Measurement ON TimeHistory (Measurement);
+CREATE INDEX THAudioMarker_Measurement ON THAudioMarker (Measurement);
 CREATE INDEX Measurement_StartTime ON Measurement (StartTime);
 
-CREATE TABLE MeasurementValue (
-    ID INTEGER PRIMARY KEY AUTOINCREMENT,
-    Measurement INTEGER NOT NULL,
-    Name TEXT,
-    Value TEXT,
-    Units TEXT,
-    ParameterData TEXT);
-CREATE INDEX MeasurementValue_Measurement ON MeasurementValue (Measurement);
-
-CREATE TABLE TimeHistory (
-    ID INTEGER PRIMARY KEY AUTOINCREMENT,
-    Measurement INTEGER NOT NULL,
-    StartTime DATETIME,
-    EndTime DATETIME,
-    Name TEXT,
-    Units TEXT,
-    ParameterData TEXT,
-    StorageRate REAL,
-    Data BLOB);
-CREATE INDEX TimeHistory_Measurement ON TimeHistory (Measurement);
-
-CREATE TABLE THAudioMarker (
-    ID INTEGER PRIMARY KEY AUTOINCREMENT,
-    Measurement INTEGER NOT NULL,
-    StartTime DATETIME,
-    EndTime DATETIME,
-    Type TEXT,
-    Label TEXT,
-    Name TEXT,
-    Exclude BOOLEAN NOT NULL DEFAULT 0);
-CREATE INDEX THAudioMarker_Measurement ON THAudioMarker (Measurement);
-
-CREATE TABLE Audio (
-    ID INTEGER PRIMARY KEY AUTOINCREMENT,
-    Measurement INTEGER NOT NULL,
-    StartTime DATETIME,
-    EndTime DATETIME,
-    FileName TEXT,
-    Thumbnail BLOB,
-    BitDepth INTEGER,
-    SampleRate INTEGER);
-CREATE INDEX Audio_Measurement ON Audio (Measurement);
+-- The engine's catalogue as the transfer code reads it: one row per column (typeid 3) whose
+-- foreignReference is its table's object ID. Table IDs follow the order the tables are created in
+-- above, and a column's objectId follows its position in the table.
+CREATE VIEW [database schema] AS
+    SELECT t.rowid * 1000 + c.cid AS objectId, 3 AS typeid, t.rowid AS foreignReference, c.name AS name
+    FROM sqlite_master t JOIN pragma_table_info(t.name) c
+    WHERE t.type = 'table' AND t.name NOT LIKE 'sqlite%';
 
 INSERT INTO Info (Name, Value) VALUES ('Version', '1');
