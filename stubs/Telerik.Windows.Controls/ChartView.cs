@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
@@ -32,6 +33,8 @@ namespace Telerik.Charting
         public double? Value { get; set; }
     }
 
+    public enum ChartSeriesCombineMode { None, Cluster, Stack, Stack100 }
+
     public class ScatterDataPoint : DataPoint
     {
         public double XValue { get; set; }
@@ -51,8 +54,32 @@ namespace Telerik.Windows.Controls.ChartView
     public enum ChartSelectionMode { None, Single, Multiple }
     public enum TimeInterval { Millisecond, Second, Minute, Hour, Day, Week, Month, Quarter, Year }
 
+    public struct ValueRange<T> where T : IComparable
+    {
+        public ValueRange(T minimum, T maximum) : this() { Minimum = minimum; Maximum = maximum; }
+        public T Minimum { get; set; }
+        public T Maximum { get; set; }
+    }
+
+    public struct DataTuple
+    {
+        public DataTuple(object firstValue, object secondValue) : this() { FirstValue = firstValue; SecondValue = secondValue; }
+        public object FirstValue { get; set; }
+        public object SecondValue { get; set; }
+    }
+
+    public enum SeriesPaletteMode { Series, DataPoint, Cycle }
+
+    public class ChartSelectionChangedEventArgs : EventArgs
+    {
+        public ChartSelectionChangedEventArgs(IList<DataPoint> addedPoints, IList<DataPoint> removedPoints) { AddedPoints = addedPoints; RemovedPoints = removedPoints; }
+        public IList<DataPoint> AddedPoints { get; private set; }
+        public IList<DataPoint> RemovedPoints { get; private set; }
+    }
+
     public abstract class Axis : Control
     {
+        internal RadCartesianChart Owner;
         public static readonly DependencyProperty TitleProperty = DependencyProperty.Register("Title", typeof(object), typeof(Axis));
         public object Title { get { return GetValue(TitleProperty); } set { SetValue(TitleProperty, value); } }
         public DataTemplate LabelTemplate { get; set; }
@@ -95,6 +122,29 @@ namespace Telerik.Windows.Controls.ChartView
         public DateTime Maximum { get; set; }
         public double MajorStep { get; set; }
         public TimeInterval MajorStepUnit { get; set; }
+        public int MaximumTicks { get; set; } = 31;
+
+        /// <summary>The span shown: Minimum to Maximum, or the span of the series' dates when they are not set.</summary>
+        public ValueRange<DateTime> ActualVisibleRange
+        {
+            get
+            {
+                DateTime min = Minimum, max = Maximum;
+                if (min == default(DateTime) || max == default(DateTime))
+                {
+                    RadCartesianChart chart = this.ParentOfType<RadCartesianChart>() ?? Owner;
+                    List<DateTime> dates = new List<DateTime>();
+                    if (chart != null)
+                        foreach (CartesianSeries s in chart.Series)
+                            if (s is CategoricalSeriesBase c)
+                                foreach (CategoricalDataPoint p in c.DataPoints)
+                                    if (p.Category is DateTime d) dates.Add(d);
+                    if (min == default(DateTime) && dates.Count > 0) min = dates.Min();
+                    if (max == default(DateTime) && dates.Count > 0) max = dates.Max();
+                }
+                return new ValueRange<DateTime>(min, max);
+            }
+        }
         public double GapLength { get; set; }
     }
 
@@ -186,7 +236,8 @@ namespace Telerik.Windows.Controls.ChartView
     public class AreaSeries : CategoricalSeries { }
     public class BarSeries : CategoricalSeries
     {
-        public bool CombineMode { get; set; }
+        public ChartSeriesCombineMode CombineMode { get; set; }
+        public SeriesPaletteMode PaletteMode { get; set; }
     }
 
     /// <summary>Series of (x, y) points; ItemsSource items become points through the two bindings.</summary>
@@ -247,6 +298,13 @@ namespace Telerik.Windows.Controls.ChartView
     public class ChartSelectionBehavior : ChartBehavior
     {
         public ChartSelectionMode DataPointSelectionMode { get; set; }
+        public event EventHandler<ChartSelectionChangedEventArgs> SelectionChanged;
+
+        /// <summary>Tells the listeners which points became selected or unselected.</summary>
+        protected void OnSelectionChanged(IList<DataPoint> added, IList<DataPoint> removed)
+        {
+            if (SelectionChanged != null) SelectionChanged(this, new ChartSelectionChangedEventArgs(added, removed));
+        }
     }
 
     public class ChartBehaviorCollection : ObservableCollection<ChartBehavior> { }
@@ -423,9 +481,30 @@ namespace Telerik.Windows.Controls
         private readonly PresenterCollection<CartesianChartAnnotation> annotations = new PresenterCollection<CartesianChartAnnotation>();
         private ChartSeriesProvider seriesProvider;
 
-        public CartesianAxis HorizontalAxis { get; set; }
-        public CartesianAxis VerticalAxis { get; set; }
+        private CartesianAxis horizontalAxis, verticalAxis;
+        public CartesianAxis HorizontalAxis { get { return horizontalAxis; } set { horizontalAxis = value; if (value != null) value.Owner = this; } }
+        public CartesianAxis VerticalAxis { get { return verticalAxis; } set { verticalAxis = value; if (value != null) value.Owner = this; } }
         public CartesianChartGrid Grid { get; set; }
+
+        /// <summary>The axis values at a point of the chart, reading each axis linearly across the chart's size.</summary>
+        public DataTuple ConvertPointToData(Point position)
+        {
+            double fx = ActualWidth > 0 ? position.X / ActualWidth : 0;
+            double fy = ActualHeight > 0 ? 1 - position.Y / ActualHeight : 0;
+            return new DataTuple(AxisValue(horizontalAxis, fx), AxisValue(verticalAxis, fy));
+        }
+
+        private static object AxisValue(CartesianAxis axis, double fraction)
+        {
+            if (axis is DateTimeContinuousAxis d)
+            {
+                ValueRange<DateTime> r = d.ActualVisibleRange;
+                return r.Minimum + TimeSpan.FromTicks((long)((r.Maximum - r.Minimum).Ticks * fraction));
+            }
+            if (axis is NumericalAxis n && !double.IsInfinity(n.Minimum) && !double.IsInfinity(n.Maximum))
+                return n.Minimum + (n.Maximum - n.Minimum) * fraction;
+            return null;
+        }
         public PresenterCollection<CartesianSeries> Series { get { return series; } }
         public PresenterCollection<CartesianChartAnnotation> Annotations { get { return annotations; } }
 

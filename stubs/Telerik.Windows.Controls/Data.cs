@@ -92,5 +92,9 @@ namespace Telerik.Windows.Data
         }
     }
 
-    public class AggregateFunctionCollection : ObservableCollection<AggregateFunction> { }
+}
+
+namespace Telerik.Windows.Controls
+{
+    public class AggregateFunctionCollection : ObservableCollection<Telerik.Windows.Data.AggregateFunction> { }
 }

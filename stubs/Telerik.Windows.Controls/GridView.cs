@@ -133,6 +133,9 @@ namespace Telerik.Windows.Controls
     {
         public Binding DataMemberBinding { get; set; }
         public string DataFormatString { get; set; }
+        public TextAlignment TextAlignment { get; set; }
+        public TextAlignment HeaderTextAlignment { get; set; }
+        public object DataContext { get; set; }
         public Type DataType { get; set; }
 
         private BindingBase DisplayBinding()
@@ -208,6 +211,16 @@ namespace Telerik.Windows.Controls
         }
     }
 
+    public class GridViewCellInfo
+    {
+        public GridViewCellInfo(object item, GridViewColumn column) { Item = item; Column = column; }
+        public object Item { get; private set; }
+        public GridViewColumn Column { get; private set; }
+    }
+
+    /// <summary>Lists the results of a column's aggregate functions (bound to the column footer's data).</summary>
+    public class AggregateResultsList : ItemsControl { }
+
     public class GridViewColumnCollection : ObservableCollection<GridViewColumn> { }
 
     public class GridViewTableDefinition
@@ -240,7 +253,7 @@ namespace Telerik.Windows.Controls
             };
             base.AddingNewItem += (s, e) =>
             {
-                GridViewAddingNewEventArgs args = new GridViewAddingNewEventArgs();
+                GridViewAddingNewEventArgs args = new GridViewAddingNewEventArgs { OwnerGridViewItemsControl = this };
                 if (AddingNewDataItem != null) AddingNewDataItem(this, args);
                 if (args.NewObject != null) e.NewItem = args.NewObject;
             };
@@ -310,6 +323,33 @@ namespace Telerik.Windows.Controls
         public event EventHandler<GridViewElementExportingEventArgs> ElementExporting;
 
         public void Rebind() { Items.Refresh(); }
+
+        public new IList<GridViewCellInfo> SelectedCells { get { return base.SelectedCells.Select(c => new GridViewCellInfo(c.Item, c.Column as GridViewColumn)).ToList(); } }
+
+        /// <summary>The row being edited, or null.</summary>
+        public GridViewRow RowInEditMode
+        {
+            get
+            {
+                foreach (object item in Items)
+                    if (ItemContainerGenerator.ContainerFromItem(item) is GridViewRow row && row.IsEditing) return row;
+                return null;
+            }
+        }
+
+        public GridViewRow GetRowForItem(object item) { return ItemContainerGenerator.ContainerFromItem(item) as GridViewRow; }
+
+        /// <summary>Groups are always shown expanded here.</summary>
+        public void ExpandAllGroups() { }
+
+        /// <summary>Shows the details of every row.</summary>
+        public void ExpandAllHierarchyItems()
+        {
+            foreach (object item in Items)
+                if (ItemContainerGenerator.ContainerFromItem(item) is DataGridRow row) row.DetailsVisibility = Visibility.Visible;
+        }
+
+        protected override DependencyObject GetContainerForItemOverride() { return new GridViewRow(); }
 
         private void Columns_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -406,8 +446,18 @@ namespace Telerik.Windows.Controls.GridView
 {
     public class GridViewAddingNewEventArgs : EventArgs
     {
+        public GridViewDataControl OwnerGridViewItemsControl { get; internal set; }
         public object NewObject { get; set; }
         public bool Cancel { get; set; }
+    }
+
+    public class GridViewRow : DataGridRow
+    {
+        public void CommitEdit()
+        {
+            DataGrid grid = this.ParentOfType<DataGrid>();
+            if (grid != null) grid.CommitEdit(DataGridEditingUnit.Row, true);
+        }
     }
 
     public class GridViewCell : DataGridCell

@@ -58,6 +58,7 @@ namespace Telerik.Windows.Controls
         public int NumberDecimalDigits { get; set; } = 2;
         public bool ShowButtons { get; set; } = true;
         public string CustomUnit { get; set; }
+        public NumberFormatInfo NumberFormatInfo { get; set; }
 
         public event EventHandler<RadRangeBaseValueChangedEventArgs> ValueChanged
         {
@@ -75,7 +76,7 @@ namespace Telerik.Windows.Controls
         private string Format(double? value)
         {
             if (value == null) return string.Empty;
-            return value.Value.ToString("F" + (IsInteger ? 0 : Math.Max(0, NumberDecimalDigits)), CultureInfo.CurrentCulture) + (CustomUnit == null ? "" : " " + CustomUnit);
+            return value.Value.ToString("F" + (IsInteger ? 0 : Math.Max(0, NumberDecimalDigits)), (IFormatProvider)NumberFormatInfo ?? CultureInfo.CurrentCulture) + (CustomUnit == null ? "" : " " + CustomUnit);
         }
 
         private void OnValueChanged(double? oldValue, double? newValue)
@@ -92,7 +93,7 @@ namespace Telerik.Windows.Controls
             double parsed;
             if (string.IsNullOrWhiteSpace(text))
                 Value = null;
-            else if (double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out parsed))
+            else if (double.TryParse(text.Trim(), NumberStyles.Float, (IFormatProvider)NumberFormatInfo ?? CultureInfo.CurrentCulture, out parsed))
                 Value = parsed;
             Text = Format(Value);
         }
@@ -136,6 +137,9 @@ namespace Telerik.Windows.Controls
             set { SelectedValue = value.HasValue ? (SelectedValue ?? DateTime.Today).Date + value.Value : SelectedValue; }
         }
         public InputMode InputMode { get; set; } = InputMode.DateTimePicker;
+        public TimeSpan StartTime { get; set; } = TimeSpan.Zero;
+        public TimeSpan EndTime { get; set; } = TimeSpan.FromDays(1);
+        public string DateTimeText { get { return Text; } set { Text = value; } }
         public DateTime SelectableDateStart { get { return DisplayDateStart ?? DateTime.MinValue; } set { DisplayDateStart = value; } }
         public DateTime SelectableDateEnd { get { return DisplayDateEnd ?? DateTime.MaxValue; } set { DisplayDateEnd = value; } }
         public TimeSpan TimeInterval { get; set; } = TimeSpan.FromHours(1);
@@ -185,6 +189,7 @@ namespace Telerik.Windows.Controls
 
         public TimeSpan? Value { get { return (TimeSpan?)GetValue(ValueProperty); } set { SetValue(ValueProperty, value); } }
         public ObservableCollection<TimeSpanComponentBase> TimeSpanComponents { get { return timeSpanComponents; } }
+        public object TimeSpanWatermarkContent { get; set; }
 
         public event EventHandler<TimeSpanPicker.ValueChangedEventArgs> ValueChanged;
 
@@ -213,6 +218,7 @@ namespace Telerik.Windows.Controls
             new FrameworkPropertyMetadata(default(SelectionRange<double>), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadSlider)d).OnSelectionRangeChanged()));
 
         public SelectionRange<double> SelectionRange { get { return (SelectionRange<double>)GetValue(SelectionRangeProperty); } set { SetValue(SelectionRangeProperty, value); } }
+        public double MinimumRangeSpan { get; set; }
         public bool IsSelectionRangeEnabled { get { return IsSelectionRangeEnabledCore; } set { IsSelectionRangeEnabledCore = value; } }
         private bool IsSelectionRangeEnabledCore { get { return base.IsSelectionRangeEnabled; } set { base.IsSelectionRangeEnabled = value; } }
 

@@ -71,8 +71,49 @@ namespace Telerik.Windows.Controls.ScheduleView
         string Subject { get; set; }
     }
 
+    [Flags]
+    public enum RecurrenceDays
+    {
+        None = 0, Sunday = 1, Monday = 2, Tuesday = 4, Wednesday = 8, Thursday = 16, Friday = 32, Saturday = 64,
+        WeekDays = Monday | Tuesday | Wednesday | Thursday | Friday,
+        WeekendDays = Saturday | Sunday,
+        EveryDay = WeekDays | WeekendDays
+    }
+
+    public enum RecurrenceFrequency { None, Secondly, Minutely, Hourly, Daily, Weekly, Monthly, Yearly }
+
+    public static class RecurrenceDaysExtensions
+    {
+        public static RecurrenceDays GetRecurrenceDay(this DayOfWeek day)
+        {
+            return (RecurrenceDays)(1 << (int)day);
+        }
+    }
+
+    public class RecurrencePattern
+    {
+        public RecurrencePattern() { }
+        public RecurrencePattern(int? dayOfMonth, RecurrenceDays daysOfWeekMask, RecurrenceFrequency frequency, int interval, int? dayOrdinal, int? monthOfYear)
+        {
+            DayOfMonth = dayOfMonth; DaysOfWeekMask = daysOfWeekMask; Frequency = frequency; Interval = interval; DayOrdinal = dayOrdinal; MonthOfYear = monthOfYear;
+        }
+        public int? DayOfMonth { get; set; }
+        public RecurrenceDays DaysOfWeekMask { get; set; }
+        public RecurrenceFrequency Frequency { get; set; }
+        public int Interval { get; set; } = 1;
+        public int? DayOrdinal { get; set; }
+        public int? MonthOfYear { get; set; }
+    }
+
+    public class RecurrenceRule
+    {
+        public RecurrenceRule(RecurrencePattern pattern) { Pattern = pattern; }
+        public RecurrencePattern Pattern { get; set; }
+    }
+
     public class Appointment : IAppointment
     {
+        public virtual RecurrenceRule RecurrenceRule { get; set; }
         public virtual DateTime Start { get; set; }
         public virtual DateTime End { get; set; }
         public virtual string Subject { get; set; }

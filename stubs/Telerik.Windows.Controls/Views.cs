@@ -34,6 +34,8 @@ namespace Telerik.Windows.Controls
     public class RadStackedDataBar : DataBars.RadDataBarBase
     {
         public IEnumerable ItemsSource { get; set; }
+        public double Maximum { get; set; }
+        public double Minimum { get; set; }
     }
 }
 
