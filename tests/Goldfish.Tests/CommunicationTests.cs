@@ -18,6 +18,38 @@ namespace Goldfish.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
+        /// <summary>
+        /// Collects what a connection announces through DataReceived.
+        /// </summary>
+        private sealed class Received
+        {
+            private readonly List<string> messages = new List<string>();
+            private readonly SemaphoreSlim arrived = new SemaphoreSlim(0);
+
+            public Received(Connection conn)
+            {
+                conn.DataReceived += sender =>
+                {
+                    while (sender.HasData)
+                    {
+                        lock (messages) messages.Add(sender.GetData());
+                        arrived.Release();
+                    }
+                };
+            }
+
+            public string Next()
+            {
+                Assert.True(arrived.Wait(Wait), "no message arrived");
+                lock (messages)
+                {
+                    string m = messages[0];
+                    messages.RemoveAt(0);
+                    return m;
+                }
+            }
+        }
+
         private static string ReadLine(NetworkStream stream)
         {
             var sb = new StringBuilder();
@@ -30,6 +62,119 @@ namespace Goldfish.Tests
             }
             return sb.ToString();
         }
+
+        [Fact]
+        public void TCPIP_ExchangesLinesWithAListener()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Connection conn = new TCPIP().Create(new ConnectionInfo("127.0.0.1", port));
+                conn.EnableBufferClear = false;
+                var received = new Received(conn);
+
+                Assert.True(conn.Connect());
+                using (TcpClient peer = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = peer.GetStream();
+                    stream.ReadTimeout = 10000;
+                    Assert.True(conn.IsConnected);
+
+                    Assert.Equal(5, conn.Send("PING\n"));
+                    Assert.Equal("PING\n", ReadLine(stream));
+
+                    // Lines are cut at the newline; the rest waits for its own newline.
+                    byte[] reply = Encoding.ASCII.GetBytes("PONG\nPAR");
+                    stream.Write(reply, 0, reply.Length);
+                    Assert.Equal("PONG\n", received.Next());
+                    Thread.Sleep(100);
+                    Assert.False(conn.HasData);
+                    reply = Encoding.ASCII.GetBytes("T\n");
+                    stream.Write(reply, 0, reply.Length);
+                    Assert.Equal("PART\n", received.Next());
+
+                    conn.Disconnect();
+                    Assert.False(conn.IsConnected);
+                    Assert.Equal(-1, stream.ReadByte());
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void UDPIP_ReceivesDatagramsOnItsPort()
+        {
+            int port;
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+
+            Connection conn = new UDPIP().Create(new ConnectionInfo("127.0.0.1", port));
+            conn.EnableBufferClear = false;
+            var received = new Received(conn);
+            Assert.True(conn.Connect());
+            try
+            {
+                using (var peer = new UdpClient())
+                {
+                    byte[] datagram = Encoding.ASCII.GetBytes("HELLO\n");
+                    peer.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
+                    Assert.Equal("HELLO\n", received.Next());
+                }
+            }
+            finally
+            {
+                conn.Disconnect();
+            }
+
+            // Disconnect frees the port, so the connection can be made again.
+            Assert.True(conn.Connect());
+            conn.Disconnect();
+        }
+
+        [Fact]
+        public void TCPIP_ThatCannotConnectReportsUnableToOpenPort()
+        {
+            // A port that was just free: nothing listens there.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            Connection conn = new TCPIP().Create(new ConnectionInfo("127.0.0.1", port));
+            var e = Assert.Throws<CommunicationException>(() => conn.Connect());
+            Assert.Equal("UnableToOpenPort", e.Message);
+            Assert.IsType<SocketException>(e.InnerException);
+            Assert.False(conn.IsConnected);
+        }
+    
+
+        [Theory]
+        [InlineData("RS232")]
+        [InlineData("Modem")]
+        public void SerialConnectionThatCannotOpenItsPortReportsUnableToOpenPort(string type)
+        {
+            Connection prototype = type == "Modem" ? new Modem() : (Connection)new RS232();
+            Connection conn = prototype.Create(new ConnectionInfo(NoSuchPort, 19200, System.IO.Ports.Handshake.None, "000000"));
+
+            var e = Assert.Throws<CommunicationException>(() => conn.Connect());
+            Assert.Equal("UnableToOpenPort", e.Message);
+            Assert.IsAssignableFrom<System.IO.IOException>(e.InnerException);
+            Assert.False(conn.IsConnected);
+
+            // Nothing is written to a port that is not open.
+            Assert.Equal("Port Null", Assert.Throws<CommunicationException>(() => conn.Send("AT\r")).Message);
+        }
+
+        private static string NoSuchPort
+        {
+            get { return Environment.OSVersion.Platform == PlatformID.Unix ? "/dev/ttyGoldfishNone" : "COM250"; }
+        }
+    
 
         [Fact]
         public void LiveClient_RegistersAndRaisesTheStorageStatusItIsSent()

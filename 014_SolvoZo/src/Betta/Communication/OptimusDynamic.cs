@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.Sockets;
 using SolvoZo.Squid.Languages;
-using SolvoZo.SMS.Notification;
 using System.Windows.Controls;
 using System.Collections.Concurrent;
 using System.Management.Instrumentation;

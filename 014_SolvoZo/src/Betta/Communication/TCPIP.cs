@@ -5,7 +5,6 @@ using System.Text;
 using System.Net.Sockets;
 using SolvoZo.Squid.Languages;
 using System.Net;
-using SolvoZo.SMS.Notification;
 using System.Windows.Controls;
 using System.Collections.Concurrent;
 using System.Management.Instrumentation;
@@ -108,7 +107,7 @@ namespace SolvoZo.Betta.Communication
 			}
         }
 
-		private void ConnectSocket()
+		protected virtual void ConnectSocket()
 		{
 			socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			// This 30 s receive timeout turns a silent link into a SocketException, which the

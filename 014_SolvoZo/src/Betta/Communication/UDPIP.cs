@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net.Sockets;
 using SolvoZo.Squid.Languages;
 using System.Net;
-using SolvoZo.SMS.Notification;
 using System.Windows.Controls;
 using System.Collections.Concurrent;
 using System.Management.Instrumentation;
@@ -61,5 +60,12 @@ namespace SolvoZo.Betta.Communication
 				throw new CommunicationException("UnableToOpenPort", ex);
 			}
         }
+
+		/// <summary>
+		/// The datagram socket is bound in Connect; there is no remote host to dial.
+		/// </summary>
+		protected override void ConnectSocket()
+		{
+		}
 	}
 }
