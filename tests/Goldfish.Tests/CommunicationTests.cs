@@ -95,9 +95,54 @@ namespace Goldfish.Tests
                     stream.Write(reply, 0, reply.Length);
                     Assert.Equal("PART\n", received.Next());
 
+                    // In binary mode each read is passed on as it comes.
+                    conn.BinaryMode = true;
+                    stream.Write(new byte[] { 0x01, 0xFF }, 0, 2);
+                    Assert.Equal("\u0001\u00FF", received.Next());
+
                     conn.Disconnect();
                     Assert.False(conn.IsConnected);
                     Assert.Equal(-1, stream.ReadByte());
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void TCPIP_WithAutoReconnectDialsAgainAfterTheLinkIsReset()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Connection conn = new TCPIP().Create(new ConnectionInfo("127.0.0.1", port) { AutoReconnect = true });
+                conn.EnableBufferClear = false;
+                var received = new Received(conn);
+                conn.Connect();
+                try
+                {
+                    // Closing with a zero linger resets the link.
+                    Socket first = listener.AcceptSocket();
+                    first.LingerState = new LingerOption(true, 0);
+                    first.Close();
+
+                    // The connection stays up while it waits and dials the same address again.
+                    Assert.True(listener.Server.Poll(15 * 1000 * 1000, SelectMode.SelectRead), "no second dial");
+                    Assert.True(conn.IsConnected);
+                    using (TcpClient second = listener.AcceptTcpClient())
+                    {
+                        byte[] line = Encoding.ASCII.GetBytes("AGAIN\n");
+                        second.GetStream().Write(line, 0, line.Length);
+                        Assert.Equal("AGAIN\n", received.Next());
+                    }
+                }
+                finally
+                {
+                    conn.Disconnect();
                 }
             }
             finally
