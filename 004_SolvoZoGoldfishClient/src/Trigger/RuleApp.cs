@@ -78,19 +78,19 @@ namespace SolvoZo.Goldfish.Client.Trigger
         #region Helpers
         bool IsDataOct()
         {
-            return Type >= RuleData.OCT31_5Hz && Type <= RuleData.OCT3_20KHz;
+            return Type >= RuleData.OCT_MIN && Type <= RuleData.OCT3_20KHz;
         }
 
         public static int GetThirdOctaveIndex(RuleData type)
         {
             // The cast to ushort wraps a type below the base to a large positive index instead of
             // a negative one.
-            return (ushort)(type - RuleData.OCT3_6_3Hz);
+            return (ushort)(type - RuleData.OCT3_MIN);
         }
 
         public static int GetOctaveIndex(RuleData type)
         {
-            return (ushort)(type - RuleData.OCT31_5Hz);
+            return (ushort)(type - RuleData.OCT_MIN);
         }
 
         public static int GetOtherIndex(RuleData type)

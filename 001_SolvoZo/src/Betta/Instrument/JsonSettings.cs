@@ -426,17 +426,17 @@ namespace SolvoZo.Betta.Instrument
                 // listed names keeps the LAeq default instead of failing.
                 TriggerRule rule = new TriggerRule();
                 rule.Type = RuleType.LevelBased;
-                rule.Data = RuleData.LAeq;
+                rule.Data = RuleData.LAEQ;
                 switch (jTrig["DataType"].Value<string>())
                 {
                     case "LAeq":
-                        rule.Data = RuleData.LAeq;
+                        rule.Data = RuleData.LAEQ;
                         break;
                     case "LCeq":
-                        rule.Data = RuleData.LCeq;
+                        rule.Data = RuleData.LCEQ;
                         break;
                     case "LZeq":
-                        rule.Data = RuleData.LZeq;
+                        rule.Data = RuleData.LZEQ;
                         break;
                     case "LAF":
                         rule.Data = RuleData.LAF;
@@ -855,13 +855,13 @@ namespace SolvoZo.Betta.Instrument
                     string dataTypeString = "LAeq";
                     switch (rule.Data)
                     {
-                        case RuleData.LAeq:
+                        case RuleData.LAEQ:
                             dataTypeString = "LAeq";
                             break;
-                        case RuleData.LCeq:
+                        case RuleData.LCEQ:
                             dataTypeString = "LCeq";
                             break;
-                        case RuleData.LZeq:
+                        case RuleData.LZEQ:
                             dataTypeString = "LZeq";
                             break;
                         case RuleData.LAF:

@@ -289,13 +289,13 @@ namespace SolvoZo.Betta.Instrument
 
 					switch ( rule.Data )
 					{
-						case RuleData.LAeq:
+						case RuleData.LAEQ:
 							dataType = "LAeq";
 							break;
-						case RuleData.LCeq:
+						case RuleData.LCEQ:
 							dataType = "LCeq";
 							break;
-						case RuleData.LZeq:
+						case RuleData.LZEQ:
 							dataType = "LZeq";
 							break;
 						case RuleData.LAF:
@@ -577,13 +577,13 @@ namespace SolvoZo.Betta.Instrument
 
 					switch ( rule.Data )
 					{
-						case RuleData.LAeq:
+						case RuleData.LAEQ:
 							dataType = "LAeq";
 							break;
-						case RuleData.LCeq:
+						case RuleData.LCEQ:
 							dataType = "LCeq";
 							break;
-						case RuleData.LZeq:
+						case RuleData.LZEQ:
 							dataType = "LZeq";
 							break;
 						case RuleData.LAF:
@@ -936,18 +936,18 @@ namespace SolvoZo.Betta.Instrument
 				TriggerRule rule = new TriggerRule();
 
 				rule.Type = RuleType.THRESHOLD;
-				rule.Data = RuleData.LAeq;
+				rule.Data = RuleData.LAEQ;
 
 				switch (node["DataType"].InnerText)
 				{
 					case "LAeq":
-						rule.Data = RuleData.LAeq;
+						rule.Data = RuleData.LAEQ;
 						break;
 					case "LCeq":
-						rule.Data = RuleData.LCeq;
+						rule.Data = RuleData.LCEQ;
 						break;
 					case "LZeq":
-						rule.Data = RuleData.LZeq;
+						rule.Data = RuleData.LZEQ;
 						break;
 					case "LAF":
 						rule.Data = RuleData.LAF;
@@ -1286,18 +1286,18 @@ namespace SolvoZo.Betta.Instrument
 				TriggerRule rule = new TriggerRule();
 
 				rule.Type = RuleType.THRESHOLD;
-				rule.Data = RuleData.LAeq;
+				rule.Data = RuleData.LAEQ;
 
 				switch (node["DataType"].Value<string>())
 				{
 					case "LAeq":
-						rule.Data = RuleData.LAeq;
+						rule.Data = RuleData.LAEQ;
 						break;
 					case "LCeq":
-						rule.Data = RuleData.LCeq;
+						rule.Data = RuleData.LCEQ;
 						break;
 					case "LZeq":
-						rule.Data = RuleData.LZeq;
+						rule.Data = RuleData.LZEQ;
 						break;
 					case "LAF":
 						rule.Data = RuleData.LAF;

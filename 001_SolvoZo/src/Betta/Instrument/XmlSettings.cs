@@ -313,20 +313,20 @@ namespace SolvoZo.Betta.Instrument
                 // Add a rule
                 TriggerRule rule = new TriggerRule();
                 rule.Type = RuleType.Leq;
-                rule.Data = RuleData.LAeq;
+                rule.Data = RuleData.LAEQ;
 
                 // An unrecognised DataType keeps the LAeq default set above, so it raises no
                 // error.
                 switch (node["DataType"].InnerText)
                 {
                     case "LAeq":
-                        rule.Data = RuleData.LAeq;
+                        rule.Data = RuleData.LAEQ;
                         break;
                     case "LCeq":
-                        rule.Data = RuleData.LCeq;
+                        rule.Data = RuleData.LCEQ;
                         break;
                     case "LZeq":
-                        rule.Data = RuleData.LZeq;
+                        rule.Data = RuleData.LZEQ;
                         break;
                     case "LAF":
                         rule.Data = RuleData.LAF;
@@ -596,13 +596,13 @@ namespace SolvoZo.Betta.Instrument
                         string dataType = "LAeq";
                         switch (rule.Data)
                         {
-                            case RuleData.LAeq:
+                            case RuleData.LAEQ:
                                 dataType = "LAeq";
                                 break;
-                            case RuleData.LCeq:
+                            case RuleData.LCEQ:
                                 dataType = "LCeq";
                                 break;
-                            case RuleData.LZeq:
+                            case RuleData.LZEQ:
                                 dataType = "LZeq";
                                 break;
                             case RuleData.LAF:
