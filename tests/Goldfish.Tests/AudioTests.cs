@@ -40,9 +40,9 @@ namespace Goldfish.Tests
                 w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16u);
                 w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
                 w.Write(Encoding.ASCII.GetBytes("cala")); w.Write(20u);
-                w.Write(0.5f); w.Write(-26.0f); w.Write(94.0f); w.Write(0u); w.Write(0u);
+                w.Write(0u); w.Write(0u); w.Write(94.0f); w.Write(0.5f); w.Write(-26.0f);
                 w.Write(Encoding.ASCII.GetBytes("seqa")); w.Write(20u);
-                w.Write(7u); w.Write(1u); w.Write(startTime); w.Write(60.7f); w.Write(1u);
+                w.Write(startTime); w.Write(60u); w.Write(7u); w.Write(1u); w.Write(1u);
                 w.Write(Encoding.ASCII.GetBytes("xyzq")); w.Write(3u); w.Write(new byte[] { 1, 2, 3, 0 });
                 w.Write(Encoding.ASCII.GetBytes("data")); w.Write(0u);
                 foreach (short s in samples) w.Write(s);
@@ -82,8 +82,8 @@ namespace Goldfish.Tests
                 Assert.Equal(0.5f, wave.Calibration.calGain);
                 Assert.Equal(-26.0f, wave.Calibration.micSensitivity);
                 Assert.Equal(94.0f, wave.Calibration.expectedCalLevel);
-                Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40, DateTimeKind.Utc), wave.Sequence.StartTime.ToUniversalTime());
-                Assert.Equal(60, (int)wave.Sequence.duration);
+                Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40), wave.Sequence.StartTime);
+                Assert.Equal(60u, wave.Sequence.duration);
                 Assert.Equal(7u, wave.Sequence.sequenceNumber);
                 Assert.True(wave.Sequence.FileOK);
                 Assert.False(wave.Sequence.FileAborted);
@@ -115,7 +115,7 @@ namespace Goldfish.Tests
             using (var wave = new GFWaveStream(joined, FileAccess.Read))
             {
                 Assert.Equal(10, wave.Length);
-                Assert.Equal(1600000000u, (uint)(wave.Sequence.StartTime.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds);
+                Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40), wave.Sequence.StartTime);
                 Assert.Equal(0.5f, wave.Calibration.calGain);
                 Assert.Equal(new short[] { 10, 20, 30, 40, 50 }, ReadSamples(wave));
             }

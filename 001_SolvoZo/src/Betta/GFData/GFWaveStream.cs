@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using NAudio.Wave;
 
 namespace SolvoZo.Betta.GFData
@@ -8,7 +9,7 @@ namespace SolvoZo.Betta.GFData
 	/// <summary>
 	/// An audio file of the instrument: RIFF/WAVE with the standard "fmt " and "data" chunks and
 	/// the instrument's own chunks beside them (calibration "cal", sequence "seq", recording "rec",
-	/// event names "et1".."et5" ...; see ChunkIO). It plays as an NAudio WaveStream over the data
+	/// event names "et1".."et5" ...; read by ChunkReader). It plays as an NAudio WaveStream over the data
 	/// chunk. The other files of the instrument derive from it and share its reading of chunks.
 	/// </summary>
 	public class GFWaveStream : WaveStream
@@ -69,7 +70,7 @@ namespace SolvoZo.Betta.GFData
 			bool foundData = false;
 			while (input.Position + 8 <= end)
 			{
-				string id = ChunkIO.ReadId(reader);
+				string id = ReadId(reader);
 				uint size = reader.ReadUInt32();
 				if (id == "data")
 				{
@@ -92,7 +93,7 @@ namespace SolvoZo.Betta.GFData
 				else
 				{
 					rawChunks.Add(new KeyValuePair<string, byte[]>(id, data));
-					Chunks[ChunkIO.NameOf(id)] = ChunkIO.FromBytes(id, data);
+					Chunks[ChunkReader.Key(id)] = ChunkReader.Read(id, data);
 				}
 			}
 			if (waveFormat == null && FormType == "WAVE")
@@ -110,7 +111,7 @@ namespace SolvoZo.Betta.GFData
 			string riff;
 			try
 			{
-				riff = ChunkIO.ReadId(reader);
+				riff = ReadId(reader);
 			}
 			catch (EndOfStreamException)
 			{
@@ -119,9 +120,34 @@ namespace SolvoZo.Betta.GFData
 			if (riff != "RIFF")
 				throw new IOException("Invalid file format, no riff chunk");
 			uint size = reader.ReadUInt32();
-			if (ChunkIO.ReadId(reader) != formType)
+			if (ReadId(reader) != formType)
 				throw new IOException("Invalid file format, no file format header");
 			return size;
+		}
+
+		private static string ReadId(BinaryReader reader)
+		{
+			byte[] id = reader.ReadBytes(4);
+			if (id.Length < 4)
+				throw new EndOfStreamException();
+			return Encoding.ASCII.GetString(id);
+		}
+
+		private static void WriteId(BinaryWriter writer, string id)
+		{
+			writer.Write(Encoding.ASCII.GetBytes(id));
+		}
+
+		/// <summary>
+		/// Writes a chunk with its header, padded to an even length as RIFF requires.
+		/// </summary>
+		private static void WriteChunk(BinaryWriter writer, string id, byte[] data)
+		{
+			WriteId(writer, id);
+			writer.Write((uint)data.Length);
+			writer.Write(data);
+			if ((data.Length & 1) == 1)
+				writer.Write((byte)0);
 		}
 
 		public CalAChunk Calibration
@@ -201,13 +227,13 @@ namespace SolvoZo.Betta.GFData
 			{
 				BinaryReader reader = new BinaryReader(fs);
 				BinaryWriter writer = new BinaryWriter(fs);
-				if (fs.Length < 12 || ChunkIO.ReadId(reader) != "RIFF")
+				if (fs.Length < 12 || ReadId(reader) != "RIFF")
 					throw new IOException("Invalid file format, no riff chunk");
 				writer.Write((uint)(fs.Length - 8));
 				fs.Position = 12;
 				while (fs.Position + 8 <= fs.Length)
 				{
-					string id = ChunkIO.ReadId(reader);
+					string id = ReadId(reader);
 					long sizePosition = fs.Position;
 					uint size = reader.ReadUInt32();
 					if (id == "data")
@@ -249,15 +275,15 @@ namespace SolvoZo.Betta.GFData
 					if (i == 0)
 					{
 						format = wave.WaveFormat;
-						ChunkIO.WriteId(writer, "RIFF");
+						WriteId(writer, "RIFF");
 						writer.Write((uint)0);
-						ChunkIO.WriteId(writer, "WAVE");
+						WriteId(writer, "WAVE");
 						// Serialize writes the size of the format chunk, then the format.
-						ChunkIO.WriteId(writer, "fmt ");
+						WriteId(writer, "fmt ");
 						format.Serialize(writer);
 						foreach (KeyValuePair<string, byte[]> chunk in wave.rawChunks)
-							ChunkIO.WriteChunk(writer, chunk.Key, chunk.Value);
-						ChunkIO.WriteId(writer, "data");
+							WriteChunk(writer, chunk.Key, chunk.Value);
+						WriteId(writer, "data");
 						dataSizePosition = output.Position;
 						writer.Write((uint)0);
 					}

@@ -67,6 +67,8 @@ namespace SolvoZo.Betta.GFData
         public float expectedCalLevel;
         /// <summary>Linear gain; 20 * log10(gain) is the offset in dB.</summary>
         public float calGain;
+        /// <summary>Sensitivity of the microphone in dB (re 1 V/Pa), with which audio is played back at its level.</summary>
+        public float micSensitivity;
 
         public DateTime LastUserCalibration { get { return ChunkReader.Epoch.AddSeconds(lastUserCalibration); } }
         public DateTime LastFactoryCalibration { get { return ChunkReader.Epoch.AddSeconds(lastFactoryCalibration); } }
