@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using NAudio.Wave;
 using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.GFData;
 using Xunit;
@@ -57,7 +56,7 @@ namespace Goldfish.Tests
             return path;
         }
 
-        private static short[] ReadSamples(WaveStream wave)
+        private static short[] ReadSamples(Stream wave)
         {
             var bytes = new byte[wave.Length];
             int read = wave.Read(bytes, 0, bytes.Length);
@@ -137,6 +136,21 @@ namespace Goldfish.Tests
                 amp.Position = 0;
                 amp.ScaleFactor = 1;
                 Assert.Equal(new short[] { 100, -200, 20000, -20000 }, ReadSamples(amp));
+            }
+        }
+
+        [Fact]
+        public void ReadInts_GivesSamplesAsIntegers_AndTheQuickReadKeepsTheSameOnes()
+        {
+            string path = WriteInstrumentFile("ints.wav", new short[] { -32768, 1, 2, 3, 4, 32767, 6 }, 0u, false);
+            using (var wave = new GFWaveStream(path, FileAccess.Read))
+            {
+                Assert.Equal(new[] { -32768, 1, 2, 3, 4, 32767, 6 }, wave.ReadInts(100));
+                wave.Position = 0;
+                Assert.Equal(new[] { -32768, 2, 4, 6 }, wave.ReadInts(7, 2));
+                wave.Position = 0;
+                Assert.Equal(new[] { -32768, 3, 6 }, wave.ReadIntsQuick(7, 3));
+                Assert.False(wave.CanRead);
             }
         }
     }

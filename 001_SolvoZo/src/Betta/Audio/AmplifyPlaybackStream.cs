@@ -4,23 +4,27 @@ using NAudio.Wave;
 namespace SolvoZo.Betta.Audio
 {
 	/// <summary>
-	/// Plays a wave stream with every sample multiplied by ScaleFactor (1 leaves it as it is).
-	/// Integer samples (8, 16, 24, 32-bit PCM) are clipped to their range; float samples are not.
-	/// Position and length are those of the source.
+	/// Plays an instrument's wave file through NAudio with every sample multiplied by ScaleFactor
+	/// (1 leaves it as it is). Integer samples (8, 16, 24, 32-bit PCM) are clipped to their range;
+	/// float samples are not. Position and length are those of the source.
 	/// </summary>
-	public class AmplifyPlaybackStream : WaveStream
+	public class AmplifyPlaybackStream : NAudio.Wave.WaveStream
 	{
 		private readonly WaveStream source;
+		private readonly WaveFormat format;
 
 		public float ScaleFactor { get; set; }
 
 		public AmplifyPlaybackStream(WaveStream source)
 		{
 			this.source = source;
+			format = source.Format == AudioFormat.IeeeFloat
+				? WaveFormat.CreateIeeeFloatWaveFormat(source.SampleRate, source.ChannelCount)
+				: new WaveFormat(source.SampleRate, source.BitsPerSample, source.ChannelCount);
 			ScaleFactor = 1;
 		}
 
-		public override WaveFormat WaveFormat { get { return source.WaveFormat; } }
+		public override WaveFormat WaveFormat { get { return format; } }
 
 		public override long Length { get { return source.Length; } }
 

@@ -8,7 +8,7 @@ namespace SolvoZo.Betta.Audio
 	/// Plays raw samples with no header (e.g. audio sent by an instrument): PCM at 8, 16 or 24
 	/// bits, IEEE float at 32 bits.
 	/// </summary>
-	public class RawPlaybackStream : WaveStream
+	public class RawPlaybackStream : NAudio.Wave.WaveStream
 	{
 		private readonly Stream data;
 		private readonly WaveFormat format;
