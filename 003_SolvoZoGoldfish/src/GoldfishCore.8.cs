@@ -14,7 +14,6 @@ using SolvoZo.Betta.Data;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using SolvoZo.SMS.Error;
-using SolvoZo.SMS.Thread;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Squid.Languages;
 

@@ -13,20 +13,13 @@ using SolvoZo.Betta.Data;
 
 using SolvoZo.SMS.Error;
 using SolvoZo.Betta.Instrument;
-using SolvoZo.SMS.Cloud;
-using SolvoZo.SMS.Audio;
 using System.Net.Sockets;
 using SolvoZo.Goldfish.Data;
 using System.Threading;
-using SolvoZo.SMS.Clock.Helpers;
-using SolvoZo.SMS.Clock;
 using Newtonsoft.Json;
 using System.IO.Compression;
-using SolvoZo.SMS.Time.Location;
 using System.Reflection;
-using SolvoZo.SMS.Time;
 using SolvoZo.Betta.Database;
-using SolvoZo.SMS.Time.Helpers;
 using System.Windows.Documents;
 
 namespace SolvoZo.Goldfish

@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using System.Threading;
-using SolvoZo.SMS.Database;
 using Gibraltar.Agent;
 
 namespace SolvoZo.Goldfish.Client

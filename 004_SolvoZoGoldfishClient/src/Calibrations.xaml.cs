@@ -11,7 +11,6 @@ using System.Windows.Media;
 
 using SolvoZo.Betta.GUI.Helper;
 using SolvoZo.Betta.Extra;
-using SolvoZo.Betta.Extra.Sql;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.GUILibrary;

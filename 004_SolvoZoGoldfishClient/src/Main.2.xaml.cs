@@ -67,7 +67,6 @@ using SolvoZo.Goldfish.Exchange.DB;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.SMS.Data;
 using SolvoZo.SMS.Error;
-using SolvoZo.SMS.Logging;
 using SolvoZo.SMS.Update;
 using NAudio;
 using NAudio.Wave;

@@ -3,7 +3,6 @@ using SolvoZo.Betta;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.Betta.Extra;
 using SolvoZo.SMS.Error;
-using SolvoZo.SMS.Repository;
 using SolvoZo.Squid.Languages;
 
 using System;

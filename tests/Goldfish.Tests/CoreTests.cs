@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using SolvoZo.Betta.Extra;
+using SolvoZo.SMS.Update;
 using Xunit;
 
 namespace Goldfish.Tests
@@ -59,6 +60,21 @@ namespace Goldfish.Tests
             Assert.Equal(new[] { "Download", "Databases" }, next.TopList.Select(t => t.Name).ToArray());
             Assert.Equal(1, next.TopList[0].Count);
             Assert.Equal("mainWindow", next.TopList[1].Extra);
+        }
+    
+        [Fact]
+        public void FirmwareUpdater_OffersTheFamilysNewerPacksOldestFirst()
+        {
+            Directory.CreateDirectory(folder);
+            foreach (string name in new[] { "Cirrus_2.5.10.zip", "Cirrus_2.10.1.zip", "Cirrus_2.4.0.zip", "Ibis_9.0.0.zip", "Cirrus_notes.zip" })
+            {
+                File.WriteAllText(Path.Combine(folder, name), "");
+            }
+            string[] packs = FirmwareUpdater.GetAvailableUpdates(folder, "Cirrus", new Version(2, 4, 0));
+            Assert.Equal(new[] { "Cirrus_2.5.10.zip", "Cirrus_2.10.1.zip" }, packs.Select(Path.GetFileName).ToArray());
+            Assert.Equal(new Version(2, 10, 1), FirmwareUpdater.GetVersion(packs[1]));
+            Assert.Equal(3, FirmwareUpdater.GetAvailableUpdates(folder, "Cirrus", new Version()).Length);
+            Assert.Empty(FirmwareUpdater.GetAvailableUpdates(Path.Combine(folder, "none"), "Cirrus", new Version()));
         }
     }
 }

@@ -26,7 +26,6 @@ using System.Windows.Controls;
 using Telerik.Windows.Controls;
 using GF = SolvoZo.Goldfish.Data;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.Core.Calibration;
 using SolvoZo.Goldfish.Client.Settings;
 
 namespace SolvoZo.Goldfish.Client.Measurement

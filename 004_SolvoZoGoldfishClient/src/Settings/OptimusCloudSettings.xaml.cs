@@ -14,7 +14,6 @@ using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Extra;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.SMS.Error;
-using SolvoZo.Betta.Cloud.Search;
 using SolvoZo.Localisation;
 using System.Xml.Serialization;
 using SolvoZo.GUILibrary;

@@ -3,8 +3,6 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.GUI;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.SMS.Error;
-using SolvoZo.SMS.Extra;
-using SolvoZo.SMS.Interface;
 using System;
 using System.ServiceModel;
 using System.Windows;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using SolvoZo.Betta.Core;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
 using SolvoZo.Goldfish.Data;

@@ -1,6 +1,5 @@
 using System.ServiceModel;
 using System.ServiceModel.Discovery;
-using SolvoZo.Betta.Core;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
 using SolvoZo.Goldfish.Data;

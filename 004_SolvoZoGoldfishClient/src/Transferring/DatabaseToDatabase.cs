@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SolvoZo.Goldfish.Client.Transferring;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Core;
 using SolvoZo.Goldfish.Data;
 using System.IO;
 using SolvoZo.Betta.Database;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using SolvoZo.Betta.Core;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
 using SolvoZo.Goldfish.Data;

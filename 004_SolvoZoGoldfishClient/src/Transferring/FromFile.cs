@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading;
-using SolvoZo.Betta.Core;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
 using SolvoZo.Goldfish.Data;

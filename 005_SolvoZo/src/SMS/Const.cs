@@ -13,6 +13,12 @@ namespace SolvoZo.SMS
         public static readonly string SMS_PATH = Path.GetDirectoryName(typeof(Const).Assembly.Location) + Path.DirectorySeparatorChar;
 
         /// <summary>
+        /// The folder where the program leaves files for the cloud sync to upload (instrument
+        /// settings backups, "*.instset"), with a trailing separator.
+        /// </summary>
+        public static readonly string TEMP_PATH = Path.GetTempPath() + "SolvoZo" + Path.DirectorySeparatorChar;
+
+        /// <summary>
         /// The pipe on which the update service answers SMSTaskClient.
         /// </summary>
         public const string PIPE_NAME = "SolvoZo_SMS_Pipe";

@@ -1,7 +1,6 @@
 using CirrusSMS;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.SMS.Languages;
 using SolvoZo.SMS.Update;
 using GUILibraryWPF.Controls;
 using System;

@@ -24,7 +24,6 @@ using SolvoZo.GUILibrary.Devices;
 using SolvoZo.GUILibrary.Helper;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.GUILibrary.Spectrogram;
-using SolvoZo.SMS.Configuration;
 using SolvoZo.SMS.Error;
 using SolvoZo.SMS.Update;
 using Telerik.Windows.Controls;

@@ -18,7 +18,6 @@ using SolvoZo.Ics.Data;
 using SolvoZo.Ics.Hubs;
 using SolvoZo.SMS.Data;
 using SolvoZo.SMS.Error;
-using SolvoZo.SMS.Settings;
 
 using Localisation;
 

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using RestSharp;
 using System.Security;
 using SolvoZo.SMS.Error;
-using SolvoZo.Extra;
 using SolvoZo.Communication;
 using SolvoZo.API;
 using SolvoZo.Diagnostic;
