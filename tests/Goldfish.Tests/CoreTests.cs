@@ -76,5 +76,34 @@ namespace Goldfish.Tests
             Assert.Equal(3, FirmwareUpdater.GetAvailableUpdates(folder, "Cirrus", new Version()).Length);
             Assert.Empty(FirmwareUpdater.GetAvailableUpdates(Path.Combine(folder, "none"), "Cirrus", new Version()));
         }
+    
+        [Fact]
+        public void Converter_CombinesLevelsByEnergy()
+        {
+            // 80 dB for 3 s and 90 dB for 1 s: 10 log10((3e8 + 1e9) / 4) = 85.12 dB.
+            Assert.Equal(85.12f, Converter.CombineLeq(new[] { Tuple.Create(80f, 3f), Tuple.Create(90f, 1f) }), 2);
+            Assert.Equal(83.01f, Converter.LeqSum(new[] { 80f, 80f }, 2, 0, 2)[0], 2);
+            float[] runs = Converter.RecalculateLeq(new[] { 70f, 70f, 60f, 80f, 50f }, 2, 0, 5, false);
+            Assert.Equal(new[] { 70f, 77.03f, 50f }, runs.Select(x => (float)Math.Round(x, 2)).ToArray());
+            Assert.Equal(80f, Converter.RecalculateLeq(new[] { 70f, 60f, 80f }, 3, 0, 3, true)[0]);
+        }
+
+        [Fact]
+        public void Converter_ReadsTheInstrumentsHexAndTimes()
+        {
+            Assert.Equal(new byte[] { 0x0A, 0xFF, 0x00 }, "0AFF00".HexToBytes());
+            Assert.Equal("0AFF00", Converter.BytesToHex(new byte[] { 0x0A, 0xFF, 0x00 }));
+            Assert.Equal(31, Converter.HexToNumber("1F"));
+            Assert.Equal(2.5f, Converter.StringToFloat("2,5"));
+            DateTime start = new DateTime(2024, 1, 1);
+            DateTime time = start;
+            for (int i = 0; i < 1000; i++)
+            {
+                time = Converter.AddSecondsAccurately(time, 0.0625);
+            }
+            Assert.Equal(start.AddSeconds(62.5), time);
+            Assert.Equal(new DateTime(2044, 6, 7, 12, 34, 35), Converter.Timestamp2ToDateTime("440607123435"));
+            Assert.Equal("12:00:01.125", Converter.TimeSpanToString(new TimeSpan(0, 12, 0, 1, 125), 8, true));
+        }
     }
 }
