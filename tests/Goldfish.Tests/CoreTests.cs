@@ -95,6 +95,8 @@ namespace Goldfish.Tests
             Assert.Equal("0AFF00", Converter.BytesToHex(new byte[] { 0x0A, 0xFF, 0x00 }));
             Assert.Equal(31, Converter.HexToNumber("1F"));
             Assert.Equal(2.5f, Converter.StringToFloat("2,5"));
+            Assert.Throws<ConversionException>(() => Converter.StringToFloat("n/a"));
+            Assert.Throws<ConversionException>(() => Converter.HexToNumber("G1"));
             DateTime start = new DateTime(2024, 1, 1);
             DateTime time = start;
             for (int i = 0; i < 1000; i++)

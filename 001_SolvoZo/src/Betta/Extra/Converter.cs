@@ -33,7 +33,7 @@ namespace SolvoZo.Betta.Extra
             byte[] bytes = new byte[hex.Length / 2];
             for (int i = 0; i < bytes.Length; i++)
             {
-                bytes[i] = byte.Parse(hex.Substring(i * 2, 2), NumberStyles.HexNumber, INTERNAL_CULTURE);
+                bytes[i] = (byte)Convert(hex.Substring(i * 2, 2), x => int.Parse(x, NumberStyles.HexNumber, INTERNAL_CULTURE));
             }
             return bytes;
         }
@@ -52,7 +52,7 @@ namespace SolvoZo.Betta.Extra
         /// <summary>The number a hex text stands for, e.g. "1F" -> 31.</summary>
         public static int HexToNumber(string hex)
         {
-            return int.Parse(hex, NumberStyles.HexNumber, INTERNAL_CULTURE);
+            return Convert(hex, x => int.Parse(x, NumberStyles.HexNumber, INTERNAL_CULTURE));
         }
 
         /// <summary>The bytes of a text in the instruments' encoding.</summary>
@@ -64,7 +64,7 @@ namespace SolvoZo.Betta.Extra
         /// <summary>A number written with either '.' or ',' as its decimal mark.</summary>
         public static float StringToFloat(string text)
         {
-            return float.Parse(text.Trim().Replace(',', '.'), NumberStyles.Float, INTERNAL_CULTURE);
+            return Convert(text, x => float.Parse(x.Trim().Replace(',', '.'), NumberStyles.Float, INTERNAL_CULTURE));
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace SolvoZo.Betta.Extra
         /// </summary>
         public static DateTime Timestamp2ToDateTime(string timestamp)
         {
-            return DateTime.ParseExact("20" + timestamp.Substring(0, 12), "yyyyMMddHHmmss", INTERNAL_CULTURE);
+            return Convert(timestamp, x => DateTime.ParseExact("20" + x.Substring(0, 12), "yyyyMMddHHmmss", INTERNAL_CULTURE));
         }
 
         /// <summary>
@@ -112,10 +112,23 @@ namespace SolvoZo.Betta.Extra
             return text;
         }
 
+        /// <summary>Runs a conversion; a text it cannot read gives a ConversionException.</summary>
+        private static T Convert<T>(string text, Func<string, T> conversion)
+        {
+            try
+            {
+                return conversion(text);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
+            {
+                throw new ConversionException("Unable to convert \"" + text + "\"", ex);
+            }
+        }
+
         /// <summary>Base64 with '-' and '_' for '+' and '/', and no padding (RFC 4648 §5).</summary>
         public static string ToBase64Url(byte[] data)
         {
-            return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return System.Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
         public static byte[] SHA256(byte[] data)
