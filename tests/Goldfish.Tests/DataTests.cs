@@ -181,5 +181,26 @@ namespace Goldfish.Tests
             Assert.Equal(new[] { 10, 40, 60 }, gaps.Select(g => (int)(g.End - t0).TotalSeconds));
             Assert.Empty(Marker.InvertMarkers(markers, t0.AddSeconds(10), t0.AddSeconds(30)));
         }
+            [Fact]
+        public void GpsPosition_ReadsDegreesMinutesSeconds_AndMeasuresDistance()
+        {
+            GpsPosition p = GpsPosition.FromDegMinSec("51° 30' 36\" N", "0 7 12 W");
+            Assert.Equal(51.51m, Math.Round(p.Latitude, 6));
+            Assert.Equal(-0.12m, Math.Round(p.Longitude, 6));
+            Assert.Equal("51° 30' 36.0\" N", p.LatitudeDegMinSec);
+            Assert.Equal("0° 7' 12.0\" W", p.LongitudeDegMinSec);
+            Assert.Equal(-33.5m, GpsPosition.FromDegMin("33° 30' S", "151 12.6 E").Latitude);
+            Assert.Throws<FormatException>(() => GpsPosition.FromDegMin("51° 30' 36\" N", "0 7 12 W"));
+            Assert.Throws<FormatException>(() => GpsPosition.FromDegMinSec("95 0 0 N", "0 0 0 E"));
+
+            // London to Paris is about 344 km; a tenth of a degree of latitude about 11.1 km.
+            var paris = new GpsPosition(48.8566m, 2.3522m);
+            Assert.InRange(p.DistanceBetween(paris), 340000, 348000);
+            Assert.InRange(new GpsPosition(10m, 20m).DistanceBetween(new GpsPosition(10.1m, 20m)), 11115, 11125);
+
+            Assert.True(new GpsPosition(51m, 0m, 0, 1.5f).IsAccuracyOK);
+            Assert.False(new GpsPosition(51m, 0m, 0, 12f).IsAccuracyOK);
+            Assert.Equal(GpsPosition.SignalQualityEnum.No_Fix, new GpsPosition(0m, 0m).Accuracy);
+        }
     }
 }
