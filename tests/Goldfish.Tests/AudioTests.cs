@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using SolvoZo.Betta.Audio;
+using SolvoZo.Betta.Data;
+using SolvoZo.Betta.Database;
 using SolvoZo.Betta.GFData;
 using Xunit;
 
@@ -23,7 +25,16 @@ namespace Goldfish.Tests
 
         public void Dispose()
         {
-            Directory.Delete(dir, true);
+            DBConnection.ClearAllPools();
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
+        /// <summary>A new database, made as the program makes one from the shipped schema.</summary>
+        private string NewDatabase()
+        {
+            string path = Path.Combine(dir, "data.piapd");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.piapd"), path);
+            return path;
         }
 
         /// <summary>
@@ -151,6 +162,64 @@ namespace Goldfish.Tests
                 wave.Position = 0;
                 Assert.Equal(new[] { -32768, 3, 6 }, wave.ReadIntsQuick(7, 3));
                 Assert.False(wave.CanRead);
+            }
+        }
+
+        [Fact]
+        public void AudioStoredWithADatabase_IsReadBack_AndFollowsAChangeOfStore()
+        {
+            string dbFile = NewDatabase();
+            string audioFolder = Path.Combine(dir, "audio");
+            string wav = WriteInstrumentFile("rec1.wav", new short[] { 5, -6, 7 }, 1600000000u, false);
+            var snippet = new AudioSnippet { FileName = "rec1.wav" };
+
+            using (var db = new DBConnection(dbFile))
+            {
+                // A new database with no setting keeps its audio in the program's audio folder.
+                Assert.Equal(AudioManager.AudioStorageMode.Internal, AudioManager.AMSettings.Parse(db.GetInfo("AudioStorage"), audioFolder, dbFile).Mode);
+
+                // As Splash makes the first database: a compressed archive beside it.
+                AudioManager.Create(new AudioManager.AMSettings { Mode = AudioManager.AudioStorageMode.NtaFile, IsCompressed = true, Path = Path.Combine(dir, "data.crnta") }, db);
+                db.Close();
+
+                var am = new AudioManager(audioFolder, db);
+                am.Open();
+                am.Add(wav);
+                am.Close();
+                Assert.True(File.Exists(Path.Combine(dir, "data.crnta")));
+
+                am.Open();
+                Assert.True(am.Exists(snippet));
+                Assert.False(am.Exists(new AudioSnippet { FileName = "other.wav" }));
+                using (var wave = am.GetStream<GFWaveStream>(snippet, true))
+                {
+                    Assert.Equal(new short[] { 5, -6, 7 }, ReadSamples(wave));
+                    Assert.Equal(0.5f, wave.Calibration.calGain);
+                }
+                am.Close();
+
+                // The measurement's audio row names the file; the store moves to a shared folder.
+                var insert = new DBCommand("INSERT INTO Audio (Measurement, FileName) VALUES (@Measurement, @FileName)");
+                insert.AddParameter("@Measurement", 1);
+                insert.AddParameter("@FileName", "rec1.wav");
+                db.Execute(insert);
+                db.Close();
+                var shared = new AudioManager.AMSettings { Mode = AudioManager.AudioStorageMode.Shared, Path = Path.Combine(dir, "shared") };
+                var steps = new List<double>();
+                AudioManager.ChangeMode(AudioManager.AMSettings.Parse(db.GetInfo("AudioStorage"), audioFolder, dbFile), shared, db, steps.Add);
+
+                Assert.Equal(100.0, steps[steps.Count - 1]);
+                Assert.False(File.Exists(Path.Combine(dir, "data.crnta")));
+                var moved = AudioManager.AMSettings.Parse(db.GetInfo("AudioStorage"), audioFolder, dbFile);
+                Assert.Equal(AudioManager.AudioStorageMode.SharedFolder, moved.Mode);
+                Assert.Equal(shared.Path, moved.Path);
+
+                am = new AudioManager(audioFolder, db);
+                am.Open();
+                string exported = Path.Combine(dir, "exported.wav");
+                am.Export(snippet, exported);
+                am.Close();
+                Assert.Equal(File.ReadAllBytes(wav), File.ReadAllBytes(exported));
             }
         }
     }
