@@ -1,4 +1,4 @@
-using SolvoZo.Betta.Audio.AudioManager;
+using static SolvoZo.Betta.Audio.AudioManager;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Squid.Languages;
