@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.GFData;
 using Xunit;
 
@@ -124,6 +126,67 @@ namespace Goldfish.Tests
             byte[] data = new byte[chunk.Length - 8];
             Array.Copy(chunk, 8, data, 0, data.Length);
             return data;
+        }
+
+        // An Ln setting: data type, frequency and time weighting, storage interval (ms), custom percentiles.
+        private static byte[] LnSetting(string name, LNDataType type, FrequencyWeighting frequency, TimeWeighting time, float interval, params float[] custom)
+        {
+            return Chunk(name, w =>
+            {
+                w.Write((byte)type); w.Write((int)frequency); w.Write((int)time); w.Write(interval);
+                for (int i = 0; i < 7; i++)
+                    w.Write(i < custom.Length ? custom[i] : 0f);
+            });
+        }
+
+        [Fact]
+        public void OverviewSettingsRecord_GivesTheSettingsTheMeasurementsAreStoredWith()
+        {
+            byte[] ln = LnSetting("ln a", LNDataType.Percent, FrequencyWeighting.A, TimeWeighting.Fast, 100f, 33.3f, 12f);
+            byte[] ln2 = LnSetting("ln2a", LNDataType.Equivalent, FrequencyWeighting.C, TimeWeighting.Slow, 1000f, 33.3f, 12f);
+            byte[] it2 = Chunk("it2a", w =>
+            {
+                byte[] name = new byte[16];
+                Encoding.ASCII.GetBytes("ISO").CopyTo(name, 0);
+                w.Write(name); w.Write((int)ExchangeRate.Three_dB); w.Write((byte)IntegratorTimeWeighting.FLAG_LAF); w.Write((int)FrequencyWeighting.A);
+                w.Write(0f); w.Write(85f); w.Write(28800u); w.Write(87f); w.Write((byte)IntegratorTimeWeighting.FLAG_LAS);
+            });
+            byte[] mov = Chunk("movb", w => { w.Write(900u); w.Write(3600u); w.Write((int)FrequencyWeighting.A); w.Write((byte)1); });
+            byte[] ton = Chunk("tona", w => { w.Write((byte)ToneDetectionMethod.Improved); foreach (ushort t in new ushort[] { 18, 15, 8, 5, 5 }) w.Write(t); });
+
+            OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(ln, ln2, it2, mov, ton)));
+
+            // The key keeps its trailing space.
+            LnAChunk set1 = Assert.IsType<LnAChunk>(record.Chunks["ln "]);
+            LnAChunk set2 = Assert.IsType<LnAChunk>(record.Chunks["ln2"]);
+            Assert.Equal("LAF", set1.GetLnTypeString());
+            Assert.Equal("LCeq", set2.GetLnTypeString());
+            Assert.Equal("LZF", set1.GetThirdOctLnTypeString());
+            Assert.Equal(new[] { 33.3f, 12f, 0f, 0f, 0f, 0f, 0f }, set1.ToArray());
+            Assert.Equal(100f, set1.StorageInterval);
+            Assert.Throws<ArgumentOutOfRangeException>(() => set1[set1.CustomLnCount] = 1f);
+
+            // Taken another way: neither the same setting nor the same fixed percentiles.
+            Assert.False(set2.Equals(set1));
+            Assert.False(set2.AreSettingsIdentical(set1));
+            // Taken the same way but more often: the fixed percentiles are the same values.
+            LnAChunk faster = ChunkReader.FromBytes<LnAChunk>(ReadData(LnSetting("ln a", LNDataType.Percent, FrequencyWeighting.A, TimeWeighting.Fast, 50f, 33.3f, 12f)));
+            Assert.True(faster.AreSettingsIdentical(set1));
+            Assert.False(faster.Equals(set1));
+
+            // A user integrator with the settings of a predefined one is that one.
+            IntUserA integrator = Assert.IsType<IntUserA>(record.Chunks["it2"]);
+            Assert.Same(Integrator.ISO_LAEQ, integrator.ToIntegratorObject());
+            Assert.Equal(IntegratorTimeWeighting.FLAG_LAS, integrator.maxFlagTimeWeighting);
+            Assert.Equal(87f, integrator.maxFlag);
+
+            MovBChunk movingAverage = Assert.IsType<MovBChunk>(record.Chunks["mov"]);
+            Assert.Equal("LAeq,15min", movingAverage.LeqT1DisplayName);
+            Assert.Equal("LAeq,1h", movingAverage.LeqT2DisplayName);
+            Assert.True(movingAverage.IgnorePause);
+            Assert.False(movingAverage.StopWhenPaused);
+
+            Assert.Equal("Method=Improved;T1=18;T2=15;T3=8;T4=5;T5=5", record.Chunks["ton"].ToString());
         }
 
         [Fact]

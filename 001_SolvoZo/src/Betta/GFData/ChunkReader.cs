@@ -35,6 +35,9 @@ namespace SolvoZo.Betta.GFData
             { "orda", typeof(OrdAChunk) }, { "weta", typeof(WetAChunk) }, { "maoa", typeof(MaOAChunk) },
             { "snsa", typeof(SnsAChunk) }, { "taga", typeof(TagAChunk) }, { "ipia", typeof(IpiAChunk) },
             { "ovsa", typeof(OvsAChunk) }, { "ovra", typeof(OvrAChunk) }, { "ovca", typeof(OvcAChunk) },
+            { "ln a", typeof(LnAChunk) }, { "ln2a", typeof(LnAChunk) }, { "ln3a", typeof(LnAChunk) },
+            { "iuaa", typeof(IntUserA) }, { "iuba", typeof(IntUserA) }, { "it2a", typeof(IntUserA) }, { "it3a", typeof(IntUserA) },
+            { "mova", typeof(MovAChunk) }, { "movb", typeof(MovBChunk) }, { "tona", typeof(TonAChunk) },
         };
 
         /// <summary>

@@ -146,7 +146,11 @@ namespace SolvoZo.Betta.GFData
         /// </summary>
         public Integrator ToIntegratorObject()
         {
-            TimeWeighting weighting = (TimeWeighting)Enum.Parse(typeof(TimeWeighting), timeWeighting.ToString());
+            // The weighting goes over by name; a flag value stands for the weighting it flags
+            // (LAS: slow, LAF and LAeq: fast).
+            TimeWeighting weighting;
+            if (!Enum.TryParse(timeWeighting.ToString(), out weighting))
+                weighting = timeWeighting == IntegratorTimeWeighting.FLAG_LAS ? TimeWeighting.Slow : TimeWeighting.Fast;
             Integrator integrator = new Integrator(name, exchangeRate, weighting, threshold, criterionLevel, (int)criterionTime, freqWeighting);
             return Integrator.PREDEFINED_INTEGRATORS.FirstOrDefault(x => x.Equals(integrator)) ?? integrator;
         }
