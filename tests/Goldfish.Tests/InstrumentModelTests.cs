@@ -190,6 +190,61 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void TriggerSettings_WrittenBackAndReadAgain_KeepTheirRules()
+        {
+            // A trigger as the instrument keeps it: name, flags (enabled, record audio), sustain,
+            // events per timer, tolerance, number of rules.
+            byte[] et1 = Chunk("et1a", w =>
+            {
+                byte[] name = new byte[16];
+                Encoding.ASCII.GetBytes("Loud").CopyTo(name, 0);
+                w.Write(name); w.Write((byte)0x03); w.Write((ushort)5); w.Write((ushort)3); w.Write((ushort)0); w.Write((ushort)2);
+            });
+            ETAChunk trigger = Assert.IsType<ETAChunk>(ChunkReader.Read("et1a", ReadData(et1)));
+            Assert.Equal("Loud", trigger.Name);
+            Assert.True(trigger.Enabled);
+            Assert.True(trigger.RecordAudio);
+            Assert.False(trigger.SendSMS);
+            Assert.True(trigger.IsInUse);
+            trigger.RuleCount = 0;
+            Assert.False(trigger.IsInUse);
+            Assert.IsType<ETBChunk>(ChunkReader.Read("etcb", ReadData(Chunk("etcb", ChunkReader.ToBytes(new ETBChunk())))));
+
+            TriggerRule level = new TriggerRule { Type = RuleType.Level, Data = RuleData.NONE, Invert = true, Param2 = 125 };
+            level.SetThreshold1(85.26f, ThresholdCondition.ABOVE);
+            TriggerRule dose = new TriggerRule { Type = RuleType.Dose };
+            dose.SetDoseAndSteps(100, 25);
+
+            TgRBChunk rules = new TgRBChunk();
+            rules[0] = level;
+            rules[20] = dose;
+            TgRBChunk read = Assert.IsType<TgRBChunk>(ChunkReader.Read("tgrb", ChunkReader.ToBytes(rules)));
+            Assert.Equal(32, read.Count);
+            Assert.Throws<IndexOutOfRangeException>(() => read[read.Count]);
+
+            float threshold;
+            ThresholdCondition condition;
+            read[0].GetThreshold1(out threshold, out condition);
+            Assert.Equal(85.3f, threshold);               // kept in tenths of a dB
+            Assert.Equal(ThresholdCondition.ABOVE, condition);
+            Assert.True(read[0].Invert);
+            Assert.Equal(125, read[0].Param2);
+
+            // An unset threshold leaves what the caller had.
+            float threshold2 = 1f;
+            ThresholdCondition condition2 = ThresholdCondition.RisingAbove;
+            read[0].GetThreshold2(ref threshold2, ref condition2);
+            Assert.Equal(1f, threshold2);
+            Assert.Equal(ThresholdCondition.RisingAbove, condition2);
+
+            int doseTarget = 0, stepPercent = 0;
+            read[20].GetDoseAndSteps(ref doseTarget, ref stepPercent);
+            Assert.Equal(RuleType.Dose, read[20].Type);
+            Assert.Equal(100, doseTarget);
+            Assert.Equal(25, stepPercent);
+        }
+
+        [Fact]
         public void BrokenRecords_AreRejected()
         {
             // A record of the wrong size for its version.

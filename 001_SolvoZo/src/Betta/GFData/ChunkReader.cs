@@ -38,7 +38,19 @@ namespace SolvoZo.Betta.GFData
             { "ln a", typeof(LnAChunk) }, { "ln2a", typeof(LnAChunk) }, { "ln3a", typeof(LnAChunk) },
             { "iuaa", typeof(IntUserA) }, { "iuba", typeof(IntUserA) }, { "it2a", typeof(IntUserA) }, { "it3a", typeof(IntUserA) },
             { "mova", typeof(MovAChunk) }, { "movb", typeof(MovBChunk) }, { "tona", typeof(TonAChunk) },
+            { "reca", typeof(RecAChunk) }, { "tmrc", typeof(TmrCChunk) }, { "capa", typeof(CapAChunk) },
+            { "tgra", typeof(TgRAChunk) }, { "tgrb", typeof(TgRBChunk) },
         };
+
+        static ChunkReader()
+        {
+            // The twelve triggers: "et1" .. "etc".
+            for (int i = 1; i <= 12; i++)
+            {
+                types.Add("et" + i.ToString("x") + "a", typeof(ETAChunk));
+                types.Add("et" + i.ToString("x") + "b", typeof(ETBChunk));
+            }
+        }
 
         /// <summary>
         /// The three-character key of a chunk name: "spob" gives "spo", "ln a" gives "ln ".

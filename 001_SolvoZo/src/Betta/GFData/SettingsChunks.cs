@@ -236,4 +236,321 @@ namespace SolvoZo.Betta.GFData
                 ToneDetectionThreshold1, ToneDetectionThreshold2, ToneDetectionThreshold3, ToneDetectionThreshold4, ToneDetectionThreshold5);
         }
     }
+
+    /// <summary>
+    /// "reca": how the instrument records its time history: the storage interval in ms.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RecAChunk
+    {
+        private float storageInterval = 1000;
+
+        public float StorageInterval
+        {
+            get { return storageInterval; }
+            set { storageInterval = value; }
+        }
+    }
+
+    /// <summary>
+    /// "tmrc": the repeat timer: whether measurements are repeated, at which interval, and the
+    /// length (seconds) of a user-defined interval.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrCChunk
+    {
+        private byte useTimers;
+        public TimerInterval Interval;
+        public int UserTimerLength;
+
+        public bool UseTimers
+        {
+            get { return useTimers != 0; }
+            set { useTimers = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "capa": what the instrument can do (basic, advanced, octave modes and the special
+    /// instrument it is) and the time span its audit store covers (seconds since 1970; 0, that
+    /// is 1970, when not set). Also kept inside audit store records, so it is a value type.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CapAChunk
+    {
+        public CapBasicModes basic;
+        public CapAdvancedModes advanced;
+        public CapOctaveModes octave;
+        public CapSpecialInstruments specialInstruments;
+        private uint auditStoreStartDate;
+        private uint auditStoreEndDate;
+
+        public DateTime AuditStoreStartDate
+        {
+            get { return ChunkReader.Epoch.AddSeconds(auditStoreStartDate); }
+        }
+
+        public DateTime AuditStoreEndDate
+        {
+            get { return ChunkReader.Epoch.AddSeconds(auditStoreEndDate); }
+        }
+    }
+
+    /// <summary>
+    /// "et1a" .. "et5a" (key "et" + number): a trigger: its name, whether it is on, what it does
+    /// when it fires (record audio, an event, send e-mail, SMS, a tweet, toggle the I/O line),
+    /// how long its rules must hold (SustainDuration, s), how many events a timer period may
+    /// have, the tolerance, and how many rules of the rule list ("tgr") are its own. The triggers
+    /// take their rules from the list in turn, RuleCount each; a trigger with none is not in use.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ETAChunk
+    {
+        private const byte FLAG_ENABLED = 0x01;
+        private const byte FLAG_RECORD_AUDIO = 0x02;
+        private const byte FLAG_RECORD_EVENT = 0x04;
+        private const byte FLAG_SEND_EMAIL = 0x08;
+        private const byte FLAG_SEND_SMS = 0x10;
+        private const byte FLAG_SEND_TWITTER = 0x20;
+        private const byte FLAG_TOGGLE_IO_LINE = 0x40;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string Name;
+        private byte flags;
+        public ushort SustainDuration;
+        public ushort MaxEventPerTimer;
+        public ushort Tolerance;
+        public ushort RuleCount;
+
+        public bool IsInUse
+        {
+            get { return RuleCount > 0; }
+        }
+
+        public bool Enabled
+        {
+            get { return GetFlag(FLAG_ENABLED); }
+            set { SetFlag(FLAG_ENABLED, value); }
+        }
+
+        public bool RecordAudio
+        {
+            get { return GetFlag(FLAG_RECORD_AUDIO); }
+            set { SetFlag(FLAG_RECORD_AUDIO, value); }
+        }
+
+        public bool RecordEvent
+        {
+            get { return GetFlag(FLAG_RECORD_EVENT); }
+            set { SetFlag(FLAG_RECORD_EVENT, value); }
+        }
+
+        public bool SendEmail
+        {
+            get { return GetFlag(FLAG_SEND_EMAIL); }
+            set { SetFlag(FLAG_SEND_EMAIL, value); }
+        }
+
+        public bool SendSMS
+        {
+            get { return GetFlag(FLAG_SEND_SMS); }
+            set { SetFlag(FLAG_SEND_SMS, value); }
+        }
+
+        public bool SendTwitter
+        {
+            get { return GetFlag(FLAG_SEND_TWITTER); }
+            set { SetFlag(FLAG_SEND_TWITTER, value); }
+        }
+
+        public bool ToggleIOLine
+        {
+            get { return GetFlag(FLAG_TOGGLE_IO_LINE); }
+            set { SetFlag(FLAG_TOGGLE_IO_LINE, value); }
+        }
+
+        protected bool GetFlag(byte flag)
+        {
+            return (flags & flag) != 0;
+        }
+
+        protected void SetFlag(byte flag, bool value)
+        {
+            flags = (byte)(value ? flags | flag : flags & ~flag);
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+
+    /// <summary>
+    /// "et1b" ..: adds the kind of trigger and whether it sends a report of the values.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ETBChunk : ETAChunk
+    {
+        public TemplateType Type;
+        private byte sendReport;
+
+        public bool SendReport
+        {
+            get { return sendReport != 0; }
+            set { sendReport = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// One rule of a trigger. Type says what it tests (a level, its rate of change, a tone, a
+    /// dose), Data which value. A level rule has one threshold, a rate-of-change rule up to
+    /// three; a threshold is kept in 0.1 dB with its condition, and a threshold whose condition
+    /// is NONE is not set. A dose rule keeps its dose target and step (percent) in the first
+    /// two threshold places. The meaning of Param1 .. Param5 depends on the type (time
+    /// constants in ms, periods, minimum durations, the tone weighting, dose start, period
+    /// and level).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct TriggerRule
+    {
+        public static readonly TriggerRule BLANK = new TriggerRule();
+
+        public RuleType Type;
+        public RuleData Data;
+        private byte invert;
+        private short threshold1;
+        private ThresholdCondition condition1;
+        private short threshold2;
+        private ThresholdCondition condition2;
+        private short threshold3;
+        private ThresholdCondition condition3;
+        public ushort Param1;
+        public ushort Param2;
+        public ushort Param3;
+        public ushort Param4;
+        public ushort Param5;
+
+        /// <summary>The rule holds when its test fails.</summary>
+        public bool Invert
+        {
+            get { return invert != 0; }
+            set { invert = (byte)(value ? 1 : 0); }
+        }
+
+        public void GetThreshold1(out float threshold, out ThresholdCondition condition)
+        {
+            threshold = threshold1 / 10f;
+            condition = condition1;
+        }
+
+        /// <summary>
+        /// Gives the second threshold if it is set; otherwise leaves threshold and condition as they are.
+        /// </summary>
+        public void GetThreshold2(ref float threshold, ref ThresholdCondition condition)
+        {
+            if (condition2 != ThresholdCondition.NONE)
+            {
+                threshold = threshold2 / 10f;
+                condition = condition2;
+            }
+        }
+
+        /// <summary>
+        /// Gives the third threshold if it is set; otherwise leaves threshold and condition as they are.
+        /// </summary>
+        public void GetThreshold3(ref float threshold, ref ThresholdCondition condition)
+        {
+            if (condition3 != ThresholdCondition.NONE)
+            {
+                threshold = threshold3 / 10f;
+                condition = condition3;
+            }
+        }
+
+        public void SetThreshold1(float threshold, ThresholdCondition condition)
+        {
+            threshold1 = ToTenths(threshold);
+            condition1 = condition;
+        }
+
+        public void SetThreshold2(float threshold, ThresholdCondition condition)
+        {
+            threshold2 = ToTenths(threshold);
+            condition2 = condition;
+        }
+
+        public void SetThreshold3(float threshold, ThresholdCondition condition)
+        {
+            threshold3 = ToTenths(threshold);
+            condition3 = condition;
+        }
+
+        public void GetDoseAndSteps(ref int dose, ref int stepPercent)
+        {
+            dose = threshold1;
+            stepPercent = threshold2;
+        }
+
+        public void SetDoseAndSteps(int dose, int stepPercent)
+        {
+            threshold1 = (short)dose;
+            threshold2 = (short)stepPercent;
+        }
+
+        private static short ToTenths(float threshold)
+        {
+            return (short)Math.Round(threshold * 10f);
+        }
+    }
+
+    /// <summary>
+    /// "tgra": the rule list of the triggers (see ETAChunk), 16 rules.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TgRAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        private TriggerRule[] rules = new TriggerRule[16];
+
+        public virtual int Count
+        {
+            get { return rules.Length; }
+        }
+
+        /// <summary>
+        /// A rule of the list; an index past the list throws IndexOutOfRangeException.
+        /// </summary>
+        public virtual TriggerRule this[int index]
+        {
+            get { return rules[index]; }
+            set { rules[index] = value; }
+        }
+    }
+
+    /// <summary>
+    /// "tgrb": 16 rules more.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TgRBChunk : TgRAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        private TriggerRule[] moreRules = new TriggerRule[16];
+
+        public override int Count
+        {
+            get { return base.Count + moreRules.Length; }
+        }
+
+        public override TriggerRule this[int index]
+        {
+            get { return index < base.Count ? base[index] : moreRules[index - base.Count]; }
+            set
+            {
+                if (index < base.Count)
+                    base[index] = value;
+                else
+                    moreRules[index - base.Count] = value;
+            }
+        }
+    }
 }
