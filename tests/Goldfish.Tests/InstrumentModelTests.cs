@@ -74,9 +74,10 @@ namespace Goldfish.Tests
                 w.Write((ushort)250); w.Write((ushort)180); w.Write((short)-35); w.Write((ushort)655); w.Write((ushort)10132); w.Write((ushort)0);
                 w.Write((ushort)100); w.Write((ushort)400); w.Write((short)-50); w.Write((short)12); w.Write((ushort)10100); w.Write((ushort)10150); w.Write((ushort)500); w.Write((ushort)700);
             });
+            byte[] pos = Chunk("posa", w => { w.Write(515072000); w.Write(-1275000); w.Write(3550); w.Write((ushort)12); });
             byte[] unknown = Chunk("zzza", new byte[] { 1, 2, 3 });
 
-            byte[] ovr = Chunk("ovra", Concat(seq, spo, lno, lqo, tag, wet, unknown));
+            byte[] ovr = Chunk("ovra", Concat(seq, spo, lno, lqo, tag, wet, pos, unknown));
             OvrAChunk record = (OvrAChunk)ChunkReader.Read("ovra", ReadData(ovr));
 
             SeqCChunk sequence = Assert.IsType<SeqCChunk>(record.Sequence);
@@ -116,6 +117,12 @@ namespace Goldfish.Tests
             Assert.Equal(10132, weather.basic.wPressure);
             Assert.Equal(12, weather.minmax.wTemperatureHigh);
             Assert.Equal(700, weather.minmax.wHumidityHigh);
+
+            SolvoZo.Betta.Data.GpsPosition position = Assert.IsType<PosAChunk>(record.Chunks["pos"]).Position;
+            Assert.Equal(51.5072m, position.Latitude);
+            Assert.Equal(-0.1275m, position.Longitude);
+            Assert.Equal(35.5m, position.Altitude);
+            Assert.Equal(1.2f, position.Dilution);
 
             // A chunk the program does not know is kept as it came.
             Assert.Equal(new byte[] { 1, 2, 3 }, record.Chunks["zzz"]);

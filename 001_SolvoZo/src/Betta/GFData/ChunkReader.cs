@@ -34,6 +34,7 @@ namespace SolvoZo.Betta.GFData
             { "ocoa", typeof(OcOAChunk) }, { "oc3a", typeof(Oc3AChunk) },
             { "orda", typeof(OrdAChunk) }, { "weta", typeof(WetAChunk) }, { "maoa", typeof(MaOAChunk) },
             { "snsa", typeof(SnsAChunk) }, { "taga", typeof(TagAChunk) }, { "ipia", typeof(IpiAChunk) },
+            { "posa", typeof(PosAChunk) }, { "icra", typeof(IcrAChunk) },
             { "ovsa", typeof(OvsAChunk) }, { "ovra", typeof(OvrAChunk) }, { "ovca", typeof(OvcAChunk) },
             { "ln a", typeof(LnAChunk) }, { "ln2a", typeof(LnAChunk) }, { "ln3a", typeof(LnAChunk) },
             { "iuaa", typeof(IntUserA) }, { "iuba", typeof(IntUserA) }, { "it2a", typeof(IntUserA) }, { "it3a", typeof(IntUserA) },

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using SolvoZo.Betta.Data;
 
 namespace SolvoZo.Betta.GFData
 {
@@ -298,6 +299,46 @@ namespace SolvoZo.Betta.GFData
         public short[] factoryWhiteNoiseResponse;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 31)]
         public short[] factoryFreeFieldResponse;
+    }
+
+    /// <summary>
+    /// "posa": where the measurement was made, from the instrument's GPS: latitude and
+    /// longitude in 1e-7 degrees, altitude in cm, horizontal dilution of precision in tenths
+    /// (0: no fix).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class PosAChunk
+    {
+        private int latitude;
+        private int longitude;
+        private int altitude;
+        private ushort horizontalDop;
+
+        public GpsPosition Position
+        {
+            get { return new GpsPosition(latitude / 10000000m, longitude / 10000000m, altitude / 100m, horizontalDop / 10f); }
+        }
+    }
+
+    /// <summary>
+    /// "icra": a calibration of the preamplifier: when (seconds since 1970), which kind, how it
+    /// ended, the temperature (°C), the offset it measured (dB) and the white-noise response
+    /// it measured per third-octave band (0.01 dB).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class IcrAChunk
+    {
+        private uint time;
+        public CalibrationType calibrationType;
+        public ResourceState calibrationStatus;
+        private float temperature;
+        private float measuredOffset;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 31)]
+        public short[] whiteNoiseResponse;
+
+        public DateTime Time { get { return ChunkReader.Epoch.AddSeconds(time); } }
+        public float Temperature { get { return temperature; } }
+        public float MeasuredOffset { get { return measuredOffset; } }
     }
 
     /// <summary>
