@@ -122,7 +122,7 @@ namespace Goldfish.Tests
             Assert.Equal(51.5072m, position.Latitude);
             Assert.Equal(-0.1275m, position.Longitude);
             Assert.Equal(35.5m, position.Altitude);
-            Assert.Equal(1.2f, position.Dilution);
+            Assert.Equal(1.2f, position.HorizontalDop);
 
             // A chunk the program does not know is kept as it came.
             Assert.Equal(new byte[] { 1, 2, 3 }, record.Chunks["zzz"]);

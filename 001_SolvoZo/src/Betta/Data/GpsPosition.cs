@@ -29,7 +29,14 @@ namespace SolvoZo.Betta.Data
         public decimal Longitude { get; set; }
         public decimal Altitude { get; set; }
         /// <summary>Horizontal dilution of precision; 0 when the source gave none.</summary>
-        public float Dilution { get; set; }
+        public float HorizontalDop { get; set; }
+
+        /// <summary>
+        /// No position (0, 0).
+        /// </summary>
+        public GpsPosition()
+        {
+        }
 
         public GpsPosition(decimal latitude, decimal longitude)
         {
@@ -37,32 +44,32 @@ namespace SolvoZo.Betta.Data
             Longitude = longitude;
         }
 
-        public GpsPosition(decimal latitude, decimal longitude, decimal altitude, float dilution)
+        public GpsPosition(decimal latitude, decimal longitude, decimal altitude, float horizontalDop)
             : this(latitude, longitude)
         {
             Altitude = altitude;
-            Dilution = dilution;
+            HorizontalDop = horizontalDop;
         }
 
         /// <summary>
-        /// Invalid outside the earth's coordinates, No_Fix at 0,0; else by the dilution: up to 2
-        /// Strong, up to 5 Good, up to 10 Poor, beyond VeryPoor (Good when no dilution was given).
+        /// Invalid outside the earth's coordinates, No_Fix at 0,0; else by the dilution of precision: up to 2
+        /// Strong, up to 5 Good, up to 10 Poor, beyond VeryPoor (Good when none was given).
         /// </summary>
         public SignalQualityEnum Accuracy
         {
             get
             {
-                if (Math.Abs(Latitude) > 90 || Math.Abs(Longitude) > 180 || float.IsNaN(Dilution) || Dilution < 0)
+                if (Math.Abs(Latitude) > 90 || Math.Abs(Longitude) > 180 || float.IsNaN(HorizontalDop) || HorizontalDop < 0)
                     return SignalQualityEnum.Invalid;
                 if (Latitude == 0 && Longitude == 0)
                     return SignalQualityEnum.No_Fix;
-                if (Dilution == 0)
+                if (HorizontalDop == 0)
                     return SignalQualityEnum.Good;
-                if (Dilution <= 2)
+                if (HorizontalDop <= 2)
                     return SignalQualityEnum.Strong;
-                if (Dilution <= 5)
+                if (HorizontalDop <= 5)
                     return SignalQualityEnum.Good;
-                if (Dilution <= 10)
+                if (HorizontalDop <= 10)
                     return SignalQualityEnum.Poor;
                 return SignalQualityEnum.VeryPoor;
             }
