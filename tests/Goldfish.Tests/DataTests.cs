@@ -121,6 +121,12 @@ namespace Goldfish.Tests
             Assert.Equal(22, OctaveHelper.GetBandIndex(x => x.StorageName == "1KHz3", thirds));
             Assert.Equal(-1, OctaveHelper.GetBandIndex(x => x.StorageName == "3Hz3", thirds));
 
+            // A time history names the bands it holds.
+            var stored = OctaveHelper.GetOctaveBands("octave;Band:63+8;ushort*100;NoOL");
+            Assert.Equal(new[] { "63Hz", "125Hz", "250Hz", "500Hz", "1KHz", "2KHz", "4KHz", "8KHz" }, stored.Select(b => b.StorageName));
+            Assert.Equal(new[] { "1KHz3", "1.25KHz3" }, OctaveHelper.GetThirdOctaveBands("Band:1K+2").Select(b => b.StorageName));
+            Assert.Equal(36, OctaveHelper.GetThirdOctaveBands("thirdoctave;ushort*100").Length);
+
             // A weighting (IEC 61672) per third-octave band, in band order.
             Assert.Equal(thirds.Length, OctaveHelper.A_WEIGHTING_THIRD.Length);
             Assert.Equal(-19.1, OctaveHelper.A_WEIGHTING_THIRD[12], 1);  // 100 Hz

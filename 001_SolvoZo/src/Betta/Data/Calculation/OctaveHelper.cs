@@ -85,6 +85,64 @@ namespace SolvoZo.Betta.Data.Calculation
         }
 
         /// <summary>
+        /// The octave bands of a time history, as its parameter data (or its listed type) names
+        /// them with "Band:first+count", e.g. "octave;Band:63+8;ushort*100" for 63 Hz to 8 kHz.
+        /// All bands if it names none.
+        /// </summary>
+        public static OctaveBand[] GetOctaveBands(string parameterData)
+        {
+            return SelectBands(GetOctaveBands(), parameterData);
+        }
+
+        /// <summary>
+        /// The third-octave bands of a time history, as its parameter data names them with
+        /// "Band:first+count" (first as a frequency, e.g. 20 or 1.25K). All bands if it names none.
+        /// </summary>
+        public static ThirdOctaveBand[] GetThirdOctaveBands(string parameterData)
+        {
+            return SelectBands(GetThirdOctaveBands(), parameterData);
+        }
+
+        private static T[] SelectBands<T>(T[] bands, string parameterData) where T : OctaveBand
+        {
+            if (parameterData == null)
+            {
+                return bands;
+            }
+            foreach (string item in parameterData.Split(';', ','))
+            {
+                string text = item.Trim();
+                if (!text.StartsWith("Band:"))
+                {
+                    continue;
+                }
+                string[] parts = text.Substring(5).Split('+');
+                double first;
+                int count;
+                string number = parts[0].Trim().TrimEnd('z', 'Z', 'H', 'h');
+                double scale = 1;
+                if (number.EndsWith("K") || number.EndsWith("k"))
+                {
+                    scale = 1000;
+                    number = number.Substring(0, number.Length - 1);
+                }
+                if (parts.Length != 2 ||
+                    !double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out first) ||
+                    !int.TryParse(parts[1].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out count))
+                {
+                    continue;
+                }
+                int start = Array.FindIndex(bands, b => Math.Abs(b.Frequency - first * scale) < 1e-6);
+                if (start < 0 || count < 0)
+                {
+                    continue;
+                }
+                return bands.Skip(start).Take(count).ToArray();
+            }
+            return bands;
+        }
+
+        /// <summary>
         /// The index of the first band that matches, -1 if none does.
         /// </summary>
         public static int GetBandIndex<T>(Predicate<T> match, T[] bands) where T : OctaveBand
