@@ -163,5 +163,71 @@ namespace Goldfish.Tests
             Assert.Equal(MtpInfo.Format.Xml, MtpXFile.Detect(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("\uFEFF  <NoiseToolsMTP/>")), zip));
             Assert.Equal(MtpInfo.Format.Unknown, MtpXFile.Detect(new MemoryStream(new byte[] { 0x50, 0x4B, 0x03, 0x04, 0, 0 }), zip));
         }
+            [Fact]
+        public void EncryptedPackage_BringsBackTheRecordsAndTheirValueTypes()
+        {
+            DateTime start = new DateTime(2022, 5, 6, 7, 8, 9, DateTimeKind.Local);
+            var meas = new SolvoZo.Betta.Data.BasicMeasurement { TypeName = "Measurement", MeasurementID = 7, InstrumentID = 3, ParameterData = "NoOL" };
+            meas.Add(new SolvoZo.Betta.Data.BasicValue("Name", "Site A"));
+            meas.Add(new SolvoZo.Betta.Data.BasicValue("StartTime", start));
+            meas.Add(new SolvoZo.Betta.Data.BasicValue("EndTime", start.AddHours(1)));
+            meas.Add(new SolvoZo.Betta.Data.BasicValue("Instrument", "G012345"));
+            meas.Add(new SolvoZo.Betta.Data.BasicValue("StorageRate", 0.1f));
+            meas.Add(new SolvoZo.Betta.Data.BasicValue("Duration", TimeSpan.FromMinutes(60)));
+            meas.Add(new SolvoZo.Betta.Data.BasicValue("Overload", true));
+            meas.Add(new SolvoZo.Betta.Data.AcousticValue("LAeq", 85.25, "dB", "N=ISO", 2));
+            var th = new SolvoZo.Betta.Data.TimeHistoryMeasurement("LAeq", "dB", start, start.AddSeconds(2), new float[] { 60.5f, 61.25f }, 1f) { MeasurementID = 7 };
+            string wave = Path.Combine(dir, "a.wav");
+            File.WriteAllBytes(wave, new byte[] { 1, 2, 3, 4, 5 });
+            var audio = new SolvoZo.Betta.Data.AudioMeasurement(start, start.AddSeconds(5), wave) { MeasurementID = 7 };
+
+            var export = new MtpXFile("NoiseTools", new WindowsZipFactory())
+            {
+                Measurements = new List<SolvoZo.Betta.Data.Measurement> { meas, th, audio },
+                Instruments = new List<MtpInfo.Instrument> { new MtpInfo.Instrument { Serial = "G012345", Type = "CR:171C" } },
+                EncryptionType = EncryptionType.AES256,
+                Password = "correct horse",
+            };
+            var package = new MemoryStream();
+            export.Export(package);
+            package.Position = 0;
+            Assert.Equal(MtpInfo.Format.MTPXLEGACY, MtpXFile.Detect(package, new WindowsZipFactory()));
+            Assert.DoesNotContain("Site A", System.Text.Encoding.UTF8.GetString(package.ToArray()));
+
+            var import = new MtpXFile("NoiseTools", new WindowsZipFactory());
+            int asked = 0;
+            import.RequestPassword += (sender, e) => { asked++; ((MtpXFile)sender).Password = "correct horse"; };
+            package.Position = 0;
+            var preview = import.ReadPreview(package);
+            Assert.Equal(1, asked);
+            Assert.Equal("Site A", preview[0].Name);
+            Assert.Equal(start, preview[0].Start);
+            Assert.Equal("G012345", preview[0].Instrument);
+
+            package.Position = 0;
+            import.Import(package, MtpInfo.ImportMode.Complete);
+            Assert.Equal("CR:171C", import.Instruments[0].Type);
+            var back = (SolvoZo.Betta.Data.BasicMeasurement)import.Measurements[0];
+            Assert.Equal(7, back.MeasurementID);
+            Assert.Equal(3, back.InstrumentID);
+            Assert.Equal(start, back.Get<SolvoZo.Betta.Data.BasicValue>("StartTime").Value);
+            Assert.Equal(0.1f, back.Get<SolvoZo.Betta.Data.BasicValue>("StorageRate").Value);
+            Assert.Equal(TimeSpan.FromHours(1), back.Get<SolvoZo.Betta.Data.BasicValue>("Duration").Value);
+            Assert.Equal(true, back.Get<SolvoZo.Betta.Data.BasicValue>("Overload").Value);
+            var laeq = back.Get<SolvoZo.Betta.Data.AcousticValue>("LAeq");
+            Assert.Equal(85.25, laeq.Value);
+            Assert.Equal("N=ISO", laeq.ParameterData);
+            Assert.Equal(2, laeq.GroupId);
+            var thBack = (SolvoZo.Betta.Data.TimeHistoryMeasurement)import.Measurements[1];
+            Assert.Equal(th.Data, thBack.Data);
+            Assert.Equal(1000.0, thBack.Interval);
+            var audioBack = (SolvoZo.Betta.Data.AudioMeasurement)import.Measurements[2];
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(audioBack.WaveFileName));
+            Assert.Equal(100, import.Progress);
+
+            var wrong = new MtpXFile("NoiseTools", new WindowsZipFactory()) { Password = "wrong password" };
+            package.Position = 0;
+            Assert.Throws<UnauthorizedAccessException>(() => wrong.Import(package, MtpInfo.ImportMode.Complete));
+        }
     }
 }

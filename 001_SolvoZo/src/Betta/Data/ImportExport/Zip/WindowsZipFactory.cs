@@ -17,5 +17,13 @@ namespace SolvoZo.Betta.Data.ImportExport.Zip
         {
             return new ZipArchive(stream, ZipArchiveMode.Read, true);
         }
+
+        /// <summary>
+        /// A new zip archive written to the stream; the stream stays open.
+        /// </summary>
+        public ZipArchive Create(Stream stream)
+        {
+            return new ZipArchive(stream, ZipArchiveMode.Create, true);
+        }
     }
 }
