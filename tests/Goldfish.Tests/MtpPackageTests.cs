@@ -229,5 +229,44 @@ namespace Goldfish.Tests
             package.Position = 0;
             Assert.Throws<UnauthorizedAccessException>(() => wrong.Import(package, MtpInfo.ImportMode.Complete));
         }
+            [Fact]
+        public void GetFromDatabase_GivesAMeasurementsRowsAsPackageRecords()
+        {
+            DateTime start = new DateTime(2021, 3, 4, 10, 0, 0);
+            var db = new DBConnection(NewStore());
+            db.Open();
+            db.Execute(Command("INSERT INTO Person (FirstNames, LastName, Notes) VALUES ('Ann', 'Lee', 'n')"));
+            int person = db.GetLastIdentifier();
+            db.Execute(Command("INSERT INTO Instrument (Serial, Type) VALUES ('G1', 'CR:171C')"));
+            db.Execute(Command("INSERT INTO Measurement (Name, StartTime, EndTime, Instrument, Person, Favourite) VALUES ('m', @S, @E, 'G1', @P, 1)", "@S", start, "@E", start.AddMinutes(1), "@P", person));
+            int id = db.GetLastIdentifier();
+            db.Execute(Command("INSERT INTO MeasurementValue (Measurement, Name, Value, Units) VALUES (@M, 'LAeq', '85.2', 'dB')", "@M", id));
+            db.Execute(Command("INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Name, Exclude) VALUES (@M, @S, @S, 'Trigger', 't', 0)", "@M", id, "@S", start));
+            db.Execute(Command("INSERT INTO GroupTab (Name, Notes, Favourite) VALUES ('g', '', 0)"));
+            int group = db.GetLastIdentifier();
+            db.Execute(Command("INSERT INTO GroupLink (GroupID, Measurement) VALUES (@G, @M)", "@G", group, "@M", id));
+            db.Close();
+
+            List<MtpInfo.Instrument> instruments;
+            List<MtpInfo.Group> groups;
+            List<MtpInfo.OrganisationObject> orgs;
+            var records = MtpDatabaseHelper.GetFromDatabase(new[] { id, id, 12345 }, out instruments, out groups, out orgs, db, false, true, true, dir);
+
+            var meas = (SolvoZo.Betta.Data.BasicMeasurement)Assert.Single(records, r => r.TypeName == "Measurement");
+            Assert.Equal(id, meas.MeasurementID);
+            Assert.Equal(start, meas.Get<SolvoZo.Betta.Data.BasicValue>("StartTime").Value);
+            Assert.Equal(true, meas.Get<SolvoZo.Betta.Data.BasicValue>("Favourite").Value);
+            Assert.Equal(person, meas.Get<SolvoZo.Betta.Data.BasicValue>("Person").Value);
+            var value = (SolvoZo.Betta.Data.BasicMeasurement)Assert.Single(records, r => r.TypeName == "MeasurementValue");
+            Assert.Equal(id, value.MeasurementID);
+            Assert.Equal("85.2", value.Get<SolvoZo.Betta.Data.BasicValue>("Value").Value);
+            Assert.False(value.Has("Measurement"));
+            Assert.Single(records, r => r.TypeName == "THAudioMarker");
+            Assert.Equal("CR:171C", Assert.Single(instruments).Type);
+            Assert.Equal(new List<int> { id }, Assert.Single(groups).Measurements);
+            var org = Assert.Single(orgs);
+            Assert.Equal("Person", org.Type);
+            Assert.Contains(Tuple.Create("LastName", "Lee"), org.Fields);
+        }
     }
 }
