@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.GFData;
 using Xunit;
 
@@ -72,9 +74,10 @@ namespace Goldfish.Tests
                 w.Write((ushort)250); w.Write((ushort)180); w.Write((short)-35); w.Write((ushort)655); w.Write((ushort)10132); w.Write((ushort)0);
                 w.Write((ushort)100); w.Write((ushort)400); w.Write((short)-50); w.Write((short)12); w.Write((ushort)10100); w.Write((ushort)10150); w.Write((ushort)500); w.Write((ushort)700);
             });
+            byte[] pos = Chunk("posa", w => { w.Write(515072000); w.Write(-1275000); w.Write(3550); w.Write((ushort)12); });
             byte[] unknown = Chunk("zzza", new byte[] { 1, 2, 3 });
 
-            byte[] ovr = Chunk("ovra", Concat(seq, spo, lno, lqo, tag, wet, unknown));
+            byte[] ovr = Chunk("ovra", Concat(seq, spo, lno, lqo, tag, wet, pos, unknown));
             OvrAChunk record = (OvrAChunk)ChunkReader.Read("ovra", ReadData(ovr));
 
             SeqCChunk sequence = Assert.IsType<SeqCChunk>(record.Sequence);
@@ -115,6 +118,12 @@ namespace Goldfish.Tests
             Assert.Equal(12, weather.minmax.wTemperatureHigh);
             Assert.Equal(700, weather.minmax.wHumidityHigh);
 
+            SolvoZo.Betta.Data.GpsPosition position = Assert.IsType<PosAChunk>(record.Chunks["pos"]).Position;
+            Assert.Equal(51.5072m, position.Latitude);
+            Assert.Equal(-0.1275m, position.Longitude);
+            Assert.Equal(35.5m, position.Altitude);
+            Assert.Equal(1.2f, position.Dilution);
+
             // A chunk the program does not know is kept as it came.
             Assert.Equal(new byte[] { 1, 2, 3 }, record.Chunks["zzz"]);
         }
@@ -124,6 +133,122 @@ namespace Goldfish.Tests
             byte[] data = new byte[chunk.Length - 8];
             Array.Copy(chunk, 8, data, 0, data.Length);
             return data;
+        }
+
+        // An Ln setting: data type, frequency and time weighting, storage interval (ms), custom percentiles.
+        private static byte[] LnSetting(string name, LNDataType type, FrequencyWeighting frequency, TimeWeighting time, float interval, params float[] custom)
+        {
+            return Chunk(name, w =>
+            {
+                w.Write((byte)type); w.Write((int)frequency); w.Write((int)time); w.Write(interval);
+                for (int i = 0; i < 7; i++)
+                    w.Write(i < custom.Length ? custom[i] : 0f);
+            });
+        }
+
+        [Fact]
+        public void OverviewSettingsRecord_GivesTheSettingsTheMeasurementsAreStoredWith()
+        {
+            byte[] ln = LnSetting("ln a", LNDataType.Percent, FrequencyWeighting.A, TimeWeighting.Fast, 100f, 33.3f, 12f);
+            byte[] ln2 = LnSetting("ln2a", LNDataType.Equivalent, FrequencyWeighting.C, TimeWeighting.Slow, 1000f, 33.3f, 12f);
+            byte[] it2 = Chunk("it2a", w =>
+            {
+                byte[] name = new byte[16];
+                Encoding.ASCII.GetBytes("ISO").CopyTo(name, 0);
+                w.Write(name); w.Write((int)ExchangeRate.Three_dB); w.Write((byte)IntegratorTimeWeighting.FLAG_LAF); w.Write((int)FrequencyWeighting.A);
+                w.Write(0f); w.Write(85f); w.Write(28800u); w.Write(87f); w.Write((byte)IntegratorTimeWeighting.FLAG_LAS);
+            });
+            byte[] mov = Chunk("movb", w => { w.Write(900u); w.Write(3600u); w.Write((int)FrequencyWeighting.A); w.Write((byte)1); });
+            byte[] ton = Chunk("tona", w => { w.Write((byte)ToneDetectionMethod.Improved); foreach (ushort t in new ushort[] { 18, 15, 8, 5, 5 }) w.Write(t); });
+
+            OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(ln, ln2, it2, mov, ton)));
+
+            // The key keeps its trailing space.
+            LnAChunk set1 = Assert.IsType<LnAChunk>(record.Chunks["ln "]);
+            LnAChunk set2 = Assert.IsType<LnAChunk>(record.Chunks["ln2"]);
+            Assert.Equal("LAF", set1.GetLnTypeString());
+            Assert.Equal("LCeq", set2.GetLnTypeString());
+            Assert.Equal("LZF", set1.GetThirdOctLnTypeString());
+            Assert.Equal(new[] { 33.3f, 12f, 0f, 0f, 0f, 0f, 0f }, set1.ToArray());
+            Assert.Equal(100f, set1.StorageInterval);
+            Assert.Throws<ArgumentOutOfRangeException>(() => set1[set1.CustomLnCount] = 1f);
+
+            // Taken another way: neither the same setting nor the same fixed percentiles.
+            Assert.False(set2.Equals(set1));
+            Assert.False(set2.AreSettingsIdentical(set1));
+            // Taken the same way but more often: the fixed percentiles are the same values.
+            LnAChunk faster = ChunkReader.FromBytes<LnAChunk>(ReadData(LnSetting("ln a", LNDataType.Percent, FrequencyWeighting.A, TimeWeighting.Fast, 50f, 33.3f, 12f)));
+            Assert.True(faster.AreSettingsIdentical(set1));
+            Assert.False(faster.Equals(set1));
+
+            // A user integrator with the settings of a predefined one is that one.
+            IntUserA integrator = Assert.IsType<IntUserA>(record.Chunks["it2"]);
+            Assert.Same(Integrator.ISO_LAEQ, integrator.ToIntegratorObject());
+            Assert.Equal(IntegratorTimeWeighting.FLAG_LAS, integrator.maxFlagTimeWeighting);
+            Assert.Equal(87f, integrator.maxFlag);
+
+            MovBChunk movingAverage = Assert.IsType<MovBChunk>(record.Chunks["mov"]);
+            Assert.Equal("LAeq,15min", movingAverage.LeqT1DisplayName);
+            Assert.Equal("LAeq,1h", movingAverage.LeqT2DisplayName);
+            Assert.True(movingAverage.IgnorePause);
+            Assert.False(movingAverage.StopWhenPaused);
+
+            Assert.Equal("Method=Improved;T1=18;T2=15;T3=8;T4=5;T5=5", record.Chunks["ton"].ToString());
+        }
+
+        [Fact]
+        public void TriggerSettings_WrittenBackAndReadAgain_KeepTheirRules()
+        {
+            // A trigger as the instrument keeps it: name, flags (enabled, record audio), sustain,
+            // events per timer, tolerance, number of rules.
+            byte[] et1 = Chunk("et1a", w =>
+            {
+                byte[] name = new byte[16];
+                Encoding.ASCII.GetBytes("Loud").CopyTo(name, 0);
+                w.Write(name); w.Write((byte)0x03); w.Write((ushort)5); w.Write((ushort)3); w.Write((ushort)0); w.Write((ushort)2);
+            });
+            ETAChunk trigger = Assert.IsType<ETAChunk>(ChunkReader.Read("et1a", ReadData(et1)));
+            Assert.Equal("Loud", trigger.Name);
+            Assert.True(trigger.Enabled);
+            Assert.True(trigger.RecordAudio);
+            Assert.False(trigger.SendSMS);
+            Assert.True(trigger.IsInUse);
+            trigger.RuleCount = 0;
+            Assert.False(trigger.IsInUse);
+            Assert.IsType<ETBChunk>(ChunkReader.Read("etcb", ReadData(Chunk("etcb", ChunkReader.ToBytes(new ETBChunk())))));
+
+            TriggerRule level = new TriggerRule { Type = RuleType.Level, Data = RuleData.NONE, Invert = true, Param2 = 125 };
+            level.SetThreshold1(85.26f, ThresholdCondition.ABOVE);
+            TriggerRule dose = new TriggerRule { Type = RuleType.Dose };
+            dose.SetDoseAndSteps(100, 25);
+
+            TgRBChunk rules = new TgRBChunk();
+            rules[0] = level;
+            rules[20] = dose;
+            TgRBChunk read = Assert.IsType<TgRBChunk>(ChunkReader.Read("tgrb", ChunkReader.ToBytes(rules)));
+            Assert.Equal(32, read.Count);
+            Assert.Throws<IndexOutOfRangeException>(() => read[read.Count]);
+
+            float threshold;
+            ThresholdCondition condition;
+            read[0].GetThreshold1(out threshold, out condition);
+            Assert.Equal(85.3f, threshold);               // kept in tenths of a dB
+            Assert.Equal(ThresholdCondition.ABOVE, condition);
+            Assert.True(read[0].Invert);
+            Assert.Equal(125, read[0].Param2);
+
+            // An unset threshold leaves what the caller had.
+            float threshold2 = 1f;
+            ThresholdCondition condition2 = ThresholdCondition.RisingAbove;
+            read[0].GetThreshold2(ref threshold2, ref condition2);
+            Assert.Equal(1f, threshold2);
+            Assert.Equal(ThresholdCondition.RisingAbove, condition2);
+
+            int doseTarget = 0, stepPercent = 0;
+            read[20].GetDoseAndSteps(ref doseTarget, ref stepPercent);
+            Assert.Equal(RuleType.Dose, read[20].Type);
+            Assert.Equal(100, doseTarget);
+            Assert.Equal(25, stepPercent);
         }
 
         [Fact]

@@ -1,0 +1,556 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.InteropServices;
+using SolvoZo.Betta.Data.Calculation;
+
+namespace SolvoZo.Betta.GFData
+{
+    // Settings records of the instrument, found in its settings file and carried into the files
+    // it measures (the overview's settings record, the time history files). Layouts: see
+    // ChunkReader.
+
+    /// <summary>
+    /// "ln a" (key "ln ", "ln2", "ln3"): a statistical level (Ln) setting: what the levels are
+    /// taken from (equivalent levels or time-weighted levels, with their weightings), how often
+    /// (StorageInterval, ms) and up to seven custom percentiles besides the fixed ones (1, 5, 10,
+    /// 50, 90, 95, 99). A custom percentile of 0 is an empty slot.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class LnAChunk : IEnumerable<float>
+    {
+        public LNDataType eDataType;
+        public FrequencyWeighting eDataTypeFreq;
+        public TimeWeighting eDataTypeTime;
+        private float storageInterval;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 7)]
+        private float[] customLn = new float[7];
+
+        /// <summary>Milliseconds between levels.</summary>
+        public float StorageInterval
+        {
+            get { return storageInterval; }
+            set { storageInterval = value; }
+        }
+
+        public int CustomLnCount
+        {
+            get { return customLn.Length; }
+        }
+
+        /// <summary>
+        /// The custom percentile in slot index; an index outside the slots throws
+        /// ArgumentOutOfRangeException.
+        /// </summary>
+        public float this[int index]
+        {
+            get
+            {
+                if (index < 0 || index >= customLn.Length)
+                    throw new ArgumentOutOfRangeException("index");
+                return customLn[index];
+            }
+            set
+            {
+                if (index < 0 || index >= customLn.Length)
+                    throw new ArgumentOutOfRangeException("index");
+                customLn[index] = value;
+            }
+        }
+
+        /// <summary>
+        /// The name the levels' values are stored under, before the percentile: "LAeq" for
+        /// equivalent levels, "LAF" or "LAS" for time-weighted ones ("LAF" + "90" -> "LAF90").
+        /// </summary>
+        public string GetLnTypeString()
+        {
+            return GetTypeString(eDataTypeFreq.ToString());
+        }
+
+        /// <summary>
+        /// The same for the third-octave band levels, which carry no frequency weighting: "LZeq",
+        /// "LZF" or "LZS".
+        /// </summary>
+        public string GetThirdOctLnTypeString()
+        {
+            return GetTypeString(FrequencyWeighting.Z.ToString());
+        }
+
+        private string GetTypeString(string frequencyWeighting)
+        {
+            if (eDataType == LNDataType.Equivalent)
+                return "L" + frequencyWeighting + "eq";
+            return "L" + frequencyWeighting + (eDataTypeTime == TimeWeighting.Fast ? "F" : "S");
+        }
+
+        /// <summary>
+        /// Whether the levels are taken the same way (type and weightings), so that the fixed
+        /// percentiles of both settings are the same values.
+        /// </summary>
+        public bool AreSettingsIdentical(LnAChunk other)
+        {
+            return other != null && eDataType == other.eDataType && eDataTypeFreq == other.eDataTypeFreq
+                && (eDataType == LNDataType.Equivalent || eDataTypeTime == other.eDataTypeTime);
+        }
+
+        /// <summary>
+        /// The same setting altogether: taken the same way, as often, with the same custom percentiles.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            LnAChunk other = obj as LnAChunk;
+            return other != null && AreSettingsIdentical(other) && storageInterval == other.storageInterval
+                && customLn.SequenceEqual(other.customLn);
+        }
+
+        public override int GetHashCode()
+        {
+            return GetLnTypeString().GetHashCode();
+        }
+
+        public IEnumerator<float> GetEnumerator()
+        {
+            return ((IEnumerable<float>)customLn).GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// "iua a", "iub a" in the settings, "it2a", "it3a" in a measurement's files: a user
+    /// integrator (name, exchange rate, time and frequency weighting, threshold, criterion level
+    /// and time in seconds), and the level (maxFlag) above which, in maxFlagTimeWeighting, the
+    /// instrument counts the seconds.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class IntUserA
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string name;
+        public ExchangeRate exchangeRate;
+        public IntegratorTimeWeighting timeWeighting;
+        public FrequencyWeighting freqWeighting;
+        public float threshold;
+        public float criterionLevel;
+        public uint criterionTime;
+        public float maxFlag;
+        public IntegratorTimeWeighting maxFlagTimeWeighting;
+
+        /// <summary>
+        /// The integrator this setting describes; a predefined integrator when it is one.
+        /// </summary>
+        public Integrator ToIntegratorObject()
+        {
+            // The weighting goes over by name; a flag value stands for the weighting it flags
+            // (LAS: slow, LAF and LAeq: fast).
+            TimeWeighting weighting;
+            if (!Enum.TryParse(timeWeighting.ToString(), out weighting))
+                weighting = timeWeighting == IntegratorTimeWeighting.FLAG_LAS ? TimeWeighting.Slow : TimeWeighting.Fast;
+            Integrator integrator = new Integrator(name, exchangeRate, weighting, threshold, criterionLevel, (int)criterionTime, freqWeighting);
+            return Integrator.PREDEFINED_INTEGRATORS.FirstOrDefault(x => x.Equals(integrator)) ?? integrator;
+        }
+    }
+
+    /// <summary>
+    /// "mova": the two moving averages (LeqT1, LeqT2): their periods in seconds and their
+    /// frequency weighting.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class MovAChunk
+    {
+        public uint avgPeriod1;
+        public uint avgPeriod2;
+        public FrequencyWeighting freqWeighting;
+
+        /// <summary>e.g. "LAeq,15min".</summary>
+        public string LeqT1DisplayName
+        {
+            get { return DisplayName(avgPeriod1); }
+        }
+
+        public string LeqT2DisplayName
+        {
+            get { return DisplayName(avgPeriod2); }
+        }
+
+        private string DisplayName(uint period)
+        {
+            string length;
+            if (period > 0 && period % 3600 == 0)
+                length = (period / 3600).ToString(CultureInfo.InvariantCulture) + "h";
+            else if (period > 0 && period % 60 == 0)
+                length = (period / 60).ToString(CultureInfo.InvariantCulture) + "min";
+            else
+                length = period.ToString(CultureInfo.InvariantCulture) + "s";
+            return "L" + freqWeighting + "eq," + length;
+        }
+    }
+
+    /// <summary>
+    /// "movb": adds whether the averages ignore pauses and whether they stop while paused.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class MovBChunk : MovAChunk
+    {
+        private const byte FLAG_IGNORE_PAUSE = 0x01;
+        private const byte FLAG_STOP_WHEN_PAUSED = 0x02;
+
+        private byte flags;
+
+        public bool IgnorePause
+        {
+            get { return (flags & FLAG_IGNORE_PAUSE) != 0; }
+        }
+
+        public bool StopWhenPaused
+        {
+            get { return (flags & FLAG_STOP_WHEN_PAUSED) != 0; }
+        }
+    }
+
+    /// <summary>
+    /// "tona": tone detection in the third-octave spectrum: the method and its five thresholds (dB).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TonAChunk
+    {
+        public ToneDetectionMethod Method;
+        public ushort ToneDetectionThreshold1;
+        public ushort ToneDetectionThreshold2;
+        public ushort ToneDetectionThreshold3;
+        public ushort ToneDetectionThreshold4;
+        public ushort ToneDetectionThreshold5;
+
+        /// <summary>
+        /// The setting as the parameter data of the band levels it was applied to, e.g.
+        /// "Method=Improved;T1=18;T2=15;T3=8;T4=5;T5=5".
+        /// </summary>
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "Method={0};T1={1};T2={2};T3={3};T4={4};T5={5}", Method,
+                ToneDetectionThreshold1, ToneDetectionThreshold2, ToneDetectionThreshold3, ToneDetectionThreshold4, ToneDetectionThreshold5);
+        }
+    }
+
+    /// <summary>
+    /// "reca": how the instrument records its time history: the storage interval in ms.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RecAChunk
+    {
+        private float storageInterval = 1000;
+
+        public float StorageInterval
+        {
+            get { return storageInterval; }
+            set { storageInterval = value; }
+        }
+    }
+
+    /// <summary>
+    /// "tmrc": the repeat timer: whether measurements are repeated, at which interval, and the
+    /// length (seconds) of a user-defined interval.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrCChunk
+    {
+        private byte useTimers;
+        public TimerInterval Interval;
+        public int UserTimerLength;
+
+        public bool UseTimers
+        {
+            get { return useTimers != 0; }
+            set { useTimers = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "capa": what the instrument can do (basic, advanced, octave modes and the special
+    /// instrument it is) and the time span its audit store covers (seconds since 1970; 0, that
+    /// is 1970, when not set). Also kept inside audit store records, so it is a value type.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CapAChunk
+    {
+        public CapBasicModes basic;
+        public CapAdvancedModes advanced;
+        public CapOctaveModes octave;
+        public CapSpecialInstruments specialInstruments;
+        private uint auditStoreStartDate;
+        private uint auditStoreEndDate;
+
+        public DateTime AuditStoreStartDate
+        {
+            get { return ChunkReader.Epoch.AddSeconds(auditStoreStartDate); }
+        }
+
+        public DateTime AuditStoreEndDate
+        {
+            get { return ChunkReader.Epoch.AddSeconds(auditStoreEndDate); }
+        }
+    }
+
+    /// <summary>
+    /// "et1a" .. "et5a" (key "et" + number): a trigger: its name, whether it is on, what it does
+    /// when it fires (record audio, an event, send e-mail, SMS, a tweet, toggle the I/O line),
+    /// how long its rules must hold (SustainDuration, s), how many events a timer period may
+    /// have, the tolerance, and how many rules of the rule list ("tgr") are its own. The triggers
+    /// take their rules from the list in turn, RuleCount each; a trigger with none is not in use.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ETAChunk
+    {
+        private const byte FLAG_ENABLED = 0x01;
+        private const byte FLAG_RECORD_AUDIO = 0x02;
+        private const byte FLAG_RECORD_EVENT = 0x04;
+        private const byte FLAG_SEND_EMAIL = 0x08;
+        private const byte FLAG_SEND_SMS = 0x10;
+        private const byte FLAG_SEND_TWITTER = 0x20;
+        private const byte FLAG_TOGGLE_IO_LINE = 0x40;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string Name;
+        private byte flags;
+        public ushort SustainDuration;
+        public ushort MaxEventPerTimer;
+        public ushort Tolerance;
+        public ushort RuleCount;
+
+        public bool IsInUse
+        {
+            get { return RuleCount > 0; }
+        }
+
+        public bool Enabled
+        {
+            get { return GetFlag(FLAG_ENABLED); }
+            set { SetFlag(FLAG_ENABLED, value); }
+        }
+
+        public bool RecordAudio
+        {
+            get { return GetFlag(FLAG_RECORD_AUDIO); }
+            set { SetFlag(FLAG_RECORD_AUDIO, value); }
+        }
+
+        public bool RecordEvent
+        {
+            get { return GetFlag(FLAG_RECORD_EVENT); }
+            set { SetFlag(FLAG_RECORD_EVENT, value); }
+        }
+
+        public bool SendEmail
+        {
+            get { return GetFlag(FLAG_SEND_EMAIL); }
+            set { SetFlag(FLAG_SEND_EMAIL, value); }
+        }
+
+        public bool SendSMS
+        {
+            get { return GetFlag(FLAG_SEND_SMS); }
+            set { SetFlag(FLAG_SEND_SMS, value); }
+        }
+
+        public bool SendTwitter
+        {
+            get { return GetFlag(FLAG_SEND_TWITTER); }
+            set { SetFlag(FLAG_SEND_TWITTER, value); }
+        }
+
+        public bool ToggleIOLine
+        {
+            get { return GetFlag(FLAG_TOGGLE_IO_LINE); }
+            set { SetFlag(FLAG_TOGGLE_IO_LINE, value); }
+        }
+
+        protected bool GetFlag(byte flag)
+        {
+            return (flags & flag) != 0;
+        }
+
+        protected void SetFlag(byte flag, bool value)
+        {
+            flags = (byte)(value ? flags | flag : flags & ~flag);
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+
+    /// <summary>
+    /// "et1b" ..: adds the kind of trigger and whether it sends a report of the values.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ETBChunk : ETAChunk
+    {
+        public TemplateType Type;
+        private byte sendReport;
+
+        public bool SendReport
+        {
+            get { return sendReport != 0; }
+            set { sendReport = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// One rule of a trigger. Type says what it tests (a level, its rate of change, a tone, a
+    /// dose), Data which value. A level rule has one threshold, a rate-of-change rule up to
+    /// three; a threshold is kept in 0.1 dB with its condition, and a threshold whose condition
+    /// is NONE is not set. A dose rule keeps its dose target and step (percent) in the first
+    /// two threshold places. The meaning of Param1 .. Param5 depends on the type (time
+    /// constants in ms, periods, minimum durations, the tone weighting, dose start, period
+    /// and level).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct TriggerRule
+    {
+        public static readonly TriggerRule BLANK = new TriggerRule();
+
+        public RuleType Type;
+        public RuleData Data;
+        private byte invert;
+        private short threshold1;
+        private ThresholdCondition condition1;
+        private short threshold2;
+        private ThresholdCondition condition2;
+        private short threshold3;
+        private ThresholdCondition condition3;
+        public ushort Param1;
+        public ushort Param2;
+        public ushort Param3;
+        public ushort Param4;
+        public ushort Param5;
+
+        /// <summary>The rule holds when its test fails.</summary>
+        public bool Invert
+        {
+            get { return invert != 0; }
+            set { invert = (byte)(value ? 1 : 0); }
+        }
+
+        public void GetThreshold1(out float threshold, out ThresholdCondition condition)
+        {
+            threshold = threshold1 / 10f;
+            condition = condition1;
+        }
+
+        /// <summary>
+        /// Gives the second threshold if it is set; otherwise leaves threshold and condition as they are.
+        /// </summary>
+        public void GetThreshold2(ref float threshold, ref ThresholdCondition condition)
+        {
+            if (condition2 != ThresholdCondition.NONE)
+            {
+                threshold = threshold2 / 10f;
+                condition = condition2;
+            }
+        }
+
+        /// <summary>
+        /// Gives the third threshold if it is set; otherwise leaves threshold and condition as they are.
+        /// </summary>
+        public void GetThreshold3(ref float threshold, ref ThresholdCondition condition)
+        {
+            if (condition3 != ThresholdCondition.NONE)
+            {
+                threshold = threshold3 / 10f;
+                condition = condition3;
+            }
+        }
+
+        public void SetThreshold1(float threshold, ThresholdCondition condition)
+        {
+            threshold1 = ToTenths(threshold);
+            condition1 = condition;
+        }
+
+        public void SetThreshold2(float threshold, ThresholdCondition condition)
+        {
+            threshold2 = ToTenths(threshold);
+            condition2 = condition;
+        }
+
+        public void SetThreshold3(float threshold, ThresholdCondition condition)
+        {
+            threshold3 = ToTenths(threshold);
+            condition3 = condition;
+        }
+
+        public void GetDoseAndSteps(ref int dose, ref int stepPercent)
+        {
+            dose = threshold1;
+            stepPercent = threshold2;
+        }
+
+        public void SetDoseAndSteps(int dose, int stepPercent)
+        {
+            threshold1 = (short)dose;
+            threshold2 = (short)stepPercent;
+        }
+
+        private static short ToTenths(float threshold)
+        {
+            return (short)Math.Round(threshold * 10f);
+        }
+    }
+
+    /// <summary>
+    /// "tgra": the rule list of the triggers (see ETAChunk), 16 rules.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TgRAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        private TriggerRule[] rules = new TriggerRule[16];
+
+        public virtual int Count
+        {
+            get { return rules.Length; }
+        }
+
+        /// <summary>
+        /// A rule of the list; an index past the list throws IndexOutOfRangeException.
+        /// </summary>
+        public virtual TriggerRule this[int index]
+        {
+            get { return rules[index]; }
+            set { rules[index] = value; }
+        }
+    }
+
+    /// <summary>
+    /// "tgrb": 16 rules more.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TgRBChunk : TgRAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        private TriggerRule[] moreRules = new TriggerRule[16];
+
+        public override int Count
+        {
+            get { return base.Count + moreRules.Length; }
+        }
+
+        public override TriggerRule this[int index]
+        {
+            get { return index < base.Count ? base[index] : moreRules[index - base.Count]; }
+            set
+            {
+                if (index < base.Count)
+                    base[index] = value;
+                else
+                    moreRules[index - base.Count] = value;
+            }
+        }
+    }
+}
