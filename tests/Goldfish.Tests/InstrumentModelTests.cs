@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -249,6 +250,36 @@ namespace Goldfish.Tests
             Assert.Equal(RuleType.Dose, read[20].Type);
             Assert.Equal(100, doseTarget);
             Assert.Equal(25, stepPercent);
+        }
+
+        [Fact]
+        public void OverviewFile_GivesItsRecordsInFileOrder()
+        {
+            byte[] settings = Chunk("ovsa", Concat(Chunk("cala", w => { w.Write(0u); w.Write(0u); w.Write(94f); w.Write(1f); w.Write(-26f); })));
+            byte[] seq = Chunk("seqa", w => { w.Write(1600000000u); w.Write(60u); w.Write(7u); w.Write(0u); w.Write(SeqAChunk.FILE_STATUS_OK); });
+            byte[] measurement = Chunk("ovra", Concat(seq, Chunk("pkoa", w => { w.Write(120f); w.Write(121f); })));
+            byte[] riff = Concat(Encoding.ASCII.GetBytes("OVER"), settings, measurement, measurement);
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(file, Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)riff.Length), riff));
+                using (OverviewStream overview = new OverviewStream(file, FileAccess.Read))
+                {
+                    Assert.Equal("a", overview.DataChunkVersion);
+                    List<object> records = overview.Content;
+                    Assert.Equal(3, records.Count);
+                    Assert.Equal(94f, ((CalAChunk)Assert.IsType<OvsAChunk>(records[0]).Chunks["cal"]).expectedCalLevel);
+                    OvrAChunk first = Assert.IsType<OvrAChunk>(records[1]);
+                    Assert.Equal(7u, first.Sequence.sequenceNumber);
+                    Assert.Equal(60u, first.Sequence.duration);
+                    Assert.Equal(121f, ((PkOAChunk)first.Chunks["pko"]).lZPeak);
+                    Assert.IsType<OvrAChunk>(records[2]);
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
