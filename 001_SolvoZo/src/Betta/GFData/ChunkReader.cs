@@ -41,6 +41,7 @@ namespace SolvoZo.Betta.GFData
             { "mova", typeof(MovAChunk) }, { "movb", typeof(MovBChunk) }, { "tona", typeof(TonAChunk) },
             { "reca", typeof(RecAChunk) }, { "tmrc", typeof(TmrCChunk) }, { "capa", typeof(CapAChunk) },
             { "tgra", typeof(TgRAChunk) }, { "tgrb", typeof(TgRBChunk) },
+            { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
         };
 
         static ChunkReader()
