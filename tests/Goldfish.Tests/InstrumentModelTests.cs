@@ -164,7 +164,8 @@ namespace Goldfish.Tests
 
             OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(ln, ln2, it2, mov, ton)));
 
-            // The key keeps its trailing space.
+            // Keys match with or without their trailing space.
+            Assert.Same(record.Chunks["ln "], record.Chunks["ln"]);
             LnAChunk set1 = Assert.IsType<LnAChunk>(record.Chunks["ln "]);
             LnAChunk set2 = Assert.IsType<LnAChunk>(record.Chunks["ln2"]);
             Assert.Equal("LAF", set1.GetLnTypeString());

@@ -55,6 +55,24 @@ namespace SolvoZo.Betta.GFData
         }
 
         /// <summary>
+        /// Chunk keys match whatever trailing spaces they carry: "ln " and "ln", "id" and "id ".
+        /// </summary>
+        public static readonly IEqualityComparer<string> KeyComparer = new TrimmedKeyComparer();
+
+        private class TrimmedKeyComparer : IEqualityComparer<string>
+        {
+            public bool Equals(string x, string y)
+            {
+                return string.Equals(x?.TrimEnd(' '), y?.TrimEnd(' '), StringComparison.Ordinal);
+            }
+
+            public int GetHashCode(string key)
+            {
+                return key.TrimEnd(' ').GetHashCode();
+            }
+        }
+
+        /// <summary>
         /// The three-character key of a chunk name: "spob" gives "spo", "ln a" gives "ln ".
         /// </summary>
         public static string Key(string name)
@@ -89,7 +107,7 @@ namespace SolvoZo.Betta.GFData
         /// </summary>
         public static Dictionary<string, object> ReadChunks(byte[] data)
         {
-            Dictionary<string, object> chunks = new Dictionary<string, object>();
+            Dictionary<string, object> chunks = new Dictionary<string, object>(KeyComparer);
             int position = 0;
             while (position < data.Length)
             {

@@ -25,7 +25,7 @@ namespace SolvoZo.Betta.GFData
         public SettingsStream(Stream stream)
         {
             this.stream = stream;
-            this.Chunks = new Dictionary<string, object>(new KeyComparer());
+            this.Chunks = new Dictionary<string, object>(ChunkReader.KeyComparer);
             Read();
         }
 
@@ -99,7 +99,7 @@ namespace SolvoZo.Betta.GFData
             writer.Write(Encoding.ASCII.GetBytes("RIFF"));
             writer.Write(0u);
             writer.Write(Encoding.ASCII.GetBytes("SET "));
-            HashSet<string> written = new HashSet<string>(new KeyComparer());
+            HashSet<string> written = new HashSet<string>(ChunkReader.KeyComparer);
             foreach (Tuple<string, string> chunk in order)
             {
                 if (Chunks.ContainsKey(chunk.Item2) && written.Add(chunk.Item2))
@@ -205,20 +205,6 @@ namespace SolvoZo.Betta.GFData
         }
 
         #endregion
-
-        /// <summary>Keys match whatever trailing spaces they carry: "ln " and "ln", "id" and "id ".</summary>
-        private class KeyComparer : IEqualityComparer<string>
-        {
-            public bool Equals(string x, string y)
-            {
-                return string.Equals(x?.TrimEnd(' '), y?.TrimEnd(' '), StringComparison.Ordinal);
-            }
-
-            public int GetHashCode(string key)
-            {
-                return key.TrimEnd(' ').GetHashCode();
-            }
-        }
     }
 
     /// <summary>
