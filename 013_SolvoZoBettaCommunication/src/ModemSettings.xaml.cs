@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.IO.Ports;
@@ -42,11 +43,11 @@ namespace SolvoZo.Betta.Communication
             // connection lists its own.
             if (core != null)
             {
-                cmbComPort.ItemsSource = core.ConnectionListDevices(conn.Type);
+                cmbComPort.ItemsSource = core.ConnectionListDevices(conn.Type).Select(x => x.PortName).ToList();
             }
             else
             {
-                cmbComPort.ItemsSource = conn.ListDevices();
+                cmbComPort.ItemsSource = conn.ListDevices().Select(x => x.PortName).ToList();
             }
             if (cmbComPort.Items.Count != 0)
             {
