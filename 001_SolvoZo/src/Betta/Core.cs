@@ -436,6 +436,7 @@ namespace SolvoZo.Betta
                         overload.Start = time;
                         overload.Name = "Overload";
                         overload.MarkerType = Marker.Type.Time;
+                        overload.MarkerSubType = Marker.SubType.Overload;
                     }
                 }
                 else if (overload != null)

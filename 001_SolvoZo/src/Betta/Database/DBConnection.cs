@@ -60,6 +60,21 @@ namespace SolvoZo.Betta.Database
 
         public string DatabaseFile { get; private set; }
 
+        /// <summary>
+        /// A new, closed connection to the same database file, read-only when this one is: each
+        /// user of a shared connection opens and disposes its own copy.
+        /// </summary>
+        public DBConnection Copy()
+        {
+            return new DBConnection(DatabaseFile, readOnly);
+        }
+
+        /// <summary>A new, closed connection to the same database file.</summary>
+        public DBConnection Copy(bool readOnly)
+        {
+            return new DBConnection(DatabaseFile, readOnly);
+        }
+
         public void Open()
         {
             if (this.connection != null)
