@@ -13,10 +13,9 @@ namespace SolvoZo.Betta.PeriodicCalculation
 		Min,
 		/// <summary>Statistical level: the level exceeded for the calculation's Ln percent of the time.</summary>
 		Ln,
-		/// <summary>Statistical level with the percentage given to two decimals (e.g. L0.1).</summary>
-		Ln01,
+		Ln01 = Ln,
 		/// <summary>Sound exposure level.</summary>
-		LE,
+		LE = Ln + 1,
 		/// <summary>Taktmaximal level: the mean of the maxima of successive intervals (TaktMaxTime).</summary>
 		TaktMax,
 	}
