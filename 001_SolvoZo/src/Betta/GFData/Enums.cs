@@ -369,4 +369,19 @@ namespace SolvoZo.Betta.GFData
 		NoiseNuisance = Nuisance,
 		TrojanLite = 0x02,
 	}
+	/// <summary>
+	/// How the instrument's timer starts measurements (tmr chunk).
+	/// </summary>
+	public enum TimerMode : byte
+	{
+		Off = 0,
+		/// <summary>One measurement at a set time.</summary>
+		Single = 1,
+		/// <summary>Measurements repeated at an interval.</summary>
+		Repeat = 2,
+		/// <summary>Measurements following a calendar of slots.</summary>
+		Calendar = 3,
+		/// <summary>Day, evening and night periods.</summary>
+		DayEveNight = 4,
+	}
 }
