@@ -369,6 +369,7 @@ namespace SolvoZo.Betta.GFData
 		NoiseNuisance = Nuisance,
 		TrojanLite = 0x02,
 	}
+
 	/// <summary>
 	/// How the instrument's timer starts measurements (tmr chunk).
 	/// </summary>
