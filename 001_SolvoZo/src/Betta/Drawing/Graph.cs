@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SolvoZo.Betta.Data.Calculation;
+
+namespace SolvoZo.Betta.Drawing
+{
+	/// <summary>
+	/// The time-history chart: the line widths of its series, the value of a series over a span
+	/// (selection, marker), which samples of a block fall in a span, and the zoom steps of the
+	/// mouse wheel.
+	/// </summary>
+	public partial class Graph
+	{
+		public const int LineWidthTimeHistory = 1;
+		public const int LineWidthOverall = 2;
+
+		/// <summary>
+		/// Zoom change for one notch (120) of the mouse wheel.
+		/// </summary>
+		private const double ZOOM_STEP = 1.25;
+
+		/// <summary>
+		/// The value of a series over start .. end, worked out as its recalculation says: the
+		/// energetic average (Leq) of the levels, their maximum, arithmetic mean, root mean square
+		/// or sum (time values). Samples equal to emptyValue (or NaN) stand for no data and are left
+		/// out; null when no sample is left. calculated is set when the value is worked out from more
+		/// than one sample.
+		/// </summary>
+		public static float? GetRecalculatedValue(TimeHistorySeries series, DateTime start, DateTime end, float emptyValue, ref bool calculated)
+		{
+			List<float> values = new List<float>();
+			foreach (TimeHistoryBlock block in series.FindBlocks(start, end))
+			{
+				int first = 0, count = 0;
+				GetDrawingParameters(block, start, end, ref first, ref count);
+				for (int i = first; i < first + count; i++)
+				{
+					float v = block.Values[i];
+					if (!float.IsNaN(v) && v != emptyValue)
+						values.Add(v);
+				}
+			}
+			if (values.Count == 0)
+				return null;
+			if (values.Count > 1)
+				calculated = true;
+
+			switch (series.SupportedRecalculation)
+			{
+				case GraphRecalculationType.Max:
+					return values.Max();
+				case GraphRecalculationType.linear:
+					return values.Average();
+				case GraphRecalculationType.RootMs:
+					return (float)Math.Sqrt(values.Average(v => (double)v * v));
+				case GraphRecalculationType.Time:
+					return values.Sum();
+				case GraphRecalculationType.Automatic:
+					if (series.Label != null && series.Label.Contains("Max"))
+						return values.Max();
+					if (series.Label != null && series.Label.Contains("Min"))
+						return values.Min();
+					return (float)CalcHelper.Leq(values);
+				default:
+					return (float)CalcHelper.Leq(values);
+			}
+		}
+
+		/// <summary>
+		/// The samples of a block that fall in start .. end (a sample counts when its time is not
+		/// before start and before end): the index of the first and how many.
+		/// </summary>
+		public static void GetDrawingParameters(TimeHistoryBlock block, DateTime start, DateTime end, ref int startIndex, ref int count)
+		{
+			double from = (start - block.StartTime).TotalSeconds * block.SampleRate;
+			double to = (end - block.StartTime).TotalSeconds * block.SampleRate;
+			int first = (int)Math.Max(0, Math.Ceiling(from - 1e-9));
+			int last = (int)Math.Min(block.Values.Count, Math.Ceiling(to - 1e-9));
+			startIndex = Math.Min(first, block.Values.Count);
+			count = Math.Max(0, last - startIndex);
+		}
+
+		/// <summary>
+		/// The zoom after a turn of the mouse wheel (delta in 120ths of a notch, positive to zoom
+		/// in): a step of ZOOM_STEP a notch, kept between 1 (all the data in view) and maxZoom.
+		/// </summary>
+		public static double GetNewZoomLevel(double zoom, double maxZoom, double dataLength, int delta)
+		{
+			if (dataLength <= 0)
+				return zoom;
+			double newZoom = zoom * Math.Pow(ZOOM_STEP, delta / 120.0);
+			return Math.Max(1, Math.Min(Math.Max(1, maxZoom), newZoom));
+		}
+	}
+}
