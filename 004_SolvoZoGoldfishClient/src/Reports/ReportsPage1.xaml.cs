@@ -33,7 +33,7 @@ using Telerik.Windows.Zip;
 using WForms = System.Windows.Forms;
 using Language = SolvoZo.Squid.Languages.Language;
 using GoldfishLanguage = SolvoZo.Goldfish.Languages.Language;
-using ReportGenerator = SolvoZo.Goldfish.Report.ReportGenerator;
+using ReportGenerator = SolvoZo.Betta.Report.ReportGenerator;
 
 namespace SolvoZo.Goldfish.Client.Reports
 {

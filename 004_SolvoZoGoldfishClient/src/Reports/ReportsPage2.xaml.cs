@@ -361,7 +361,7 @@ namespace SolvoZo.Goldfish.Client.Reports
         public string Name { get; set; }
         public string Description { get; set; }
         public string Notes { get; set; }
-        public SolvoZo.Goldfish.Report.ReportGenerator Generator { get; set; }
+        public SolvoZo.Betta.Report.ReportGenerator Generator { get; set; }
         public string QuickReport { get; set; }
         public CoverPageSettings CoverPage { get; set; }
     }
