@@ -5,8 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.ComponentModel;
-using SolvoZo.Goldfish.Client.Properties;
-using SolvoZo.Goldfish.Client.Resources;
 using Client.UserControls;
 using SolvoZo.Betta.Data;
 using SolvoZo.Squid.Languages;

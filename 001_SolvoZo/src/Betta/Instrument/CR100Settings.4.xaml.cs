@@ -1,8 +1,4 @@
-using SolvoZo.Betta.Extensions;
-using SolvoZo.Betta.Forms;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.Graph;
-using SolvoZo.Betta.PdaGui;
 using Localisation;
 using Newtonsoft.Json;
 using System;
@@ -14,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using SolvoZo.Betta.Translations;
 using SolvoZo.Betta.Extra;
 
 namespace SolvoZo.Betta.Instrument

@@ -6,8 +6,6 @@ using SolvoZo.API;
 using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.Utilities;
-using SolvoZo.Betta.Win32;
 using SolvoZo.Localisation;
 using SolvoZo.SMS.Error;
 

@@ -6,7 +6,6 @@ using System.Timers;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.Audio;
-using GFBox = SolvoZo.Betta.GFData.Box;
 using SolvoZo.API;
 using SolvoZo.SMS.Error;
 
