@@ -385,4 +385,16 @@ namespace SolvoZo.Betta.GFData
 		/// <summary>Day, evening and night periods.</summary>
 		DayEveNight = 4,
 	}
+
+	/// <summary>
+	/// Language of the instrument's display (the names are the culture codes).
+	/// </summary>
+	public enum Language : byte
+	{
+		en_gb = 0,
+		en_us = 1,
+		fr_fr = 2,
+		de_de = 3,
+		es_es = 4,
+	}
 }
