@@ -46,7 +46,7 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
 			public bool hasTrojanMaxAudio;
 			public bool isTrojanLite;
 			//Culture Info
-			public SolvoZo.Betta.GFData.Language lang;
+			public SolvoZo.Betta.GFData.InstrumentLanguage lang;
 			public DateFormat date;
 			public TimeFormat time;
 			//Screen Options (Task 9852)

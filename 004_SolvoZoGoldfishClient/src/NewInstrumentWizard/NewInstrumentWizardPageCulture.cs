@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using GFLanguage = SolvoZo.Betta.GFData.Language;
+using GFLanguage = SolvoZo.Betta.GFData.InstrumentLanguage;
 
 namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
 {

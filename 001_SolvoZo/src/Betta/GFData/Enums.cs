@@ -387,9 +387,10 @@ namespace SolvoZo.Betta.GFData
 	}
 
 	/// <summary>
-	/// Language of the instrument's display (the names are the culture codes).
+	/// Language of the instrument's display (the names are the culture codes). Not named Language:
+	/// the files that use this namespace also use the program's Language string classes.
 	/// </summary>
-	public enum Language : byte
+	public enum InstrumentLanguage : byte
 	{
 		en_gb = 0,
 		en_us = 1,
