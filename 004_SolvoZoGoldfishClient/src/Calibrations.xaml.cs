@@ -11,13 +11,11 @@ using System.Windows.Media;
 
 using SolvoZo.Betta.GUI.Helper;
 using SolvoZo.Betta.Extra;
-using SolvoZo.Betta.Extra.Sql;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Localisation;
-using SolvoZo.Mole.Database;
 using SolvoZo.Squid.Languages;
 using SolvoZo.Betta.GUI;
 using Telerik.Windows.Controls.ChartView;

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using SolvoZo.Goldfish.Client.Transferring;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Core;
 using SolvoZo.Goldfish.Data;
 using System.IO;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.ThirdParty;
-using SolvoZo.Goldfish.Data.Filters;
 
 namespace SolvoZo.Goldfish.Client.Transferring
 {
