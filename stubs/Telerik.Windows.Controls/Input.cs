@@ -36,13 +36,13 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>A text box for one number: typed text is parsed into Value (kept between Minimum and
-    /// Maximum and rounded to NumberDecimalDigits), Up/Down keys step by SmallChange.</summary>
+    /// Maximum, unbounded until they are set, and rounded to NumberDecimalDigits), Up/Down keys step by SmallChange.</summary>
     public class RadNumericUpDown : TextBox
     {
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(double?), typeof(RadNumericUpDown),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadNumericUpDown)d).OnValueChanged((double?)e.OldValue, (double?)e.NewValue), (d, v) => ((RadNumericUpDown)d).Coerce((double?)v)));
-        public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register("Minimum", typeof(double), typeof(RadNumericUpDown), new PropertyMetadata(0d));
-        public static readonly DependencyProperty MaximumProperty = DependencyProperty.Register("Maximum", typeof(double), typeof(RadNumericUpDown), new PropertyMetadata(100d));
+        public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register("Minimum", typeof(double), typeof(RadNumericUpDown), new PropertyMetadata(double.MinValue, (d, e) => d.CoerceValue(ValueProperty)));
+        public static readonly DependencyProperty MaximumProperty = DependencyProperty.Register("Maximum", typeof(double), typeof(RadNumericUpDown), new PropertyMetadata(double.MaxValue, (d, e) => d.CoerceValue(ValueProperty)));
         public static readonly RoutedEvent ValueChangedEvent = EventManager.RegisterRoutedEvent("ValueChanged", RoutingStrategy.Bubble, typeof(EventHandler<RadRangeBaseValueChangedEventArgs>), typeof(RadNumericUpDown));
 
         public RadNumericUpDown()
@@ -126,7 +126,6 @@ namespace Telerik.Windows.Controls
                 if (syncing) return;
                 DateTime? date = SelectedDate;
                 SelectedValue = date == null ? (DateTime?)null : date.Value.Date + (SelectedValue.HasValue ? SelectedValue.Value.TimeOfDay : TimeSpan.Zero);
-                e.Handled = true;
             };
         }
 
