@@ -324,8 +324,6 @@ namespace SolvoZo.Goldfish
         }
         #endregion
 
-        public delegate void StoringCompleteHandler(String type);
-
         /// <summary>
         /// Inserts a copy of the group that points back to the old id through Previous, and moves
         /// the group's links to the copy. It then saves the old row and links into the _Old tables

@@ -63,11 +63,6 @@ namespace SolvoZo.Goldfish
         public static readonly string TRIGGER_TEMPLATE_PATH = MAIN_PATH + "Templates" + Path.DirectorySeparatorChar;
         public static readonly string USER_REPORTS_PATH = MAIN_PATH + "UserReports" + Path.DirectorySeparatorChar;
 
-        public override string AudioPath { get { return settings.AudioPath; } }
-        public override string TriggerPath { get { return settings.TriggerPath; } }
-        public DatabaseInfo[] Databases { get; set; }
-        public Settings Settings { get { return settings; } set { settings = value; } }
-        public CloudSync CloudSync { get { return cloudSync; } }
         public const float SPEAKER_CALIBRATION_LEVEL = 70;
 
         public GoldfishCore()
