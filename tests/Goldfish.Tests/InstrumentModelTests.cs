@@ -74,9 +74,10 @@ namespace Goldfish.Tests
                 w.Write((ushort)250); w.Write((ushort)180); w.Write((short)-35); w.Write((ushort)655); w.Write((ushort)10132); w.Write((ushort)0);
                 w.Write((ushort)100); w.Write((ushort)400); w.Write((short)-50); w.Write((short)12); w.Write((ushort)10100); w.Write((ushort)10150); w.Write((ushort)500); w.Write((ushort)700);
             });
+            byte[] pos = Chunk("posa", w => { w.Write(515072000); w.Write(-1275000); w.Write(3550); w.Write((ushort)12); });
             byte[] unknown = Chunk("zzza", new byte[] { 1, 2, 3 });
 
-            byte[] ovr = Chunk("ovra", Concat(seq, spo, lno, lqo, tag, wet, unknown));
+            byte[] ovr = Chunk("ovra", Concat(seq, spo, lno, lqo, tag, wet, pos, unknown));
             OvrAChunk record = (OvrAChunk)ChunkReader.Read("ovra", ReadData(ovr));
 
             SeqCChunk sequence = Assert.IsType<SeqCChunk>(record.Sequence);
@@ -116,6 +117,12 @@ namespace Goldfish.Tests
             Assert.Equal(10132, weather.basic.wPressure);
             Assert.Equal(12, weather.minmax.wTemperatureHigh);
             Assert.Equal(700, weather.minmax.wHumidityHigh);
+
+            SolvoZo.Betta.Data.GpsPosition position = Assert.IsType<PosAChunk>(record.Chunks["pos"]).Position;
+            Assert.Equal(51.5072m, position.Latitude);
+            Assert.Equal(-0.1275m, position.Longitude);
+            Assert.Equal(35.5m, position.Altitude);
+            Assert.Equal(1.2f, position.Dilution);
 
             // A chunk the program does not know is kept as it came.
             Assert.Equal(new byte[] { 1, 2, 3 }, record.Chunks["zzz"]);
@@ -187,6 +194,61 @@ namespace Goldfish.Tests
             Assert.False(movingAverage.StopWhenPaused);
 
             Assert.Equal("Method=Improved;T1=18;T2=15;T3=8;T4=5;T5=5", record.Chunks["ton"].ToString());
+        }
+
+        [Fact]
+        public void TriggerSettings_WrittenBackAndReadAgain_KeepTheirRules()
+        {
+            // A trigger as the instrument keeps it: name, flags (enabled, record audio), sustain,
+            // events per timer, tolerance, number of rules.
+            byte[] et1 = Chunk("et1a", w =>
+            {
+                byte[] name = new byte[16];
+                Encoding.ASCII.GetBytes("Loud").CopyTo(name, 0);
+                w.Write(name); w.Write((byte)0x03); w.Write((ushort)5); w.Write((ushort)3); w.Write((ushort)0); w.Write((ushort)2);
+            });
+            ETAChunk trigger = Assert.IsType<ETAChunk>(ChunkReader.Read("et1a", ReadData(et1)));
+            Assert.Equal("Loud", trigger.Name);
+            Assert.True(trigger.Enabled);
+            Assert.True(trigger.RecordAudio);
+            Assert.False(trigger.SendSMS);
+            Assert.True(trigger.IsInUse);
+            trigger.RuleCount = 0;
+            Assert.False(trigger.IsInUse);
+            Assert.IsType<ETBChunk>(ChunkReader.Read("etcb", ReadData(Chunk("etcb", ChunkReader.ToBytes(new ETBChunk())))));
+
+            TriggerRule level = new TriggerRule { Type = RuleType.Level, Data = RuleData.NONE, Invert = true, Param2 = 125 };
+            level.SetThreshold1(85.26f, ThresholdCondition.ABOVE);
+            TriggerRule dose = new TriggerRule { Type = RuleType.Dose };
+            dose.SetDoseAndSteps(100, 25);
+
+            TgRBChunk rules = new TgRBChunk();
+            rules[0] = level;
+            rules[20] = dose;
+            TgRBChunk read = Assert.IsType<TgRBChunk>(ChunkReader.Read("tgrb", ChunkReader.ToBytes(rules)));
+            Assert.Equal(32, read.Count);
+            Assert.Throws<IndexOutOfRangeException>(() => read[read.Count]);
+
+            float threshold;
+            ThresholdCondition condition;
+            read[0].GetThreshold1(out threshold, out condition);
+            Assert.Equal(85.3f, threshold);               // kept in tenths of a dB
+            Assert.Equal(ThresholdCondition.ABOVE, condition);
+            Assert.True(read[0].Invert);
+            Assert.Equal(125, read[0].Param2);
+
+            // An unset threshold leaves what the caller had.
+            float threshold2 = 1f;
+            ThresholdCondition condition2 = ThresholdCondition.RisingAbove;
+            read[0].GetThreshold2(ref threshold2, ref condition2);
+            Assert.Equal(1f, threshold2);
+            Assert.Equal(ThresholdCondition.RisingAbove, condition2);
+
+            int doseTarget = 0, stepPercent = 0;
+            read[20].GetDoseAndSteps(ref doseTarget, ref stepPercent);
+            Assert.Equal(RuleType.Dose, read[20].Type);
+            Assert.Equal(100, doseTarget);
+            Assert.Equal(25, stepPercent);
         }
 
         [Fact]

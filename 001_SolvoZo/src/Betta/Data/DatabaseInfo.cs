@@ -1,85 +1,122 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Xml.Serialization;
 using SolvoZo.Betta.Database;
 
 namespace SolvoZo.Betta.Data
 {
     /// <summary>
-    /// A data file known to the program, as kept in the settings (element "Database"): its path and
-    /// whether it may be used. The id, version and size are read from the file itself.
+    /// A database file the program knows (kept in the settings): its path and whether it is in
+    /// use. Its ID (the short code in tracking codes) and its Version are read from the file's
+    /// Info table the first time they are asked for.
     /// </summary>
+    [Serializable]
     public class DatabaseInfo
     {
+        private const double BYTES_PER_MB = 1024.0 * 1024.0;
+
+        private string id;
+        private string version;
+        private bool infoRead;
+
+        public string Path { get; set; }
+        public bool Enabled { get; set; }
+
         public DatabaseInfo()
         {
         }
 
         public DatabaseInfo(string path)
         {
-            this.Path = path;
-            this.Enabled = true;
+            Path = path;
+            Enabled = true;
         }
 
-        public string Path { get; set; }
-
-        public bool Enabled { get; set; }
-
-        /// <summary>The id stored in the file's Info table, or null when the file can't be read.</summary>
-        [XmlIgnore]
+        /// <summary>
+        /// The database's own ID, null if the file can't be read.
+        /// </summary>
         public string ID
         {
-            get { return this.ReadInfo("ID"); }
+            get
+            {
+                ReadInfo();
+                return id;
+            }
         }
 
-        /// <summary>The version stored in the file's Info table, or null when the file can't be read.</summary>
-        [XmlIgnore]
+        /// <summary>
+        /// The database's schema version, null if the file can't be read.
+        /// </summary>
         public string Version
         {
-            get { return this.ReadInfo("Version"); }
+            get
+            {
+                ReadInfo();
+                return version;
+            }
         }
 
-        /// <summary>The size of the file in megabytes, 0 when it doesn't exist.</summary>
-        [XmlIgnore]
+        private void ReadInfo()
+        {
+            if (infoRead)
+            {
+                return;
+            }
+            infoRead = true;
+            if (Path == null || !File.Exists(Path))
+            {
+                return;
+            }
+            DBConnection connection = new DBConnection(Path, true);
+            try
+            {
+                id = connection.GetId();
+                version = connection.GetVersion();
+            }
+            catch (DBException)
+            {
+            }
+            finally
+            {
+                connection.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// The file's size in MB, 0 if it is not there.
+        /// </summary>
         public double SizeNumber
         {
             get
             {
-                FileInfo file = new FileInfo(this.Path);
-                return file.Exists ? file.Length / 1024.0 / 1024.0 : 0;
+                FileInfo file = Path == null ? null : new FileInfo(Path);
+                return file != null && file.Exists ? file.Length / BYTES_PER_MB : 0;
             }
         }
 
-        [XmlIgnore]
+        /// <summary>
+        /// The file's size as text, e.g. "12.5 MB".
+        /// </summary>
         public string Size
         {
-            get { return SizeToString(this.SizeNumber); }
+            get { return SizeToString(SizeNumber); }
         }
 
-        /// <summary>A size in megabytes as shown to the user, in GB from 1024 MB on.</summary>
+        /// <summary>
+        /// A size in MB as text: MB to one decimal, or GB from 1024 MB up.
+        /// </summary>
         public static string SizeToString(double megabytes)
         {
             if (megabytes >= 1024)
+            {
                 return (megabytes / 1024).ToString("0.0", CultureInfo.CurrentCulture) + " GB";
+            }
             return megabytes.ToString("0.0", CultureInfo.CurrentCulture) + " MB";
         }
 
-        private string ReadInfo(string name)
+        public override string ToString()
         {
-            if (!File.Exists(this.Path))
-                return null;
-            try
-            {
-                using (DBConnection db = new DBConnection(this.Path, true))
-                {
-                    return db.GetInfo(name);
-                }
-            }
-            catch (DBException)
-            {
-                return null;
-            }
+            return Path;
         }
     }
 }
