@@ -15,9 +15,6 @@ using SolvoZo.Betta.Data.ImportExport.Info;
 using SolvoZo.Betta.Data.ImportExport.MtpInfo;
 using SolvoZo.Betta.Data.ImportExport.Zip;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.Database.ODBC;
-using SolvoZo.Betta.Instrument.NoiseTools;
-using SolvoZo.Betta.SQL;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.SMS;
 using SolvoZo.SMS.Error;
@@ -25,7 +22,7 @@ using Ionic.Zlib;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static SolvoZo.Betta.Instrument.AuditStore;
+using static SolvoZo.Goldfish.Instrument.AuditStore;
 
 namespace SolvoZo.Goldfish
 {
@@ -1750,7 +1747,7 @@ namespace SolvoZo.Goldfish
 
             meas = meas.OrderBy(x => x.Time).ToList();
             cal = cal.OrderBy(x => x.Time).ToList();
-            SolvoZo.Betta.Instrument.AuditStore.Import(connection, instrument, capabilities, meas, cal);
+            SolvoZo.Goldfish.Instrument.AuditStore.Import(connection, instrument, capabilities, meas, cal);
         }
 
         #endregion

@@ -1,11 +1,7 @@
 using SolvoZo.Betta;
-using SolvoZo.Betta.Calibration;
 using SolvoZo.Betta.Cloud;
-using SolvoZo.Betta.Configuration;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Data.GpsLib;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.Filters;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Data;
 using System;

@@ -125,11 +125,11 @@ namespace SolvoZo.Goldfish.Data
     /// </summary>
     public void CheckAudit(GoldfishCore core)
     {
-        SolvoZo.Betta.Instrument.AuditStore.ASMeasurement? result = SolvoZo.Betta.Instrument.AuditStore.CheckMeasurement(core, measurement.Instrument, measurement.StartTime, measurement.Duration);
+        SolvoZo.Goldfish.Instrument.AuditStore.ASMeasurement? result = SolvoZo.Goldfish.Instrument.AuditStore.CheckMeasurement(core, measurement.Instrument, measurement.StartTime, measurement.Duration);
 
         if (result.HasValue)
         {
-            SolvoZo.Betta.Instrument.AuditStore.ASMeasurement meas = result.Value;
+            SolvoZo.Goldfish.Instrument.AuditStore.ASMeasurement meas = result.Value;
 
             // Compares whole seconds, truncated. 59.2 s and 59.9 s both count as 59 and match;
             // 59.9 s and 60.0 s do not.
@@ -137,15 +137,15 @@ namespace SolvoZo.Goldfish.Data
             {
                 // All five values must pass AlmostEqual, checked in this order. Ln3 is checked
                 // against L10 and Ln5 against L90.
-                if (SolvoZo.Betta.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("LAeq")), meas.LAeq))
+                if (SolvoZo.Goldfish.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("LAeq")), meas.LAeq))
                 {
-                    if (SolvoZo.Betta.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("LCPeak")), meas.LCPeak))
+                    if (SolvoZo.Goldfish.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("LCPeak")), meas.LCPeak))
                     {
-                        if (SolvoZo.Betta.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("LAFMax")), meas.LAFMax))
+                        if (SolvoZo.Goldfish.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("LAFMax")), meas.LAFMax))
                         {
-                            if (SolvoZo.Betta.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("Ln3")), meas.L10))
+                            if (SolvoZo.Goldfish.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("Ln3")), meas.L10))
                             {
-                                if (SolvoZo.Betta.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("Ln5")), meas.L90))
+                                if (SolvoZo.Goldfish.Instrument.AuditStore.AlmostEqual(ValueHelper.ToSingle(measurement.GetValue("Ln5")), meas.L90))
                                 {
                                     auditVerified = true;
                                     return;

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.Instrument.SLM;
+using static SolvoZo.Betta.Instrument.SLM;
 
 namespace SolvoZo.Goldfish.Instrument
 {

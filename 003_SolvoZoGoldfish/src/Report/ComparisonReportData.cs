@@ -5,7 +5,7 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.Report;
-using SolvoZo.Betta.Data.SummaryViewInfo.Panel;
+using static SolvoZo.Betta.Data.SummaryViewInfo.Panel;
 using SolvoZo.Goldfish.Data;
 using System.Windows.Controls;
 using System.Windows;

@@ -1,6 +1,6 @@
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Betta.Data.SummaryViewInfo.Panel;
+using static SolvoZo.Betta.Data.SummaryViewInfo.Panel;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Goldfish.Data;
 using System;

@@ -9,7 +9,6 @@ using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.Data.ImportExport;
 using SolvoZo.Betta.Data.ImportExport.Zip;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.Utilities.String;
 using SolvoZo.Goldfish.Languages;
 
 namespace SolvoZo.Goldfish.Data.ImportExport
