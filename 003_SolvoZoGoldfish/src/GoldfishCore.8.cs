@@ -9,7 +9,6 @@ using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.Database;
 using System.Reflection;
-using SolvoZo.Betta.GUI;
 using SolvoZo.Betta.Data;
 using System.Drawing;
 using System.Runtime.InteropServices;

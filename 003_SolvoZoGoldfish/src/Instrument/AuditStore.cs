@@ -877,7 +877,12 @@ namespace SolvoZo.Goldfish.Instrument
                 this.time = time;
                 this.serial = null;
                 this.type = null;
-                this.capabilities = null;
+                this.capabilities = default(CapAChunk);
+            }
+
+            public ASCapabilitiesChange(DateTime time, string serial, string type, byte[] capa)
+                : this(time, serial, type, (CapAChunk)BytesToStruct(capa, typeof(CapAChunk)))
+            {
             }
 
             public ASCapabilitiesChange(DateTime time, string serial, string type, CapAChunk capa)
@@ -2535,6 +2540,132 @@ namespace SolvoZo.Goldfish.Instrument
         /// Two NaN values compare as equal. Otherwise the values are equal when they differ by no
         /// more than 0.015, which allows for the rounding to 2 decimals done on load.
         /// </summary>
+        /// <summary>
+        /// An instrument row of the audit store, as the cloud copy of the store carries it.
+        /// </summary>
+        public class ASInstrument
+        {
+            public int Id { get; set; }
+            public string Serial { get; set; }
+            public string Type { get; set; }
+            public string CpuId { get; set; }
+            public string OriginalSerial { get; set; }
+            public string OriginalType { get; set; }
+            public DateTime CreationDate { get; set; }
+            public string BoardRevision { get; set; }
+            public string Version { get; set; }
+            public byte[] Capabilities { get; set; }
+            public DateTime Start { get; set; }
+            public DateTime End { get; set; }
+        }
+
+        /// <summary>
+        /// Stores records that came from the cloud copy of the store. The instrument is found by its
+        /// CPU id, as Store finds it, and added with its capability changes when it isn't there.
+        /// Measurements and calibrations already held (same time and duration, same time) are
+        /// skipped.
+        /// </summary>
+        public static void Import(DBConnection connection, ASInstrument instrument, IList<ASCapabilitiesChange> capabilities, IList<ASMeasurement> measurements, IList<ASCalibration> calibrations)
+        {
+            int instId = 0;
+            try
+            {
+                connection.Open();
+
+                DBCommand cmdInst = new DBCommand("SELECT ID FROM Instrument WHERE CPU = @CPU");
+                cmdInst.AddParameter("@CPU", instrument.CpuId);
+                using (DBReader reader = connection.ExecuteReader(cmdInst))
+                {
+                    if (reader.Read())
+                        instId = reader.GetInt(0);
+                }
+
+                if (instId == 0)
+                {
+                    cmdInst = new DBCommand("INSERT INTO Instrument (Serial, Type, CPU, OriginalType, OriginalSerial, CreationDate, BoardRevision, Version, Capabilities, Start, [End])" +
+                        " VALUES (@Serial, @Type, @CPU, @OriginalType, @OriginalSerial, @CreationDate, @BoardRevision, @Version, @Capabilities, @Start, @End)");
+                    cmdInst.AddParameter("@Serial", instrument.Serial);
+                    cmdInst.AddParameter("@Type", instrument.Type);
+                    cmdInst.AddParameter("@CPU", instrument.CpuId);
+                    cmdInst.AddParameter("@OriginalType", instrument.OriginalType);
+                    cmdInst.AddParameter("@OriginalSerial", instrument.OriginalSerial);
+                    cmdInst.AddParameter("@CreationDate", instrument.CreationDate);
+                    cmdInst.AddParameter("@BoardRevision", instrument.BoardRevision);
+                    cmdInst.AddParameter("@Version", instrument.Version);
+                    cmdInst.AddParameter("@Capabilities", instrument.Capabilities);
+                    cmdInst.AddParameter("@Start", instrument.Start);
+                    cmdInst.AddParameter("@End", instrument.End);
+                    if (connection.Execute(cmdInst) == 1)
+                        instId = connection.GetLastIdentifier(null);
+
+                    if (capabilities != null)
+                    {
+                        foreach (ASCapabilitiesChange capa in capabilities)
+                        {
+                            DBCommand cmd = new DBCommand("INSERT INTO CapabilitiesChange (Instrument, [Time], Serial, Type, Capabilities) VALUES (@Instrument, @Time, @Serial, @Type, @Capabilities)");
+                            cmd.AddParameter("@Instrument", instId);
+                            cmd.AddParameter("@Time", capa.Time);
+                            cmd.AddParameter("@Serial", capa.Serial);
+                            cmd.AddParameter("@Type", capa.Type);
+                            cmd.AddParameter("@Capabilities", StructToBytes(capa.Capabilities));
+                            connection.Execute(cmd);
+                        }
+                    }
+                }
+            }
+            catch (DBException dbex)
+            {
+                throw new Exception("Cannot store instrument", dbex);
+            }
+            finally
+            {
+                connection.Close();
+            }
+
+            List<ASMeasurement> ms = LoadMeasurements(connection, instId, false, null, null);
+            List<ASCalibration> cs = LoadCalibrations(connection, instId, false, null, null);
+            try
+            {
+                connection.Open();
+
+                foreach (ASMeasurement val in measurements)
+                {
+                    if (ms.Contains(val))
+                        continue;
+
+                    DBCommand cmd = new DBCommand("INSERT INTO Measurement (Instrument, StartTime, Duration, LAeq, LCPeak, LAFMax, L10, L90, Flags)" +
+                        " VALUES (@Instrument, @StartTime, @Duration, @LAeq, @LCPeak, @LAFMax, @L10, @L90, @Flags)");
+                    cmd.AddParameter("@Instrument", instId);
+                    cmd.AddParameter("@StartTime", val.Time);
+                    cmd.AddParameter("@Duration", (int)val.Duration.TotalSeconds);
+                    cmd.AddParameter("@LAeq", val.LAeq);
+                    cmd.AddParameter("@LCPeak", val.LCPeak);
+                    cmd.AddParameter("@LAFMax", val.LAFMax);
+                    cmd.AddParameter("@L10", val.L10);
+                    cmd.AddParameter("@L90", val.L90);
+                    cmd.AddParameter("@Flags", val.Overload ? 1 : 0);
+                    connection.Execute(cmd);
+                }
+
+                foreach (ASCalibration val in calibrations)
+                {
+                    if (cs.Exists(x => x.Time == val.Time))
+                        continue;
+
+                    DBCommand cmd = new DBCommand("INSERT INTO Calibration (Instrument, [Time], Level, Offset) VALUES (@Instrument, @Time, @Level, @Offset)");
+                    cmd.AddParameter("@Instrument", instId);
+                    cmd.AddParameter("@Time", val.Time);
+                    cmd.AddParameter("@Level", val.Level);
+                    cmd.AddParameter("@Offset", val.Offset);
+                    connection.Execute(cmd);
+                }
+            }
+            finally
+            {
+                connection.Close();
+            }
+        }
+
         public static bool AlmostEqual(float a, float b)
         {
             if (Single.IsNaN(a) && Single.IsNaN(b))

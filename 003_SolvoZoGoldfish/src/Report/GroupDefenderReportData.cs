@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 
+using SolvoZo.Betta.Data;
 using SolvoZo.Goldfish.Data;
 
 namespace SolvoZo.Goldfish.Report
