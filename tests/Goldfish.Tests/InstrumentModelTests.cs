@@ -284,6 +284,38 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void InstrumentRecords_AreReadAsTheVersionTheirNameGives()
+        {
+            byte[] io = Chunk("io e", w => { w.Write((byte)SerialModule.Modem); w.Write((byte)SerialModule.None); w.Write((byte)0x05); w.Write((byte)SerialModule.Modem); });
+            byte[] sys = Chunk("sysb", w =>
+            {
+                foreach (string text in new[] { "CR:171", "Site A" })
+                {
+                    byte[] field = new byte[text == "Site A" ? 64 : 16];
+                    Encoding.ASCII.GetBytes(text).CopyTo(field, 0);
+                    w.Write(field);
+                }
+                w.Write(new byte[4 * 16]);
+                for (int i = 0; i < 16; i++)
+                    w.Write((ushort)(i + 1));
+            });
+            OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(io, sys)));
+
+            IOEChunk ports = Assert.IsType<IOEChunk>(record.Chunks["io"]);
+            Assert.Equal(SerialModule.Modem, ((IOAChunk)ports).sComs0);
+            Assert.True(ports.ACOutOn);
+            Assert.False(ports.ACOutPlus20);
+            Assert.True(ports.ACOutLowLevels);
+            Assert.Equal(SerialModule.Modem, ports.sComs4);
+
+            SysAChunk instrument = Assert.IsType<SysBChunk>(record.Chunks["sys"]);
+            Assert.Equal("CR:171", instrument.typeName);
+            Assert.Equal("Site A", instrument.description);
+            Assert.Equal(1, instrument.fsPartitionSize[0]);
+            Assert.Equal(9, instrument.fsFileSize[0]);
+        }
+
+        [Fact]
         public void BrokenRecords_AreRejected()
         {
             // A record of the wrong size for its version.

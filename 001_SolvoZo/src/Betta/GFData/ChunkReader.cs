@@ -41,6 +41,10 @@ namespace SolvoZo.Betta.GFData
             { "mova", typeof(MovAChunk) }, { "movb", typeof(MovBChunk) }, { "tona", typeof(TonAChunk) },
             { "reca", typeof(RecAChunk) }, { "tmrc", typeof(TmrCChunk) }, { "capa", typeof(CapAChunk) },
             { "tgra", typeof(TgRAChunk) }, { "tgrb", typeof(TgRBChunk) },
+            { "io a", typeof(IOAChunk) }, { "io c", typeof(IOCChunk) }, { "io d", typeof(IODChunk) }, { "io e", typeof(IOEChunk) },
+            { "sysa", typeof(SysAChunk) }, { "sysb", typeof(SysBChunk) }, { "sysc", typeof(SysCChunk) }, { "sysd", typeof(SysDChunk) },
+            { "usra", typeof(UsrAChunk) }, { "usrb", typeof(UsrBChunk) }, { "usrc", typeof(UsrCChunk) }, { "usrd", typeof(UsrDChunk) }, { "usre", typeof(UsrEChunk) },
+            { "Usra", typeof(UsrAChunk) }, { "Usrb", typeof(UsrBChunk) }, { "Usrc", typeof(UsrCChunk) }, { "Usrd", typeof(UsrDChunk) }, { "Usre", typeof(UsrEChunk) },
             { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
         };
 

@@ -553,4 +553,163 @@ namespace SolvoZo.Betta.GFData
             }
         }
     }
+
+    /// <summary>
+    /// "io a": what is fitted to the instrument's serial ports 0 and 1.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class IOAChunk
+    {
+        public SerialModule sComs0;
+        public SerialModule sComs1;
+    }
+
+    /// <summary>
+    /// "io c": adds the AC output: on, +20 dB, low levels.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class IOCChunk : IOAChunk
+    {
+        private const byte FLAG_ON = 0x01;
+        private const byte FLAG_PLUS_20 = 0x02;
+        private const byte FLAG_LOW_LEVELS = 0x04;
+
+        private byte acOut;
+
+        public bool ACOutOn
+        {
+            get { return (acOut & FLAG_ON) != 0; }
+            set { acOut = (byte)(value ? acOut | FLAG_ON : acOut & ~FLAG_ON); }
+        }
+
+        public bool ACOutPlus20
+        {
+            get { return (acOut & FLAG_PLUS_20) != 0; }
+            set { acOut = (byte)(value ? acOut | FLAG_PLUS_20 : acOut & ~FLAG_PLUS_20); }
+        }
+
+        public bool ACOutLowLevels
+        {
+            get { return (acOut & FLAG_LOW_LEVELS) != 0; }
+            set { acOut = (byte)(value ? acOut | FLAG_LOW_LEVELS : acOut & ~FLAG_LOW_LEVELS); }
+        }
+    }
+
+    /// <summary>
+    /// "io d": the same ports and output, a later version.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class IODChunk : IOCChunk
+    {
+    }
+
+    /// <summary>
+    /// "io e": adds what is fitted to serial port 4.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class IOEChunk : IODChunk
+    {
+        public SerialModule sComs4;
+    }
+
+    /// <summary>
+    /// "sysa": the instrument: its type name, the user's description, the preamplifier and
+    /// microphone fitted (type, serial number), and its storage: the size of each of its eight
+    /// partitions (audio, levels ...) and of the files in them.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class SysAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string typeName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string description;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string preampType;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string preampSerial;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string micType;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string micSerial;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        public ushort[] fsPartitionSize = new ushort[8];
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        public ushort[] fsFileSize = new ushort[8];
+    }
+
+    /// <summary>
+    /// "sysb": the instrument keeps peak levels too (a larger file header).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class SysBChunk : SysAChunk
+    {
+    }
+
+    /// <summary>
+    /// "sysc": the partition sizes can be set (the audio quota).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class SysCChunk : SysBChunk
+    {
+    }
+
+    /// <summary>
+    /// "sysd": a later version of the instrument record.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class SysDChunk : SysCChunk
+    {
+    }
+
+    /// <summary>
+    /// "usra" (key "usr", and "Usr" for the second user block): the user's settings: voice tags on.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class UsrAChunk
+    {
+        private byte voiceTagOn;
+
+        public bool VoiceTagOn
+        {
+            get { return voiceTagOn != 0; }
+            set { voiceTagOn = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "usrb": adds the audio quality.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class UsrBChunk : UsrAChunk
+    {
+        public AudioQuality AudioQuality;
+    }
+
+    /// <summary>
+    /// "usrc": adds the longest audio recording, in seconds (0: no limit).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class UsrCChunk : UsrBChunk
+    {
+        public uint maxAudioLength;
+    }
+
+    /// <summary>
+    /// "usrd": adds the audio kept from before a trigger, in seconds.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class UsrDChunk : UsrCChunk
+    {
+        public uint preTriggerBufferSize;
+    }
+
+    /// <summary>
+    /// "usre": adds the audio kept from after a trigger, in seconds.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class UsrEChunk : UsrDChunk
+    {
+        public uint postTriggerBufferSize;
+    }
 }
