@@ -315,6 +315,35 @@ namespace Goldfish.Tests
             Assert.Equal(9, instrument.fsFileSize[0]);
         }
 
+        private class TestContainer : SolvoZo.Betta.Instrument.InstrumentContainer
+        {
+            public TestContainer() : base(null, null) { TypeName = "TestDock"; MaxSlotCount = 2; }
+            public override SolvoZo.Betta.Instrument.InstrumentContainer Create(SolvoZo.Betta.Core core, string[] args) { return new TestContainer(); }
+            public override IList<string[]> Find() { return new List<string[]>(); }
+            public override bool AddInstrument(SolvoZo.Betta.Instrument.InstrumentBase instrument) { return false; }
+            public override void RemoveInstrument(SolvoZo.Betta.Instrument.InstrumentBase instrument) { }
+            public override void TransferSettings(string sourceFileName) { }
+            public override void TransferSettings(SolvoZo.Betta.Instrument.InstrumentBase sourceInstrument) { }
+            public override void DoCommand(string command) { }
+        }
+
+        [Fact]
+        public void Containers_AreNumberedWithTheLowestFreeNumberOfTheirType()
+        {
+            TestContainer first = new TestContainer(), second = new TestContainer(), third = new TestContainer();
+            first.Initialise();
+            second.Initialise();
+            Assert.Equal(1, first.ID);
+            Assert.Equal(2, second.ID);
+
+            first.Remove();
+            third.Initialise();
+            Assert.Equal(1, third.ID);
+            Assert.Null(third.GetInstrument(1));
+            second.Remove();
+            third.Remove();
+        }
+
         [Fact]
         public void BrokenRecords_AreRejected()
         {
