@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -163,7 +164,8 @@ namespace Goldfish.Tests
 
             OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(ln, ln2, it2, mov, ton)));
 
-            // The key keeps its trailing space.
+            // Keys match with or without their trailing space.
+            Assert.Same(record.Chunks["ln "], record.Chunks["ln"]);
             LnAChunk set1 = Assert.IsType<LnAChunk>(record.Chunks["ln "]);
             LnAChunk set2 = Assert.IsType<LnAChunk>(record.Chunks["ln2"]);
             Assert.Equal("LAF", set1.GetLnTypeString());
@@ -249,6 +251,97 @@ namespace Goldfish.Tests
             Assert.Equal(RuleType.Dose, read[20].Type);
             Assert.Equal(100, doseTarget);
             Assert.Equal(25, stepPercent);
+        }
+
+        [Fact]
+        public void OverviewFile_GivesItsRecordsInFileOrder()
+        {
+            byte[] settings = Chunk("ovsa", Concat(Chunk("cala", w => { w.Write(0u); w.Write(0u); w.Write(94f); w.Write(1f); w.Write(-26f); })));
+            byte[] seq = Chunk("seqa", w => { w.Write(1600000000u); w.Write(60u); w.Write(7u); w.Write(0u); w.Write(SeqAChunk.FILE_STATUS_OK); });
+            byte[] measurement = Chunk("ovra", Concat(seq, Chunk("pkoa", w => { w.Write(120f); w.Write(121f); })));
+            byte[] riff = Concat(Encoding.ASCII.GetBytes("OVER"), settings, measurement, measurement);
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(file, Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)riff.Length), riff));
+                using (OverviewStream overview = new OverviewStream(file, FileAccess.Read))
+                {
+                    Assert.Equal("a", overview.DataChunkVersion);
+                    List<object> records = overview.Content;
+                    Assert.Equal(3, records.Count);
+                    Assert.Equal(94f, ((CalAChunk)Assert.IsType<OvsAChunk>(records[0]).Chunks["cal"]).expectedCalLevel);
+                    OvrAChunk first = Assert.IsType<OvrAChunk>(records[1]);
+                    Assert.Equal(7u, first.Sequence.sequenceNumber);
+                    Assert.Equal(60u, first.Sequence.duration);
+                    Assert.Equal(121f, ((PkOAChunk)first.Chunks["pko"]).lZPeak);
+                    Assert.IsType<OvrAChunk>(records[2]);
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void InstrumentRecords_AreReadAsTheVersionTheirNameGives()
+        {
+            byte[] io = Chunk("io e", w => { w.Write((byte)SerialModule.Modem); w.Write((byte)SerialModule.None); w.Write((byte)0x05); w.Write((byte)SerialModule.Modem); });
+            byte[] sys = Chunk("sysb", w =>
+            {
+                foreach (string text in new[] { "CR:171", "Site A" })
+                {
+                    byte[] field = new byte[text == "Site A" ? 64 : 16];
+                    Encoding.ASCII.GetBytes(text).CopyTo(field, 0);
+                    w.Write(field);
+                }
+                w.Write(new byte[4 * 16]);
+                for (int i = 0; i < 16; i++)
+                    w.Write((ushort)(i + 1));
+            });
+            OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(io, sys)));
+
+            IOEChunk ports = Assert.IsType<IOEChunk>(record.Chunks["io"]);
+            Assert.Equal(SerialModule.Modem, ((IOAChunk)ports).sComs0);
+            Assert.True(ports.ACOutOn);
+            Assert.False(ports.ACOutPlus20);
+            Assert.True(ports.ACOutLowLevels);
+            Assert.Equal(SerialModule.Modem, ports.sComs4);
+
+            SysAChunk instrument = Assert.IsType<SysBChunk>(record.Chunks["sys"]);
+            Assert.Equal("CR:171", instrument.typeName);
+            Assert.Equal("Site A", instrument.description);
+            Assert.Equal(1, instrument.fsPartitionSize[0]);
+            Assert.Equal(9, instrument.fsFileSize[0]);
+        }
+
+        private class TestContainer : SolvoZo.Betta.Instrument.InstrumentContainer
+        {
+            public TestContainer() : base(null, null) { TypeName = "TestDock"; MaxSlotCount = 2; }
+            public override SolvoZo.Betta.Instrument.InstrumentContainer Create(SolvoZo.Betta.Core core, string[] args) { return new TestContainer(); }
+            public override IList<string[]> Find() { return new List<string[]>(); }
+            public override bool AddInstrument(SolvoZo.Betta.Instrument.InstrumentBase instrument) { return false; }
+            public override void RemoveInstrument(SolvoZo.Betta.Instrument.InstrumentBase instrument) { }
+            public override void TransferSettings(string sourceFileName) { }
+            public override void TransferSettings(SolvoZo.Betta.Instrument.InstrumentBase sourceInstrument) { }
+            public override void DoCommand(string command) { }
+        }
+
+        [Fact]
+        public void Containers_AreNumberedWithTheLowestFreeNumberOfTheirType()
+        {
+            TestContainer first = new TestContainer(), second = new TestContainer(), third = new TestContainer();
+            first.Initialise();
+            second.Initialise();
+            Assert.Equal(1, first.ID);
+            Assert.Equal(2, second.ID);
+
+            first.Remove();
+            third.Initialise();
+            Assert.Equal(1, third.ID);
+            Assert.Null(third.GetInstrument(1));
+            second.Remove();
+            third.Remove();
         }
 
         [Fact]
