@@ -1,7 +1,6 @@
 using SolvoZo.Betta;
 using SolvoZo.Betta.Cloud;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Data.GpsLib;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Data;

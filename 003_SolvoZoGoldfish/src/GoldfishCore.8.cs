@@ -9,7 +9,6 @@ using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.Database;
 using System.Reflection;
-using SolvoZo.Betta.GUI;
 using SolvoZo.Betta.Data;
 using System.Drawing;
 using System.Runtime.InteropServices;
@@ -323,8 +322,6 @@ namespace SolvoZo.Goldfish
             return sb.ToString();
         }
         #endregion
-
-        public delegate void StoringCompleteHandler(String type);
 
         /// <summary>
         /// Inserts a copy of the group that points back to the old id through Previous, and moves
