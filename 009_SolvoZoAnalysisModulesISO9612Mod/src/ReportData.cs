@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Controls;
 using System.Windows;
-using Goldfish;
 using System.Windows.Automation;
 using System.Security.AccessControl;
 using Telerik.Charting;
