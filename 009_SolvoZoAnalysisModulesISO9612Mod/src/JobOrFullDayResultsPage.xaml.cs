@@ -225,9 +225,8 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
 
                 double LeqDayTime = Converter.CombineLeq(lList);
                 // The combined Leq is normalised over the average group duration in hours
-                // converted to seconds. The cast to int applies to duration alone, before the
-                // multiplication by 3600, so 7.5 h becomes 7 * 3600 = 25200 s and not 27000 s.
-                overallLEX8h = CalcHelper.GetLexFromLeq((float)LeqDayTime, (int)duration * 3600, Integrator.ISO_LAEQ);
+                // converted to whole seconds, so 7.5 h becomes 27000 s.
+                overallLEX8h = CalcHelper.GetLexFromLeq((float)LeqDayTime, (int)(duration * 3600), Integrator.ISO_LAEQ);
 
                 ///highest LC Peak
 
@@ -317,7 +316,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
                 }
 
                 double LeqDayTime = Converter.CombineLeq(lList);
-                overallLEX8h = CalcHelper.GetLexFromLeq((float)LeqDayTime, (int)duration * 3600, Integrator.ISO_LAEQ);
+                overallLEX8h = CalcHelper.GetLexFromLeq((float)LeqDayTime, (int)(duration * 3600), Integrator.ISO_LAEQ);
 
                 ///highest LC Peak
 
