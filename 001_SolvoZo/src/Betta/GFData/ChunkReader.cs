@@ -41,6 +41,11 @@ namespace SolvoZo.Betta.GFData
             { "mova", typeof(MovAChunk) }, { "movb", typeof(MovBChunk) }, { "tona", typeof(TonAChunk) },
             { "reca", typeof(RecAChunk) }, { "tmrc", typeof(TmrCChunk) }, { "capa", typeof(CapAChunk) },
             { "tgra", typeof(TgRAChunk) }, { "tgrb", typeof(TgRBChunk) },
+            { "io a", typeof(IOAChunk) }, { "io c", typeof(IOCChunk) }, { "io d", typeof(IODChunk) }, { "io e", typeof(IOEChunk) },
+            { "sysa", typeof(SysAChunk) }, { "sysb", typeof(SysBChunk) }, { "sysc", typeof(SysCChunk) }, { "sysd", typeof(SysDChunk) },
+            { "usra", typeof(UsrAChunk) }, { "usrb", typeof(UsrBChunk) }, { "usrc", typeof(UsrCChunk) }, { "usrd", typeof(UsrDChunk) }, { "usre", typeof(UsrEChunk) },
+            { "Usra", typeof(UsrAChunk) }, { "Usrb", typeof(UsrBChunk) }, { "Usrc", typeof(UsrCChunk) }, { "Usrd", typeof(UsrDChunk) }, { "Usre", typeof(UsrEChunk) },
+            { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
         };
 
         static ChunkReader()
@@ -50,6 +55,24 @@ namespace SolvoZo.Betta.GFData
             {
                 types.Add("et" + i.ToString("x") + "a", typeof(ETAChunk));
                 types.Add("et" + i.ToString("x") + "b", typeof(ETBChunk));
+            }
+        }
+
+        /// <summary>
+        /// Chunk keys match whatever trailing spaces they carry: "ln " and "ln", "id" and "id ".
+        /// </summary>
+        public static readonly IEqualityComparer<string> KeyComparer = new TrimmedKeyComparer();
+
+        private class TrimmedKeyComparer : IEqualityComparer<string>
+        {
+            public bool Equals(string x, string y)
+            {
+                return string.Equals(x?.TrimEnd(' '), y?.TrimEnd(' '), StringComparison.Ordinal);
+            }
+
+            public int GetHashCode(string key)
+            {
+                return key.TrimEnd(' ').GetHashCode();
             }
         }
 
@@ -88,7 +111,7 @@ namespace SolvoZo.Betta.GFData
         /// </summary>
         public static Dictionary<string, object> ReadChunks(byte[] data)
         {
-            Dictionary<string, object> chunks = new Dictionary<string, object>();
+            Dictionary<string, object> chunks = new Dictionary<string, object>(KeyComparer);
             int position = 0;
             while (position < data.Length)
             {
