@@ -268,5 +268,92 @@ namespace Goldfish.Tests
             Assert.Equal("Person", org.Type);
             Assert.Contains(Tuple.Create("LastName", "Lee"), org.Fields);
         }
+            [Fact]
+        public void Measurement_ExportedAsPackage_IsStoredInAnotherDatabaseWithItsReferences()
+        {
+            DateTime start = new DateTime(2021, 3, 4, 10, 0, 0);
+            var source = new DBConnection(NewStore());
+            source.Open();
+            source.Execute(Command("INSERT INTO Place (Name, Site) VALUES ('Hall', 'North')"));
+            int place = source.GetLastIdentifier();
+            source.Execute(Command("INSERT INTO Instrument (Serial, Type) VALUES ('G1', 'CR:171C')"));
+            source.Execute(Command("INSERT INTO Calibration (Instrument, [Time]) VALUES ('G1', @T)", "@T", start.AddMinutes(-5)));
+            int cal = source.GetLastIdentifier();
+            source.Execute(Command("INSERT INTO CalibrationValue (Measurement, Name, Value) VALUES (@C, 'Offset', 0.2)", "@C", cal));
+            source.Execute(Command("INSERT INTO Measurement (Name, StartTime, EndTime, Instrument, Place, CalibrationBefore) VALUES ('m', @S, @E, 'G1', @P, @C)", "@S", start, "@E", start.AddMinutes(1), "@P", place, "@C", cal));
+            int id = source.GetLastIdentifier();
+            source.Execute(Command("INSERT INTO MeasurementValue (Measurement, Name, Value, Units) VALUES (@M, 'LAeq;LCPeak', '85.2;120.1', 'dB')", "@M", id));
+            source.Execute(Command("INSERT INTO GroupTab (Name, Notes, Favourite) VALUES ('g', '', 1)"));
+            source.Execute(Command("INSERT INTO GroupLink (GroupID, Measurement) VALUES (@G, @M)", "@G", source.GetLastIdentifier(), "@M", id));
+            source.Close();
+
+            List<MtpInfo.Instrument> instruments;
+            List<MtpInfo.Group> groups;
+            List<MtpInfo.OrganisationObject> orgs;
+            var export = new MtpXFile("NoiseTools", new WindowsZipFactory());
+            export.Measurements = MtpDatabaseHelper.GetFromDatabase(new[] { id }, out instruments, out groups, out orgs, source, false, true, true, dir);
+            export.Instruments = instruments;
+            export.Groups = groups;
+            export.OrganisationObjects = orgs;
+            var package = new MemoryStream();
+            export.Export(package);
+
+            var import = new MtpXFile("NoiseTools", new WindowsZipFactory());
+            package.Position = 0;
+            import.Import(package, MtpInfo.ImportMode.Complete);
+
+            var destination = new DBConnection(NewStore());
+            destination.Open();
+            destination.Execute(Command("INSERT INTO Place (Name, Site) VALUES ('Other', '')"));
+            destination.Execute(Command("INSERT INTO Place (Name, Site) VALUES ('Hall', 'North')"));
+            int samePlace = destination.GetLastIdentifier();
+            destination.Execute(Command("INSERT INTO Calibration (Instrument) VALUES ('X')"));
+            destination.Close();
+            MtpDatabaseHelper.SendToDatabase(import.Instruments, import.Groups, import.OrganisationObjects, import.Measurements, destination, null, null);
+
+            destination.Open();
+            int newId, newCal;
+            using (DBReader r = destination.ExecuteReader(new DBCommand("SELECT ID, Name, StartTime, Place, CalibrationBefore FROM Measurement")))
+            {
+                Assert.True(r.Read());
+                newId = r.GetInt(0);
+                Assert.Equal("m", r.GetString(1));
+                Assert.Equal(start, r.GetDateTime(2));
+                Assert.Equal(samePlace, r.GetInt(3));      // the same place is used again
+                newCal = r.GetInt(4);
+                Assert.False(r.Read());
+            }
+            using (DBReader r = destination.ExecuteReader(Command("SELECT Instrument, [Time] FROM Calibration WHERE ID = @C", "@C", newCal)))
+            {
+                Assert.True(r.Read());
+                Assert.Equal("G1", r.GetString(0));
+                Assert.Equal(start.AddMinutes(-5), r.GetDateTime(1));
+            }
+            using (DBReader r = destination.ExecuteReader(Command("SELECT Value FROM CalibrationValue WHERE Measurement = @C", "@C", newCal)))
+            {
+                Assert.True(r.Read());
+                Assert.Equal(0.2, r.GetDouble(0), 6);
+            }
+            using (DBReader r = destination.ExecuteReader(new DBCommand("SELECT Measurement, Name, Value FROM MeasurementValue")))
+            {
+                Assert.True(r.Read());
+                Assert.Equal(newId, r.GetInt(0));
+                Assert.Equal("LAeq;LCPeak", r.GetString(1));
+                Assert.Equal("85.2;120.1", r.GetString(2));
+            }
+            using (DBReader r = destination.ExecuteReader(new DBCommand("SELECT Type FROM Instrument WHERE Serial = 'G1'")))
+            {
+                Assert.True(r.Read());
+                Assert.Equal("CR:171C", r.GetString(0));
+            }
+            using (DBReader r = destination.ExecuteReader(new DBCommand("SELECT GroupTab.Name, GroupTab.Favourite, GroupLink.Measurement FROM GroupTab JOIN GroupLink ON GroupLink.GroupID = GroupTab.ID")))
+            {
+                Assert.True(r.Read());
+                Assert.Equal("g", r.GetString(0));
+                Assert.True(r.GetBool(1));
+                Assert.Equal(newId, r.GetInt(2));
+            }
+            destination.Close();
+        }
     }
 }
