@@ -2,7 +2,8 @@ namespace SolvoZo.Betta.Data
 {
     /// <summary>
     /// How an instrument is calibrated: with an acoustic calibrator, with its actuator, by
-    /// sensitivity, or electrically (instrument only).
+    /// sensitivity, electrically (instrument only), or (a preamplifier calibration the
+    /// instrument records) in the free field.
     /// </summary>
     public enum CalibrationType
     {
@@ -10,5 +11,6 @@ namespace SolvoZo.Betta.Data
         Actuator,
         Sensitivity,
         InstrumentOnly,
+        FREE_FIELD,
     }
 }
