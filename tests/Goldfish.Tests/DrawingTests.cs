@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Drawing;
 using Xunit;
 
@@ -44,6 +45,42 @@ namespace Goldfish.Tests
 
             // No data in the span.
             Assert.Null(Graph.GetRecalculatedValue(Series(GraphRecalculationType.Lave), T0.AddSeconds(5), T0.AddSeconds(9), 0f, ref calculated));
+        }
+
+        [Fact]
+        public void ReportChart_DrawsTheLevelsAtTheirHeightAndShadesTheMarkers()
+        {
+            var series = new TimeHistorySeries("LAeq", GraphLineStyle.Line, 3, Color.Red,
+                GraphApproximationType.NoApproximation, GraphRecalculationType.Lave, null);
+            series.AddBlock(T0, 1, new float[60]);
+            for (int i = 0; i < 60; i++) series.Blocks[0].Values[i] = 80;
+
+            using (var graph = new Graph(400, 200))
+            {
+                graph.ShowLegend = false;
+                graph.ShowGrid = false;
+                graph.AxisScaling = Graph.AxisScalingMode.Override;
+                graph.MinimumLevel = 60;
+                graph.MaximumLevel = 100;
+                graph.Series.Add(series);
+                graph.Markers = new System.Collections.Generic.List<Marker> { new Marker(T0.AddSeconds(40), T0.AddSeconds(50), "m", Color.Blue, Marker.Type.User) };
+                graph.Shift(T0, T0.AddSeconds(60), false);
+
+                using (Bitmap bitmap = graph.DrawBitmap(96))
+                {
+                    Assert.Equal(400, bitmap.Width);
+                    // 80 dB is half way up between 60 and 100 dB.
+                    int x = graph.GraphAreaLeft + graph.GraphAreaWidth / 4;
+                    int y = graph.GraphAreaTop + graph.GraphAreaHeight / 2;
+                    Color line = bitmap.GetPixel(x, y);
+                    Assert.True(line.R > 200 && line.G < 100 && line.B < 100, "line at " + line);
+                    Color above = bitmap.GetPixel(x, graph.GraphAreaTop + graph.GraphAreaHeight / 4);
+                    Assert.Equal(Color.White.ToArgb(), above.ToArgb());
+                    // The marker (40 .. 50 s) is shaded in its colour; before it the chart is white.
+                    Color marked = bitmap.GetPixel(graph.GraphAreaLeft + graph.GraphAreaWidth * 3 / 4, graph.GraphAreaTop + graph.GraphAreaHeight / 4);
+                    Assert.True(marked.B > marked.R, "marker at " + marked);
+                }
+            }
         }
     }
 }
