@@ -34,8 +34,43 @@ namespace SolvoZo.Betta.GFData
             { "ocoa", typeof(OcOAChunk) }, { "oc3a", typeof(Oc3AChunk) },
             { "orda", typeof(OrdAChunk) }, { "weta", typeof(WetAChunk) }, { "maoa", typeof(MaOAChunk) },
             { "snsa", typeof(SnsAChunk) }, { "taga", typeof(TagAChunk) }, { "ipia", typeof(IpiAChunk) },
+            { "posa", typeof(PosAChunk) }, { "icra", typeof(IcrAChunk) },
             { "ovsa", typeof(OvsAChunk) }, { "ovra", typeof(OvrAChunk) }, { "ovca", typeof(OvcAChunk) },
+            { "ln a", typeof(LnAChunk) }, { "ln2a", typeof(LnAChunk) }, { "ln3a", typeof(LnAChunk) },
+            { "iuaa", typeof(IntUserA) }, { "iuba", typeof(IntUserA) }, { "it2a", typeof(IntUserA) }, { "it3a", typeof(IntUserA) },
+            { "mova", typeof(MovAChunk) }, { "movb", typeof(MovBChunk) }, { "tona", typeof(TonAChunk) },
+            { "reca", typeof(RecAChunk) }, { "tmrc", typeof(TmrCChunk) }, { "capa", typeof(CapAChunk) },
+            { "tgra", typeof(TgRAChunk) }, { "tgrb", typeof(TgRBChunk) },
+            { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
         };
+
+        static ChunkReader()
+        {
+            // The twelve triggers: "et1" .. "etc".
+            for (int i = 1; i <= 12; i++)
+            {
+                types.Add("et" + i.ToString("x") + "a", typeof(ETAChunk));
+                types.Add("et" + i.ToString("x") + "b", typeof(ETBChunk));
+            }
+        }
+
+        /// <summary>
+        /// Chunk keys match whatever trailing spaces they carry: "ln " and "ln", "id" and "id ".
+        /// </summary>
+        public static readonly IEqualityComparer<string> KeyComparer = new TrimmedKeyComparer();
+
+        private class TrimmedKeyComparer : IEqualityComparer<string>
+        {
+            public bool Equals(string x, string y)
+            {
+                return string.Equals(x?.TrimEnd(' '), y?.TrimEnd(' '), StringComparison.Ordinal);
+            }
+
+            public int GetHashCode(string key)
+            {
+                return key.TrimEnd(' ').GetHashCode();
+            }
+        }
 
         /// <summary>
         /// The three-character key of a chunk name: "spob" gives "spo", "ln a" gives "ln ".
@@ -72,7 +107,7 @@ namespace SolvoZo.Betta.GFData
         /// </summary>
         public static Dictionary<string, object> ReadChunks(byte[] data)
         {
-            Dictionary<string, object> chunks = new Dictionary<string, object>();
+            Dictionary<string, object> chunks = new Dictionary<string, object>(KeyComparer);
             int position = 0;
             while (position < data.Length)
             {
