@@ -32,7 +32,7 @@ namespace SolvoZo.Betta.PeriodicCalculation
 		Normal = Periodic,
 		/// <summary>Periods between fixed times of day.</summary>
 		Fixed,
-		/// <summary>One period of a given length from the start.</summary>
+		/// <summary>Periods of a day from one fixed time of day.</summary>
 		Single,
 	}
 
