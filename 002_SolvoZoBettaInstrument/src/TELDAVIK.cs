@@ -14,7 +14,6 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Ibis.Data;
-using SolvoZo.Ibis.Extra;
 using SolvoZo.SMS.Error;
 
 namespace SolvoZo.Betta.Instrument

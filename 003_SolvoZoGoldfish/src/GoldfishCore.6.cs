@@ -1,11 +1,9 @@
 using SolvoZo.Betta;
-using SolvoZo.Betta.Annotations;
 using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.Cloud;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Instrument;
-using SolvoZo.Betta.Location;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.SMS;
 using Newtonsoft.Json;

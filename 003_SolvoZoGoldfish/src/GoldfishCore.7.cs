@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using SolvoZo.Betta;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Validator;
-using SolvoZo.Goldfish.Error;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Instrument;
 using System.Timers;
-using SolvoZo.Betta.Export;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.Data;
 

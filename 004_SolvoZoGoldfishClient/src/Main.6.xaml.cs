@@ -1,15 +1,11 @@
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
-using SolvoZo.Goldfish.Client.Calibration;
 using SolvoZo.Goldfish.Client.Group;
 using SolvoZo.Goldfish.Client.TransferWizard;
-using SolvoZo.Goldfish.Client.Utilities;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Data.ImportExport;
 using SolvoZo.GUILibrary;
-using SolvoZo.GUILibrary.QueryBuilder;
 using SolvoZo.Squid;
-using SolvoZo.Squid.Input;
 using System;
 using System.Collections;
 using System.Collections.Generic;

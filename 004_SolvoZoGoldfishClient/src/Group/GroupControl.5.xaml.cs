@@ -11,14 +11,12 @@ using Telerik.Windows.Data;
 using System.Windows.Media;
 using SolvoZo.Betta.Extra;
 using SolvoZo.GUILibrary.Graphs;
-using SolvoZo.GUILibrary.Timeline;
 using SolvoZo.Betta;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using SolvoZo.Goldfish.Client.Helper;
-using SolvoZo.Goldfish.Comparisons;
 
 namespace SolvoZo.Goldfish.Client.Group
 {

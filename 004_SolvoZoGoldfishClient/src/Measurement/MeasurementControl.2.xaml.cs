@@ -1,7 +1,6 @@
 using SolvoZo.Betta.Extra;
 using SolvoZo.Goldfish.Client.Analysis;
 using SolvoZo.Goldfish.Client.Settings;
-using SolvoZo.Goldfish.Client.SummaryView;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.SMS.Error;
 using NAudio.Wave;
@@ -29,7 +28,6 @@ using System.Windows.Documents;
 using Telerik.Windows.Controls;
 using Microsoft.Win32;
 using System.Diagnostics.Eventing.Reader;
-using SolvoZo.Goldfish.Client.Resources;
 using SolvoZo.Goldfish.Data;
 using System.Windows.Media.TextFormatting;
 

@@ -3,7 +3,6 @@ using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.GFData;
 using SolvoZo.GUILibrary;
-using SolvoZo.Goldfish.Diagnostic;
 using Localisation;
 using System;
 using System.ComponentModel;

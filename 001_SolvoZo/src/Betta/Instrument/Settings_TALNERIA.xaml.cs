@@ -3,7 +3,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using SolvoZo.Betta.Instrument;
-using SolvoZo.Betta.DataService;
 using Newtonsoft.Json;
 using Telerik.Windows.Controls;
 using SolvoZo.Betta.GFData;
@@ -11,17 +10,12 @@ using SolvoZo.Goldfish.Languages;
 using Telerik.Windows.Controls.GridView;
 using System.Net.NetworkInformation;
 using SolvoZo.Betta.Data.View.Instrument;
-using SolvoZo.Goldfish.Language;
 using Telerik.Windows.Controls.Charting;
-using SolvoZo.Betta.Localisation;
 using Telerik.Windows.Controls.Data.PropertyGrid;
 using Microsoft.AspNetCore.SignalR.Client;
-using SolvoZo.Goldfish.GUILibrary.WPF.Windows;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Telerik.Windows.Data;
-using SolvoZo.BrinovelSMS;
-using SolvoZo.BettaGUI.Cloud.Models.Sentry;
 
 namespace SolvoZo.Betta.Instrument
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 
 using SolvoZo.API;
-using SolvoZo.Betta.Host.Extra;
 using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.Data;
