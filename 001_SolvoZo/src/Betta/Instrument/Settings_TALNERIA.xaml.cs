@@ -280,7 +280,7 @@ namespace SolvoZo.Betta.Instrument
                 GuiAChunk config2000 = (GuiAChunk)settings.Chunks["gui"];
                 // The combo items must read exactly like Language enum names. Enum.Parse throws
                 // for any other text, and nothing here catches it.
-                GFData.Language language = (GFData.Language)Enum.Parse(typeof(GFData.Language), this.cmbLanguage.SelectedItem.ToString());
+                GFData.InstrumentLanguage language = (GFData.InstrumentLanguage)Enum.Parse(typeof(GFData.InstrumentLanguage), this.cmbLanguage.SelectedItem.ToString());
                 config2000.language = language;
                 // The date and time format enums are cast straight from the combo position, so the
                 // item order must match the enum order.
