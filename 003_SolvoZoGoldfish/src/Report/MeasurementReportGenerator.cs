@@ -14,6 +14,7 @@ using Telerik.Reporting;
 using SolvoZo.Goldfish.Languages;
 using ReportDataManager = SolvoZo.Betta.Report.ReportDataManager;
 using ReportGenerator = SolvoZo.Betta.Report.ReportGenerator;
+using Graph = SolvoZo.Betta.Drawing.Graph;
 
 #pragma warning disable 1591
 
