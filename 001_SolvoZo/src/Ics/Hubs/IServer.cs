@@ -261,6 +261,29 @@ namespace SolvoZo.Ics.Hubs
         /// </summary>
         /// <param name="serial">Serial of the instrument to restart</param>
         Task<bool> Restart(string serial);
+
+        // The same calls for the instrument that AllowInstrument admitted on this connection: the
+        // service takes the serial from the connection.
+
+        Task<ModelDescriptionVersionAndStatus> GetModelDescriptionVersionAndStatus();
+        Task<SupportedMeasurementsAndLiveData> GetSupportedMeasurementsAndLiveData();
+        Task<GpsPosition> GetLocation();
+        Task<DateTime> GetLastFactoryCalibration();
+        Task<InstrumentStatus> GetInstrumentStatus();
+        Task<PeripheralStatus> GetPeripheralStatus();
+        Task<DateTime> GetClock();
+        Task<bool> SetClock(DateTime time);
+        Task<bool> StartMeasurement();
+        Task<bool> StopMeasurement();
+        Task<byte[]> GetSettings();
+        Task<bool> SetSettings(byte[] settings);
+        Task<bool> StartLiveData(IList<string> types);
+        Task<bool> StopLiveData();
+        Task<bool> StartLiveAudio();
+        Task<bool> StopLiveAudio();
+        Task<IList<DownloadJobResult>> GetRecentDownloads();
+        Task<bool> StartCalibration(CalibrationType type, CalibrationCorrectionType correctionType);
+        Task<bool> Restart();
     }
 
     /// <summary>
