@@ -20,7 +20,6 @@ using SolvoZo.Squid.Languages;
 using SolvoZo.Betta.GUI;
 using Telerik.Windows.Controls.ChartView;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Primitives;
 
 namespace SolvoZo.Goldfish.Client
 {

@@ -71,8 +71,6 @@ using SolvoZo.SMS.Update;
 using NAudio;
 using NAudio.Wave;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Chart;
-using Telerik.Windows.Controls.Navigation;
 using Telerik.Windows.Zip;
 using MessageBox = System.Windows.MessageBox;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;

@@ -13,7 +13,6 @@ using SolvoZo.SMS.Error;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.Controls.TreeListView;
 using Telerik.Windows.Data;
 
 namespace SolvoZo.Goldfish.Client

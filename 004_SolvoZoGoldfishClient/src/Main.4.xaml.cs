@@ -28,7 +28,6 @@ using Telerik.Windows.Data;
 using System.ServiceModel;
 using System.ServiceModel.Discovery;
 using System.Windows.Threading;
-using Telerik.Windows.Controls.Docking;
 using SolvoZo.Goldfish.Client.Settings;
 using Microsoft.Win32;
 using SolvoZo.Betta.Cloud;

@@ -21,7 +21,6 @@ using SolvoZo.Localisation;
 using SolvoZo.Betta.Cloud;
 using SolvoZo.Goldfish.Classification;
 using SolvoZo.Goldfish.Client.Organisation;
-using Telerik.Windows.Controls.Charting;
 using CloudSync;
 
 namespace SolvoZo.Goldfish.Client

@@ -30,7 +30,6 @@ namespace SolvoZo.Goldfish.Client
     using System.Windows.Shell;
     using Telerik.Windows.Controls;
     using Telerik.Windows.Controls.GridView;
-    using Telerik.Windows.Controls.Input;
 using BackgroundWorker = System.ComponentModel.BackgroundWorker;
 using Binding = System.Windows.Data.Binding;
 using BooleanToVisibilityConverter = System.Windows.Controls.BooleanToVisibilityConverter;

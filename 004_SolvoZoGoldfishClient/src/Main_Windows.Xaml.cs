@@ -21,10 +21,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Telerik.Reporting.ExpressionUtils;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.Controls.RibbonView;
 
 namespace SolvoZo.Goldfish.Client
 {

@@ -19,10 +19,8 @@ using System.Windows.Input;
 using System.Xaml;
 using System.Runtime.Remoting;
 using Telerik.Windows;
-using Telerik.Windows.Controls.Navigation;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.Controls.Input;
 
 using GoldfishLanguage = SolvoZo.Goldfish.Languages.Language;
 

@@ -3,7 +3,6 @@ using SolvoZo.Goldfish.Data;
 using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Chart;
 
 namespace SolvoZo.AnalysisModules.ISO9612Module
 {

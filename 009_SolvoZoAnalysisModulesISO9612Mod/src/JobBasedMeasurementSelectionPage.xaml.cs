@@ -23,11 +23,9 @@ using NoiseTools.Strings;
 
 using SolvoZo.Goldfish.Data;
 
-using Telerik.Windows.Controls.Charting;
 
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.ChartView;
-using Telerik.Windows.Controls.Charting.Palette;
 
 using SolvoZo.Goldfish.Plugin;
 
@@ -218,7 +216,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
             }
         }
 
-        private void tsp_ValueChanged(object sender, TimeSpanPicker.ValueChangedEventArgs e)
+        private void tsp_ValueChanged(object sender, Telerik.Windows.Controls.TimeSpanPicker.ValueChangedEventArgs e)
         {
             if (tsp.Value.HasValue)
             {

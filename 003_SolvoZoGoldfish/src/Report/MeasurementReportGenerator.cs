@@ -16,6 +16,7 @@ using SolvoZo.Betta.Report.Tables.MeasurementReport;
 using SolvoZo.Goldfish.Languages;
 using ReportDataManager = SolvoZo.Betta.Report.ReportDataManager;
 using ReportGenerator = SolvoZo.Betta.Report.ReportGenerator;
+using Graph = SolvoZo.Betta.Drawing.Graph;
 
 #pragma warning disable 1591
 

@@ -19,8 +19,6 @@ using SolvoZo.GUILibrary.Resources;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.ChartView;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.Controls.Map;
-using Telerik.Windows.Controls.Navigation;
 using Color = System.Drawing.Color;
 
 namespace SolvoZo.Goldfish.Client.Group

@@ -7,7 +7,6 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.FrequencyAnalysis;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Data.Calculation.OctaveHelper;
-using Telerik.Windows.Controls.TransitionEffects;
 using System.Windows.Media;
 using SolvoZo.Goldfish.Report;
 using Telerik.Windows.Controls.GridView;

@@ -20,7 +20,6 @@ using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Data.Calculation.OctaveHelper;
 using SolvoZo.Goldfish.Data;
 
-using LibDataCharting = Telerik.Windows.Controls.ChartView.DataPoint;
 using LibLineSeries = Telerik.Windows.Controls.ChartView.LineSeries;
 using LibBarSeries = Telerik.Windows.Controls.ChartView.BarSeries;
 using LibTooltip = System.Windows.Controls.ToolTip;

@@ -26,7 +26,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using Telerik.Reporting.Xml;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Documents.Fixed;
 using Telerik.Windows.Zip;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using SolvoZo.Betta.PeriodicCalculation;
 
