@@ -1,5 +1,5 @@
-// Stand-in for Telerik UI for WPF Sparklines, DataBars and the PDF viewer: plain controls that hold
-// what the program gives them (no drawing engine or PDF renderer is rebuilt).
+// Stand-in for Telerik UI for WPF Sparklines, DataBars, the PDF viewer and the map: plain controls that
+// hold what the program gives them (no drawing engine, PDF renderer or map provider is rebuilt).
 using System;
 using System.Collections;
 using System.Windows;
