@@ -1,7 +1,7 @@
 // Stand-in for Telerik Reporting (Telerik.Reporting): the report object model the program builds in
 // code (reports, sections, text boxes, panels, pictures, graphs, sub-reports, parameters, report
 // sources and books). A report engine is not rebuilt: items keep what they are given, and
-// ReportText lists a report's texts and parameters for the processor and the viewer.
+// ReportText lists a report's texts, parameters and data rows for the processor and the viewer.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -200,19 +200,70 @@ namespace Telerik.Reporting
         public Unit Width { get; set; } = Unit.Cm(17);
         public PageSettings PageSettings { get; set; } = new PageSettings();
 
-        /// <summary>The report's texts in order: document name, parameters, then each text item.</summary>
+        /// <summary>The report's texts in order: document name, parameters, the report's data, then each text item,
+        /// sub-report and data item (graph, table) with its data.</summary>
         public IEnumerable<string> ReportText()
         {
             if (!string.IsNullOrEmpty(DocumentName)) yield return DocumentName;
             foreach (ReportParameter p in ReportParameters)
                 yield return (p.Text ?? p.Name) + ": " + Convert.ToString(p.Value, System.Globalization.CultureInfo.CurrentCulture);
+            foreach (string line in DataText(DataSource)) yield return line;
             foreach (ReportItemBase i in Items.Find(typeof(ReportItemBase), true))
             {
                 if (i is TextItemBase t && i.Visible && !string.IsNullOrEmpty(t.Value))
                     yield return t.Value;
                 else if (i is SubReport s && s.ReportSource is InstanceReportSource irs && irs.ReportDocument != null)
                     foreach (string line in ReportSource.TextOf(irs.ReportDocument)) yield return line;
+                else if (i is DataItem d && i.Visible)
+                    foreach (string line in DataText(d.DataSource)) yield return line;
             }
+        }
+
+        /// <summary>The rows of a data source, one line each with the row's simple property values. An object
+        /// data source whose DataSource is a type is made with that type's parameterless constructor, and
+        /// DataMember names the property or method that gives the rows; a source that cannot be read gives no lines.</summary>
+        private static IEnumerable<string> DataText(object source)
+        {
+            object data = source;
+            try
+            {
+                if (source is ObjectDataSource ods)
+                {
+                    data = ods.DataSource is Type type ? Activator.CreateInstance(type) : ods.DataSource;
+                    if (data != null && !string.IsNullOrEmpty(ods.DataMember))
+                    {
+                        var property = data.GetType().GetProperty(ods.DataMember);
+                        var method = property == null ? data.GetType().GetMethod(ods.DataMember, Type.EmptyTypes) : null;
+                        data = property != null ? property.GetValue(data, null) : method != null ? method.Invoke(data, null) : null;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                data = null;
+            }
+            if (data == null || data is string)
+                return Enumerable.Empty<string>();
+            IEnumerable rows = data as IEnumerable ?? new[] { data };
+            return rows.Cast<object>().Where(r => r != null).Select(RowText).Where(l => l.Length > 0).ToList();
+        }
+
+        private static string RowText(object row)
+        {
+            Type t = row.GetType();
+            if (t.IsPrimitive || row is string || row is DateTime || row is decimal || t.IsEnum)
+                return Convert.ToString(row, System.Globalization.CultureInfo.CurrentCulture);
+            var parts = new List<string>();
+            foreach (var p in t.GetProperties())
+            {
+                Type pt = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
+                if (!p.CanRead || p.GetIndexParameters().Length > 0 || !(pt.IsPrimitive || pt == typeof(string) || pt == typeof(DateTime) || pt == typeof(decimal) || pt == typeof(TimeSpan) || pt.IsEnum))
+                    continue;
+                object v;
+                try { v = p.GetValue(row, null); } catch (Exception) { continue; }
+                parts.Add(p.Name + ": " + Convert.ToString(v, System.Globalization.CultureInfo.CurrentCulture));
+            }
+            return string.Join("; ", parts);
         }
     }
 
