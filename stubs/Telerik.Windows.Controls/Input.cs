@@ -111,46 +111,111 @@ namespace Telerik.Windows.Controls
 
     public enum InputMode { DatePicker, TimePicker, DateTimePicker }
 
-    /// <summary>A date picker that keeps a full date and time in SelectedValue; the calendar part sets the
-    /// date and keeps the time of day.</summary>
-    public class RadDateTimePicker : DatePicker
+    /// <summary>A date and time input: a WPF DatePicker for the date and a text box for the time of day
+    /// (InputMode shows one or both). SelectedValue holds the whole value; SelectionChanged tells each change.</summary>
+    public class RadDateTimePicker : UserControl
     {
         public static readonly DependencyProperty SelectedValueProperty = DependencyProperty.Register("SelectedValue", typeof(DateTime?), typeof(RadDateTimePicker),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadDateTimePicker)d).OnSelectedValueChanged((DateTime?)e.OldValue, (DateTime?)e.NewValue)));
+        private readonly DatePicker datePart = new DatePicker { MinWidth = 100 };
+        private readonly TextBox timePart = new TextBox { MinWidth = 60, VerticalContentAlignment = VerticalAlignment.Center };
+        private InputMode inputMode = InputMode.DateTimePicker;
         private bool syncing;
 
         public RadDateTimePicker()
         {
-            SelectedDateChanged += (s, e) =>
+            DockPanel panel = new DockPanel();
+            DockPanel.SetDock(timePart, Dock.Right);
+            panel.Children.Add(timePart);
+            panel.Children.Add(datePart);
+            Content = panel;
+            datePart.SelectedDateChanged += (s, e) =>
             {
                 if (syncing) return;
-                DateTime? date = SelectedDate;
-                SelectedValue = date == null ? (DateTime?)null : date.Value.Date + (SelectedValue.HasValue ? SelectedValue.Value.TimeOfDay : TimeSpan.Zero);
+                DateTime? date = datePart.SelectedDate;
+                SelectedValue = date == null ? (DateTime?)null : date.Value.Date + (SelectedValue.HasValue ? SelectedValue.Value.TimeOfDay : StartTime);
             };
+            timePart.LostFocus += (s, e) => ReadTime();
+            timePart.KeyDown += (s, e) => { if (e.Key == Key.Enter) ReadTime(); };
         }
 
         public DateTime? SelectedValue { get { return (DateTime?)GetValue(SelectedValueProperty); } set { SetValue(SelectedValueProperty, value); } }
+
+        public DateTime? SelectedDate
+        {
+            get { return SelectedValue.HasValue ? SelectedValue.Value.Date : (DateTime?)null; }
+            set { SelectedValue = value.HasValue ? value.Value.Date + (SelectedValue.HasValue ? SelectedValue.Value.TimeOfDay : TimeSpan.Zero) : (DateTime?)null; }
+        }
+
         public TimeSpan? SelectedTime
         {
             get { return SelectedValue.HasValue ? SelectedValue.Value.TimeOfDay : (TimeSpan?)null; }
             set { SelectedValue = value.HasValue ? (SelectedValue ?? DateTime.Today).Date + value.Value : SelectedValue; }
         }
-        public InputMode InputMode { get; set; } = InputMode.DateTimePicker;
+
+        public InputMode InputMode
+        {
+            get { return inputMode; }
+            set
+            {
+                inputMode = value;
+                datePart.Visibility = value == InputMode.TimePicker ? Visibility.Collapsed : Visibility.Visible;
+                timePart.Visibility = value == InputMode.DatePicker ? Visibility.Collapsed : Visibility.Visible;
+            }
+        }
+
+        /// <summary>The earliest and latest time of day offered.</summary>
         public TimeSpan StartTime { get; set; } = TimeSpan.Zero;
         public TimeSpan EndTime { get; set; } = TimeSpan.FromDays(1);
-        public string DateTimeText { get { return Text; } set { Text = value; } }
-        public DateTime SelectableDateStart { get { return DisplayDateStart ?? DateTime.MinValue; } set { DisplayDateStart = value; } }
-        public DateTime SelectableDateEnd { get { return DisplayDateEnd ?? DateTime.MaxValue; } set { DisplayDateEnd = value; } }
         public TimeSpan TimeInterval { get; set; } = TimeSpan.FromHours(1);
-        public bool IsReadOnly { get; set; }
+        public DateTime? SelectableDateStart { get { return datePart.DisplayDateStart; } set { datePart.DisplayDateStart = value; } }
+        public DateTime? SelectableDateEnd { get { return datePart.DisplayDateEnd; } set { datePart.DisplayDateEnd = value; } }
+        public DateTime DisplayDate { get { return datePart.DisplayDate; } set { datePart.DisplayDate = value; } }
+        public DateTime? DisplayDateStart { get { return datePart.DisplayDateStart; } set { datePart.DisplayDateStart = value; } }
+        public DateTime? DisplayDateEnd { get { return datePart.DisplayDateEnd; } set { datePart.DisplayDateEnd = value; } }
+        public bool IsReadOnly { get { return timePart.IsReadOnly; } set { timePart.IsReadOnly = value; datePart.IsEnabled = !value; } }
+
+        /// <summary>The value as shown: date, time or both, in the current culture.</summary>
+        public string DateTimeText
+        {
+            get
+            {
+                if (!SelectedValue.HasValue) return string.Empty;
+                DateTime v = SelectedValue.Value;
+                return inputMode == InputMode.DatePicker ? v.ToShortDateString() : inputMode == InputMode.TimePicker ? v.ToShortTimeString() : v.ToShortDateString() + " " + v.ToShortTimeString();
+            }
+            set
+            {
+                DateTime parsed;
+                if (DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out parsed))
+                    SelectedValue = parsed;
+            }
+        }
 
         public event SelectionChangedEventHandler SelectionChanged;
+
+        /// <summary>The typed time of day (kept between StartTime and EndTime) goes into SelectedValue.</summary>
+        private void ReadTime()
+        {
+            DateTime parsed;
+            if (string.IsNullOrWhiteSpace(timePart.Text))
+            {
+                if (inputMode == InputMode.TimePicker) SelectedValue = null;
+            }
+            else if (DateTime.TryParse(timePart.Text, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.NoCurrentDateDefault, out parsed))
+            {
+                TimeSpan time = parsed.TimeOfDay < StartTime ? StartTime : parsed.TimeOfDay > EndTime ? EndTime : parsed.TimeOfDay;
+                SelectedValue = (SelectedValue ?? DateTime.Today).Date + time;
+            }
+            timePart.Text = SelectedValue.HasValue ? SelectedValue.Value.ToShortTimeString() : string.Empty;
+        }
 
         private void OnSelectedValueChanged(DateTime? oldValue, DateTime? newValue)
         {
             syncing = true;
-            SelectedDate = newValue.HasValue ? newValue.Value.Date : (DateTime?)null;
+            datePart.SelectedDate = newValue.HasValue ? newValue.Value.Date : (DateTime?)null;
             syncing = false;
+            timePart.Text = newValue.HasValue ? newValue.Value.ToShortTimeString() : string.Empty;
             if (SelectionChanged != null)
             {
                 var removed = oldValue.HasValue ? new List<object> { oldValue.Value } : new List<object>();
