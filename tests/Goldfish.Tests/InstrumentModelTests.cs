@@ -284,6 +284,67 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void InstrumentRecords_AreReadAsTheVersionTheirNameGives()
+        {
+            byte[] io = Chunk("io e", w => { w.Write((byte)SerialModule.Modem); w.Write((byte)SerialModule.None); w.Write((byte)0x05); w.Write((byte)SerialModule.Modem); });
+            byte[] sys = Chunk("sysb", w =>
+            {
+                foreach (string text in new[] { "CR:171", "Site A" })
+                {
+                    byte[] field = new byte[text == "Site A" ? 64 : 16];
+                    Encoding.ASCII.GetBytes(text).CopyTo(field, 0);
+                    w.Write(field);
+                }
+                w.Write(new byte[4 * 16]);
+                for (int i = 0; i < 16; i++)
+                    w.Write((ushort)(i + 1));
+            });
+            OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(io, sys)));
+
+            IOEChunk ports = Assert.IsType<IOEChunk>(record.Chunks["io"]);
+            Assert.Equal(SerialModule.Modem, ((IOAChunk)ports).sComs0);
+            Assert.True(ports.ACOutOn);
+            Assert.False(ports.ACOutPlus20);
+            Assert.True(ports.ACOutLowLevels);
+            Assert.Equal(SerialModule.Modem, ports.sComs4);
+
+            SysAChunk instrument = Assert.IsType<SysBChunk>(record.Chunks["sys"]);
+            Assert.Equal("CR:171", instrument.typeName);
+            Assert.Equal("Site A", instrument.description);
+            Assert.Equal(1, instrument.fsPartitionSize[0]);
+            Assert.Equal(9, instrument.fsFileSize[0]);
+        }
+
+        private class TestContainer : SolvoZo.Betta.Instrument.InstrumentContainer
+        {
+            public TestContainer() : base(null, null) { TypeName = "TestDock"; MaxSlotCount = 2; }
+            public override SolvoZo.Betta.Instrument.InstrumentContainer Create(SolvoZo.Betta.Core core, string[] args) { return new TestContainer(); }
+            public override IList<string[]> Find() { return new List<string[]>(); }
+            public override bool AddInstrument(SolvoZo.Betta.Instrument.InstrumentBase instrument) { return false; }
+            public override void RemoveInstrument(SolvoZo.Betta.Instrument.InstrumentBase instrument) { }
+            public override void TransferSettings(string sourceFileName) { }
+            public override void TransferSettings(SolvoZo.Betta.Instrument.InstrumentBase sourceInstrument) { }
+            public override void DoCommand(string command) { }
+        }
+
+        [Fact]
+        public void Containers_AreNumberedWithTheLowestFreeNumberOfTheirType()
+        {
+            TestContainer first = new TestContainer(), second = new TestContainer(), third = new TestContainer();
+            first.Initialise();
+            second.Initialise();
+            Assert.Equal(1, first.ID);
+            Assert.Equal(2, second.ID);
+
+            first.Remove();
+            third.Initialise();
+            Assert.Equal(1, third.ID);
+            Assert.Null(third.GetInstrument(1));
+            second.Remove();
+            third.Remove();
+        }
+
+        [Fact]
         public void BrokenRecords_AreRejected()
         {
             // A record of the wrong size for its version.
