@@ -49,7 +49,6 @@ using SolvoZo.Betta.NTLink;
 using SolvoZo.Betta.OsmProvider;
 using SolvoZo.Betta.TraceTools;
 using SolvoZo.GUILibrary;
-using SolvoZo.GUILibrary.ListBlocks;
 using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Client;
 using SolvoZo.Goldfish.Client.Analysis;

@@ -14,8 +14,6 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.GUILibrary;
-using SolvoZo.GUILibrary.Controls;
-using SolvoZo.GUILibrary.Popups;
 using SolvoZo.Squid.Squid1;
 using SolvoZo.Localisation;
 using SolvoZo.Betta.Cloud;

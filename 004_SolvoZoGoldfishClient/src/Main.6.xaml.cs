@@ -7,7 +7,6 @@ using SolvoZo.Goldfish.Client.Utilities;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Data.ImportExport;
 using SolvoZo.GUILibrary;
-using SolvoZo.GUILibrary.QueryBuilder;
 using SolvoZo.Squid;
 using SolvoZo.Squid.Input;
 using System;

@@ -4,7 +4,6 @@ using CirrusSMS.CirrusModel;
 using CirrusSMS.WebAPI;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
-using GUILibraryWPF;
 using Microsoft.Win32;
 using NAudio.Wave;
 using Newtonsoft.Json;

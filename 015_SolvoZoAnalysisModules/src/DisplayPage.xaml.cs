@@ -14,7 +14,6 @@ using SolvoZo.Betta.Data.Storage;
 using SolvoZo.Betta.PeriodicCalculation;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Goldfish.Client.Analysis;
-using SolvoZo.GUILibrary.Dialogs;
 using SolvoZo.GUILibrary.Graphs;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Goldfish.Customisation;

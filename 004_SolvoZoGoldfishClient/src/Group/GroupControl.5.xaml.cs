@@ -11,7 +11,6 @@ using Telerik.Windows.Data;
 using System.Windows.Media;
 using SolvoZo.Betta.Extra;
 using SolvoZo.GUILibrary.Graphs;
-using SolvoZo.GUILibrary.Timeline;
 using SolvoZo.Betta;
 using System.Windows;
 using System.Windows.Controls;

@@ -7,7 +7,6 @@ using System.Text;
 using System.Windows.Controls;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Betta.Data;
-using SolvoZo.GUILibrary.Controls.NavigationPanel;
 using SolvoZo.GUILibrary.Graphs;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Database;

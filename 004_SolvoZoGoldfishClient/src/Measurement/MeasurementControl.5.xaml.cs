@@ -15,7 +15,6 @@ using SolvoZo.Goldfish.Report;
 using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Graphs;
 using SolvoZo.GUILibrary.Resources;
-using SolvoZo.GUILibrary.Widgets.Measurement;
 using SolvoZo.MathT;
 using SolvoZo.Report;
 using SolvoZo.SMS.Error;

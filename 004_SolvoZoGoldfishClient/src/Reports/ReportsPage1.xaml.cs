@@ -7,8 +7,6 @@ using SolvoZo.Betta.Report;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Goldfish.Report;
 using SolvoZo.GUILibrary;
-using SolvoZo.GUILibrary.Common;
-using SolvoZo.GUILibrary.ImportExport;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Localisation;
 using SolvoZo.SMS;

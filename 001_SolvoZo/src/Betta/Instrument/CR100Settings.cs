@@ -2,7 +2,6 @@ using CirrusSMS;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.SMS.Update;
-using GUILibraryWPF.Controls;
 using System;
 using System.Collections.Generic;
 using System.IO;
