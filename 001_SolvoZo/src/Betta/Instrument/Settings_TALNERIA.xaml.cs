@@ -10,8 +10,6 @@ using SolvoZo.Goldfish.Languages;
 using Telerik.Windows.Controls.GridView;
 using System.Net.NetworkInformation;
 using SolvoZo.Betta.Data.View.Instrument;
-using Telerik.Windows.Controls.Charting;
-using Telerik.Windows.Controls.Data.PropertyGrid;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using RestSharp;
