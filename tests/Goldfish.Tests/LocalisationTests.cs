@@ -5,6 +5,9 @@ using System.Threading;
 using SolvoZo.Localisation;
 using Xunit;
 
+// The tests share the update service's pipe name, loopback listeners and the thread culture: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Goldfish.Tests
 {
     public class LocalisationTests
