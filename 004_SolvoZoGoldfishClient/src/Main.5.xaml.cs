@@ -14,14 +14,9 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.GUILibrary;
-using SolvoZo.GUILibrary.Controls;
-using SolvoZo.GUILibrary.Popups;
-using SolvoZo.Squid.Squid1;
 using SolvoZo.Localisation;
 using SolvoZo.Betta.Cloud;
-using SolvoZo.Goldfish.Classification;
 using SolvoZo.Goldfish.Client.Organisation;
-using Telerik.Windows.Controls.Charting;
 using CloudSync;
 
 namespace SolvoZo.Goldfish.Client
