@@ -355,5 +355,19 @@ namespace Goldfish.Tests
             }
             destination.Close();
         }
+            [Fact]
+        public void DatabaseInfo_ReadsTheFilesIdOnceItHasOne()
+        {
+            string path = NewStore();
+            var info = new SolvoZo.Betta.Data.DatabaseInfo(path);
+            Assert.Null(info.ID);
+            Assert.Equal("1", info.Version);
+            var db = new DBConnection(path);
+            db.Execute(Command("INSERT INTO Info (Name, Value) VALUES ('ID', 'A1B2C3')"));
+            db.Close();
+            Assert.Equal("A1B2C3", info.ID);
+            Assert.True(info.SizeNumber > 0);
+            Assert.Equal(0, new SolvoZo.Betta.Data.DatabaseInfo(Path.Combine(dir, "none.piapd")).SizeNumber);
+        }
     }
 }

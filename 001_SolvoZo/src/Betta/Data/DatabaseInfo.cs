@@ -56,13 +56,16 @@ namespace SolvoZo.Betta.Data
             }
         }
 
+        /// <summary>
+        /// Reads ID and Version once the file has them (the core gives a new database its ID at
+        /// start-up, so a file read before then is read again).
+        /// </summary>
         private void ReadInfo()
         {
             if (infoRead)
             {
                 return;
             }
-            infoRead = true;
             if (Path == null || !File.Exists(Path))
             {
                 return;
@@ -72,6 +75,7 @@ namespace SolvoZo.Betta.Data
             {
                 id = connection.GetId();
                 version = connection.GetVersion();
+                infoRead = id != null;
             }
             catch (DBException)
             {
