@@ -170,6 +170,7 @@ namespace Goldfish.Tests
             Assert.Equal("Data:Pause", new Marker(DateTime.Today, DateTime.Today, "", Marker.Type.MISC, Marker.SubType.MISC_PAUSE).StoredTypeString);
             Assert.Equal(Marker.Type.MarkerTrigger, new Marker { StoredTypeString = new Marker(DateTime.Today, DateTime.Today, "", Marker.Type.Trigger, Marker.SubType.None).StoredTypeString }.MarkerType);
             Assert.Equal(Marker.Type.UserMarker, new Marker { StoredTypeString = "Whatever" }.MarkerType);
+            Assert.Equal(Marker.Type.Flag, new Marker { StoredTypeString = new Marker(DateTime.Today, DateTime.Today, "", Marker.Type.Flag, Marker.SubType.None).StoredTypeString }.MarkerType);
         }
 
         [Fact]

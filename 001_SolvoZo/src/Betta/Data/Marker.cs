@@ -161,8 +161,15 @@ namespace SolvoZo.Betta.Data
                 }
                 else if (value.StartsWith(DATA_PREFIX))
                 {
+                    // "Data:" and a flag, or the type of a data marker that has none ("Data:Flag").
+                    string flag = value.Substring(DATA_PREFIX.Length);
+                    Type type;
                     MarkerType = Type.Label;
-                    MarkerSubType = ParseDataFlag(value.Substring(DATA_PREFIX.Length));
+                    MarkerSubType = ParseDataFlag(flag);
+                    if (MarkerSubType == SubType.None && Enum.TryParse(flag, out type))
+                    {
+                        MarkerType = type;
+                    }
                 }
                 else if (value.StartsWith(USER_PREFIX))
                 {
