@@ -345,6 +345,20 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void SettingsChunkReceived_IsReadAsItsRecordOrRejected()
+        {
+            // The instrument answers a GET with the record's data in Base64.
+            byte[] io = { (byte)SerialModule.None, (byte)SerialModule.Modem, 0, (byte)SerialModule.None };
+            SettingsChunk<IOEChunk> ports = new SettingsChunk<IOEChunk>(Convert.ToBase64String(io));
+            Assert.Equal(SerialModule.Modem, ((IOAChunk)ports.Value).sComs1);
+
+            // Nothing received (a timeout or a bad checksum), not Base64, or another version's size.
+            Assert.Throws<ArgumentException>(() => new SettingsChunk<IOEChunk>(""));
+            Assert.Throws<ArgumentException>(() => new SettingsChunk<IOEChunk>("not base64!"));
+            Assert.Throws<ArgumentException>(() => new SettingsChunk<ETBChunk>(Convert.ToBase64String(ChunkReader.ToBytes(new ETAChunk()))));
+        }
+
+        [Fact]
         public void BrokenRecords_AreRejected()
         {
             // A record of the wrong size for its version.

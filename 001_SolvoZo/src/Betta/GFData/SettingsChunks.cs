@@ -712,4 +712,38 @@ namespace SolvoZo.Betta.GFData
     {
         public uint postTriggerBufferSize;
     }
+
+    /// <summary>
+    /// "msta": the state of the instrument's resources: the preamplifier, the external power
+    /// input and the battery (see ResourceState for the codes).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class MstAChunk
+    {
+        public uint Preamp;
+        public uint ExternalPower;
+        public uint BatPower;
+    }
+
+    /// <summary>
+    /// "powa": four readings of the battery voltage, in mV.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class PowAChunk
+    {
+        public uint Voltage1;
+        public uint Voltage2;
+        public uint Voltage3;
+        public uint Voltage4;
+    }
+
+    /// <summary>
+    /// "cmia": the state of the WiFi module: the link figure (50 or below: full signal, 100 or
+    /// above: none).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class CmiAChunk
+    {
+        public ushort wConnectionType;
+    }
 }
