@@ -313,6 +313,13 @@ namespace Goldfish.Tests
             Assert.Equal("Site A", instrument.description);
             Assert.Equal(1, instrument.fsPartitionSize[0]);
             Assert.Equal(9, instrument.fsFileSize[0]);
+
+            // The automatic calibration times go back into the record the instrument reads.
+            ApcAChunk calibrations = new ApcAChunk();
+            calibrations.CalibrationTime = new[] { new TimeSpan(6, 30, 0) };
+            TimeSpan[] times = ChunkReader.FromBytes<ApcAChunk>(ChunkReader.ToBytes(calibrations)).CalibrationTime;
+            Assert.Equal(new TimeSpan(6, 30, 0), times[0]);
+            Assert.Equal(TimeSpan.FromDays(1), times[3]);
         }
 
         private class TestContainer : SolvoZo.Betta.Instrument.InstrumentContainer

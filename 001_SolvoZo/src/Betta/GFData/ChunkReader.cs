@@ -45,6 +45,8 @@ namespace SolvoZo.Betta.GFData
             { "sysa", typeof(SysAChunk) }, { "sysb", typeof(SysBChunk) }, { "sysc", typeof(SysCChunk) }, { "sysd", typeof(SysDChunk) },
             { "usra", typeof(UsrAChunk) }, { "usrb", typeof(UsrBChunk) }, { "usrc", typeof(UsrCChunk) }, { "usrd", typeof(UsrDChunk) }, { "usre", typeof(UsrEChunk) },
             { "Usra", typeof(UsrAChunk) }, { "Usrb", typeof(UsrBChunk) }, { "Usrc", typeof(UsrCChunk) }, { "Usrd", typeof(UsrDChunk) }, { "Usre", typeof(UsrEChunk) },
+            { "moda", typeof(ModAChunk) }, { "modb", typeof(ModBChunk) }, { "rema", typeof(RemAChunk) }, { "remb", typeof(RemBChunk) },
+            { "apca", typeof(ApcAChunk) },
             { "msta", typeof(MstAChunk) }, { "powa", typeof(PowAChunk) }, { "cmia", typeof(CmiAChunk) },
             { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
         };

@@ -746,4 +746,105 @@ namespace SolvoZo.Betta.GFData
     {
         public ushort wConnectionType;
     }
+
+    /// <summary>
+    /// What the modem does when it connects: nothing, or send its address to the cloud
+    /// (EmailIp; CloudSetup is the same instruction under its later name).
+    /// </summary>
+    public enum ModemInstruction : byte
+    {
+        DoNothing = 0,
+        EmailIp = 1,
+        CloudSetup = EmailIp,
+    }
+
+    /// <summary>
+    /// "moda": the modem: the server the instrument reports its address to, three SMS
+    /// numbers, the access point and its user.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ModAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string ServerName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string PhoneNumber0;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string PhoneNumber1;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string PhoneNumber2;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string APN;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string APNUser;
+    }
+
+    /// <summary>
+    /// "modb": adds the access point's password, the firewall (address and mask of who may
+    /// connect) and what the modem does when it connects.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ModBChunk : ModAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string APNPassword;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string FirewallIP;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string FirewallMask;
+        public ModemInstruction instruction;
+    }
+
+    /// <summary>
+    /// "rema": the WiFi link for remote access: the instrument's address, net mask and port,
+    /// the network's name and password.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RemAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string IPAddress;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string Netmask;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
+        public string Port;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string SSID;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string Password;
+    }
+
+    /// <summary>
+    /// "remb": adds the gateway.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RemBChunk : RemAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string Gateway;
+    }
+
+    /// <summary>
+    /// "apca": the four times of day at which the instrument calibrates itself, in seconds from
+    /// midnight; a day or more is an unused slot.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ApcAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+        private uint[] calibrationTime = { 86400, 86400, 86400, 86400 };
+
+        /// <summary>
+        /// A copy of the four times; set it to change them (slots not given become unused).
+        /// </summary>
+        public TimeSpan[] CalibrationTime
+        {
+            get { return calibrationTime.Select(x => TimeSpan.FromSeconds(x)).ToArray(); }
+            set
+            {
+                for (int i = 0; i < calibrationTime.Length; i++)
+                    calibrationTime[i] = i < value.Length ? (uint)value[i].TotalSeconds : 86400;
+            }
+        }
+    }
 }
