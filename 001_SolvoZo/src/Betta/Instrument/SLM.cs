@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using SolvoZo.Betta.Communication;
+using System.Globalization;
 using SolvoZo.Betta.Data;
+using SolvoZo.Betta.Database;
 using SolvoZo.Ics.Data;
 
 namespace SolvoZo.Betta.Instrument
@@ -28,9 +30,39 @@ namespace SolvoZo.Betta.Instrument
         /// </summary>
         protected int ReconnectionAttempts;
 
+        private DBConnection database;
+
         protected SLM(Connection conn, Core core)
             : base(conn, core)
         {
+        }
+
+        /// <summary>
+        /// A connection to the measurement database of the core, where the instrument registers
+        /// itself; made when it is first wanted (null without a core).
+        /// </summary>
+        protected DBConnection dbConnection
+        {
+            get
+            {
+                if (database == null && core != null)
+                    database = core.MainDatabase;
+                return database;
+            }
+        }
+
+        /// <summary>
+        /// One value of a fixed-layout record the instrument sends as hexadecimal text: the
+        /// element's characters from its start, as text, or as a number (the hexadecimal value
+        /// times Scale plus Offset, a float).
+        /// </summary>
+        protected static object ExtractValue(InformationElement[] structure, int index, string data)
+        {
+            InformationElement element = structure[index];
+            string text = data.Substring(element.Start, element.Length);
+            if (element.ValueType == InformationElement.Type.String)
+                return text;
+            return long.Parse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture) * element.Scale + element.Offset;
         }
 
         /// <summary>
