@@ -46,7 +46,7 @@ namespace SolvoZo.Betta.GFData
             { "usra", typeof(UsrAChunk) }, { "usrb", typeof(UsrBChunk) }, { "usrc", typeof(UsrCChunk) }, { "usrd", typeof(UsrDChunk) }, { "usre", typeof(UsrEChunk) },
             { "Usra", typeof(UsrAChunk) }, { "Usrb", typeof(UsrBChunk) }, { "Usrc", typeof(UsrCChunk) }, { "Usrd", typeof(UsrDChunk) }, { "Usre", typeof(UsrEChunk) },
             { "moda", typeof(ModAChunk) }, { "modb", typeof(ModBChunk) }, { "rema", typeof(RemAChunk) }, { "remb", typeof(RemBChunk) },
-            { "apca", typeof(ApcAChunk) },
+            { "apca", typeof(ApcAChunk) }, { "clka", typeof(ClkAChunk) }, { "itia", typeof(ItIAChunk) },
             { "msta", typeof(MstAChunk) }, { "powa", typeof(PowAChunk) }, { "cmia", typeof(CmiAChunk) },
             { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
         };

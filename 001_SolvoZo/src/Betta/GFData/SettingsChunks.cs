@@ -847,4 +847,63 @@ namespace SolvoZo.Betta.GFData
             }
         }
     }
+
+    /// <summary>
+    /// "clka": the instrument's clock (seconds since 1970; 1970 itself: not set).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ClkAChunk
+    {
+        private uint currentTime;
+
+        public DateTime CurrentTime
+        {
+            get { return ChunkReader.Epoch.AddSeconds(currentTime); }
+            set { currentTime = (uint)(value - ChunkReader.Epoch).TotalSeconds; }
+        }
+    }
+
+    /// <summary>
+    /// "itia": the integrating quick setting and the integrator it stands for (the user
+    /// integrators "iua"/"iub" are used with the User setting instead).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ItIAChunk
+    {
+        public QuickSetting quickSetting;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        private string name;
+        private ExchangeRate exchangeRate;
+        private TimeWeighting timeWeighting;
+        private FrequencyWeighting freqWeighting;
+        private float threshold;
+        private float criterionLevel;
+        private uint criterionTime;
+
+        /// <summary>
+        /// Sets the integrator of the chunk from its quick setting: OSHA82 the OSHA PEL, MSHA_PEL
+        /// the MSHA PEL, ACGIH the ACGIH and USER_C and USER_D the ISO LAeq integrator. The
+        /// other quick settings leave the integrator as it is.
+        /// </summary>
+        public static void IntegratorsFromQuickSetting(ItIAChunk chunk)
+        {
+            Integrator integrator;
+            switch (chunk.quickSetting)
+            {
+                case QuickSetting.OSHA82: integrator = Integrator.OSHA_PEL; break;
+                case QuickSetting.MSHA_PEL: integrator = Integrator.MSHA_PEL; break;
+                case QuickSetting.ACGIH: integrator = Integrator.ACGIH; break;
+                case QuickSetting.USER_C:
+                case QuickSetting.USER_D: integrator = Integrator.ISO_LAEQ; break;
+                default: return;
+            }
+            chunk.name = integrator.name;
+            chunk.exchangeRate = integrator.exchangeRate;
+            chunk.timeWeighting = integrator.timeWeighting;
+            chunk.freqWeighting = integrator.freqWeighting;
+            chunk.threshold = integrator.threshold;
+            chunk.criterionLevel = integrator.criterionLevel;
+            chunk.criterionTime = (uint)integrator.criterionTime;
+        }
+    }
 }
