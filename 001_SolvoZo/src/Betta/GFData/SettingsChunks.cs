@@ -273,10 +273,11 @@ namespace SolvoZo.Betta.GFData
     /// <summary>
     /// "capa": what the instrument can do (basic, advanced, octave modes and the special
     /// instrument it is) and the time span its audit store covers (seconds since 1970; 0, that
-    /// is 1970, when not set). Also kept inside audit store records, so it is a value type.
+    /// is 1970, when not set). Audit store records keep it inside them, where it is marshalled
+    /// in place.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct CapAChunk
+    public class CapAChunk
     {
         public CapBasicModes basic;
         public CapAdvancedModes advanced;

@@ -27,11 +27,10 @@ namespace SolvoZo.Betta.Instrument
 
         /// <summary>Type name of the instrument family, e.g. "CR:100".</summary>
         protected string type;
-        protected string[] supportedMeasurementTypes = new string[0];
-        protected string[] supportedConnectionTypes = new string[0];
+        protected IList<string> supportedMeasurementTypes = new string[0];
+        protected IList<string> supportedConnectionTypes = new string[0];
 
-        /// <summary>Set while the instrument reports it is busy; see BusyWait.</summary>
-        protected bool busy;
+        private DateTime busyUntil;
 
         /// <summary>Set while a calibration runs on the instrument.</summary>
         protected bool calibrating;
@@ -150,7 +149,7 @@ namespace SolvoZo.Betta.Instrument
         /// <summary>
         /// Folder where files fetched from the instrument are kept.
         /// </summary>
-        public abstract string CachePath { get; }
+        public abstract string CachePath { get; set; }
 
         public abstract string StatusMessage { get; }
 
@@ -184,9 +183,23 @@ namespace SolvoZo.Betta.Instrument
             Disconnected?.Invoke(this, EventArgs.Empty);
         }
 
+        /// <summary>
+        /// Seconds the instrument stays busy: set to the most its current job takes (0 when it is
+        /// done); it counts down by itself.
+        /// </summary>
+        protected int busy
+        {
+            get
+            {
+                double seconds = (busyUntil - DateTime.Now).TotalSeconds;
+                return seconds > 0 ? (int)Math.Ceiling(seconds) : 0;
+            }
+            set { busyUntil = DateTime.Now.AddSeconds(value); }
+        }
+
         public virtual bool IsBusy
         {
-            get { return busy; }
+            get { return busy > 0; }
         }
 
         /// <summary>

@@ -155,7 +155,7 @@ namespace SolvoZo.Betta.Instrument
         /// <summary>
         /// Key the program keeps the instrument under (its database id).
         /// </summary>
-        public abstract int UniqueIdentifier { get; }
+        public abstract int UniqueIdentifier { get; set; }
 
         public abstract bool FirstRun { get; }
 
@@ -166,9 +166,9 @@ namespace SolvoZo.Betta.Instrument
         /// </summary>
         public abstract float RunDuration { get; }
 
-        public abstract bool IsMeasurementPaused { get; }
+        public abstract bool IsMeasurementPaused { get; set; }
 
-        public abstract bool IsRecordingAudio { get; }
+        public abstract bool IsRecordingAudio { get; set; }
 
         public virtual bool CanControlMeasurement
         {
