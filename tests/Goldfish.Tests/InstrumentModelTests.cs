@@ -365,6 +365,62 @@ namespace Goldfish.Tests
             Assert.Throws<ArgumentException>(() => new SettingsChunk<ETBChunk>(Convert.ToBase64String(ChunkReader.ToBytes(new ETAChunk()))));
         }
 
+        private static byte[] RiffFile(string form, params byte[][] chunks)
+        {
+            byte[] riff = Concat(Encoding.ASCII.GetBytes(form), Concat(chunks));
+            return Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)riff.Length), riff);
+        }
+
+        [Fact]
+        public void EventFileAndAlarmLog_GiveTheirRecords()
+        {
+            byte[] evo = Chunk("evoa", w =>
+            {
+                w.Write(1600000000u); w.Write(12u); w.Write((byte)3); w.Write((byte)0x03);
+                w.Write(10u); w.Write(11u); w.Write(1u); w.Write(2u); w.Write(5u);
+                for (int i = 0; i < 14; i++) w.Write((short)(8000 + i));
+                for (int i = 0; i < 36; i++) w.Write((short)(4000 + i * 10));
+                w.Write(new byte[12]);
+                w.Write(Encoding.ASCII.GetBytes("LAF\0\0\0\0\0"));
+            });
+            byte[] eth = Chunk("etha", w => { w.Write((short)7000); w.Write((short)7150); w.Write((short)7025); });
+            byte[] alm = Chunk("alma", w => { w.Write(1600000100u); w.Write((uint)(AlarmType.BatteryLow | AlarmType.CaseOpen)); w.Write((uint)AlarmType.BatteryLow); });
+            string events = Path.GetTempFileName(), log = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(events, RiffFile("EVNT", Chunk("evra", Concat(evo, eth))));
+                File.WriteAllBytes(log, RiffFile("ALRM", alm));
+
+                EventStream eventStream = new EventStream(events, FileAccess.Read);
+                eventStream.Dispose();
+                EvrAChunk ev = Assert.IsType<EvrAChunk>(Assert.Single(eventStream.Content));
+                EvoAChunk overall = Assert.IsType<EvoAChunk>(ev.Chunks["evo"]);
+                Assert.Equal(TimeSpan.FromSeconds(12), overall.Duration);
+                Assert.Equal(3, overall.templateID);
+                Assert.True(overall.IsAudioRecording);
+                Assert.True(overall.Overload);
+                Assert.Equal(8000, overall.lAFMax);
+                Assert.Equal(8013, overall.lZPeak);
+                Assert.Equal(36, overall.ThirdOctave.Length);
+                Assert.Equal(40.1f, overall.ThirdOctave[1]);
+                Assert.Equal("LAF", overall.timeHistoryType);
+                Assert.Equal(new short[] { 7000, 7150, 7025 }, Assert.IsType<EthAChunk>(ev.Chunks["eth"]).Values);
+
+                using (LogStream logStream = new LogStream(log, FileAccess.Read))
+                {
+                    AlmAChunk change = Assert.IsType<AlmAChunk>(Assert.Single(logStream.Content));
+                    Assert.True(change.changedAlarms.HasFlag(AlarmType.CaseOpen));
+                    Assert.False(change.alarms.HasFlag(AlarmType.CaseOpen));
+                    Assert.True(change.alarms.HasFlag(AlarmType.BatteryLow));
+                }
+            }
+            finally
+            {
+                File.Delete(events);
+                File.Delete(log);
+            }
+        }
+
         [Fact]
         public void BrokenRecords_AreRejected()
         {

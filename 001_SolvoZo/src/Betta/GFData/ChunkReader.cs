@@ -47,6 +47,8 @@ namespace SolvoZo.Betta.GFData
             { "Usra", typeof(UsrAChunk) }, { "Usrb", typeof(UsrBChunk) }, { "Usrc", typeof(UsrCChunk) }, { "Usrd", typeof(UsrDChunk) }, { "Usre", typeof(UsrEChunk) },
             { "moda", typeof(ModAChunk) }, { "modb", typeof(ModBChunk) }, { "rema", typeof(RemAChunk) }, { "remb", typeof(RemBChunk) },
             { "apca", typeof(ApcAChunk) }, { "clka", typeof(ClkAChunk) }, { "itia", typeof(ItIAChunk) },
+            { "evra", typeof(EvrAChunk) }, { "evoa", typeof(EvoAChunk) }, { "etha", typeof(EthAChunk) },
+            { "alma", typeof(AlmAChunk) }, { "exca", typeof(ExcAChunk) },
             { "msta", typeof(MstAChunk) }, { "powa", typeof(PowAChunk) }, { "cmia", typeof(CmiAChunk) },
             { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
         };

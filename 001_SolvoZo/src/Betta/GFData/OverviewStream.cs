@@ -4,27 +4,22 @@ using System.IO;
 namespace SolvoZo.Betta.GFData
 {
     /// <summary>
-    /// An overview file of the instrument ("OVER" folder): the overall results of its
-    /// measurements as records in file order. A settings record (OvsAChunk) holds the settings
-    /// for the measurement records (OvrAChunk) after it, until the next one; calibration records
-    /// (OvcAChunk) come between them. Content is that order; DataChunkVersion the version letter
-    /// of the file's records ("a" for the first data version).
+    /// A file of the instrument that is a list of records (overview, event and alarm log files):
+    /// Content holds them in file order, each as its record class, or its bytes where none holds
+    /// it. Content is read when the file is opened, so it stays after the stream is disposed.
     /// </summary>
-    public class OverviewStream : GFWaveStream
+    public class RecordStream : GFWaveStream
     {
         private List<object> content;
 
-        public OverviewStream()
+        public RecordStream()
         {
         }
 
-        public OverviewStream(string fileName, FileAccess access) : base(fileName, access)
+        public RecordStream(string fileName, FileAccess access) : base(fileName, access)
         {
         }
 
-        /// <summary>
-        /// The records in file order, each as its record class, or its bytes where none holds it.
-        /// </summary>
         public List<object> Content
         {
             get
@@ -38,6 +33,24 @@ namespace SolvoZo.Betta.GFData
                 return content;
             }
         }
+    }
+
+    /// <summary>
+    /// An overview file of the instrument ("OVER" folder): the overall results of its
+    /// measurements. A settings record (OvsAChunk) holds the settings for the measurement records
+    /// (OvrAChunk) after it, until the next one; calibration records (OvcAChunk) come between
+    /// them. DataChunkVersion is the version letter of the file's measurement records ("a" for
+    /// the first data version).
+    /// </summary>
+    public class OverviewStream : RecordStream
+    {
+        public OverviewStream()
+        {
+        }
+
+        public OverviewStream(string fileName, FileAccess access) : base(fileName, access)
+        {
+        }
 
         public string DataChunkVersion
         {
@@ -50,6 +63,34 @@ namespace SolvoZo.Betta.GFData
                 }
                 return null;
             }
+        }
+    }
+
+    /// <summary>
+    /// An event file of the instrument: one record (EvrAChunk) for each event a trigger caught.
+    /// </summary>
+    public class EventStream : RecordStream
+    {
+        public EventStream()
+        {
+        }
+
+        public EventStream(string fileName, FileAccess access) : base(fileName, access)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The alarm log of the instrument: alarm changes (AlmAChunk) and firmware exceptions (ExcAChunk).
+    /// </summary>
+    public class LogStream : RecordStream
+    {
+        public LogStream()
+        {
+        }
+
+        public LogStream(string fileName, FileAccess access) : base(fileName, access)
+        {
         }
     }
 }
