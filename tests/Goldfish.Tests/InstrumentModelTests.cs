@@ -320,6 +320,15 @@ namespace Goldfish.Tests
             TimeSpan[] times = ChunkReader.FromBytes<ApcAChunk>(ChunkReader.ToBytes(calibrations)).CalibrationTime;
             Assert.Equal(new TimeSpan(6, 30, 0), times[0]);
             Assert.Equal(TimeSpan.FromDays(1), times[3]);
+
+            // The third-octave Ln record: 36 bands of 16 levels.
+            MemoryStream bands = new MemoryStream();
+            using (BinaryWriter w = new BinaryWriter(bands))
+                for (int i = 0; i < 36 * 16; i++)
+                    w.Write(i / 16 + (i % 16) / 100f);
+            List<LnData16> levels = ChunkReader.FromBytes<O3LAChunk>(bands.ToArray()).ToList();
+            Assert.Equal(36, levels.Count);
+            Assert.Equal(35.15f, levels[35].Ln[15]);
         }
 
         private class TestContainer : SolvoZo.Betta.Instrument.InstrumentContainer

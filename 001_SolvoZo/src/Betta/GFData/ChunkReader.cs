@@ -49,6 +49,7 @@ namespace SolvoZo.Betta.GFData
             { "apca", typeof(ApcAChunk) }, { "clka", typeof(ClkAChunk) }, { "itia", typeof(ItIAChunk) },
             { "evra", typeof(EvrAChunk) }, { "evoa", typeof(EvoAChunk) }, { "etha", typeof(EthAChunk) },
             { "alma", typeof(AlmAChunk) }, { "exca", typeof(ExcAChunk) },
+            { "recb", typeof(RecBChunk) }, { "calb", typeof(CalBChunk) }, { "fata", typeof(FatAChunk) }, { "o3la", typeof(O3LAChunk) },
             { "msta", typeof(MstAChunk) }, { "powa", typeof(PowAChunk) }, { "cmia", typeof(CmiAChunk) },
             { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
         };

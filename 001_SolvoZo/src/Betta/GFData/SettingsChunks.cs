@@ -907,4 +907,78 @@ namespace SolvoZo.Betta.GFData
             chunk.criterionTime = (uint)integrator.criterionTime;
         }
     }
+
+    /// <summary>
+    /// "recb": adds the back erase: the seconds of levels a pause takes back.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RecBChunk : RecAChunk
+    {
+        private ushort backEraseLength;
+
+        public int BackEraseLength
+        {
+            get { return backEraseLength; }
+        }
+    }
+
+    /// <summary>
+    /// "calb": the calibration record of a later version (the same values).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class CalBChunk : CalAChunk
+    {
+    }
+
+    /// <summary>
+    /// "fata": where the instrument's file table stands for each kind of file (levels, audio,
+    /// overviews ... ; entry 5 the overview files): the newest sequence number and the oldest
+    /// and newest file numbers in it.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class FatAChunk
+    {
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        public struct SequenceInfo
+        {
+            public uint NewestSequenceNb;
+            public uint OldestOrderNb;
+            public uint NewestOrderNb;
+        }
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        public SequenceInfo[] FATSequenceInfo = new SequenceInfo[8];
+    }
+
+    /// <summary>
+    /// The statistical levels of one third-octave band: the seven fixed percentiles (1, 5, 10,
+    /// 50, 90, 95, 99) then the custom ones of the "ln3" setting, 16 places in dB.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct LnData16
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        public float[] Ln;
+    }
+
+    /// <summary>
+    /// "o3la": the statistical levels of the 36 third-octave bands (6.3 Hz to 20 kHz) of a
+    /// measurement, band by band.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class O3LAChunk : IEnumerable<LnData16>
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 36)]
+        private LnData16[] bands = new LnData16[36];
+
+        public IEnumerator<LnData16> GetEnumerator()
+        {
+            return ((IEnumerable<LnData16>)bands).GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
 }
