@@ -5,17 +5,16 @@ using System.Linq;
 using RestSharp;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Betta.Data.Calculation.Output;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.Report;
 using SolvoZo.Goldfish.Data;
 using Telerik.Reporting;
-using SolvoZo.Betta.Report.Tables.MeasurementReport;
 using SolvoZo.Goldfish.Languages;
 using ReportDataManager = SolvoZo.Betta.Report.ReportDataManager;
 using ReportGenerator = SolvoZo.Betta.Report.ReportGenerator;
+using Graph = SolvoZo.Betta.Drawing.Graph;
 
 #pragma warning disable 1591
 
