@@ -253,20 +253,56 @@ namespace SolvoZo.Betta.GFData
     }
 
     /// <summary>
-    /// "tmrc": the repeat timer: whether measurements are repeated, at which interval, and the
-    /// length (seconds) of a user-defined interval.
+    /// "tmra": the instrument's timers: whether they are used and the times of day (seconds
+    /// from midnight) at which day, evening and night begin; more than a day is not set.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public class TmrCChunk
+    public class TmrAChunk
     {
         private byte useTimers;
-        public TimerInterval Interval;
-        public int UserTimerLength;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public uint[] DayEveNightTimes = new uint[3];
 
         public bool UseTimers
         {
             get { return useTimers != 0; }
             set { useTimers = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "tmrb": adds the timer mode.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrBChunk : TmrAChunk
+    {
+        public TimerMode Mode;
+    }
+
+    /// <summary>
+    /// "tmrc": adds the repeat interval and the length (seconds) of a user-defined interval.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrCChunk : TmrBChunk
+    {
+        public TimerInterval Interval;
+        public int UserTimerLength;
+    }
+
+    /// <summary>
+    /// "tmrd": adds the single timer: the length (seconds) of its measurement and whether it
+    /// pauses instead of stopping.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrDChunk : TmrCChunk
+    {
+        private byte pauseSingleTimer;
+        public int UserSingleTimerLength;
+
+        public bool PauseSingleTimer
+        {
+            get { return pauseSingleTimer != 0; }
+            set { pauseSingleTimer = (byte)(value ? 1 : 0); }
         }
     }
 
@@ -979,6 +1015,108 @@ namespace SolvoZo.Betta.GFData
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// "guia": the instrument's display: language, date and time format, the seconds before the
+    /// screen dims and before the screen saver, the full and dimmed brightness and the two action
+    /// levels (dB) it shows.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiAChunk
+    {
+        public InstrumentLanguage language;
+        public DateFormat dateFormat;
+        public TimeFormat timeFormat;
+        public ushort screenDimTime;
+        public ushort screenSaverTime;
+        public ushort fullBrightness;
+        public ushort dimmedBrightness;
+        public ushort actionLevel1;
+        public ushort actionLevel2;
+    }
+
+    /// <summary>
+    /// "guib": adds whether the instrument has yet to be set up (first run).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiBChunk : GuiAChunk
+    {
+        private byte firstRun;
+
+        public bool FirstRun
+        {
+            get { return firstRun != 0; }
+            set { firstRun = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guic": adds showing levels with two decimals.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiCChunk : GuiBChunk
+    {
+        private byte show2DecimalPlaces;
+
+        public bool Show2DecimalPlaces
+        {
+            get { return show2DecimalPlaces != 0; }
+            set { show2DecimalPlaces = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guid": adds the pause control on the instrument.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiDChunk : GuiCChunk
+    {
+        private byte enablePauseUI;
+
+        public bool EnablePauseUI
+        {
+            get { return enablePauseUI != 0; }
+            set { enablePauseUI = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guie": adds the tone detection display.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiEChunk : GuiDChunk
+    {
+        private byte enableToneDetectionUI;
+
+        public bool EnableToneDetectionUI
+        {
+            get { return enableToneDetectionUI != 0; }
+            set { enableToneDetectionUI = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guif": the display record of a later version.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiFChunk : GuiEChunk
+    {
+    }
+
+    /// <summary>
+    /// The "guif" record of the Nova instruments: adds the advanced display mode.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiFNovaChunk : GuiFChunk
+    {
+        private byte advancedMode;
+
+        public bool AdvancedMode
+        {
+            get { return advancedMode != 0; }
+            set { advancedMode = (byte)(value ? 1 : 0); }
         }
     }
 }
