@@ -51,6 +51,7 @@ namespace SolvoZo.Betta.GFData
             { "alma", typeof(AlmAChunk) }, { "exca", typeof(ExcAChunk) },
             { "guia", typeof(GuiAChunk) }, { "guib", typeof(GuiBChunk) }, { "guic", typeof(GuiCChunk) }, { "guid", typeof(GuiDChunk) },
             { "guie", typeof(GuiEChunk) }, { "guif", typeof(GuiFChunk) },
+            { "alsa", typeof(AlsAChunk) }, { "wina", typeof(WinAChunk) }, { "dgxa", typeof(DgxAChunk) },
             { "recb", typeof(RecBChunk) }, { "calb", typeof(CalBChunk) }, { "fata", typeof(FatAChunk) }, { "o3la", typeof(O3LAChunk) },
             { "msta", typeof(MstAChunk) }, { "powa", typeof(PowAChunk) }, { "cmia", typeof(CmiAChunk) },
             { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
@@ -58,7 +59,9 @@ namespace SolvoZo.Betta.GFData
 
         static ChunkReader()
         {
-            // The twelve triggers: "et1" .. "etc".
+            // The older triggers "at1" .. "at5", and the twelve triggers "et1" .. "etc".
+            for (int i = 1; i <= 5; i++)
+                types.Add("at" + i + "a", typeof(ATAChunk));
             for (int i = 1; i <= 12; i++)
             {
                 types.Add("et" + i.ToString("x") + "a", typeof(ETAChunk));

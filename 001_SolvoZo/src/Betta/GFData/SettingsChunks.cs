@@ -1119,4 +1119,85 @@ namespace SolvoZo.Betta.GFData
             set { advancedMode = (byte)(value ? 1 : 0); }
         }
     }
+
+    /// <summary>
+    /// "at1a" .. "at5a": a trigger in the older format: its name, whether it is active and how
+    /// many rules of the rule list are its own. Such triggers are listed but not edited.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ATAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string cName;
+        private byte active;
+        public byte bTriggerRulesNb;
+
+        public bool Active
+        {
+            get { return active != 0; }
+            set { active = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "alsa": which alarms the instrument raises (preamplifier disconnected or tilted,
+    /// windshield removed, batteries low, external power disconnected, case opened, calibration
+    /// failed, bad microphone) and how it tells them (SMS, e-mail, a tweet, the software).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class AlsAChunk
+    {
+        private ushort alarms;
+        private byte notifications;
+
+        private bool Alarm(int bit) { return (alarms & (1 << bit)) != 0; }
+        private void Alarm(int bit, bool value) { alarms = (ushort)(value ? alarms | (1 << bit) : alarms & ~(1 << bit)); }
+        private bool Notification(int bit) { return (notifications & (1 << bit)) != 0; }
+        private void Notification(int bit, bool value) { notifications = (byte)(value ? notifications | (1 << bit) : notifications & ~(1 << bit)); }
+
+        public bool PreampDisconnected { get { return Alarm(0); } set { Alarm(0, value); } }
+        public bool PreampTilted { get { return Alarm(1); } set { Alarm(1, value); } }
+        public bool WindshieldRemoved { get { return Alarm(2); } set { Alarm(2, value); } }
+        public bool LowBatteries { get { return Alarm(3); } set { Alarm(3, value); } }
+        public bool ExternalPowerDisconnected { get { return Alarm(4); } set { Alarm(4, value); } }
+        public bool CaseOpened { get { return Alarm(5); } set { Alarm(5, value); } }
+        public bool CalibrationFailed { get { return Alarm(6); } set { Alarm(6, value); } }
+        public bool BadMicrophone { get { return Alarm(7); } set { Alarm(7, value); } }
+
+        public bool SMSNotification { get { return Notification(0); } set { Notification(0, value); } }
+        public bool EmailNotification { get { return Notification(1); } set { Notification(1, value); } }
+        public bool TwitterNotification { get { return Notification(2); } set { Notification(2, value); } }
+        public bool SoftwareNotification { get { return Notification(3); } set { Notification(3, value); } }
+    }
+
+    /// <summary>
+    /// "wina": automatic audio recording: on, and for how many seconds.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class WinAChunk
+    {
+        private byte audioEnabled;
+        public int AudioDuration;
+
+        public bool AudioEnabled
+        {
+            get { return audioEnabled != 0; }
+            set { audioEnabled = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "dgxa": the instrument's diagnostic mode.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class DgxAChunk
+    {
+        private byte diagModeEnabled;
+
+        public bool DiagModeEnabled
+        {
+            get { return diagModeEnabled != 0; }
+            set { diagModeEnabled = (byte)(value ? 1 : 0); }
+        }
+    }
 }
