@@ -253,13 +253,15 @@ namespace SolvoZo.Betta.GFData
     }
 
     /// <summary>
-    /// "tmra": the instrument's timers: whether they are used and the times of day (seconds
-    /// from midnight) at which day, evening and night begin; more than a day is not set.
+    /// "tmra": the instrument's timers: whether they are used, the repeat interval and the times
+    /// of day (seconds from midnight) at which day, evening and night begin; more than a day is
+    /// not set.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public class TmrAChunk
     {
         private byte useTimers;
+        public TimerInterval Interval;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
         public uint[] DayEveNightTimes = new uint[3];
 
@@ -280,12 +282,11 @@ namespace SolvoZo.Betta.GFData
     }
 
     /// <summary>
-    /// "tmrc": adds the repeat interval and the length (seconds) of a user-defined interval.
+    /// "tmrc": adds the length (seconds) of a user-defined repeat interval.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public class TmrCChunk : TmrBChunk
     {
-        public TimerInterval Interval;
         public int UserTimerLength;
     }
 
