@@ -121,6 +121,12 @@ namespace Goldfish.Tests
             Assert.Equal(22, OctaveHelper.GetBandIndex(x => x.StorageName == "1KHz3", thirds));
             Assert.Equal(-1, OctaveHelper.GetBandIndex(x => x.StorageName == "3Hz3", thirds));
 
+            // A time history names the bands it holds.
+            var stored = OctaveHelper.GetOctaveBands("octave;Band:63+8;ushort*100;NoOL");
+            Assert.Equal(new[] { "63Hz", "125Hz", "250Hz", "500Hz", "1KHz", "2KHz", "4KHz", "8KHz" }, stored.Select(b => b.StorageName));
+            Assert.Equal(new[] { "1KHz3", "1.25KHz3" }, OctaveHelper.GetThirdOctaveBands("Band:1K+2").Select(b => b.StorageName));
+            Assert.Equal(36, OctaveHelper.GetThirdOctaveBands("thirdoctave;ushort*100").Length);
+
             // A weighting (IEC 61672) per third-octave band, in band order.
             Assert.Equal(thirds.Length, OctaveHelper.A_WEIGHTING_THIRD.Length);
             Assert.Equal(-19.1, OctaveHelper.A_WEIGHTING_THIRD[12], 1);  // 100 Hz
@@ -164,6 +170,7 @@ namespace Goldfish.Tests
             Assert.Equal("Data:Pause", new Marker(DateTime.Today, DateTime.Today, "", Marker.Type.MISC, Marker.SubType.MISC_PAUSE).StoredTypeString);
             Assert.Equal(Marker.Type.MarkerTrigger, new Marker { StoredTypeString = new Marker(DateTime.Today, DateTime.Today, "", Marker.Type.Trigger, Marker.SubType.None).StoredTypeString }.MarkerType);
             Assert.Equal(Marker.Type.UserMarker, new Marker { StoredTypeString = "Whatever" }.MarkerType);
+            Assert.Equal(Marker.Type.Flag, new Marker { StoredTypeString = new Marker(DateTime.Today, DateTime.Today, "", Marker.Type.Flag, Marker.SubType.None).StoredTypeString }.MarkerType);
         }
 
         [Fact]
