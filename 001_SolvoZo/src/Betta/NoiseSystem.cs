@@ -1,4 +1,4 @@
-namespace SolvoZo.Betta.Data
+namespace SolvoZo.Betta
 {
     /// <summary>
     /// The noise system (application, market or standard) an instrument works to; it decides
