@@ -30,5 +30,12 @@ namespace SolvoZo.Betta
         Class2,
         Peak,
         LeqPeak,
+        BettaCRM,
+        CheckSystem,
+        FireSystem,
+        Frequency,
+        Noise,
+        X,
+        Unknown,
     }
 }
