@@ -48,32 +48,44 @@ namespace Goldfish.Tests
                 {
                     return;
                 }
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                string path = context.Request.Url.AbsolutePath;
-                string reply = null;
-                int status = 200;
-                if (path == "/api/account/login" && body.Contains("\"code\":\"-1\""))
+                try
                 {
-                    reply = "{\"twoFactor\":\"True\"}";
+                    Answer(context);
                 }
-                else if (path == "/api/account/login" && body.Contains("\"code\":\"123456\"") && body.Contains("\"password\":\"secret99\""))
+                catch (Exception)
                 {
-                    reply = "{\"twoFactor\":\"False\",\"token\":{\"access_token\":\"tok1\",\"token_type\":\"Bearer\",\"refresh_token\":\"r1\",\"expires_in\":3600}}";
+                    // The client went away; the test's own assertions tell.
                 }
-                else if (path == "/api/account" && context.Request.Headers["Authorization"] == "Bearer tok1")
-                {
-                    reply = "{\"id\":42,\"name\":\"Ann\",\"email\":\"ann@test\",\"type\":\"Personal\",\"storageTotal\":1000,\"storageUsed\":10,\"licensedModules\":[\"ISO9612\"]}";
-                }
-                else
-                {
-                    status = 401;
-                }
-                context.Response.StatusCode = status;
-                byte[] data = Encoding.UTF8.GetBytes(reply ?? string.Empty);
-                context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(data, 0, data.Length);
-                context.Response.Close();
             }
+        }
+
+        private static void Answer(HttpListenerContext context)
+        {
+            string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            string path = context.Request.Url.AbsolutePath;
+            string reply = null;
+            int status = 200;
+            if (path == "/api/account/login" && body.Contains("\"code\":\"-1\""))
+            {
+                reply = "{\"twoFactor\":\"True\"}";
+            }
+            else if (path == "/api/account/login" && body.Contains("\"code\":\"123456\"") && body.Contains("\"password\":\"secret99\""))
+            {
+                reply = "{\"twoFactor\":\"False\",\"token\":{\"access_token\":\"tok1\",\"token_type\":\"Bearer\",\"refresh_token\":\"r1\",\"expires_in\":3600}}";
+            }
+            else if (path == "/api/account" && context.Request.Headers["Authorization"] == "Bearer tok1")
+            {
+                reply = "{\"id\":42,\"name\":\"Ann\",\"email\":\"ann@test\",\"type\":\"Personal\",\"storageTotal\":1000,\"storageUsed\":10,\"licensedModules\":[\"ISO9612\"]}";
+            }
+            else
+            {
+                status = 401;
+            }
+            context.Response.StatusCode = status;
+            byte[] data = Encoding.UTF8.GetBytes(reply ?? string.Empty);
+            context.Response.ContentType = "application/json";
+            context.Response.OutputStream.Write(data, 0, data.Length);
+            context.Response.Close();
         }
 
         [Fact]

@@ -33,6 +33,12 @@ namespace Goldfish.Tests
             {
                 InvokeStorageStatusChanged(status, progress);
             }
+
+            public IList<RemoteInstrument> Lookup(string directory, IList<RemoteInstrument> instruments)
+            {
+                optimusDynamicLookup = directory;
+                return ODLookup(instruments);
+            }
         }
 
         private static byte[] UShorts(params int[] values)
@@ -104,6 +110,46 @@ namespace Goldfish.Tests
                 }
                 storage.Disconnect();
                 audio.Disconnect();
+            }
+        }
+    
+        [Fact]
+        public void InstrumentDirectory_GivesTheAddressesOfTheInstrumentsAskedFor()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string asked = null;
+            using (HttpListener directory = new HttpListener())
+            {
+                directory.Prefixes.Add("http://127.0.0.1:" + port + "/lookup/");
+                directory.Start();
+                Thread serve = new Thread(() =>
+                {
+                    try
+                    {
+                        HttpListenerContext context = directory.GetContext();
+                        asked = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
+                        byte[] reply = System.Text.Encoding.UTF8.GetBytes("[{\"serial\":\"G1\",\"ipAddress\":\"127.0.0.5\",\"ipAddress2\":\"127.0.0.6\",\"port\":5000,\"authKey\":\"k1\",\"lastUpdated\":\"2024-05-01T10:00:00Z\"},{\"serial\":\"G9\",\"ipAddress\":\"127.0.0.9\"}]");
+                        context.Response.OutputStream.Write(reply, 0, reply.Length);
+                        context.Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                        // The listener closed before a request came: the assertions below tell.
+                    }
+                }) { IsBackground = true };
+                serve.Start();
+
+                using (TestCore core = new TestCore())
+                {
+                    IList<RemoteInstrument> found = core.Lookup("http://127.0.0.1:" + port + "/lookup/", new[] { new RemoteInstrument("G1", "cpu1") { type = "CR:171" }, new RemoteInstrument("G2", null) });
+                    Assert.Equal("serials=G1%2CG2", asked);
+                    RemoteInstrument g1 = Assert.Single(found);
+                    Assert.Equal(new object[] { "G1", "cpu1", "CR:171", "127.0.0.5", "127.0.0.6", 5000, "k1" }, new object[] { g1.serial, g1.cpuId, g1.type, g1.ipAddress, g1.ipAddress2, g1.port, g1.authKey });
+                    Assert.Equal(new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc), g1.LastUpdated.ToUniversalTime());
+                }
             }
         }
     }

@@ -284,6 +284,55 @@ namespace SolvoZo.Betta
         }
 
         /// <summary>
+        /// Asks the instrument directory (optimusDynamicLookup) where the given instruments are
+        /// now: it is sent their serial numbers ("serials", comma separated) and answers with a
+        /// JSON list of those it knows: serial, ipAddress, ipAddress2, port, authKey and
+        /// lastUpdated (UTC). Nothing when the directory cannot be reached or is not set.
+        /// </summary>
+        protected IList<RemoteInstrument> ODLookup(IList<RemoteInstrument> instruments)
+        {
+            List<RemoteInstrument> found = new List<RemoteInstrument>();
+            if (string.IsNullOrEmpty(optimusDynamicLookup) || instruments.Count == 0)
+            {
+                return found;
+            }
+            try
+            {
+                using (System.Net.Http.HttpClient client = new System.Net.Http.HttpClient())
+                {
+                    client.Timeout = TimeSpan.FromSeconds(30);
+                    var form = new System.Net.Http.FormUrlEncodedContent(new Dictionary<string, string>() { { "serials", string.Join(",", instruments.Select(x => x.serial)) } });
+                    System.Net.Http.HttpResponseMessage response = client.PostAsync(optimusDynamicLookup, form).GetAwaiter().GetResult();
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        return found;
+                    }
+                    foreach (Newtonsoft.Json.Linq.JToken item in Newtonsoft.Json.Linq.JArray.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult()))
+                    {
+                        string serial = (string)item["serial"];
+                        RemoteInstrument asked = instruments.FirstOrDefault(x => x.serial == serial);
+                        if (asked == null)
+                        {
+                            continue;
+                        }
+                        RemoteInstrument instrument = new RemoteInstrument(serial, asked.cpuId);
+                        instrument.type = asked.type;
+                        instrument.ipAddress = (string)item["ipAddress"];
+                        instrument.ipAddress2 = (string)item["ipAddress2"];
+                        instrument.port = (int?)item["port"] ?? 0;
+                        instrument.authKey = (string)item["authKey"];
+                        instrument.LastUpdated = ((DateTime?)item["lastUpdated"] ?? DateTime.MinValue).ToLocalTime();
+                        found.Add(instrument);
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is System.Net.Http.HttpRequestException || ex is System.Threading.Tasks.TaskCanceledException || ex is Newtonsoft.Json.JsonException || ex is UriFormatException || ex is InvalidOperationException)
+            {
+            }
+            return found;
+        }
+
+        /// <summary>
         /// The proof, for linking an instrument to a cloud account, that the user has the
         /// instrument at hand: its serial and processor id, hashed.
         /// </summary>
@@ -582,7 +631,7 @@ namespace SolvoZo.Betta
                     liveListeners.Add(new LiveListener() { Client = client, Registration = packet });
                 }
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is InvalidOperationException)
             {
                 client.Close();
             }
