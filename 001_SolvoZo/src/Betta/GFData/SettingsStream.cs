@@ -47,6 +47,44 @@ namespace SolvoZo.Betta.GFData
             }
         }
 
+        /// <summary>
+        /// Gives the instrument a command through its settings file (on its drive): the
+        /// instruction goes into the file's "cmd" record (instruction, response), which the
+        /// instrument acts on.
+        /// </summary>
+        public static void Command(string settingsFile, uint instruction)
+        {
+            using (SettingsStream settings = new SettingsStream(settingsFile, FileAccess.ReadWrite))
+            {
+                settings.Chunks["cmd"] = new CmdAChunk() { instruction = instruction };
+                settings.Flush();
+            }
+        }
+
+        public static void Command(string settingsFile, CmdInstruction instruction)
+        {
+            Command(settingsFile, (uint)instruction);
+        }
+
+        /// <summary>
+        /// Gives the instrument a command (see Command) and reads back its answer, the response
+        /// of the "cmd" record (a resource state for the status commands); 0 when there is none.
+        /// </summary>
+        public static uint CommandResponse(string settingsFile, uint instruction)
+        {
+            Command(settingsFile, instruction);
+            using (SettingsStream settings = new SettingsStream(settingsFile, FileAccess.Read))
+            {
+                object cmd;
+                return settings.Chunks.TryGetValue("cmd", out cmd) && cmd is CmdAChunk ? ((CmdAChunk)cmd).response : 0u;
+            }
+        }
+
+        public static ResourceState CommandResponse(string settingsFile, CmdInstruction instruction)
+        {
+            return (ResourceState)CommandResponse(settingsFile, (uint)instruction);
+        }
+
         /// <summary>The key of a record name: trailing NULs and the version letter taken off.</summary>
         public static string Key(string name)
         {
@@ -219,6 +257,16 @@ namespace SolvoZo.Betta.GFData
                 return key.TrimEnd(' ').GetHashCode();
             }
         }
+    }
+
+    /// <summary>
+    /// "cmd a": a command to the instrument and its answer.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class CmdAChunk
+    {
+        public uint instruction;
+        public uint response;
     }
 
     /// <summary>
