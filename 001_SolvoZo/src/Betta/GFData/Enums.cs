@@ -369,4 +369,33 @@ namespace SolvoZo.Betta.GFData
 		NoiseNuisance = Nuisance,
 		TrojanLite = 0x02,
 	}
+
+	/// <summary>
+	/// How the instrument's timer starts measurements (tmr chunk).
+	/// </summary>
+	public enum TimerMode : byte
+	{
+		Off = 0,
+		/// <summary>One measurement at a set time.</summary>
+		Single = 1,
+		/// <summary>Measurements repeated at an interval.</summary>
+		Repeat = 2,
+		/// <summary>Measurements following a calendar of slots.</summary>
+		Calendar = 3,
+		/// <summary>Day, evening and night periods.</summary>
+		DayEveNight = 4,
+	}
+
+	/// <summary>
+	/// Language of the instrument's display (the names are the culture codes). Not named Language:
+	/// the files that use this namespace also use the program's Language string classes.
+	/// </summary>
+	public enum InstrumentLanguage : byte
+	{
+		en_gb = 0,
+		en_us = 1,
+		fr_fr = 2,
+		de_de = 3,
+		es_es = 4,
+	}
 }
