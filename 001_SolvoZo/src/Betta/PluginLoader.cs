@@ -59,7 +59,7 @@ namespace SolvoZo.Betta
 
         /// <summary>
         /// Makes one of every concrete type of the four kinds that has a public constructor
-        /// without parameters.
+        /// without parameters; one whose constructor fails is logged and left out.
         /// </summary>
         public virtual void Load()
         {
@@ -75,7 +75,15 @@ namespace SolvoZo.Betta
             List<T> plugins = new List<T>();
             foreach (Type type in types.Where(x => typeof(T).IsAssignableFrom(x) && !x.IsAbstract && !x.IsGenericTypeDefinition && x.GetConstructor(Type.EmptyTypes) != null))
             {
-                plugins.Add((T)Activator.CreateInstance(type));
+                try
+                {
+                    plugins.Add((T)Activator.CreateInstance(type));
+                }
+                catch (TargetInvocationException ex)
+                {
+                    // A plug-in that cannot be made is left out; the others still load.
+                    SMS.Error.Logger.Exception(ex.InnerException ?? ex, "Error.PluginLoader");
+                }
             }
             return plugins;
         }
