@@ -148,7 +148,7 @@ namespace SolvoZo.Betta
             storageThread.Start();
         }
 
-        /// <summary>Stops listening to live clients while the databases are let go (sleep, database change).</summary>
+        /// <summary>Drops the live clients while the databases are let go (sleep, database change); they register again.</summary>
         public virtual void Pause(bool sleep = false)
         {
             DisconnectLiveListeners();
