@@ -12,7 +12,7 @@ using SolvoZo.Betta;
 using SolvoZo.Betta.Cloud;
 using SolvoZo.Betta.Data.ImportExport;
 using SolvoZo.Betta.Data.ImportExport.Info;
-using SolvoZo.Betta.Data.ImportExport.MtpInfo;
+using static SolvoZo.Betta.Data.ImportExport.MtpInfo;
 using SolvoZo.Betta.Data.ImportExport.Zip;
 using SolvoZo.Betta.Database;
 using SolvoZo.Goldfish.Data;

@@ -1315,7 +1315,7 @@ namespace SolvoZo.Goldfish
 				mainConn.Close();
 
 				// ReadMeasurements consumes the whole reader before the connection is closed.
-				return this.ToGroupedMeasurements(measurementList);
+				return ToGroupedMeasurements(measurementList);
 			}
 		}
 		#endregion

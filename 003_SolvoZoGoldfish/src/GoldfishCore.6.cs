@@ -6,6 +6,7 @@ using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.SMS;
+using Error = SolvoZo.SMS.Error;
 using Newtonsoft.Json;
 using RestSharp;
 using RestSharp.Authenticators;

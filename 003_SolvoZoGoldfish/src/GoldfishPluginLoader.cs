@@ -1,4 +1,5 @@
 using SolvoZo.Betta;
+using SolvoZo.Betta.Data;
 
 namespace SolvoZo.Goldfish
 {

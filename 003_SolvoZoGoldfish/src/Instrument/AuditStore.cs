@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.GFData;
-using static SolvoZo.Betta.Instrument.SLM;
+using SolvoZo.Betta.Instrument;
 
 namespace SolvoZo.Goldfish.Instrument
 {

@@ -61,6 +61,14 @@ namespace SolvoZo.Betta.Data
         }
 
         /// <summary>
+        /// The value of that name, or null if there is none.
+        /// </summary>
+        public BasicValue Get(string name)
+        {
+            return Get<BasicValue>(name);
+        }
+
+        /// <summary>
         /// The value of that name as T, or null if there is none (or it is no T).
         /// </summary>
         public T Get<T>(string name) where T : BasicValue

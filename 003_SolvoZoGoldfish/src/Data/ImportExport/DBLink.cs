@@ -667,7 +667,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             
                             // The amplitude correction applies only to the CR:110A badge at
                             // exchange rate 5, and only to channel 1.
-                            if (deviceType == "CR:110A" && integrator.exchangeRate == ExchangeRate.ExchangeRate5)
+                            if (deviceType == "CR:110A" && integrator.exchangeRate == ExchangeRate.Five_dB)
                             {
                                 amplitudeFix = true;
                             }
@@ -874,15 +874,15 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                 string enumconverter = tempInt[5].Replace("(", "").Replace(")", "");
                 if (enumconverter == "Q=3" || enumconverter == "Q3")
                 {
-                    i.exchangeRate = ExchangeRate.ExchangeRate3;
+                    i.exchangeRate = ExchangeRate.Three_dB;
                 }
                 else if (enumconverter == "Q=4" || enumconverter == "Q4")
                 {
-                    i.exchangeRate = ExchangeRate.ExchangeRate4;
+                    i.exchangeRate = ExchangeRate.Four_dB;
                 }
                 else if (enumconverter == "Q=5" || enumconverter == "Q5")
                 {
-                    i.exchangeRate = ExchangeRate.ExchangeRate5;
+                    i.exchangeRate = ExchangeRate.Five_dB;
                 }
 
 

@@ -350,11 +350,11 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                 var tw = 3;
                 // The exchange rate defaults to 3 dB. intData must be set here, so TWA processing
                 // works only for Lavg or Ch2 blocks.
-                if (intData.exchangeRate == ExchangeRate.Rate5dB)
+                if (intData.exchangeRate == ExchangeRate.Five_dB)
                 {
                     tw = 5;
                 }
-                else if (intData.exchangeRate == ExchangeRate.Rate4dB)
+                else if (intData.exchangeRate == ExchangeRate.Four_dB)
                 {
                     tw = 4;
                 }

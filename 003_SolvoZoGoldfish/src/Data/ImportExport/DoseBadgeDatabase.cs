@@ -4,7 +4,8 @@ using System.Data;
 using System.Data.Common;
 using System.Data.OleDb;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Data.ImportExport.MtpInfo;
+using SolvoZo.Betta.Data.ImportExport;
+using static SolvoZo.Betta.Data.ImportExport.MtpInfo;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Goldfish.Data;
@@ -50,14 +51,14 @@ namespace SolvoZo.Goldfish.Data.ImportExport
         public DoseBadgeDatabase()
         {
             MeasurementsProperty = new List<Measurement>();
-            InstrumentsProperty = new List<Instrument>();
+            InstrumentsProperty = new List<MtpInfo.Instrument>();
             PeopleProperty = new List<Person>();
             PlacesProperty = new List<Place>();
             OrganisationsProperty = new List<OrganisationObject>();
         }
 
         public List<Measurement> MeasurementsProperty { get; set; }
-        public List<Instrument> InstrumentsProperty { get; set; }
+        public List<MtpInfo.Instrument> InstrumentsProperty { get; set; }
         public List<Person> PeopleProperty { get; set; }
         public List<Place> PlacesProperty { get; set; }
         public List<OrganisationObject> OrganisationsProperty { get; set; }
@@ -968,11 +969,11 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                         if (core == null)
                         {
                             // Doing a "file only" import, add properties to simple class
-                            Instrument doseBadgeInstrument1 = new Instrument();
+                            MtpInfo.Instrument doseBadgeInstrument1 = new MtpInfo.Instrument();
                             doseBadgeInstrument1.Serial = instrument2;
                             doseBadgeInstrument1.Type = "RC:110A";
 
-                            Instrument doseBadgeInstrument2 = new Instrument();
+                            MtpInfo.Instrument doseBadgeInstrument2 = new MtpInfo.Instrument();
                             doseBadgeInstrument2.Serial = instrument;
                             doseBadgeInstrument2.Type = "CR:110A";
 

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Threading;
 using System.Xml;
 using SolvoZo.Betta.Data.ImportExport;
+using static SolvoZo.Betta.Data.ImportExport.MtpInfo;
 using SolvoZo.Betta.Database;
 using SolvoZo.Goldfish.Languages;
 
@@ -115,7 +116,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 	/// The root tag tells us what type of file we are reading. This version of the of MTP File is gzipped.
 	/// Everything within the general is XMLised. The extra data added for audio files also gzipped, with each file is gzipped one after the other.
 	/// </remarks>
-	public class MTP2File : MTPFile
+	public class MTP2File : MtpFile
 	{
 		GoldfishMeasurement[] measurements;
 		bool includeGroups;
