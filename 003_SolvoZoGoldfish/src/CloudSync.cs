@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Cloud;
 using SolvoZo.Betta.Data.ImportExport;
-using SolvoZo.Betta.Data.ImportExport.Info;
 using static SolvoZo.Betta.Data.ImportExport.MtpInfo;
 using SolvoZo.Betta.Data.ImportExport.Zip;
 using SolvoZo.Betta.Database;
@@ -985,7 +984,7 @@ namespace SolvoZo.Goldfish
 
                 // Reads from the read-only connection. Instruments, groups and organisation
                 // objects are exported with the measurement so the import can rebuild its links.
-                IList<SolvoZo.Betta.Data.Measurement> mtpx = MtpDatabaseHelper.GetFromDatabase(new int[] {measurement.Id}, out List<Instrument> instruments, out List<Group> groups, out List<OrganisationObject> organisationObjects, core.MainDatabaseReadOnly, includeAudio, true, true, core.AudioPath);
+                IList<SolvoZo.Betta.Data.Measurement> mtpx = MtpDatabaseHelper.GetFromDatabase(new int[] {measurement.Id}, out List<MtpInfo.Instrument> instruments, out List<Group> groups, out List<OrganisationObject> organisationObjects, core.MainDatabaseReadOnly, includeAudio, true, true, core.AudioPath);
                 await Task.Delay(10);
 
                 MtpXFile mtpxExport = new MtpXFile("NoiseTools", new WindowsZipFactory())

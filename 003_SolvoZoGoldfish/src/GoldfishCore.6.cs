@@ -654,7 +654,7 @@ namespace SolvoZo.Goldfish
             return calibrations;
         }
 
-        public override void AddInstrument(string serial, string type, string cpuId, bool register = false)
+        public override void AddInstrument(string serial, string type, string cpuId = null, bool register = false)
         {
             // Only one change is applied per call. A new serial is inserted as local. Otherwise
             // the type is updated, or else the cpu id. If both differ, only the type changes this

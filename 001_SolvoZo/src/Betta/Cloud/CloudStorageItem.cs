@@ -124,6 +124,16 @@ namespace SolvoZo.Betta.Cloud
         {
         }
 
+        /// <summary>
+        /// Records the groups of a measurement package as the measurement's groups.
+        /// </summary>
+        public void SetGroups(IEnumerable<SolvoZo.Betta.Data.ImportExport.MtpInfo.Group> groups)
+        {
+            Groups = new List<Group>();
+            foreach (SolvoZo.Betta.Data.ImportExport.MtpInfo.Group group in groups ?? new SolvoZo.Betta.Data.ImportExport.MtpInfo.Group[0])
+                Groups.Add(new Group { Name = group.Name, Notes = group.Notes });
+        }
+
         public CloudMeasurementItem(string name, OptimusCloud.FileType type) : base(null, name, type)
         {
         }

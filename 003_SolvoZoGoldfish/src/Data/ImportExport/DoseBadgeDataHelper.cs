@@ -131,7 +131,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
             MeasurementManager.Store(dBase, tempAudioList, core);
         }
 
-        public static void TimeHistory(string thBlock, List<Measurement> timeHistory, string peakType, Integrator int1, Integrator int2, bool processTWAChannel, float overallPeak)
+        public static void TimeHistory(string thBlock, List<Measurement> timeHistory, string peakType, Integrator int1, Integrator int2, bool processTWAChannel = false, float overallPeak = float.MaxValue)
         {
             float peakOffset = 0;
             if (thBlock == null || thBlock.Length == 0) return;
