@@ -337,11 +337,7 @@ namespace SolvoZo.Goldfish
 
 		Settings settings;
         int currentDatabase;
-        List<SLM> connectedInstruments;
-        List<RemoteInstrument> remoteInstruments;
         List<SLM> fakeInstruments = new List<SLM>();
-        IList<string> linkedInstruments;
-        int instrumentSearchCount;
 
         // Cached measurements/groups/people/places/projects etc
         List<GoldfishGroup> groups;
@@ -350,13 +346,6 @@ namespace SolvoZo.Goldfish
         List<Place> places;
         List<Project> projects;
         Dictionary<string, GoldfishInstrument> allInstruments;
-
-        // Measurements currently being downloaded from instruments
-        List<Measurement> currentDownload;
-        Dictionary<int, int> currentDownloadIdList;
-        Dictionary<int, string> currentDownloadExtraInfo;
-
-        System.Timers.Timer instrumentSearchTimer;
 
         float? speakerCalibration = null;
         int? audioDevice = null;

@@ -254,7 +254,7 @@ namespace SolvoZo.Betta.Data.ImportExport
         /// unpacked to the temporary folder and the records point at them), with
         /// ModifyMeasurementManagement its instruments, groups and organisation objects too.
         /// </summary>
-        public void Import(Stream stream, MtpInfo.ImportMode mode)
+        public void Import(Stream stream, MtpInfo.ImportMode mode = MtpInfo.ImportMode.Complete)
         {
             Progress = 0;
             Status = "Importing";
