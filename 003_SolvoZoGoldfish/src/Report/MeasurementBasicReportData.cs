@@ -275,7 +275,7 @@ namespace SolvoZo.Goldfish.Report
                 }
                 else if (value.Name.EndsWith("MaxTime"))
                 {
-                    valueString = DateTime.Parse(value.Value, Converter.INTERNAL_CULTURE).ToShortTimeString();
+                    valueString = DateTime.Parse(value.Value.ToString(), Converter.INTERNAL_CULTURE).ToShortTimeString();
                 }
                 else
                 {
