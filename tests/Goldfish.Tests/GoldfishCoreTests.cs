@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using SolvoZo.Betta.Database;
 using SolvoZo.Goldfish;
 using Xunit;
@@ -106,6 +107,42 @@ namespace Goldfish.Tests
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GoldfishCore.DATA_FILE_NAME), otherExtension);
                 Assert.Equal(DatabaseStatus.NotDatabase, GoldfishCore.CheckDatabase(otherExtension));
             });
+        }
+    }
+}
+
+namespace Goldfish.Tests
+{
+    /// <summary>
+    /// The settings as the start writes and reads them (settings.xml, XmlSerializer).
+    /// </summary>
+    public class GoldfishSettingsTests
+    {
+        [Fact]
+        public void Settings_AreReadBackWithTheirDatabases_AndAnOldCudaElementIsNotRead()
+        {
+            Settings settings = new Settings(new SolvoZo.Betta.Data.DatabaseInfo("/data/one.piapd"), "de", "/audio/", "/triggers/", true);
+            settings.Databases = new[] { settings.Databases[0], new SolvoZo.Betta.Data.DatabaseInfo("/data/two.piapd") { Enabled = false } };
+            settings.OptimusDynamicURL = "http://127.0.0.1/lookup";
+            var serializer = new System.Xml.Serialization.XmlSerializer(typeof(Settings));
+            var text = new StringWriter();
+            serializer.Serialize(text, settings);
+
+            var xml = System.Xml.Linq.XDocument.Parse(text.ToString());
+            Assert.Equal("goldfish", xml.Root.Name.LocalName);
+            Assert.Equal(2, xml.Root.Element("Databases").Elements("Database").Count());
+            Settings read = (Settings)serializer.Deserialize(new StringReader(text.ToString()));
+            Assert.Equal(new[] { "/data/one.piapd", "/data/two.piapd" }, read.Databases.Select(d => d.Path));
+            Assert.Equal(new[] { true, false }, read.Databases.Select(d => d.Enabled));
+            Assert.Equal("de", read.Language);
+            Assert.Equal("/audio/", read.AudioPath);
+            Assert.Equal("/triggers/", read.TriggerPath);
+            Assert.True(read.EnableCUDA);
+            Assert.Equal("http://127.0.0.1/lookup", read.OptimusDynamicURL);
+
+            xml.Root.Element("EnableCUDA_NEW").Name = "EnableCUDA";
+            Settings old = (Settings)serializer.Deserialize(new StringReader(xml.ToString()));
+            Assert.False(old.EnableCUDA);
         }
     }
 }
