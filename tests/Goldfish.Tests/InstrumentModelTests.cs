@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -74,9 +75,10 @@ namespace Goldfish.Tests
                 w.Write((ushort)250); w.Write((ushort)180); w.Write((short)-35); w.Write((ushort)655); w.Write((ushort)10132); w.Write((ushort)0);
                 w.Write((ushort)100); w.Write((ushort)400); w.Write((short)-50); w.Write((short)12); w.Write((ushort)10100); w.Write((ushort)10150); w.Write((ushort)500); w.Write((ushort)700);
             });
+            byte[] pos = Chunk("posa", w => { w.Write(515072000); w.Write(-1275000); w.Write(3550); w.Write((ushort)12); });
             byte[] unknown = Chunk("zzza", new byte[] { 1, 2, 3 });
 
-            byte[] ovr = Chunk("ovra", Concat(seq, spo, lno, lqo, tag, wet, unknown));
+            byte[] ovr = Chunk("ovra", Concat(seq, spo, lno, lqo, tag, wet, pos, unknown));
             OvrAChunk record = (OvrAChunk)ChunkReader.Read("ovra", ReadData(ovr));
 
             SeqCChunk sequence = Assert.IsType<SeqCChunk>(record.Sequence);
@@ -117,6 +119,12 @@ namespace Goldfish.Tests
             Assert.Equal(12, weather.minmax.wTemperatureHigh);
             Assert.Equal(700, weather.minmax.wHumidityHigh);
 
+            SolvoZo.Betta.Data.GpsPosition position = Assert.IsType<PosAChunk>(record.Chunks["pos"]).Position;
+            Assert.Equal(51.5072m, position.Latitude);
+            Assert.Equal(-0.1275m, position.Longitude);
+            Assert.Equal(35.5m, position.Altitude);
+            Assert.Equal(1.2f, position.Dilution);
+
             // A chunk the program does not know is kept as it came.
             Assert.Equal(new byte[] { 1, 2, 3 }, record.Chunks["zzz"]);
         }
@@ -156,7 +164,8 @@ namespace Goldfish.Tests
 
             OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(ln, ln2, it2, mov, ton)));
 
-            // The key keeps its trailing space.
+            // Keys match with or without their trailing space.
+            Assert.Same(record.Chunks["ln "], record.Chunks["ln"]);
             LnAChunk set1 = Assert.IsType<LnAChunk>(record.Chunks["ln "]);
             LnAChunk set2 = Assert.IsType<LnAChunk>(record.Chunks["ln2"]);
             Assert.Equal("LAF", set1.GetLnTypeString());
@@ -187,6 +196,152 @@ namespace Goldfish.Tests
             Assert.False(movingAverage.StopWhenPaused);
 
             Assert.Equal("Method=Improved;T1=18;T2=15;T3=8;T4=5;T5=5", record.Chunks["ton"].ToString());
+        }
+
+        [Fact]
+        public void TriggerSettings_WrittenBackAndReadAgain_KeepTheirRules()
+        {
+            // A trigger as the instrument keeps it: name, flags (enabled, record audio), sustain,
+            // events per timer, tolerance, number of rules.
+            byte[] et1 = Chunk("et1a", w =>
+            {
+                byte[] name = new byte[16];
+                Encoding.ASCII.GetBytes("Loud").CopyTo(name, 0);
+                w.Write(name); w.Write((byte)0x03); w.Write((ushort)5); w.Write((ushort)3); w.Write((ushort)0); w.Write((ushort)2);
+            });
+            ETAChunk trigger = Assert.IsType<ETAChunk>(ChunkReader.Read("et1a", ReadData(et1)));
+            Assert.Equal("Loud", trigger.Name);
+            Assert.True(trigger.Enabled);
+            Assert.True(trigger.RecordAudio);
+            Assert.False(trigger.SendSMS);
+            Assert.True(trigger.IsInUse);
+            trigger.RuleCount = 0;
+            Assert.False(trigger.IsInUse);
+            Assert.IsType<ETBChunk>(ChunkReader.Read("etcb", ReadData(Chunk("etcb", ChunkReader.ToBytes(new ETBChunk())))));
+
+            TriggerRule level = new TriggerRule { Type = RuleType.Level, Data = RuleData.NONE, Invert = true, Param2 = 125 };
+            level.SetThreshold1(85.26f, ThresholdCondition.ABOVE);
+            TriggerRule dose = new TriggerRule { Type = RuleType.Dose };
+            dose.SetDoseAndSteps(100, 25);
+
+            TgRBChunk rules = new TgRBChunk();
+            rules[0] = level;
+            rules[20] = dose;
+            TgRBChunk read = Assert.IsType<TgRBChunk>(ChunkReader.Read("tgrb", ChunkReader.ToBytes(rules)));
+            Assert.Equal(32, read.Count);
+            Assert.Throws<IndexOutOfRangeException>(() => read[read.Count]);
+
+            float threshold;
+            ThresholdCondition condition;
+            read[0].GetThreshold1(out threshold, out condition);
+            Assert.Equal(85.3f, threshold);               // kept in tenths of a dB
+            Assert.Equal(ThresholdCondition.ABOVE, condition);
+            Assert.True(read[0].Invert);
+            Assert.Equal(125, read[0].Param2);
+
+            // An unset threshold leaves what the caller had.
+            float threshold2 = 1f;
+            ThresholdCondition condition2 = ThresholdCondition.RisingAbove;
+            read[0].GetThreshold2(ref threshold2, ref condition2);
+            Assert.Equal(1f, threshold2);
+            Assert.Equal(ThresholdCondition.RisingAbove, condition2);
+
+            int doseTarget = 0, stepPercent = 0;
+            read[20].GetDoseAndSteps(ref doseTarget, ref stepPercent);
+            Assert.Equal(RuleType.Dose, read[20].Type);
+            Assert.Equal(100, doseTarget);
+            Assert.Equal(25, stepPercent);
+        }
+
+        [Fact]
+        public void OverviewFile_GivesItsRecordsInFileOrder()
+        {
+            byte[] settings = Chunk("ovsa", Concat(Chunk("cala", w => { w.Write(0u); w.Write(0u); w.Write(94f); w.Write(1f); w.Write(-26f); })));
+            byte[] seq = Chunk("seqa", w => { w.Write(1600000000u); w.Write(60u); w.Write(7u); w.Write(0u); w.Write(SeqAChunk.FILE_STATUS_OK); });
+            byte[] measurement = Chunk("ovra", Concat(seq, Chunk("pkoa", w => { w.Write(120f); w.Write(121f); })));
+            byte[] riff = Concat(Encoding.ASCII.GetBytes("OVER"), settings, measurement, measurement);
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(file, Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)riff.Length), riff));
+                using (OverviewStream overview = new OverviewStream(file, FileAccess.Read))
+                {
+                    Assert.Equal("a", overview.DataChunkVersion);
+                    List<object> records = overview.Content;
+                    Assert.Equal(3, records.Count);
+                    Assert.Equal(94f, ((CalAChunk)Assert.IsType<OvsAChunk>(records[0]).Chunks["cal"]).expectedCalLevel);
+                    OvrAChunk first = Assert.IsType<OvrAChunk>(records[1]);
+                    Assert.Equal(7u, first.Sequence.sequenceNumber);
+                    Assert.Equal(60u, first.Sequence.duration);
+                    Assert.Equal(121f, ((PkOAChunk)first.Chunks["pko"]).lZPeak);
+                    Assert.IsType<OvrAChunk>(records[2]);
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void InstrumentRecords_AreReadAsTheVersionTheirNameGives()
+        {
+            byte[] io = Chunk("io e", w => { w.Write((byte)SerialModule.Modem); w.Write((byte)SerialModule.None); w.Write((byte)0x05); w.Write((byte)SerialModule.Modem); });
+            byte[] sys = Chunk("sysb", w =>
+            {
+                foreach (string text in new[] { "CR:171", "Site A" })
+                {
+                    byte[] field = new byte[text == "Site A" ? 64 : 16];
+                    Encoding.ASCII.GetBytes(text).CopyTo(field, 0);
+                    w.Write(field);
+                }
+                w.Write(new byte[4 * 16]);
+                for (int i = 0; i < 16; i++)
+                    w.Write((ushort)(i + 1));
+            });
+            OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(io, sys)));
+
+            IOEChunk ports = Assert.IsType<IOEChunk>(record.Chunks["io"]);
+            Assert.Equal(SerialModule.Modem, ((IOAChunk)ports).sComs0);
+            Assert.True(ports.ACOutOn);
+            Assert.False(ports.ACOutPlus20);
+            Assert.True(ports.ACOutLowLevels);
+            Assert.Equal(SerialModule.Modem, ports.sComs4);
+
+            SysAChunk instrument = Assert.IsType<SysBChunk>(record.Chunks["sys"]);
+            Assert.Equal("CR:171", instrument.typeName);
+            Assert.Equal("Site A", instrument.description);
+            Assert.Equal(1, instrument.fsPartitionSize[0]);
+            Assert.Equal(9, instrument.fsFileSize[0]);
+        }
+
+        private class TestContainer : SolvoZo.Betta.Instrument.InstrumentContainer
+        {
+            public TestContainer() : base(null, null) { TypeName = "TestDock"; MaxSlotCount = 2; }
+            public override SolvoZo.Betta.Instrument.InstrumentContainer Create(SolvoZo.Betta.Core core, string[] args) { return new TestContainer(); }
+            public override IList<string[]> Find() { return new List<string[]>(); }
+            public override bool AddInstrument(SolvoZo.Betta.Instrument.InstrumentBase instrument) { return false; }
+            public override void RemoveInstrument(SolvoZo.Betta.Instrument.InstrumentBase instrument) { }
+            public override void TransferSettings(string sourceFileName) { }
+            public override void TransferSettings(SolvoZo.Betta.Instrument.InstrumentBase sourceInstrument) { }
+            public override void DoCommand(string command) { }
+        }
+
+        [Fact]
+        public void Containers_AreNumberedWithTheLowestFreeNumberOfTheirType()
+        {
+            TestContainer first = new TestContainer(), second = new TestContainer(), third = new TestContainer();
+            first.Initialise();
+            second.Initialise();
+            Assert.Equal(1, first.ID);
+            Assert.Equal(2, second.ID);
+
+            first.Remove();
+            third.Initialise();
+            Assert.Equal(1, third.ID);
+            Assert.Null(third.GetInstrument(1));
+            second.Remove();
+            third.Remove();
         }
 
         [Fact]

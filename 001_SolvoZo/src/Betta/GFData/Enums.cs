@@ -385,4 +385,17 @@ namespace SolvoZo.Betta.GFData
 		/// <summary>Day, evening and night periods.</summary>
 		DayEveNight = 4,
 	}
+
+	/// <summary>
+	/// Language of the instrument's display (the names are the culture codes). Not named Language:
+	/// the files that use this namespace also use the program's Language string classes.
+	/// </summary>
+	public enum InstrumentLanguage : byte
+	{
+		en_gb = 0,
+		en_us = 1,
+		fr_fr = 2,
+		de_de = 3,
+		es_es = 4,
+	}
 }
