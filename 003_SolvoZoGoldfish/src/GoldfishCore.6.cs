@@ -6,6 +6,7 @@ using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.SMS;
+using Error = SolvoZo.SMS.Error;
 using Newtonsoft.Json;
 using RestSharp;
 using RestSharp.Authenticators;
@@ -653,7 +654,7 @@ namespace SolvoZo.Goldfish
             return calibrations;
         }
 
-        public override void AddInstrument(string serial, string type, string cpuId, bool register = false)
+        public override void AddInstrument(string serial, string type, string cpuId = null, bool register = false)
         {
             // Only one change is applied per call. A new serial is inserted as local. Otherwise
             // the type is updated, or else the cpu id. If both differ, only the type changes this
