@@ -273,10 +273,11 @@ namespace SolvoZo.Betta.GFData
     /// <summary>
     /// "capa": what the instrument can do (basic, advanced, octave modes and the special
     /// instrument it is) and the time span its audit store covers (seconds since 1970; 0, that
-    /// is 1970, when not set). Also kept inside audit store records, so it is a value type.
+    /// is 1970, when not set). Audit store records keep it inside them, where it is marshalled
+    /// in place.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct CapAChunk
+    public class CapAChunk
     {
         public CapBasicModes basic;
         public CapAdvancedModes advanced;
@@ -745,5 +746,239 @@ namespace SolvoZo.Betta.GFData
     public class CmiAChunk
     {
         public ushort wConnectionType;
+    }
+
+    /// <summary>
+    /// What the modem does when it connects: nothing, or send its address to the cloud
+    /// (EmailIp; CloudSetup is the same instruction under its later name).
+    /// </summary>
+    public enum ModemInstruction : byte
+    {
+        DoNothing = 0,
+        EmailIp = 1,
+        CloudSetup = EmailIp,
+    }
+
+    /// <summary>
+    /// "moda": the modem: the server the instrument reports its address to, three SMS
+    /// numbers, the access point and its user.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ModAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string ServerName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string PhoneNumber0;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string PhoneNumber1;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string PhoneNumber2;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string APN;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string APNUser;
+    }
+
+    /// <summary>
+    /// "modb": adds the access point's password, the firewall (address and mask of who may
+    /// connect) and what the modem does when it connects.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ModBChunk : ModAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string APNPassword;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string FirewallIP;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string FirewallMask;
+        public ModemInstruction instruction;
+    }
+
+    /// <summary>
+    /// "rema": the WiFi link for remote access: the instrument's address, net mask and port,
+    /// the network's name and password.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RemAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string IPAddress;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string Netmask;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
+        public string Port;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string SSID;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string Password;
+    }
+
+    /// <summary>
+    /// "remb": adds the gateway.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RemBChunk : RemAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string Gateway;
+    }
+
+    /// <summary>
+    /// "apca": the four times of day at which the instrument calibrates itself, in seconds from
+    /// midnight; a day or more is an unused slot.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ApcAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+        private uint[] calibrationTime = { 86400, 86400, 86400, 86400 };
+
+        /// <summary>
+        /// A copy of the four times; set it to change them (slots not given become unused).
+        /// </summary>
+        public TimeSpan[] CalibrationTime
+        {
+            get { return calibrationTime.Select(x => TimeSpan.FromSeconds(x)).ToArray(); }
+            set
+            {
+                for (int i = 0; i < calibrationTime.Length; i++)
+                    calibrationTime[i] = i < value.Length ? (uint)value[i].TotalSeconds : 86400;
+            }
+        }
+    }
+
+    /// <summary>
+    /// "clka": the instrument's clock (seconds since 1970; 1970 itself: not set).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ClkAChunk
+    {
+        private uint currentTime;
+
+        public DateTime CurrentTime
+        {
+            get { return ChunkReader.Epoch.AddSeconds(currentTime); }
+            set { currentTime = (uint)(value - ChunkReader.Epoch).TotalSeconds; }
+        }
+    }
+
+    /// <summary>
+    /// "itia": the integrating quick setting and the integrator it stands for (the user
+    /// integrators "iua"/"iub" are used with the User setting instead).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ItIAChunk
+    {
+        public QuickSetting quickSetting;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        private string name;
+        private ExchangeRate exchangeRate;
+        private TimeWeighting timeWeighting;
+        private FrequencyWeighting freqWeighting;
+        private float threshold;
+        private float criterionLevel;
+        private uint criterionTime;
+
+        /// <summary>
+        /// Sets the integrator of the chunk from its quick setting: OSHA82 the OSHA PEL, MSHA_PEL
+        /// the MSHA PEL, ACGIH the ACGIH and USER_C and USER_D the ISO LAeq integrator. The
+        /// other quick settings leave the integrator as it is.
+        /// </summary>
+        public static void IntegratorsFromQuickSetting(ItIAChunk chunk)
+        {
+            Integrator integrator;
+            switch (chunk.quickSetting)
+            {
+                case QuickSetting.OSHA82: integrator = Integrator.OSHA_PEL; break;
+                case QuickSetting.MSHA_PEL: integrator = Integrator.MSHA_PEL; break;
+                case QuickSetting.ACGIH: integrator = Integrator.ACGIH; break;
+                case QuickSetting.USER_C:
+                case QuickSetting.USER_D: integrator = Integrator.ISO_LAEQ; break;
+                default: return;
+            }
+            chunk.name = integrator.name;
+            chunk.exchangeRate = integrator.exchangeRate;
+            chunk.timeWeighting = integrator.timeWeighting;
+            chunk.freqWeighting = integrator.freqWeighting;
+            chunk.threshold = integrator.threshold;
+            chunk.criterionLevel = integrator.criterionLevel;
+            chunk.criterionTime = (uint)integrator.criterionTime;
+        }
+    }
+
+    /// <summary>
+    /// "recb": adds the back erase: the seconds of levels a pause takes back.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RecBChunk : RecAChunk
+    {
+        private ushort backEraseLength;
+
+        public int BackEraseLength
+        {
+            get { return backEraseLength; }
+        }
+    }
+
+    /// <summary>
+    /// "calb": the calibration record of a later version (the same values).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class CalBChunk : CalAChunk
+    {
+    }
+
+    /// <summary>
+    /// "fata": where the instrument's file table stands for each kind of file (levels, audio,
+    /// overviews ... ; entry 5 the overview files): the newest sequence number and the oldest
+    /// and newest file numbers in it.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class FatAChunk
+    {
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        public struct SequenceInfo
+        {
+            public uint NewestSequenceNb;
+            public uint OldestOrderNb;
+            public uint NewestOrderNb;
+        }
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        public SequenceInfo[] FATSequenceInfo = new SequenceInfo[8];
+    }
+
+    /// <summary>
+    /// The statistical levels of one third-octave band: the seven fixed percentiles (1, 5, 10,
+    /// 50, 90, 95, 99) then the custom ones of the "ln3" setting, 16 places in dB.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct LnData16
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        public float[] Ln;
+    }
+
+    /// <summary>
+    /// "o3la": the statistical levels of the 36 third-octave bands (6.3 Hz to 20 kHz) of a
+    /// measurement, band by band.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class O3LAChunk : IEnumerable<LnData16>
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 36)]
+        private LnData16[] bands = new LnData16[36];
+
+        public IEnumerator<LnData16> GetEnumerator()
+        {
+            return ((IEnumerable<LnData16>)bands).GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 }
