@@ -298,9 +298,10 @@ namespace Goldfish.Tests
             var package = new MemoryStream();
             export.Export(package);
 
+            // The transfer reads a package with ModifyMeasurementManagement.
             var import = new MtpXFile("NoiseTools", new WindowsZipFactory());
             package.Position = 0;
-            import.Import(package, MtpInfo.ImportMode.Complete);
+            import.Import(package, MtpInfo.ImportMode.ModifyMeasurementManagement);
 
             var destination = new DBConnection(NewStore());
             destination.Open();

@@ -59,6 +59,19 @@ namespace SolvoZo.Betta.Data
         }
 
         /// <summary>
+        /// One value per name, all with the same units, parameter data and group.
+        /// </summary>
+        public static List<AcousticValue> CreateMultiple(string[] names, float[] values, string units, string parameterData, int groupId)
+        {
+            List<AcousticValue> list = CreateMultiple(names, values, units, groupId);
+            foreach (AcousticValue value in list)
+            {
+                value.ParameterData = parameterData;
+            }
+            return list;
+        }
+
+        /// <summary>
         /// The value as a float: a number as it is, a string read in the invariant culture (a
         /// decimal comma is read too), NaN for none or anything else.
         /// </summary>

@@ -34,7 +34,7 @@ namespace SolvoZo.Betta.Data.ImportExport
             Format = 1,
             /// <summary>Read the measurements.</summary>
             Measurements = 2,
-            /// <summary>Read the groups, instruments and organisation objects too.</summary>
+            /// <summary>Read the measurements with their groups, instruments and organisation objects.</summary>
             ModifyMeasurementManagement = 4,
             Complete = Format | Measurements | ModifyMeasurementManagement,
             /// <summary>Everything, and the file is removed once read.</summary>

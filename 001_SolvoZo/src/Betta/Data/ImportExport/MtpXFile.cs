@@ -250,9 +250,17 @@ namespace SolvoZo.Betta.Data.ImportExport
         }
 
         /// <summary>
+        /// Reads the whole package.
+        /// </summary>
+        public void Import(Stream stream)
+        {
+            Import(stream, MtpInfo.ImportMode.Complete);
+        }
+
+        /// <summary>
         /// Reads the package: with Measurements its measurement records (audio files are
         /// unpacked to the temporary folder and the records point at them), with
-        /// ModifyMeasurementManagement its instruments, groups and organisation objects too.
+        /// ModifyMeasurementManagement those and its instruments, groups and organisation objects.
         /// </summary>
         public void Import(Stream stream, MtpInfo.ImportMode mode)
         {
@@ -268,7 +276,7 @@ namespace SolvoZo.Betta.Data.ImportExport
                     OrganisationObjects = JsonConvert.DeserializeObject<List<MtpInfo.OrganisationObject>>(ReadPart(zip, ORGANISATION)) ?? new List<MtpInfo.OrganisationObject>();
                 }
                 Progress = 10;
-                if (mode.HasFlag(MtpInfo.ImportMode.Measurements))
+                if ((mode & (MtpInfo.ImportMode.Measurements | MtpInfo.ImportMode.ModifyMeasurementManagement)) != 0)
                 {
                     // Dates stay text here: they are read back in their own round-trip form.
                     JArray records;
