@@ -1,4 +1,4 @@
-namespace SolvoZo.Betta.Data
+namespace SolvoZo.Betta
 {
     /// <summary>
     /// The noise system (application, market or standard) an instrument works to; it decides
@@ -30,5 +30,12 @@ namespace SolvoZo.Betta.Data
         Class2,
         Peak,
         LeqPeak,
+        BettaCRM,
+        CheckSystem,
+        FireSystem,
+        Frequency,
+        Noise,
+        X,
+        Unknown,
     }
 }
