@@ -4,7 +4,6 @@ using CirrusSMS.CirrusModel;
 using CirrusSMS.WebAPI;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
-using GUILibraryWPF;
 using Microsoft.Win32;
 using NAudio.Wave;
 using Newtonsoft.Json;
@@ -21,10 +20,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Telerik.Reporting.ExpressionUtils;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.Controls.RibbonView;
 
 namespace SolvoZo.Goldfish.Client
 {

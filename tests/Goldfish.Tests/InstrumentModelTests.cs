@@ -313,6 +313,22 @@ namespace Goldfish.Tests
             Assert.Equal("Site A", instrument.description);
             Assert.Equal(1, instrument.fsPartitionSize[0]);
             Assert.Equal(9, instrument.fsFileSize[0]);
+
+            // The automatic calibration times go back into the record the instrument reads.
+            ApcAChunk calibrations = new ApcAChunk();
+            calibrations.CalibrationTime = new[] { new TimeSpan(6, 30, 0) };
+            TimeSpan[] times = ChunkReader.FromBytes<ApcAChunk>(ChunkReader.ToBytes(calibrations)).CalibrationTime;
+            Assert.Equal(new TimeSpan(6, 30, 0), times[0]);
+            Assert.Equal(TimeSpan.FromDays(1), times[3]);
+
+            // The third-octave Ln record: 36 bands of 16 levels.
+            MemoryStream bands = new MemoryStream();
+            using (BinaryWriter w = new BinaryWriter(bands))
+                for (int i = 0; i < 36 * 16; i++)
+                    w.Write(i / 16 + (i % 16) / 100f);
+            List<LnData16> levels = ChunkReader.FromBytes<O3LAChunk>(bands.ToArray()).ToList();
+            Assert.Equal(36, levels.Count);
+            Assert.Equal(35.15f, levels[35].Ln[15]);
         }
 
         private class TestContainer : SolvoZo.Betta.Instrument.InstrumentContainer
@@ -342,6 +358,76 @@ namespace Goldfish.Tests
             Assert.Null(third.GetInstrument(1));
             second.Remove();
             third.Remove();
+        }
+
+        [Fact]
+        public void SettingsChunkReceived_IsReadAsItsRecordOrRejected()
+        {
+            // The instrument answers a GET with the record's data in Base64.
+            byte[] io = { (byte)SerialModule.None, (byte)SerialModule.Modem, 0, (byte)SerialModule.None };
+            SettingsChunk<IOEChunk> ports = new SettingsChunk<IOEChunk>(Convert.ToBase64String(io));
+            Assert.Equal(SerialModule.Modem, ((IOAChunk)ports.Value).sComs1);
+
+            // Nothing received (a timeout or a bad checksum), not Base64, or another version's size.
+            Assert.Throws<ArgumentException>(() => new SettingsChunk<IOEChunk>(""));
+            Assert.Throws<ArgumentException>(() => new SettingsChunk<IOEChunk>("not base64!"));
+            Assert.Throws<ArgumentException>(() => new SettingsChunk<ETBChunk>(Convert.ToBase64String(ChunkReader.ToBytes(new ETAChunk()))));
+        }
+
+        private static byte[] RiffFile(string form, params byte[][] chunks)
+        {
+            byte[] riff = Concat(Encoding.ASCII.GetBytes(form), Concat(chunks));
+            return Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)riff.Length), riff);
+        }
+
+        [Fact]
+        public void EventFileAndAlarmLog_GiveTheirRecords()
+        {
+            byte[] evo = Chunk("evoa", w =>
+            {
+                w.Write(1600000000u); w.Write(12u); w.Write((byte)3); w.Write((byte)0x03);
+                w.Write(10u); w.Write(11u); w.Write(1u); w.Write(2u); w.Write(5u);
+                for (int i = 0; i < 14; i++) w.Write((short)(8000 + i));
+                for (int i = 0; i < 36; i++) w.Write((short)(4000 + i * 10));
+                w.Write(new byte[12]);
+                w.Write(Encoding.ASCII.GetBytes("LAF\0\0\0\0\0"));
+            });
+            byte[] eth = Chunk("etha", w => { w.Write((short)7000); w.Write((short)7150); w.Write((short)7025); });
+            byte[] alm = Chunk("alma", w => { w.Write(1600000100u); w.Write((uint)(AlarmType.BatteryLow | AlarmType.CaseOpen)); w.Write((uint)AlarmType.BatteryLow); });
+            string events = Path.GetTempFileName(), log = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(events, RiffFile("EVNT", Chunk("evra", Concat(evo, eth))));
+                File.WriteAllBytes(log, RiffFile("ALRM", alm));
+
+                EventStream eventStream = new EventStream(events, FileAccess.Read);
+                eventStream.Dispose();
+                EvrAChunk ev = Assert.IsType<EvrAChunk>(Assert.Single(eventStream.Content));
+                EvoAChunk overall = Assert.IsType<EvoAChunk>(ev.Chunks["evo"]);
+                Assert.Equal(TimeSpan.FromSeconds(12), overall.Duration);
+                Assert.Equal(3, overall.templateID);
+                Assert.True(overall.IsAudioRecording);
+                Assert.True(overall.Overload);
+                Assert.Equal(8000, overall.lAFMax);
+                Assert.Equal(8013, overall.lZPeak);
+                Assert.Equal(36, overall.ThirdOctave.Length);
+                Assert.Equal(40.1f, overall.ThirdOctave[1]);
+                Assert.Equal("LAF", overall.timeHistoryType);
+                Assert.Equal(new short[] { 7000, 7150, 7025 }, Assert.IsType<EthAChunk>(ev.Chunks["eth"]).Values);
+
+                using (LogStream logStream = new LogStream(log, FileAccess.Read))
+                {
+                    AlmAChunk change = Assert.IsType<AlmAChunk>(Assert.Single(logStream.Content));
+                    Assert.True(change.changedAlarms.HasFlag(AlarmType.CaseOpen));
+                    Assert.False(change.alarms.HasFlag(AlarmType.CaseOpen));
+                    Assert.True(change.alarms.HasFlag(AlarmType.BatteryLow));
+                }
+            }
+            finally
+            {
+                File.Delete(events);
+                File.Delete(log);
+            }
         }
 
         [Fact]

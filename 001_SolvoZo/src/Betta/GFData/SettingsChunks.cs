@@ -253,15 +253,17 @@ namespace SolvoZo.Betta.GFData
     }
 
     /// <summary>
-    /// "tmrc": the repeat timer: whether measurements are repeated, at which interval, and the
-    /// length (seconds) of a user-defined interval.
+    /// "tmra": the instrument's timers: whether they are used, the repeat interval and the times
+    /// of day (seconds from midnight) at which day, evening and night begin; more than a day is
+    /// not set.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public class TmrCChunk
+    public class TmrAChunk
     {
         private byte useTimers;
         public TimerInterval Interval;
-        public int UserTimerLength;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public uint[] DayEveNightTimes = new uint[3];
 
         public bool UseTimers
         {
@@ -271,12 +273,48 @@ namespace SolvoZo.Betta.GFData
     }
 
     /// <summary>
-    /// "capa": what the instrument can do (basic, advanced, octave modes and the special
-    /// instrument it is) and the time span its audit store covers (seconds since 1970; 0, that
-    /// is 1970, when not set). Also kept inside audit store records, so it is a value type.
+    /// "tmrb": adds the timer mode.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct CapAChunk
+    public class TmrBChunk : TmrAChunk
+    {
+        public TimerMode Mode;
+    }
+
+    /// <summary>
+    /// "tmrc": adds the length (seconds) of a user-defined repeat interval.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrCChunk : TmrBChunk
+    {
+        public int UserTimerLength;
+    }
+
+    /// <summary>
+    /// "tmrd": adds the single timer: the length (seconds) of its measurement and whether it
+    /// pauses instead of stopping.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrDChunk : TmrCChunk
+    {
+        private byte pauseSingleTimer;
+        public int UserSingleTimerLength;
+
+        public bool PauseSingleTimer
+        {
+            get { return pauseSingleTimer != 0; }
+            set { pauseSingleTimer = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "capa": what the instrument can do (basic, advanced, octave modes and the special
+    /// instrument it is) and the time span its audit store covers (seconds since 1970; 0, that
+    /// is 1970, when not set). Audit store records keep it inside them, where it is marshalled
+    /// in place.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class CapAChunk
     {
         public CapBasicModes basic;
         public CapAdvancedModes advanced;
@@ -711,5 +749,456 @@ namespace SolvoZo.Betta.GFData
     public class UsrEChunk : UsrDChunk
     {
         public uint postTriggerBufferSize;
+    }
+
+    /// <summary>
+    /// "msta": the state of the instrument's resources: the preamplifier, the external power
+    /// input and the battery (see ResourceState for the codes).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class MstAChunk
+    {
+        public uint Preamp;
+        public uint ExternalPower;
+        public uint BatPower;
+    }
+
+    /// <summary>
+    /// "powa": four readings of the battery voltage, in mV.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class PowAChunk
+    {
+        public uint Voltage1;
+        public uint Voltage2;
+        public uint Voltage3;
+        public uint Voltage4;
+    }
+
+    /// <summary>
+    /// "cmia": the state of the WiFi module: the link figure (50 or below: full signal, 100 or
+    /// above: none).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class CmiAChunk
+    {
+        public ushort wConnectionType;
+    }
+
+    /// <summary>
+    /// What the modem does when it connects: nothing, or send its address to the cloud
+    /// (EmailIp; CloudSetup is the same instruction under its later name).
+    /// </summary>
+    public enum ModemInstruction : byte
+    {
+        DoNothing = 0,
+        EmailIp = 1,
+        CloudSetup = EmailIp,
+    }
+
+    /// <summary>
+    /// "moda": the modem: the server the instrument reports its address to, three SMS
+    /// numbers, the access point and its user.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ModAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string ServerName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string PhoneNumber0;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string PhoneNumber1;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 24)]
+        public string PhoneNumber2;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string APN;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string APNUser;
+    }
+
+    /// <summary>
+    /// "modb": adds the access point's password, the firewall (address and mask of who may
+    /// connect) and what the modem does when it connects.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ModBChunk : ModAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string APNPassword;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string FirewallIP;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string FirewallMask;
+        public ModemInstruction instruction;
+    }
+
+    /// <summary>
+    /// "rema": the WiFi link for remote access: the instrument's address, net mask and port,
+    /// the network's name and password.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RemAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string IPAddress;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string Netmask;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
+        public string Port;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string SSID;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string Password;
+    }
+
+    /// <summary>
+    /// "remb": adds the gateway.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RemBChunk : RemAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string Gateway;
+    }
+
+    /// <summary>
+    /// "apca": the four times of day at which the instrument calibrates itself, in seconds from
+    /// midnight; a day or more is an unused slot.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ApcAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+        private uint[] calibrationTime = { 86400, 86400, 86400, 86400 };
+
+        /// <summary>
+        /// A copy of the four times; set it to change them (slots not given become unused).
+        /// </summary>
+        public TimeSpan[] CalibrationTime
+        {
+            get { return calibrationTime.Select(x => TimeSpan.FromSeconds(x)).ToArray(); }
+            set
+            {
+                for (int i = 0; i < calibrationTime.Length; i++)
+                    calibrationTime[i] = i < value.Length ? (uint)value[i].TotalSeconds : 86400;
+            }
+        }
+    }
+
+    /// <summary>
+    /// "clka": the instrument's clock (seconds since 1970; 1970 itself: not set).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ClkAChunk
+    {
+        private uint currentTime;
+
+        public DateTime CurrentTime
+        {
+            get { return ChunkReader.Epoch.AddSeconds(currentTime); }
+            set { currentTime = (uint)(value - ChunkReader.Epoch).TotalSeconds; }
+        }
+    }
+
+    /// <summary>
+    /// "itia": the integrating quick setting and the integrator it stands for (the user
+    /// integrators "iua"/"iub" are used with the User setting instead).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ItIAChunk
+    {
+        public QuickSetting quickSetting;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        private string name;
+        private ExchangeRate exchangeRate;
+        private TimeWeighting timeWeighting;
+        private FrequencyWeighting freqWeighting;
+        private float threshold;
+        private float criterionLevel;
+        private uint criterionTime;
+
+        /// <summary>
+        /// Sets the integrator of the chunk from its quick setting: OSHA82 the OSHA PEL, MSHA_PEL
+        /// the MSHA PEL, ACGIH the ACGIH and USER_C and USER_D the ISO LAeq integrator. The
+        /// other quick settings leave the integrator as it is.
+        /// </summary>
+        public static void IntegratorsFromQuickSetting(ItIAChunk chunk)
+        {
+            Integrator integrator;
+            switch (chunk.quickSetting)
+            {
+                case QuickSetting.OSHA82: integrator = Integrator.OSHA_PEL; break;
+                case QuickSetting.MSHA_PEL: integrator = Integrator.MSHA_PEL; break;
+                case QuickSetting.ACGIH: integrator = Integrator.ACGIH; break;
+                case QuickSetting.USER_C:
+                case QuickSetting.USER_D: integrator = Integrator.ISO_LAEQ; break;
+                default: return;
+            }
+            chunk.name = integrator.name;
+            chunk.exchangeRate = integrator.exchangeRate;
+            chunk.timeWeighting = integrator.timeWeighting;
+            chunk.freqWeighting = integrator.freqWeighting;
+            chunk.threshold = integrator.threshold;
+            chunk.criterionLevel = integrator.criterionLevel;
+            chunk.criterionTime = (uint)integrator.criterionTime;
+        }
+    }
+
+    /// <summary>
+    /// "recb": adds the back erase: the seconds of levels a pause takes back.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class RecBChunk : RecAChunk
+    {
+        private ushort backEraseLength;
+
+        public int BackEraseLength
+        {
+            get { return backEraseLength; }
+        }
+    }
+
+    /// <summary>
+    /// "calb": the calibration record of a later version (the same values).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class CalBChunk : CalAChunk
+    {
+    }
+
+    /// <summary>
+    /// "fata": where the instrument's file table stands for each kind of file (levels, audio,
+    /// overviews ... ; entry 5 the overview files): the newest sequence number and the oldest
+    /// and newest file numbers in it.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class FatAChunk
+    {
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        public struct SequenceInfo
+        {
+            public uint NewestSequenceNb;
+            public uint OldestOrderNb;
+            public uint NewestOrderNb;
+        }
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+        public SequenceInfo[] FATSequenceInfo = new SequenceInfo[8];
+    }
+
+    /// <summary>
+    /// The statistical levels of one third-octave band: the seven fixed percentiles (1, 5, 10,
+    /// 50, 90, 95, 99) then the custom ones of the "ln3" setting, 16 places in dB.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct LnData16
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        public float[] Ln;
+    }
+
+    /// <summary>
+    /// "o3la": the statistical levels of the 36 third-octave bands (6.3 Hz to 20 kHz) of a
+    /// measurement, band by band.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class O3LAChunk : IEnumerable<LnData16>
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 36)]
+        private LnData16[] bands = new LnData16[36];
+
+        public IEnumerator<LnData16> GetEnumerator()
+        {
+            return ((IEnumerable<LnData16>)bands).GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// "guia": the instrument's display: language, date and time format, the seconds before the
+    /// screen dims and before the screen saver, the full and dimmed brightness and the two action
+    /// levels (dB) it shows.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiAChunk
+    {
+        public InstrumentLanguage language;
+        public DateFormat dateFormat;
+        public TimeFormat timeFormat;
+        public ushort screenDimTime;
+        public ushort screenSaverTime;
+        public ushort fullBrightness;
+        public ushort dimmedBrightness;
+        public ushort actionLevel1;
+        public ushort actionLevel2;
+    }
+
+    /// <summary>
+    /// "guib": adds whether the instrument has yet to be set up (first run).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiBChunk : GuiAChunk
+    {
+        private byte firstRun;
+
+        public bool FirstRun
+        {
+            get { return firstRun != 0; }
+            set { firstRun = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guic": adds showing levels with two decimals.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiCChunk : GuiBChunk
+    {
+        private byte show2DecimalPlaces;
+
+        public bool Show2DecimalPlaces
+        {
+            get { return show2DecimalPlaces != 0; }
+            set { show2DecimalPlaces = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guid": adds the pause control on the instrument.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiDChunk : GuiCChunk
+    {
+        private byte enablePauseUI;
+
+        public bool EnablePauseUI
+        {
+            get { return enablePauseUI != 0; }
+            set { enablePauseUI = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guie": adds the tone detection display.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiEChunk : GuiDChunk
+    {
+        private byte enableToneDetectionUI;
+
+        public bool EnableToneDetectionUI
+        {
+            get { return enableToneDetectionUI != 0; }
+            set { enableToneDetectionUI = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guif": the display record of a later version.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiFChunk : GuiEChunk
+    {
+    }
+
+    /// <summary>
+    /// The "guif" record of the Nova instruments: adds the advanced display mode.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiFNovaChunk : GuiFChunk
+    {
+        private byte advancedMode;
+
+        public bool AdvancedMode
+        {
+            get { return advancedMode != 0; }
+            set { advancedMode = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "at1a" .. "at5a": a trigger in the older format: its name, whether it is active and how
+    /// many rules of the rule list are its own. Such triggers are listed but not edited.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ATAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string cName;
+        private byte active;
+        public byte bTriggerRulesNb;
+
+        public bool Active
+        {
+            get { return active != 0; }
+            set { active = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "alsa": which alarms the instrument raises (preamplifier disconnected or tilted,
+    /// windshield removed, batteries low, external power disconnected, case opened, calibration
+    /// failed, bad microphone) and how it tells them (SMS, e-mail, a tweet, the software).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class AlsAChunk
+    {
+        private ushort alarms;
+        private byte notifications;
+
+        private bool Alarm(int bit) { return (alarms & (1 << bit)) != 0; }
+        private void Alarm(int bit, bool value) { alarms = (ushort)(value ? alarms | (1 << bit) : alarms & ~(1 << bit)); }
+        private bool Notification(int bit) { return (notifications & (1 << bit)) != 0; }
+        private void Notification(int bit, bool value) { notifications = (byte)(value ? notifications | (1 << bit) : notifications & ~(1 << bit)); }
+
+        public bool PreampDisconnected { get { return Alarm(0); } set { Alarm(0, value); } }
+        public bool PreampTilted { get { return Alarm(1); } set { Alarm(1, value); } }
+        public bool WindshieldRemoved { get { return Alarm(2); } set { Alarm(2, value); } }
+        public bool LowBatteries { get { return Alarm(3); } set { Alarm(3, value); } }
+        public bool ExternalPowerDisconnected { get { return Alarm(4); } set { Alarm(4, value); } }
+        public bool CaseOpened { get { return Alarm(5); } set { Alarm(5, value); } }
+        public bool CalibrationFailed { get { return Alarm(6); } set { Alarm(6, value); } }
+        public bool BadMicrophone { get { return Alarm(7); } set { Alarm(7, value); } }
+
+        public bool SMSNotification { get { return Notification(0); } set { Notification(0, value); } }
+        public bool EmailNotification { get { return Notification(1); } set { Notification(1, value); } }
+        public bool TwitterNotification { get { return Notification(2); } set { Notification(2, value); } }
+        public bool SoftwareNotification { get { return Notification(3); } set { Notification(3, value); } }
+    }
+
+    /// <summary>
+    /// "wina": automatic audio recording: on, and for how many seconds.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class WinAChunk
+    {
+        private byte audioEnabled;
+        public int AudioDuration;
+
+        public bool AudioEnabled
+        {
+            get { return audioEnabled != 0; }
+            set { audioEnabled = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "dgxa": the instrument's diagnostic mode.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class DgxAChunk
+    {
+        private byte diagModeEnabled;
+
+        public bool DiagModeEnabled
+        {
+            get { return diagModeEnabled != 0; }
+            set { diagModeEnabled = (byte)(value ? 1 : 0); }
+        }
     }
 }

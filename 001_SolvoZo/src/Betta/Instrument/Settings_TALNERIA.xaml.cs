@@ -3,7 +3,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using SolvoZo.Betta.Instrument;
-using SolvoZo.Betta.DataService;
 using Newtonsoft.Json;
 using Telerik.Windows.Controls;
 using SolvoZo.Betta.GFData;
@@ -11,17 +10,10 @@ using SolvoZo.Goldfish.Languages;
 using Telerik.Windows.Controls.GridView;
 using System.Net.NetworkInformation;
 using SolvoZo.Betta.Data.View.Instrument;
-using SolvoZo.Goldfish.Language;
-using Telerik.Windows.Controls.Charting;
-using SolvoZo.Betta.Localisation;
-using Telerik.Windows.Controls.Data.PropertyGrid;
 using Microsoft.AspNetCore.SignalR.Client;
-using SolvoZo.Goldfish.GUILibrary.WPF.Windows;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Telerik.Windows.Data;
-using SolvoZo.BrinovelSMS;
-using SolvoZo.BettaGUI.Cloud.Models.Sentry;
 
 namespace SolvoZo.Betta.Instrument
 {
@@ -286,7 +278,7 @@ namespace SolvoZo.Betta.Instrument
                 GuiAChunk config2000 = (GuiAChunk)settings.Chunks["gui"];
                 // The combo items must read exactly like Language enum names. Enum.Parse throws
                 // for any other text, and nothing here catches it.
-                GFData.Language language = (GFData.Language)Enum.Parse(typeof(GFData.Language), this.cmbLanguage.SelectedItem.ToString());
+                GFData.InstrumentLanguage language = (GFData.InstrumentLanguage)Enum.Parse(typeof(GFData.InstrumentLanguage), this.cmbLanguage.SelectedItem.ToString());
                 config2000.language = language;
                 // The date and time format enums are cast straight from the combo position, so the
                 // item order must match the enum order.
