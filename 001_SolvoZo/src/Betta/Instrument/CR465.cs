@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 
 using SolvoZo.Betta.Communication;
+using SolvoZo.Betta.Data;
 using SolvoZo.SMS.Error;
 using System.Linq;
 

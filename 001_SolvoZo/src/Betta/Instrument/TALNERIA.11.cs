@@ -19,7 +19,6 @@ using SolvoZo.Ics.Hubs;
 using SolvoZo.SMS.Data;
 using SolvoZo.SMS.Error;
 
-using Localisation;
 
 using Telerik.Windows.Data;
 

@@ -10,7 +10,6 @@ using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Data;
 using SolvoZo.API;
 using SolvoZo.Ics.Hubs;
-using SolvoZo.Betta.Instrument.Serious;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.GFData;
 using SolvoZo.SMS.Error;

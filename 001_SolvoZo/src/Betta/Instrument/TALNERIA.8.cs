@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Data.Setup;
 using SolvoZo.Betta.GFData;
 using SolvoZo.API;
 using System.IO;

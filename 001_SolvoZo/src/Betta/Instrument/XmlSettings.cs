@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Xml;
 using SolvoZo.Betta.GFData;
+using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.API;
 
 namespace SolvoZo.Betta.Instrument

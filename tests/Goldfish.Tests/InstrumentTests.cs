@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using Newtonsoft.Json.Linq;
+using SolvoZo.Betta.Data;
+using SolvoZo.Betta.GFData;
+using SolvoZo.Betta.Instrument;
+using Xunit;
+
+namespace Goldfish.Tests
+{
+    public class InstrumentTests
+    {
+        #region Live data
+
+        [Fact]
+        public void LiveData_HeaderNamesTheColumnsAndDataLineCarriesValuesTimeAndState()
+        {
+            LiveDataParser parser = new LiveDataParser();
+            parser.SupportedDataTypes = new List<string> { "LAeq", "LCpk" };
+            DateTime received = DateTime.MinValue;
+            List<AcousticValue> values = null;
+            parser.DataReceived = (time, data) => { received = time; values = data.ToList(); };
+            List<string> history = new List<string>();
+            parser.AddTimeHistory = (name, value) => history.Add(name + "=" + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+
+            bool enabled = false;
+            parser.ProcessLiveData("LD RUNNING LAEQ LCPK TIME", ref enabled);
+            Assert.True(enabled);
+            parser.ProcessLiveData("LD 55.3 90.1U 2024-03-01T10:00:00 12.5 FFTFF", ref enabled);
+
+            Assert.Equal(new DateTime(2024, 3, 1, 10, 0, 0), received);
+            Assert.Equal(new[] { "LAeq", "LCpk" }, values.Select(v => v.Name));
+            Assert.Equal(55.3f, (float)values[0].Value);
+            Assert.Null(values[0].ParameterData);
+            Assert.Equal(90.1f, (float)values[1].Value);
+            Assert.Equal("Underrange", values[1].ParameterData);
+            Assert.Equal(new[] { "LAeq=55.3", "LCpk=90.1" }, history);
+            Assert.True(parser.IsRecording);
+            Assert.False(parser.IsPaused);
+            Assert.Equal(12.5f, parser.RunDuration);
+
+            parser.ProcessLiveData("LD STOPPED", ref enabled);
+            Assert.False(enabled);
+        }
+
+        [Fact]
+        public void LiveData_ChecksummedLineIsPassedOnOnlyWhenItsChecksumMatches()
+        {
+            LiveDataParser parser = new LiveDataParser(true);
+            parser.SupportedDataTypes = new List<string> { "LAeq" };
+            int received = 0;
+            parser.DataReceived = (time, data) => received++;
+            bool enabled = false;
+            parser.ProcessLiveData("LD RUNNING LAEQ", ref enabled);
+
+            string line = "LD 61.0 3.0 TTTFF ";
+            string good = line + Fletcher16(line).ToString("X4");
+            parser.ProcessLiveData(good, ref enabled);
+            Assert.Equal(1, received);
+            Assert.True(parser.IsLastLiveDataValid);
+            Assert.Equal(new[] { 61.0f }, parser.Data.Select(v => (float)v.Value));
+            Assert.Equal("Overload;Shortoload", parser.Data[0].ParameterData);
+
+            string bad = "LD 62.0 3.0 TTTFF " + Fletcher16(line).ToString("X4");
+            parser.ProcessLiveData(bad, ref enabled);
+            Assert.Equal(1, received);
+            Assert.False(parser.IsLastLiveDataValid);
+
+            parser.ProcessLiveData("LD 62.0 3.0 TTTFF ZZZZ", ref enabled);
+            Assert.Equal(1, received);
+            Assert.False(parser.IsLastLiveDataValid);
+        }
+
+        private static ushort Fletcher16(string data)
+        {
+            int a = 0xff, b = 0xff;
+            foreach (char c in data)
+            {
+                a = (a + (byte)c) % 255;
+                b = (b + a) % 255;
+            }
+            if (a == 0) a = 0xff;
+            if (b == 0) b = 0xff;
+            return (ushort)((b << 8) | a);
+        }
+
+        #endregion
+
+        #region Settings files
+
+        private static SettingsStream EmptySettings(out MemoryStream memory)
+        {
+            List<byte> block = new List<byte>(Encoding.ASCII.GetBytes("RIFF"));
+            block.AddRange(BitConverter.GetBytes(4u));
+            block.AddRange(Encoding.ASCII.GetBytes("SET "));
+            memory = new MemoryStream();
+            memory.Write(block.ToArray(), 0, block.Count);
+            return new SettingsStream(memory);
+        }
+
+        private static SettingsStream Reopen(SettingsStream settings, MemoryStream memory)
+        {
+            settings.Flush();
+            return new SettingsStream(new MemoryStream(memory.ToArray(), true));
+        }
+
+        [Fact]
+        public void JsonSettings_AreWrittenIntoTheSettingsBlockAndReadBack()
+        {
+            SettingsStream settings = EmptySettings(out MemoryStream memory);
+            settings.Chunks["sys"] = new SysAChunk();
+            settings.Chunks["rec"] = new RecAChunk();
+
+            JObject json = JObject.Parse("{ \"InstrumentName\": \"Pump house\", \"Storage\": { \"TimeHistoryRate\": 4 } }");
+            JsonSettings.ReadFromJsonObject(json, settings);
+            SettingsStream reread = Reopen(settings, memory);
+
+            Assert.Equal(250f, ((RecAChunk)reread.Chunks["rec"]).StorageInterval);
+            JTokenWriter writer = new JTokenWriter();
+            JsonSettings.ToJson(writer, reread);
+            JObject written = (JObject)writer.Token;
+            Assert.Equal("Pump house", (string)written["InstrumentName"]);
+            Assert.Equal(4.0, (double)written["Storage"]["TimeHistoryRate"]);
+        }
+
+        [Fact]
+        public void XmlSettings_AreWrittenIntoTheSettingsBlockAndReadBack()
+        {
+            SettingsStream settings = EmptySettings(out MemoryStream memory);
+            settings.Chunks["sys"] = new SysAChunk();
+            settings.Chunks["rec"] = new RecAChunk();
+
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<Settings><InstrumentName>Gate 3</InstrumentName><Storage><TimeHistoryRate>0.5</TimeHistoryRate></Storage></Settings>");
+            XmlSettings.ReadFromXmlDocument(doc, settings);
+            SettingsStream reread = Reopen(settings, memory);
+
+            Assert.Equal(2000f, ((RecAChunk)reread.Chunks["rec"]).StorageInterval);
+            StringBuilder text = new StringBuilder();
+            using (XmlWriter xml = XmlWriter.Create(text))
+            {
+                XmlSettings.ToXml(xml, reread);
+            }
+            XmlDocument written = new XmlDocument();
+            written.LoadXml(text.ToString());
+            Assert.Equal("Gate 3", written.SelectSingleNode("Settings/InstrumentName").InnerText);
+            Assert.Equal("0.5", written.SelectSingleNode("Settings/Storage/TimeHistoryRate").InnerText);
+        }
+
+        #endregion
+    }
+}
