@@ -1106,7 +1106,7 @@ namespace SolvoZo.Betta.Instrument
             // silence.
             foreach (char c in command.ToCharArray())
             {
-                connection.Send(c);
+                connection.Send(c.ToString());
                 lastCommandTime = DateTime.Now;
                 Thread.Sleep(1);
             }

@@ -429,11 +429,11 @@ namespace SolvoZo.Betta.Instrument {
 				// An exchange rate other than Q3, Q4 or Q5 leaves the integrator at its ISO_LAEQ
 				// default value.
 				if (exchangeRate == "Q=3" || exchangeRate == "Q3") {
-					integrator.exchangeRate = SolvoZo.Betta.Data.Calculation.ExchangeRate.Q3;
+					integrator.exchangeRate = SolvoZo.Betta.Data.Calculation.ExchangeRate.Three_dB;
 				} else if (exchangeRate == "Q=4" || exchangeRate == "Q4") {
-					integrator.exchangeRate = SolvoZo.Betta.Data.Calculation.ExchangeRate.Q4;
+					integrator.exchangeRate = SolvoZo.Betta.Data.Calculation.ExchangeRate.Four_dB;
 				} else if (exchangeRate == "Q=5" || exchangeRate == "Q5") {
-					integrator.exchangeRate = SolvoZo.Betta.Data.Calculation.ExchangeRate.Q5;
+					integrator.exchangeRate = SolvoZo.Betta.Data.Calculation.ExchangeRate.Five_dB;
 				}
 				string timeWeight = parts[6].Replace("(", "").Replace(")", "");
 				integrator.timeWeighting = (SolvoZo.Betta.Data.Calculation.TimeWeighting)Enum.Parse(typeof(SolvoZo.Betta.Data.Calculation.TimeWeighting), timeWeight);
