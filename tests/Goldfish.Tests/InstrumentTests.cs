@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using Newtonsoft.Json.Linq;
 using SolvoZo.Betta.Data;
@@ -149,6 +150,75 @@ namespace Goldfish.Tests
             written.LoadXml(text.ToString());
             Assert.Equal("Gate 3", written.SelectSingleNode("Settings/InstrumentName").InnerText);
             Assert.Equal("0.5", written.SelectSingleNode("Settings/Storage/TimeHistoryRate").InnerText);
+        }
+
+        #endregion
+    
+        #region Download
+
+        private const string GOOD_RECORD = "[0000LA01" + "24030705103000" + "000E10" + "0B54" + "0D48" + "0FC8" + "0960" + "0000" + "0000" + "15" + "02";
+
+        private static Dictionary<string, string[]> Assessor(params string[] records)
+        {
+            return new Dictionary<string, string[]>
+            {
+                { "ESC", new[] { "[0000^GPM:832 A12345" } },
+                { "[000ID", new[] { "[0000ID0000000000001.2" } },
+                { "[000DM", new[] { "[0000DM006FC6303130373236", "[0000DM Memory Block Download Ended 000000000000" } },
+                { "[000LA", records.Concat(new[] { "[0000LADownload Ended" }).ToArray() },
+                { "[000PR", new[] { "[0000PRDownload Ended" } },
+            };
+        }
+
+        private static DownloadCompletedEventArgs Download(InstrumentStandIn device, out CR800C instrument)
+        {
+            instrument = new CR800C(device, null);
+            instrument.Connect();
+            DownloadCompletedEventArgs result = null;
+            using (ManualResetEvent done = new ManualResetEvent(false))
+            {
+                instrument.DownloadCompleted += (sender, e) => { result = e; done.Set(); };
+                instrument.GetMeasurements(DateTime.MinValue, DateTime.MaxValue, "Measurement");
+                Assert.True(done.WaitOne(10000), "no download completed");
+            }
+            instrument.Disconnect();
+            return result;
+        }
+
+        [Fact]
+        public void CR800C_DownloadsTheMeasurementsTheInstrumentSends()
+        {
+            InstrumentStandIn device = new InstrumentStandIn(Assessor(GOOD_RECORD));
+            DownloadCompletedEventArgs result = Download(device, out CR800C instrument);
+
+            Assert.Equal("A12345", instrument.SerialNumber);
+            Assert.Equal("Model 832", instrument.ModelNumber);
+            Assert.Contains("[000LA", device.Commands);
+            Assert.True(result.Successful);
+            Assert.Equal("Measurement", result.MeasurementType);
+            BasicMeasurement m = Assert.IsType<BasicMeasurement>(Assert.Single(result.Measurements));
+            Assert.Equal("Measurement", m.TypeName);
+            Assert.Equal(new DateTime(2024, 3, 7, 10, 30, 0), m.Get<BasicValue>("StartTime").Value);
+            Assert.Equal(new DateTime(2024, 3, 7, 11, 30, 0), m.Get<BasicValue>("EndTime").Value);
+            Assert.Equal(72.5, Convert.ToDouble(m.Get<AcousticValue>("LAeq").Value), 3);
+            Assert.Equal(85.0, Convert.ToDouble(m.Get<AcousticValue>("LAFMax").Value), 3);
+            Assert.Equal(101.0, Convert.ToDouble(m.Get<AcousticValue>("LCPeak").Value), 3);
+            Assert.Equal(60.0, Convert.ToDouble(m.Get<AcousticValue>("LAFMin").Value), 3);
+            Assert.Equal("30-100", m.Get<AcousticValue>("Range").Value);
+            Assert.Equal("NoOL;Overload;DLFinalised", m.ParameterData);
+        }
+
+        [Fact]
+        public void CR800C_RecordsThatCannotBeReadAreLeftOutAndTheDownloadCompletes()
+        {
+            string badTime = GOOD_RECORD.Replace("24030705103000", "2403ZZ05103000");
+            string cut = GOOD_RECORD.Substring(0, 30);
+            InstrumentStandIn device = new InstrumentStandIn(Assessor(badTime, cut, GOOD_RECORD));
+            DownloadCompletedEventArgs result = Download(device, out CR800C instrument);
+
+            Assert.True(result.Successful);
+            BasicMeasurement m = Assert.IsType<BasicMeasurement>(Assert.Single(result.Measurements));
+            Assert.Equal(new DateTime(2024, 3, 7, 10, 30, 0), m.Get<BasicValue>("StartTime").Value);
         }
 
         #endregion
