@@ -131,7 +131,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
             MeasurementManager.Store(dBase, tempAudioList, core);
         }
 
-        public static void TimeHistory(string thBlock, List<Measurement> timeHistory, string peakType, Integrator int1, Integrator int2, bool processTWAChannel, float overallPeak)
+        public static void TimeHistory(string thBlock, List<Measurement> timeHistory, string peakType, Integrator int1, Integrator int2, bool processTWAChannel = false, float overallPeak = float.MaxValue)
         {
             float peakOffset = 0;
             if (thBlock == null || thBlock.Length == 0) return;
@@ -350,11 +350,11 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                 var tw = 3;
                 // The exchange rate defaults to 3 dB. intData must be set here, so TWA processing
                 // works only for Lavg or Ch2 blocks.
-                if (intData.exchangeRate == ExchangeRate.Rate5dB)
+                if (intData.exchangeRate == ExchangeRate.Five_dB)
                 {
                     tw = 5;
                 }
-                else if (intData.exchangeRate == ExchangeRate.Rate4dB)
+                else if (intData.exchangeRate == ExchangeRate.Four_dB)
                 {
                     tw = 4;
                 }
