@@ -39,18 +39,29 @@ namespace SolvoZo.Betta.GFData
             { "ln a", typeof(LnAChunk) }, { "ln2a", typeof(LnAChunk) }, { "ln3a", typeof(LnAChunk) },
             { "iuaa", typeof(IntUserA) }, { "iuba", typeof(IntUserA) }, { "it2a", typeof(IntUserA) }, { "it3a", typeof(IntUserA) },
             { "mova", typeof(MovAChunk) }, { "movb", typeof(MovBChunk) }, { "tona", typeof(TonAChunk) },
-            { "reca", typeof(RecAChunk) }, { "tmrc", typeof(TmrCChunk) }, { "capa", typeof(CapAChunk) },
+            { "reca", typeof(RecAChunk) }, { "tmra", typeof(TmrAChunk) }, { "tmrb", typeof(TmrBChunk) }, { "tmrc", typeof(TmrCChunk) }, { "tmrd", typeof(TmrDChunk) }, { "capa", typeof(CapAChunk) },
             { "tgra", typeof(TgRAChunk) }, { "tgrb", typeof(TgRBChunk) },
             { "io a", typeof(IOAChunk) }, { "io c", typeof(IOCChunk) }, { "io d", typeof(IODChunk) }, { "io e", typeof(IOEChunk) },
             { "sysa", typeof(SysAChunk) }, { "sysb", typeof(SysBChunk) }, { "sysc", typeof(SysCChunk) }, { "sysd", typeof(SysDChunk) },
             { "usra", typeof(UsrAChunk) }, { "usrb", typeof(UsrBChunk) }, { "usrc", typeof(UsrCChunk) }, { "usrd", typeof(UsrDChunk) }, { "usre", typeof(UsrEChunk) },
             { "Usra", typeof(UsrAChunk) }, { "Usrb", typeof(UsrBChunk) }, { "Usrc", typeof(UsrCChunk) }, { "Usrd", typeof(UsrDChunk) }, { "Usre", typeof(UsrEChunk) },
+            { "moda", typeof(ModAChunk) }, { "modb", typeof(ModBChunk) }, { "rema", typeof(RemAChunk) }, { "remb", typeof(RemBChunk) },
+            { "apca", typeof(ApcAChunk) }, { "clka", typeof(ClkAChunk) }, { "itia", typeof(ItIAChunk) },
+            { "evra", typeof(EvrAChunk) }, { "evoa", typeof(EvoAChunk) }, { "etha", typeof(EthAChunk) },
+            { "alma", typeof(AlmAChunk) }, { "exca", typeof(ExcAChunk) },
+            { "guia", typeof(GuiAChunk) }, { "guib", typeof(GuiBChunk) }, { "guic", typeof(GuiCChunk) }, { "guid", typeof(GuiDChunk) },
+            { "guie", typeof(GuiEChunk) }, { "guif", typeof(GuiFChunk) },
+            { "alsa", typeof(AlsAChunk) }, { "wina", typeof(WinAChunk) }, { "dgxa", typeof(DgxAChunk) },
+            { "recb", typeof(RecBChunk) }, { "calb", typeof(CalBChunk) }, { "fata", typeof(FatAChunk) }, { "o3la", typeof(O3LAChunk) },
+            { "msta", typeof(MstAChunk) }, { "powa", typeof(PowAChunk) }, { "cmia", typeof(CmiAChunk) },
             { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) }, { "cmda", typeof(CmdAChunk) },
         };
 
         static ChunkReader()
         {
-            // The twelve triggers: "et1" .. "etc".
+            // The older triggers "at1" .. "at5", and the twelve triggers "et1" .. "etc".
+            for (int i = 1; i <= 5; i++)
+                types.Add("at" + i + "a", typeof(ATAChunk));
             for (int i = 1; i <= 12; i++)
             {
                 types.Add("et" + i.ToString("x") + "a", typeof(ETAChunk));

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using SolvoZo.Betta.Communication;
+using System.Globalization;
 using SolvoZo.Betta.Data;
+using SolvoZo.Betta.Database;
 using SolvoZo.Ics.Data;
 
 namespace SolvoZo.Betta.Instrument
@@ -28,9 +30,39 @@ namespace SolvoZo.Betta.Instrument
         /// </summary>
         protected int ReconnectionAttempts;
 
+        private DBConnection database;
+
         protected SLM(Connection conn, Core core)
             : base(conn, core)
         {
+        }
+
+        /// <summary>
+        /// A connection to the measurement database of the core, where the instrument registers
+        /// itself; made when it is first wanted (null without a core).
+        /// </summary>
+        protected DBConnection dbConnection
+        {
+            get
+            {
+                if (database == null && core != null)
+                    database = core.MainDatabase;
+                return database;
+            }
+        }
+
+        /// <summary>
+        /// One value of a fixed-layout record the instrument sends as hexadecimal text: the
+        /// element's characters from its start, as text, or as a number (the hexadecimal value
+        /// times Scale plus Offset, a float).
+        /// </summary>
+        protected static object ExtractValue(InformationElement[] structure, int index, string data)
+        {
+            InformationElement element = structure[index];
+            string text = data.Substring(element.Start, element.Length);
+            if (element.ValueType == InformationElement.Type.String)
+                return text;
+            return long.Parse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture) * element.Scale + element.Offset;
         }
 
         /// <summary>
@@ -123,7 +155,7 @@ namespace SolvoZo.Betta.Instrument
         /// <summary>
         /// Key the program keeps the instrument under (its database id).
         /// </summary>
-        public abstract int UniqueIdentifier { get; }
+        public abstract int UniqueIdentifier { get; set; }
 
         public abstract bool FirstRun { get; }
 
@@ -134,9 +166,9 @@ namespace SolvoZo.Betta.Instrument
         /// </summary>
         public abstract float RunDuration { get; }
 
-        public abstract bool IsMeasurementPaused { get; }
+        public abstract bool IsMeasurementPaused { get; set; }
 
-        public abstract bool IsRecordingAudio { get; }
+        public abstract bool IsRecordingAudio { get; set; }
 
         public virtual bool CanControlMeasurement
         {
