@@ -17,6 +17,7 @@ using SolvoZo.GUILibrary.Helper;
 using SolvoZo.Squid.Languages;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Betta.GUI.Data;
+using CalendarItem = SolvoZo.Betta.GUI.Data.CalendarItem;
 using SolvoZo.GUILibrary;
 using System.Timers;
 

@@ -10,6 +10,7 @@ using SolvoZo.Goldfish.Languages;
 using SolvoZo.Squid.Languages;
 using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Resources;
+using SolvoZo.Betta.Drawing;
 
 namespace SolvoZo.Betta.GUI
 {

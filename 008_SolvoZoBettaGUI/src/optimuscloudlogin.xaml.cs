@@ -158,7 +158,7 @@ namespace SolvoZo.Betta.GUI {
 
 			// A token of zero counts as failure even when an account object was returned. Success
 			// is the only path that sets DialogResult and closes.
-			if (Account != null && Account.Token != 0) {
+			if (Account != null && Account.IsValid) {
 				this.DialogResult = true;
 				this.Close();
 				return;

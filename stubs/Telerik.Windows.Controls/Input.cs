@@ -330,6 +330,13 @@ namespace Telerik.Windows.Controls
             }
         }
 
+        /// <summary>Single, Multiple or Extended selection of days, as the calendar's own selection modes.</summary>
+        public new SelectionMode SelectionMode
+        {
+            get { return base.SelectionMode == CalendarSelectionMode.SingleDate ? SelectionMode.Single : base.SelectionMode == CalendarSelectionMode.MultipleRange ? SelectionMode.Multiple : SelectionMode.Extended; }
+            set { base.SelectionMode = value == SelectionMode.Single ? CalendarSelectionMode.SingleDate : value == SelectionMode.Multiple ? CalendarSelectionMode.MultipleRange : CalendarSelectionMode.SingleRange; }
+        }
+
         public event SelectionChangedEventHandler SelectionChanged;
         public new event EventHandler<Calendar.CalendarDateChangedEventArgs> DisplayDateChanged;
     }

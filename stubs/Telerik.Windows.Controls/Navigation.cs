@@ -110,6 +110,25 @@ namespace Telerik.Windows.Controls
         public bool IsExpandOnSingleClickEnabled { get; set; }
         public bool IsLineEnabled { get; set; }
         public System.Collections.ObjectModel.ObservableCollection<object> SelectedItems { get { return selectedItems; } }
+
+        /// <summary>The selected item; setting it selects that item's container (null clears the selection).</summary>
+        public new object SelectedItem
+        {
+            get { return base.SelectedItem; }
+            set
+            {
+                if (value == null)
+                {
+                    if (SelectedContainer != null) SelectedContainer.IsSelected = false;
+                }
+                else
+                {
+                    TreeViewItem container = value as TreeViewItem ?? ContainerFromItemRecursive(value);
+                    if (container != null) container.IsSelected = true;
+                }
+            }
+        }
+
         public RadTreeViewItem SelectedContainer { get { return SelectedItem as RadTreeViewItem ?? (RadTreeViewItem)ItemContainerGenerator.ContainerFromItem(SelectedItem ?? new object()); } }
 
         public event SelectionChangedEventHandler SelectionChanged { add { AddHandler(SelectionChangedEvent, value); } remove { RemoveHandler(SelectionChangedEvent, value); } }

@@ -111,6 +111,15 @@ namespace Telerik.Windows.Controls.ScheduleView
         public RecurrencePattern Pattern { get; set; }
     }
 
+    public static class AppointmentExtensions
+    {
+        /// <summary>How long the appointment lasts.</summary>
+        public static TimeSpan Duration(this IAppointment appointment)
+        {
+            return appointment.End - appointment.Start;
+        }
+    }
+
     public class Appointment : IAppointment
     {
         public virtual RecurrenceRule RecurrenceRule { get; set; }

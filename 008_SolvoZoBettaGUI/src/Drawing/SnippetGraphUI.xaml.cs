@@ -12,6 +12,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Audio;
+using SolvoZo.Betta.Drawing;
 using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.GUILibrary.Resources;

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Collections.ObjectModel;
 
 using SolvoZo.Betta.Data;
+using SolvoZo.Goldfish;
 using SolvoZo.GUILibrary.Graphs;
 
 namespace SolvoZo.Betta.GUI.Instrument
@@ -15,7 +16,7 @@ namespace SolvoZo.Betta.GUI.Instrument
         /// <summary>
         /// the main core
         /// </summary>
-        private Core core;
+        private GoldfishCore core;
         /// <summary>
         /// the selected instrument
         /// </summary>
@@ -30,7 +31,7 @@ namespace SolvoZo.Betta.GUI.Instrument
         /// </summary>
         /// <param name="core">The main core.</param>
         /// <param name="instrument">The instrument.</param>
-        public AuditStoreAnalysis(Core core, string instrument)
+        public AuditStoreAnalysis(GoldfishCore core, string instrument)
         {
             // Both arguments are kept but nothing else in this window uses them yet; the chart
             // starts with an empty collection.

@@ -1,4 +1,6 @@
 using System;
+using SolvoZo.Goldfish;
+using SolvoZo.Goldfish.Instrument;
 using System.Collections.Generic;
 using System.Windows;
 using SolvoZo.Betta;
@@ -18,7 +20,7 @@ namespace SolvoZo.Betta.GUI.Instrument
         /// <summary>
         /// the core
         /// </summary>
-        private Core core;
+        private GoldfishCore core;
         /// <summary>
         /// the background worker
         /// </summary>
@@ -37,7 +39,7 @@ namespace SolvoZo.Betta.GUI.Instrument
         /// </summary>
         /// <param name="core">The main core.</param>
         /// <param name="system">The noise system used when in the time domain mode</param>
-        public AuditStoreDownload(Core core, NoiseSystem system)
+        public AuditStoreDownload(GoldfishCore core, NoiseSystem system)
         {
             // Handlers are attached before any RunWorkerAsync, so progress and completion always
             // reach this window.

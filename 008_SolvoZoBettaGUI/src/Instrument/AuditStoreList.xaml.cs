@@ -2,6 +2,8 @@ using SolvoZo.Betta.GUI.Helper;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.GUILibrary;
 using System;
+using SolvoZo.Goldfish;
+using SolvoZo.Goldfish.Instrument;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Windows;
@@ -25,7 +27,7 @@ namespace SolvoZo.Betta.GUI.Instrument
     /// </summary>
     public partial class AuditStoreList : Window
     {
-        private Core core;
+        private GoldfishCore core;
 
         private NoiseSystem system;
 
@@ -38,7 +40,7 @@ namespace SolvoZo.Betta.GUI.Instrument
         /// </summary>
         bool loading = true;
 
-        public AuditStoreList(Core core, NoiseSystem system)
+        public AuditStoreList(GoldfishCore core, NoiseSystem system)
         {
             InitializeComponent();
 
@@ -220,7 +222,7 @@ namespace SolvoZo.Betta.GUI.Instrument
             // chartData[0] throws here.
             runMethod.RunWorkerCompleted += (sender, e) =>
             {
-                lstData.ItemsSource = data;
+                lstData.ItemsSource = (System.Collections.IEnumerable)data;
 
                 // Only the first series is checked: for measurements every series has the same
                 // count, two points per record, so one record already passes; for calibrations one

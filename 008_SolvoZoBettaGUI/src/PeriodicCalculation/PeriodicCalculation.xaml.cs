@@ -1,6 +1,5 @@
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Betta.Data.Mapping;
 using SolvoZo.Betta.PeriodicCalculation;
 using SolvoZo.Localisation;
 using System;
@@ -217,7 +216,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
             {
                 double interval;
                 timeHistoryTypes = new List<string>(core.GetAvailableTimeHistory(measurements[0], out interval));
-                octTimeHistoryTypes = new List<string>(core.GetAvailableOctaveTimeHistory(measurements[0], ref interval));
+                octTimeHistoryTypes = new List<string>(core.GetAvailableOctaveTimeHistory(measurements[0], out interval));
             }
 
             RadTreeViewItem item1 = new RadTreeViewItem();

@@ -93,7 +93,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
             // stays DateTime.MaxValue and end stays DateTime.MinValue.
             DateTime minStart = DateTime.MaxValue;
             DateTime maxEnd = DateTime.MinValue;
-            foreach (Data.MeasurementBase measurement in this.data.measurements)
+            foreach (Betta.Data.MeasurementBase measurement in this.data.measurements)
             {
                 if (measurement.StartTime < minStart)
                 {

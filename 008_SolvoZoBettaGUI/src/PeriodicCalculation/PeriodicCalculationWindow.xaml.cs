@@ -41,12 +41,12 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
         /// </summary>
         /// <param name="measurement">The measurement.</param>
         /// <param name="core">The core.</param>
-        public PeriodicCalculationWindow(Data.MeasurementBase measurement, Core core)
+        public PeriodicCalculationWindow(Betta.Data.MeasurementBase measurement, Core core)
             : this()
         {
             // A single measurement is wrapped in a one-element array so it uses the same
             // list-based Init as multiple measurements.
-            this.pcw.Init(new Data.MeasurementBase[] { measurement }, core);
+            this.pcw.Init(new Betta.Data.MeasurementBase[] { measurement }, core);
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
         /// </summary>
         /// <param name="measurements">The measurements.</param>
         /// <param name="core">The core.</param>
-        public PeriodicCalculationWindow(IList<Data.MeasurementBase> measurements, Core core)
+        public PeriodicCalculationWindow(IList<Betta.Data.MeasurementBase> measurements, Core core)
             : this()
         {
             this.pcw.Init(measurements, core);
@@ -67,7 +67,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
         /// <param name="core">The core.</param>
         /// <param name="availableTHTypes">Available TH Types.</param>
         /// <param name="availableOctTHTypes">Available Octave TH Types.</param>
-        public PeriodicCalculationWindow(IList<Data.MeasurementBase> measurements, Core core, List<string> availableTHTypes, List<string> availableOctTHTypes)
+        public PeriodicCalculationWindow(IList<Betta.Data.MeasurementBase> measurements, Core core, List<string> availableTHTypes, List<string> availableOctTHTypes)
             : this()
         {
             this.pcw.Init(measurements, core, availableTHTypes, availableOctTHTypes);

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
+using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Languages;
 

@@ -41,7 +41,16 @@ namespace SolvoZo.Betta.Drawing
 				g.ScaleTransform(scale, scale);
 				g.SmoothingMode = SmoothingMode.AntiAlias;
 				g.Clear(Color.White);
-				Draw(g);
+				try
+				{
+					Draw(g);
+				}
+				catch (InvalidOperationException e)
+				{
+					// A series or marker list changed while it was drawn.
+					bitmap.Dispose();
+					throw new DataModifiedException("The chart's data changed while it was drawn.", e);
+				}
 			}
 			return bitmap;
 		}
@@ -61,6 +70,74 @@ namespace SolvoZo.Betta.Drawing
 				{
 					DeleteObject(handle);
 				}
+			}
+		}
+
+		/// <summary>
+		/// Saves the chart, drawn at width x height with the given marker kinds shown, as an image
+		/// file whose type follows its extension (.jpg, .bmp, .gif, else PNG). A title, when given,
+		/// is drawn above the chart. The chart's own size and marker settings are kept.
+		/// </summary>
+		public void Export(string fileName, int width, int height, string title, bool showEventMarkers, bool showFlightMarkers, bool showTriggerMarkers, bool showAudioMarkers, bool showUserMarkers)
+		{
+			int oldWidth = Width, oldHeight = Height;
+			bool[] oldShow = { ShowEventMarkers, ShowFlightMarkers, ShowTriggerMarkers, ShowAudioMarkers, ShowUserMarkers };
+			const int TITLE_HEIGHT = 30;
+			try
+			{
+				Width = width;
+				Height = string.IsNullOrEmpty(title) ? height : Math.Max(1, height - TITLE_HEIGHT);
+				ShowEventMarkers = showEventMarkers;
+				ShowFlightMarkers = showFlightMarkers;
+				ShowTriggerMarkers = showTriggerMarkers;
+				ShowAudioMarkers = showAudioMarkers;
+				ShowUserMarkers = showUserMarkers;
+				using (Bitmap chart = DrawBitmap())
+				using (Bitmap image = new Bitmap(width, height))
+				{
+					using (Graphics g = Graphics.FromImage(image))
+					{
+						g.Clear(Color.White);
+						int top = 0;
+						if (!string.IsNullOrEmpty(title))
+						{
+							using (Font font = new Font(FontFamily.GenericSansSerif, 12f, System.Drawing.FontStyle.Bold))
+							{
+								StringFormat format = new StringFormat() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+								g.DrawString(title, font, Brushes.Black, new RectangleF(0, 0, width, TITLE_HEIGHT), format);
+							}
+							top = TITLE_HEIGHT;
+						}
+						g.DrawImage(chart, 0, top, chart.Width, chart.Height);
+					}
+					image.Save(fileName, ImageFormatOf(fileName));
+				}
+			}
+			finally
+			{
+				Width = oldWidth;
+				Height = oldHeight;
+				ShowEventMarkers = oldShow[0];
+				ShowFlightMarkers = oldShow[1];
+				ShowTriggerMarkers = oldShow[2];
+				ShowAudioMarkers = oldShow[3];
+				ShowUserMarkers = oldShow[4];
+			}
+		}
+
+		private static System.Drawing.Imaging.ImageFormat ImageFormatOf(string fileName)
+		{
+			switch (System.IO.Path.GetExtension(fileName).ToLowerInvariant())
+			{
+				case ".jpg":
+				case ".jpeg":
+					return System.Drawing.Imaging.ImageFormat.Jpeg;
+				case ".bmp":
+					return System.Drawing.Imaging.ImageFormat.Bmp;
+				case ".gif":
+					return System.Drawing.Imaging.ImageFormat.Gif;
+				default:
+					return System.Drawing.Imaging.ImageFormat.Png;
 			}
 		}
 

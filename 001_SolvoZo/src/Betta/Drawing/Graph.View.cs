@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -59,7 +60,7 @@ namespace SolvoZo.Betta.Drawing
 		{
 			Width = width;
 			Height = height;
-			Series = new List<SeriesBase>();
+			Series = new ObservableCollection<SeriesBase>();
 			Markers = new List<Marker>();
 			Annotations = new List<Annotation>();
 			ShowGrid = true;
@@ -79,7 +80,7 @@ namespace SolvoZo.Betta.Drawing
 
 		public int Height { get; set; }
 
-		public List<SeriesBase> Series { get; private set; }
+		public ObservableCollection<SeriesBase> Series { get; private set; }
 
 		/// <summary>
 		/// Orders the series by label (in SortedSeries); null keeps the order they were added in.

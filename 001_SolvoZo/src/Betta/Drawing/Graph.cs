@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 
 namespace SolvoZo.Betta.Drawing
@@ -91,6 +92,76 @@ namespace SolvoZo.Betta.Drawing
 				return zoom;
 			double newZoom = zoom * Math.Pow(ZOOM_STEP, delta / 120.0);
 			return Math.Max(1, Math.Min(Math.Max(1, maxZoom), newZoom));
+		}
+
+		/// <summary>
+		/// The values of the series over a marker, one for each series that a marker shows: every
+		/// time history (its value over the marker, see GetRecalculatedValue; worked out from the
+		/// series of the same label in extraRecalculationData when that holds one) and the overall
+		/// series of Ln, takt-max and LAE values (the value of the overall period the marker lies
+		/// in). An entry is null where there is no value. incomplete is set when a value is missing
+		/// or an overall value had to be taken from one of several periods the marker spans;
+		/// overallIncrease when an overall value is of a longer period than the marker.
+		/// </summary>
+		public static IList<AcousticValue> GetMarkerSummaryValues(Marker marker, IEnumerable<SeriesBase> series, float emptyValue, out bool incomplete, out bool overallIncrease, Dictionary<string, TimeHistorySeries> extraRecalculationData)
+		{
+			incomplete = false;
+			overallIncrease = false;
+			DateTime start = marker.Start;
+			DateTime end = marker.End > marker.Start ? marker.End : marker.Start.AddSeconds(1);
+			List<AcousticValue> values = new List<AcousticValue>();
+			foreach (SeriesBase s in series)
+			{
+				TimeHistorySeries th = s as TimeHistorySeries;
+				OverallSeries os = s as OverallSeries;
+				float? value = null;
+				if (th != null)
+				{
+					TimeHistorySeries source;
+					if (extraRecalculationData == null || s.Label == null || !extraRecalculationData.TryGetValue(s.Label, out source))
+						source = th;
+					bool calculated = false;
+					value = GetRecalculatedValue(source, start, end, emptyValue, ref calculated);
+				}
+				else if (os != null)
+				{
+					if (!(CalcHelper.IsLnType(s.Label) || CalcHelper.IsTaktMaxType(s.Label) || s.Label == "LAE"))
+						continue;
+					List<OverallBlock> blocks = os.Blocks.Where(b => b.StartTime < end && b.EndTime > start).ToList();
+					if (blocks.Count > 0)
+					{
+						OverallBlock block = blocks.OrderByDescending(b => (Min(b.EndTime, end) - Max(b.StartTime, start)).Ticks).First();
+						value = block.Value;
+						if (blocks.Count > 1)
+							incomplete = true;
+						if (block.StartTime < start || block.EndTime > end)
+							overallIncrease = true;
+					}
+				}
+				else
+				{
+					continue;
+				}
+
+				if (value.HasValue)
+					values.Add(new AcousticValue(s.Label, value.Value, SolvoZo.Squid.Languages.Language.dB));
+				else
+				{
+					values.Add(null);
+					incomplete = true;
+				}
+			}
+			return values;
+		}
+
+		private static DateTime Min(DateTime a, DateTime b)
+		{
+			return a < b ? a : b;
+		}
+
+		private static DateTime Max(DateTime a, DateTime b)
+		{
+			return a > b ? a : b;
 		}
 	}
 }

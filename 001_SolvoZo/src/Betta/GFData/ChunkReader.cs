@@ -67,6 +67,11 @@ namespace SolvoZo.Betta.GFData
                 types.Add("et" + i.ToString("x") + "a", typeof(ETAChunk));
                 types.Add("et" + i.ToString("x") + "b", typeof(ETBChunk));
             }
+            // The calendar timer: day templates and time slots.
+            types.Add("cdta", typeof(CdtAChunk));
+            types.Add("ctta", typeof(CttAChunk));
+            // The rule list of the older triggers ("at1" .. "at5").
+            types.Add("rula", typeof(RulAChunk));
         }
 
         /// <summary>
@@ -174,6 +179,8 @@ namespace SolvoZo.Betta.GFData
         /// </summary>
         public static byte[] ToBytes(object chunk)
         {
+            if (chunk is IChunkBytes)
+                return ((IChunkBytes)chunk).ToBytes();
             int size = Marshal.SizeOf(chunk.GetType());
             byte[] data = new byte[size];
             IntPtr ptr = Marshal.AllocHGlobal(size);
@@ -196,5 +203,13 @@ namespace SolvoZo.Betta.GFData
     public interface IChunkData
     {
         void Parse(byte[] data);
+    }
+
+    /// <summary>
+    /// A record that is not one fixed layout and is written back: it gives its own bytes.
+    /// </summary>
+    public interface IChunkBytes
+    {
+        byte[] ToBytes();
     }
 }

@@ -563,6 +563,22 @@ namespace SolvoZo.Betta.GFData
             get { return rules[index]; }
             set { rules[index] = value; }
         }
+
+        /// <summary>Every rule of the list, in order.</summary>
+        public TriggerRule[] GetAllRules()
+        {
+            TriggerRule[] all = new TriggerRule[Count];
+            for (int i = 0; i < all.Length; i++)
+                all[i] = this[i];
+            return all;
+        }
+
+        /// <summary>Puts the rules in the list from its start; rules past its end are left out.</summary>
+        public void SetAllRules(TriggerRule[] all)
+        {
+            for (int i = 0; i < all.Length && i < Count; i++)
+                this[i] = all[i];
+        }
     }
 
     /// <summary>
