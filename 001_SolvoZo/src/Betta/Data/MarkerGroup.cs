@@ -42,6 +42,15 @@ namespace SolvoZo.Betta.Data
         }
 
         /// <summary>
+        /// The kinds of user, audio and trigger markers (the kinds a new marker can take, see
+        /// MarkerDialog).
+        /// </summary>
+        public static IList<Marker> GetMarkerGroups(IList<Marker> markers)
+        {
+            return GetMarkerGroups(markers, true, true, true, false);
+        }
+
+        /// <summary>
         /// One marker for each kind of marker (type, name and colour), in the order they first
         /// appear, of the kinds shown: user, audio and trigger markers as asked, data markers
         /// (overload, pause ...) when includeDataMarkers is set.
