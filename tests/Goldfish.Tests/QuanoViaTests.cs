@@ -104,10 +104,32 @@ namespace Goldfish.Tests
             return server;
         }
 
+        /// <summary>
+        /// The pipe is one socket file for the whole machine (on Windows one name): a service
+        /// started by another run of these tests takes it over. Holds a lock on a file beside it
+        /// so that one run at a time serves it.
+        /// </summary>
+        private static FileStream LockPipe()
+        {
+            FileStream file = new FileStream(Path.Combine(Path.GetTempPath(), "QuanoViaTests.pipe.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            for (Stopwatch waited = Stopwatch.StartNew(); ; Thread.Sleep(100))
+            {
+                try
+                {
+                    file.Lock(0, 1);
+                    return file;
+                }
+                catch (IOException) when (waited.Elapsed < TimeSpan.FromMinutes(2))
+                {
+                }
+            }
+        }
+
         [Fact]
         public void Service_AnswersSMSTaskClientOnThePipe()
         {
             byte[] installer = MakeInstaller(0);
+            using (LockPipe())
             using (ServeUpdate("PipeTool", installer, Sha256(installer)))
             {
                 SoftwareInfo software = Register("PipeTool");
@@ -151,6 +173,7 @@ namespace Goldfish.Tests
         public void Service_InstallsForSMSTaskClientAndRecordsTheDate()
         {
             byte[] installer = MakeInstaller(0);
+            using (LockPipe())
             using (ServeUpdate("ServiceTool", installer, Sha256(installer)))
             {
                 SoftwareInfo software = Register("ServiceTool");
