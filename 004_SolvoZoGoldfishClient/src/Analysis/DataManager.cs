@@ -11,7 +11,6 @@ using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Betta.Data.TestResource;
 
 namespace SolvoZo.Goldfish.Client.Analysis
 {

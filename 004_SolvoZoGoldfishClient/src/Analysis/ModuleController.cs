@@ -6,7 +6,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Betta.GUI;
 using Telerik.Windows.Controls;
 using System.Diagnostics;
 using System.Windows.Documents;
