@@ -24,19 +24,19 @@ namespace SolvoZo.RTModule
         public GroupSettings(GroupTabContent group)
         {
             InitializeComponent();
-            Impulse.Content = Language.Impluse;
-            Interrupted.Content = Language.Interrupted;
-            btnOK.Content = Language.Update;
-            lobf.Content = Language.LineOfBestFit;
-            nlobf.Content = Language.NotLineOfBestFit;
-            txtNumebrOfSources.Text = Language.NumberOfSources;
-            txtNumebrOfRepeasts.Text = Language.RepeatAmountAtMicPositions;
-            txtNumebrOfMicsPositions.Text = Language.NumberOfMicPositions;
+            Impulse.Content = RTModule.Language.Impluse;
+            Interrupted.Content = RTModule.Language.Interrupted;
+            btnOK.Content = RTModule.Language.Update;
+            lobf.Content = RTModule.Language.LineOfBestFit;
+            nlobf.Content = RTModule.Language.NotLineOfBestFit;
+            txtNumebrOfSources.Text = RTModule.Language.NumberOfSources;
+            txtNumebrOfRepeasts.Text = RTModule.Language.RepeatAmountAtMicPositions;
+            txtNumebrOfMicsPositions.Text = RTModule.Language.NumberOfMicPositions;
             this.group = group;
 
             this.Loaded += GroupSettings_Loaded;
             this.Closed += GroupSettings_Closed;
-            this.Title = (Language.Settings);
+            this.Title = (RTModule.Language.Settings);
         }
 
 
@@ -53,10 +53,10 @@ namespace SolvoZo.RTModule
             lstMeasurements.SortDescriptors.Clear();
             lstMeasurements.ItemsSource = null;
 
-            lstMeasurements.Columns.Add(new GridViewDataColumn { Header = Language.Name, DataMemberBinding = new System.Windows.Data.Binding("Name") });
-            lstMeasurements.Columns.Add(new GridViewDataColumn { Header = Language.StartTime, DataMemberBinding = new System.Windows.Data.Binding("StartTime") });
-            lstMeasurements.Columns.Add(new GridViewDataColumn { Header = Language.EndTime, DataMemberBinding = new System.Windows.Data.Binding("EndTime") });
-            lstMeasurements.Columns.Add(new GridViewDataColumn { Header = Language.Description, DataMemberBinding = new System.Windows.Data.Binding("Description") });
+            lstMeasurements.Columns.Add(new GridViewDataColumn { Header = RTModule.Language.Name, DataMemberBinding = new System.Windows.Data.Binding("Name") });
+            lstMeasurements.Columns.Add(new GridViewDataColumn { Header = RTModule.Language.StartTime, DataMemberBinding = new System.Windows.Data.Binding("StartTime") });
+            lstMeasurements.Columns.Add(new GridViewDataColumn { Header = RTModule.Language.EndTime, DataMemberBinding = new System.Windows.Data.Binding("EndTime") });
+            lstMeasurements.Columns.Add(new GridViewDataColumn { Header = RTModule.Language.Description, DataMemberBinding = new System.Windows.Data.Binding("Description") });
 
             lstMeasurements.ItemsSource = group.measurements;
             // ImpulseIndex must be a valid index into group.measurements when the window loads, or
