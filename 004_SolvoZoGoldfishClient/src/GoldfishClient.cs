@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Cloud;
-using SolvoZo.Betta.GUI;
 using SolvoZo.SMS.Error;
 using SolvoZo.Goldfish.Languages;
 

@@ -3,7 +3,6 @@ using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Goldfish.Client;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.Betta.GUI;
 using SolvoZo.Betta.Database;
 using Telerik.Windows.Data;
 using SolvoZo.Goldfish.Client.Helper;

@@ -156,6 +156,24 @@ namespace SolvoZo.Betta.Extra
         }
 
         /// <summary>
+        /// The average level of periods of given levels and durations under the integrator's
+        /// exchange rate q: each doubling of duration counts as q dB. Each pair is (level in dB,
+        /// duration in seconds).
+        /// </summary>
+        public static float CombineLeq(IEnumerable<Tuple<float, float>> levels, SolvoZo.Betta.Data.Calculation.Integrator integrator)
+        {
+            double q = (int)integrator.exchangeRate / Math.Log10(2);
+            double sum = 0;
+            double duration = 0;
+            foreach (Tuple<float, float> level in levels)
+            {
+                sum += level.Item2 * Math.Pow(10, level.Item1 / q);
+                duration += level.Item2;
+            }
+            return duration > 0 ? (float)(q * Math.Log10(sum / duration)) : 0f;
+        }
+
+        /// <summary>
         /// The equivalent level of each run of count levels in data[start .. start + length): the
         /// energy average, or, with peak, the highest level. A last shorter run is averaged over
         /// its own length.
