@@ -863,7 +863,7 @@ namespace SolvoZo.Goldfish.Client
                     //For Optimus Cloud database
                     else if (ext == ".CRNTA")
                     {
-                        OpenDatabaseFile(file.Replace(".crnta", ".crntd").Replace(".CRNTA", ".CRNTD"));
+                        OpenDatabaseFile(file.Replace(".crnta", ".piapd").Replace(".CRNTA", ".piapd"));
                     }
                 }
             }
@@ -896,7 +896,7 @@ namespace SolvoZo.Goldfish.Client
                     }
                     else if (Path.GetExtension(args[1]).ToUpperInvariant() == ".CRNTA")
                     {
-                        OpenDatabaseFile(args[1].Replace(".crnta", ".crntd").Replace(".CRNTA", ".CRNTD"));
+                        OpenDatabaseFile(args[1].Replace(".crnta", ".piapd").Replace(".CRNTA", ".piapd"));
                     }
                 }
                 else if (args[0] == "/import")

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using Gibraltar.Agent;
 using System;
 using System.Collections.Generic;
-using SolvoZo.Betta.Data.Goldfish;
 using SolvoZo.Betta.Extra;
 using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Resources;

@@ -17,7 +17,6 @@ using SolvoZo.GUILibrary;
 using SolvoZo.Localisation;
 using SolvoZo.Betta.Cloud;
 using SolvoZo.Goldfish.Client.Organisation;
-using CloudSync;
 
 namespace SolvoZo.Goldfish.Client
 {

@@ -1,6 +1,4 @@
-using CoreAudioApi;
 using SolvoZo.GUILibrary;
-using Goldfish;
 using NAudio.Wave;
 using RestSharp;
 using RestSharp.Authenticators;

@@ -39,7 +39,6 @@ namespace SolvoZo.Goldfish.Client
             }
         }
 
-        private delegate void ProcessCommandLineArgumentsDelegate(string[] args);
 
         private class BackgroundLoadData
         {

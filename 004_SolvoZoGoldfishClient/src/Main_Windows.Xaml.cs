@@ -1,7 +1,3 @@
-using Betta;
-using Betta.EncryptionHelperTool;
-using CirrusSMS.CirrusModel;
-using CirrusSMS.WebAPI;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
 using Microsoft.Win32;

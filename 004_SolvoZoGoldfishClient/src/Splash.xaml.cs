@@ -15,6 +15,9 @@ namespace SolvoZo.Goldfish.Client
         public App()
         {
             System.Windows.Forms.Application.EnableVisualStyles();
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            DispatcherUnhandledException += Current_DispatcherUnhandledException;
+            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
         }
 
         /// <summary>
