@@ -39,7 +39,7 @@ namespace SolvoZo.Betta.GFData
             { "ln a", typeof(LnAChunk) }, { "ln2a", typeof(LnAChunk) }, { "ln3a", typeof(LnAChunk) },
             { "iuaa", typeof(IntUserA) }, { "iuba", typeof(IntUserA) }, { "it2a", typeof(IntUserA) }, { "it3a", typeof(IntUserA) },
             { "mova", typeof(MovAChunk) }, { "movb", typeof(MovBChunk) }, { "tona", typeof(TonAChunk) },
-            { "reca", typeof(RecAChunk) }, { "tmrc", typeof(TmrCChunk) }, { "capa", typeof(CapAChunk) },
+            { "reca", typeof(RecAChunk) }, { "tmra", typeof(TmrAChunk) }, { "tmrb", typeof(TmrBChunk) }, { "tmrc", typeof(TmrCChunk) }, { "tmrd", typeof(TmrDChunk) }, { "capa", typeof(CapAChunk) },
             { "tgra", typeof(TgRAChunk) }, { "tgrb", typeof(TgRBChunk) },
             { "io a", typeof(IOAChunk) }, { "io c", typeof(IOCChunk) }, { "io d", typeof(IODChunk) }, { "io e", typeof(IOEChunk) },
             { "sysa", typeof(SysAChunk) }, { "sysb", typeof(SysBChunk) }, { "sysc", typeof(SysCChunk) }, { "sysd", typeof(SysDChunk) },
@@ -49,19 +49,29 @@ namespace SolvoZo.Betta.GFData
             { "apca", typeof(ApcAChunk) }, { "clka", typeof(ClkAChunk) }, { "itia", typeof(ItIAChunk) },
             { "evra", typeof(EvrAChunk) }, { "evoa", typeof(EvoAChunk) }, { "etha", typeof(EthAChunk) },
             { "alma", typeof(AlmAChunk) }, { "exca", typeof(ExcAChunk) },
+            { "guia", typeof(GuiAChunk) }, { "guib", typeof(GuiBChunk) }, { "guic", typeof(GuiCChunk) }, { "guid", typeof(GuiDChunk) },
+            { "guie", typeof(GuiEChunk) }, { "guif", typeof(GuiFChunk) },
+            { "alsa", typeof(AlsAChunk) }, { "wina", typeof(WinAChunk) }, { "dgxa", typeof(DgxAChunk) },
             { "recb", typeof(RecBChunk) }, { "calb", typeof(CalBChunk) }, { "fata", typeof(FatAChunk) }, { "o3la", typeof(O3LAChunk) },
             { "msta", typeof(MstAChunk) }, { "powa", typeof(PowAChunk) }, { "cmia", typeof(CmiAChunk) },
-            { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) },
+            { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) }, { "cmda", typeof(CmdAChunk) },
         };
 
         static ChunkReader()
         {
-            // The twelve triggers: "et1" .. "etc".
+            // The older triggers "at1" .. "at5", and the twelve triggers "et1" .. "etc".
+            for (int i = 1; i <= 5; i++)
+                types.Add("at" + i + "a", typeof(ATAChunk));
             for (int i = 1; i <= 12; i++)
             {
                 types.Add("et" + i.ToString("x") + "a", typeof(ETAChunk));
                 types.Add("et" + i.ToString("x") + "b", typeof(ETBChunk));
             }
+            // The calendar timer: day templates and time slots.
+            types.Add("cdta", typeof(CdtAChunk));
+            types.Add("ctta", typeof(CttAChunk));
+            // The rule list of the older triggers ("at1" .. "at5").
+            types.Add("rula", typeof(RulAChunk));
         }
 
         /// <summary>
@@ -169,6 +179,8 @@ namespace SolvoZo.Betta.GFData
         /// </summary>
         public static byte[] ToBytes(object chunk)
         {
+            if (chunk is IChunkBytes)
+                return ((IChunkBytes)chunk).ToBytes();
             int size = Marshal.SizeOf(chunk.GetType());
             byte[] data = new byte[size];
             IntPtr ptr = Marshal.AllocHGlobal(size);
@@ -191,5 +203,13 @@ namespace SolvoZo.Betta.GFData
     public interface IChunkData
     {
         void Parse(byte[] data);
+    }
+
+    /// <summary>
+    /// A record that is not one fixed layout and is written back: it gives its own bytes.
+    /// </summary>
+    public interface IChunkBytes
+    {
+        byte[] ToBytes();
     }
 }

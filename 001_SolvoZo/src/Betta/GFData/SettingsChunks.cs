@@ -253,20 +253,57 @@ namespace SolvoZo.Betta.GFData
     }
 
     /// <summary>
-    /// "tmrc": the repeat timer: whether measurements are repeated, at which interval, and the
-    /// length (seconds) of a user-defined interval.
+    /// "tmra": the instrument's timers: whether they are used, the repeat interval and the times
+    /// of day (seconds from midnight) at which day, evening and night begin; more than a day is
+    /// not set.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public class TmrCChunk
+    public class TmrAChunk
     {
         private byte useTimers;
         public TimerInterval Interval;
-        public int UserTimerLength;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public uint[] DayEveNightTimes = new uint[3];
 
         public bool UseTimers
         {
             get { return useTimers != 0; }
             set { useTimers = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "tmrb": adds the timer mode.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrBChunk : TmrAChunk
+    {
+        public TimerMode Mode;
+    }
+
+    /// <summary>
+    /// "tmrc": adds the length (seconds) of a user-defined repeat interval.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrCChunk : TmrBChunk
+    {
+        public int UserTimerLength;
+    }
+
+    /// <summary>
+    /// "tmrd": adds the single timer: the length (seconds) of its measurement and whether it
+    /// pauses instead of stopping.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class TmrDChunk : TmrCChunk
+    {
+        private byte pauseSingleTimer;
+        public int UserSingleTimerLength;
+
+        public bool PauseSingleTimer
+        {
+            get { return pauseSingleTimer != 0; }
+            set { pauseSingleTimer = (byte)(value ? 1 : 0); }
         }
     }
 
@@ -525,6 +562,22 @@ namespace SolvoZo.Betta.GFData
         {
             get { return rules[index]; }
             set { rules[index] = value; }
+        }
+
+        /// <summary>Every rule of the list, in order.</summary>
+        public TriggerRule[] GetAllRules()
+        {
+            TriggerRule[] all = new TriggerRule[Count];
+            for (int i = 0; i < all.Length; i++)
+                all[i] = this[i];
+            return all;
+        }
+
+        /// <summary>Puts the rules in the list from its start; rules past its end are left out.</summary>
+        public void SetAllRules(TriggerRule[] all)
+        {
+            for (int i = 0; i < all.Length && i < Count; i++)
+                this[i] = all[i];
         }
     }
 
@@ -979,6 +1032,189 @@ namespace SolvoZo.Betta.GFData
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// "guia": the instrument's display: language, date and time format, the seconds before the
+    /// screen dims and before the screen saver, the full and dimmed brightness and the two action
+    /// levels (dB) it shows.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiAChunk
+    {
+        public InstrumentLanguage language;
+        public DateFormat dateFormat;
+        public TimeFormat timeFormat;
+        public ushort screenDimTime;
+        public ushort screenSaverTime;
+        public ushort fullBrightness;
+        public ushort dimmedBrightness;
+        public ushort actionLevel1;
+        public ushort actionLevel2;
+    }
+
+    /// <summary>
+    /// "guib": adds whether the instrument has yet to be set up (first run).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiBChunk : GuiAChunk
+    {
+        private byte firstRun;
+
+        public bool FirstRun
+        {
+            get { return firstRun != 0; }
+            set { firstRun = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guic": adds showing levels with two decimals.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiCChunk : GuiBChunk
+    {
+        private byte show2DecimalPlaces;
+
+        public bool Show2DecimalPlaces
+        {
+            get { return show2DecimalPlaces != 0; }
+            set { show2DecimalPlaces = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guid": adds the pause control on the instrument.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiDChunk : GuiCChunk
+    {
+        private byte enablePauseUI;
+
+        public bool EnablePauseUI
+        {
+            get { return enablePauseUI != 0; }
+            set { enablePauseUI = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guie": adds the tone detection display.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiEChunk : GuiDChunk
+    {
+        private byte enableToneDetectionUI;
+
+        public bool EnableToneDetectionUI
+        {
+            get { return enableToneDetectionUI != 0; }
+            set { enableToneDetectionUI = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "guif": the display record of a later version.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiFChunk : GuiEChunk
+    {
+    }
+
+    /// <summary>
+    /// The "guif" record of the Nova instruments: adds the advanced display mode.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiFNovaChunk : GuiFChunk
+    {
+        private byte advancedMode;
+
+        public bool AdvancedMode
+        {
+            get { return advancedMode != 0; }
+            set { advancedMode = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "at1a" .. "at5a": a trigger in the older format: its name, whether it is active and how
+    /// many rules of the rule list are its own. Such triggers are listed but not edited.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class ATAChunk
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+        public string cName;
+        private byte active;
+        public byte bTriggerRulesNb;
+
+        public bool Active
+        {
+            get { return active != 0; }
+            set { active = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "alsa": which alarms the instrument raises (preamplifier disconnected or tilted,
+    /// windshield removed, batteries low, external power disconnected, case opened, calibration
+    /// failed, bad microphone) and how it tells them (SMS, e-mail, a tweet, the software).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class AlsAChunk
+    {
+        private ushort alarms;
+        private byte notifications;
+
+        private bool Alarm(int bit) { return (alarms & (1 << bit)) != 0; }
+        private void Alarm(int bit, bool value) { alarms = (ushort)(value ? alarms | (1 << bit) : alarms & ~(1 << bit)); }
+        private bool Notification(int bit) { return (notifications & (1 << bit)) != 0; }
+        private void Notification(int bit, bool value) { notifications = (byte)(value ? notifications | (1 << bit) : notifications & ~(1 << bit)); }
+
+        public bool PreampDisconnected { get { return Alarm(0); } set { Alarm(0, value); } }
+        public bool PreampTilted { get { return Alarm(1); } set { Alarm(1, value); } }
+        public bool WindshieldRemoved { get { return Alarm(2); } set { Alarm(2, value); } }
+        public bool LowBatteries { get { return Alarm(3); } set { Alarm(3, value); } }
+        public bool ExternalPowerDisconnected { get { return Alarm(4); } set { Alarm(4, value); } }
+        public bool CaseOpened { get { return Alarm(5); } set { Alarm(5, value); } }
+        public bool CalibrationFailed { get { return Alarm(6); } set { Alarm(6, value); } }
+        public bool BadMicrophone { get { return Alarm(7); } set { Alarm(7, value); } }
+
+        public bool SMSNotification { get { return Notification(0); } set { Notification(0, value); } }
+        public bool EmailNotification { get { return Notification(1); } set { Notification(1, value); } }
+        public bool TwitterNotification { get { return Notification(2); } set { Notification(2, value); } }
+        public bool SoftwareNotification { get { return Notification(3); } set { Notification(3, value); } }
+    }
+
+    /// <summary>
+    /// "wina": automatic audio recording: on, and for how many seconds.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class WinAChunk
+    {
+        private byte audioEnabled;
+        public int AudioDuration;
+
+        public bool AudioEnabled
+        {
+            get { return audioEnabled != 0; }
+            set { audioEnabled = (byte)(value ? 1 : 0); }
+        }
+    }
+
+    /// <summary>
+    /// "dgxa": the instrument's diagnostic mode.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class DgxAChunk
+    {
+        private byte diagModeEnabled;
+
+        public bool DiagModeEnabled
+        {
+            get { return diagModeEnabled != 0; }
+            set { diagModeEnabled = (byte)(value ? 1 : 0); }
         }
     }
 }
