@@ -9,7 +9,7 @@ using System.Windows.Media.Imaging;
 using Telerik.Windows.Controls;
 
 using SolvoZo.Betta.Data.ImportExport;
-using SolvoZo.Betta.Data.ImportExport.MtpInfo;
+using static SolvoZo.Betta.Data.ImportExport.MtpInfo;
 using SolvoZo.Betta.Data.ImportExport.Zip;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;

@@ -16,7 +16,7 @@ using System.Windows.Media.Animation;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Betta.Data.SummaryViewInfo.Panel;
+using static SolvoZo.Betta.Data.SummaryViewInfo.Panel;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.GUI.Drawing;

@@ -5,7 +5,6 @@ using SolvoZo.Goldfish.Data;
 using Telerik.Windows.Controls;
 using Telerik.Windows;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Data.Summary;
 using SolvoZo.Localisation;
 using Telerik.Windows.Data;
 using System.Windows.Media;

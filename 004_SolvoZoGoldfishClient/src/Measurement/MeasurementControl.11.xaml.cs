@@ -1,13 +1,11 @@
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Database.Queries;
 using SolvoZo.Betta.GUI.Drawing;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.Goldfish.Settings;
+using static SolvoZo.Goldfish.Settings;
 using SolvoZo.SMS.Error;
-using LearnCuda.deepSpeech;
 using Microsoft.AspNetCore.SignalR.Client;
 using NAudio.Wave;
 using Newtonsoft.Json;

@@ -4,9 +4,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Data.FrequencyAnalysis;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Betta.Data.Calculation.OctaveHelper;
+using static SolvoZo.Betta.Data.Calculation.OctaveHelper;
 using System.Windows.Media;
 using SolvoZo.Goldfish.Report;
 using Telerik.Windows.Controls.GridView;
@@ -14,7 +13,6 @@ using SolvoZo.Goldfish.Data;
 using System.ComponentModel;
 using System.Security.Cryptography.X509Certificates;
 using ManagedCuda.BasicTypes;
-using Goldfish;
 
 namespace SolvoZo.Goldfish.Client.Measurement
 {

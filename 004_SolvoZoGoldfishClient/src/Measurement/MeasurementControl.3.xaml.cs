@@ -5,7 +5,6 @@ using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.GUI;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.GUILibrary;
-using Goldfish.Helpers;
 using System;
 using System.Linq;
 using System.Text;

@@ -20,7 +20,6 @@ using SolvoZo.Goldfish.Client.Helper;
 using SolvoZo.Localisation;
 using NAudio.Wave;
 using System.Windows.Media;
-using SolvoZo.Betta.Data.FileFormat;
 using Microsoft.Win32;
 using SolvoZo.GUILibrary;
 using System.Windows.Interop;
@@ -31,9 +30,7 @@ using SolvoZo.Squid.Languages;
 using NAudio.Wave.SampleProviders;
 using NAudio.Dsp;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Betta.Data.Event;
 using System.Web;
-using SolvoZo.Betta.Data.Measure;
 
 namespace SolvoZo.Goldfish.Client.Measurement
 {

@@ -17,7 +17,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Betta.Data.Calculation.OctaveHelper;
+using static SolvoZo.Betta.Data.Calculation.OctaveHelper;
 using SolvoZo.Goldfish.Data;
 
 using LibLineSeries = Telerik.Windows.Controls.ChartView.LineSeries;

@@ -14,7 +14,7 @@ using System.Windows.Threading;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
-using SolvoZo.Betta.Data.Calculation.OctaveHelper;
+using static SolvoZo.Betta.Data.Calculation.OctaveHelper;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.GUI.Drawing;

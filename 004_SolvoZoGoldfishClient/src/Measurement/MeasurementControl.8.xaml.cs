@@ -7,7 +7,6 @@ using System.Windows.Shapes;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Controls.ChartView;
-using System.Windows.Controls.DataVirtualization;
 using System.Windows.Controls.Primitives;
 using SolvoZo.SMS.Error;
 using System.Windows.Forms.Integration;

@@ -1,6 +1,4 @@
 using SolvoZo.Betta;
-using SolvoZo.Betta.BCM;
-using SolvoZo.Betta.BSC;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.GUI.Report;
 using SolvoZo.Betta.Report;
