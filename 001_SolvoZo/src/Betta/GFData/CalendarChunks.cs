@@ -15,6 +15,12 @@ namespace SolvoZo.Betta.GFData
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = TEMPLATE_COUNT)]
         public CalendarTemplate[] Templates = new CalendarTemplate[TEMPLATE_COUNT];
+
+        public CdtAChunk()
+        {
+            for (int i = 0; i < Templates.Length; i++)
+                Templates[i].Slots = new ushort[CalendarTemplate.SLOTS];
+        }
     }
 
     /// <summary>
