@@ -210,8 +210,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
             var octTimeHistoryTypes = wizard.AvailableOctTHTypes;
 
             // If the wizard has not cached the available types, they are read from the first
-            // measurement only. The interval found by the time-history query is passed by ref to
-            // the octave query.
+            // measurement only. Each query gives its sample interval, which is not used here.
             if (timeHistoryTypes == null || octTimeHistoryTypes == null)
             {
                 double interval;
