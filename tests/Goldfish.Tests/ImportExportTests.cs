@@ -1,7 +1,10 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using SolvoZo.Betta.Data;
+using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Goldfish.Data.ImportExport;
 using Xunit;
 
@@ -9,8 +12,9 @@ namespace Goldfish.Tests
 {
     /// <summary>
     /// The file imports of part 003 that run under Mono, on small files of their formats and on
-    /// files with a bad line. (DBLink, DeafDefier and CSV2File show WPF message boxes or dialogs,
-    /// or need a GoldfishCore, so they can't run here.)
+    /// files with a bad line, and the time-history blocks that the dBLink and doseBadge imports
+    /// read. (DBLink, DeafDefier and CSV2File show WPF message boxes or dialogs, or need a
+    /// GoldfishCore, so they can't run here.)
     /// </summary>
     public class ImportExportTests : IDisposable
     {
@@ -74,6 +78,43 @@ namespace Goldfish.Tests
             FormatException error = Assert.Throws<FormatException>(() => import.DoImport());
             Assert.Contains("line 4", error.Message);
             Assert.Empty(import.measurements);
+        }
+    
+
+        [Fact]
+        public void DoseBadgeTimeHistory_PadsPausesAndMarksOverloads()
+        {
+            // One-minute samples from 08:00; two overloaded samples (08:01-08:03), then a pause 08:04-08:10.
+            string block = "TH Lavg interval60 x date:d05m03y2024 time:h08n00 85.0 86.0O 87.0O 88.0 time:h08n10 90.0";
+            List<Measurement> records = new List<Measurement>();
+
+            DoseBadgeDataHelper.TimeHistory(block, records, "LCPeak", Integrator.ISO_LAEQ, Integrator.ISO_LAEQ);
+
+            DateTime start = new DateTime(2024, 3, 5, 8, 0, 0);
+            BasicMeasurement[] markers = records.OfType<BasicMeasurement>().ToArray();
+            Assert.Equal(2, markers.Length);
+            Assert.All(markers, m => Assert.Equal("THAudioMarker", m.TypeName));
+            Assert.Equal(new[] { start.AddMinutes(1), start.AddMinutes(4) }, markers.Select(m => (DateTime)m.Get("StartTime").Value));
+            Assert.Equal(new[] { start.AddMinutes(3), start.AddMinutes(10) }, markers.Select(m => (DateTime)m.Get("EndTime").Value));
+
+            TimeHistoryMeasurement th = Assert.Single(records.OfType<TimeHistoryMeasurement>());
+            Assert.Equal(Integrator.ISO_LAEQ.LeqTypeString, th.Name);
+            Assert.Equal(start, th.Start);
+            Assert.Equal(start.AddMinutes(11), th.End);
+            Assert.StartsWith("ushort[+50*100];NoOL;", th.ParameterData);
+            // (level + 50) * 100 as little-endian ushorts: 85, 86, 87, 88, six padded zeros, 90.
+            ushort[] samples = Enumerable.Range(0, th.Data.Length / 2).Select(i => BitConverter.ToUInt16(th.Data, i * 2)).ToArray();
+            Assert.Equal(new ushort[] { 13500, 13600, 13700, 13800, 5000, 5000, 5000, 5000, 5000, 5000, 14000 }, samples);
+        }
+
+        [Fact]
+        public void DoseBadgeTimeHistory_IgnoresBatteryAndEmptyBlocks()
+        {
+            List<Measurement> records = new List<Measurement>();
+            DoseBadgeDataHelper.TimeHistory("TH Battery interval60 x date:d05m03y2024 time:h08n00 3.1 3.0", records, "LCPeak", Integrator.ISO_LAEQ, Integrator.ISO_LAEQ);
+            DoseBadgeDataHelper.TimeHistory("", records, "LCPeak", Integrator.ISO_LAEQ, Integrator.ISO_LAEQ);
+            DoseBadgeDataHelper.TimeHistory("TH Lavg interval60 x date:d05m03y2024 time:h08n00", records, "LCPeak", Integrator.ISO_LAEQ, Integrator.ISO_LAEQ);
+            Assert.Empty(records);
         }
     }
 }
