@@ -116,5 +116,47 @@ namespace Goldfish.Tests
             DoseBadgeDataHelper.TimeHistory("TH Lavg interval60 x date:d05m03y2024 time:h08n00", records, "LCPeak", Integrator.ISO_LAEQ, Integrator.ISO_LAEQ);
             Assert.Empty(records);
         }
+    
+
+        [Fact]
+        public void DbLinkFile_RowsAreReadUnderTheirHeaderWithTheReader()
+        {
+            string file = Write("export.txt",
+                "dBLink export",
+                "Downloaded from reader RC:110A 40512 (Recal.Due 01/06/2025)",
+                "#Meas.Time\tRun Time\tdoseBadge",
+                "08.00.00 03.03.2024\t07:30:00\tB1001",
+                "09.00.00 03.03.2024\t01:00:00\tB1002\tTH Lavg 1\tTH Peak 2\tTH Battery 3",
+                "10.00.00 03.03.2024\t01:00:00\tB1003\tTH Lavg 4");
+
+            List<Dictionary<string, string>> rows = new ConverterHelper().parsedBlink(file);
+
+            Assert.Equal(3, rows.Count);
+            Assert.Equal("RC:110A", rows[0]["ReaderType"]);
+            Assert.Equal("40512", rows[0]["ReaderSerial"]);
+            Assert.Equal("01/06/2025", rows[0]["ReaderRecal"]);
+            Assert.Equal("08.00.00 03.03.2024", rows[0]["#Meas.Time"]);
+            Assert.Equal("B1001", rows[0]["doseBadge"]);
+            Assert.Equal("TH Lavg 1", rows[1]["THCh1"]);
+            Assert.Equal("TH Peak 2", rows[1]["THPeak"]);
+            Assert.Equal("TH Battery 3", rows[1]["THBatt"]);
+            Assert.Equal("TH Lavg 4", rows[2]["THCh1"]);
+        }
+
+        [Fact]
+        public void DbLinkFile_DropsARowOfAnotherLength()
+        {
+            string file = Write("export.txt",
+                "#Meas.Time\tRun Time\tdoseBadge",
+                "08.00.00 03.03.2024\t07:30:00\tB1001",
+                "09.00.00 03.03.2024\t01:00:00\tB1002\tx\ty",
+                "10.00.00 03.03.2024\t01:00:00\tB1003");
+
+            List<Dictionary<string, string>> rows = new ConverterHelper().parsedBlink(file);
+
+            Assert.Equal(new[] { "B1001", "B1003" }, rows.Select(r => r["doseBadge"]));
+            Assert.Equal("", rows[0]["ReaderSerial"]);
+            Assert.Equal("", new ConverterHelper().getDictValue(rows[0], "Notes"));
+        }
     }
 }
