@@ -14,8 +14,17 @@ namespace Goldfish.Tests
     /// folder (XDG_DATA_HOME) in a temporary folder. (A GoldfishCore instance can't be made under
     /// Mono: its plug-in loader keeps the instruments' WPF settings views.)
     /// </summary>
+    [Collection(GoldfishCoreTests.COLLECTION)]
     public class GoldfishCoreTests
     {
+        // The data folder is changed for the whole process while a test runs, so these run alone.
+        public const string COLLECTION = "GoldfishCore data folder";
+
+        [CollectionDefinition(COLLECTION, DisableParallelization = true)]
+        public class DataFolderCollection
+        {
+        }
+
         private static void RunInCoreDomain(CrossAppDomainDelegate test)
         {
             string home = Path.Combine(Path.GetTempPath(), "goldfishcore-" + Guid.NewGuid().ToString("N"));
