@@ -96,6 +96,7 @@ namespace Goldfish.Tests
             Assert.All(markers, m => Assert.Equal("THAudioMarker", m.TypeName));
             Assert.Equal(new[] { start.AddMinutes(1), start.AddMinutes(4) }, markers.Select(m => (DateTime)m.Get("StartTime").Value));
             Assert.Equal(new[] { start.AddMinutes(3), start.AddMinutes(10) }, markers.Select(m => (DateTime)m.Get("EndTime").Value));
+            Assert.All(markers, m => Assert.Equal(true, m.Get("Exclude").Value));
 
             TimeHistoryMeasurement th = Assert.Single(records.OfType<TimeHistoryMeasurement>());
             Assert.Equal(Integrator.ISO_LAEQ.LeqTypeString, th.Name);

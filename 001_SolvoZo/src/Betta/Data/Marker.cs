@@ -110,6 +110,9 @@ namespace SolvoZo.Betta.Data
             Name = name;
             MarkerType = type;
             MarkerSubType = subType;
+            // A marker made as an EXCLUDE marker (the pauses and overloads of imported time
+            // histories) leaves its period out.
+            Exclude = type == Type.EXCLUDE;
         }
 
         public Marker(DateTime start, DateTime end, string name, Colour colour, Type type)
