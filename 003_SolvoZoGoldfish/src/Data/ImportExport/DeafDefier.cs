@@ -231,6 +231,12 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                     LeqImport li = new LeqImport();
                     li.SetupImport(ht);
                     li.DoImport();
+                    // The import only collects the time history; it is stored with the measurement.
+                    foreach (Measurement th in li.measurements)
+                    {
+                        th.MeasurementID = measid;
+                        MeasurementManager.QuickStore(th, dbc, false);
+                    }
                 }
             }
 
