@@ -183,34 +183,34 @@ namespace SolvoZo.Betta.Instrument
                 model += "_large";
             }
             image1.Source = (ImageSource)new BitmapImage(new Uri(GUILibrary.Resources.ImageManager.GetPath(model)));
-            btnCancel.Content = Language.Close;
+            btnCancel.Content = Squid.Languages.Language.Close;
 
             // Set the images and contents of the buttons
-            btnLoad.Content = Language.LoadFromInstrument;
-            btnSave.Content = Language.SaveToInstrument;
+            btnLoad.Content = Squid.Languages.Language.LoadFromInstrument;
+            btnSave.Content = Squid.Languages.Language.SaveToInstrument;
 
-            loadInstrument.Header = Language.LoadFromInstrument;
-            loadFile.Header = Language.LoadFromFile;
+            loadInstrument.Header = Squid.Languages.Language.LoadFromInstrument;
+            loadFile.Header = Squid.Languages.Language.LoadFromFile;
 
-            saveInstrument.Header = Language.SaveToInstrument;
-            saveFile.Header = Language.SaveToFile;
+            saveInstrument.Header = Squid.Languages.Language.SaveToInstrument;
+            saveFile.Header = Squid.Languages.Language.SaveToFile;
 
             // Text of set clock button
             imgSetClock.Source = (ImageSource)new BitmapImage(new Uri(GUILibrary.Resources.ImageManager.GetPath("clock")));
             btnSetClock.ToolTip = GoldfishLanguage.SetClockToCurrentTime;
 
             // Translate headers
-            lblInformation.Text = Language.Information;
+            lblInformation.Text = Squid.Languages.Language.Information;
             imgMeasurement.Source = (ImageSource)new BitmapImage(new Uri(GUILibrary.Resources.ImageManager.GetPath("measure")));
-            lblMeasurement.Text = Language.Measurement;
+            lblMeasurement.Text = Squid.Languages.Language.Measurement;
             imgStorage.Source = (ImageSource)new BitmapImage(new Uri(GUILibrary.Resources.ImageManager.GetPath("storage")));
             lblStorage.Text = GoldfishLanguage.Storage;
 
             // Translate labels
-            label1.Content = Language.SerialNumber;
-            label2.Content = Language.Type;
+            label1.Content = Squid.Languages.Language.SerialNumber;
+            label2.Content = Squid.Languages.Language.Type;
             label6.Content = GoldfishLanguage.Version;
-            label3.Content = Language.CurrentTime;
+            label3.Content = Squid.Languages.Language.CurrentTime;
             label5.Content = GoldfishLanguage.RecalDue;
 
             // Translate the GroupBox headers
@@ -230,18 +230,18 @@ namespace SolvoZo.Betta.Instrument
             cmbFilter.Items.Add(GoldfishLanguage.Broadband);
             cmbFilter.SelectedIndex = 0;
 
-            cmbTime.ItemsSource = Enum.GetNames(typeof(GFData.TimeWeighting));
+            cmbTime.ItemsSource = Enum.GetNames(typeof(Data.Calculation.TimeWeighting));
             cmbTime.SelectedIndex = 0;
             cmbFrequency.ItemsSource = Enum.GetNames(typeof(Data.Calculation.FrequencyWeighting));
             cmbFrequency.SelectedIndex = 0;
 
 
             // Translate the storage labels
-            lblDuration.Content = Language.Duration;
+            lblDuration.Content = Squid.Languages.Language.Duration;
             lblCustomDuration.Content = GoldfishLanguage.CustomDuration;
             lblAutoRepeat.Content = GoldfishLanguage.AutoRepeat;
             lblRepeatCount.Content = GoldfishLanguage.RepeatCount;
-            lblClockSync.Content = Language.SynchroniseTime;
+            lblClockSync.Content = Squid.Languages.Language.SynchroniseTime;
             btnClearMemory.Content = GoldfishLanguage.ClearMemory;
 
             // Populate the duration drop down
@@ -408,15 +408,15 @@ namespace SolvoZo.Betta.Instrument
 		/// </summary>
 		private void LoadFromInstrument()
 		{
-			lblStatus.Content = Language.LoadingSettings;
+			lblStatus.Content = Squid.Languages.Language.LoadingSettings;
 			proStatus.Visibility = Visibility.Visible;
 			proStatus.IsIndeterminate = true;
 			this.Cursor = Cursors.Wait;
 
-			int startPosition = ((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.MODE);
+			int startPosition = ((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.MODE);
 			// The block runs from MODE through the two bytes of AUTONUMBER, which is the last
 			// field read; the +2 covers that 16-bit field.
-			int blockLength = ((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.AUTONUMBER) - startPosition + 2;
+			int blockLength = ((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.AUTONUMBER) - startPosition + 2;
 
 			string block = "";
 			BackgroundWorker bgWorker = new BackgroundWorker();
@@ -488,7 +488,7 @@ namespace SolvoZo.Betta.Instrument
 					// nothing is shown.
 					if (block == "")
 					{
-						MessageBox.Show(Language.CannotLoadInstrumentSettings, instrument.Name, MessageBoxButton.OK, MessageBoxImage.Error);
+						MessageBox.Show(Squid.Languages.Language.CannotLoadInstrumentSettings, instrument.Name, MessageBoxButton.OK, MessageBoxImage.Error);
 					}
 				}
 			};
@@ -504,7 +504,7 @@ namespace SolvoZo.Betta.Instrument
 				        // The block is a hex string with two characters per byte, so a field's
 				        // offset is (address - startPosition) * 2. For example, a field 3 bytes
 				        // past MODE starts at character 6.
-				        string st = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.MODE) - startPosition) * 2, 2);
+				        string st = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.MODE) - startPosition) * 2, 2);
 				        switch (st)
 				        {
 				            // Mode codes 02 to 04 map to filter items 0 to 2, which is the reverse
@@ -533,7 +533,7 @@ namespace SolvoZo.Betta.Instrument
 				    // Time weighting
 				    try
 				    {
-				        string st = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.TIMEW) - startPosition) * 2, 2);
+				        string st = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.TIMEW) - startPosition) * 2, 2);
 				        switch (st)
 				        {
 				            // Weighting and metric codes are stored one-based (01 = index 0), so
@@ -561,7 +561,7 @@ namespace SolvoZo.Betta.Instrument
 				    // Freq weighting
 				    try
 				    {
-				        string st = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.FREQW) - startPosition) * 2, 2);
+				        string st = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.FREQW) - startPosition) * 2, 2);
 				        switch (st)
 				        {
 				            case "01":
@@ -587,7 +587,7 @@ namespace SolvoZo.Betta.Instrument
 				    // Range
 				    try
 				    {
-				        string st = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.RANGE) - startPosition) * 2, 2);
+				        string st = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.RANGE) - startPosition) * 2, 2);
 				        switch (st)
 				        {
 				            // Range codes are zero-based and match the combo index directly, and
@@ -632,7 +632,7 @@ namespace SolvoZo.Betta.Instrument
 				    // Duration
 				    try
 				    {
-				        string st = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.RUNDUR) - startPosition) * 2, 2);
+				        string st = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.RUNDUR) - startPosition) * 2, 2);
 				        switch (st)
 				        {
 				            // Duration codes 01 to 0A map to the ten drop-down items. 0A selects
@@ -684,7 +684,7 @@ namespace SolvoZo.Betta.Instrument
 				        // USERTIME is six bytes, with one decimal digit held in the low nibble of
 				        // each byte. The odd characters are taken, so "010203040506" becomes
 				        // 12:34:56.
-				        string user = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.USERTIME) - startPosition) * 2, 12);
+				        string user = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.USERTIME) - startPosition) * 2, 12);
 				        int hours = int.Parse(user[1] + user[3].ToString());
 				        int minutes = int.Parse(user[5] + user[7].ToString());
 				        int seconds = int.Parse(user[9] + user[11].ToString());
@@ -707,7 +707,7 @@ namespace SolvoZo.Betta.Instrument
 				    // Autorepeat
 				    try
 				    {
-				        string st = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.AUTO) - startPosition) * 2, 2);
+				        string st = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.AUTO) - startPosition) * 2, 2);
 				        if (st == "01")
 				        {
 				            chkRepeat.IsChecked = true;
@@ -726,7 +726,7 @@ namespace SolvoZo.Betta.Instrument
 				    // ClockSync
 				    try
 				    {
-				        string st = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.SYNC) - startPosition) * 2, 2);
+				        string st = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.SYNC) - startPosition) * 2, 2);
 				        if (st == "01")
 				        {
 				            chkClockSync.IsChecked = true;
@@ -746,7 +746,7 @@ namespace SolvoZo.Betta.Instrument
 				    try
 				    {
 				        // AUTONUMBER is a 16-bit value stored as four hex characters.
-				        string valueHex = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.AUTONUMBER) - startPosition) * 2, 4);
+				        string valueHex = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.AUTONUMBER) - startPosition) * 2, 4);
 				        numRepeat.Value = SolvoZo.Betta.Extra.Converter.HexToNumber(valueHex);
 				    }
 				    catch (ArgumentException)
@@ -762,7 +762,7 @@ namespace SolvoZo.Betta.Instrument
 				        // The LIeqT code 03 maps to index 2. That item exists only on CR:8 and
 				        // Model 9 instruments, so on other models index 2 is out of range for the
 				        // combo.
-				        string st = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.USERMETRIC) - startPosition) * 2, 2);
+				        string st = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.USERMETRIC) - startPosition) * 2, 2);
 				        switch (st)
 				        {
 				            case "01":
@@ -792,7 +792,7 @@ namespace SolvoZo.Betta.Instrument
 				    {
 				        // The five Ln values are consecutive 16-bit fields held in tenths. For
 				        // example, "01F4" is 500, which is shown as 50.0.
-				        string values = block.Substring((((SolvoZo.Betta.CR800C)instrument).GetEEPROMAddress(SolvoZo.Betta.CR800C.EEPROM.LNS) - startPosition) * 2, 20);
+				        string values = block.Substring((((CR800C)instrument).GetEEPROMAddress(CR800C.EEPROM.LNS) - startPosition) * 2, 20);
 				        numLn1.Value = (double)(Converter.HexToNumber(values.Substring(0, 4)) / 10f);
 				        numLn2.Value = (double)(Converter.HexToNumber(values.Substring(4, 4)) / 10f);
 				        numLn3.Value = (double)(Converter.HexToNumber(values.Substring(8, 4)) / 10f);
@@ -854,7 +854,7 @@ namespace SolvoZo.Betta.Instrument
 		private void SaveToInstrument()
 		{
 			this.Cursor = Cursors.Wait;
-			lblStatus.Content = Language.SavingChanges;
+			lblStatus.Content = Squid.Languages.Language.SavingChanges;
 			proStatus.Value = 0;
 			proStatus.Maximum = 0;
 			proStatus.Visibility = Visibility.Visible;
@@ -1033,7 +1033,7 @@ namespace SolvoZo.Betta.Instrument
 		{
 			Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
 
-			if (MessageBox.Show(Language.ErrorSavingSettings, "CR:800C", MessageBoxButton.OKCancel, MessageBoxImage.Stop) == MessageBoxResult.OK)
+			if (MessageBox.Show(Squid.Languages.Language.ErrorSavingSettings, "CR:800C", MessageBoxButton.OKCancel, MessageBoxImage.Stop) == MessageBoxResult.OK)
 			{
 				// Retry on the UI thread, as the save touches the controls
 				Dispatcher.BeginInvoke(new Action(SaveToInstrument));
