@@ -17,7 +17,7 @@ using SolvoZo.Goldfish.Languages;
  * reader and the software that runs it.
  */
 namespace SolvoZo.Betta.Instrument {
-	class RC110 : SLM {
+	partial class RC110 : SLM {
 		private const string LOGGER_CATEGORY_ERROR = "Error.Reader";
 		private static readonly string ESC = new string(new char[] { (char)0x1B });
 	

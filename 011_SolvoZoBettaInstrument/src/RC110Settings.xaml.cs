@@ -67,13 +67,13 @@ namespace SolvoZo.Betta.Instrument
 			this.core = core;
 			this.instrument = instrument;
 			this.instrument.Disconnected += instrument_Disconnected;
-			btnCancel.Content = Language.Close;
-			btnLoad.Content = Language.LoadFromInstrument;
-			btnSave.Content = Language.SaveToInstrument;
-			loadInstrument.Header = Language.LoadFromInstrument;
-			loadFile.Header = Language.LoadFromFile;
-			saveInstrument.Header = Language.SaveToInstrument;
-			saveFile.Header = Language.SaveToFile;
+			btnCancel.Content = Squid.Languages.Language.Close;
+			btnLoad.Content = Squid.Languages.Language.LoadFromInstrument;
+			btnSave.Content = Squid.Languages.Language.SaveToInstrument;
+			loadInstrument.Header = Squid.Languages.Language.LoadFromInstrument;
+			loadFile.Header = Squid.Languages.Language.LoadFromFile;
+			saveInstrument.Header = Squid.Languages.Language.SaveToInstrument;
+			saveFile.Header = Squid.Languages.Language.SaveToFile;
 
 			imgSetClock.Source = new BitmapImage(new Uri(GUILibrary.Resources.ImageManager.GetPath("clock")));
 			btnSetClock.ToolTip = Languages.Language.SetClockToCurrentTime;
@@ -102,7 +102,7 @@ namespace SolvoZo.Betta.Instrument
 				imageName += "_large";
 			image1.Source = new BitmapImage(new Uri(GUILibrary.Resources.ImageManager.GetPath(imageName)));
 
-			lblInformation.Text = Language.Information;
+			lblInformation.Text = Squid.Languages.Language.Information;
 
 			imgInterface.Source = new BitmapImage(new Uri(GUILibrary.Resources.ImageManager.GetPath("interface")));
 			lblInterface.Text = Languages.Language.Interface;
@@ -113,10 +113,10 @@ namespace SolvoZo.Betta.Instrument
 			imgStorage.Source = new BitmapImage(new Uri(GUILibrary.Resources.ImageManager.GetPath("storage")));
 			lblStorage.Text = Languages.Language.Storage;
 
-			label1.Content = Language.SerialNumber;
-			label2.Content = Language.Type;
+			label1.Content = Squid.Languages.Language.SerialNumber;
+			label2.Content = Squid.Languages.Language.Type;
 			label6.Content = Languages.Language.Version;
-			label3.Content = Language.CurrentTime;
+			label3.Content = Squid.Languages.Language.CurrentTime;
 
 			chkDose.Content = Languages.Language.ShowDose;
 			chkEstDose.Content = Languages.Language.ShowEstDose;
@@ -130,7 +130,7 @@ namespace SolvoZo.Betta.Instrument
 			lblquick.Content = Languages.Language.QuickSettings;
 			lbler.Content = Languages.Language.ExchangeRate;
 			lbltw.Content = Languages.Language.TimeWeighting;
-			lblt.Content = Language.Threshold;
+			lblt.Content = Squid.Languages.Language.Threshold;
 			lblct.Content = Languages.Language.CriterionTime;
 			lblcl.Content = Languages.Language.CriterionLevel;
 
@@ -285,7 +285,7 @@ namespace SolvoZo.Betta.Instrument
 
 		private void LoadFromInstrument()
 		{
-			lblStatus.Content = Language.LoadingSettings;
+			lblStatus.Content = Squid.Languages.Language.LoadingSettings;
 
 			proStatus.Visibility = Visibility.Visible;
 			proStatus.IsIndeterminate = true;
@@ -377,7 +377,7 @@ namespace SolvoZo.Betta.Instrument
 					// panel. The completed handler still runs, but it skips the empty blocks.
 					if (interfaceBlock == "" || integ1Block == "" || integ2Block == "" || storageBlock == "")
 					{
-						System.Windows.Forms.MessageBox.Show(Language.CannotLoadInstrumentSettings, instrument.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+						System.Windows.Forms.MessageBox.Show(Squid.Languages.Language.CannotLoadInstrumentSettings, instrument.Name, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 						this.btnCancel_Click(this, null);
 					}
 				}
@@ -538,7 +538,7 @@ namespace SolvoZo.Betta.Instrument
 		private void SaveToInstrument()
 		{
 			this.Cursor = Cursors.Wait;
-			lblStatus.Content = Language.SavingChanges;
+			lblStatus.Content = Squid.Languages.Language.SavingChanges;
 			proStatus.Value = 0;
 			// Maximum counts one step per ReportProgress call: 6 interface bytes plus 1 for the
 			// date format pair, 5 integrator bytes, and 1 peak byte. The date-format step reports
@@ -716,7 +716,7 @@ namespace SolvoZo.Betta.Instrument
 		{
 			SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
 
-			if (System.Windows.Forms.MessageBox.Show(Language.ErrorSavingSettings,
+			if (System.Windows.Forms.MessageBox.Show(Squid.Languages.Language.ErrorSavingSettings,
 					"CR:800C", System.Windows.Forms.MessageBoxButtons.OKCancel,
 					System.Windows.Forms.MessageBoxIcon.Error) == System.Windows.Forms.DialogResult.OK)
 				Dispatcher.Invoke(new Action(SaveToInstrument));
