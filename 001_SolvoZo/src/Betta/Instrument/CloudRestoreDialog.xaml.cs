@@ -43,7 +43,7 @@ namespace SolvoZo.Betta.Instrument
 			datesAndTimes = new Dictionary<DateTime, IList<DateTime>>();
 			disabledDates = new ObservableCollection<DateTime>();
 
-			Title = Language.RestoreSettingsCloud;
+			Title = Squid.Languages.Language.RestoreSettingsCloud;
 			Icon = BitmapFrame.Create(new Uri(ImageManager.GetPath("window")));
 		}
 
