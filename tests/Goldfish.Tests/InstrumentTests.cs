@@ -221,6 +221,45 @@ namespace Goldfish.Tests
             Assert.Equal(new DateTime(2024, 3, 7, 10, 30, 0), m.Get<BasicValue>("StartTime").Value);
         }
 
+        [Fact]
+        public void RC110_DownloadsTheReadersListingAsDoseBadgeMeasurements()
+        {
+            InstrumentStandIn device = new InstrumentStandIn(new Dictionary<string, string[]>
+            {
+                { "[000NM", new[] { "[0000NM1" } },
+                { "[000LG", new[]
+                    {
+                        "RC:110A 12345 x x 2027-01-01",
+                        "#1: h A0042 x x 2026-06-01",
+                        "Measurement: 2024-03-07 10:00:00",
+                        "Settings: 85 8 80 dB Lavg (Q=3) (Slow)",
+                        "60 Second Time History Data: 90000C800C80",
+                        "stopping",
+                    }
+                },
+            });
+            RC110 instrument = new RC110(device, null);
+            instrument.Connect();
+            DownloadCompletedEventArgs result = null;
+            using (ManualResetEvent done = new ManualResetEvent(false))
+            {
+                instrument.DownloadCompleted += (sender, e) => { result = e; done.Set(); };
+                instrument.ListMeasurements();
+                Assert.True(done.WaitOne(15000), "no download completed");
+            }
+            instrument.Disconnect();
+
+            Assert.True(result.Successful);
+            BasicMeasurement m = Assert.IsType<BasicMeasurement>(Assert.Single(result.Measurements));
+            Assert.Equal("1", m.Get<BasicValue>("Name").Value);
+            Assert.Equal("A0042", m.Get<BasicValue>("Instrument").Value);
+            Assert.Equal("12345", m.Get<BasicValue>("Instrument2").Value);
+            Assert.Equal(new DateTime(2024, 3, 7, 10, 0, 0), m.Get<BasicValue>("StartTime").Value);
+            // Two one-minute levels follow the 10:00 time stamp.
+            Assert.Equal(new DateTime(2024, 3, 7, 10, 2, 0), m.Get<BasicValue>("EndTime").Value);
+            Assert.Equal(new DateTime(2025, 6, 1), m.Get<BasicValue>("LastFactoryCal").Value);
+        }
+
         #endregion
     }
 }
