@@ -175,13 +175,19 @@ namespace Goldfish.Tests
             instrument = new CR800C(device, null);
             instrument.Connect();
             DownloadCompletedEventArgs result = null;
-            using (ManualResetEvent done = new ManualResetEvent(false))
+            try
             {
-                instrument.DownloadCompleted += (sender, e) => { result = e; done.Set(); };
-                instrument.GetMeasurements(DateTime.MinValue, DateTime.MaxValue, "Measurement");
-                Assert.True(done.WaitOne(10000), "no download completed");
+                using (ManualResetEvent done = new ManualResetEvent(false))
+                {
+                    instrument.DownloadCompleted += (sender, e) => { result = e; done.Set(); };
+                    instrument.GetMeasurements(DateTime.MinValue, DateTime.MaxValue, "Measurement");
+                    Assert.True(done.WaitOne(10000), "no download completed");
+                }
             }
-            instrument.Disconnect();
+            finally
+            {
+                instrument.Disconnect();
+            }
             return result;
         }
 
@@ -241,13 +247,19 @@ namespace Goldfish.Tests
             RC110 instrument = new RC110(device, null);
             instrument.Connect();
             DownloadCompletedEventArgs result = null;
-            using (ManualResetEvent done = new ManualResetEvent(false))
+            try
             {
-                instrument.DownloadCompleted += (sender, e) => { result = e; done.Set(); };
-                instrument.ListMeasurements();
-                Assert.True(done.WaitOne(15000), "no download completed");
+                using (ManualResetEvent done = new ManualResetEvent(false))
+                {
+                    instrument.DownloadCompleted += (sender, e) => { result = e; done.Set(); };
+                    instrument.ListMeasurements();
+                    Assert.True(done.WaitOne(15000), "no download completed");
+                }
             }
-            instrument.Disconnect();
+            finally
+            {
+                instrument.Disconnect();
+            }
 
             Assert.True(result.Successful);
             BasicMeasurement m = Assert.IsType<BasicMeasurement>(Assert.Single(result.Measurements));
