@@ -298,9 +298,10 @@ namespace Goldfish.Tests
             var package = new MemoryStream();
             export.Export(package);
 
+            // The transfer reads a package with ModifyMeasurementManagement.
             var import = new MtpXFile("NoiseTools", new WindowsZipFactory());
             package.Position = 0;
-            import.Import(package, MtpInfo.ImportMode.Complete);
+            import.Import(package, MtpInfo.ImportMode.ModifyMeasurementManagement);
 
             var destination = new DBConnection(NewStore());
             destination.Open();
@@ -354,6 +355,20 @@ namespace Goldfish.Tests
                 Assert.Equal(newId, r.GetInt(2));
             }
             destination.Close();
+        }
+            [Fact]
+        public void DatabaseInfo_ReadsTheFilesIdOnceItHasOne()
+        {
+            string path = NewStore();
+            var info = new SolvoZo.Betta.Data.DatabaseInfo(path);
+            Assert.Null(info.ID);
+            Assert.Equal("1", info.Version);
+            var db = new DBConnection(path);
+            db.Execute(Command("INSERT INTO Info (Name, Value) VALUES ('ID', 'A1B2C3')"));
+            db.Close();
+            Assert.Equal("A1B2C3", info.ID);
+            Assert.True(info.SizeNumber > 0);
+            Assert.Equal(0, new SolvoZo.Betta.Data.DatabaseInfo(Path.Combine(dir, "none.piapd")).SizeNumber);
         }
     }
 }
