@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing.Printing;
 using System.Linq;
+using System.Reflection;
 using Telerik.Reporting.Drawing;
 
 namespace Telerik.Reporting
@@ -131,6 +132,8 @@ namespace Telerik.Reporting
         public object DataSource { get; set; }
         public string DataMember { get; set; }
         public string Name { get; set; }
+        /// <summary>The values handed, by parameter name, to the data member (or to the constructor when no member is named).</summary>
+        public ParameterCollection Parameters { get; } = new ParameterCollection();
     }
 
     public enum PageBreak { None, Before, After, BeforeAndAfter }
@@ -220,7 +223,8 @@ namespace Telerik.Reporting
         }
 
         /// <summary>The rows of a data source, one line each with the row's simple property values. An object
-        /// data source whose DataSource is a type is made with that type's parameterless constructor, and
+        /// data source whose DataSource is a type is made with the constructor its parameters fill (with no
+        /// data member) or that type's parameterless constructor; its parameters are handed to the data member, and
         /// DataMember names the property or method that gives the rows; a source that cannot be read gives no lines.</summary>
         private static IEnumerable<string> DataText(object source)
         {
@@ -229,12 +233,20 @@ namespace Telerik.Reporting
             {
                 if (source is ObjectDataSource ods)
                 {
-                    data = ods.DataSource is Type type ? Activator.CreateInstance(type) : ods.DataSource;
+                    Type type = ods.DataSource as Type;
+                    object[] args = new object[0];
+                    ConstructorInfo ctor = type != null && string.IsNullOrEmpty(ods.DataMember) ? Match(type.GetConstructors(), ods.Parameters, out args) : null;
+                    if (ctor == null && type != null)
+                    {
+                        ctor = type.GetConstructor(Type.EmptyTypes);
+                        args = new object[0];
+                    }
+                    data = type == null ? ods.DataSource : ctor != null ? ctor.Invoke(args) : null;
                     if (data != null && !string.IsNullOrEmpty(ods.DataMember))
                     {
                         var property = data.GetType().GetProperty(ods.DataMember);
-                        var method = property == null ? data.GetType().GetMethod(ods.DataMember, Type.EmptyTypes) : null;
-                        data = property != null ? property.GetValue(data, null) : method != null ? method.Invoke(data, null) : null;
+                        var method = property == null ? Match(data.GetType().GetMethods().Where(m => m.Name == ods.DataMember), ods.Parameters, out args) : null;
+                        data = property != null ? property.GetValue(data, null) : method != null ? method.Invoke(data, args) : null;
                     }
                 }
             }
@@ -246,6 +258,22 @@ namespace Telerik.Reporting
                 return Enumerable.Empty<string>();
             IEnumerable rows = data as IEnumerable ?? new[] { data };
             return rows.Cast<object>().Where(r => r != null).Select(RowText).Where(l => l.Length > 0).ToList();
+        }
+
+        /// <summary>The method whose parameters are all given by name (the one taking most of them), with its arguments.</summary>
+        private static T Match<T>(IEnumerable<T> methods, ParameterCollection parameters, out object[] args) where T : MethodBase
+        {
+            args = new object[0];
+            T best = null;
+            foreach (T m in methods)
+            {
+                ParameterInfo[] ps = m.GetParameters();
+                if (!ps.All(pi => parameters.Any(p => p.Name == pi.Name)) || (best != null && ps.Length <= best.GetParameters().Length))
+                    continue;
+                best = m;
+                args = ps.Select(pi => Convert.ChangeType(parameters.First(p => p.Name == pi.Name).Value, Nullable.GetUnderlyingType(pi.ParameterType) ?? pi.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            }
+            return best;
         }
 
         private static string RowText(object row)

@@ -315,7 +315,7 @@ namespace SolvoZo.Goldfish.Report
             reportData.ShowProject = ShowProject;
             // Mirrors the page header and footer visibility set in Generate.
             reportData.ShowFooter = !HideHeaderFooter;
-            reportData.Footer = Languages.Language.CirrusResearchNoiseTools;
+            reportData.Footer = Languages.Language.RenriTecNoiseTools;
             // Temporary groups never show a QR code, whatever ShowQRCode says.
             reportData.ShowQr = !Group.IsTemporary && ShowQRCode;
             reportData.TrackingCode = ((GoldfishCore)core).GetTrackingCode(Group);

@@ -533,7 +533,7 @@ namespace SolvoZo.Goldfish.Report
 										{
 											// add time history data for the takt types
 											int seconds = 0;
-											var type = CalcHelper.GetTaktMaxTypeAndTime(rootType, ref seconds);
+											var type = CalcHelper.GetTaktMaxTypeAndTime(rootType, out seconds);
 											if (!lnSeries.ContainsKey(type))
 											{
 												TimeHistorySeries takts = new TimeHistorySeries(type, GraphLineStyle.Graphed,
@@ -658,7 +658,7 @@ namespace SolvoZo.Goldfish.Report
 										(m.MarkerType == Marker.Type.User && ShowUserMarkers))
 									{
 										IList<AcousticValue> values = Graph.GetMarkerSummaryValues(m, allSeries, 0f,
-											ref calculationIsSevereStar, ref calculationIsSevere, lnSeries);
+											out calculationIsSevereStar, out calculationIsSevere, lnSeries);
 										markerValues.Add(m, values.Take(10).ToList());
 									}
 								}

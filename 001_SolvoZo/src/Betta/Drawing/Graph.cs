@@ -31,6 +31,12 @@ namespace SolvoZo.Betta.Drawing
 		public static float? GetRecalculatedValue(TimeHistorySeries series, DateTime start, DateTime end, float emptyValue, ref bool calculated)
 		{
 			List<float> values = new List<float>();
+			AddSamples(series, start, end, emptyValue, values);
+			return Recalculate(series, values, ref calculated);
+		}
+
+		private static void AddSamples(TimeHistorySeries series, DateTime start, DateTime end, float emptyValue, List<float> values)
+		{
 			foreach (TimeHistoryBlock block in series.FindBlocks(start, end))
 			{
 				int first = 0, count = 0;
@@ -42,6 +48,10 @@ namespace SolvoZo.Betta.Drawing
 						values.Add(v);
 				}
 			}
+		}
+
+		private static float? Recalculate(TimeHistorySeries series, List<float> values, ref bool calculated)
+		{
 			if (values.Count == 0)
 				return null;
 			if (values.Count > 1)
@@ -150,6 +160,72 @@ namespace SolvoZo.Betta.Drawing
 					values.Add(null);
 					incomplete = true;
 				}
+			}
+			return values;
+		}
+
+		/// <summary>
+		/// The values of the series over a group of markers taken together, one for each series as
+		/// GetMarkerSummaryValues gives them: a time history over the samples of all the markers'
+		/// spans, an overall value from the period that covers most of them. With combineOverlaps,
+		/// time covered by several markers counts once. An entry is NaN where there is no value.
+		/// incomplete and overallIncrease are set (never cleared) as GetMarkerSummaryValues sets
+		/// them; totalSeconds is the time the markers cover.
+		/// </summary>
+		public static IList<AcousticValue> GetMarkerGroupSummaryValues(List<Marker> markers, IEnumerable<SeriesBase> series, bool combineOverlaps, float emptyValue, ref bool incomplete, ref bool overallIncrease, Dictionary<string, TimeHistorySeries> extraRecalculationData, ref double totalSeconds)
+		{
+			List<Tuple<DateTime, DateTime>> spans = new List<Tuple<DateTime, DateTime>>();
+			foreach (Marker m in markers.OrderBy(m => m.Start))
+			{
+				DateTime end = m.End > m.Start ? m.End : m.Start.AddSeconds(1);
+				Tuple<DateTime, DateTime> last = spans.Count > 0 ? spans[spans.Count - 1] : null;
+				if (combineOverlaps && last != null && m.Start < last.Item2)
+					spans[spans.Count - 1] = Tuple.Create(last.Item1, Max(last.Item2, end));
+				else
+					spans.Add(Tuple.Create(m.Start, end));
+			}
+			totalSeconds = spans.Sum(s => (s.Item2 - s.Item1).TotalSeconds);
+
+			List<AcousticValue> values = new List<AcousticValue>();
+			foreach (SeriesBase s in series)
+			{
+				TimeHistorySeries th = s as TimeHistorySeries;
+				OverallSeries os = s as OverallSeries;
+				float? value = null;
+				if (th != null)
+				{
+					TimeHistorySeries source;
+					if (extraRecalculationData == null || s.Label == null || !extraRecalculationData.TryGetValue(s.Label, out source))
+						source = th;
+					List<float> samples = new List<float>();
+					foreach (Tuple<DateTime, DateTime> span in spans)
+						AddSamples(source, span.Item1, span.Item2, emptyValue, samples);
+					bool calculated = false;
+					value = Recalculate(source, samples, ref calculated);
+				}
+				else if (os != null)
+				{
+					if (!(CalcHelper.IsLnType(s.Label) || CalcHelper.IsTaktMaxType(s.Label) || s.Label == "LAE"))
+						continue;
+					List<OverallBlock> blocks = os.Blocks.Where(b => spans.Any(sp => b.StartTime < sp.Item2 && b.EndTime > sp.Item1)).ToList();
+					if (blocks.Count > 0)
+					{
+						OverallBlock block = blocks.OrderByDescending(b => spans.Sum(sp => Math.Max(0, (Min(b.EndTime, sp.Item2) - Max(b.StartTime, sp.Item1)).Ticks))).First();
+						value = block.Value;
+						if (blocks.Count > 1)
+							incomplete = true;
+						if (spans.Any(sp => block.StartTime < sp.Item1 || block.EndTime > sp.Item2))
+							overallIncrease = true;
+					}
+				}
+				else
+				{
+					continue;
+				}
+
+				if (!value.HasValue)
+					incomplete = true;
+				values.Add(new AcousticValue(s.Label, value ?? float.NaN, SolvoZo.Squid.Languages.Language.dB));
 			}
 			return values;
 		}

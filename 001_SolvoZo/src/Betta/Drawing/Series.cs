@@ -66,6 +66,12 @@ namespace SolvoZo.Betta.Drawing
 		}
 
 		/// <summary>
+		/// Set when the block's values are themselves approximations (its series is low-pass
+		/// approximated), as the graph's tool tip marks them.
+		/// </summary>
+		public bool IsApproximating { get; internal set; }
+
+		/// <summary>
 		/// The time of sample i.
 		/// </summary>
 		public DateTime TimeOf(int i)
@@ -113,6 +119,7 @@ namespace SolvoZo.Betta.Drawing
 
 		public void AddBlock(TimeHistoryBlock block)
 		{
+			block.IsApproximating = SupportedApproximations == GraphApproximationType.LowPass;
 			int i = blocks.Count;
 			while (i > 0 && blocks[i - 1].StartTime > block.StartTime)
 				i--;

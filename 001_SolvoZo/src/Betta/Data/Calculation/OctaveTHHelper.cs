@@ -29,5 +29,16 @@ namespace SolvoZo.Betta.Data.Calculation
             }
             return rows;
         }
+
+        /// <summary>
+        /// The levels of one band (its index in the bands of the parameter data) of each sample of the block.
+        /// </summary>
+        public static IList<float> ReadLevels(int bandIndex, byte[] data, string parameterData)
+        {
+            List<float> levels = new List<float>();
+            foreach (IList<float> row in ReadLevels(data, parameterData))
+                levels.Add(bandIndex >= 0 && bandIndex < row.Count ? row[bandIndex] : float.NaN);
+            return levels;
+        }
     }
 }
