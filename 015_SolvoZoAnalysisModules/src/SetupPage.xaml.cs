@@ -112,7 +112,7 @@ namespace SolvoZo.AnalysisModules {
 			//set the radiobuttons to the alteady selected value
 			GetChosenLns();
 			switch (settings.Weighting) {
-				case FrequencyWeighting.None:
+				case FrequencyWeighting.Z:
 					rbNo.IsChecked = true;
 					break;
 				case FrequencyWeighting.A:
@@ -162,7 +162,7 @@ namespace SolvoZo.AnalysisModules {
 		private void rbNo_Checked(object sender, RoutedEventArgs e) {
 			if (!loaded)
 				return;
-			settings.Weighting = FrequencyWeighting.None;
+			settings.Weighting = FrequencyWeighting.Z;
 		}
 
 		private void rbA_Checked(object sender, RoutedEventArgs e) {

@@ -34,7 +34,7 @@ namespace SolvoZo.AnalysisModules
             // Defaults
             settings = new LnSettings()
             {
-                Weighting = FrequencyWeighting.Auto,
+                Weighting = FrequencyWeighting.Z,
                 OctavesOrThirds = SetupPage.OctavesOrThirds.Octaves,
                 ShowOverall = true,
                 ShowMax = true,

@@ -1,4 +1,4 @@
-// Written for issue 15: the language class that 015 (SetupPage, DisplayPage) reads is missing; its keys are the ones those pages call.
+// Written for issue 15: the language class that 015 (SetupPage, DisplayPage, Helper) reads is missing; its keys are the ones those read.
 namespace SolvoZo.AnalysisModules.Languages {
     public class Language {
         private static global::System.Resources.ResourceManager resourceMan;
@@ -26,18 +26,6 @@ namespace SolvoZo.AnalysisModules.Languages {
             }
         }
 
-        public static string _11OctaveBands {
-            get {
-                return ResourceManager.GetString("_11OctaveBands", resourceCulture);
-            }
-        }
-
-        public static string _13OctaveBands {
-            get {
-                return ResourceManager.GetString("_13OctaveBands", resourceCulture);
-            }
-        }
-
         public static string BackToSetup {
             get {
                 return ResourceManager.GetString("BackToSetup", resourceCulture);
@@ -53,6 +41,12 @@ namespace SolvoZo.AnalysisModules.Languages {
         public static string CreateReport {
             get {
                 return ResourceManager.GetString("CreateReport", resourceCulture);
+            }
+        }
+
+        public static string EndTime {
+            get {
+                return ResourceManager.GetString("EndTime", resourceCulture);
             }
         }
 
@@ -128,6 +122,12 @@ namespace SolvoZo.AnalysisModules.Languages {
             }
         }
 
+        public static string StartTime {
+            get {
+                return ResourceManager.GetString("StartTime", resourceCulture);
+            }
+        }
+
         public static string XWeightedOctaveBands {
             get {
                 return ResourceManager.GetString("XWeightedOctaveBands", resourceCulture);
@@ -137,6 +137,18 @@ namespace SolvoZo.AnalysisModules.Languages {
         public static string XWeightedThirdOctaveBands {
             get {
                 return ResourceManager.GetString("XWeightedThirdOctaveBands", resourceCulture);
+            }
+        }
+
+        public static string _11OctaveBands {
+            get {
+                return ResourceManager.GetString("_11OctaveBands", resourceCulture);
+            }
+        }
+
+        public static string _13OctaveBands {
+            get {
+                return ResourceManager.GetString("_13OctaveBands", resourceCulture);
             }
         }
     }
