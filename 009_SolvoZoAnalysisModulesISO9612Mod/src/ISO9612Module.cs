@@ -20,7 +20,6 @@ using System.Windows.Controls;
 
 using Telerik.Windows.Controls;
 
-using NoiseTools.Strings;
 using Telerik.Windows.Controls.ChartView;
 using System.Windows.Media.Animation;
 

@@ -3,14 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 
 using SolvoZo.Betta.Data;
-using SolvoZo.Betta.Language;
 using SolvoZo.Goldfish.Client.Analysis;
-using SolvoZo.Goldfish.Control.ManualAnalysis;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Squid;
-using SolvoZo.Squid.UtilityFunctions;
-using SolvoZo.Squid.Windows.View;
-using SolvoZo.Squid.Windows.ViewModel;
 
 using System.Collections.ObjectModel;
 using System.Collections;
@@ -19,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 
-using NoiseTools.Strings;
 
 using SolvoZo.Goldfish.Data;
 
@@ -27,7 +21,6 @@ using SolvoZo.Goldfish.Data;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.ChartView;
 
-using SolvoZo.Goldfish.Plugin;
 
 using Point = System.Windows.Point;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Core.Util;
 using Telerik.Windows.Data;
 using Telerik.Windows.Controls.GridView;
 using SolvoZo.Betta.Data.Calculation;

@@ -1,7 +1,6 @@
 using SolvoZo.Goldfish.Client.Analysis;
 using SolvoZo.Goldfish.Client.Reports;
 using SolvoZo.Goldfish.Data;
-using SolvoZo.Goldfish.Extensions;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Extra;
