@@ -308,7 +308,7 @@ namespace SolvoZo.Goldfish.Client
 			mnuShow2DecimalPlaces = new MenuItem { IsCheckable = true };
 			mnuShow2DecimalPlaces.Checked += mnuShow2DecimalPlaces_CheckedUnchecked;
 			mnuShow2DecimalPlaces.Unchecked += mnuShow2DecimalPlaces_CheckedUnchecked;
-			mnuSmallScreen = new MenuItem();
+			mnuSmallScreen = new MenuItem { IsCheckable = true };
 			mnuSmallScreen.Click += mnuSmallScreen_Click;
 			AddItems(mnuView, mnuCalibrations, mnuOrganisation, mnuSearch, mnuAuditStore, mnuReports, mnuDeleted, mnuLanguage, mnuShow2DecimalPlaces, mnuSmallScreen);
 

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows.Controls;
 using SolvoZo.Betta.Database;
 using SolvoZo.SMS;
+using Error = SolvoZo.SMS.Error;
 using Newtonsoft.Json;
 
 namespace SolvoZo.Goldfish.Client {
@@ -347,8 +348,8 @@ namespace SolvoZo.Goldfish.Client {
 
             // Bind to Constraints Combo Box
             List<Data.SearchValueConstraint> constraints = new List<Data.SearchValueConstraint>();
-            constraints.Add(Data.SearchValueConstraint.Above);
-            constraints.Add(Data.SearchValueConstraint.Below);
+            constraints.Add(Data.SearchValueConstraint.GreaterThan);
+            constraints.Add(Data.SearchValueConstraint.LessThan);
             this.Resources["searchConstraints"] = constraints;
 
             tabSearch.Visibility = System.Windows.Visibility.Collapsed;
