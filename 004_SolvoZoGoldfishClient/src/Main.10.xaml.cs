@@ -196,5 +196,72 @@ namespace SolvoZo.Goldfish.Client
                 wcNews.DownloadFileAsync(new System.Uri(currentNewsUrl), GoldfishCore.MAIN_PATH + "news.xml.tmp");
             }
         }
+
+        /// <summary>
+        /// The organisation tab, shown and selected; its view gets the core and this window, which
+        /// it needs to list and to open what it shows.
+        /// </summary>
+        private void ShowOrganisationTab()
+        {
+            organisationView.Core = core;
+            organisationView.MainWindow = this;
+            tabOrg.Visibility = Visibility.Visible;
+            tabMeasurements.SelectedItem = tabOrg;
+            organisationView.Refresh();
+        }
+
+        /// <summary>
+        /// The calibration tab, shown and selected; its view is loaded from the core the first time.
+        /// </summary>
+        private void ShowCalibrationTab()
+        {
+            if (tabCalibration.Visibility != Visibility.Visible)
+            {
+                calibrations.Initialise(core);
+            }
+            tabCalibration.Visibility = Visibility.Visible;
+            tabMeasurements.SelectedItem = tabCalibration;
+        }
+
+        /// <summary>
+        /// The advanced search tab, shown and selected.
+        /// </summary>
+        private void ShowAdvancedSearchTab()
+        {
+            tabSearch.Visibility = Visibility.Visible;
+            tabMeasurements.SelectedItem = tabSearch;
+        }
+
+        private void btnOrgView_Click(object sender, RoutedEventArgs e)
+        {
+            ShowOrganisationTab();
+        }
+
+        private void btnCalView_Click(object sender, RoutedEventArgs e)
+        {
+            ShowCalibrationTab();
+        }
+
+        /// <summary>
+        /// The fixed tabs (organisation, calibration, search) are hidden when closed, not removed,
+        /// and the start tab is shown again.
+        /// </summary>
+        private void tabOrg_Closed(object sender, RoutedEventArgs e)
+        {
+            tabOrg.Visibility = Visibility.Collapsed;
+            tabMeasurements.SelectedItem = tabStart;
+        }
+
+        private void tabCalibrations_Closed(object sender, RoutedEventArgs e)
+        {
+            tabCalibration.Visibility = Visibility.Collapsed;
+            tabMeasurements.SelectedItem = tabStart;
+        }
+
+        private void tabSearch_Closed(object sender, RoutedEventArgs e)
+        {
+            tabSearch.Visibility = Visibility.Collapsed;
+            tabMeasurements.SelectedItem = tabStart;
+        }
     }
 }
