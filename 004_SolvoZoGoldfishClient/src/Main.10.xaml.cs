@@ -263,5 +263,69 @@ namespace SolvoZo.Goldfish.Client
             tabSearch.Visibility = Visibility.Collapsed;
             tabMeasurements.SelectedItem = tabStart;
         }
+
+        /// <summary>
+        /// A common task's link shows the task's text and description.
+        /// </summary>
+        private void TaskLink_Loaded(object sender, RoutedEventArgs e)
+        {
+            BulletLinkControl link = (BulletLinkControl)sender;
+            if (link.Tag is SolvoZo.Betta.Extra.CommonTasks.Task task)
+            {
+                link.Text = task.Text;
+                link.Description = task.Description;
+            }
+        }
+
+        /// <summary>
+        /// Closes every measurement and group tab of this window, each through its own Close, so
+        /// that TabItem_Closed lets go of what it showed.
+        /// </summary>
+        private void CloseAll()
+        {
+            foreach (ClosableTabItem tab in tabMeasurements.Items.OfType<ClosableTabItem>().Where(x => x.Content is MeasurementControl || x.Content is GroupControl).ToList())
+            {
+                tab.Close();
+            }
+        }
+
+        /// <summary>
+        /// Shares the width the fixed tabs leave among the measurement and group tabs, so that
+        /// many open tabs stay on one row.
+        /// </summary>
+        private void ResizeTabs()
+        {
+            List<TabItem> tabs = tabMeasurements.Items.OfType<TabItem>().Where(x => x.Content is MeasurementControl || x.Content is GroupControl).ToList();
+            if (tabs.Count == 0 || tabMeasurements.ActualWidth <= 0)
+            {
+                return;
+            }
+            double fixedWidth = tabMeasurements.Items.OfType<TabItem>().Except(tabs).Where(x => x.Visibility == Visibility.Visible).Sum(x => x.ActualWidth);
+            double width = System.Math.Max(0, (tabMeasurements.ActualWidth - fixedWidth) / tabs.Count);
+            foreach (TabItem tab in tabs)
+            {
+                tab.MaxWidth = width;
+            }
+        }
+
+        private void tabMeasurements_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            ResizeTabs();
+        }
+
+        /// <summary>
+        /// Files dropped on the window are handled one by one as a file given on the command line
+        /// (a transfer package is imported, a database opened ...).
+        /// </summary>
+        private void Window_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
+            {
+                foreach (string file in files)
+                {
+                    ProcessCommandLineArguments(new string[] { file });
+                }
+            }
+        }
     }
 }

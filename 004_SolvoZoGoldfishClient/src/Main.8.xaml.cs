@@ -622,7 +622,7 @@ namespace SolvoZo.Goldfish.Client
 			BuildStartTab();
 			BuildSearchTab();
 
-			tabOrg = new ClosableTabItem();
+			tabOrg = new ClosableTabItem { RemoveOnClose = false };
 			// Org, calibration and search tabs all share TabItem_Selected. Each has its own Closed
 			// handler, so closing one can be handled separately.
 			tabOrg.AddHandler(Selector.SelectedEvent, new RoutedEventHandler(TabItem_Selected));
@@ -632,7 +632,7 @@ namespace SolvoZo.Goldfish.Client
 			tabOrg.Header = txtTabOrg;
 			tabOrg.Content = organisationView;
 
-			tabCalibration = new ClosableTabItem();
+			tabCalibration = new ClosableTabItem { RemoveOnClose = false };
 			tabCalibration.AddHandler(Selector.SelectedEvent, new RoutedEventHandler(TabItem_Selected));
 			tabCalibration.Closed += tabCalibrations_Closed;
 			txtTabCalibration = new TextBlock();
@@ -683,8 +683,11 @@ namespace SolvoZo.Goldfish.Client
 			txtTabStart = new TextBlock();
 			tabStart.Header = txtTabStart;
 
+			// Three columns, as the stored start widths read them: instruments, a splitter, tasks and
+			// news.
 			gridStart = new Grid();
 			gridStart.ColumnDefinitions.Add(new ColumnDefinition());
+			gridStart.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 			gridStart.ColumnDefinitions.Add(new ColumnDefinition());
 			tabStart.Content = gridStart;
 
@@ -702,16 +705,28 @@ namespace SolvoZo.Goldfish.Client
 			grpInstruments.Content = Stack(false, lstInstruments, btnRemote);
 			gridStart.Children.Add(grpInstruments);
 
+			GridSplitter startSplitter = new GridSplitter { Width = 5, HorizontalAlignment = HorizontalAlignment.Stretch };
+			Grid.SetColumn(startSplitter, 1);
+			gridStart.Children.Add(startSplitter);
+
+			// Three rows: tasks, a splitter, news (Load closes the last two where there is no news).
 			gridTasksNews = new Grid();
 			gridTasksNews.RowDefinitions.Add(new RowDefinition());
+			gridTasksNews.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 			gridTasksNews.RowDefinitions.Add(new RowDefinition());
-			Grid.SetColumn(gridTasksNews, 1);
+			Grid.SetColumn(gridTasksNews, 2);
 			gridStart.Children.Add(gridTasksNews);
 
 			grpTasks = new System.Windows.Controls.GroupBox();
 			lblTasks = new TextBlock();
 			brushTasks = new SolidColorBrush();
 			pnlTasks = new ItemsControl();
+			// Each common task is a link whose Tag is the task; a click runs it (blc_Click).
+			FrameworkElementFactory taskLink = new FrameworkElementFactory(typeof(BulletLinkControl));
+			taskLink.SetBinding(FrameworkElement.TagProperty, new System.Windows.Data.Binding());
+			taskLink.AddHandler(BulletLinkControl.ClickEvent, new RoutedEventHandler(blc_Click));
+			taskLink.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TaskLink_Loaded));
+			pnlTasks.ItemTemplate = new DataTemplate { VisualTree = taskLink };
 			grpTasks.Header = lblTasks;
 			grpTasks.Background = brushTasks;
 			grpTasks.Content = pnlTasks;
@@ -724,7 +739,10 @@ namespace SolvoZo.Goldfish.Client
 			btnFeed.Click += btnFeed_Click;
 			grpNews.Header = lblNews;
 			grpNews.Content = Stack(false, lstNews, btnFeed);
-			Grid.SetRow(grpNews, 1);
+			GridSplitter newsSplitter = new GridSplitter { Height = 5, HorizontalAlignment = HorizontalAlignment.Stretch };
+			Grid.SetRow(newsSplitter, 1);
+			gridTasksNews.Children.Add(newsSplitter);
+			Grid.SetRow(grpNews, 2);
 			gridTasksNews.Children.Add(grpNews);
 		}
 
@@ -734,7 +752,7 @@ namespace SolvoZo.Goldfish.Client
 		/// </summary>
 		private void BuildSearchTab()
 		{
-			tabSearch = new ClosableTabItem();
+			tabSearch = new ClosableTabItem { RemoveOnClose = false };
 			tabSearch.AddHandler(Selector.SelectedEvent, new RoutedEventHandler(TabItem_Selected));
 			tabSearch.Closed += tabSearch_Closed;
 			txtTabSearch = new TextBlock();
