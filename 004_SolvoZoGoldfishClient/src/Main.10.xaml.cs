@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.GUI.Triggers;
@@ -325,6 +326,53 @@ namespace SolvoZo.Goldfish.Client
                 {
                     ProcessCommandLineArguments(new string[] { file });
                 }
+            }
+        }
+
+        /// <summary>
+        /// Recent: the tree of the recorded (0), used (1) or imported (2) measurements.
+        /// </summary>
+        private void cmbRecentView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (rTreeRecent == null || rTreeRecentUsed == null || rTreeRecentImported == null)
+            {
+                return;
+            }
+            rTreeRecent.Visibility = cmbRecentView.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
+            rTreeRecentUsed.Visibility = cmbRecentView.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+            rTreeRecentImported.Visibility = cmbRecentView.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// After an import the recently imported measurements are shown.
+        /// </summary>
+        private void ShowRecentlyImportedTree()
+        {
+            expRecent.IsExpanded = true;
+            cmbRecentView.SelectedIndex = 2;
+        }
+
+        /// <summary>
+        /// All measurements: the tree by date (0) or by group (1).
+        /// </summary>
+        private void cmbAllView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (rTreeAllDate == null || rTreeAllGroup == null)
+            {
+                return;
+            }
+            rTreeAllDate.Visibility = cmbAllView.SelectedIndex == 1 ? Visibility.Collapsed : Visibility.Visible;
+            rTreeAllGroup.Visibility = cmbAllView.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Enter in the search box runs the simple search.
+        /// </summary>
+        private void txtSearch_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+            {
+                btnSearch_Click(sender, null);
             }
         }
     }

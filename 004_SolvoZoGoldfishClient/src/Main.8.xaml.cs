@@ -473,6 +473,9 @@ namespace SolvoZo.Goldfish.Client
 			rTreeRecentImported = CreateTree(rTreeRecentImported_LoadOnDemand, rTreeRecentImported_ItemPrepared, RadTreeView_KeyUp);
 			expRecent.Header = Stack(true, imgRecent, tbRecently, cmbRecentView);
 			expRecent.Items.Add(Stack(false, rTreeRecent, rTreeRecentUsed, rTreeRecentImported));
+			// The three views: recorded, used (both named by Load) and imported.
+			AddItems(cmbRecentView, new TextBlock(), new TextBlock(), new TextBlock { Text = SolvoZo.Goldfish.Languages.Language.Imported });
+			cmbRecentView.SelectedIndex = 0;
 
 			expFavourites = new RadPanelBarItem();
 			// Every section except Recent and Cloud accepts DragEnter, so dragged records can be
@@ -529,6 +532,9 @@ namespace SolvoZo.Goldfish.Client
 			// Both "all" trees are stacked in one section. cmbAllView is the selector between the
 			// date and group views.
 			expAll.Items.Add(Stack(false, rTreeAllDate, rTreeAllGroup));
+			// The two views, by date and by group, named by Load.
+			AddItems(cmbAllView, new TextBlock(), new TextBlock());
+			cmbAllView.SelectedIndex = 0;
 
 			expCloud = new RadPanelBarItem();
 			imgCloud = new Image();
