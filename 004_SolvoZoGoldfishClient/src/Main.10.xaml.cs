@@ -375,5 +375,36 @@ namespace SolvoZo.Goldfish.Client
                 btnSearch_Click(sender, null);
             }
         }
+
+        /// <summary>
+        /// Help, Knowledgebase: the manual's web page (the address the command-line help names).
+        /// </summary>
+        private void mnuManual_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start("https://vendor.example/support");
+            }
+            catch (System.Exception ex)
+            {
+                SolvoZo.SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+            }
+        }
+
+        /// <summary>
+        /// Help, Check for Updates: the update program QuanoVia, installed beside this one, which
+        /// checks the registered software (this program registers itself in Load).
+        /// </summary>
+        private void MenuCheckUpdates_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "QuanoVia.exe"));
+            }
+            catch (System.Exception ex)
+            {
+                SolvoZo.SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+            }
+        }
     }
 }
