@@ -10,6 +10,7 @@ using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Client.Group;
 using SolvoZo.Goldfish.Client.Measurement;
 using SolvoZo.GUILibrary;
+using Telerik.Windows.Controls;
 
 namespace SolvoZo.Goldfish.Client
 {
@@ -404,6 +405,39 @@ namespace SolvoZo.Goldfish.Client
             catch (System.Exception ex)
             {
                 SolvoZo.SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+            }
+        }
+
+        /// <summary>
+        /// After measurements were added, deleted or moved: the trees and the deleted counter are
+        /// filled again.
+        /// </summary>
+        private void RefreshMeasurementLists()
+        {
+            PopulateTrees();
+            ShowDeletedCount();
+        }
+
+        /// <summary>
+        /// Opens the tree along a node's path (its FullPath: the headers from the top, joined by
+        /// '\'), so that the branch the user worked in stays open after the trees are refilled.
+        /// It stops where a level has no such node.
+        /// </summary>
+        private void ExpandTreeByPath(RadTreeView tree, string path)
+        {
+            ItemsControl parent = tree;
+            foreach (string header in path.Split('\\'))
+            {
+                tree.UpdateLayout();
+                RadTreeViewItem item = parent.Items.Cast<object>()
+                    .Select(x => parent.ItemContainerGenerator.ContainerFromItem(x) as RadTreeViewItem)
+                    .FirstOrDefault(x => x != null && System.Convert.ToString(x.Header) == header);
+                if (item == null)
+                {
+                    return;
+                }
+                item.IsExpanded = true;
+                parent = item;
             }
         }
     }
