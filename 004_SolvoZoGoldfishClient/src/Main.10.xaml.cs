@@ -7,6 +7,7 @@ using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.GUI.Triggers;
 using SolvoZo.Betta.Instrument;
+using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Client.Group;
 using SolvoZo.Goldfish.Client.Measurement;
 using SolvoZo.GUILibrary;
@@ -438,6 +439,68 @@ namespace SolvoZo.Goldfish.Client
                 }
                 item.IsExpanded = true;
                 parent = item;
+            }
+        }
+
+        private void btnOpenAsGroup_Click(object sender, RoutedEventArgs e)
+        {
+            TreeMenu_OpenAsGroup(sender, e);
+        }
+
+        /// <summary>
+        /// Tools, Export: the export window with the measurements selected in the current tree.
+        /// </summary>
+        private void mnuExport_Click(object sender, RoutedEventArgs e)
+        {
+            IList<GoldfishMeasurement> measurements = currentTree == null ? new List<GoldfishMeasurement>() : currentTree.SelectedItems.OfType<GoldfishMeasurement>().ToList();
+            Export export = new Export(core, measurements);
+            export.Owner = this;
+            export.ShowDialog();
+        }
+
+        /// <summary>
+        /// The measurements selected in the advanced search results.
+        /// </summary>
+        private List<GoldfishMeasurement> SelectedSearchMeasurements()
+        {
+            return gridSearchMeasurements.SelectedItems.OfType<GoldfishMeasurement>().ToList();
+        }
+
+        private void mnuOpenSearch_Click(object sender, RoutedEventArgs e)
+        {
+            foreach (GoldfishMeasurement measurement in SelectedSearchMeasurements())
+            {
+                OpenMeasurement(measurement);
+            }
+        }
+
+        private void gridSearchMeasurements_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            mnuOpenSearch_Click(sender, e);
+        }
+
+        private void mnuGridGroupSearch_Click(object sender, RoutedEventArgs e)
+        {
+            List<GoldfishMeasurement> measurements = SelectedSearchMeasurements();
+            if (measurements.Count > 0)
+            {
+                OpenAsTempGroup(SolvoZo.Goldfish.Languages.Language.AdvancedSearch, measurements);
+            }
+        }
+
+        private void mnuGridExportSearch_Click(object sender, RoutedEventArgs e)
+        {
+            Export export = new Export(core, SelectedSearchMeasurements());
+            export.Owner = this;
+            export.ShowDialog();
+        }
+
+        private void mnuGridDeleteSearch_Click(object sender, RoutedEventArgs e)
+        {
+            List<GoldfishMeasurement> measurements = SelectedSearchMeasurements();
+            if (measurements.Count > 0)
+            {
+                DeleteMeasurements(measurements);
             }
         }
     }
