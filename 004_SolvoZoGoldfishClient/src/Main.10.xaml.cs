@@ -503,5 +503,44 @@ namespace SolvoZo.Goldfish.Client
                 DeleteMeasurements(measurements);
             }
         }
+
+        /// <summary>
+        /// A new value filter row starts as LAeq above 0 dB.
+        /// </summary>
+        private void grdSearchValues_AddingNewDataItem(object sender, Telerik.Windows.Controls.GridView.GridViewAddingNewEventArgs e)
+        {
+            e.NewObject = new AdvancedSearchValue() { Type = "LAeq", Constraint = SearchValueConstraint.GreaterThan, Value = 0 };
+        }
+
+        /// <summary>
+        /// Clears the advanced search: the criteria go back to the choices Load made and the
+        /// results are emptied.
+        /// </summary>
+        private void btnClearSearch_Click(object sender, RoutedEventArgs e)
+        {
+            txtSearchName.Text = "";
+            cmbNameType.SelectedIndex = 0;
+            cmbStartType.SelectedIndex = 1;
+            cmbEndType.SelectedIndex = 0;
+            cmbDurationType.SelectedIndex = 2;
+            dtpStart.SelectedValue = null;
+            dtpEnd.SelectedValue = null;
+            chkSearchVoiceTag.IsChecked = false;
+            chkSearchAudio.IsChecked = false;
+            searchValues.Clear();
+            grdSearchValues.ItemsSource = null;
+            grdSearchValues.ItemsSource = searchValues;
+            gridSearchMeasurements.ItemsSource = null;
+            lblSearchCount.Content = "";
+            lblSearchProgress.Content = "";
+        }
+
+        private void btnSearchCancel_Click(object sender, RoutedEventArgs e)
+        {
+            if (bwAdvSearch != null && bwAdvSearch.IsBusy)
+            {
+                bwAdvSearch.CancelAsync();
+            }
+        }
     }
 }
