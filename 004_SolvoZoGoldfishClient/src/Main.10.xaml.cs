@@ -542,5 +542,34 @@ namespace SolvoZo.Goldfish.Client
                 bwAdvSearch.CancelAsync();
             }
         }
+
+        /// <summary>
+        /// File menu: Switch Database lists the databases of the settings, the open one ticked and
+        /// the disabled ones greyed; picking another opens it.
+        /// </summary>
+        private void mnuFile_SubmenuOpened(object sender, RoutedEventArgs e)
+        {
+            if (e.OriginalSource != mnuFile)
+            {
+                return;
+            }
+            mnuSwitch.Items.Clear();
+            for (int i = 0; i < core.Databases.Length; i++)
+            {
+                MenuItem item = new MenuItem() { Header = core.Databases[i].Path, Tag = i, IsChecked = i == core.CurrentDatabase, IsEnabled = core.Databases[i].Enabled };
+                item.Click += mnuSwitchDatabase_Click;
+                mnuSwitch.Items.Add(item);
+            }
+        }
+
+        private void mnuSwitchDatabase_Click(object sender, RoutedEventArgs e)
+        {
+            int database = (int)((MenuItem)sender).Tag;
+            if (database != core.CurrentDatabase)
+            {
+                core.Reload(database, null);
+                RefreshMeasurementLists();
+            }
+        }
     }
 }
