@@ -43,7 +43,7 @@ namespace SolvoZo.Goldfish.Client
     /// </summary>
     public partial class Main : Window
     {
-        public void OpenGroup(GoldfishGroup group, bool view, bool showBusy)
+        public void OpenGroup(GoldfishGroup group, bool view = true, bool showBusy = false)
         {
             Logger.Information("Data.Trace", "Opening Group", group.ToString());
             // Groups already open are never loaded twice; with view set, the window holding the
@@ -83,7 +83,7 @@ namespace SolvoZo.Goldfish.Client
             if (showBusy)
             {
                 Mouse.SetCursor(Cursors.Wait);
-                BusyPopup.Show(Language.OpeningMeasurements, this);
+                BusyPopup.Show(Languages.Language.OpeningMeasurements, this);
             }
 
 
@@ -193,7 +193,7 @@ namespace SolvoZo.Goldfish.Client
         public void OpenAsTempGroup(string name, IList<GoldfishMeasurement> measurements)
         {
             Mouse.SetCursor(Cursors.Wait);
-            BusyPopup.Show(Language.OpeningMeasurements, this);
+            BusyPopup.Show(Languages.Language.OpeningMeasurements, this);
             Logger.Information("Data.Trace", "Opening Temporary Group", name);
 
             GoldfishGroup temp = new GoldfishGroup();
@@ -669,7 +669,7 @@ namespace SolvoZo.Goldfish.Client
             cm.Opened += TreeMenu_Opened;
             MenuItem mi1 = new MenuItem();
             mi1.Tag = "OpenMeasurement";
-            mi1.Header = Language.OpenMeasurement;
+            mi1.Header = Languages.Language.OpenMeasurement;
             mi1.Click += TreeMenu_OpenMeasurement;
             Image image = new Image { Width = 16, Height = 16};
             image.Source = new BitmapImage(new Uri(ImageManager.GetPath("open_measurement")));
@@ -677,7 +677,7 @@ namespace SolvoZo.Goldfish.Client
             cm.Items.Add(mi1);
             mi1 = new MenuItem();
             mi1.Tag = "OpenGroup";
-            mi1.Header = Language.OpenGroup;
+            mi1.Header = Languages.Language.OpenGroup;
             mi1.Click += TreeMenu_OpenGroup;
             image = new Image { Width = 16, Height = 16 };
             image.Source = new BitmapImage(new Uri(ImageManager.GetPath("open_group")));
@@ -685,7 +685,7 @@ namespace SolvoZo.Goldfish.Client
             cm.Items.Add(mi1);
             mi1 = new MenuItem();
             mi1.Tag = "OpenAsGroup";
-            mi1.Header = Language.OpenAsGroup;
+            mi1.Header = Languages.Language.OpenAsGroup;
             mi1.Click += TreeMenu_OpenAsGroup;
             image = new Image { Width = 16, Height = 16 };
             image.Source = new BitmapImage(new Uri(ImageManager.GetPath("open_tempgroup")));
@@ -702,13 +702,13 @@ namespace SolvoZo.Goldfish.Client
 
             mi1 = new MenuItem();
             mi1.Tag = "ExportFile";
-            mi1.Header = Language.ExportToFile + "…";
+            mi1.Header = Languages.Language.ExportToFile + "…";
             mi1.Click += TreeMenu_Export;
             miShare.Items.Add(mi1);
 
             mi1 = new MenuItem();
             mi1.Tag = "ShareCloud";
-            mi1.Header = Language.ShareWithCloud + "…";
+            mi1.Header = Languages.Language.ShareWithCloud + "…";
             mi1.Click += TreeMenu_Share;
             miShare.Items.Add(mi1);
             // Starts collapsed; it stays under the Share submenu.
@@ -716,7 +716,7 @@ namespace SolvoZo.Goldfish.Client
 
             mi1 = new MenuItem();
             mi1.Tag = "BackupCloud";
-            mi1.Header = Language.BackupToCloud + "…";
+            mi1.Header = Languages.Language.BackupToCloud + "…";
             mi1.Click += TreeMenu_Backup;
             cm.Items.Add(mi1);
             // Starts collapsed; this item sits on the top-level menu, not under Share.
@@ -724,7 +724,7 @@ namespace SolvoZo.Goldfish.Client
 
             mi1 = new MenuItem();
             mi1.Tag = "Favourite";
-            mi1.Header = Language.AddToFavourites;
+            mi1.Header = Languages.Language.AddToFavourites;
             mi1.Click += TreeMenu_Favourite;
             image = new Image { Width = 16, Height = 16 };
             image.Source = new BitmapImage(new Uri(ImageManager.GetPath("favourites")));
@@ -733,7 +733,7 @@ namespace SolvoZo.Goldfish.Client
             mi1.Visibility = Visibility.Collapsed;
             mi1 = new MenuItem();
             mi1.Tag = "CreateGroup";
-            mi1.Header = Language.CreateGroupFromSelected;
+            mi1.Header = Languages.Language.CreateGroupFromSelected;
             mi1.Click += TreeMenu_CreateGroup;
             image = new Image { Width = 16, Height = 16 };
             image.Source = new BitmapImage(new Uri(ImageManager.GetPath("create_group")));
@@ -741,7 +741,7 @@ namespace SolvoZo.Goldfish.Client
             cm.Items.Add(mi1);
             mi1 = new MenuItem();
             mi1.Tag = "RemoveGroup";
-            mi1.Header = Language.RemoveGroup;
+            mi1.Header = Languages.Language.RemoveGroup;
             mi1.Click += TreeMenu_RemoveGroup;
             image = new Image { Width = 16, Height = 16 };
             image.Source = new BitmapImage(new Uri(ImageManager.GetPath("remove")));
@@ -759,13 +759,13 @@ namespace SolvoZo.Goldfish.Client
             cm.Items.Add(new Separator(){Tag="SeperatorShareGroup"});
             mi1 = new MenuItem();
             mi1.Tag = "SelectAll";
-            mi1.Header = Language.SelectAll;
+            mi1.Header = Languages.Language.SelectAll;
             mi1.Click += TreeMenu_SelectAll;
             cm.Items.Add(mi1);
 
             mi1 = new MenuItem();
             mi1.Tag = "CollapseAll";
-            mi1.Header = Language.CollapseAll;
+            mi1.Header = Languages.Language.CollapseAll;
             mi1.Click += TreeMenu_CollapseAll;
             cm.Items.Add(mi1);
 

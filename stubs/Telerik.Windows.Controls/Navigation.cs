@@ -182,6 +182,17 @@ namespace Telerik.Windows.Controls
     {
         protected override DependencyObject GetContainerForItemOverride() { return new RadPanelBarItem(); }
         protected override bool IsItemItsOwnContainerOverride(object item) { return item is RadPanelBarItem; }
+
+        /// <summary>The selected item; setting it selects that item's container.</summary>
+        public new object SelectedItem
+        {
+            get { return base.SelectedItem; }
+            set
+            {
+                TreeViewItem container = value as TreeViewItem ?? ItemContainerGenerator.ContainerFromItem(value ?? new object()) as TreeViewItem;
+                if (container != null) container.IsSelected = true;
+            }
+        }
     }
 
     public class RadPanelBarItem : TreeViewItem
