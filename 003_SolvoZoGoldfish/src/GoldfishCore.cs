@@ -50,7 +50,7 @@ namespace SolvoZo.Goldfish
         /// </summary>
         private const string UNGROUPED_WHERE_BLOCK = " WHERE COALESCE(GroupID, 0) = 0";
 
-        public static readonly string INSTALL_PATH = LocalisationHelper.GetLocalisedFile(System.Reflection.Assembly.GetEntryAssembly().Location);
+        public static readonly string INSTALL_PATH = Path.GetDirectoryName(LocalisationHelper.GetLocalisedFile(System.Reflection.Assembly.GetEntryAssembly().Location)) + Path.DirectorySeparatorChar;
 
         public const string DATA_FILE_EXTENSION = "piapd";
         public const string TRANSFER_FILE_EXTENSION = "ampf";
