@@ -10,7 +10,6 @@ using SolvoZo.Goldfish.Data;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.ImportExport;
 using SolvoZo.Betta.Data.ImportExport.Zip;
-using SolvoZo.Betta.Data.Union;
 
 
 namespace SolvoZo.Goldfish.Client.TransferWizard
