@@ -9,7 +9,7 @@ using System.Windows.Media.Imaging;
 using Telerik.Windows.Controls;
 
 using SolvoZo.Betta.Data.ImportExport;
-using SolvoZo.Betta.Data.ImportExport.MtpInfo;
+using static SolvoZo.Betta.Data.ImportExport.MtpInfo;
 using SolvoZo.Betta.Data.ImportExport.Zip;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Languages;
@@ -126,7 +126,7 @@ namespace SolvoZo.Goldfish.Client
                 {
                     try
                     {
-                        List<Instrument> instruments;
+                        List<MtpInfo.Instrument> instruments;
                         List<Group> groups;
                         List<OrganisationObject> organisationObjects;
 

@@ -36,7 +36,7 @@ namespace SolvoZo.Goldfish.Client
         private Timer timer;
         private Dictionary<string, object>? files;
         private object currentImport;
-        private List<MeasurementPreview> measurements;
+        private List<SolvoZo.Betta.Data.ImportExport.MeasurementPreview> measurements;
         private bool deleteAfterImport;
         private string? recentDisplayNameOverride;
 
@@ -62,7 +62,7 @@ namespace SolvoZo.Goldfish.Client
             this.lstMeasurements.Columns[1].Header = SquidLanguage.Duration;
             this.lstMeasurements.Columns[2].Header = SquidLanguage.Name;
             this.lstMeasurements.Columns[3].Header = SquidLanguage.Instrument;
-            this.measurements = new List<MeasurementPreview>();
+            this.measurements = new List<SolvoZo.Betta.Data.ImportExport.MeasurementPreview>();
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -10,7 +10,6 @@ using SolvoZo.SMS.Error;
 using NAudio.Dsp;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using NAudio.Wave.WaveOutputs;
 using System;
 using System.Collections.Generic;
 using System.Linq;

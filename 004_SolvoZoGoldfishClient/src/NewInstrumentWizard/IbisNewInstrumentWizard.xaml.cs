@@ -1,5 +1,4 @@
 using SolvoZo.Betta.Communication;
-using SolvoZo.Betta.Data.Extensions;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.GUILibrary.Resources;

@@ -2,6 +2,7 @@ using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Languages;
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using xLanguage = SolvoZo.Goldfish.Languages.Language;

@@ -18,10 +18,10 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
 
             // The title comes from a different Language class than the text below it.
             this.Title = SolvoZo.Squid.Languages.Language.Welcome;
-            this.lblInstructions.Text = Language.UseSetupWizardToCustomise;
-            this.lblInstructions2.Text = Language.AllSettingsHaveDefaults;
+            this.lblInstructions.Text = Languages.Language.UseSetupWizardToCustomise;
+            this.lblInstructions2.Text = Languages.Language.AllSettingsHaveDefaults;
                 
-            this.lblThankyou.Text = Language.ThankyoudoseBadge5;
+            this.lblThankyou.Text = Languages.Language.ThankyoudoseBadge5;
 
             // Assumes ImageManager.GetPath returns an absolute path or URI. A relative string
             // would make the Uri constructor throw.

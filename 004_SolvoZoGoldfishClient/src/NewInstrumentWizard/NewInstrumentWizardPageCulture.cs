@@ -16,11 +16,11 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
     public partial class NewInstrumentWizardPageCulture : Page
     {
         #region --- Private Members ---
-        private WizardData data;
+        private NewInstrumentWizard.WizardData data;
         #endregion
 
         #region --- Constructor ---
-        public NewInstrumentWizardPageCulture(WizardData data)
+        public NewInstrumentWizardPageCulture(NewInstrumentWizard.WizardData data)
         {
             InitializeComponent();
             this.data = data;

@@ -17,10 +17,10 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
             this.data = data;
             this.wizard = wizard;
 
-            this.Title = Language.Finished;
-            this.lblDescription.Text = Language.EnterDescription;
-            this.lblSetupComplete.Text = Language.InstrumentSetupComplete;
-            this.btnSave.Content = Language.SaveInstrumentClose;
+            this.Title = Languages.Language.Finished;
+            this.lblDescription.Text = Languages.Language.EnterDescription;
+            this.lblSetupComplete.Text = Languages.Language.InstrumentSetupComplete;
+            this.btnSave.Content = Languages.Language.SaveInstrumentClose;
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)

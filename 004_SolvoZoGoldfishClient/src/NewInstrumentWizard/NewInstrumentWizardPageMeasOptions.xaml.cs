@@ -28,10 +28,10 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
 
 
             //titles
-            this.Title = Language.MeasurementOptions;
-            this.lblquick.Text = Language.SelectIntegrators;
-            this.lblCustomSettings.Text = Language.CustomIntegratorsAvailable;
-            this.chkVoiceTag.Content = Language.EnableVoiceTag;
+            this.Title = Languages.Language.MeasurementOptions;
+            this.lblquick.Text = Languages.Language.SelectIntegrators;
+            this.lblCustomSettings.Text = Languages.Language.CustomIntegratorsAvailable;
+            this.chkVoiceTag.Content = Languages.Language.EnableVoiceTag;
 
             // With the integrator options hidden, data.quickset is still set in Page_Loaded.
             if (!data.hasIntegrating)

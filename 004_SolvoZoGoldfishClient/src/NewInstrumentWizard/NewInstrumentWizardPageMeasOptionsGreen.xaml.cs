@@ -23,17 +23,17 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
             this.data = data;
 
             //titles
-            this.Title = Language.MeasurementOptions;
-            this.lstRepeatTimer.Items.Add(string.Format(Language.XMinutes, "5"));
-            this.lstRepeatTimer.Items.Add(string.Format(Language.XMinutes, "15"));
-            this.lstRepeatTimer.Items.Add(string.Format(Language.XMinutes, "30"));
-            this.lstRepeatTimer.Items.Add(string.Format(Language.XHour, "1"));
-            this.lblTimer.Text = Language.RepeatTimerDescriptionNewInstrWizard;
-            this.lblRepeatTimerNote.Text = Language.RepeatTimerNoteNewInstrWizard;
-            this.lblTriggerText.Text = Language.TriggerDescriptionNewInstrWizard;
-            this.lblTriggerNote.Text = Language.TriggerMoreOptionsAvailableNewInstrWizard;
-            this.chkTrigger.Content = Language.TriggerEnableNewInstrWizard;
-            this.lblTriggerLevel.Text = Language.TriggerLevelNewInstrWizard;
+            this.Title = Languages.Language.MeasurementOptions;
+            this.lstRepeatTimer.Items.Add(string.Format(Languages.Language.XMinutes, "5"));
+            this.lstRepeatTimer.Items.Add(string.Format(Languages.Language.XMinutes, "15"));
+            this.lstRepeatTimer.Items.Add(string.Format(Languages.Language.XMinutes, "30"));
+            this.lstRepeatTimer.Items.Add(string.Format(Languages.Language.XHour, "1"));
+            this.lblTimer.Text = Languages.Language.RepeatTimerDescriptionNewInstrWizard;
+            this.lblRepeatTimerNote.Text = Languages.Language.RepeatTimerNoteNewInstrWizard;
+            this.lblTriggerText.Text = Languages.Language.TriggerDescriptionNewInstrWizard;
+            this.lblTriggerNote.Text = Languages.Language.TriggerMoreOptionsAvailableNewInstrWizard;
+            this.chkTrigger.Content = Languages.Language.TriggerEnableNewInstrWizard;
+            this.lblTriggerLevel.Text = Languages.Language.TriggerLevelNewInstrWizard;
         }
         
         private void Page_Loaded(object sender, RoutedEventArgs e)

@@ -21,31 +21,31 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
             this.data = data;
 
             //titles
-            this.Title = Language.MeasurementOptions;
-            this.rbMaxTrojanAudio2min.Content = string.Format(Language.XMinutes, "2");
-            this.rbMaxTrojanAudio5min.Content = string.Format(Language.XMinutes, "5");
+            this.Title = Languages.Language.MeasurementOptions;
+            this.rbMaxTrojanAudio2min.Content = string.Format(Languages.Language.XMinutes, "2");
+            this.rbMaxTrojanAudio5min.Content = string.Format(Languages.Language.XMinutes, "5");
             // Each option has only two radio buttons. On the lite model the "10sec" button stands
             // for off (0) and the "30sec" button for 20 seconds. The handlers below depend on this
             // same mapping.
             if (data.isTrojanLite)
             {
-                this.rbPostTrigger10sec.Content = Language.Off;
-                this.rbPostTrigger30sec.Content = string.Format(Language.XSeconds, "20");
-                this.rbPreTrigger10sec.Content = Language.Off;
-                this.rbPreTrigger30sec.Content = string.Format(Language.XSeconds, "20");
+                this.rbPostTrigger10sec.Content = Languages.Language.Off;
+                this.rbPostTrigger30sec.Content = string.Format(Languages.Language.XSeconds, "20");
+                this.rbPreTrigger10sec.Content = Languages.Language.Off;
+                this.rbPreTrigger30sec.Content = string.Format(Languages.Language.XSeconds, "20");
             }
             else
             {
-                this.rbPostTrigger10sec.Content = string.Format(Language.XSeconds, "10");
-                this.rbPostTrigger30sec.Content = string.Format(Language.XSeconds, "30");
-                this.rbPreTrigger10sec.Content = string.Format(Language.XSeconds, "10");
-                this.rbPreTrigger30sec.Content = string.Format(Language.XSeconds, "30");
+                this.rbPostTrigger10sec.Content = string.Format(Languages.Language.XSeconds, "10");
+                this.rbPostTrigger30sec.Content = string.Format(Languages.Language.XSeconds, "30");
+                this.rbPreTrigger10sec.Content = string.Format(Languages.Language.XSeconds, "10");
+                this.rbPreTrigger30sec.Content = string.Format(Languages.Language.XSeconds, "30");
             }
-            this.lblTriggerTime.Text = Language.TrojanPrePostTriggerHelp;
-            this.lblPreTrigger.Content = Language.AudioPreTriggerTime;
-            this.lblPostTrigger.Content = Language.AudioPostTriggerTime;
-            this.lblMaxAudioText.Text = Language.TrojanMaxAudioHelp;
-            this.lblMaxAudioTime.Content = Language.MaxAudioDuration;
+            this.lblTriggerTime.Text = Languages.Language.TrojanPrePostTriggerHelp;
+            this.lblPreTrigger.Content = Languages.Language.AudioPreTriggerTime;
+            this.lblPostTrigger.Content = Languages.Language.AudioPostTriggerTime;
+            this.lblMaxAudioText.Text = Languages.Language.TrojanMaxAudioHelp;
+            this.lblMaxAudioTime.Content = Languages.Language.MaxAudioDuration;
         }
         
         private void Page_Loaded(object sender, RoutedEventArgs e)

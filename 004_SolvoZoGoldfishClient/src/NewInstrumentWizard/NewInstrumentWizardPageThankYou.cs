@@ -13,7 +13,7 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
     public partial class NewInstrumentWizardPageThankYou : Page
     {
         #region --- Private Members ---
-        private WizardData data;
+        private NewInstrumentWizard.WizardData data;
         #endregion
 
         #region --- Constructor ---
@@ -21,7 +21,7 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
         /// Picks the heading and logo from data.type. NoiseNuisanceRecorder gets no logo. Any type
         /// other than Trojan or NoiseNuisanceRecorder gets the Optimus text and logo.
         /// </summary>
-        public NewInstrumentWizardPageThankYou(WizardData data, string instrumentType)
+        public NewInstrumentWizardPageThankYou(NewInstrumentWizard.WizardData data, string instrumentType)
         {
             InitializeComponent();
             this.data = data;
@@ -30,12 +30,12 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
 
             lblInstructions.Text    = Languages.Language.UseSetupWizardToCustomise;        
             lblInstructions2.Text   = Languages.Language.AllSettingsHaveDefaults;
-            if(data.type == OptimusType.Trojan)
+            if(data.type == NewInstrumentWizard.OptimusType.Trojan)
             {
                 lblThankyou.Text = Languages.Language.ThankyouTrojan;
                 imgInstrument.Source = new BitmapImage(new Uri(ImageManager.GetPath("trojan_logo")));
             }
-            else if(data.type == OptimusType.NoiseNuisanceRecorder)
+            else if(data.type == NewInstrumentWizard.OptimusType.NoiseNuisanceRecorder)
             {
                 this.lblThankyou.Text = Languages.Language.Thankyou;
                 // This type has no logo, so the Image element is left empty.

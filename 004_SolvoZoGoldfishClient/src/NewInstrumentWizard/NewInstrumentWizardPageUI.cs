@@ -10,12 +10,12 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
     public partial class NewInstrumentWizardPageUI : Page
     {
         #region --- Private Members ---
-        private WizardData data;
+        private NewInstrumentWizard.WizardData data;
         private int prevScreenBrightness;
         #endregion
 
         #region --- Constructor ---
-        public NewInstrumentWizardPageUI(WizardData data)
+        public NewInstrumentWizardPageUI(NewInstrumentWizard.WizardData data)
         {
             InitializeComponent();
             this.data = data;
@@ -33,7 +33,7 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
             lblHigherActionLevel.Text = Languages.Language.ChooseUpperColourLevel;
             lblDimText.Text = Languages.Language.DimScreenIfIdle;
             lblAutoBrightnessText.Text = Languages.Language.UseAutoBrightness;
-            if (data.type == OptimusType.Trojan)
+            if (data.type == NewInstrumentWizard.OptimusType.Trojan)
             {
                 lblBrightnessText.Text = string.Format(Languages.Language.AutoBrightnessHelp, "Trojan");
             }
@@ -44,7 +44,7 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
 
             // These types have no colour action levels. Hidden, rather than Collapsed, keeps the
             // grid's space in the layout.
-            if (data.type == OptimusType.Green || data.type == OptimusType.Trojan || data.type == OptimusType.NoiseNuisanceRecorder || data.type == OptimusType.Special)
+            if (data.type == NewInstrumentWizard.OptimusType.Green || data.type == NewInstrumentWizard.OptimusType.Trojan || data.type == NewInstrumentWizard.OptimusType.NoiseNuisanceRecorder || data.type == NewInstrumentWizard.OptimusType.Special)
             {
                 grdActionLevels.Visibility = Visibility.Hidden;
             }

@@ -17,9 +17,6 @@ using SolvoZo.SMS.Error;
 using SolvoZo.Localisation;
 using System.Xml.Serialization;
 using SolvoZo.GUILibrary;
-using SolvoZo.Betta.Data.Audio;
-using SolvoZo.Betta.Data.Audio.Persistence;
-using SolvoZo.Betta.Data.Audio.Editors;
 
 namespace SolvoZo.Goldfish.Client.Settings
 {

@@ -4,10 +4,10 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using SolvoZo.Betta.Data;
+using SolvoZo.Betta.Data.ImportExport;
 using SolvoZo.Betta.Database;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Data.ImportExport;
-using System.Collections;
 
 namespace SolvoZo.Goldfish.Client.Transferring
 {
@@ -17,41 +17,44 @@ namespace SolvoZo.Goldfish.Client.Transferring
     /// </summary>
     class FromFile
     {
-        MTP2File mtp;
+        Mtp2File mtp;
         GoldfishCore core;
         DBConnection db;
         AdapterDatabase ad;
 
         public FromFile(GoldfishCore pcore)
         {
-            mtp = new MTP2File();
+            mtp = new Mtp2File();
             core = pcore;
             ad = new AdapterDatabase(core);
+        }
+
+        /// <summary>
+        /// The file, database and audio folder of the next import; groups, organisation and audio
+        /// come with it.
+        /// </summary>
+        void SetupImport(String fileName, DBConnection database)
+        {
+            mtp.FileName = fileName;
+            mtp.Database = database;
+            mtp.AudioPath = core.AudioPath;
+            mtp.IncludeGroups = true;
+            mtp.IncludePPP = true;
+            mtp.IncludeAudio = true;
         }
 
         /// <summary>
         /// Stores the connection for the later import calls, then disposes it. Those calls reopen
         /// it. A missing import argument yields an empty preview.
         /// </summary>
-        public List<MTP2File.MeasurementPreview> ListOfMeasurements(DBConnection pdb, String fileName)
+        public List<SolvoZo.Betta.Data.ImportExport.MeasurementPreview> ListOfMeasurements(DBConnection pdb, String fileName)
         {
             db = pdb;
-            List<MTP2File.MeasurementPreview> previewInfo= new List<MTP2File.MeasurementPreview>();
-            Hashtable import = new Hashtable();
-            import.Add("Instrument", "");
-            import.Add("FileName", fileName);
-            import.Add("Database", pdb);
-            import.Add("Measurements", new GoldfishMeasurement());
-            import.Add("Start", "");
-            import.Add("End", "");
-            import.Add("AudioPath", core.AudioPath);
-            import.Add("IncludeGroup", true);
-            import.Add("IncludeOrg", true);
-            import.Add("IncludeAudio", true);
+            List<SolvoZo.Betta.Data.ImportExport.MeasurementPreview> previewInfo= new List<SolvoZo.Betta.Data.ImportExport.MeasurementPreview>();
             try
             {
-                mtp.SetupImport(import);
-                previewInfo = mtp.ReadPreviewInfo();
+                SetupImport(fileName, pdb);
+                previewInfo = mtp.ReadPreview().ToList();
             }
             catch (ArgumentNullException)
             {}
@@ -80,10 +83,8 @@ namespace SolvoZo.Goldfish.Client.Transferring
             db.Dispose();
             max = Convert.ToInt32(previewValues[0].ItemArray[0]);
             // DoImport completes through a callback, so this polls until the flag is set.
-            mtp.DoImport(() =>
-            {
-                finished = true;
-            });
+            mtp.DoImport();
+            finished = true;
             while (!finished)
             {
                 Thread.Sleep(100);
@@ -152,19 +153,9 @@ namespace SolvoZo.Goldfish.Client.Transferring
         public void importToDatabase(DBConnection db, String fileName)
         {
             bool finished = false;
-            Hashtable import = new Hashtable();
-            import.Add("FileName", fileName);
-            import.Add("Database", db);
-            import.Add("Measurements", new GoldfishMeasurement());
-            import.Add("IncludeGroup", true);
-            import.Add("IncludeOrg", true);
-            import.Add("IncludeAudio", true);
-            import.Add("AudioPath", core.AudioPath);
-            mtp.SetupImport(import);
-            mtp.DoImport(() =>
-            {
-                finished = true;
-            });
+            SetupImport(fileName, db);
+            mtp.DoImport();
+            finished = true;
             while (!finished)
             {
                 Thread.Sleep(10);
@@ -193,10 +184,8 @@ namespace SolvoZo.Goldfish.Client.Transferring
                 max.Add(Convert.ToInt32(previewValues[i].ItemArray[0]));
             }
 
-            mtp.DoImport(() =>
-            {
-                finished = true;
-            });
+            mtp.DoImport();
+            finished = true;
             while (!finished)
             {
                 Thread.Sleep(100);

@@ -13,7 +13,6 @@ using System.Net;
 using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Data.ImportExport;
-using SolvoZo.Goldfish.Client.Reports;
 
 using BettaDB = SolvoZo.Betta.Database;
 using SolvoZo.Betta;
@@ -342,12 +341,12 @@ namespace SolvoZo.Goldfish.Client.Transferring
     public class ToFile
     {
         // so here is the objects that needs to be exported:
-        SolvoZo.Goldfish.Data.ImportExport.MTP2File mtp;
+        Mtp2File mtp;
         GoldfishCore core;
 
         public ToFile(GoldfishCore pcore)
         {
-            mtp = new MTP2File();
+            mtp = new Mtp2File();
             core = pcore;
         }
 
@@ -355,21 +354,19 @@ namespace SolvoZo.Goldfish.Client.Transferring
         {
             bool finished = false;
 
-            var settings = new System.Collections.Hashtable();
-            settings.Add("Measurements", measurement.ToArray());
-            settings.Add("FileName", filename);
+            this.mtp.Measurements = measurement.ToArray();
+            this.mtp.FileName = filename;
+            this.mtp.IncludeGroups = true;
+            this.mtp.IncludePPP = true;
+            this.mtp.IncludeAudio = true;
+            this.mtp.AudioPath = core.AudioPath;
 
-            settings.Add("IncludeGroup", true);
-            settings.Add("IncludeOrg", true);
-            settings.Add("IncludeAudio", true);
-            settings.Add("AudioPath", core.AudioPath);
-                       
             if (db.DatabaseFile != "")
             {
-                settings.Add("Database", db);
+                this.mtp.Database = db;
             }
-            this.mtp.SetupExport(settings);
-            this.mtp.DoExport(() => finished = true);
+            this.mtp.DoExport();
+            finished = true;
 
             while (finished == false)
             {
