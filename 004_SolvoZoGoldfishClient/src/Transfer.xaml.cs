@@ -12,7 +12,7 @@ using System.Windows.Forms;
 using System.Windows.Media.Imaging;
 using SolvoZo.Goldfish.Client.Transferring;
 using SolvoZo.Goldfish.Client;
-using SolvoZo.Goldfish.Data.ImportExport.MTP2File;
+using SolvoZo.Betta.Data.ImportExport;
 using SolvoZo.GUILibrary.Helper;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.Goldfish.Data;
@@ -29,7 +29,7 @@ namespace SolvoZo.Goldfish.Client
     /// </summary>
     public partial class Transfer : System.Windows.Window
     {
-        private List<MeasurementPreview> mtpMeasurements = new List<MeasurementPreview>();
+        private List<SolvoZo.Betta.Data.ImportExport.MeasurementPreview> mtpMeasurements = new List<SolvoZo.Betta.Data.ImportExport.MeasurementPreview>();
         private AdapterDatabase ad;
         private List<DatabaseInfoOverload> databases = new List<DatabaseInfoOverload>();
         private List<String> computerNamesInNetworkForWCFToCheck = new List<string>();
@@ -1638,7 +1638,7 @@ namespace SolvoZo.Goldfish.Client
             mtpMeasurements = mtpFileController.ListOfMeasurements(db, txtMtpSource.Text);
 
             List<TransferMeasurementDisplay> im = new List<TransferMeasurementDisplay>();
-            foreach (MeasurementPreview mps in mtpMeasurements)
+            foreach (SolvoZo.Betta.Data.ImportExport.MeasurementPreview mps in mtpMeasurements)
             {
                 DateTime t1 = mps.Start;
                 DateTime t2 = mps.End;
