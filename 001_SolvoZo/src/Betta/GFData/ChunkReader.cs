@@ -72,6 +72,8 @@ namespace SolvoZo.Betta.GFData
             types.Add("ctta", typeof(CttAChunk));
             // The rule list of the older triggers ("at1" .. "at5").
             types.Add("rula", typeof(RulAChunk));
+            // The application record, with the firmware update count.
+            types.Add("appa", typeof(AppAChunk));
         }
 
         /// <summary>

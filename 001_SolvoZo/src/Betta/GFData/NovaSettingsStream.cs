@@ -1,0 +1,17 @@
+using System.IO;
+
+namespace SolvoZo.Betta.GFData
+{
+    /// <summary>
+    /// The settings file on the drive of a PULSAR (Nova) instrument, read as the instruments'
+    /// settings files are: a RIFF header and its records (the firmware update reads who the
+    /// instrument is and its "app" record).
+    /// </summary>
+    public class NovaSettingsStream : SettingsStream
+    {
+        public NovaSettingsStream(string fileName, FileAccess access)
+            : base(fileName, access)
+        {
+        }
+    }
+}
