@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using SolvoZo.Goldfish.Data;
+using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
 using SolvoZo.Goldfish.Languages;
 using System.Windows.Forms;

@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 
 namespace SolvoZo.Betta.Data
 {
@@ -8,7 +10,7 @@ namespace SolvoZo.Betta.Data
     /// is chosen for. An APV of 999 marks a band with no data.
     /// </summary>
     [Serializable]
-    public class HearingDefender
+    public class HearingDefender : IEnumerable<float>
     {
         public string Manufacturer { get; set; }
         public string Name { get; set; }
@@ -56,6 +58,20 @@ namespace SolvoZo.Betta.Data
                     default: throw new ArgumentOutOfRangeException("band");
                 }
             }
+        }
+
+        /// <summary>
+        /// The APVs of the ten bands in order (the defender editor checks them for zeros).
+        /// </summary>
+        public IEnumerator<float> GetEnumerator()
+        {
+            for (int band = 0; band < 10; band++)
+                yield return this[band];
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         public override string ToString()
