@@ -337,6 +337,25 @@ namespace SolvoZo.Betta.Data.Calculation
             return other != null && name == other.name && SameSettings(other);
         }
 
+        /// <summary>
+        /// Integrators compare by name and settings, as Equals does: those read for each
+        /// measurement are the same integrator when they were measured alike (the Lavg sum of a
+        /// measurement list needs that).
+        /// </summary>
+        public static bool operator ==(Integrator a, Integrator b)
+        {
+            if (ReferenceEquals(a, b))
+                return true;
+            if (ReferenceEquals(a, null) || ReferenceEquals(b, null))
+                return false;
+            return a.Equals(b);
+        }
+
+        public static bool operator !=(Integrator a, Integrator b)
+        {
+            return !(a == b);
+        }
+
         public override int GetHashCode()
         {
             return (name ?? "").GetHashCode() ^ ((int)exchangeRate << 8) ^ criterionTime ^ threshold.GetHashCode();
