@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.ComponentModel;
-using Client.UserControls;
 using SolvoZo.Betta.Data;
 using SolvoZo.Squid.Languages;
 using SolvoZo.Goldfish.Client.Instrument;
