@@ -12,6 +12,7 @@ using System.Windows.Media.Imaging;
 using System.ComponentModel;
 using System.IO;
 using SolvoZo.Betta.Instrument;
+using SolvoZo.Betta.Live;
 using SolvoZo.Betta.Communication;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.GUILibrary;
