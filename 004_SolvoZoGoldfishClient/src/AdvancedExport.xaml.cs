@@ -112,27 +112,27 @@ namespace SolvoZo.Goldfish.Client
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            Title = Language.ExportTimeHistory;
+            Title = Languages.Language.ExportTimeHistory;
             Icon = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(ImageManager.GetPath("window")));
 
             btnBrowse.Content = Squid.Languages.Language.Browse;
 
-            lblAvailable.Content = Language.AvailableDataTypes;
-            lblSelected.Content = Language.SelectedDataTypes;
+            lblAvailable.Content = Languages.Language.AvailableDataTypes;
+            lblSelected.Content = Languages.Language.SelectedDataTypes;
 
-            chkOpenAfter.Content = Language.OpenAfterSaving;
+            chkOpenAfter.Content = Languages.Language.OpenAfterSaving;
 
             btnAdd.Content = new System.Windows.Controls.Image { Width = 24, Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImageManager.GetPath("right"))) };
             btnRemove.Content = new System.Windows.Controls.Image { Width = 16, Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImageManager.GetPath("remove"))) };
             btnUp.Content = new System.Windows.Controls.Image { Width = 16, Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImageManager.GetPath("up"))) };
             btnDown.Content = new System.Windows.Controls.Image { Width = 16, Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImageManager.GetPath("down"))) };
             btnAdd.ToolTip = Squid.Languages.Language.Add;
-            btnRemove.ToolTip = Language.Remove;
+            btnRemove.ToolTip = Languages.Language.Remove;
             btnUp.ToolTip = Squid.Languages.Language.Up;
             btnDown.ToolTip = Squid.Languages.Language.Down2;
 
-            pnlWeighting.ToolTip = Language.FrequencyWeighting;
-            radFreqZ.Content = Language.Unweighted;
+            pnlWeighting.ToolTip = Languages.Language.FrequencyWeighting;
+            radFreqZ.Content = Languages.Language.Unweighted;
 
             btnOK.Content = Squid.Languages.Language.OK;
             btnCancel.Content = Squid.Languages.Language.Cancel;
@@ -142,7 +142,7 @@ namespace SolvoZo.Goldfish.Client
 
             chkOpenAfter.IsChecked = true;
 
-            chkCustomTime.Content = Language.ChangeTimes;
+            chkCustomTime.Content = Languages.Language.ChangeTimes;
             // Called with null arguments to collapse the time row at startup. The handler ignores
             // its arguments.
             chkCustomTime_Unchecked(null, null);
@@ -164,7 +164,7 @@ namespace SolvoZo.Goldfish.Client
             radDatePicker.SelectableDateEnd = maxEnd.Date;
             radDatePicker1.SelectableDateEnd = maxEnd.Date;
 
-            chkCustomData.Content = Language.ChangeDataTypes;
+            chkCustomData.Content = Languages.Language.ChangeDataTypes;
             // Collapses the data-type row at startup. It only opens when the user ticks the custom
             // data check box.
             radCustom_Unchecked(null, null);
@@ -185,7 +185,7 @@ namespace SolvoZo.Goldfish.Client
 
             if (peakTypes.Count > 0)
             {
-                var item = CreateTypeTreeItem(Language.Peak, peakTypes, allTypes);
+                var item = CreateTypeTreeItem(Languages.Language.Peak, peakTypes, allTypes);
                 treeAvailable.Items.Add(item);
             }
 
@@ -197,19 +197,19 @@ namespace SolvoZo.Goldfish.Client
 
             if (movAvgTypes.Count > 0)
             {
-                var item = CreateTypeTreeItem(Language.MovingAverage, movAvgTypes, allTypes);
+                var item = CreateTypeTreeItem(Languages.Language.MovingAverage, movAvgTypes, allTypes);
                 treeAvailable.Items.Add(item);
             }
 
             if (octaveTypes.Count > 0)
             {
-                var item = CreateTypeTreeItem(Language._11Octave, octaveTypes, allTypes);
+                var item = CreateTypeTreeItem(Languages.Language._11Octave, octaveTypes, allTypes);
                 treeAvailable.Items.Add(item);
             }
 
             if (thirdTypes.Count > 0)
             {
-                var item = CreateTypeTreeItem(Language._13Octave, thirdTypes, allTypes);
+                var item = CreateTypeTreeItem(Languages.Language._13Octave, thirdTypes, allTypes);
                 treeAvailable.Items.Add(item);
             }
 
@@ -484,7 +484,7 @@ namespace SolvoZo.Goldfish.Client
                 // Group nodes are recognised by their header text, so these names must match the
                 // ones passed to CreateTypeTreeItem.
                 string key = (string)((RadTreeViewItem)treeAvailable.SelectedItem).Header;
-                if (key == Language._11Octave || key == Language._13Octave)
+                if (key == Languages.Language._11Octave || key == Languages.Language._13Octave)
                 {
                     pnlWeighting.IsEnabled = true;
                 }
