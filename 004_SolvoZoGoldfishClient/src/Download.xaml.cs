@@ -139,7 +139,7 @@ namespace SolvoZo.Goldfish.Client
         bool downloadCancelled = false;
 
         private string downloadFinishType = "Measurement";
-        private List<Measurement> selectedMeasurements = new List<Measurement>();
+        private List<SolvoZo.Betta.Data.Measurement> selectedMeasurements = new List<SolvoZo.Betta.Data.Measurement>();
         private List<int> selectedMeasurementNumbers = new List<int>();
 
         private System.Windows.Shell.TaskbarItemInfo taskBarProgress;
@@ -294,13 +294,13 @@ namespace SolvoZo.Goldfish.Client
             });
         }
 
-        private void instrument_DownloadProgressChanged( object sender, DownloadProgressEventArgs e )
+        private void instrument_DownloadProgressChanged( object sender, SolvoZo.Betta.Instrument.DownloadProgressEventArgs e )
         {
             // Progress may be raised off the UI thread and is re-posted asynchronously, so updates
             // are not blocking the instrument.
             if (!Dispatcher.CheckAccess() )
             {
-                EventHandler<DownloadProgressEventArgs> eh = new EventHandler<DownloadProgressEventArgs>(instrument_DownloadProgressChanged);
+                EventHandler<SolvoZo.Betta.Instrument.DownloadProgressEventArgs> eh = new EventHandler<SolvoZo.Betta.Instrument.DownloadProgressEventArgs>(instrument_DownloadProgressChanged);
                 Dispatcher.BeginInvoke(eh, new object[] { sender, e });
                 return;
             }
@@ -1033,7 +1033,7 @@ namespace SolvoZo.Goldfish.Client
 
                 // Rows are matched back to the instrument data by both sequence number and start
                 // time, since sequence number alone is not relied on to be unique.
-                Measurement m = measurements.Find(delegate (Measurement meas)
+                SolvoZo.Betta.Data.Measurement m = measurements.Find(delegate (SolvoZo.Betta.Data.Measurement meas)
                 {
                     object sequenceNum = ((BasicMeasurement)meas).Get<BasicValue>("SequenceNum").Value;
                     object start = ((BasicMeasurement)meas).Get<BasicValue>("StartTime").Value;
@@ -1175,7 +1175,7 @@ namespace SolvoZo.Goldfish.Client
             {
                 // RC:110 data can come from several instruments, so calibrations are linked per
                 // "Instrument" value instead of by the connected serial number.
-                foreach( IGrouping<string, Measurement> groups in selectedMeasurements.GroupBy( x => ((BasicMeasurement)x).Get<BasicValue>("Instrument").Value.ToString()))
+                foreach( IGrouping<string, SolvoZo.Betta.Data.Measurement> groups in selectedMeasurements.GroupBy( x => ((BasicMeasurement)x).Get<BasicValue>("Instrument").Value.ToString()))
                 {
                     MeasurementManager.LinkCalibrations(core.MainDatabaseReadOnly, groups.Key, groups.Select(x => (BasicMeasurement)x).ToArray(), true);
                 }

@@ -39,29 +39,29 @@ namespace SolvoZo.Goldfish.Client.Settings
             this.core = core;
 
             Icon = BitmapFrame.Create(new Uri(ImageManager.GetPath("window")));
-            Title = Language.StorageManager;
+            Title = Languages.Language.StorageManager;
 
-            grpAudio.Header = Language.AudioStorage;
-            grpDatabases.Header = Language.Databases;
-            grpCache.Header = Language.DownloadCache;
+            grpAudio.Header = Languages.Language.AudioStorage;
+            grpDatabases.Header = Languages.Language.Databases;
+            grpCache.Header = Languages.Language.DownloadCache;
             grpCurrent.Header = Squid.Languages.Language.Current;
 
-            btnConvert.Content = Language.Convert;
-            btnCompact.Content = Language.Pack;
-            btnDatabases.Content = Language.OrganiseDatabases + "…";
-            btnChangeAudio.Content = Language.Change;
-            btnClear.Content = Language.Clear;
+            btnConvert.Content = Languages.Language.Convert;
+            btnCompact.Content = Languages.Language.Pack;
+            btnDatabases.Content = Languages.Language.OrganiseDatabases + "…";
+            btnChangeAudio.Content = Languages.Language.Change;
+            btnClear.Content = Languages.Language.Clear;
 
-            imgTypeWarning.ToolTip = Language.AudioStorageConversionMessage;
+            imgTypeWarning.ToolTip = Languages.Language.AudioStorageConversionMessage;
 
-            label1.Content = Language.Size;
+            label1.Content = Languages.Language.Size;
             label2.Content = Squid.Languages.Language.Measurements;
-            label7.Content = Language.Size;
+            label7.Content = Languages.Language.Size;
             label11.Content = Squid.Languages.Language.Measurements;
             label8.Content = Squid.Languages.Language.Location;
-            label6.Content = Language.NumberOfFiles;
-            label3.Content = Language.FolderSize;
-            label5.Content = Language.EarliestDate;
+            label6.Content = Languages.Language.NumberOfFiles;
+            label3.Content = Languages.Language.FolderSize;
+            label5.Content = Languages.Language.EarliestDate;
             lblType1.Content = Squid.Languages.Language.Type;
 
             imgTypeWarning.Source = new BitmapImage(new Uri(ImageManager.GetPath("warning")));
@@ -74,7 +74,7 @@ namespace SolvoZo.Goldfish.Client.Settings
 
         private void Refresh()
         {
-            grpTotal.Header = string.Format(Language.TotalXDatabases, core.Databases.Length);
+            grpTotal.Header = string.Format(Languages.Language.TotalXDatabases, core.Databases.Length);
             BackgroundWorker bw = new BackgroundWorker { WorkerReportsProgress = true };
             bw.DoWork += bw_DoWork;
             bw.ProgressChanged += bw_ProgressChanged;
@@ -184,21 +184,21 @@ namespace SolvoZo.Goldfish.Client.Settings
                 if (audioSettings.Mode == AudioStorageMode.SharedFolder)
                 {
                     // Shared folder
-                    lblType2.Content = Language.SharedFolder;
+                    lblType2.Content = Languages.Language.SharedFolder;
                     btnConvert.Visibility = Visibility.Hidden;
                     imgTypeWarning.Visibility = Visibility.Hidden;
-                    label4.Content = Language.FolderSize;
+                    label4.Content = Languages.Language.FolderSize;
                 }
                 else
                 {
                     // Archive file (or single not defined yet in settings)
-                    lblType2.Content = Language.SingleFile;
+                    lblType2.Content = Languages.Language.SingleFile;
                     if (audioSettings.IsCompressed)
                     {
-                        lblType2.Content += " (" + Language.Compressed + ")";
+                        lblType2.Content += " (" + Languages.Language.Compressed + ")";
                     }
                     imgTypeWarning.Visibility = Visibility.Hidden;
-                    label4.Content = Language.Size;
+                    label4.Content = Languages.Language.Size;
                 }
             }));
 
@@ -366,8 +366,8 @@ namespace SolvoZo.Goldfish.Client.Settings
             DisableButtons();
 
             // Delete all the cache files and folders
-            progPopup = new ProgressPopup(Language.ClearCache);
-            progPopup.Status = Language.RemovingFiles;
+            progPopup = new ProgressPopup(Languages.Language.ClearCache);
+            progPopup.Status = Languages.Language.RemovingFiles;
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += (s, dwE) =>
             {
@@ -405,7 +405,7 @@ namespace SolvoZo.Goldfish.Client.Settings
                 System.Windows.Forms.FolderBrowserDialog f = new System.Windows.Forms.FolderBrowserDialog();
                 f.RootFolder = Environment.SpecialFolder.MyComputer;
                 f.SelectedPath = txtAudioPath.Text;
-                f.Description = Language.SelectAudioLocation;
+                f.Description = Languages.Language.SelectAudioLocation;
                 if (f.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     // A trailing separator is added so that the value compares equal to
@@ -414,16 +414,16 @@ namespace SolvoZo.Goldfish.Client.Settings
                     if (newPath != core.AudioPath)
                     {
                         System.Windows.Forms.MessageBox.Show(
-                            Language.MoveAudioPopup,
-                            Language.NoiseTools,
+                            Languages.Language.MoveAudioPopup,
+                            Languages.Language.NoiseTools,
                             System.Windows.Forms.MessageBoxButtons.OK,
                             System.Windows.Forms.MessageBoxIcon.Information);
 
                         DisableButtons();
 
                         // Move all the audio files
-                        progPopup = new ProgressPopup(Language.ChangeAudioLocation);
-                        progPopup.Status = Language.MovingAudioFiles;
+                        progPopup = new ProgressPopup(Languages.Language.ChangeAudioLocation);
+                        progPopup.Status = Languages.Language.MovingAudioFiles;
                         BackgroundWorker bw = new BackgroundWorker();
                         bw.DoWork += (s, dwE) =>
                         {
@@ -474,8 +474,8 @@ namespace SolvoZo.Goldfish.Client.Settings
             {
                 // Move a single file (if not defined yet in settings, unknown still)
                 if (audioSettings.Mode != AudioStorageMode.LinkedToDatabase || System.Windows.Forms.MessageBox.Show(
-                    Language.LinkedToDatabaseWarning,
-                    Language.NoiseTools,
+                    Languages.Language.LinkedToDatabaseWarning,
+                    Languages.Language.NoiseTools,
                     System.Windows.Forms.MessageBoxButtons.YesNo,
                     System.Windows.Forms.MessageBoxIcon.Exclamation,
                     System.Windows.Forms.MessageBoxDefaultButton.Button2) == System.Windows.Forms.DialogResult.Yes)
@@ -498,8 +498,8 @@ namespace SolvoZo.Goldfish.Client.Settings
                                 DisableButtons();
 
                                 // Move the file (off the UI thread - required for big files/slower connections)
-                                progPopup = new ProgressPopup(Language.ChangeAudioLocation);
-                                progPopup.Status = Language.MovingAudioFiles;
+                                progPopup = new ProgressPopup(Languages.Language.ChangeAudioLocation);
+                                progPopup.Status = Languages.Language.MovingAudioFiles;
                                 BackgroundWorker bw = new BackgroundWorker();
                                 bw.DoWork += (s, dwE) =>
                                 {
@@ -611,7 +611,7 @@ namespace SolvoZo.Goldfish.Client.Settings
             }
             else
             {
-                System.Windows.Forms.MessageBox.Show(e.ExceptionObject.ToString(), Language.NoiseTools,
+                System.Windows.Forms.MessageBox.Show(e.ExceptionObject.ToString(), Languages.Language.NoiseTools,
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 progPopup.Close();
             }
@@ -659,8 +659,8 @@ namespace SolvoZo.Goldfish.Client.Settings
                 AMSettings newSettings = con.NewSettings;
 
                 // Call tho change mode function
-                progPopup = new ProgressPopup(Language.ChangeAudioLocation);
-                progPopup.Status = Language.MovingAudioFiles;
+                progPopup = new ProgressPopup(Languages.Language.ChangeAudioLocation);
+                progPopup.Status = Languages.Language.MovingAudioFiles;
                 // ChangeMode runs on a pool thread while ShowDialog below blocks this handler. The
                 // closing Invoke ends the modal loop, and Refresh runs only after that.
                 ThreadPool.QueueUserWorkItem(s =>
