@@ -2,13 +2,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.GUI.Triggers;
 using SolvoZo.Betta.Instrument;
+using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Client.Group;
 using SolvoZo.Goldfish.Client.Measurement;
 using SolvoZo.GUILibrary;
+using Telerik.Windows.Controls;
 
 namespace SolvoZo.Goldfish.Client
 {
@@ -194,6 +197,378 @@ namespace SolvoZo.Goldfish.Client
             if (wcNews != null)
             {
                 wcNews.DownloadFileAsync(new System.Uri(currentNewsUrl), GoldfishCore.MAIN_PATH + "news.xml.tmp");
+            }
+        }
+
+        /// <summary>
+        /// The organisation tab, shown and selected; its view gets the core and this window, which
+        /// it needs to list and to open what it shows.
+        /// </summary>
+        private void ShowOrganisationTab()
+        {
+            organisationView.Core = core;
+            organisationView.MainWindow = this;
+            tabOrg.Visibility = Visibility.Visible;
+            tabMeasurements.SelectedItem = tabOrg;
+            organisationView.Refresh();
+        }
+
+        /// <summary>
+        /// The calibration tab, shown and selected; its view is loaded from the core the first time.
+        /// </summary>
+        private void ShowCalibrationTab()
+        {
+            if (tabCalibration.Visibility != Visibility.Visible)
+            {
+                calibrations.Initialise(core);
+            }
+            tabCalibration.Visibility = Visibility.Visible;
+            tabMeasurements.SelectedItem = tabCalibration;
+        }
+
+        /// <summary>
+        /// The advanced search tab, shown and selected.
+        /// </summary>
+        private void ShowAdvancedSearchTab()
+        {
+            tabSearch.Visibility = Visibility.Visible;
+            tabMeasurements.SelectedItem = tabSearch;
+        }
+
+        private void btnOrgView_Click(object sender, RoutedEventArgs e)
+        {
+            ShowOrganisationTab();
+        }
+
+        private void btnCalView_Click(object sender, RoutedEventArgs e)
+        {
+            ShowCalibrationTab();
+        }
+
+        /// <summary>
+        /// The fixed tabs (organisation, calibration, search) are hidden when closed, not removed,
+        /// and the start tab is shown again.
+        /// </summary>
+        private void tabOrg_Closed(object sender, RoutedEventArgs e)
+        {
+            tabOrg.Visibility = Visibility.Collapsed;
+            tabMeasurements.SelectedItem = tabStart;
+        }
+
+        private void tabCalibrations_Closed(object sender, RoutedEventArgs e)
+        {
+            tabCalibration.Visibility = Visibility.Collapsed;
+            tabMeasurements.SelectedItem = tabStart;
+        }
+
+        private void tabSearch_Closed(object sender, RoutedEventArgs e)
+        {
+            tabSearch.Visibility = Visibility.Collapsed;
+            tabMeasurements.SelectedItem = tabStart;
+        }
+
+        /// <summary>
+        /// A common task's link shows the task's text and description.
+        /// </summary>
+        private void TaskLink_Loaded(object sender, RoutedEventArgs e)
+        {
+            BulletLinkControl link = (BulletLinkControl)sender;
+            if (link.Tag is SolvoZo.Betta.Extra.CommonTasks.Task task)
+            {
+                link.Text = task.Text;
+                link.Description = task.Description;
+            }
+        }
+
+        /// <summary>
+        /// Closes every measurement and group tab of this window, each through its own Close, so
+        /// that TabItem_Closed lets go of what it showed.
+        /// </summary>
+        private void CloseAll()
+        {
+            foreach (ClosableTabItem tab in tabMeasurements.Items.OfType<ClosableTabItem>().Where(x => x.Content is MeasurementControl || x.Content is GroupControl).ToList())
+            {
+                tab.Close();
+            }
+        }
+
+        /// <summary>
+        /// Shares the width the fixed tabs leave among the measurement and group tabs, so that
+        /// many open tabs stay on one row.
+        /// </summary>
+        private void ResizeTabs()
+        {
+            List<TabItem> tabs = tabMeasurements.Items.OfType<TabItem>().Where(x => x.Content is MeasurementControl || x.Content is GroupControl).ToList();
+            if (tabs.Count == 0 || tabMeasurements.ActualWidth <= 0)
+            {
+                return;
+            }
+            double fixedWidth = tabMeasurements.Items.OfType<TabItem>().Except(tabs).Where(x => x.Visibility == Visibility.Visible).Sum(x => x.ActualWidth);
+            double width = System.Math.Max(0, (tabMeasurements.ActualWidth - fixedWidth) / tabs.Count);
+            foreach (TabItem tab in tabs)
+            {
+                tab.MaxWidth = width;
+            }
+        }
+
+        private void tabMeasurements_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            ResizeTabs();
+        }
+
+        /// <summary>
+        /// Files dropped on the window are handled one by one as a file given on the command line
+        /// (a transfer package is imported, a database opened ...).
+        /// </summary>
+        private void Window_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
+            {
+                foreach (string file in files)
+                {
+                    ProcessCommandLineArguments(new string[] { file });
+                }
+            }
+        }
+
+        /// <summary>
+        /// Recent: the tree of the recorded (0), used (1) or imported (2) measurements.
+        /// </summary>
+        private void cmbRecentView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (rTreeRecent == null || rTreeRecentUsed == null || rTreeRecentImported == null)
+            {
+                return;
+            }
+            rTreeRecent.Visibility = cmbRecentView.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
+            rTreeRecentUsed.Visibility = cmbRecentView.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+            rTreeRecentImported.Visibility = cmbRecentView.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// After an import the recently imported measurements are shown.
+        /// </summary>
+        private void ShowRecentlyImportedTree()
+        {
+            expRecent.IsExpanded = true;
+            cmbRecentView.SelectedIndex = 2;
+        }
+
+        /// <summary>
+        /// All measurements: the tree by date (0) or by group (1).
+        /// </summary>
+        private void cmbAllView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (rTreeAllDate == null || rTreeAllGroup == null)
+            {
+                return;
+            }
+            rTreeAllDate.Visibility = cmbAllView.SelectedIndex == 1 ? Visibility.Collapsed : Visibility.Visible;
+            rTreeAllGroup.Visibility = cmbAllView.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Enter in the search box runs the simple search.
+        /// </summary>
+        private void txtSearch_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+            {
+                btnSearch_Click(sender, null);
+            }
+        }
+
+        /// <summary>
+        /// Help, Knowledgebase: the manual's web page (the address the command-line help names).
+        /// </summary>
+        private void mnuManual_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start("https://vendor.example/support");
+            }
+            catch (System.Exception ex)
+            {
+                SolvoZo.SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+            }
+        }
+
+        /// <summary>
+        /// Help, Check for Updates: the update program QuanoVia, installed beside this one, which
+        /// checks the registered software (this program registers itself in Load).
+        /// </summary>
+        private void MenuCheckUpdates_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "QuanoVia.exe"));
+            }
+            catch (System.Exception ex)
+            {
+                SolvoZo.SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+            }
+        }
+
+        /// <summary>
+        /// After measurements were added, deleted or moved: the trees and the deleted counter are
+        /// filled again.
+        /// </summary>
+        private void RefreshMeasurementLists()
+        {
+            PopulateTrees();
+            ShowDeletedCount();
+        }
+
+        /// <summary>
+        /// Opens the tree along a node's path (its FullPath: the headers from the top, joined by
+        /// '\'), so that the branch the user worked in stays open after the trees are refilled.
+        /// It stops where a level has no such node.
+        /// </summary>
+        private void ExpandTreeByPath(RadTreeView tree, string path)
+        {
+            ItemsControl parent = tree;
+            foreach (string header in path.Split('\\'))
+            {
+                tree.UpdateLayout();
+                RadTreeViewItem item = parent.Items.Cast<object>()
+                    .Select(x => parent.ItemContainerGenerator.ContainerFromItem(x) as RadTreeViewItem)
+                    .FirstOrDefault(x => x != null && System.Convert.ToString(x.Header) == header);
+                if (item == null)
+                {
+                    return;
+                }
+                item.IsExpanded = true;
+                parent = item;
+            }
+        }
+
+        private void btnOpenAsGroup_Click(object sender, RoutedEventArgs e)
+        {
+            TreeMenu_OpenAsGroup(sender, e);
+        }
+
+        /// <summary>
+        /// Tools, Export: the export window with the measurements selected in the current tree.
+        /// </summary>
+        private void mnuExport_Click(object sender, RoutedEventArgs e)
+        {
+            IList<GoldfishMeasurement> measurements = currentTree == null ? new List<GoldfishMeasurement>() : currentTree.SelectedItems.OfType<GoldfishMeasurement>().ToList();
+            Export export = new Export(core, measurements);
+            export.Owner = this;
+            export.ShowDialog();
+        }
+
+        /// <summary>
+        /// The measurements selected in the advanced search results.
+        /// </summary>
+        private List<GoldfishMeasurement> SelectedSearchMeasurements()
+        {
+            return gridSearchMeasurements.SelectedItems.OfType<GoldfishMeasurement>().ToList();
+        }
+
+        private void mnuOpenSearch_Click(object sender, RoutedEventArgs e)
+        {
+            foreach (GoldfishMeasurement measurement in SelectedSearchMeasurements())
+            {
+                OpenMeasurement(measurement);
+            }
+        }
+
+        private void gridSearchMeasurements_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            mnuOpenSearch_Click(sender, e);
+        }
+
+        private void mnuGridGroupSearch_Click(object sender, RoutedEventArgs e)
+        {
+            List<GoldfishMeasurement> measurements = SelectedSearchMeasurements();
+            if (measurements.Count > 0)
+            {
+                OpenAsTempGroup(SolvoZo.Goldfish.Languages.Language.AdvancedSearch, measurements);
+            }
+        }
+
+        private void mnuGridExportSearch_Click(object sender, RoutedEventArgs e)
+        {
+            Export export = new Export(core, SelectedSearchMeasurements());
+            export.Owner = this;
+            export.ShowDialog();
+        }
+
+        private void mnuGridDeleteSearch_Click(object sender, RoutedEventArgs e)
+        {
+            List<GoldfishMeasurement> measurements = SelectedSearchMeasurements();
+            if (measurements.Count > 0)
+            {
+                DeleteMeasurements(measurements);
+            }
+        }
+
+        /// <summary>
+        /// A new value filter row starts as LAeq above 0 dB.
+        /// </summary>
+        private void grdSearchValues_AddingNewDataItem(object sender, Telerik.Windows.Controls.GridView.GridViewAddingNewEventArgs e)
+        {
+            e.NewObject = new AdvancedSearchValue() { Type = "LAeq", Constraint = SearchValueConstraint.GreaterThan, Value = 0 };
+        }
+
+        /// <summary>
+        /// Clears the advanced search: the criteria go back to the choices Load made and the
+        /// results are emptied.
+        /// </summary>
+        private void btnClearSearch_Click(object sender, RoutedEventArgs e)
+        {
+            txtSearchName.Text = "";
+            cmbNameType.SelectedIndex = 0;
+            cmbStartType.SelectedIndex = 1;
+            cmbEndType.SelectedIndex = 0;
+            cmbDurationType.SelectedIndex = 2;
+            dtpStart.SelectedValue = null;
+            dtpEnd.SelectedValue = null;
+            chkSearchVoiceTag.IsChecked = false;
+            chkSearchAudio.IsChecked = false;
+            searchValues.Clear();
+            grdSearchValues.ItemsSource = null;
+            grdSearchValues.ItemsSource = searchValues;
+            gridSearchMeasurements.ItemsSource = null;
+            lblSearchCount.Content = "";
+            lblSearchProgress.Content = "";
+        }
+
+        private void btnSearchCancel_Click(object sender, RoutedEventArgs e)
+        {
+            if (bwAdvSearch != null && bwAdvSearch.IsBusy)
+            {
+                bwAdvSearch.CancelAsync();
+            }
+        }
+
+        /// <summary>
+        /// File menu: Switch Database lists the databases of the settings, the open one ticked and
+        /// the disabled ones greyed; picking another opens it.
+        /// </summary>
+        private void mnuFile_SubmenuOpened(object sender, RoutedEventArgs e)
+        {
+            if (e.OriginalSource != mnuFile)
+            {
+                return;
+            }
+            mnuSwitch.Items.Clear();
+            for (int i = 0; i < core.Databases.Length; i++)
+            {
+                MenuItem item = new MenuItem() { Header = core.Databases[i].Path, Tag = i, IsChecked = i == core.CurrentDatabase, IsEnabled = core.Databases[i].Enabled };
+                item.Click += mnuSwitchDatabase_Click;
+                mnuSwitch.Items.Add(item);
+            }
+        }
+
+        private void mnuSwitchDatabase_Click(object sender, RoutedEventArgs e)
+        {
+            int database = (int)((MenuItem)sender).Tag;
+            if (database != core.CurrentDatabase)
+            {
+                core.Reload(database, null);
+                RefreshMeasurementLists();
             }
         }
     }
