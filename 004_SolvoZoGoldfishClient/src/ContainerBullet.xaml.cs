@@ -85,7 +85,7 @@ namespace SolvoZo.Goldfish.Client
         }
         private async void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            this.btnView.Label = Language.View;
+            this.btnView.Label = SolvoZo.Goldfish.Languages.Language.View;
             this.imgView.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImageManager.GetPath("view")));
             bool shouldRequestCalibration = false;
             // Each call receives the flag built so far and returns the new one, so the reminder

@@ -6,6 +6,7 @@ using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Client;
 using SolvoZo.Goldfish.Client.Instrument;
 using SolvoZo.Goldfish.Languages;
+using DownloadProgressEventArgs = SolvoZo.Betta.Instrument.DownloadProgressEventArgs;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Squid.Languages;
 using System;
@@ -709,7 +710,7 @@ namespace SolvoZo.Goldfish.Client
 			if (instrument == null)
 				return;
 
-			List<Measurement> measurements = core.CurrentDownload;
+			List<SolvoZo.Betta.Data.Measurement> measurements = core.CurrentDownload;
 			if (measurements.Count == 0)
 			{
 				DownloadFinished();
