@@ -21,7 +21,6 @@ namespace SolvoZo.Goldfish.Client.Measurement
     /// </summary>
     public partial class MeasurementControl : UserControl
     {
-        private GoldfishCore core;
 
         //Simple class used to show a data type and value on the list control
 

@@ -35,7 +35,6 @@ namespace SolvoZo.Goldfish.Client.Measurement
 	/// </summary>
 	public partial class MeasurementControl : UserControl
 	{
-		private Graph graphTimeHistory;
 
 		#region Public Methods
 

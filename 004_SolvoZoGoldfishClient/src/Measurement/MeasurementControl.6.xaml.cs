@@ -33,14 +33,6 @@ namespace SolvoZo.Goldfish.Client.Measurement
     {
         #region Variables
 
-        GoldfishCore core;
-        GoldfishMeasurement measurement;
-
-        System.Timers.Timer octaveTimer;
-        OctaveBand[] octaveBands;
-        ThirdOctaveBand[] thirdOctaveBands;
-        bool noOctaveRefresh;
-        OctaveGraphData octaveGraphData;
 
         #endregion
         #region Octave

@@ -1,4 +1,5 @@
 using SolvoZo.Betta;
+using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Extra;
