@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.GUI.Triggers;
@@ -9,6 +10,7 @@ using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Client.Group;
 using SolvoZo.Goldfish.Client.Measurement;
 using SolvoZo.GUILibrary;
+using Telerik.Windows.Controls;
 
 namespace SolvoZo.Goldfish.Client
 {
@@ -194,6 +196,248 @@ namespace SolvoZo.Goldfish.Client
             if (wcNews != null)
             {
                 wcNews.DownloadFileAsync(new System.Uri(currentNewsUrl), GoldfishCore.MAIN_PATH + "news.xml.tmp");
+            }
+        }
+
+        /// <summary>
+        /// The organisation tab, shown and selected; its view gets the core and this window, which
+        /// it needs to list and to open what it shows.
+        /// </summary>
+        private void ShowOrganisationTab()
+        {
+            organisationView.Core = core;
+            organisationView.MainWindow = this;
+            tabOrg.Visibility = Visibility.Visible;
+            tabMeasurements.SelectedItem = tabOrg;
+            organisationView.Refresh();
+        }
+
+        /// <summary>
+        /// The calibration tab, shown and selected; its view is loaded from the core the first time.
+        /// </summary>
+        private void ShowCalibrationTab()
+        {
+            if (tabCalibration.Visibility != Visibility.Visible)
+            {
+                calibrations.Initialise(core);
+            }
+            tabCalibration.Visibility = Visibility.Visible;
+            tabMeasurements.SelectedItem = tabCalibration;
+        }
+
+        /// <summary>
+        /// The advanced search tab, shown and selected.
+        /// </summary>
+        private void ShowAdvancedSearchTab()
+        {
+            tabSearch.Visibility = Visibility.Visible;
+            tabMeasurements.SelectedItem = tabSearch;
+        }
+
+        private void btnOrgView_Click(object sender, RoutedEventArgs e)
+        {
+            ShowOrganisationTab();
+        }
+
+        private void btnCalView_Click(object sender, RoutedEventArgs e)
+        {
+            ShowCalibrationTab();
+        }
+
+        /// <summary>
+        /// The fixed tabs (organisation, calibration, search) are hidden when closed, not removed,
+        /// and the start tab is shown again.
+        /// </summary>
+        private void tabOrg_Closed(object sender, RoutedEventArgs e)
+        {
+            tabOrg.Visibility = Visibility.Collapsed;
+            tabMeasurements.SelectedItem = tabStart;
+        }
+
+        private void tabCalibrations_Closed(object sender, RoutedEventArgs e)
+        {
+            tabCalibration.Visibility = Visibility.Collapsed;
+            tabMeasurements.SelectedItem = tabStart;
+        }
+
+        private void tabSearch_Closed(object sender, RoutedEventArgs e)
+        {
+            tabSearch.Visibility = Visibility.Collapsed;
+            tabMeasurements.SelectedItem = tabStart;
+        }
+
+        /// <summary>
+        /// A common task's link shows the task's text and description.
+        /// </summary>
+        private void TaskLink_Loaded(object sender, RoutedEventArgs e)
+        {
+            BulletLinkControl link = (BulletLinkControl)sender;
+            if (link.Tag is SolvoZo.Betta.Extra.CommonTasks.Task task)
+            {
+                link.Text = task.Text;
+                link.Description = task.Description;
+            }
+        }
+
+        /// <summary>
+        /// Closes every measurement and group tab of this window, each through its own Close, so
+        /// that TabItem_Closed lets go of what it showed.
+        /// </summary>
+        private void CloseAll()
+        {
+            foreach (ClosableTabItem tab in tabMeasurements.Items.OfType<ClosableTabItem>().Where(x => x.Content is MeasurementControl || x.Content is GroupControl).ToList())
+            {
+                tab.Close();
+            }
+        }
+
+        /// <summary>
+        /// Shares the width the fixed tabs leave among the measurement and group tabs, so that
+        /// many open tabs stay on one row.
+        /// </summary>
+        private void ResizeTabs()
+        {
+            List<TabItem> tabs = tabMeasurements.Items.OfType<TabItem>().Where(x => x.Content is MeasurementControl || x.Content is GroupControl).ToList();
+            if (tabs.Count == 0 || tabMeasurements.ActualWidth <= 0)
+            {
+                return;
+            }
+            double fixedWidth = tabMeasurements.Items.OfType<TabItem>().Except(tabs).Where(x => x.Visibility == Visibility.Visible).Sum(x => x.ActualWidth);
+            double width = System.Math.Max(0, (tabMeasurements.ActualWidth - fixedWidth) / tabs.Count);
+            foreach (TabItem tab in tabs)
+            {
+                tab.MaxWidth = width;
+            }
+        }
+
+        private void tabMeasurements_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            ResizeTabs();
+        }
+
+        /// <summary>
+        /// Files dropped on the window are handled one by one as a file given on the command line
+        /// (a transfer package is imported, a database opened ...).
+        /// </summary>
+        private void Window_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
+            {
+                foreach (string file in files)
+                {
+                    ProcessCommandLineArguments(new string[] { file });
+                }
+            }
+        }
+
+        /// <summary>
+        /// Recent: the tree of the recorded (0), used (1) or imported (2) measurements.
+        /// </summary>
+        private void cmbRecentView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (rTreeRecent == null || rTreeRecentUsed == null || rTreeRecentImported == null)
+            {
+                return;
+            }
+            rTreeRecent.Visibility = cmbRecentView.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
+            rTreeRecentUsed.Visibility = cmbRecentView.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+            rTreeRecentImported.Visibility = cmbRecentView.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// After an import the recently imported measurements are shown.
+        /// </summary>
+        private void ShowRecentlyImportedTree()
+        {
+            expRecent.IsExpanded = true;
+            cmbRecentView.SelectedIndex = 2;
+        }
+
+        /// <summary>
+        /// All measurements: the tree by date (0) or by group (1).
+        /// </summary>
+        private void cmbAllView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (rTreeAllDate == null || rTreeAllGroup == null)
+            {
+                return;
+            }
+            rTreeAllDate.Visibility = cmbAllView.SelectedIndex == 1 ? Visibility.Collapsed : Visibility.Visible;
+            rTreeAllGroup.Visibility = cmbAllView.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Enter in the search box runs the simple search.
+        /// </summary>
+        private void txtSearch_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+            {
+                btnSearch_Click(sender, null);
+            }
+        }
+
+        /// <summary>
+        /// Help, Knowledgebase: the manual's web page (the address the command-line help names).
+        /// </summary>
+        private void mnuManual_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start("https://vendor.example/support");
+            }
+            catch (System.Exception ex)
+            {
+                SolvoZo.SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+            }
+        }
+
+        /// <summary>
+        /// Help, Check for Updates: the update program QuanoVia, installed beside this one, which
+        /// checks the registered software (this program registers itself in Load).
+        /// </summary>
+        private void MenuCheckUpdates_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "QuanoVia.exe"));
+            }
+            catch (System.Exception ex)
+            {
+                SolvoZo.SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+            }
+        }
+
+        /// <summary>
+        /// After measurements were added, deleted or moved: the trees and the deleted counter are
+        /// filled again.
+        /// </summary>
+        private void RefreshMeasurementLists()
+        {
+            PopulateTrees();
+            ShowDeletedCount();
+        }
+
+        /// <summary>
+        /// Opens the tree along a node's path (its FullPath: the headers from the top, joined by
+        /// '\'), so that the branch the user worked in stays open after the trees are refilled.
+        /// It stops where a level has no such node.
+        /// </summary>
+        private void ExpandTreeByPath(RadTreeView tree, string path)
+        {
+            ItemsControl parent = tree;
+            foreach (string header in path.Split('\\'))
+            {
+                tree.UpdateLayout();
+                RadTreeViewItem item = parent.Items.Cast<object>()
+                    .Select(x => parent.ItemContainerGenerator.ContainerFromItem(x) as RadTreeViewItem)
+                    .FirstOrDefault(x => x != null && System.Convert.ToString(x.Header) == header);
+                if (item == null)
+                {
+                    return;
+                }
+                item.IsExpanded = true;
+                parent = item;
             }
         }
     }
