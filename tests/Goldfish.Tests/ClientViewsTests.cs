@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SolvoZo.Betta.Report;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Goldfish.Client;
 using Xunit;
@@ -48,5 +51,63 @@ namespace Goldfish.Tests
             Assert.True(first != null);
             Assert.False((Integrator)null != null);
         }
+
+        [Fact]
+        public void ReportWizard_TheReportFilesParametersAndDataSources_ReadTheDataRegisteredUnderTheReportsId()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "views-reports-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string file = Path.Combine(dir, "Noise.trdx");
+                File.WriteAllText(file,
+                    "<Report Name=\"Noise\" xmlns=\"http://example/reporting\"><DataSources>" +
+                    "<ObjectDataSource Name=\"ds\" DataSource=\"Goldfish.Tests.NoiseReportData, Goldfish.Tests\" DataMember=\"Rows\"/></DataSources>" +
+                    "<ReportParameters><ReportParameter Name=\"AlwaysShowNotes\" Type=\"Boolean\" Visible=\"True\" Text=\"Notes\">" +
+                    "<Value><String>False</String></Value></ReportParameter></ReportParameters></Report>");
+
+                // the wizard filters its list by the data classes a report reads
+                Assert.Equal(new[] { "NoiseReportData" }, ReportGenerator.GetDataSources(file));
+
+                // the wizard's second step edits the visible parameters; Generate hands them on
+                var generator = new ReportGenerator(file, null);
+                Assert.True(generator.Parameters["AlwaysShowNotes"].Visible);
+                Assert.Equal(false, generator.Parameters["AlwaysShowNotes"].Value);
+                generator.Parameters["AlwaysShowNotes"].Value = true;
+                Telerik.Reporting.Report report = generator.Generate();
+                Assert.Equal(true, report.ReportParameters["AlwaysShowNotes"].Value);
+
+                // a generator registers its data under a new ID and points the report at it
+                int id = ReportDataManager.CreateId();
+                ReportDataManager.Add(id, new NoiseReportData { Rows = new List<string> { "LAeq 85.2 dB" } });
+                ReportGenerator.SetDataSourceReportId(report, id);
+                Assert.Contains("LAeq 85.2 dB", report.ReportText());
+
+                // a file that is no report definition is left out of the wizard's list
+                string other = Path.Combine(dir, "Other.trdx");
+                File.WriteAllText(other, "<Book/>");
+                Assert.Throws<UnsupportedVersionException>(() => ReportGenerator.GetDataSources(other));
+                Assert.Empty(ReportGenerator.GetDataSources(Path.Combine(dir, "Missing.trdx")));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+
+    /// <summary>Report data of the report wizard test: rows read back by the report ID.</summary>
+    public class NoiseReportData : ReportData
+    {
+        public NoiseReportData()
+        {
+        }
+
+        public NoiseReportData(int reportId)
+        {
+            Rows = ReportDataManager.Get<NoiseReportData>(reportId).Rows;
+        }
+
+        public List<string> Rows { get; set; }
     }
 }

@@ -22,6 +22,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
+using System.Windows.Navigation;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Documents.Fixed;
 using Telerik.Windows.Zip;
@@ -71,11 +72,11 @@ namespace SolvoZo.Goldfish.Client.Reports
             InitializeComponent();
 
             // Supply locales to controls
-            Title = Language.ChooseAReport;
-            nextButton.Content = Language.Next;
-            btnAdd.ToolTip = Language.AddReport;
-            btnRemove.ToolTip = Language.RemoveReport;
-            lblAdd.Text = Language.Add;
+            Title = SolvoZo.Squid.Languages.Language.ChooseAReport;
+            nextButton.Content = SolvoZo.Squid.Languages.Language.Next;
+            btnAdd.ToolTip = SolvoZo.Squid.Languages.Language.AddReport;
+            btnRemove.ToolTip = SolvoZo.Squid.Languages.Language.RemoveReport;
+            lblAdd.Text = SolvoZo.Squid.Languages.Language.Add;
             lblRemove.Text = GoldfishLanguage.Remove;
             imgAdd.Source = new BitmapImage(new Uri(ImageManager.GetPath("add")));
             imgRemove.Source = new BitmapImage(new Uri(ImageManager.GetPath("remove")));
@@ -237,7 +238,7 @@ namespace SolvoZo.Goldfish.Client.Reports
                 catch (Exception ex)
                 {
                     Logger.Exception(ex, "Error.Report");
-                    WForms.MessageBox.Show(Language.InvalidReportFile, GoldfishLanguage.NoiseTools, WForms.MessageBoxButtons.OK, WForms.MessageBoxIcon.Asterisk);
+                    WForms.MessageBox.Show(SolvoZo.Squid.Languages.Language.InvalidReportFile, GoldfishLanguage.NoiseTools, WForms.MessageBoxButtons.OK, WForms.MessageBoxIcon.Asterisk);
                     return;
                 }
 

@@ -1,0 +1,97 @@
+using System;
+using System.Windows;
+using System.Windows.Navigation;
+using Telerik.Reporting;
+using ReportGenerator = SolvoZo.Betta.Report.ReportGenerator;
+
+namespace SolvoZo.Goldfish.Client.Reports
+{
+    /// <summary>
+    /// The report wizard's last step (ReportsPage2 opens it): the report that the chosen generator
+    /// makes with the options of the steps before, after the cover page when one is chosen, shown
+    /// to be printed or saved. Finish returns true to the wizard.
+    /// </summary>
+    internal partial class ReportsPage3 : PageFunction<bool>, IDisposable
+    {
+        private ReportWizardData reportWD;
+
+        public ReportsPage3(ReportWizardData reportwd)
+        {
+            InitializeComponent();
+            Title = SolvoZo.Squid.Languages.Language.Report + " - " + reportwd.Name;
+            finishButton.Content = SolvoZo.Squid.Languages.Language.Finish;
+            reportWD = reportwd;
+        }
+
+        private void PageFunction_Loaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                reportViewer.ReportSource = new InstanceReportSource { ReportDocument = CreateDocument() };
+            }
+            catch (Exception ex)
+            {
+                lblError.Text = SolvoZo.Squid.Languages.Language.Error + ": " + ex.Message;
+                lblError.Visibility = Visibility.Visible;
+            }
+        }
+
+        /// <summary>
+        /// The generated report, or a book of the cover page (layout 1 and up) and the report.
+        /// </summary>
+        private IReportDocument CreateDocument()
+        {
+            Telerik.Reporting.Report report = reportWD.Generator.Generate();
+            CoverPageSettings cover = reportWD.CoverPage;
+            if (cover == null || cover.SelectedLayout <= 0)
+            {
+                return report;
+            }
+
+            Telerik.Reporting.Report coverPage = ReportGenerator.LoadReportFromFile(ReportGenerator.REPORTS_DIR + "BasicCoverPage" + cover.SelectedLayout + ".trdx");
+            foreach (ReportParameter p in coverPage.ReportParameters)
+            {
+                switch (p.Name)
+                {
+                    case "TitleText": p.Value = CoverText(cover.Title); break;
+                    case "SubTitleText": p.Value = CoverText(cover.SubTitle); break;
+                    case "DescriptionText": p.Value = CoverText(cover.Description); break;
+                    case "HeaderText": p.Value = CoverText(cover.Header); break;
+                    case "FooterText": p.Value = CoverText(cover.Footer); break;
+                    case "MainImage": p.Value = cover.Main; break;
+                    case "Logo1Image": p.Value = cover.Logo1; break;
+                    case "Logo2Image": p.Value = cover.Logo2; break;
+                }
+            }
+            ReportBook book = new ReportBook { DocumentName = reportWD.Name };
+            book.ReportSources.Add(new InstanceReportSource { ReportDocument = coverPage });
+            book.ReportSources.Add(new InstanceReportSource { ReportDocument = report });
+            return book;
+        }
+
+        /// <summary>
+        /// The cover text with the report's name and description in place of {ReportName} and
+        /// {ReportDescription}.
+        /// </summary>
+        private string CoverText(string text)
+        {
+            if (text == null)
+            {
+                return null;
+            }
+            return text.Replace("{ReportName}", reportWD.Name ?? "").Replace("{ReportDescription}", reportWD.Description ?? "");
+        }
+
+        private void finishButton_Click(object sender, RoutedEventArgs e)
+        {
+            OnReturn(new ReturnEventArgs<bool>(true));
+        }
+
+        public void Dispose()
+        {
+            KeepAlive = false;
+            reportViewer.ReportSource = null;
+            reportWD = null;
+        }
+    }
+}
