@@ -126,7 +126,7 @@ namespace SolvoZo.Goldfish.Client
                 {
                     try
                     {
-                        List<Instrument> instruments;
+                        List<MtpInfo.Instrument> instruments;
                         List<Group> groups;
                         List<OrganisationObject> organisationObjects;
 
