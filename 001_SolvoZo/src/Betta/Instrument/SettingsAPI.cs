@@ -247,7 +247,7 @@ namespace SolvoZo.Betta.Instrument
 			// exports as "L<freq>F" or "L<freq>S", e.g. A weighting with fast time gives "LAF".
 			if (ln.eDataType == LNDataType.EQUIVALENT)
 				dataType = "L" + ln.eDataTypeFreq + "eq";
-			else if (ln.eDataTypeTime == TimeWeighting.FAST)
+			else if (ln.eDataTypeTime == TimeWeighting.Fast)
 				dataType = "L" + ln.eDataTypeFreq + "F";
 			else
 				dataType = "L" + ln.eDataTypeFreq + "S";
@@ -539,7 +539,7 @@ namespace SolvoZo.Betta.Instrument
 
 			if (ln.eDataType == LNDataType.EQUIVALENT)
 				dataType = "L" + ln.eDataTypeFreq + "eq";
-			else if (ln.eDataTypeTime == TimeWeighting.FAST)
+			else if (ln.eDataTypeTime == TimeWeighting.Fast)
 				dataType = "L" + ln.eDataTypeFreq + "F";
 			else
 				dataType = "L" + ln.eDataTypeFreq + "S";
@@ -845,7 +845,7 @@ namespace SolvoZo.Betta.Instrument
 				// The second character of the type string is the frequency weighting letter, e.g.
 				// "LCeq" gives C.
 				ln.eDataTypeFreq = (FrequencyWeighting)Enum.Parse( typeof(FrequencyWeighting), dataType.Substring(1, 1) );
-				ln.eDataTypeTime = TimeWeighting.FAST;
+				ln.eDataTypeTime = TimeWeighting.Fast;
 			}
 			else
 			{
@@ -854,9 +854,9 @@ namespace SolvoZo.Betta.Instrument
 
 				// Check if it's Fast/Slow storage.
 				if ( dataType.Substring(2, 1) == "F" )
-					ln.eDataTypeTime = TimeWeighting.FAST;
+					ln.eDataTypeTime = TimeWeighting.Fast;
 				else
-					ln.eDataTypeTime = TimeWeighting.SLOW;
+					ln.eDataTypeTime = TimeWeighting.Slow;
 			}
 
 			var interval = float.Parse(node["DataRate"].InnerText, CultureInfo.InvariantCulture);
@@ -1200,7 +1200,7 @@ namespace SolvoZo.Betta.Instrument
 			{
 				ln.eDataType = LNDataType.EQUIVALENT;
 				ln.eDataTypeFreq = (FrequencyWeighting)Enum.Parse( typeof(FrequencyWeighting), dataType.Substring(1, 1) );
-				ln.eDataTypeTime = TimeWeighting.FAST;
+				ln.eDataTypeTime = TimeWeighting.Fast;
 			}
 			else
 			{
@@ -1209,9 +1209,9 @@ namespace SolvoZo.Betta.Instrument
 
 				// Check if it's Fast/Slow storage.
 				if ( dataType.Substring(2, 1) == "F" )
-					ln.eDataTypeTime = TimeWeighting.FAST;
+					ln.eDataTypeTime = TimeWeighting.Fast;
 				else
-					ln.eDataTypeTime = TimeWeighting.SLOW;
+					ln.eDataTypeTime = TimeWeighting.Slow;
 			}
 
 			var interval = float.Parse(node["DataRate"].Value<string>(), CultureInfo.InvariantCulture);

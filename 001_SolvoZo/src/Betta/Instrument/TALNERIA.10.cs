@@ -65,19 +65,19 @@ namespace SolvoZo.Betta.Instrument
 						// entry k of splFilesSeq holds the files of the measurement at
 						// splFilesOrder[k]. Both stay null when the folder is absent, and every
 						// later step tests the order list for null.
-						splFilesSeq = this.FindSequences(Directory.GetFiles(splFilesPath, "*.dat"), out splFilesOrder, false);
+						splFilesSeq = FindSequences(Directory.GetFiles(splFilesPath, "*.dat"), out splFilesOrder, false);
 					}
 					if (Directory.Exists(leqFilesPath))
 					{
-						leqFilesSeq = this.FindSequences(Directory.GetFiles(leqFilesPath, "*.dat"), out leqFilesOrder, false);
+						leqFilesSeq = FindSequences(Directory.GetFiles(leqFilesPath, "*.dat"), out leqFilesOrder, false);
 					}
 					if (Directory.Exists(peakFilesPath))
 					{
-						peakFilesSeq = this.FindSequences(Directory.GetFiles(peakFilesPath, "*.dat"), out peakFilesOrder, false);
+						peakFilesSeq = FindSequences(Directory.GetFiles(peakFilesPath, "*.dat"), out peakFilesOrder, false);
 					}
 				    if (Directory.Exists(leqPeakFilesPath))
 				    {
-				        leqPeakFilesSeq = this.FindSequences(Directory.GetFiles(leqPeakFilesPath, "*.dat"), out leqPeakFilesOrder, false);
+				        leqPeakFilesSeq = FindSequences(Directory.GetFiles(leqPeakFilesPath, "*.dat"), out leqPeakFilesOrder, false);
 				    }
 				}
 			   
@@ -85,7 +85,7 @@ namespace SolvoZo.Betta.Instrument
 				// otherwise and the octave steps below are skipped.
 				if (getOctave && Directory.Exists(octFilesPath))
 				{
-					octFilesSeq = this.FindSequences(Directory.GetFiles(octFilesPath, "*.dat"), out octFilesOrder, false);
+					octFilesSeq = FindSequences(Directory.GetFiles(octFilesPath, "*.dat"), out octFilesOrder, false);
 				}
 
 				// Count all data files to copy (write).
@@ -177,7 +177,7 @@ namespace SolvoZo.Betta.Instrument
 				                string destFile = saveDir + System.IO.Path.GetFileName(splFilesSeq[indexOf][i]);
 				                // The file keeps its name on the meter, so a copy from another
 				                // download with the same name overwrites it.
-				                this.RetryCopy(splFilesSeq[indexOf][i], destFile);
+				                RetryCopy(splFilesSeq[indexOf][i], destFile);
 				                // The entry now holds the local cache path in place of the drive
 				                // path. ProcessTimeHistoryFiles therefore reads the copies, not
 				                // the meter's drive.
@@ -217,7 +217,7 @@ namespace SolvoZo.Betta.Instrument
 				            {
 				                // copy file
 				                string destFile = saveDir + System.IO.Path.GetFileName(leqPeakFilesSeq[indexOf][i]);
-				                this.RetryCopy(leqPeakFilesSeq[indexOf][i], destFile);
+				                RetryCopy(leqPeakFilesSeq[indexOf][i], destFile);
 				                leqPeakFilesSeq[indexOf][i] = destFile;
 
 				                if (this.cancelDownload)
@@ -245,7 +245,7 @@ namespace SolvoZo.Betta.Instrument
 				                {
 				                    // copy file
 				                    string destFile = saveDir + System.IO.Path.GetFileName(leqFilesSeq[indexOf][i]);
-				                    this.RetryCopy(leqFilesSeq[indexOf][i], destFile);
+				                    RetryCopy(leqFilesSeq[indexOf][i], destFile);
 				                    leqFilesSeq[indexOf][i] = destFile;
 
 				                    if (this.cancelDownload)
@@ -271,7 +271,7 @@ namespace SolvoZo.Betta.Instrument
 				                {
 				                    // copy file
 				                    string destFile = saveDir + System.IO.Path.GetFileName(peakFilesSeq[indexOf][i]);
-				                    this.RetryCopy(peakFilesSeq[indexOf][i], destFile);
+				                    RetryCopy(peakFilesSeq[indexOf][i], destFile);
 				                    peakFilesSeq[indexOf][i] = destFile;
 
 				                    if (this.cancelDownload)
@@ -300,7 +300,7 @@ namespace SolvoZo.Betta.Instrument
 				            {
 				                // copy file
 				                string destFile = saveDir + System.IO.Path.GetFileName(octFilesSeq[indexOf][i]);
-				                this.RetryCopy(octFilesSeq[indexOf][i], destFile);
+				                RetryCopy(octFilesSeq[indexOf][i], destFile);
 				                octFilesSeq[indexOf][i] = destFile;
 
 				                if (this.cancelDownload)

@@ -236,7 +236,7 @@ namespace SolvoZo.Betta.Instrument
                     }
 
                     // Start the download as normal
-                    currentDownloadStatus = DownloadStatusEnum.InProgress;
+                    currentDownloadStatus = DownloadStatusEnum.InProgressDownloading;
                     currentDownloadType = type;
 
                     jobId = this.icsCommand.StartLimitedDownload(job).Result;
@@ -258,15 +258,15 @@ namespace SolvoZo.Betta.Instrument
                         statusMessage = "Done";
                         switch (currentDownloadStatus)
                         {
-                            case DownloadStatusEnum.Done:
+                            case DownloadStatusEnum.FinishedComplete:
                             // Merging is treated like Done, and its results are fetched the same
                             // way.
-                            case DownloadStatusEnum.Merging:
+                            case DownloadStatusEnum.FinishedPartial:
                                 var results = DownloadAndExtractMtp(this.icsCommand.GetDownloadResults(job).Result);
                                 InvokeDownloadCompleted(type, true, results);
                                 return true;
 
-                            case DownloadStatusEnum.Exporting:
+                            case DownloadStatusEnum.FinishedNoData:
                                 // Exporting counts as success but hands no data to
                                 // DownloadCompleted.
                                 InvokeDownloadCompleted(type, true, null);
@@ -355,7 +355,7 @@ namespace SolvoZo.Betta.Instrument
 
                         // Over a direct connection only ordinal 0 is downloaded, and only its
                         // sequence number and start time are checked, not the end time.
-                        if (DownloadFile("SPL", (uint)measurementNumber, 0, out data) == FileTransferState.OK)
+                        if (DownloadFile("SPL", (uint)measurementNumber, 0, out data, null, false, false) == FileTransferState.OK)
                         {
                             using (SplStream stream = new SplStream(new MemoryStream(data.ToArray())))
                             {

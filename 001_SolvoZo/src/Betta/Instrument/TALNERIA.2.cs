@@ -119,7 +119,7 @@ namespace SolvoZo.Betta.Instrument
 									// the stream length.
 									byte[] data = new byte[f.Length];
 									f.Read(data, 0, data.Length);
-									settings = Converter.BytesToHex(data);
+									settings = Converter.BytesToHex(data.ToArray());
 								}
 							}
 							catch (IOException e)
@@ -142,9 +142,9 @@ namespace SolvoZo.Betta.Instrument
 							List<byte> data;
 							// For the file-transfer path, any state other than OK gives an empty
 							// settings string.
-							if (DownloadFile("SETTING", 0, 0, out data) == FileTransferState.OK)
+							if (DownloadFile("SETTING", 0, 0, out data, null, false, false) == FileTransferState.OK)
 							{
-								settings = Converter.BytesToHex(data);
+								settings = Converter.BytesToHex(data.ToArray());
 							}
 							else
 							{

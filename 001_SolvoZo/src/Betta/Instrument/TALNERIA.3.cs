@@ -262,7 +262,7 @@ namespace SolvoZo.Betta.Instrument
 									// The minimum comes from the instrument's id chunk and is
 									// compared only with the revision part of this assembly's
 									// version.
-									return id.minimumSoftwareVersion > System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Revision;
+									return id.minimumNoiseToolsVersion > System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Revision;
 								}
 							}
 						}
@@ -755,7 +755,7 @@ namespace SolvoZo.Betta.Instrument
 					{
 						IdleDisconnect();
 					}
-					if (fileTransfer != FileTransferState.Idle && !connection.BinaryMode)
+					if (fileTransfer == FileTransferState.InProgress && !connection.BinaryMode)
 					{
 						try
 						{
@@ -820,13 +820,13 @@ namespace SolvoZo.Betta.Instrument
 						// listed.
 						if (drive.VolumeLabel != "PULSARRS")	//Exclude CR828 760 Pulsar logger temperature device
 						{
-							list.Add(Create(plugin.Create(CustomiseConnectionInfo(info)), core));
+							list.Add((SLM)Create(plugin.Create(CustomiseConnectionInfo(info)), core));
 						}
 					}
 				}
 				else if (plugin.Type == "ANDROID")
 				{
-					list.Add(Create(plugin.Create(new SolvoZo.Betta.Communication.ConnectionInfo()), core));
+					list.Add((SLM)Create(plugin.Create(new SolvoZo.Betta.Communication.ConnectionInfo()), core));
 				}
 			}
 			return list;

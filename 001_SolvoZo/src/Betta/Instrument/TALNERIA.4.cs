@@ -374,7 +374,7 @@ namespace SolvoZo.Betta.Instrument
                     if (state.IsSupported && state.Location.Accuracy != GpsPosition.SignalQualityEnum.No_Fix)
                     {
                         GpsPosition pos = state.Location;
-                        core.UpdateLocation(dbConnection, instrumentDatabaseID, pos.Latitude, pos.Longitude);
+                        core.UpdateLocation(dbConnection, instrumentDatabaseID, (double)pos.Latitude, (double)pos.Longitude);
                     }
                 }
             }
@@ -1027,7 +1027,7 @@ namespace SolvoZo.Betta.Instrument
         /// </summary>
         private void GetInfo()
         {
-            if (fileTransfer == FileTransferState.Download)
+            if (fileTransfer == FileTransferState.InProgress)
             {
                 return;
             }
@@ -1055,7 +1055,7 @@ namespace SolvoZo.Betta.Instrument
 
         private void GetInfo2()
         {
-            if (fileTransfer == FileTransferState.Download)
+            if (fileTransfer == FileTransferState.InProgress)
             {
                 return;
             }

@@ -233,8 +233,8 @@ namespace SolvoZo.Betta.Instrument
                                 statusMessage = "Done";
                                 switch (currentDownloadStatus)
                                 {
-                                    case DownloadStatusEnum.Complete:
-                                    case DownloadStatusEnum.PartialComplete:
+                                    case DownloadStatusEnum.FinishedComplete:
+                                    case DownloadStatusEnum.FinishedPartial:
                                         IList<Measurement> measurements = DownloadAndExtractMtp(icsCommand.GetDownloadResults(job).Result);
                                         downloadedMeasurements.AddRange(measurements);
                                         InvokeDownloadCompleted(task.type, true, downloadedMeasurements);
@@ -243,7 +243,7 @@ namespace SolvoZo.Betta.Instrument
                                     // A cancelled job still counts as a success, and whatever was
                                     // reused from earlier jobs is handed back. If nothing was
                                     // reused, the result is null.
-                                    case DownloadStatusEnum.Cancel:
+                                    case DownloadStatusEnum.FinishedNoData:
                                         if (downloadedMeasurements.Any())
                                         {
                                             InvokeDownloadCompleted(task.type, true, downloadedMeasurements);
@@ -254,7 +254,7 @@ namespace SolvoZo.Betta.Instrument
                                         }
                                         break;
 
-                                    case DownloadStatusEnum.Failed:
+                                    case DownloadStatusEnum.FinishedError:
                                     default:
                                         // On failure, any measurements reused from earlier jobs
                                         // are still reported as a success. Only an empty result is
@@ -346,11 +346,11 @@ namespace SolvoZo.Betta.Instrument
                 {
                     InvokeDownloadProgress(currentDownloadType, DownloadStatus.Querying, (float)progress);
                 }
-                else if (status == DownloadStatusEnum.InProgress)
+                else if (status == DownloadStatusEnum.InProgressDownloading)
                 {
                     InvokeDownloadProgress(currentDownloadType, DownloadStatus.Downloading, (float)progress);
                 }
-                else if (status == DownloadStatusEnum.UploadInProgress)
+                else if (status == DownloadStatusEnum.InProgressProcessing)
                 {
                     InvokeDownloadProgress(currentDownloadType, DownloadStatus.Uploading, (float)progress);
                 }
@@ -449,7 +449,7 @@ namespace SolvoZo.Betta.Instrument
                             {
                                 // RetryOpen is used because reads from the device can fail
                                 // briefly. A missing file drops the rest of that sequence.
-                                using (var foundStream = this.RetryOpen<GFWaveStream>(foundSequences[index][subNumber]))
+                                using (var foundStream = RetryOpen<GFWaveStream>(foundSequences[index][subNumber]))
                                 {
                                     if (foundStream.Length > 0 && foundStream.Chunks.ContainsKey("tag"))
                                     {
@@ -698,7 +698,7 @@ namespace SolvoZo.Betta.Instrument
                     GFWaveStream.Combine(ms, voiceTag, null);
                     voiceTagRaw = ms.ToArray();
                 }
-                voiceTagRaw = this.PrepareVoiceTag(voiceTagRaw, out int bitRate);
+                voiceTagRaw = PrepareVoiceTag(voiceTagRaw, out int bitRate);
                 BasicMeasurement measurement = new BasicMeasurement();
                 measurement.TypeName = "VoiceTag";
                 measurement.Add(new BasicValue("Measurement", sequenceNumber));

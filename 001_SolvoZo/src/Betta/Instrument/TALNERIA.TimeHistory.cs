@@ -37,7 +37,7 @@ namespace SolvoZo.Betta.Instrument
 
             // Runs once on all five sequence groups before any file is opened, so every section
             // below sees the groups as this call leaves them.
-            this.CheckForZeroDurationBug(splSequences, leqPeakSequences, leqSequences, peakSequences, octaveSequences);
+            CheckForZeroDurationBug(splSequences, leqPeakSequences, leqSequences, peakSequences, octaveSequences);
 
             foreach (int measurementNumber in measurementNumbers)
             {
@@ -229,12 +229,12 @@ namespace SolvoZo.Betta.Instrument
                         // encoding disagree with its description.
                         if (isRevC)
                         {
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(timeHistory, false)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(timeHistory, false)));
                             m.ParameterData = "ushort[+50*100];NoOL";
                         }
                         else
                         {
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(timeHistory, true)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(timeHistory, true)));
                             m.ParameterData = "ushort*100";
                         }
                         m.Add(new BasicValue("Name", "LAF"));
@@ -251,12 +251,12 @@ namespace SolvoZo.Betta.Instrument
                         m.Add(new BasicValue("EndTime", thEndTime));
                         if (isRevC)
                         {
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(auxtimeHistory, false)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(auxtimeHistory, false)));
                             m.ParameterData = "ushort[+50*100];NoOL";
                         }
                         else
                         {
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(auxtimeHistory, true)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(auxtimeHistory, true)));
                             m.ParameterData = "ushort*100";
                         }
                         m.Add(new BasicValue("Name", "LAS"));
@@ -276,12 +276,12 @@ namespace SolvoZo.Betta.Instrument
                             // The list named laeq is stored under the name LCF here, and lceq is
                             // stored under the name LCS in the next record. The names in the
                             // records come from these literals and not from the variable names.
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(laeq, false)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(laeq, false)));
                             m.ParameterData = "ushort[+50*100];NoOL";
                         }
                         else
                         {
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(laeq, true)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(laeq, true)));
                             m.ParameterData = "ushort*100";
                         }
                         m.Add(new BasicValue("Name", "LCF"));
@@ -298,12 +298,12 @@ namespace SolvoZo.Betta.Instrument
                         m.Add(new BasicValue("EndTime", thEndTime));
                         if (isRevC)
                         {
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lceq, false)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(lceq, false)));
                             m.ParameterData = "ushort[+50*100];NoOL";
                         }
                         else
                         {
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lceq, true)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(lceq, true)));
                             m.ParameterData = "ushort*100";
                         }
                         m.Add(new BasicValue("Name", "LCS"));
@@ -322,7 +322,7 @@ namespace SolvoZo.Betta.Instrument
                             m.Add(new BasicValue("EndTime", thEndTime));
                             // lzpeak is stored as LCI and lcpeak as LAI. The RevC SPL reader fills
                             // these lists in this position.
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lzpeak, false)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(lzpeak, false)));
                             m.Add(new BasicValue("Name", "LCI"));
                             m.Add(new BasicValue("Units", "dB"));
                             m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -336,7 +336,7 @@ namespace SolvoZo.Betta.Instrument
                                 m.InstrumentID = this.instrumentDatabaseID;
                             m.Add(new BasicValue("StartTime", thStart));
                             m.Add(new BasicValue("EndTime", thEndTime));
-                            m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lcpeak, false)));
+                            m.Add(new BasicValue("Data", TimeHistoryToBytes(lcpeak, false)));
                             m.Add(new BasicValue("Name", "LAI"));
                             m.Add(new BasicValue("Units", "dB"));
                             m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -395,39 +395,39 @@ namespace SolvoZo.Betta.Instrument
                                 // sample. Its value after the calls is not read.
                                 bool pointWasAdded = false;
                                 if (!GFWaveStream.CheckFlag(tFlag, FileReadingFlag.HardwareOverload))
-                                    this.AddMarker(markerTime, thParams, 0, ref markerOL, ref pointWasAdded, thStart);
+                                    AddMarker(markerTime, thParams, 0, ref markerOL, ref pointWasAdded, thStart);
                                 if (!GFWaveStream.CheckFlag(tFlag, FileReadingFlag.Overload))
-                                    this.AddMarker(markerTime, thParams, 0, ref markerPS, ref pointWasAdded, thStart);
+                                    AddMarker(markerTime, thParams, 0, ref markerPS, ref pointWasAdded, thStart);
                                 if (!GFWaveStream.CheckFlag(tFlag, FileReadingFlag.PauseState))
-                                    this.AddMarker(markerTime, thParams, backErase, ref markerSMP, ref pauseFound, thStart);
+                                    AddMarker(markerTime, thParams, backErase, ref markerSMP, ref pauseFound, thStart);
                                 if (!GFWaveStream.CheckFlag(tFlag, FileReadingFlag.ADCError) && !GFWaveStream.CheckFlag(tFlag, FileReadingFlag.BuffersOverwritte))
-                                    this.AddMarker(markerTime, thParams, 0, ref markerTLD, ref pointWasAdded, thStart);
+                                    AddMarker(markerTime, thParams, 0, ref markerTLD, ref pointWasAdded, thStart);
                                 if (!GFWaveStream.CheckFlag(tFlag, FileReadingFlag.Event1))
-                                    this.AddMarker(markerTime, thParams, 0, ref markerEA1, ref pointWasAdded, thStart);
+                                    AddMarker(markerTime, thParams, 0, ref markerEA1, ref pointWasAdded, thStart);
                                 if (!GFWaveStream.CheckFlag(tFlag, FileReadingFlag.Event2))
-                                    this.AddMarker(markerTime, thParams, 0, ref markerEA2, ref pointWasAdded, thStart);
+                                    AddMarker(markerTime, thParams, 0, ref markerEA2, ref pointWasAdded, thStart);
                                 if (!GFWaveStream.CheckFlag(tFlag, FileReadingFlag.Event3))
-                                    this.AddMarker(markerTime, thParams, 0, ref markerEA3, ref pointWasAdded, thStart);
+                                    AddMarker(markerTime, thParams, 0, ref markerEA3, ref pointWasAdded, thStart);
                                 if (!GFWaveStream.CheckFlag(tFlag, FileReadingFlag.Event4))
-                                    this.AddMarker(markerTime, thParams, 0, ref markerEA4, ref pointWasAdded, thStart);
+                                    AddMarker(markerTime, thParams, 0, ref markerEA4, ref pointWasAdded, thStart);
                                 if (!GFWaveStream.CheckFlag(tFlag, FileReadingFlag.Event5))
-                                    this.AddMarker(markerTime, thParams, 0, ref markerEA5, ref pointWasAdded, thStart);
+                                    AddMarker(markerTime, thParams, 0, ref markerEA5, ref pointWasAdded, thStart);
                             }
                             // Markers still open at the end of the data are closed at the end
                             // time, so a flag that runs to the last sample still produces a
                             // marker.
                             bool dummyBool = false;
-                            this.AddMarker(thEndTime, thParams, 0, ref markerOL, ref dummyBool, thStart);
-                            this.AddMarker(thEndTime, thParams, 0, ref markerPS, ref dummyBool, thStart);
+                            AddMarker(thEndTime, thParams, 0, ref markerOL, ref dummyBool, thStart);
+                            AddMarker(thEndTime, thParams, 0, ref markerPS, ref dummyBool, thStart);
                             // The pause marker is closed with the same back-erase length and the
                             // same pauseFound state as in the loop.
-                            this.AddMarker(thEndTime, thParams, backErase, ref markerSMP, ref pauseFound, thStart);
-                            this.AddMarker(thEndTime, thParams, 0, ref markerTLD, ref dummyBool, thStart);
-                            this.AddMarker(thEndTime, thParams, 0, ref markerEA1, ref dummyBool, thStart);
-                            this.AddMarker(thEndTime, thParams, 0, ref markerEA2, ref dummyBool, thStart);
-                            this.AddMarker(thEndTime, thParams, 0, ref markerEA3, ref dummyBool, thStart);
-                            this.AddMarker(thEndTime, thParams, 0, ref markerEA4, ref dummyBool, thStart);
-                            this.AddMarker(thEndTime, thParams, 0, ref markerEA5, ref dummyBool, thStart);
+                            AddMarker(thEndTime, thParams, backErase, ref markerSMP, ref pauseFound, thStart);
+                            AddMarker(thEndTime, thParams, 0, ref markerTLD, ref dummyBool, thStart);
+                            AddMarker(thEndTime, thParams, 0, ref markerEA1, ref dummyBool, thStart);
+                            AddMarker(thEndTime, thParams, 0, ref markerEA2, ref dummyBool, thStart);
+                            AddMarker(thEndTime, thParams, 0, ref markerEA3, ref dummyBool, thStart);
+                            AddMarker(thEndTime, thParams, 0, ref markerEA4, ref dummyBool, thStart);
+                            AddMarker(thEndTime, thParams, 0, ref markerEA5, ref dummyBool, thStart);
 
                             // The record type name differs by system. HC records also carry the
                             // Exclude field, and a system that is neither HC nor Fusion gets no
@@ -590,12 +590,12 @@ namespace SolvoZo.Betta.Instrument
                             m.Add(new BasicValue("EndTime", thEndTime));
                             if (is3e)
                             {
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(timeHistory, false)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(timeHistory, false)));
                                 m.ParameterData = "ushort[+50*100];NoOL";
                             }
                             else
                             {
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(timeHistory, true)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(timeHistory, true)));
                                 m.ParameterData = "ushort*100";
                             }
                             m.Add(new BasicValue("Name", "LAeq"));
@@ -612,12 +612,12 @@ namespace SolvoZo.Betta.Instrument
                             m.Add(new BasicValue("EndTime", thEndTime));
                             if (is3e)
                             {
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(auxtimeHistory, false)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(auxtimeHistory, false)));
                                 m.ParameterData = "ushort[+50*100];NoOL";
                             }
                             else
                             {
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(auxtimeHistory, true)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(auxtimeHistory, true)));
                                 m.ParameterData = "ushort*100";
                             }
                             m.Add(new BasicValue("Name", "LCeq"));
@@ -640,14 +640,14 @@ namespace SolvoZo.Betta.Instrument
                                 m.Add(new BasicValue("EndTime", thEndTime));
                                 if (is3e)
                                 {
-                                    m.Add(new BasicValue("Data", this.TimeHistoryToBytes(laeq, false)));
+                                    m.Add(new BasicValue("Data", TimeHistoryToBytes(laeq, false)));
                                     // The integrator's own parameter text is appended after the
                                     // encoding description, separated by a semicolon.
                                     m.ParameterData = "ushort[+50*100];NoOL;" + tInt2.ToDBParamData();
                                 }
                                 else
                                 {
-                                    m.Add(new BasicValue("Data", this.TimeHistoryToBytes(laeq, true)));
+                                    m.Add(new BasicValue("Data", TimeHistoryToBytes(laeq, true)));
                                     m.ParameterData = "ushort*100;" + tInt2.ToDBParamData();
                                 }
                                 m.Add(new BasicValue("Name", tInt2.LeqTypeString));
@@ -667,12 +667,12 @@ namespace SolvoZo.Betta.Instrument
                                 m.Add(new BasicValue("EndTime", thEndTime));
                                 if (is3e)
                                 {
-                                    m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lceq, false)));
+                                    m.Add(new BasicValue("Data", TimeHistoryToBytes(lceq, false)));
                                     m.ParameterData = "ushort[+50*100];NoOL;" + tInt3.ToDBParamData();
                                 }
                                 else
                                 {
-                                    m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lceq, true)));
+                                    m.Add(new BasicValue("Data", TimeHistoryToBytes(lceq, true)));
                                     m.ParameterData = "ushort*100;" + tInt3.ToDBParamData();
                                 }
                                 m.Add(new BasicValue("Name", tInt3.LeqTypeString));
@@ -690,12 +690,12 @@ namespace SolvoZo.Betta.Instrument
                             m.Add(new BasicValue("EndTime", thEndTime));
                             if (is3e)
                             {
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lzpeak, false)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(lzpeak, false)));
                                 m.ParameterData = "ushort[+50*100];NoOL";
                             }
                             else
                             {
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lzpeak, true)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(lzpeak, true)));
                                 m.ParameterData = "ushort*100";
                             }
                             m.Add(new BasicValue("Name", "LZPeak"));
@@ -712,12 +712,12 @@ namespace SolvoZo.Betta.Instrument
                             m.Add(new BasicValue("EndTime", thEndTime));
                             if (is3e)
                             {
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lcpeak, false)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(lcpeak, false)));
                                 m.ParameterData = "ushort[+50*100];NoOL";
                             }
                             else
                             {
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lcpeak, true)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(lcpeak, true)));
                                 m.ParameterData = "ushort*100";
                             }
                             m.Add(new BasicValue("Name", "LCPeak"));
@@ -734,7 +734,7 @@ namespace SolvoZo.Betta.Instrument
                                     m.InstrumentID = this.instrumentDatabaseID;
                                 m.Add(new BasicValue("StartTime", thStart));
                                 m.Add(new BasicValue("EndTime", thEndTime));
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lzeqHistory, false)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(lzeqHistory, false)));
                                 m.Add(new BasicValue("Name", "LZeq"));
                                 m.Add(new BasicValue("Units", "dB"));
                                 m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -748,7 +748,7 @@ namespace SolvoZo.Betta.Instrument
                                     m.InstrumentID = this.instrumentDatabaseID;
                                 m.Add(new BasicValue("StartTime", thStart));
                                 m.Add(new BasicValue("EndTime", thEndTime));
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(laeqIHistory, false)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(laeqIHistory, false)));
                                 m.Add(new BasicValue("Name", "LAeqI"));
                                 m.Add(new BasicValue("Units", "dB"));
                                 m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -762,7 +762,7 @@ namespace SolvoZo.Betta.Instrument
                                     m.InstrumentID = this.instrumentDatabaseID;
                                 m.Add(new BasicValue("StartTime", thStart));
                                 m.Add(new BasicValue("EndTime", thEndTime));
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(laPeakHistory, false)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(laPeakHistory, false)));
                                 m.Add(new BasicValue("Name", "LAPeak"));
                                 m.Add(new BasicValue("Units", "dB"));
                                 m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -787,7 +787,7 @@ namespace SolvoZo.Betta.Instrument
                                 }
                                 m.Add(new BasicValue("StartTime", thStart));
                                 m.Add(new BasicValue("EndTime", thEndTime));
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lAeqT1History, false)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(lAeqT1History, false)));
                                 m.Add(new BasicValue("Name", "LeqT1"));
                                 m.Add(new BasicValue("Units", "dB"));
                                 m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -816,7 +816,7 @@ namespace SolvoZo.Betta.Instrument
                                     m.InstrumentID = this.instrumentDatabaseID;
                                 m.Add(new BasicValue("StartTime", thStart));
                                 m.Add(new BasicValue("EndTime", thEndTime));
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lAeqT2History, false)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(lAeqT2History, false)));
                                 m.Add(new BasicValue("Name", "LeqT2"));
                                 m.Add(new BasicValue("Units", "dB"));
                                 m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -911,7 +911,7 @@ namespace SolvoZo.Betta.Instrument
                                     m.InstrumentID = this.instrumentDatabaseID;
                                 m.Add(new BasicValue("StartTime", thStart));
                                 m.Add(new BasicValue("EndTime", thEndTime));
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(timeHistory, true)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(timeHistory, true)));
                                 m.Add(new BasicValue("Name", "LAeq"));
                                 m.Add(new BasicValue("Units", "dB"));
                                 m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -925,7 +925,7 @@ namespace SolvoZo.Betta.Instrument
                                     m.InstrumentID = this.instrumentDatabaseID;
                                 m.Add(new BasicValue("StartTime", thStart));
                                 m.Add(new BasicValue("EndTime", thEndTime));
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(auxtimeHistory, true)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(auxtimeHistory, true)));
                                 m.Add(new BasicValue("Name", "LCeq"));
                                 m.Add(new BasicValue("Units", "dB"));
                                 m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -945,7 +945,7 @@ namespace SolvoZo.Betta.Instrument
                                         m.InstrumentID = this.instrumentDatabaseID;
                                     m.Add(new BasicValue("StartTime", thStart));
                                     m.Add(new BasicValue("EndTime", thEndTime));
-                                    m.Add(new BasicValue("Data", this.TimeHistoryToBytes(laeq, true)));
+                                    m.Add(new BasicValue("Data", TimeHistoryToBytes(laeq, true)));
                                     m.Add(new BasicValue("Name", tInt2.LeqTypeString));
                                     m.Add(new BasicValue("Units", "dB"));
                                     m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -962,7 +962,7 @@ namespace SolvoZo.Betta.Instrument
                                         m.InstrumentID = this.instrumentDatabaseID;
                                     m.Add(new BasicValue("StartTime", thStart));
                                     m.Add(new BasicValue("EndTime", thEndTime));
-                                    m.Add(new BasicValue("Data", this.TimeHistoryToBytes(lceq, true)));
+                                    m.Add(new BasicValue("Data", TimeHistoryToBytes(lceq, true)));
                                     m.Add(new BasicValue("Name", tInt3.LeqTypeString));
                                     m.Add(new BasicValue("Units", "dB"));
                                     m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -1039,7 +1039,7 @@ namespace SolvoZo.Betta.Instrument
                                     m.InstrumentID = this.instrumentDatabaseID;
                                 m.Add(new BasicValue("StartTime", thStart));
                                 m.Add(new BasicValue("EndTime", thEndTime));
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(timeHistory, true)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(timeHistory, true)));
                                 m.Add(new BasicValue("Name", "LZPeak"));
                                 m.Add(new BasicValue("Units", "dB"));
                                 m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -1053,7 +1053,7 @@ namespace SolvoZo.Betta.Instrument
                                     m.InstrumentID = this.instrumentDatabaseID;
                                 m.Add(new BasicValue("StartTime", thStart));
                                 m.Add(new BasicValue("EndTime", thEndTime));
-                                m.Add(new BasicValue("Data", this.TimeHistoryToBytes(auxtimeHistory, true)));
+                                m.Add(new BasicValue("Data", TimeHistoryToBytes(auxtimeHistory, true)));
                                 m.Add(new BasicValue("Name", "LCPeak"));
                                 m.Add(new BasicValue("Units", "dB"));
                                 m.Add(new BasicValue("StorageRate", samplePeriod));
@@ -1187,12 +1187,12 @@ namespace SolvoZo.Betta.Instrument
                                 m.Add(new BasicValue("EndTime", thEndTime));
                                 if (is3de)
                                 {
-                                    m.Add(new BasicValue("Data", this.OctaveTimeHistoryToBytes(fullhistory, false)));
+                                    m.Add(new BasicValue("Data", OctaveTimeHistoryToBytes(fullhistory, false)));
                                     m.ParameterData = "octave;ushort[+50*100];NoOL";
                                 }
                                 else
                                 {
-                                    m.Add(new BasicValue("Data", this.OctaveTimeHistoryToBytes(fullhistory, true)));
+                                    m.Add(new BasicValue("Data", OctaveTimeHistoryToBytes(fullhistory, true)));
                                     m.ParameterData = "octave;ushort*100";
                                 }
                                 m.Add(new BasicValue("Name", "Leq"));
@@ -1211,12 +1211,12 @@ namespace SolvoZo.Betta.Instrument
                                 m.Add(new BasicValue("EndTime", thEndTime));
                                 if (is3de)
                                 {
-                                    m.Add(new BasicValue("Data", this.OctaveTimeHistoryToBytes(fullhistory3, false)));
+                                    m.Add(new BasicValue("Data", OctaveTimeHistoryToBytes(fullhistory3, false)));
                                     m.ParameterData = "thirdoctave;ushort[+50*100];NoOL";
                                 }
                                 else
                                 {
-                                    m.Add(new BasicValue("Data", this.OctaveTimeHistoryToBytes(fullhistory3, true)));
+                                    m.Add(new BasicValue("Data", OctaveTimeHistoryToBytes(fullhistory3, true)));
                                     m.ParameterData = "thirdoctave;ushort*100";
                                 }
                                 

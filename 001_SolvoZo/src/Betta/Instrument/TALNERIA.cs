@@ -434,7 +434,7 @@ namespace SolvoZo.Betta.Instrument
                         GpsPosition loc = icsCommand.GetLocation().Result;
                         if (loc != null && loc.IsAccuracyOK)
                         {
-                            core.UpdateLocation(dbConnection, instrumentDatabaseID, loc.Latitude, loc.Longitude);
+                            core.UpdateLocation(dbConnection, instrumentDatabaseID, (double)loc.Latitude, (double)loc.Longitude);
                         }
                     }
                 }
@@ -680,7 +680,7 @@ namespace SolvoZo.Betta.Instrument
                 using (SettingsStream stream = CreateSettingsStream(connection.ConnectionInfo.DeviceName + "setting", FileAccess.Read))
 				{
 					// Get the clk chunk
-					var chunks = (IDictionary<string, object>)((WaveStream)stream).Chunks;
+					var chunks = (IDictionary<string, object>)stream.Chunks;
 					return ((ClkAChunk)chunks["clk"]).CurrentTime;
 				}
 			}
@@ -781,7 +781,7 @@ namespace SolvoZo.Betta.Instrument
                     using (SettingsStream stream = CreateSettingsStream(connection.ConnectionInfo.DeviceName + "setting", FileAccess.ReadWrite))
                     {
                         // Get the clk chunk
-                        var chunks = (IDictionary<string, object>)((WaveStream)stream).Chunks;
+                        var chunks = (IDictionary<string, object>)stream.Chunks;
                         ((ClkAChunk)chunks["clk"]).CurrentTime = time;
                     }
                     return time;

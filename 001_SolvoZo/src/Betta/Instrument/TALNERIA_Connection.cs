@@ -159,7 +159,7 @@ namespace SolvoZo.Betta.Instrument
                         };
                         // The status is set before the job starts. The loop below depends on
                         // something else updating currentDownloadStatus as the job progresses.
-                        currentDownloadStatus = DownloadStatusEnum.InProgress;
+                        currentDownloadStatus = DownloadStatusEnum.InProgressDownloading;
                         currentDownloadType = "Measurement";
                         var id = icsCommand.StartDownload(job).Result;
                         if (id != Guid.Empty)
@@ -175,8 +175,8 @@ namespace SolvoZo.Betta.Instrument
                             statusMessage = "Done";
                             switch (currentDownloadStatus)
                             {
-                                case DownloadStatusEnum.Succeeded:
-                                case DownloadStatusEnum.ResultsSet:
+                                case DownloadStatusEnum.FinishedComplete:
+                                case DownloadStatusEnum.FinishedPartial:
                                     var url = icsCommand.GetDownloadResults(job).Result;
                                     byte[] bytes;
                                     using (var webClient = new System.Net.WebClient())
@@ -192,7 +192,7 @@ namespace SolvoZo.Betta.Instrument
                                     break;
                                 // An expired job is reported as a success with no measurements,
                                 // not as a failure.
-                                case DownloadStatusEnum.Expired:
+                                case DownloadStatusEnum.FinishedNoData:
                                     InvokeDownloadCompleted("Measurement", true, null);
                                     break;
                                 default:

@@ -29,5 +29,16 @@ namespace SolvoZo.Betta.Data.Calculation
             }
             return rows;
         }
+   
+        /// <summary>
+        /// The levels of one band (by its index in the block's bands), one level a sample.
+        /// </summary>
+        public static IList<float> ReadLevels(int bandIndex, byte[] data, string parameterData)
+        {
+            List<float> levels = new List<float>();
+            foreach (IList<float> row in ReadLevels(data, parameterData))
+                levels.Add(row[bandIndex]);
+            return levels;
+        }
     }
 }
