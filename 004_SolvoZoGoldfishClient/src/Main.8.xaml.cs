@@ -308,7 +308,7 @@ namespace SolvoZo.Goldfish.Client
 			mnuShow2DecimalPlaces = new MenuItem { IsCheckable = true };
 			mnuShow2DecimalPlaces.Checked += mnuShow2DecimalPlaces_CheckedUnchecked;
 			mnuShow2DecimalPlaces.Unchecked += mnuShow2DecimalPlaces_CheckedUnchecked;
-			mnuSmallScreen = new MenuItem();
+			mnuSmallScreen = new MenuItem { IsCheckable = true };
 			mnuSmallScreen.Click += mnuSmallScreen_Click;
 			AddItems(mnuView, mnuCalibrations, mnuOrganisation, mnuSearch, mnuAuditStore, mnuReports, mnuDeleted, mnuLanguage, mnuShow2DecimalPlaces, mnuSmallScreen);
 
@@ -473,6 +473,9 @@ namespace SolvoZo.Goldfish.Client
 			rTreeRecentImported = CreateTree(rTreeRecentImported_LoadOnDemand, rTreeRecentImported_ItemPrepared, RadTreeView_KeyUp);
 			expRecent.Header = Stack(true, imgRecent, tbRecently, cmbRecentView);
 			expRecent.Items.Add(Stack(false, rTreeRecent, rTreeRecentUsed, rTreeRecentImported));
+			// The three views: recorded, used (both named by Load) and imported.
+			AddItems(cmbRecentView, new TextBlock(), new TextBlock(), new TextBlock { Text = SolvoZo.Goldfish.Languages.Language.Imported });
+			cmbRecentView.SelectedIndex = 0;
 
 			expFavourites = new RadPanelBarItem();
 			// Every section except Recent and Cloud accepts DragEnter, so dragged records can be
@@ -529,6 +532,9 @@ namespace SolvoZo.Goldfish.Client
 			// Both "all" trees are stacked in one section. cmbAllView is the selector between the
 			// date and group views.
 			expAll.Items.Add(Stack(false, rTreeAllDate, rTreeAllGroup));
+			// The two views, by date and by group, named by Load.
+			AddItems(cmbAllView, new TextBlock(), new TextBlock());
+			cmbAllView.SelectedIndex = 0;
 
 			expCloud = new RadPanelBarItem();
 			imgCloud = new Image();
@@ -622,7 +628,7 @@ namespace SolvoZo.Goldfish.Client
 			BuildStartTab();
 			BuildSearchTab();
 
-			tabOrg = new ClosableTabItem();
+			tabOrg = new ClosableTabItem { RemoveOnClose = false };
 			// Org, calibration and search tabs all share TabItem_Selected. Each has its own Closed
 			// handler, so closing one can be handled separately.
 			tabOrg.AddHandler(Selector.SelectedEvent, new RoutedEventHandler(TabItem_Selected));
@@ -632,7 +638,7 @@ namespace SolvoZo.Goldfish.Client
 			tabOrg.Header = txtTabOrg;
 			tabOrg.Content = organisationView;
 
-			tabCalibration = new ClosableTabItem();
+			tabCalibration = new ClosableTabItem { RemoveOnClose = false };
 			tabCalibration.AddHandler(Selector.SelectedEvent, new RoutedEventHandler(TabItem_Selected));
 			tabCalibration.Closed += tabCalibrations_Closed;
 			txtTabCalibration = new TextBlock();
@@ -683,8 +689,11 @@ namespace SolvoZo.Goldfish.Client
 			txtTabStart = new TextBlock();
 			tabStart.Header = txtTabStart;
 
+			// Three columns, as the stored start widths read them: instruments, a splitter, tasks and
+			// news.
 			gridStart = new Grid();
 			gridStart.ColumnDefinitions.Add(new ColumnDefinition());
+			gridStart.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 			gridStart.ColumnDefinitions.Add(new ColumnDefinition());
 			tabStart.Content = gridStart;
 
@@ -702,16 +711,28 @@ namespace SolvoZo.Goldfish.Client
 			grpInstruments.Content = Stack(false, lstInstruments, btnRemote);
 			gridStart.Children.Add(grpInstruments);
 
+			GridSplitter startSplitter = new GridSplitter { Width = 5, HorizontalAlignment = HorizontalAlignment.Stretch };
+			Grid.SetColumn(startSplitter, 1);
+			gridStart.Children.Add(startSplitter);
+
+			// Three rows: tasks, a splitter, news (Load closes the last two where there is no news).
 			gridTasksNews = new Grid();
 			gridTasksNews.RowDefinitions.Add(new RowDefinition());
+			gridTasksNews.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 			gridTasksNews.RowDefinitions.Add(new RowDefinition());
-			Grid.SetColumn(gridTasksNews, 1);
+			Grid.SetColumn(gridTasksNews, 2);
 			gridStart.Children.Add(gridTasksNews);
 
 			grpTasks = new System.Windows.Controls.GroupBox();
 			lblTasks = new TextBlock();
 			brushTasks = new SolidColorBrush();
 			pnlTasks = new ItemsControl();
+			// Each common task is a link whose Tag is the task; a click runs it (blc_Click).
+			FrameworkElementFactory taskLink = new FrameworkElementFactory(typeof(BulletLinkControl));
+			taskLink.SetBinding(FrameworkElement.TagProperty, new System.Windows.Data.Binding());
+			taskLink.AddHandler(BulletLinkControl.ClickEvent, new RoutedEventHandler(blc_Click));
+			taskLink.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(TaskLink_Loaded));
+			pnlTasks.ItemTemplate = new DataTemplate { VisualTree = taskLink };
 			grpTasks.Header = lblTasks;
 			grpTasks.Background = brushTasks;
 			grpTasks.Content = pnlTasks;
@@ -724,7 +745,10 @@ namespace SolvoZo.Goldfish.Client
 			btnFeed.Click += btnFeed_Click;
 			grpNews.Header = lblNews;
 			grpNews.Content = Stack(false, lstNews, btnFeed);
-			Grid.SetRow(grpNews, 1);
+			GridSplitter newsSplitter = new GridSplitter { Height = 5, HorizontalAlignment = HorizontalAlignment.Stretch };
+			Grid.SetRow(newsSplitter, 1);
+			gridTasksNews.Children.Add(newsSplitter);
+			Grid.SetRow(grpNews, 2);
 			gridTasksNews.Children.Add(grpNews);
 		}
 
@@ -734,7 +758,7 @@ namespace SolvoZo.Goldfish.Client
 		/// </summary>
 		private void BuildSearchTab()
 		{
-			tabSearch = new ClosableTabItem();
+			tabSearch = new ClosableTabItem { RemoveOnClose = false };
 			tabSearch.AddHandler(Selector.SelectedEvent, new RoutedEventHandler(TabItem_Selected));
 			tabSearch.Closed += tabSearch_Closed;
 			txtTabSearch = new TextBlock();

@@ -3,8 +3,10 @@ using System.IO;
 namespace SolvoZo.Betta.GFData
 {
     /// <summary>
-    /// The settings block of a Nova meter ("setting" on its drive): laid out as every other
-    /// instrument's, so it reads and writes as a SettingsStream.
+    /// The settings file on the drive of a PULSAR (Nova) instrument, read as the instruments'
+    /// settings files are: a RIFF header and its records (the firmware update reads who the
+    /// instrument is and its "app" record; the Nova and its settings page read and write it whole,
+    /// from the drive or from the bytes read over a connection).
     /// </summary>
     public class NovaSettingsStream : SettingsStream
     {
@@ -12,7 +14,8 @@ namespace SolvoZo.Betta.GFData
         {
         }
 
-        public NovaSettingsStream(string fileName, FileAccess access) : base(fileName, access)
+        public NovaSettingsStream(string fileName, FileAccess access)
+            : base(fileName, access)
         {
         }
     }
