@@ -13,6 +13,8 @@ using System.Windows.Media.Imaging;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.Communication;
+using SolvoZo.Betta.Data;
+using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.GUI;
@@ -1967,7 +1969,8 @@ namespace SolvoZo.Betta.Instrument
 
 		private void button2_Click(object sender, RoutedEventArgs e)
 		{
-			RemoteInstrumentList list = new RemoteInstrumentList(_core);
+			SolvoZo.Goldfish.GoldfishCore goldfishCore = (SolvoZo.Goldfish.GoldfishCore)_core;
+			SolvoZo.Goldfish.Client.RemoteInstrumentList list = new SolvoZo.Goldfish.Client.RemoteInstrumentList(goldfishCore, new List<SolvoZo.Betta.Data.GoldfishInstrument>(goldfishCore.AllInstrumentsDict.Values));
 			list.ShowDialog();
 		}
 
