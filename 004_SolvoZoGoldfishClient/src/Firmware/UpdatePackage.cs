@@ -137,9 +137,4 @@ namespace SolvoZo.Goldfish.Client.Firmware
     public class updateStagesEmpty
     {
     }
-
-    [XmlRoot("approval")]
-    public class approval
-    {
-    }
 }
