@@ -127,7 +127,7 @@ namespace SolvoZo.Goldfish.Client
                     try
                     {
                         List<MtpInfo.Instrument> instruments;
-                        List<Group> groups;
+                        List<MtpInfo.Group> groups;
                         List<OrganisationObject> organisationObjects;
 
                         // Duplicate ids are removed so a measurement added twice goes into the

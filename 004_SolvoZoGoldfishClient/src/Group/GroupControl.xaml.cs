@@ -12,7 +12,6 @@ using SolvoZo.Goldfish.Data;
 using SolvoZo.GUILibrary.Graphs;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Win32;
-using MathNet.Numerics.Interpolation;
 using System;
 using System.Collections;
 using System.Collections.Generic;
