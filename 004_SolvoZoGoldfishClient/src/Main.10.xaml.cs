@@ -7,6 +7,7 @@ using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.GUI.Triggers;
 using SolvoZo.Betta.Instrument;
+using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Client.Group;
 using SolvoZo.Goldfish.Client.Measurement;
 using SolvoZo.GUILibrary;
@@ -438,6 +439,136 @@ namespace SolvoZo.Goldfish.Client
                 }
                 item.IsExpanded = true;
                 parent = item;
+            }
+        }
+
+        private void btnOpenAsGroup_Click(object sender, RoutedEventArgs e)
+        {
+            TreeMenu_OpenAsGroup(sender, e);
+        }
+
+        /// <summary>
+        /// Tools, Export: the export window with the measurements selected in the current tree.
+        /// </summary>
+        private void mnuExport_Click(object sender, RoutedEventArgs e)
+        {
+            IList<GoldfishMeasurement> measurements = currentTree == null ? new List<GoldfishMeasurement>() : currentTree.SelectedItems.OfType<GoldfishMeasurement>().ToList();
+            Export export = new Export(core, measurements);
+            export.Owner = this;
+            export.ShowDialog();
+        }
+
+        /// <summary>
+        /// The measurements selected in the advanced search results.
+        /// </summary>
+        private List<GoldfishMeasurement> SelectedSearchMeasurements()
+        {
+            return gridSearchMeasurements.SelectedItems.OfType<GoldfishMeasurement>().ToList();
+        }
+
+        private void mnuOpenSearch_Click(object sender, RoutedEventArgs e)
+        {
+            foreach (GoldfishMeasurement measurement in SelectedSearchMeasurements())
+            {
+                OpenMeasurement(measurement);
+            }
+        }
+
+        private void gridSearchMeasurements_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            mnuOpenSearch_Click(sender, e);
+        }
+
+        private void mnuGridGroupSearch_Click(object sender, RoutedEventArgs e)
+        {
+            List<GoldfishMeasurement> measurements = SelectedSearchMeasurements();
+            if (measurements.Count > 0)
+            {
+                OpenAsTempGroup(SolvoZo.Goldfish.Languages.Language.AdvancedSearch, measurements);
+            }
+        }
+
+        private void mnuGridExportSearch_Click(object sender, RoutedEventArgs e)
+        {
+            Export export = new Export(core, SelectedSearchMeasurements());
+            export.Owner = this;
+            export.ShowDialog();
+        }
+
+        private void mnuGridDeleteSearch_Click(object sender, RoutedEventArgs e)
+        {
+            List<GoldfishMeasurement> measurements = SelectedSearchMeasurements();
+            if (measurements.Count > 0)
+            {
+                DeleteMeasurements(measurements);
+            }
+        }
+
+        /// <summary>
+        /// A new value filter row starts as LAeq above 0 dB.
+        /// </summary>
+        private void grdSearchValues_AddingNewDataItem(object sender, Telerik.Windows.Controls.GridView.GridViewAddingNewEventArgs e)
+        {
+            e.NewObject = new AdvancedSearchValue() { Type = "LAeq", Constraint = SearchValueConstraint.GreaterThan, Value = 0 };
+        }
+
+        /// <summary>
+        /// Clears the advanced search: the criteria go back to the choices Load made and the
+        /// results are emptied.
+        /// </summary>
+        private void btnClearSearch_Click(object sender, RoutedEventArgs e)
+        {
+            txtSearchName.Text = "";
+            cmbNameType.SelectedIndex = 0;
+            cmbStartType.SelectedIndex = 1;
+            cmbEndType.SelectedIndex = 0;
+            cmbDurationType.SelectedIndex = 2;
+            dtpStart.SelectedValue = null;
+            dtpEnd.SelectedValue = null;
+            chkSearchVoiceTag.IsChecked = false;
+            chkSearchAudio.IsChecked = false;
+            searchValues.Clear();
+            grdSearchValues.ItemsSource = null;
+            grdSearchValues.ItemsSource = searchValues;
+            gridSearchMeasurements.ItemsSource = null;
+            lblSearchCount.Content = "";
+            lblSearchProgress.Content = "";
+        }
+
+        private void btnSearchCancel_Click(object sender, RoutedEventArgs e)
+        {
+            if (bwAdvSearch != null && bwAdvSearch.IsBusy)
+            {
+                bwAdvSearch.CancelAsync();
+            }
+        }
+
+        /// <summary>
+        /// File menu: Switch Database lists the databases of the settings, the open one ticked and
+        /// the disabled ones greyed; picking another opens it.
+        /// </summary>
+        private void mnuFile_SubmenuOpened(object sender, RoutedEventArgs e)
+        {
+            if (e.OriginalSource != mnuFile)
+            {
+                return;
+            }
+            mnuSwitch.Items.Clear();
+            for (int i = 0; i < core.Databases.Length; i++)
+            {
+                MenuItem item = new MenuItem() { Header = core.Databases[i].Path, Tag = i, IsChecked = i == core.CurrentDatabase, IsEnabled = core.Databases[i].Enabled };
+                item.Click += mnuSwitchDatabase_Click;
+                mnuSwitch.Items.Add(item);
+            }
+        }
+
+        private void mnuSwitchDatabase_Click(object sender, RoutedEventArgs e)
+        {
+            int database = (int)((MenuItem)sender).Tag;
+            if (database != core.CurrentDatabase)
+            {
+                core.Reload(database, null);
+                RefreshMeasurementLists();
             }
         }
     }
