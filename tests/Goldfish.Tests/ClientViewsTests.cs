@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using SolvoZo.Betta.Report;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Goldfish.Client;
 using Xunit;
