@@ -6,7 +6,6 @@ using SolvoZo.Betta.Audio;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.GUI;
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.Goldfish.Settings;
 using Telerik.Windows.Controls;
 
 namespace SolvoZo.Betta.Instrument

@@ -3,7 +3,6 @@ using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.GFData;
 using SolvoZo.GUILibrary;
-using Localisation;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -14,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Forms;
 using Telerik.Windows.Controls;
-using TilingUserInterface;
 using MessageBox = System.Windows.Forms.MessageBox;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
@@ -619,6 +617,14 @@ namespace SolvoZo.Betta.Instrument
 				catch (NullReferenceException)
 				{ }
 			}
+		}
+
+		private void btnConfirmPartition_Click(object sender, RoutedEventArgs e)
+		{
+			// The planned partition sizes are written by the next save, which then formats.
+			quota = (ushort[])ofs.GetQuota.Clone();
+			formatRequired = true;
+			btnConfirmPartition.IsEnabled = false;
 		}
 
 		private void UpdatePartitions()

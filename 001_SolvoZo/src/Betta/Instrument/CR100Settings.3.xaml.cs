@@ -317,18 +317,6 @@ namespace SolvoZo.Betta.Instrument
             return type.IsInstanceOfType(destination.Chunks[name]);
         }
 
-        private class CustomLn
-        {
-            public int Rank { get; set; }
-            public float Value { get; set; }
-
-            public CustomLn(int numb, float val)
-            {
-                Rank = numb;
-                Value = val;
-            }
-        }
-
         private void grdCustmLn1_AddingNewDataItem(object sender, GridViewAddingNewEventArgs e)
         {
             // A new row starts with rank 1 and value 0.

@@ -1,5 +1,4 @@
 using SolvoZo.Betta.GFData;
-using Localisation;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;

@@ -9,7 +9,6 @@ namespace SolvoZo.Betta.Instrument
     /// <summary>
     /// Логика взаимодействия для CR100Settings.xaml
     /// </summary>
-    [DesignTimeVisible(false)]
     public partial class CR100Settings : InstrumentSettings
     {
         public class CustomLn

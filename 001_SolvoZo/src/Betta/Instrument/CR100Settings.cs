@@ -1,4 +1,3 @@
-using CirrusSMS;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.SMS.Update;

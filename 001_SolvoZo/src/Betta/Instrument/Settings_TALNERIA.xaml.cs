@@ -9,7 +9,6 @@ using SolvoZo.Betta.GFData;
 using SolvoZo.Goldfish.Languages;
 using Telerik.Windows.Controls.GridView;
 using System.Net.NetworkInformation;
-using SolvoZo.Betta.Data.View.Instrument;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using RestSharp;
@@ -20,7 +19,6 @@ namespace SolvoZo.Betta.Instrument
     /// <summary>
     /// Interaction logic for Settings_TALNERIA.xaml
     /// </summary>
-    [System.ComponentModel.DesignTimeVisible(false)]
     public partial class CR100Settings : SolvoZo.Betta.Instrument.InstrumentSettings
     {
         #region SaveLogic
@@ -998,7 +996,7 @@ namespace SolvoZo.Betta.Instrument
             // items with no matching chunk are skipped.
             if (settings.Chunks.ContainsKey("et1"))
             {
-                foreach (Data.View.Instrument.TriggerListItem item in this.lstTriggers.Items)
+                foreach (TriggerListItem item in this.lstTriggers.Items)
                 {
                     if (settings.Chunks.ContainsKey(item.Id))
                     {
@@ -1008,7 +1006,7 @@ namespace SolvoZo.Betta.Instrument
             }
             else
             {
-                foreach (Data.View.Instrument.TriggerListItem item in this.lstTriggers.Items)
+                foreach (TriggerListItem item in this.lstTriggers.Items)
                 {
                     if (settings.Chunks.ContainsKey(item.Id))
                     {
