@@ -54,6 +54,7 @@ namespace SolvoZo.Betta.GFData
             { "alsa", typeof(AlsAChunk) }, { "wina", typeof(WinAChunk) }, { "dgxa", typeof(DgxAChunk) },
             { "recb", typeof(RecBChunk) }, { "calb", typeof(CalBChunk) }, { "fata", typeof(FatAChunk) }, { "o3la", typeof(O3LAChunk) },
             { "msta", typeof(MstAChunk) }, { "powa", typeof(PowAChunk) }, { "cmia", typeof(CmiAChunk) },
+            { "dc a", typeof(DCAChunk) }, { "bata", typeof(BatAChunk) },
             { "id a", typeof(IdAChunk) }, { "id b", typeof(IdBChunk) }, { "id c", typeof(IdCChunk) }, { "cmda", typeof(CmdAChunk) },
         };
 

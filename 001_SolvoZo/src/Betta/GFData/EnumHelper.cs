@@ -48,5 +48,39 @@ namespace SolvoZo.Betta.GFData
             }
             return list;
         }
+
+        /// <summary>
+        /// The modules an instrument's port can hold, "None" first: the modem modules only when it
+        /// has a modem, the GPS modules only when it has GPS.
+        /// </summary>
+        public static List<ComPortValue> GetOptimusCOMPortModules(SelectableCOMPort port, Version firmware, bool modem, bool print, bool gps, bool bluetooth)
+        {
+            List<ComPortValue> list = new List<ComPortValue>();
+            foreach (ComPortValue value in GetCOMPortModules(port))
+            {
+                switch (value.Value)
+                {
+                    case SerialModule.Modem:
+                    case SerialModule.Cellular:
+                    case SerialModule.CDMA:
+                    case SerialModule.LTE:
+                    case SerialModule.Logger3G:
+                    case SerialModule.CirrusCellularModemEu:
+                    case SerialModule.CirrusSMS:
+                        if (modem)
+                            list.Add(value);
+                        break;
+                    case SerialModule.GPS:
+                    case SerialModule.ModuleGPSStatic:
+                        if (gps)
+                            list.Add(value);
+                        break;
+                    default:
+                        list.Add(value);
+                        break;
+                }
+            }
+            return list;
+        }
     }
 }

@@ -972,6 +972,7 @@ namespace SolvoZo.Betta.GFData
         public int BackEraseLength
         {
             get { return backEraseLength; }
+            set { backEraseLength = (ushort)value; }
         }
     }
 

@@ -80,12 +80,12 @@ namespace SolvoZo.Betta.Instrument
 			if (this.isTrojanLite)
 			{
 				this.cmbPreTrigger.Items.Clear();
-				this.cmbPreTrigger.Items.Add(Language.Off);
-				this.cmbPreTrigger.Items.Add(string.Format(Language.XSeconds, "20"));
+				this.cmbPreTrigger.Items.Add(Goldfish.Languages.Language.Off);
+				this.cmbPreTrigger.Items.Add(string.Format(Goldfish.Languages.Language.XSeconds, "20"));
 				this.cmbPreTrigger.SelectedIndex = 0;
 				this.cmbPostTrigger.Items.Clear();
-				this.cmbPostTrigger.Items.Add(Language.Off);
-				this.cmbPostTrigger.Items.Add(string.Format(Language.XSeconds, "20"));
+				this.cmbPostTrigger.Items.Add(Goldfish.Languages.Language.Off);
+				this.cmbPostTrigger.Items.Add(string.Format(Goldfish.Languages.Language.XSeconds, "20"));
 				this.cmbPostTrigger.SelectedIndex = 0;
 			}
 			if (settings.Chunks.ContainsKey("rec"))
@@ -140,7 +140,7 @@ namespace SolvoZo.Betta.Instrument
 				{
 					// Removing the 1/10 second entry shifts every later index down by one. The
 					// indices in this branch depend on that removal running first.
-					this.cmbTimeHistRate.Items.Remove(string.Format(Language.XSecond, "1/10"));
+					this.cmbTimeHistRate.Items.Remove(string.Format(Goldfish.Languages.Language.XSecond, "1/10"));
 					if (recaChunk.StorageInterval == 2000f)
 					{
 						this.cmbTimeHistRate.SelectedIndex = 0;
@@ -214,7 +214,7 @@ namespace SolvoZo.Betta.Instrument
 					{
 						// Older firmware loses the high-quality entry, so Adpcm50f moves from
 						// index 2 to index 1. WaveHighQuality then falls to the default, index 0.
-						this.cmbAudioQuality.Items.Remove(Language.HighQuality);
+						this.cmbAudioQuality.Items.Remove(Goldfish.Languages.Language.HighQuality);
 						if (usrBChunk.AudioQuality == AudioQuality.Adpcm20f)
 						{
 							this.cmbAudioQuality.SelectedIndex = 0;
@@ -690,7 +690,7 @@ namespace SolvoZo.Betta.Instrument
 					// The timer list differs by chunk revision. C chunks lose the 10-minute text
 					// entry, and older chunks lose the Custom entry. Each of the two interval
 					// switches below indexes the list left by its own branch.
-					this.cmbTimer.Items.Remove(string.Format(Language.XMinutes, "10"));
+					this.cmbTimer.Items.Remove(string.Format(Goldfish.Languages.Language.XMinutes, "10"));
 					this.isTmrRevC = true;
 					// The length is converted to minutes first, dropping any leftover seconds. It
 					// is shown in hours when it divides evenly, so 3600 shows 1 hour and 1800
@@ -709,7 +709,7 @@ namespace SolvoZo.Betta.Instrument
 				}
 				else
 				{
-					this.cmbTimer.Items.Remove(Language.Custom);
+					this.cmbTimer.Items.Remove(Goldfish.Languages.Language.Custom);
 				}
 				TmrBChunk tmrBChunk = tmrAChunk as TmrBChunk;
 				if (tmrBChunk != null)
@@ -867,7 +867,7 @@ namespace SolvoZo.Betta.Instrument
 				TmrCChunk tmrCChunk3 = tmrAChunk2 as TmrCChunk;
 				if (tmrCChunk3 != null)
 				{
-					this.cmbTimerNN.Items.Remove(string.Format(Language.XMinutes, "10"));
+					this.cmbTimerNN.Items.Remove(string.Format(Goldfish.Languages.Language.XMinutes, "10"));
 					this.isTmrRevC = true;
 					int userTimerLength = tmrCChunk3.UserTimerLength / 60;
 					if (userTimerLength % 60 == 0)
@@ -883,7 +883,7 @@ namespace SolvoZo.Betta.Instrument
 				}
 				else
 				{
-					this.cmbTimerNN.Items.Remove(Language.Custom);
+					this.cmbTimerNN.Items.Remove(Goldfish.Languages.Language.Custom);
 				}
 				TmrBChunk tmrBChunk2 = tmrAChunk2 as TmrBChunk;
 				if (tmrBChunk2 != null)

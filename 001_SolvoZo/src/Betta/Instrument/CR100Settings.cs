@@ -43,7 +43,7 @@ namespace SolvoZo.Betta.Instrument
                 if (firmwareVersion < new Version(1, 0, 501))
                     btnFormat.Visibility = Visibility.Collapsed;
                 if (firmwareVersion < new Version(2, 0, 772))
-                    cmbTimer.Items.Remove(string.Format(Language.XMinutes, "2"));
+                    cmbTimer.Items.Remove(string.Format(Goldfish.Languages.Language.XMinutes, "2"));
             }
             // Formatting stays disabled unless the connection type is "USB-MSD".
             if (instrument.ConnectionTypeName != "USB-MSD")

@@ -6,12 +6,12 @@ using SolvoZo.Betta.Instrument;
 using Newtonsoft.Json;
 using Telerik.Windows.Controls;
 using SolvoZo.Betta.GFData;
+using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Goldfish.Languages;
 using Telerik.Windows.Controls.GridView;
 using System.Net.NetworkInformation;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
-using RestSharp;
 using Telerik.Windows.Data;
 
 namespace SolvoZo.Betta.Instrument
