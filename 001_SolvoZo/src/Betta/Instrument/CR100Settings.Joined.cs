@@ -23,6 +23,12 @@ namespace SolvoZo.Betta.Instrument
             this.core = core;
             this.instrument = instrument;
             instrument.Disconnected += instrument_Disconnected;
+
+            // The storage rates by index (2 s to 1/100 s); Load removes the 1/10 s entry by its
+            // text where the instrument lacks it.
+            cmbTimeHistRate.Items.Add(string.Format(Goldfish.Languages.Language.XSeconds, "2"));
+            foreach (string rate in new[] { "1", "1/2", "1/4", "1/8", "1/10", "1/16", "1/100" })
+                cmbTimeHistRate.Items.Add(string.Format(Goldfish.Languages.Language.XSecond, rate));
         }
 
         private void btnSms1_Click(object sender, RoutedEventArgs e)
