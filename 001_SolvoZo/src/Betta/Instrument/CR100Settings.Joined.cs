@@ -29,6 +29,22 @@ namespace SolvoZo.Betta.Instrument
             cmbTimeHistRate.Items.Add(string.Format(Goldfish.Languages.Language.XSeconds, "2"));
             foreach (string rate in new[] { "1", "1/2", "1/4", "1/8", "1/10", "1/16", "1/100" })
                 cmbTimeHistRate.Items.Add(string.Format(Goldfish.Languages.Language.XSecond, rate));
+            // The Ln storage rates (1 s to 1/16 s), the dimming and screen saver times and the
+            // longest audio recording, in the order Save reads their indexes.
+            foreach (string rate in new[] { "1", "1/2", "1/4", "1/8", "1/16" })
+            {
+                cmbLnDataRate.Items.Add(string.Format(Goldfish.Languages.Language.XSecond, rate));
+                cmbLn2DataRate.Items.Add(string.Format(Goldfish.Languages.Language.XSecond, rate));
+            }
+            string oneMinute = string.Format(Goldfish.Languages.Language.XMinute, "1");
+            string fiveMinutes = string.Format(Goldfish.Languages.Language.XMinutes, "5");
+            string tenMinutes = string.Format(Goldfish.Languages.Language.XMinutes, "10");
+            foreach (string time in new[] { oneMinute, fiveMinutes, tenMinutes, Goldfish.Languages.Language.Never })
+                cmbDimTime.Items.Add(time);
+            foreach (string time in new[] { oneMinute, fiveMinutes, tenMinutes, string.Format(Goldfish.Languages.Language.XMinutes, "30"), string.Format(Goldfish.Languages.Language.XHour, "1"), Goldfish.Languages.Language.Never })
+                cmbScreenSaver.Items.Add(time);
+            foreach (string time in new[] { string.Format(Goldfish.Languages.Language.XMinutes, "2"), fiveMinutes, tenMinutes, Goldfish.Languages.Language.Unlimited })
+                cmbMaxAudioOptimus.Items.Add(time);
         }
 
         private void btnSms1_Click(object sender, RoutedEventArgs e)
