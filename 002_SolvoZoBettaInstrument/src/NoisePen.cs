@@ -1,5 +1,6 @@
 using System;
 using SolvoZo.Betta.Communication;
+using SolvoZo.Betta.Data;
 using SolvoZo.SMS.Error;
 
 namespace SolvoZo.Betta.Instrument

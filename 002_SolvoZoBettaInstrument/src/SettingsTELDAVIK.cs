@@ -8,6 +8,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolvoZo.Ibis.Data;
+using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Betta.Communication;
 using SolvoZo.API;

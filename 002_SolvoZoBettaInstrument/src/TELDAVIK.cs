@@ -14,6 +14,7 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Ibis.Data;
+using TimeHistoryFlag = SolvoZo.Ibis.Data.TimeHistoryFlag;
 using SolvoZo.SMS.Error;
 
 namespace SolvoZo.Betta.Instrument
@@ -3923,7 +3924,7 @@ namespace SolvoZo.Betta.Instrument
             {
                 foreach (ConnectionInfo info in conn.ListDevices())
                 {
-                    list.Add(this.Create(conn.Create(this.CustomiseConnectionInfo(info)), core));
+                    list.Add((SLM)this.Create(conn.Create(this.CustomiseConnectionInfo(info)), core));
                 }
             }
             return list;

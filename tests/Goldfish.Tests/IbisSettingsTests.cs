@@ -50,7 +50,7 @@ namespace Goldfish.Tests
                 IntAChunk in1 = (IntAChunk)again.Chunks["in1"];
                 Assert.Equal("OSHA HC", in1.ChannelName);
                 Assert.Equal(TimeHistoryRate.OneSecond, in1.timeHistoryRate);
-                Assert.Equal("LASmax", in1.SPLTypeString);
+                Assert.Equal("LASMax", in1.SPLTypeString);
                 Assert.False(((IntAChunk)again.Chunks["in4"]).IsEnabled);
                 Assert.Equal(FrequencyWeighting.Z, ((PeakAChunk)again.Chunks["pk1"]).FreqWeighting);
                 Assert.Equal(100, ((GenAChunk)again.Chunks["gen"]).DoseWarningLevel);

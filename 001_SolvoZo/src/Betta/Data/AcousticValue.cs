@@ -22,10 +22,10 @@ namespace SolvoZo.Betta.Data
             Units = units;
         }
 
-        public AcousticValue(string name, object value, string units, int groupId)
+        public AcousticValue(string name, object value, string units, int groupID)
             : this(name, value, units)
         {
-            GroupId = groupId;
+            GroupId = groupID;
         }
 
         public AcousticValue(string name, object value, string units, string parameterData)
@@ -34,36 +34,36 @@ namespace SolvoZo.Betta.Data
             ParameterData = parameterData;
         }
 
-        public AcousticValue(string name, object value, string units, string parameterData, int groupId)
+        public AcousticValue(string name, object value, string units, string parameterData, int groupID)
             : this(name, value, units, parameterData)
         {
-            GroupId = groupId;
+            GroupId = groupID;
         }
 
         /// <summary>
         /// One value per name, all with the same units and group. Names beyond the values are left out.
         /// </summary>
-        public static List<AcousticValue> CreateMultiple(string[] names, double[] values, string units, int groupId)
+        public static List<AcousticValue> CreateMultiple(string[] names, double[] values, string units, int groupID)
         {
             List<AcousticValue> list = new List<AcousticValue>();
             for (int i = 0; i < names.Length && i < values.Length; i++)
             {
-                list.Add(new AcousticValue(names[i], values[i], units, groupId));
+                list.Add(new AcousticValue(names[i], values[i], units, groupID));
             }
             return list;
         }
 
-        public static List<AcousticValue> CreateMultiple(string[] names, float[] values, string units, int groupId)
+        public static List<AcousticValue> CreateMultiple(string[] names, float[] values, string units, int groupID)
         {
-            return CreateMultiple(names, Array.ConvertAll(values, x => (double)x), units, groupId);
+            return CreateMultiple(names, Array.ConvertAll(values, x => (double)x), units, groupID);
         }
 
         /// <summary>
         /// One value per name, all with the same units, parameter data and group.
         /// </summary>
-        public static List<AcousticValue> CreateMultiple(string[] names, float[] values, string units, string parameterData, int groupId)
+        public static List<AcousticValue> CreateMultiple(string[] names, float[] values, string units, string parameterData, int groupID)
         {
-            List<AcousticValue> list = CreateMultiple(names, values, units, groupId);
+            List<AcousticValue> list = CreateMultiple(names, values, units, groupID);
             foreach (AcousticValue value in list)
             {
                 value.ParameterData = parameterData;

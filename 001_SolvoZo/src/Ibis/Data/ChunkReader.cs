@@ -24,7 +24,9 @@ namespace SolvoZo.Ibis.Data
 			{ "pk1a", typeof(PeakAChunk) }, { "pk2a", typeof(PeakAChunk) },
 			{ "octa", typeof(OctAChunk) }, { "wnda", typeof(WndAChunk) }, { "tima", typeof(TimAChunk) },
 			{ "ptma", typeof(PtmAChunk) }, { "gena", typeof(GenAChunk) }, { "cala", typeof(CalAChunk) },
-			{ "otpa", typeof(OtpAChunk) }, { "ofta", typeof(OftAChunk) },
+			{ "otpa", typeof(OtpAChunk) }, { "ofta", typeof(OftAChunk) }, { "usra", typeof(UsrAChunk) },
+			{ "thma", typeof(ThmAChunk) }, { "ovda", typeof(OvdAChunk) }, { "ovdb", typeof(OvdBChunk) },
+			{ "oina", typeof(OinAChunk) }, { "opka", typeof(OpkAChunk) }, { "oota", typeof(OotAChunk) },
 		};
 
 		/// <summary>The key of a record name: "in1a" gives "in1".</summary>

@@ -65,16 +65,16 @@ namespace SolvoZo.Ibis.Data
 			set { ultLevel = value; }
 		}
 
-		/// <summary>The name of the SPL max value this channel stores, e.g. "LASmax".</summary>
+		/// <summary>The name of the SPL max value this channel stores, e.g. "LASMax" (its minimum is stored as "LASMin").</summary>
 		public string SPLTypeString
 		{
-			get { return "L" + maxFreqWeighting + (maxTimeWeighting == SPLTimeWeighting.Slow ? "S" : "F") + "max"; }
+			get { return "L" + maxFreqWeighting + (maxTimeWeighting == SPLTimeWeighting.Slow ? "S" : "F") + "Max"; }
 		}
 
-		/// <summary>The name of the upper-limit value this channel stores, e.g. "LASult".</summary>
+		/// <summary>The name of the upper-limit value this channel stores, e.g. "LASUlt".</summary>
 		public string UltTypeString
 		{
-			get { return "L" + ultFreqWeighting + ultTimeWeighting.ToString().Substring(0, 1) + "ult"; }
+			get { return "L" + ultFreqWeighting + ultTimeWeighting.ToString().Substring(0, 1) + "Ult"; }
 		}
 
 		/// <summary>Enables the channel with the integrator's name and settings.</summary>
@@ -124,10 +124,10 @@ namespace SolvoZo.Ibis.Data
 			set { timeHistoryRate = value; }
 		}
 
-		/// <summary>The name of the peak value this channel stores, e.g. "LCpk".</summary>
+		/// <summary>The name of the peak value this channel stores, e.g. "LCPeak".</summary>
 		public string PeakTypeString
 		{
-			get { return "L" + freqWeighting + "pk"; }
+			get { return "L" + freqWeighting + "Peak"; }
 		}
 	}
 
@@ -151,7 +151,7 @@ namespace SolvoZo.Ibis.Data
 		}
 	}
 
-	/// <summary>"gena": general settings: tamper (movement) thresholds, dose warning, calibrator level, bluetooth.</summary>
+	/// <summary>"gena": general settings: tamper (movement) thresholds, dose warning, calibrator level, bluetooth, first run, the badge's description.</summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct GenAChunk
 	{
@@ -164,6 +164,16 @@ namespace SolvoZo.Ibis.Data
 		public ushort DoseWarningLevel;
 		public float ExpectedCalLevel;
 		private byte bluetooth;
+		private byte firstRun;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+		public string BadgeDescription;
+
+		/// <summary>The badge has not been set up since its factory settings.</summary>
+		public bool FirstRun
+		{
+			get { return firstRun != 0; }
+			set { firstRun = (byte)(value ? 1 : 0); }
+		}
 
 		public bool IsBluetoothEnabled
 		{
@@ -225,7 +235,7 @@ namespace SolvoZo.Ibis.Data
 		}
 	}
 
-	/// <summary>"otpa" (system settings): the factory noise corrections, overload point and microphone sensitivity.</summary>
+	/// <summary>"otpa" (system settings): the factory noise corrections, overload point, and the microphone's sensitivity, serial and type.</summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct OtpAChunk
 	{
@@ -234,6 +244,10 @@ namespace SolvoZo.Ibis.Data
 		public float NoiseCorrectionZ;
 		public float OverloadPoint;
 		public float MicSensitivity;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+		public string MicSerial;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+		public string MicType;
 	}
 
 	/// <summary>"ofta" (system settings): the factory offsets of the octave bands (31.5 Hz .. 16 kHz).</summary>

@@ -6,13 +6,14 @@ using System.Text;
 namespace SolvoZo.Ibis.Data
 {
 	/// <summary>
-	/// The badge's user settings ("setting"): "RIFF", the size of the rest, "SET ", then the
-	/// settings records as ChunkReader lays them out (our own plain choice of layout, the same
-	/// framing as the Betta instruments' settings block). Chunks holds each record by its key; a
-	/// record no struct holds is kept as its bytes. Callers change the records, put them back under
-	/// their key, and Flush writes them all, in their order, back to the stream they came from.
+	/// A file of the badge (settings, overall results, time history): "RIFF", the size of the rest,
+	/// a four-character form type, then the records as ChunkReader lays them out (our own plain
+	/// choice of layout, the same framing as the Betta instruments' settings block). Chunks holds
+	/// each record by its key; a record no struct holds is kept as its bytes. Callers change the
+	/// records, put them back under their key, and Flush writes them all, in their order, back to
+	/// the stream they came from.
 	/// </summary>
-	public class SettingsStream : Stream
+	public abstract class IBWaveStream : Stream
 	{
 		private const int HEADER_SIZE = 12;
 
@@ -20,12 +21,7 @@ namespace SolvoZo.Ibis.Data
 		private readonly string form;
 		private readonly List<Tuple<string, string>> order = new List<Tuple<string, string>>();
 
-		public SettingsStream(Stream stream)
-			: this(stream, "SET ")
-		{
-		}
-
-		protected SettingsStream(Stream stream, string form)
+		protected IBWaveStream(Stream stream, string form)
 		{
 			this.stream = stream;
 			this.form = form;
@@ -120,11 +116,20 @@ namespace SolvoZo.Ibis.Data
 		#endregion
 	}
 
+	/// <summary>The badge's user settings ("setting"), form type "SET ".</summary>
+	public class SettingsStream : IBWaveStream
+	{
+		public SettingsStream(Stream stream)
+			: base(stream, "SET ")
+		{
+		}
+	}
+
 	/// <summary>
 	/// The badge's system (factory, one-time-programmed) settings ("system"): framed as the user
 	/// settings, with "OTP " as the form type (our own choice). It holds the otp and oft records.
 	/// </summary>
-	public class OtpSettingsStream : SettingsStream
+	public class OtpSettingsStream : IBWaveStream
 	{
 		public OtpSettingsStream(Stream stream)
 			: base(stream, "OTP ")
