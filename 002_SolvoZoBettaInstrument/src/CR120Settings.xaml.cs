@@ -24,9 +24,10 @@ using SolvoZo.Ibis.Data;
 using SolvoZo.SMS.Update;
 using Newtonsoft.Json;
 using Telerik.Windows.Controls;
-using ExchangeRate = SolvoZo.Ibis.Data.ExchangeRate;
-using FrequencyWeighting = SolvoZo.Ibis.Data.FrequencyWeighting;
-using TimeWeighting = SolvoZo.Ibis.Data.TimeWeighting;
+using ExchangeRate = SolvoZo.Betta.Data.Calculation.ExchangeRate;
+using FrequencyWeighting = SolvoZo.Betta.Data.Calculation.FrequencyWeighting;
+using TimeWeighting = SolvoZo.Betta.Data.Calculation.TimeWeighting;
+using SPLTimeWeighting = SolvoZo.Ibis.Data.SPLTimeWeighting;
 
 namespace SolvoZo.Betta.Instrument
 {

@@ -123,6 +123,12 @@ namespace SolvoZo.Ibis.Data
 			: base(stream, "SET ")
 		{
 		}
+
+		/// <summary>A settings file (a backup, or the badge's own), opened for reading or for reading and writing.</summary>
+		public SettingsStream(string fileName, FileAccess access)
+			: this(new FileStream(fileName, FileMode.Open, access, access == FileAccess.Read ? FileShare.ReadWrite : FileShare.Read))
+		{
+		}
 	}
 
 	/// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using SolvoZo.Betta.Data.Calculation;
 
@@ -158,10 +159,10 @@ namespace SolvoZo.Ibis.Data
 		public byte TamperThresholdX;
 		public byte TamperThresholdY;
 		public byte TamperThresholdZ;
-		/// <summary>The integrator (1 .. 4) whose dose is watched; 0 for none.</summary>
-		public byte DoseWarningIntegrator;
-		/// <summary>Percent.</summary>
-		public ushort DoseWarningLevel;
+		/// <summary>The integrator whose dose is watched (its place among the integrators).</summary>
+		public int DoseWarningIntegrator;
+		/// <summary>Percent; 0 for off.</summary>
+		public int DoseWarningLevel;
 		public float ExpectedCalLevel;
 		private byte bluetooth;
 		private byte firstRun;
@@ -209,29 +210,148 @@ namespace SolvoZo.Ibis.Data
 		}
 	}
 
-	/// <summary>"tima": the weekly timers (on/off).</summary>
-	[StructLayout(LayoutKind.Sequential, Pack = 1)]
-	public struct TimAChunk
+	/// <summary>A task of the weekly timer: what it does, at which time of the day.</summary>
+	public class ScheduledTask
 	{
+		public ScheduledTaskType Command { get; set; }
+		/// <summary>From midnight; a stop or resume past midnight is more than a day.</summary>
+		public TimeSpan TimeStamp { get; set; }
+	}
+
+	/// <summary>
+	/// "tima": the weekly timer: on/off (byte), the days it runs on (byte, bit 0 Monday .. bit 6
+	/// Sunday), then its 24 tasks, each the command (byte) and the time from midnight (UInt32 seconds).
+	/// </summary>
+	public struct TimAChunk : IChunkData
+	{
+		public const int TASKS = 24;
+		private const int TASK_SIZE = 5;
+
 		private byte timersEnabled;
+		private byte days;
+		private ScheduledTask[] tasks;
 
 		public bool TimersEnabled
 		{
 			get { return timersEnabled != 0; }
 			set { timersEnabled = (byte)(value ? 1 : 0); }
 		}
+
+		public bool Monday { get { return Day(0); } set { Day(0, value); } }
+		public bool Tuesday { get { return Day(1); } set { Day(1, value); } }
+		public bool Wednesday { get { return Day(2); } set { Day(2, value); } }
+		public bool Thursday { get { return Day(3); } set { Day(3, value); } }
+		public bool Friday { get { return Day(4); } set { Day(4, value); } }
+		public bool Saturday { get { return Day(5); } set { Day(5, value); } }
+		public bool Sunday { get { return Day(6); } set { Day(6, value); } }
+
+		private bool Day(int bit)
+		{
+			return (days & (1 << bit)) != 0;
+		}
+
+		private void Day(int bit, bool on)
+		{
+			days = (byte)(on ? days | (1 << bit) : days & ~(1 << bit));
+		}
+
+		/// <summary>The tasks in their order; with enabledOnly, those whose command is not Disabled.</summary>
+		public IList<ScheduledTask> GetTasks(bool enabledOnly)
+		{
+			List<ScheduledTask> list = new List<ScheduledTask>();
+			foreach (ScheduledTask task in tasks ?? new ScheduledTask[0])
+			{
+				if (task != null && (!enabledOnly || task.Command != ScheduledTaskType.Disabled))
+					list.Add(task);
+			}
+			return list;
+		}
+
+		/// <summary>Sets the tasks (at most TASKS; the places left are Disabled).</summary>
+		public void SetTasks(IList<ScheduledTask> list)
+		{
+			tasks = new ScheduledTask[TASKS];
+			for (int i = 0; i < TASKS; i++)
+				tasks[i] = i < list.Count ? list[i] : new ScheduledTask();
+		}
+
+		public void Parse(byte[] data)
+		{
+			timersEnabled = data.Length > 0 ? data[0] : (byte)0;
+			days = data.Length > 1 ? data[1] : (byte)0;
+			tasks = new ScheduledTask[TASKS];
+			for (int i = 0; i < TASKS; i++)
+			{
+				int at = 2 + i * TASK_SIZE;
+				tasks[i] = at + TASK_SIZE <= data.Length
+					? new ScheduledTask() { Command = (ScheduledTaskType)data[at], TimeStamp = TimeSpan.FromSeconds(BitConverter.ToUInt32(data, at + 1)) }
+					: new ScheduledTask();
+			}
+		}
+
+		public byte[] ToBytes()
+		{
+			byte[] data = new byte[2 + TASKS * TASK_SIZE];
+			data[0] = timersEnabled;
+			data[1] = days;
+			for (int i = 0; i < TASKS && tasks != null && i < tasks.Length; i++)
+			{
+				int at = 2 + i * TASK_SIZE;
+				data[at] = (byte)tasks[i].Command;
+				BitConverter.GetBytes((uint)tasks[i].TimeStamp.TotalSeconds).CopyTo(data, at + 1);
+			}
+			return data;
+		}
 	}
 
-	/// <summary>"ptma": the scheduled tasks (on/off).</summary>
-	[StructLayout(LayoutKind.Sequential, Pack = 1)]
-	public struct PtmAChunk
+	/// <summary>A scheduled task of the noise pen: what it does, when (UInt32 seconds since 1970).</summary>
+	public struct NPScheduledTask
 	{
+		public ScheduledTaskType scheduledCommand;
+		public uint TimeStamp;
+	}
+
+	/// <summary>
+	/// "ptma": the scheduled measurements (noise pen): on/off (byte), then 16 tasks, each the
+	/// command (byte) and its time (UInt32 seconds since 1970).
+	/// </summary>
+	public struct PtmAChunk : IChunkData
+	{
+		public const int TASKS = 16;
+		private const int TASK_SIZE = 5;
+
 		private byte timersEnabled;
+		public NPScheduledTask[] scheduledTasks;
 
 		public bool TimersEnabled
 		{
 			get { return timersEnabled != 0; }
 			set { timersEnabled = (byte)(value ? 1 : 0); }
+		}
+
+		public void Parse(byte[] data)
+		{
+			timersEnabled = data.Length > 0 ? data[0] : (byte)0;
+			scheduledTasks = new NPScheduledTask[TASKS];
+			for (int i = 0; i < TASKS && 1 + (i + 1) * TASK_SIZE <= data.Length; i++)
+			{
+				int at = 1 + i * TASK_SIZE;
+				scheduledTasks[i].scheduledCommand = (ScheduledTaskType)data[at];
+				scheduledTasks[i].TimeStamp = BitConverter.ToUInt32(data, at + 1);
+			}
+		}
+
+		public byte[] ToBytes()
+		{
+			byte[] data = new byte[1 + TASKS * TASK_SIZE];
+			data[0] = timersEnabled;
+			for (int i = 0; i < TASKS && scheduledTasks != null && i < scheduledTasks.Length; i++)
+			{
+				int at = 1 + i * TASK_SIZE;
+				data[at] = (byte)scheduledTasks[i].scheduledCommand;
+				BitConverter.GetBytes(scheduledTasks[i].TimeStamp).CopyTo(data, at + 1);
+			}
+			return data;
 		}
 	}
 
