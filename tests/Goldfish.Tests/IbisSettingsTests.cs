@@ -62,6 +62,38 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void WeeklyTimer_TasksAndDaysAreWrittenAndReadBack()
+        {
+            byte[] data = Block(Chunk("tima", 2 + 24 * 5));
+            using (SettingsStream settings = new SettingsStream(new MemoryStream(data, true)))
+            {
+                TimAChunk tim = (TimAChunk)settings.Chunks["tim"];
+                tim.TimersEnabled = true;
+                tim.Tuesday = true;
+                tim.Sunday = true;
+                tim.SetTasks(new List<ScheduledTask>
+                {
+                    new ScheduledTask() { Command = ScheduledTaskType.Start, TimeStamp = TimeSpan.FromHours(22) },
+                    new ScheduledTask() { Command = ScheduledTaskType.Stop, TimeStamp = TimeSpan.FromHours(26) },
+                });
+                settings.Chunks["tim"] = tim;
+                settings.Flush();
+            }
+
+            using (SettingsStream again = new SettingsStream(new MemoryStream(data, false)))
+            {
+                TimAChunk tim = (TimAChunk)again.Chunks["tim"];
+                Assert.True(tim.TimersEnabled && tim.Tuesday && tim.Sunday);
+                Assert.False(tim.Monday);
+                IList<ScheduledTask> tasks = tim.GetTasks(true);
+                Assert.Equal(2, tasks.Count);
+                Assert.Equal(ScheduledTaskType.Stop, tasks[1].Command);
+                Assert.Equal(TimeSpan.FromHours(26), tasks[1].TimeStamp);
+                Assert.Equal(24, tim.GetTasks(false).Count);
+            }
+        }
+
+        [Fact]
         public void SettingsBlock_WithAChunkPastItsEndIsRefused()
         {
             byte[] data = Block(Chunk("in1a", 8));
