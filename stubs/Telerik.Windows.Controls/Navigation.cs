@@ -296,4 +296,22 @@ namespace Telerik.Windows.Controls
             foreach (Window w in shown.ToList()) w.Close();
         }
     }
+
+    /// <summary>A content host that is disabled while IsBusy is set, with BusyContent as its tool tip.</summary>
+    public class RadBusyIndicator : ContentControl
+    {
+        public static readonly DependencyProperty IsBusyProperty = DependencyProperty.Register("IsBusy", typeof(bool), typeof(RadBusyIndicator),
+            new FrameworkPropertyMetadata(false, (d, e) => ((RadBusyIndicator)d).Update()));
+        public static readonly DependencyProperty BusyContentProperty = DependencyProperty.Register("BusyContent", typeof(object), typeof(RadBusyIndicator),
+            new FrameworkPropertyMetadata(null, (d, e) => ((RadBusyIndicator)d).Update()));
+
+        public bool IsBusy { get { return (bool)GetValue(IsBusyProperty); } set { SetValue(IsBusyProperty, value); } }
+        public object BusyContent { get { return GetValue(BusyContentProperty); } set { SetValue(BusyContentProperty, value); } }
+
+        private void Update()
+        {
+            IsEnabled = !IsBusy;
+            ToolTip = IsBusy ? BusyContent : null;
+        }
+    }
 }

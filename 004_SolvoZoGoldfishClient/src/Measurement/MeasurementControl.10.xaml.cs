@@ -6,6 +6,7 @@ using SolvoZo.Betta.Instrument;
 using SolvoZo.Goldfish.Client.Organisation;
 using SolvoZo.Goldfish.Client.Trigger;
 using SolvoZo.Goldfish.Data;
+using SolvoZo.Goldfish.Instrument;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Graphs;
@@ -38,7 +39,7 @@ using UserControl = System.Windows.Controls.UserControl;
 
 namespace SolvoZo.Goldfish.Client.Measurement
 {
-  public partial class MeasurementControl : UserControl, IComponentConnector, IStyleConnector
+  public partial class MeasurementControl : UserControl, IComponentConnector
   {
 
     #region " Audit "

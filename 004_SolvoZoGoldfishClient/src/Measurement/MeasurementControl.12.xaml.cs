@@ -8,6 +8,7 @@ using SolvoZo.Betta.Data.Calculation;
 using static SolvoZo.Betta.Data.Calculation.OctaveHelper;
 using System.Windows.Media;
 using SolvoZo.Goldfish.Report;
+using SolvoZo.Betta.Report;
 using Telerik.Windows.Controls.GridView;
 using SolvoZo.Goldfish.Data;
 using System.ComponentModel;

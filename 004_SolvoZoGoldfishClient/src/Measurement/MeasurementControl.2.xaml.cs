@@ -46,9 +46,9 @@ namespace SolvoZo.Goldfish.Client.Measurement
             InitializeComponent();
 
             #region Translations
-            txtGraphUnits.Text = Language.Units + " = " + SolvoZo.Squid.Languages.Language.dB;
-            Resources.Add("ChangeSummaryView", Language.ChangeSummaryView);
-            Resources.Add("TimeHistoryPopUpToolTip", Language.ChangeTimeHistoryView);
+            txtGraphUnits.Text = Goldfish.Languages.Language.Units + " = " + SolvoZo.Squid.Languages.Language.dB;
+            Resources.Add("ChangeSummaryView", Goldfish.Languages.Language.ChangeSummaryView);
+            Resources.Add("TimeHistoryPopUpToolTip", Goldfish.Languages.Language.ChangeTimeHistoryView);
 
 
             // main
@@ -59,77 +59,77 @@ namespace SolvoZo.Goldfish.Client.Measurement
             label4.Content = SolvoZo.Squid.Languages.Language.Instrument;
 
             lblCalLabel.Content = SolvoZo.Squid.Languages.Language.Calibration;
-            bdrCalDetails.ToolTip = Language.CalibrationDetails;
+            bdrCalDetails.ToolTip = Goldfish.Languages.Language.CalibrationDetails;
 
             imgQuickReport.Source = new BitmapImage(new Uri(SolvoZo.GUILibrary.Resources.ImageManager.GetPath("quickreport")));
-            txtQuickReport.Text = Language.QuickReport;
+            txtQuickReport.Text = Goldfish.Languages.Language.QuickReport;
 
             imgVoiceTag.Source = new BitmapImage(new Uri(SolvoZo.GUILibrary.Resources.ImageManager.GetPath("audio")));
-            txtVoiceTag.Text = Language.PlayVoiceTag;
-            mnuRemoveVoiceTag.Header = Language.RemoveVoiceTag;
+            txtVoiceTag.Text = Goldfish.Languages.Language.PlayVoiceTag;
+            mnuRemoveVoiceTag.Header = Goldfish.Languages.Language.RemoveVoiceTag;
 
-            btnPicture.ToolTip = Language.AddEditPicture;
+            btnPicture.ToolTip = Goldfish.Languages.Language.AddEditPicture;
             imgPicture.Source = new BitmapImage(new Uri(SolvoZo.GUILibrary.Resources.ImageManager.GetPath("addpicture")));
-            txtPicture.Text = Language.AddPicture;
+            txtPicture.Text = Goldfish.Languages.Language.AddPicture;
 
-            txtViewMap.Text = Language.ViewMap;
+            txtViewMap.Text = Goldfish.Languages.Language.ViewMap;
 
-            mnuRemoveAttach.Header = Language.RemoveAttachment;
-            mnuRemovePicture.Header = Language.RemovePicture;
+            mnuRemoveAttach.Header = Goldfish.Languages.Language.RemoveAttachment;
+            mnuRemovePicture.Header = Goldfish.Languages.Language.RemovePicture;
 
-            txtSummary.Text = Language.SummaryTab;
-            lblChangeSummary.Text = Language.ChangeSummaryView;
+            txtSummary.Text = Goldfish.Languages.Language.SummaryTab;
+            lblChangeSummary.Text = Goldfish.Languages.Language.ChangeSummaryView;
             
             txtTimeHistory.Text = SolvoZo.Squid.Languages.Language.TimeHistory;
-            lblChangeTimeHistory.Text = Language.ChangeTimeHistoryView;
+            lblChangeTimeHistory.Text = Goldfish.Languages.Language.ChangeTimeHistoryView;
 
-            txtOctave1.Text = Language.FrequencyBands1;
-            txtOctave2.Text = Language.FrequencyBands2;
+            txtOctave1.Text = Goldfish.Languages.Language.FrequencyBands1;
+            txtOctave2.Text = Goldfish.Languages.Language.FrequencyBands2;
 
-            txtDetail.Text = Language.Detail;
+            txtDetail.Text = Goldfish.Languages.Language.Detail;
 
             txtReports.Text = SolvoZo.Squid.Languages.Language.Reports;
 
-            txt3D1.Text = Language.FrequencyAnalysis1;
-            txt3D2.Text = Language.FrequencyAnalysis2;
+            txt3D1.Text = Goldfish.Languages.Language.FrequencyAnalysis1;
+            txt3D2.Text = Goldfish.Languages.Language.FrequencyAnalysis2;
 
-            txtPeriodCalc1.Text = Language.PeriodicCalculation1;
-            txtPeriodCalc2.Text = Language.PeriodicCalculation2;
+            txtPeriodCalc1.Text = Goldfish.Languages.Language.PeriodicCalculation1;
+            txtPeriodCalc2.Text = Goldfish.Languages.Language.PeriodicCalculation2;
 
-            txtHearingDefenders1.Text = Language.Hearing;
-            txtHearingDefenders2.Text = Language.Defenders;
+            txtHearingDefenders1.Text = Goldfish.Languages.Language.Hearing;
+            txtHearingDefenders2.Text = Goldfish.Languages.Language.Defenders;
 
-            txtPlaceAdd.Text = Language.SetPlace;
-            txtPersonAdd.Text = Language.SetPerson;
-            txtProjectAdd.Text = Language.SetProject;
+            txtPlaceAdd.Text = Goldfish.Languages.Language.SetPlace;
+            txtPersonAdd.Text = Goldfish.Languages.Language.SetPerson;
+            txtProjectAdd.Text = Goldfish.Languages.Language.SetProject;
 
-            ((StackPanel)this.tabSummary.Header).ToolTip = Language.SummaryTab;
+            ((StackPanel)this.tabSummary.Header).ToolTip = Goldfish.Languages.Language.SummaryTab;
             ((StackPanel)this.tabTimeHistory.Header).ToolTip = SolvoZo.Squid.Languages.Language.TimeHistory;
-            ((StackPanel)this.tabOctave.Header).ToolTip = Language.FrequencyBands1 + " " + Language.FrequencyBands2;
-            ((StackPanel)this.tabDetail.Header).ToolTip = Language.Detail;
+            ((StackPanel)this.tabOctave.Header).ToolTip = Goldfish.Languages.Language.FrequencyBands1 + " " + Goldfish.Languages.Language.FrequencyBands2;
+            ((StackPanel)this.tabDetail.Header).ToolTip = Goldfish.Languages.Language.Detail;
             ((StackPanel)this.tabReports.Header).ToolTip = SolvoZo.Squid.Languages.Language.Reports;
-            ((StackPanel)this.tabHearingDefenders.Header).ToolTip = Language.Hearing + " " + Language.Defenders;
-            ((StackPanel)this.tab3D.Header).ToolTip = Language.FrequencyAnalysis1 + " " + Language.FrequencyAnalysis2;
-            ((StackPanel)this.tabPeriodCalc.Header).ToolTip = Language.PeriodicCalculation;
+            ((StackPanel)this.tabHearingDefenders.Header).ToolTip = Goldfish.Languages.Language.Hearing + " " + Goldfish.Languages.Language.Defenders;
+            ((StackPanel)this.tab3D.Header).ToolTip = Goldfish.Languages.Language.FrequencyAnalysis1 + " " + Goldfish.Languages.Language.FrequencyAnalysis2;
+            ((StackPanel)this.tabPeriodCalc.Header).ToolTip = Goldfish.Languages.Language.PeriodicCalculation;
             //octave tab
 
 
-            radOctaveOverall.Content = Language.Overall;
+            radOctaveOverall.Content = Goldfish.Languages.Language.Overall;
             radOctaveTimeHistory.Content = SolvoZo.Squid.Languages.Language.TimeHistory;
 
-            radOctave11.Content = Language._11Octave;
-            radOctave13.Content = Language._13Octave;
+            radOctave11.Content = Goldfish.Languages.Language._11Octave;
+            radOctave13.Content = Goldfish.Languages.Language._13Octave;
 
             chkOctaveA.Content = "A"; chkOctaveC.Content = "C";
 
-            btnOctavePlay.ToolTip = Language.PlayPause;
+            btnOctavePlay.ToolTip = Goldfish.Languages.Language.PlayPause;
 
             lblOverloadOctave.Text = SolvoZo.Squid.Languages.Language.Overload;
             lblOverloadSummary.Text = SolvoZo.Squid.Languages.Language.Overload;
 
-            lblLegend.Text = Language.Legend;
+            lblLegend.Text = Goldfish.Languages.Language.Legend;
 
-            bdrTHSelected.ToolTip = Language.ClickToSelectTimeHistory;
+            bdrTHSelected.ToolTip = Goldfish.Languages.Language.ClickToSelectTimeHistory;
 
             lblTimeHistorySelect.Text = SolvoZo.Squid.Languages.Language.TimeHistory;
 
@@ -137,29 +137,29 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
             // Only columns 0, 1 and 4 get translated headers; the columns in between keep the
             // headers they already have.
-            lstOctaves.Columns[0].Header = Language.Band;
-            lstOctaves.Columns[1].Header = Language.Unweighted;
-            lstOctaves.Columns[4].Header = Language.Units;
+            lstOctaves.Columns[0].Header = Goldfish.Languages.Language.Band;
+            lstOctaves.Columns[1].Header = Goldfish.Languages.Language.Unweighted;
+            lstOctaves.Columns[4].Header = Goldfish.Languages.Language.Units;
 
-            lblOctFreqWeighting.Text = Language.FrequencyWeighting + ":";
-            chkOctaveZ.Content = Language.Unweighted;
+            lblOctFreqWeighting.Text = Goldfish.Languages.Language.FrequencyWeighting + ":";
+            chkOctaveZ.Content = Goldfish.Languages.Language.Unweighted;
 
-            txtHighest.Text = Language.Highest;
-            txtTone.Text = Language.Tone;
+            txtHighest.Text = Goldfish.Languages.Language.Highest;
+            txtTone.Text = Goldfish.Languages.Language.Tone;
 
-            lblMeasurementValues.Content = Language.MeasurementValues;
-            lblMeasurementInfo.Content = Language.MeasurementInfo;
+            lblMeasurementValues.Content = Goldfish.Languages.Language.MeasurementValues;
+            lblMeasurementInfo.Content = Goldfish.Languages.Language.MeasurementInfo;
 
             lblTimeHistory.Content = SolvoZo.Squid.Languages.Language.TimeHistory;
-            lblLoadTimeHistory.Text = Language.ClickToLoad_;
-            btnLoadTHDetail.Content = Language.Broadband;
-            btnLoadOTHDetail.Content = Language._11Octave;
-            btnLoadTOTHDetail.Content = Language._13Octave;
-            chkCombineMarkers.Content = Language.CombineSimilarMarkers;
+            lblLoadTimeHistory.Text = Goldfish.Languages.Language.ClickToLoad_;
+            btnLoadTHDetail.Content = Goldfish.Languages.Language.Broadband;
+            btnLoadOTHDetail.Content = Goldfish.Languages.Language._11Octave;
+            btnLoadTOTHDetail.Content = Goldfish.Languages.Language._13Octave;
+            chkCombineMarkers.Content = Goldfish.Languages.Language.CombineSimilarMarkers;
 
             lstDetail.Columns[0].Header = SolvoZo.Squid.Languages.Language.Type;
             lstDetail.Columns[1].Header = SolvoZo.Squid.Languages.Language.Value;
-            lstDetail.Columns[2].Header = Language.Units;
+            lstDetail.Columns[2].Header = Goldfish.Languages.Language.Units;
             // Rows are grouped by their Category property, so each row type must expose a property
             // with that name.
             lstDetail.GroupDescriptors.Add(new GroupDescriptor() { Member = "Category" });
@@ -168,70 +168,70 @@ namespace SolvoZo.Goldfish.Client.Measurement
             lstInfo.Columns[1].Header = SolvoZo.Squid.Languages.Language.Value;
             lstInfo.GroupDescriptors.Add(new GroupDescriptor() { Member = "Category" });
 
-            mnuMain.Header = Language.Actions;
-            mnuMain.ToolTip = Language.MeasurementActions;
+            mnuMain.Header = Goldfish.Languages.Language.Actions;
+            mnuMain.ToolTip = Goldfish.Languages.Language.MeasurementActions;
 
             // The favourite menu item offers whichever action flips the current favourite state.
             if (!core.GetFavourite(measurement))
             {
-                mnuFavourite.Header = Language.AddToFavourites;
+                mnuFavourite.Header = Goldfish.Languages.Language.AddToFavourites;
             }
             else
             {
-                mnuFavourite.Header = Language.RemoveFromFavourites;
+                mnuFavourite.Header = Goldfish.Languages.Language.RemoveFromFavourites;
             }
-            mnuQuickReport.Header = Language.QuickReport;
-            mnuCreateShortcut.Header = Language.CreateDesktopShortcut;
+            mnuQuickReport.Header = Goldfish.Languages.Language.QuickReport;
+            mnuCreateShortcut.Header = Goldfish.Languages.Language.CreateDesktopShortcut;
 
-            txtOrgPerson.Text = Language.Person;
-            txtOrgPlace.Text = Language.Place;
-            txtOrgProject.Text = Language.Project;
+            txtOrgPerson.Text = Goldfish.Languages.Language.Person;
+            txtOrgPlace.Text = Goldfish.Languages.Language.Place;
+            txtOrgProject.Text = Goldfish.Languages.Language.Project;
 
-            mnuDelete.Header = Language.DeleteMeasurementMenu;
+            mnuDelete.Header = Goldfish.Languages.Language.DeleteMeasurementMenu;
 
             mnuClose.Header = SolvoZo.Squid.Languages.Language.Close;
             mnuExport.Header = SolvoZo.Squid.Languages.Language.Export + "…";
             mnuHelp.Header = SolvoZo.Squid.Languages.Language.Help;
 
-            mnuExportTHSum.Header = Language.ExportGraph + "…";
-            mnuGoToAudio.Header = Language.GoToTimeHistoryView;
-            mnuGoToAudio2.Header = Language.GoToFrequencyBandsView;
-            mnuGoToTimeHistory.Header = Language.GoToTimeHistoryView;
-            mnuOctaveExport.Header = Language.ExportTable + "…";
-            mnuDetailExport.Header = Language.ExportTable + "…";
-            mnuDetailTHExport.Header = Language.ExportTable + "…";
-            mnuMarkerExport.Header = Language.ExportTable + "…";
-            mnuExportAudio.Header = Language.ExportAudio + "…";
-            mnuInfoExport.Header = Language.ExportTable + "…";
+            mnuExportTHSum.Header = Goldfish.Languages.Language.ExportGraph + "…";
+            mnuGoToAudio.Header = Goldfish.Languages.Language.GoToTimeHistoryView;
+            mnuGoToAudio2.Header = Goldfish.Languages.Language.GoToFrequencyBandsView;
+            mnuGoToTimeHistory.Header = Goldfish.Languages.Language.GoToTimeHistoryView;
+            mnuOctaveExport.Header = Goldfish.Languages.Language.ExportTable + "…";
+            mnuDetailExport.Header = Goldfish.Languages.Language.ExportTable + "…";
+            mnuDetailTHExport.Header = Goldfish.Languages.Language.ExportTable + "…";
+            mnuMarkerExport.Header = Goldfish.Languages.Language.ExportTable + "…";
+            mnuExportAudio.Header = Goldfish.Languages.Language.ExportAudio + "…";
+            mnuInfoExport.Header = Goldfish.Languages.Language.ExportTable + "…";
 
-            mnuChangePlace.Header = Language.ChangePlace;
-            mnuEditPlace.Header = Language.EditPlace + "…";
+            mnuChangePlace.Header = Goldfish.Languages.Language.ChangePlace;
+            mnuEditPlace.Header = Goldfish.Languages.Language.EditPlace + "…";
             mnuViewMorePlace.Header = SolvoZo.Squid.Languages.Language.ViewMeasurements;
 
-            mnuChangePerson.Header = Language.ChangePerson;
-            mnuEditPerson.Header = Language.EditPerson + "…";
+            mnuChangePerson.Header = Goldfish.Languages.Language.ChangePerson;
+            mnuEditPerson.Header = Goldfish.Languages.Language.EditPerson + "…";
             mnuViewMorePerson.Header = SolvoZo.Squid.Languages.Language.ViewMeasurements;
 
-            mnuChangeProject.Header = Language.ChangeProject;
-            mnuEditProject.Header = Language.EditProject + "…";
+            mnuChangeProject.Header = Goldfish.Languages.Language.ChangeProject;
+            mnuEditProject.Header = Goldfish.Languages.Language.EditProject + "…";
             mnuViewMoreProject.Header = SolvoZo.Squid.Languages.Language.ViewMeasurements;
 
             mnuViewMeasInstrument.Header = SolvoZo.Squid.Languages.Language.ViewMeasurements;
-            mnuFindPlace.Header = Language.FindPlaceFromLocation;
-            mnuFindPlace2.Header = Language.FindPlaceFromLocation;
+            mnuFindPlace.Header = Goldfish.Languages.Language.FindPlaceFromLocation;
+            mnuFindPlace2.Header = Goldfish.Languages.Language.FindPlaceFromLocation;
 
-            chartOctaveSum.XAxisTitle = Language.Frequency_Hz;
+            chartOctaveSum.XAxisTitle = Goldfish.Languages.Language.Frequency_Hz;
             chartOctaveSum.YAxisTitle = SolvoZo.Squid.Languages.Language.Level_dB;
-            chartOctaveSum.NoDataText = Language.GraphNotEnoughData;
-            mnuExportOctaveSum.Header = Language.ExportGraph + "…";
-            mnuOctaveSumGoToOctave.Header = Language.GoToFrequencyBandsView + "…";
+            chartOctaveSum.NoDataText = Goldfish.Languages.Language.GraphNotEnoughData;
+            mnuExportOctaveSum.Header = Goldfish.Languages.Language.ExportGraph + "…";
+            mnuOctaveSumGoToOctave.Header = Goldfish.Languages.Language.GoToFrequencyBandsView + "…";
 
 
-            chartOctave.XAxisTitle = Language.Frequency_Hz;
+            chartOctave.XAxisTitle = Goldfish.Languages.Language.Frequency_Hz;
             chartOctave.YAxisTitle = SolvoZo.Squid.Languages.Language.Level_dB;
 
-            chartOctave.NoDataText = Language.GraphNotEnoughData;
-            mnuExportOctaveChart.Header = Language.ExportGraph + "…";
+            chartOctave.NoDataText = Goldfish.Languages.Language.GraphNotEnoughData;
+            mnuExportOctaveChart.Header = Goldfish.Languages.Language.ExportGraph + "…";
 
             mnuOctaveViewSettings.Header = SolvoZo.Squid.Languages.Language.ViewSettings + "…";
 
@@ -280,15 +280,15 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 Source = new BitmapImage(new Uri(SolvoZo.GUILibrary.Resources.ImageManager.GetPath("delete")))
             };
 
-            txtNotes.ToolTip = Language.AdditionalNotesHere;
+            txtNotes.ToolTip = Goldfish.Languages.Language.AdditionalNotesHere;
 
-            mnuSpeechRecognition.Header = Language.AutoFillUsingVoiceTag;
-            btnSpeechRecognition.Content = Language.AutoFillUsingVoiceTag;
+            mnuSpeechRecognition.Header = Goldfish.Languages.Language.AutoFillUsingVoiceTag;
+            btnSpeechRecognition.Content = Goldfish.Languages.Language.AutoFillUsingVoiceTag;
 
-            this.Resources.Add("NotesTooltip", Language.AdditionalNotesHere);
-            this.Resources.Add("MarkerExcluded", Language.MarkerExcluded);
-            this.Resources.Add("MarkerIncluded", Language.MarkerIncluded);
-            this.Resources.Add("MarkerPartial", Language.MarkerPartial);
+            this.Resources.Add("NotesTooltip", Goldfish.Languages.Language.AdditionalNotesHere);
+            this.Resources.Add("MarkerExcluded", Goldfish.Languages.Language.MarkerExcluded);
+            this.Resources.Add("MarkerIncluded", Goldfish.Languages.Language.MarkerIncluded);
+            this.Resources.Add("MarkerPartial", Goldfish.Languages.Language.MarkerPartial);
 
             // Details must be loaded before the band checks below, which read measurement.Detail.
             this.measurement.LoadDetails(connection);
@@ -445,12 +445,12 @@ namespace SolvoZo.Goldfish.Client.Measurement
             #region Populate Time History Detail list
             TextBox txt = new TextBox();
             txt.Text = SolvoZo.Squid.Languages.Language.Graph;
-            txt.ToolTip = Language.THTabTimeHistoryTooltip;
+            txt.ToolTip = Goldfish.Languages.Language.THTabTimeHistoryTooltip;
             lstTimeHistoryView.Items.Add(txt);
 
             txt = new TextBox();
-            txt.Text = Language.Markers;
-            txt.ToolTip = Language.THTabMarkerTooltip;
+            txt.Text = Goldfish.Languages.Language.Markers;
+            txt.ToolTip = Goldfish.Languages.Language.THTabMarkerTooltip;
             lstTimeHistoryView.Items.Add(txt);
 
             // Selecting the graph entry by default keeps the time history view from opening with
@@ -648,7 +648,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                     Logger.Exception(ex, "MODULE." + name);
                     mnuMain.Items.Remove(me);
 
-                    System.Windows.Forms.MessageBox.Show("The " + name + " module caused an error and has been disabled.\n" + "If this problem persists contact the author.", Language.NoiseTools, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                    System.Windows.Forms.MessageBox.Show("The " + name + " module caused an error and has been disabled.\n" + "If this problem persists contact the author.", Goldfish.Languages.Language.NoiseTools, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                 }
             }
         }

@@ -37,7 +37,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
 	/// <summary>
 	/// Interaction logic for MeasurementControl.xaml
 	/// </summary>
-	public partial class MeasurementControl : UserControl, System.Windows.Markup.IStyleConnector
+	public partial class MeasurementControl : UserControl
 	{
 		#region Eventhandlers
 

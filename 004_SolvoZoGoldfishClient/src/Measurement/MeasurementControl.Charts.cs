@@ -319,7 +319,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                     }
                 }
                 lstTimeHistorySelected.Items.Refresh();
-                lstTimeHistorySelected.ToolTip = Language.ApproxTimeHistoryTooltip1;
+                lstTimeHistorySelected.ToolTip = Goldfish.Languages.Language.ApproxTimeHistoryTooltip1;
             }
             else
             {
@@ -818,22 +818,22 @@ namespace SolvoZo.Goldfish.Client.Measurement
         private static string ShowIntegrator(Integrator i)
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(Language.ExchangeRate + ": ");
+            sb.Append(Goldfish.Languages.Language.ExchangeRate + ": ");
             sb.Append(i.exchangeRate);
             sb.Append("\n" + SolvoZo.Squid.Languages.Language.Threshold + ": ");
             // Numbers are formatted with the invariant culture, so they appear the same whatever
             // the user's locale.
             sb.Append(i.threshold.ToString(System.Globalization.CultureInfo.InvariantCulture));
             sb.Append(" dB");
-            sb.Append("\n" + Language.TimeWeighting + ": ");
+            sb.Append("\n" + Goldfish.Languages.Language.TimeWeighting + ": ");
             sb.Append(i.timeWeighting);
-            sb.Append("\n" + Language.CriterionTime + ": ");
+            sb.Append("\n" + Goldfish.Languages.Language.CriterionTime + ": ");
             sb.Append(i.CriterionTimeHours.ToString(System.Globalization.CultureInfo.InvariantCulture));
             sb.Append(" h");
-            sb.Append("\n" + Language.CriterionLevel + ": ");
+            sb.Append("\n" + Goldfish.Languages.Language.CriterionLevel + ": ");
             sb.Append(i.criterionLevel.ToString(System.Globalization.CultureInfo.InvariantCulture));
             sb.Append(" dB");
-            sb.Append("\n" + Language.FrequencyWeighting + ": ");
+            sb.Append("\n" + Goldfish.Languages.Language.FrequencyWeighting + ": ");
             sb.Append(i.freqWeighting);
             return sb.ToString();
         }
