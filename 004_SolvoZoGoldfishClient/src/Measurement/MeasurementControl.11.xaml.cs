@@ -673,7 +673,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 if (voiceTag!= null && voiceTag.Contains("VT16000"))
                     sampleRate = 16000;
 
-                var lstResults = await global::SpeechClient.Recognise(sampleRate, CultureInfo.CurrentUICulture.Name, byteData, this.core.CloudAccount.Token);
+                var lstResults = await SpeechClient.Recognise(sampleRate, CultureInfo.CurrentUICulture.Name, byteData, this.core.CloudAccount.Token);
                 if (lstResults != null)
                 {
                     // Each recognition starts a fresh list of alternatives, and the index goes

@@ -28,6 +28,7 @@ using Telerik.Windows.Controls;
 using Microsoft.Win32;
 using System.Diagnostics.Eventing.Reader;
 using SolvoZo.Goldfish.Data;
+using SolvoZo.GUILibrary.Graphs;
 using System.Windows.Media.TextFormatting;
 
 namespace SolvoZo.Goldfish.Client.Measurement
@@ -388,7 +389,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
             // own sample rate. The first uses out and the second ref, so octaveSampleRate must
             // already hold a value before this call.
             availableTimeHistory = core.GetAvailableTimeHistory(measurement, out thSampleRate);
-            availableOctaveTimeHistory = core.GetAvailableOctaveTimeHistory(measurement, ref octaveSampleRate);
+            availableOctaveTimeHistory = core.GetAvailableOctaveTimeHistory(measurement, out octaveSampleRate);
 
             timeHistorySelected = new List<TimeHistoryGraphDataType>(); //dataset selected
 

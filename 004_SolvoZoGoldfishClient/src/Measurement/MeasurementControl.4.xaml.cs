@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Betta.Data;
 using SolvoZo.GUILibrary.Graphs;
+using SolvoZo.Betta.Report;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Database;
 using SolvoZo.SMS.Error;

@@ -143,10 +143,10 @@ namespace SolvoZo.Goldfish.Client.Measurement
             // Columns are built in the same order as the row cells: date, time, one per band, then
             // status.
             detailTHColumns = new List<String>();
-            detailTHColumns.Add(GoldfishLanguage.Date);
-            detailTHColumns.Add(GoldfishLanguage.Time);
+            detailTHColumns.Add(SolvoZo.Squid.Languages.Language.Date);
+            detailTHColumns.Add(SolvoZo.Squid.Languages.Language.Time);
             detailTHColumns.AddRange(octaveBands.Select(x => x.FullName));
-            detailTHColumns.Add(GoldfishLanguage.Status);
+            detailTHColumns.Add(SolvoZo.Squid.Languages.Language.Status);
 
             // Status is filled from markers after all rows exist. The sample rate is passed so
             // marker times can be matched to row indices.
@@ -242,12 +242,12 @@ namespace SolvoZo.Goldfish.Client.Measurement
             }
 
             detailTHColumns = new List<String>();
-            detailTHColumns.Add(GoldfishLanguage.Date);
-            detailTHColumns.Add(GoldfishLanguage.Time);
+            detailTHColumns.Add(SolvoZo.Squid.Languages.Language.Date);
+            detailTHColumns.Add(SolvoZo.Squid.Languages.Language.Time);
             // The third-octave bands are cast to OctaveBand so the same FullName column names are
             // used.
             detailTHColumns.AddRange(thirdOctaveBands.Select(x => ((OctaveBand)x).FullName));
-            detailTHColumns.Add(GoldfishLanguage.Status);
+            detailTHColumns.Add(SolvoZo.Squid.Languages.Language.Status);
 
             AddStatusFromMarkers(measurement, detailTHValues, thirdOctaveSampleRate);
         }
@@ -584,7 +584,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
             if (hasThirdOctaveUnchecked && hasOctaveUnchecked)
             {
-                core.GetOctaveAndThirdTimeHistory(measurement, ref octaveTHData, ref thirdoctaveTHData, ref octaveSampleRate, ref octaveParameterData, ref thirdoctaveParameterData);
+                core.GetOctaveAndThirdTimeHistory(measurement, out octaveTHData, out thirdoctaveTHData, out octaveSampleRate, out octaveParameterData, out thirdoctaveParameterData);
             }
             else if (hasThirdOctaveUnchecked)
             {

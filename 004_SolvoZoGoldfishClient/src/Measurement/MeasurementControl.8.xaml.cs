@@ -70,7 +70,7 @@ namespace SolvoZo.Goldfish.Client.Measurement {
                 // Decibel values go through the core's decimal-place setting first, then show one
                 // or two decimals.
                 if (av.Units == "dB") {
-                    value = core.ShowDecimalPlaces(av.ToSingle()).ToString("0.0#");
+                    value = core.ShowDecimalPlaces(av.ToSingle());
                 } else if (av.Name.EndsWith("MaxTime")) {
                     DateTime dt;
                     if (DateTime.TryParse((string)av.Value, Betta.Extra.Converter.INTERNAL_CULTURE, System.Globalization.DateTimeStyles.None, out dt)) {

@@ -178,7 +178,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                             // banner layout ends up reflecting only the last visible marker
                             // processed.
                             var overallIncrease = false;
-                            summaryValues = Graph.GetMarkerSummaryValues(this.markers[i], this.graphMainTimeHistory.SortedSeries, 0, ref incompleteOverallSeries, ref overallIncrease, this.extraRecalculationData);
+                            summaryValues = Graph.GetMarkerSummaryValues(this.markers[i], this.graphMainTimeHistory.SortedSeries, 0, out incompleteOverallSeries, out overallIncrease, this.extraRecalculationData);
 
                             if (overallIncrease)
                             {

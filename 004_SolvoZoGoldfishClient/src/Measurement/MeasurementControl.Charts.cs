@@ -363,7 +363,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 try
                 {
                     conn.Open();
-                    SolvoZo.Betta.Database.MeasurementManager.QuickStore(measurement, conn, false);
+                    SolvoZo.Betta.Data.MeasurementManager.QuickStore(measurement, conn, false);
                 }
                 catch (SolvoZo.Betta.Database.DBException)
                 {
