@@ -77,6 +77,15 @@ namespace SolvoZo.Betta.Extra
         }
 
         /// <summary>
+        /// A number of seconds as a TimeSpan to the exact tick; TimeSpan.FromSeconds rounds to the
+        /// millisecond.
+        /// </summary>
+        public static TimeSpan FromSecondsAccurately(this double seconds)
+        {
+            return TimeSpan.FromTicks((long)Math.Round(seconds * TimeSpan.TicksPerSecond));
+        }
+
+        /// <summary>
         /// An instrument time stamp "yyMMddHHmmss", each pair written as its decimal digits
         /// (e.g. "440607123435" -> 2044-06-07 12:34:35).
         /// </summary>
