@@ -673,7 +673,9 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 if (voiceTag!= null && voiceTag.Contains("VT16000"))
                     sampleRate = 16000;
 
-                var lstResults = await SpeechClient.Recognise(sampleRate, CultureInfo.CurrentUICulture.Name, byteData, this.core.CloudAccount.Token);
+                RecognitionConfig config = new RecognitionConfig { Encoding = "LINEAR16", SampleRate = sampleRate, CultureInfo = CultureInfo.CurrentUICulture.Name, MaxAlternatives = 5 };
+                SpeechResult speech = await SpeechClient.Recognise(config, byteData, this.core.CloudAccount.Id.ToString(), this.core.CloudAccount.Token.AccessToken);
+                var lstResults = speech?.results?.SelectMany(r => r.alternatives).Select(a => new { Text = a.transcript }).ToList();
                 if (lstResults != null)
                 {
                     // Each recognition starts a fresh list of alternatives, and the index goes

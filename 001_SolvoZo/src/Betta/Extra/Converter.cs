@@ -99,7 +99,7 @@ namespace SolvoZo.Betta.Extra
         /// second (at most 3) as the sample rate (samples a second) needs: 8 a second gives
         /// "12:00:00.125".
         /// </summary>
-        public static string TimeSpanToString(TimeSpan time, double sampleRate, bool showHours)
+        public static string TimeSpanToString(this TimeSpan time, double sampleRate, bool showHours)
         {
             int decimals = 0;
             if (sampleRate > 1)
