@@ -127,7 +127,7 @@ namespace SolvoZo.Goldfish.Client
 
         private void mnuCloud_Click(object sender, RoutedEventArgs e)
         {
-            OptimusCloudSettings optimusCloudSettings = new OptimusCloudSettings(core);
+            Settings.OptimusCloudSettings optimusCloudSettings = new Settings.OptimusCloudSettings(core);
             optimusCloudSettings.ShowDialog();
         }
 
@@ -413,7 +413,7 @@ namespace SolvoZo.Goldfish.Client
         /// After measurements were added, deleted or moved: the trees and the deleted counter are
         /// filled again.
         /// </summary>
-        private void RefreshMeasurementLists()
+        internal void RefreshMeasurementLists()
         {
             PopulateTrees();
             ShowDeletedCount();

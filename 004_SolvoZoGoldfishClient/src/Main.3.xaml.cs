@@ -53,7 +53,7 @@ namespace SolvoZo.Goldfish.Client
 
             // Load all measurements below a group
             if (item.Item is GoldfishGroup)
-                ((BackgroundLoadData)e.Argument).results = core.LoadMeasurements((GoldfishGroup)item.Item, GoldfishMeasurementLoadingType.Favourites,new DateTime());
+                ((BackgroundLoadData)e.Argument).results = core.LoadMeasurements((GoldfishGroup)item.Item, GoldfishMeasurementLoadingType.Favourite,new DateTime());
         }
 
         #region Load instruments & groups
@@ -375,7 +375,7 @@ namespace SolvoZo.Goldfish.Client
             // match the labels used when the branch was built.
             if (item.Item is string && (string)item.Item == Languages.Language.Favourites)
             {
-                ((BackgroundLoadData)e.Argument).results = core.LoadMeasurementsCloud(CloudSync.FileStatus.Marked);
+                ((BackgroundLoadData)e.Argument).results = core.LoadMeasurementsCloud(CloudSync.FileStatus.Manual);
                 return;
             }
 

@@ -476,7 +476,7 @@ namespace SolvoZo.Goldfish.Client
                 var status = await core.CloudSync.CheckStatus(temp);
                 // The status list is indexed in parallel with temp, so this relies on CheckStatus
                 // returning one entry per measurement in the same order.
-                IEnumerable<GoldfishMeasurement> tempAsk = temp.Where((x, i) => status[i] == FileStatus.StoredAsTemp);
+                IEnumerable<GoldfishMeasurement> tempAsk = temp.Where((x, i) => status[i] == CloudSync.FileStatus.Temporary);
                 if (tempAsk.Count() > 0)
                 {
                     foreach (GoldfishMeasurement m in tempAsk)
@@ -490,7 +490,7 @@ namespace SolvoZo.Goldfish.Client
                     }
                 }
 
-                IEnumerable<GoldfishMeasurement> unstored = temp.Where((x, i) => status[i] == FileStatus.NotStored);
+                IEnumerable<GoldfishMeasurement> unstored = temp.Where((x, i) => status[i] == CloudSync.FileStatus.NotFound);
                 if (unstored.Count() > 0)
                 {
                     CloudBackup back = new CloudBackup(core, unstored.ToArray(), true);
@@ -502,15 +502,15 @@ namespace SolvoZo.Goldfish.Client
                     // Every previously unstored file takes the storage mode chosen in the dialog.
                     // The statuses are then patched in place so the share info below reflects what
                     // was just uploaded.
-                    FileStatus statusex = back.StoredAsTemp ? FileStatus.StoredAsTemp : FileStatus.OnlyStoredPermanently;
+                    CloudSync.FileStatus statusex = back.StoredAsTemp ? CloudSync.FileStatus.Temporary : CloudSync.FileStatus.Manual;
                     for (int i = 0; i < status.Count; i++)
-                        if (status[i] == FileStatus.NotStored)
+                        if (status[i] == CloudSync.FileStatus.NotFound)
                             status[i] = statusex;
                 }
 
                 // Any status other than StoredAsTemp, including permanent storage, is reported as
                 // OnlyStoredPermanently.
-                IEnumerable<OptimusCloud.ShareInfo> info = temp.Select((x, i) => new OptimusCloud.ShareInfo() { Name = x.Name, Time = x.StartTime, UniqueId = x.UniqueId, Type = status[i] == FileStatus.StoredAsTemp ? OptimusCloud.FileType.StoredAsTemp : OptimusCloud.FileType.OnlyStoredPermanently });
+                IEnumerable<OptimusCloud.ShareInfo> info = temp.Select((x, i) => new OptimusCloud.ShareInfo() { Name = x.Name, Time = x.StartTime, UniqueId = x.UniqueId, Type = status[i] == CloudSync.FileStatus.Temporary ? OptimusCloud.FileType.StoredAsTemp : OptimusCloud.FileType.OnlyStoredPermanently });
 
                 var response = await OptimusCloud.GetShareLink(core.CloudAccount, info.ToArray());
                 CloudShareLink c = new CloudShareLink(response);
@@ -530,7 +530,7 @@ namespace SolvoZo.Goldfish.Client
                 var status = await core.CloudSync.CheckStatus(temp);
                 // Temporary files count as not backed up here, so a backup promotes them as well
                 // as uploading new ones.
-                IEnumerable<GoldfishMeasurement> unstored = temp.Where((x, i) => status[i] == FileStatus.NotStored || status[i] == FileStatus.StoredAsTemp);
+                IEnumerable<GoldfishMeasurement> unstored = temp.Where((x, i) => status[i] == CloudSync.FileStatus.NotFound || status[i] == CloudSync.FileStatus.Temporary);
                 if (unstored.Count() == 0)
                     System.Windows.Forms.MessageBox.Show("These measurements are already stored in Optimus Cloud.", Languages.Language.NoiseTools, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
                 else

@@ -69,7 +69,6 @@ namespace SolvoZo.Goldfish.Client
 		internal MenuItem mnuDatabases;
 		internal MenuItem mnuStorage;
 		internal MenuItem mnuCustomSummary;
-		internal MenuItem mnuToolsAdvanced;
 		internal MenuItem mnuWindow;
 		internal MenuItem mnuHelp;
 		internal MenuItem mnuManual;
@@ -366,18 +365,9 @@ namespace SolvoZo.Goldfish.Client
 			mnuCustomSummary = new MenuItem();
 			mnuCustomSummary.Click += mnuCustomSummary_Click;
 
-			// These two sub-items are local variables with no field, so they can only be reached
-			// through mnuToolsAdvanced.Items or through their handlers' sender.
-			mnuToolsAdvanced = new MenuItem();
-			MenuItem advancedFirst = new MenuItem();
-			advancedFirst.Click += MenuItem_Click;
-			MenuItem advancedSecond = new MenuItem();
-			advancedSecond.Click += MenuItem_Click_10;
-			AddItems(mnuToolsAdvanced, advancedFirst, advancedSecond);
-
 			// The position in this list sets the order in the Tools menu. mnuToolsSep1 divides the
 			// tool commands from the transfer and import/export entries.
-			AddItems(mnuTools, mnuCloud, mnuCalSpeakers, mnuTemplateEditor, mnuCombineReport, mnuToolsSep1, mnuTransfer, mnuImport, mnuExport, mnuDatabases, mnuStorage, mnuCustomSummary, mnuToolsAdvanced);
+			AddItems(mnuTools, mnuCloud, mnuCalSpeakers, mnuTemplateEditor, mnuCombineReport, mnuToolsSep1, mnuTransfer, mnuImport, mnuExport, mnuDatabases, mnuStorage, mnuCustomSummary);
 
 			mnuWindow = new MenuItem();
 			mnuWindow.SubmenuClosed += mnuWindow_SubmenuClosed;

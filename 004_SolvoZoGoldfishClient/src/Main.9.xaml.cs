@@ -15,7 +15,7 @@ using Window = System.Windows.Window;
 #nullable enable
 namespace SolvoZo.Goldfish.Client
 {
-    public partial class Main : Window, IComponentConnector, IStyleConnector
+    public partial class Main : Window, IStyleConnector
     {
         [DebuggerNonUserCode]
         [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]

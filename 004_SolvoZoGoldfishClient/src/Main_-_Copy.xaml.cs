@@ -205,7 +205,7 @@ namespace SolvoZo.Goldfish.Client {
         private void MouseUpHandler(object sender, MouseButtonEventArgs e) {
             // Releasing the mouse over the dragged element itself keeps the preview adorner. Any
             // other mouse-up removes it.
-            if (e.OriginalSource is DraggedElement) {
+            if (e.OriginalSource is DependencyObject over && (FindParent<MeasurementPreview>(over) != null || FindParent<GroupPreview>(over) != null)) {
                 return;
             }
             RemovePreviewAdorner();
@@ -660,7 +660,7 @@ namespace SolvoZo.Goldfish.Client {
                         date = DateTimeFromDayString(dayString, date);
                     }
                     if (date != new DateTime()) {
-                        bwArgs.results = core.LoadMeasurements((GoldfishGroup) item.Item, GoldfishMeasurementLoadingType.RecentDL, date);
+                        bwArgs.results = core.LoadMeasurements((GoldfishGroup) item.Item, GoldfishMeasurementLoadingType.RecentRecorded, date);
                         return;
                     }
                 }

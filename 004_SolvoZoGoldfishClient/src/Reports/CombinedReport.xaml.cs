@@ -231,7 +231,7 @@ namespace SolvoZo.Goldfish.Client.Reports
     public class CombinedReportItem
     {
         public string Name { get; set; }
-        public Report Report { get; set; }
+        public Telerik.Reporting.Report Report { get; set; }
         public int ReportId { get; set; }
         public override string ToString()
         {
