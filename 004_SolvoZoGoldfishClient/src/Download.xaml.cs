@@ -86,9 +86,9 @@ namespace SolvoZo.Goldfish.Client
             {
                 get
                 {
-                    if (Type.HasFlag(GoldfishMeasurementType.RawData_1Third))
+                    if (Type.HasFlag(GoldfishMeasurementType.ThirdOctaveFlag))
                         return GoldfishLanguage.Language._13Octave;
-                    if (Type.HasFlag(GoldfishMeasurementType.RawData_1Octave))
+                    if (Type.HasFlag(GoldfishMeasurementType.OctaveFlag))
                         return GoldfishLanguage.Language._11Octave;
                     return GoldfishLanguage.Language.Broadband;
                 }
@@ -1062,7 +1062,7 @@ namespace SolvoZo.Goldfish.Client
                     // NoisePen and CR:800C, even when the measurement type carries octave flags.
                     if( instrument.InstrumentTypeName != "CR:120" && instrument.InstrumentTypeName != "NoisePen" && instrument.InstrumentTypeName != "CR:800C" )
                     { 
-                        if (gm.Type.HasFlag(GoldfishMeasurementType.RawData_1Octave) || gm.Type.HasFlag(GoldfishMeasurementType.RawData_1Third))
+                        if (gm.Type.HasFlag(GoldfishMeasurementType.OctaveFlag) || gm.Type.HasFlag(GoldfishMeasurementType.ThirdOctaveFlag))
                             downloadingOctaves = true;
                     }
                 }
@@ -1177,13 +1177,13 @@ namespace SolvoZo.Goldfish.Client
                 // "Instrument" value instead of by the connected serial number.
                 foreach( IGrouping<string, SolvoZo.Betta.Data.Measurement> groups in selectedMeasurements.GroupBy( x => ((BasicMeasurement)x).Get<BasicValue>("Instrument").Value.ToString()))
                 {
-                    MeasurementManager.LinkCalibrations(core.MainDatabaseReadOnly, groups.Key, groups.Select(x => (BasicMeasurement)x).ToArray(), true);
+                    MeasurementManager.LinkCalibrations(core.MainDatabaseReadOnly, groups.Key, groups.Select(x => (BasicMeasurement)x).ToArray());
                 }
 
             }
             else
             {
-                MeasurementManager.LinkCalibrations(core.MainDatabaseReadOnly, instrument.SerialNumber, selectedMeasurements.Select(x => x as BasicMeasurement).ToArray(), true);
+                MeasurementManager.LinkCalibrations(core.MainDatabaseReadOnly, instrument.SerialNumber, selectedMeasurements.Select(x => x as BasicMeasurement).ToArray());
             }
             // The finish type decides which StoringComplete call ends the download. Audio is
             // requested last in the chain, so it wins when audio is both wanted and present;

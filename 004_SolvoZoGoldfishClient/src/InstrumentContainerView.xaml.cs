@@ -780,7 +780,7 @@ namespace SolvoZo.Goldfish.Client
 				   }
 				   Thread.Sleep(1000);
 
-				   MeasurementManager.LinkCalibrations(core.MainDatabaseReadOnly, instrument.SerialNumber, measurements.Select(x => (BasicMeasurement)x).ToArray(), true);
+				   MeasurementManager.LinkCalibrations(core.MainDatabaseReadOnly, instrument.SerialNumber, measurements.Select(x => (BasicMeasurement)x).ToArray());
 
 				   core.StoreMeasurementsNow(measurements.ToArray());
 

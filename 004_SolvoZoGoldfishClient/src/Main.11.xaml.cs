@@ -129,6 +129,54 @@ namespace SolvoZo.Goldfish.Client
         }
 
         /// <summary>
+        /// A measurement's place, person or project link: its tree opens at that node.
+        /// </summary>
+        internal void ShowPlaceMeasurements(Place place)
+        {
+            ShowInTree(expPlaces, rTreePlaces, place);
+        }
+
+        internal void ShowPersonMeasurements(Person person)
+        {
+            ShowInTree(expPeople, rTreePeople, person);
+        }
+
+        internal void ShowProjectMeasurements(Project project)
+        {
+            ShowInTree(expProjects, rTreeProjects, project);
+        }
+
+        private void ShowInTree(RadPanelBarItem panel, RadTreeView tree, object node)
+        {
+            if (node == null)
+            {
+                return;
+            }
+            panel.IsExpanded = true;
+            currentTree = tree;
+            ExpandTreeByPath(tree, node.ToString());
+        }
+
+        /// <summary>
+        /// A measurement renamed in its tab: the name is stored and the trees show it.
+        /// </summary>
+        internal void RenameMeasurement(GoldfishMeasurement measurement)
+        {
+            using (DBConnection connection = core.MainDatabase)
+            {
+                connection.Open();
+                measurement.LastModified = DateTime.UtcNow;
+                DBCommand cmd = new DBCommand("UPDATE Measurement SET Name = @Name, LastModified = @Modified WHERE ID = @ID");
+                cmd.AddParameter("@Name", measurement.Name);
+                cmd.AddParameter("@Modified", measurement.LastModified);
+                cmd.AddParameter("@ID", measurement.Id);
+                connection.Execute(cmd);
+                connection.Close();
+            }
+            RefreshMeasurementLists();
+        }
+
+        /// <summary>
         /// A popup under the element with the name and the GPS position.
         /// </summary>
         internal static void ShowPopupMap(string name, GpsPosition position, FrameworkElement element)

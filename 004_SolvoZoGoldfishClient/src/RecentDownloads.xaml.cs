@@ -94,7 +94,7 @@ namespace SolvoZo.Goldfish.Client {
         private void btnOpen_Click(object sender, RoutedEventArgs e) {
             if (lstDownloads.SelectedItems.Count > 0) {
                 // Every selected row is passed on, so several jobs can be reopened together.
-                var jobs = lstDownloads.SelectedItems.Select(x => ((RecentItem)x).Job).ToList();
+                var jobs = lstDownloads.SelectedItems.Cast<RecentItem>().Select(x => x.Job).ToList();
                 Download.ShowWindow(mainWindow, core, instrument, jobs);
                 Close();
             }
