@@ -102,6 +102,7 @@ namespace Telerik.Windows.Controls
         public string Name { get; set; }
         public string UniqueName { get; set; }
         public string ColumnGroupName { get; set; }
+        public DataTemplate GroupFooterTemplate { get; set; }
         public AggregateFunctionCollection AggregateFunctions { get { return aggregateFunctions; } }
         public DataTemplate CellEditTemplate { get { return CellEditingTemplate; } set { CellEditingTemplate = value; } }
         public bool IsVisible { get { return Visibility == Visibility.Visible; } set { Visibility = value ? Visibility.Visible : Visibility.Collapsed; } }

@@ -2170,6 +2170,24 @@ namespace SolvoZo.Goldfish.Data
         }
 
         /// <summary>
+        /// One value of a measurement being placed in a comparison table: the converted value of
+        /// the first (av1) or the other (av2) measurement and its detail category. AVEquals finds
+        /// the table row (name, label, category) that the value belongs in.
+        /// </summary>
+        public class DetailCompareItem
+        {
+            public AcousticValue av1;
+            public AcousticValue av2;
+            public string category;
+
+            public bool AVEquals(Tuple<string, string, string> row)
+            {
+                AcousticValue av = av1 ?? av2;
+                return av != null && row.Item1 == av.Name && row.Item3 == category;
+            }
+        }
+
+        /// <summary>
         /// Converts the acoustic value into readable human values: converts 'Hz' to 'Octave' for example
         /// Will look up the DisplayValue from the AcousticValue if this is present.
         /// </summary>

@@ -40,6 +40,16 @@ namespace SolvoZo.Goldfish.Data
         /// NoisePen has the same value as doseBadge2 (0x0011), so the two compare equal and cannot
         /// be told apart when read back.
         /// </summary>
-        NoisePen             = 0x0010 | 0x0001
+        NoisePen             = 0x0010 | 0x0001,
+
+        /// <summary>
+        /// A sound level meter measurement that holds frequency band values (octave or third octave).
+        /// </summary>
+        SlmFrequency         = 0x0040,
+
+        /// <summary>
+        /// A noise and reverberation time (Nrt) measurement, which holds band values too.
+        /// </summary>
+        Nrt                  = 0x0080
     }
 }

@@ -445,7 +445,7 @@ namespace SolvoZo.Goldfish.Client.Group
                 {
                     double res;
                     IList<string> available_time_history = core.GetAvailableTimeHistory(meas, out res);
-                    IList<string> available_octave_time_history = core.GetAvailableOctaveTimeHistory(meas, ref res);
+                    IList<string> available_octave_time_history = core.GetAvailableOctaveTimeHistory(meas, out res);
                     // Either list may come back null or empty. A measurement is only added to a
                     // dictionary when it has at least one entry, so presence in
                     // availableTimeHistory means there is usable data.

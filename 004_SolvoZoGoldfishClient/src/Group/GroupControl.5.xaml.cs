@@ -411,11 +411,11 @@ namespace SolvoZo.Goldfish.Client.Group
                 if (av2 == null)
                     continue;
 
-                cItem.av1 = GoldfishMeasurement.GetDetailCategoryAndConvertValue(av1, ref cItem.category, ref noValue, meas1.Integrators);
+                cItem.av1 = GoldfishMeasurement.GetDetailCategoryAndConvertValue(av1, out cItem.category, out noValue, meas1.Integrators);
 
                 string category2 = null;
                 bool noValue2 = false;
-                AcousticValue cav2 = GoldfishMeasurement.GetDetailCategoryAndConvertValue(av2, ref category2, ref noValue2, meas2.Integrators);
+                AcousticValue cav2 = GoldfishMeasurement.GetDetailCategoryAndConvertValue(av2, out category2, out noValue2, meas2.Integrators);
 
                 if (!(noValue || noValue2))
                 {
@@ -504,7 +504,7 @@ namespace SolvoZo.Goldfish.Client.Group
             foreach (AcousticValue av2 in measurement.Detail.Values)
             {                
                 GoldfishMeasurement.DetailCompareItem cItem = new GoldfishMeasurement.DetailCompareItem();
-                cItem.av2 = GoldfishMeasurement.GetDetailCategoryAndConvertValue(av2, ref cItem.category, ref noValue, measurement.Integrators);
+                cItem.av2 = GoldfishMeasurement.GetDetailCategoryAndConvertValue(av2, out cItem.category, out noValue, measurement.Integrators);
 
                 if (!noValue)
                 {

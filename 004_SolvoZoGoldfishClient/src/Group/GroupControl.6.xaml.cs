@@ -114,9 +114,9 @@ namespace SolvoZo.Goldfish.Client.Group
                             markersInGroup
                           , graphTimeHistories.SortedSeries
                           , false
-                          , 0, out overlapsFlag, out hasAttenuatedAndNonAttenuatedChannels
+                          , 0, ref overlapsFlag, ref hasAttenuatedAndNonAttenuatedChannels
                           , extraRecalculationData
-                          , out roundedDuration
+                          , ref roundedDuration
                             );
                     }
                     // The duration is cut to whole seconds; for example 125.7 s is shown as
@@ -290,10 +290,11 @@ namespace SolvoZo.Goldfish.Client.Group
             List<Marker> invertedMarkers = Marker.InvertMarkers(combinedMarkersList, measurementStartTime, measurementEndTime);
             double invertedRoundedDuration = 0;
             double roundedDuration = 0;
-            IList<AcousticValue> remainingValues = Graph.GetMarkerGroupSummaryValues(invertedMarkers, graphTimeHistories.SortedSeries, false, 0, out overlaps, out bool invertedHasAttenuatedAndNonAttenuatedChannels, extraRecalculationData, out invertedRoundedDuration);
+            bool invertedHasAttenuatedAndNonAttenuatedChannels = false, hasAttenuatedAndNonAttenuatedChannels = false;
+            IList<AcousticValue> remainingValues = Graph.GetMarkerGroupSummaryValues(invertedMarkers, graphTimeHistories.SortedSeries, false, 0, ref overlaps, ref invertedHasAttenuatedAndNonAttenuatedChannels, extraRecalculationData, ref invertedRoundedDuration);
             // Both calls write the same overlaps variable, so after this line it holds only the
             // result for the marked periods.
-            IList<AcousticValue> totalValues = Graph.GetMarkerGroupSummaryValues(combinedMarkersList, graphTimeHistories.SortedSeries, true, 0, out overlaps, out bool hasAttenuatedAndNonAttenuatedChannels, extraRecalculationData, out roundedDuration);
+            IList<AcousticValue> totalValues = Graph.GetMarkerGroupSummaryValues(combinedMarkersList, graphTimeHistories.SortedSeries, true, 0, ref overlaps, ref hasAttenuatedAndNonAttenuatedChannels, extraRecalculationData, ref roundedDuration);
             // A non-short-circuit OR is used, but both flags are already computed, so the result
             // equals that of ||; the accuracy note is shown if either the remainder or the total
             // mixes attenuated and non-attenuated channels.
