@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Betta.Data;
 using SolvoZo.GUILibrary.Graphs;
+using SolvoZo.Betta.Report;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Database;
 using SolvoZo.SMS.Error;
@@ -37,7 +38,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
 	/// <summary>
 	/// Interaction logic for MeasurementControl.xaml
 	/// </summary>
-	public partial class MeasurementControl : UserControl, System.Windows.Markup.IStyleConnector
+	public partial class MeasurementControl : UserControl
 	{
 		#region Eventhandlers
 
