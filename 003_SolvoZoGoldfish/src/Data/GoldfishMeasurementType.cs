@@ -50,6 +50,29 @@ namespace SolvoZo.Goldfish.Data
         /// <summary>
         /// A noise and reverberation time (Nrt) measurement, which holds band values too.
         /// </summary>
-        Nrt                  = 0x0080
+        Nrt                  = 0x0080,
+
+        /// <summary> The dose badge measurement under the name the report checks use. </summary>
+        NoiseDoseBadge       = doseBadge,
+
+        /// <summary>
+        /// The kinds below are one flag each, like SlmFrequency and Nrt: an attended log file,
+        /// a measurement whose values can be recalculated, broadband levels only, an archived
+        /// measurement, an air blast (overall and octave), a statistics measurement, the
+        /// optimisation and the noise monitoring kinds, and the raw data of octave and third
+        /// octave bands.
+        /// </summary>
+        AttendedLogfile      = 0x0100,
+        Calculable           = 0x0200,
+        Broadband            = 0x0400,
+        Archive              = 0x0800,
+        AirBlast             = 0x1000,
+        AirBlastOctave       = 0x2000,
+        Statistic            = 0x4000,
+        Optimization         = 0x8000,
+        NoiseMonitoringMultiple = 0x10000,
+        AircraftNoiseMonitoring = 0x20000,
+        RawData_1Octave      = 0x40000,
+        RawData_1Third       = 0x80000
     }
 }
