@@ -14,6 +14,7 @@ using SolvoZo.Goldfish.Data;
 using SolvoZo.GUILibrary.Graphs;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.ChartView;
+using Telerik.Windows.Controls.GridView;
 
 namespace SolvoZo.Goldfish.Client.Measurement
 {
@@ -77,6 +78,46 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 DateTime time = Converter.AddSecondsAccurately(source.StartTime, i / sampleRate);
                 rows[i].Add(string.Join(", ", rowMarkers.Where(m => m.Start <= time && time < m.End).Select(m => m.Name)));
             }
+        }
+
+        /// <summary>Fills the detail table with the octave time history, sample by sample.</summary>
+        private void btnLoadOTHDetail_Click(object sender, RoutedEventArgs e)
+        {
+            LoadDetailTimeHistory(bw2_DoWork);
+        }
+
+        /// <summary>Fills the detail table with the third-octave time history, sample by sample.</summary>
+        private void btnLoadTOTHDetail_Click(object sender, RoutedEventArgs e)
+        {
+            LoadDetailTimeHistory(bw3_DoWork);
+        }
+
+        private void LoadDetailTimeHistory(DoWorkEventHandler work)
+        {
+            Mouse.SetCursor(Cursors.Wait);
+            lstDetailTimeHistory.IsEnabled = false;
+            BackgroundWorker bw = new BackgroundWorker();
+            bw.DoWork += work;
+            bw.RunWorkerCompleted += bwDetail_RunWorkerCompleted;
+            bw.RunWorkerAsync();
+        }
+
+        /// <summary>One column for each name in detailTHColumns, bound to the same cell of each row.</summary>
+        private void bwDetail_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            Mouse.SetCursor(Cursors.Arrow);
+            lstDetailTimeHistory.IsEnabled = true;
+            if (e.Error != null || detailTHColumns == null)
+            {
+                return;
+            }
+            lstDetailTimeHistory.ItemsSource = null;
+            lstDetailTimeHistory.Columns.Clear();
+            for (int i = 0; i < detailTHColumns.Count; i++)
+            {
+                lstDetailTimeHistory.Columns.Add(new GridViewDataColumn { Header = detailTHColumns[i], DataMemberBinding = new System.Windows.Data.Binding("[" + i + "]") });
+            }
+            lstDetailTimeHistory.ItemsSource = detailTHValues;
         }
 
         #endregion

@@ -424,6 +424,25 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 }
             }
 
+            // The analysis modules that ask for this measurement add their item to the Actions
+            // menu and their tab.
+            foreach (IAnalysisModuleMenu module in analysisMenuModules)
+            {
+                if (module.AddMenuToMeasurement(measurement, HasOctave, HasThirdOctave, HasTimeHistory, HasOctaveTimeHistory, HasThirdOctaveTimeHistory, HasAudio))
+                {
+                    MenuItem item = new MenuItem { Header = module.MenuText, Tag = module };
+                    item.Click += AnalysisModuleMenu_Click;
+                    mnuMain.Items.Add(item);
+                }
+            }
+            foreach (IAnalysisModuleTab module in analysisTabModules)
+            {
+                if (module.AddTabToMeasurement(measurement, HasOctave, HasThirdOctave, HasTimeHistory, HasOctaveTimeHistory, HasThirdOctaveTimeHistory, HasAudio))
+                {
+                    tabMain.Items.Add(new TabItem { Header = module.TabText, Content = module.GetTabContent(measurement) });
+                }
+            }
+
             // Updating the last-used record runs on a pool thread so opening the screen does not
             // wait on it.
             ThreadPool.QueueUserWorkItem(new WaitCallback(UpdateLastUsed));
