@@ -381,10 +381,13 @@ namespace SolvoZo.Goldfish.Client
 			mnuSampleData.Click += mnuSampleData_Click;
 			mnuError = new MenuItem();
 			mnuError.Click += mnuError_Click;
+			mnuError.Header = "Error Report…";
 			menuLoupe = new MenuItem();
 			menuLoupe.Click += menuLoupe_Click;
+			menuLoupe.Header = "Log Files…";
 			mnuUpload = new MenuItem();
 			mnuUpload.Click += mnuUpload_Click;
+			mnuUpload.Header = SolvoZo.Goldfish.Languages.Language.OptimusCloud + "…";
 			mnuUpdates = new MenuItem();
 			mnuUpdates.Click += MenuCheckUpdates_Click;
 			mnuAbout = new MenuItem();
