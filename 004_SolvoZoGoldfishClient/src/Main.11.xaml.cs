@@ -41,7 +41,7 @@ namespace SolvoZo.Goldfish.Client
         /// </summary>
         private void DoReportTask()
         {
-            GoldfishMeasurement latest = core.LoadMeasurementsAll(DateTime.Today.AddYears(-100))
+            GoldfishMeasurement latest = core.LoadMeasurements(GoldfishMeasurementLoadingType.RecentRecorded, TimeSpan.FromDays(36500))
                 .OrderByDescending(m => m.StartTime).FirstOrDefault();
             if (latest == null)
             {
@@ -218,7 +218,8 @@ namespace SolvoZo.Goldfish.Client
         #region Groups and organisation
 
         /// <summary>
-        /// Puts the measurements in the group (GroupLink) and shows the node dropped on.
+        /// Adds the measurements to the group (a GroupLink row each, unless there is one) and
+        /// shows the node dropped on.
         /// </summary>
         private void SetGroup(IEnumerable<GoldfishMeasurement> measurements, GoldfishGroup group, string path)
         {
@@ -227,11 +228,14 @@ namespace SolvoZo.Goldfish.Client
                 connection.Open();
                 foreach (GoldfishMeasurement measurement in measurements)
                 {
-                    DBCommand cmd = new DBCommand("DELETE FROM GroupLink WHERE Measurement = @MID; INSERT INTO GroupLink (GroupID, Measurement) VALUES (@GID, @MID)");
+                    DBCommand cmd = new DBCommand("IF (SELECT COUNT(GroupID) FROM GroupLink WHERE GroupID = @GID AND Measurement = @MID) = 0 INSERT INTO GroupLink (GroupID, Measurement) VALUES (@GID, @MID)");
                     cmd.AddParameter("@GID", group.Id);
                     cmd.AddParameter("@MID", measurement.Id);
                     connection.Execute(cmd);
-                    measurement.Group = group;
+                    if (!measurement.Groups.Contains(group))
+                    {
+                        measurement.Groups.Add(group);
+                    }
                 }
                 connection.Close();
             }
