@@ -165,6 +165,123 @@ namespace SolvoZo.Goldfish.Client.Group
             }
         }
 
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            LoadSelectedTab();
+        }
+
+        private void tabGroup_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource == tabGroup)
+                LoadSelectedTab();
+        }
+
+        /// <summary>
+        /// Fills a tab the first time it is shown: the measurement list of the summary, the
+        /// measurements to drag into the exposure list, and the time history selection with its
+        /// graph. The detail tab loads itself (lstDetail_Loaded).
+        /// </summary>
+        private void LoadSelectedTab()
+        {
+            if (measurements == null || !IsLoaded)
+                return;
+            if (tabGroup.SelectedItem == tabSummary && !summaryLoaded)
+            {
+                lstMeasurements.ItemsSource = measurements;
+                ShowSummaryGraph();
+                summaryLoaded = true;
+            }
+            else if (tabGroup.SelectedItem == tabExposure && !exposureLoaded)
+            {
+                lstExpMeasurements.ItemsSource = measurements;
+                exposureLoaded = true;
+            }
+            else if (tabGroup.SelectedItem == tabTimeHistory && timeHistorySelected == null)
+            {
+                LoadTimeHistorySelection();
+                ReloadTimeHistory();
+            }
+        }
+
+        /// <summary>
+        /// Plots each value the current summary view names for its graph: one series per value,
+        /// one point per measurement at its start time.
+        /// </summary>
+        private void ShowSummaryGraph()
+        {
+            summaryGraphData.Clear();
+            GroupSummaryViewInfo summary = CurrentSummary;
+            if (summary != null && summary.Graph != null)
+            {
+                foreach (SummaryViewInfo.Panel.OptionalDataType opt in summary.Graph)
+                {
+                    var item = new DateValueSeriesItem { Name = opt.Primary };
+                    foreach (GoldfishMeasurement m in measurements)
+                    {
+                        AcousticValue v = m.GetValue(opt.Primary);
+                        if (v != null)
+                            item.DataPoints.Add(new SolvoZo.GUILibrary.DateValuePoint(m.StartTime, ValueHelper.ToSingle(v)));
+                    }
+                    if (item.DataPoints.Count > 0)
+                        summaryGraphData.Add(item);
+                }
+            }
+            txtSummaryGraphNoData.Visibility = summaryGraphData.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Another summary view picked from the list becomes the current one and is remembered
+        /// for groups with the same default view.
+        /// </summary>
+        private void lstSummaryView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            GroupSummaryViewInfo view = lstSummaryView.SelectedItem as GroupSummaryViewInfo;
+            if (view == null || view == lblSummaryView.Tag)
+                return;
+            CurrentSummary = view;
+            formState.State["Summary-" + DefaultSummary.Name] = view.Name;
+            formState.Save();
+            if (summaryLoaded)
+                ShowSummaryGraph();
+        }
+
+        /// <summary>
+        /// Puts one expander per category of available time history types into the selection
+        /// panel and starts with the default type (LAeq, else LAF, else the first one) shown.
+        /// </summary>
+        private void LoadTimeHistorySelection()
+        {
+            List<TimeHistoryGraphDataType> leqTypes, splTypes, peakTypes, movAvgTypes, octaveTypes, thirdTypes, lnsTypes, taktmaxTypes, miscTypes;
+            GetAvailableTimeHistoryByCategory(out leqTypes, out splTypes, out peakTypes, out movAvgTypes, out octaveTypes, out thirdTypes, out lnsTypes, out taktmaxTypes, out miscTypes);
+
+            var categories = new List<Tuple<string, List<TimeHistoryGraphDataType>>>
+            {
+                Tuple.Create("Leq", leqTypes),
+                Tuple.Create(SolvoZo.Goldfish.Languages.Language.Peak, peakTypes),
+                Tuple.Create("SPL", splTypes),
+                Tuple.Create(SolvoZo.Goldfish.Languages.Language.MovingAverage, movAvgTypes),
+                Tuple.Create(SolvoZo.Goldfish.Languages.Language.StatisticalLevels_Ln, lnsTypes),
+                Tuple.Create("Takt-maximal", taktmaxTypes),
+                Tuple.Create(SolvoZo.Goldfish.Languages.Language.Miscellaneous, miscTypes),
+                Tuple.Create(SolvoZo.Goldfish.Languages.Language._11Octave, octaveTypes),
+                Tuple.Create(SolvoZo.Goldfish.Languages.Language._13Octave, thirdTypes)
+            };
+            pnlTHEditList.Children.Clear();
+            foreach (var category in categories.Where(c => c.Item2.Count > 0))
+            {
+                pnlTHEditList.Children.Add(CreateTimeHistoryTypeSelector(category.Item1, category.Item2));
+            }
+
+            timeHistorySelected = new List<TimeHistoryGraphDataType>();
+            TimeHistoryGraphDataType def = categories.SelectMany(c => c.Item2).FirstOrDefault(t => t.DataType == defaultAvailableTimeHistory);
+            if (def != null)
+            {
+                def.ShowTimeHistory = true;
+                timeHistorySelected.Add(def);
+            }
+            lstTimeHistorySelected.ItemsSource = timeHistorySelected;
+        }
+
         private void mnuExportChart_Click(object sender, RoutedEventArgs e)
         {
             ExportHelper.ExportFromGraph((FrameworkElement)chartSpectrumComp.Parent);
