@@ -282,6 +282,34 @@ namespace SolvoZo.Goldfish.Client.Group
             lstTimeHistorySelected.ItemsSource = timeHistorySelected;
         }
 
+        private void mnuOpenMeasurement_Click(object sender, RoutedEventArgs e)
+        {
+            foreach (GoldfishMeasurement m in lstMeasurements.SelectedItems.OfType<GoldfishMeasurement>().ToList())
+            {
+                mainWindow.OpenMeasurement(m);
+            }
+        }
+
+        /// <summary>
+        /// Takes the selected measurements out of the group (Main deletes their links) and out of
+        /// this control's list.
+        /// </summary>
+        private void mnuRemoveFromGroup_Click(object sender, RoutedEventArgs e)
+        {
+            List<GoldfishMeasurement> selected = lstMeasurements.SelectedItems.OfType<GoldfishMeasurement>().ToList();
+            if (selected.Count == 0)
+                return;
+            mainWindow.RemoveFromGroup(selected, group);
+            measurements.RemoveAll(selected.Contains);
+            lstMeasurements.ItemsSource = null;
+            lstMeasurements.ItemsSource = measurements;
+        }
+
+        private void mnuExportGraph_Click(object sender, RoutedEventArgs e)
+        {
+            ExportHelper.ExportFromGraph((FrameworkElement)graphSummary.Parent);
+        }
+
         private void mnuExportChart_Click(object sender, RoutedEventArgs e)
         {
             ExportHelper.ExportFromGraph((FrameworkElement)chartSpectrumComp.Parent);
