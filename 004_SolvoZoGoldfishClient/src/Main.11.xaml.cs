@@ -41,7 +41,7 @@ namespace SolvoZo.Goldfish.Client
         /// </summary>
         private void DoReportTask()
         {
-            GoldfishMeasurement latest = core.LoadMeasurementsAll(DateTime.Today.AddYears(-100))
+            GoldfishMeasurement latest = core.LoadMeasurements(GoldfishMeasurementLoadingType.RecentRecorded, TimeSpan.FromDays(36500))
                 .OrderByDescending(m => m.StartTime).FirstOrDefault();
             if (latest == null)
             {
@@ -129,6 +129,54 @@ namespace SolvoZo.Goldfish.Client
         }
 
         /// <summary>
+        /// A measurement's place, person or project link: its tree opens at that node.
+        /// </summary>
+        internal void ShowPlaceMeasurements(Place place)
+        {
+            ShowInTree(expPlaces, rTreePlaces, place);
+        }
+
+        internal void ShowPersonMeasurements(Person person)
+        {
+            ShowInTree(expPeople, rTreePeople, person);
+        }
+
+        internal void ShowProjectMeasurements(Project project)
+        {
+            ShowInTree(expProjects, rTreeProjects, project);
+        }
+
+        private void ShowInTree(RadPanelBarItem panel, RadTreeView tree, object node)
+        {
+            if (node == null)
+            {
+                return;
+            }
+            panel.IsExpanded = true;
+            currentTree = tree;
+            ExpandTreeByPath(tree, node.ToString());
+        }
+
+        /// <summary>
+        /// A measurement renamed in its tab: the name is stored and the trees show it.
+        /// </summary>
+        internal void RenameMeasurement(GoldfishMeasurement measurement)
+        {
+            using (DBConnection connection = core.MainDatabase)
+            {
+                connection.Open();
+                measurement.LastModified = DateTime.UtcNow;
+                DBCommand cmd = new DBCommand("UPDATE Measurement SET Name = @Name, LastModified = @Modified WHERE ID = @ID");
+                cmd.AddParameter("@Name", measurement.Name);
+                cmd.AddParameter("@Modified", measurement.LastModified);
+                cmd.AddParameter("@ID", measurement.Id);
+                connection.Execute(cmd);
+                connection.Close();
+            }
+            RefreshMeasurementLists();
+        }
+
+        /// <summary>
         /// A popup under the element with the name and the GPS position.
         /// </summary>
         internal static void ShowPopupMap(string name, GpsPosition position, FrameworkElement element)
@@ -170,7 +218,8 @@ namespace SolvoZo.Goldfish.Client
         #region Groups and organisation
 
         /// <summary>
-        /// Puts the measurements in the group (GroupLink) and shows the node dropped on.
+        /// Adds the measurements to the group (a GroupLink row each, unless there is one) and
+        /// shows the node dropped on.
         /// </summary>
         private void SetGroup(IEnumerable<GoldfishMeasurement> measurements, GoldfishGroup group, string path)
         {
@@ -179,11 +228,14 @@ namespace SolvoZo.Goldfish.Client
                 connection.Open();
                 foreach (GoldfishMeasurement measurement in measurements)
                 {
-                    DBCommand cmd = new DBCommand("DELETE FROM GroupLink WHERE Measurement = @MID; INSERT INTO GroupLink (GroupID, Measurement) VALUES (@GID, @MID)");
+                    DBCommand cmd = new DBCommand("IF (SELECT COUNT(GroupID) FROM GroupLink WHERE GroupID = @GID AND Measurement = @MID) = 0 INSERT INTO GroupLink (GroupID, Measurement) VALUES (@GID, @MID)");
                     cmd.AddParameter("@GID", group.Id);
                     cmd.AddParameter("@MID", measurement.Id);
                     connection.Execute(cmd);
-                    measurement.Group = group;
+                    if (!measurement.Groups.Contains(group))
+                    {
+                        measurement.Groups.Add(group);
+                    }
                 }
                 connection.Close();
             }

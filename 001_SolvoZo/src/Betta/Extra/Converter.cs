@@ -77,6 +77,15 @@ namespace SolvoZo.Betta.Extra
         }
 
         /// <summary>
+        /// A number of seconds as a TimeSpan to the exact tick; TimeSpan.FromSeconds rounds to the
+        /// millisecond.
+        /// </summary>
+        public static TimeSpan FromSecondsAccurately(this double seconds)
+        {
+            return TimeSpan.FromTicks((long)Math.Round(seconds * TimeSpan.TicksPerSecond));
+        }
+
+        /// <summary>
         /// An instrument time stamp "yyMMddHHmmss", each pair written as its decimal digits
         /// (e.g. "440607123435" -> 2044-06-07 12:34:35).
         /// </summary>
@@ -90,7 +99,7 @@ namespace SolvoZo.Betta.Extra
         /// second (at most 3) as the sample rate (samples a second) needs: 8 a second gives
         /// "12:00:00.125".
         /// </summary>
-        public static string TimeSpanToString(TimeSpan time, double sampleRate, bool showHours)
+        public static string TimeSpanToString(this TimeSpan time, double sampleRate, bool showHours)
         {
             int decimals = 0;
             if (sampleRate > 1)
