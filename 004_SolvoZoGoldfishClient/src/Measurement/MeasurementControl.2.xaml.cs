@@ -426,6 +426,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
             // The analysis modules that ask for this measurement add their item to the Actions
             // menu and their tab.
+            HasThirdOctaveTimeHistory = availableOctaveTimeHistory.Any(x => x.Contains("thirdoctave"));
             foreach (IAnalysisModuleMenu module in analysisMenuModules)
             {
                 if (module.AddMenuToMeasurement(measurement, HasOctave, HasThirdOctave, HasTimeHistory, HasOctaveTimeHistory, HasThirdOctaveTimeHistory, HasAudio))
