@@ -322,6 +322,13 @@ namespace SolvoZo.Goldfish.Client
         /// </summary>
         private void Window_Drop(object sender, DragEventArgs e)
         {
+            // A tab dragged out of this window or a pop-out window comes back as a tab here.
+            if (e.Data.GetData(typeof(Helper.TabDragDataObject)) is Helper.TabDragDataObject tdo)
+            {
+                tdo.dragSuccessful = true;
+                AddTab(tdo.cti);
+                return;
+            }
             if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
             {
                 foreach (string file in files)

@@ -243,6 +243,7 @@ namespace SolvoZo.Goldfish.Client
 			Deactivated += Window_Deactivated;
 			MouseDown += Window_MouseDown;
 			GiveFeedback += Window_GiveFeedback;
+			AllowDrop = true;
 			Drop += Window_Drop;
 			Closed += Window_Closed;
 
