@@ -441,7 +441,8 @@ namespace SolvoZo.Goldfish.Client
 
         private void mnuHelp_SubmenuOpened(object sender, RoutedEventArgs e)
         {
-            mnuSampleData.IsEnabled = databaseEmpty || firstRun;
+            // The upload takes the measurements selected in a tree.
+            mnuUpload.IsEnabled = currentTree != null && currentTree.SelectedItems.OfType<GoldfishMeasurement>().Any();
         }
 
         /// <summary>Help, error report: shows the error display with the program's state.</summary>
