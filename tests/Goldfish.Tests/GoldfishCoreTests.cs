@@ -11,8 +11,8 @@ namespace Goldfish.Tests
     /// GoldfishCore's check of the data files. The core finds its install folder beside the entry
     /// assembly and its stores in the user's data folder, so each test runs in an application
     /// domain whose entry assembly is GoldfishCoreHost (copied beside the tests) with the data
-    /// folder (XDG_DATA_HOME) in a temporary folder. (A GoldfishCore instance can't be made under
-    /// Mono: its plug-in loader keeps the instruments' WPF settings views.)
+    /// folder (XDG_DATA_HOME) in a temporary folder. The WPF stand-ins beside the tests let the
+    /// core's plug-in loader load the program's window types.
     /// </summary>
     [Collection(GoldfishCoreTests.COLLECTION)]
     public class GoldfishCoreTests
@@ -25,7 +25,7 @@ namespace Goldfish.Tests
         {
         }
 
-        private static void RunInCoreDomain(CrossAppDomainDelegate test)
+        internal static void RunInCoreDomain(CrossAppDomainDelegate test)
         {
             string home = Path.Combine(Path.GetTempPath(), "goldfishcore-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
@@ -77,6 +77,37 @@ namespace Goldfish.Tests
                     AppDomain.CurrentDomain.SetData("failure", ex.ToString());
                 }
             }
+        }
+
+        /// <summary>
+        /// Starts the core as the Splash does on a first run: the settings name data.piapd in the
+        /// data folder, copied from the template beside the program; the core updates and
+        /// initialises the databases. Runs inside RunInCoreDomain.
+        /// </summary>
+        internal static GoldfishCore StartCore()
+        {
+            Directory.CreateDirectory(GoldfishCore.MAIN_PATH);
+            string dataFile = GoldfishCore.MAIN_PATH + GoldfishCore.DATA_FILE_NAME;
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GoldfishCore.DATA_FILE_NAME), dataFile);
+            GoldfishCore core = new GoldfishCore(new Settings(new SolvoZo.Betta.Data.DatabaseInfo(dataFile), null, GoldfishCore.DEFAULT_AUDIO_PATH, GoldfishCore.TRIGGER_TEMPLATE_PATH, false));
+            core.UpdateDatabases(null);
+            core.Initialise();
+            return core;
+        }
+
+        [Fact]
+        public void Core_StartsOnTheFirstRunDatabaseAndGivesItAnID()
+        {
+            RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = StartCore())
+                {
+                    Assert.Equal(0, core.CurrentDatabase);
+                    Assert.False(string.IsNullOrEmpty(core.Databases[0].ID));
+                    Assert.NotEqual("000000", core.Databases[0].ID);
+                    Assert.Empty(core.People);
+                }
+            });
         }
 
         [Fact]
