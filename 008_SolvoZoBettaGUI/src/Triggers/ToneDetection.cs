@@ -28,9 +28,10 @@ namespace SolvoZo.Betta.GUI.Triggers
                 return false;
             }
 
-            // A-Weighting
+            // A-Weighting, on a copy: the caller checks band after band on the same spectrum
             if (toneSettings.weighting == ToneWeighting.A)
             {
+                thirdData = (float[])thirdData.Clone();
                 for (int i = 0; i < thirdData.Length; i++)
                 {
                     thirdData[i] = thirdData[i] + (float)OctaveHelper.A_WEIGHTING_THIRD[i];

@@ -50,6 +50,8 @@ namespace SolvoZo.Betta.GFData
 		GreaterThan = ABOVE,
 		HIGHER = ABOVE,
 		Over = ABOVE,
+		// A rate-of-change rule's rise over its period (dB) at or above the threshold.
+		AbsoluteIncreaseThan = ABOVE,
 		/// <summary>Level below the threshold.</summary>
 		BELOW = 2,
 		bTreshold = BELOW,
@@ -67,8 +69,6 @@ namespace SolvoZo.Betta.GFData
 		Out = 6,
 		/// <summary>Level at or above the threshold.</summary>
 		GreaterThanOrEqual = 7,
-		/// <summary>Rise over the period of at least the threshold, in dB.</summary>
-		AbsoluteIncreaseThan = 8,
 		/// <summary>Rise over the period of at least the threshold, relative to the level.</summary>
 		RelativeIncreaseThan = 9,
 	}
