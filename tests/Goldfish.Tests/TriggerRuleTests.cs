@@ -115,9 +115,8 @@ namespace Goldfish.Tests
 
         private static List<TriggerTemplate> Templates()
         {
+            // the rate-of-change rule as the editor makes it, its third threshold off
             RoCRule roc = new RoCRule { Type = RuleData.LAEQ };
-            roc.ButtonPressed = true;
-            roc.Threshold3 = 5f;
             TriggerTemplate gate = Template("Loud", new LevelRule(RuleData.LAF, true, 0.125f, 80.5f, ThresholdCondition.AbsoluteLessThan, 3), roc,
                 new ToneRule(RuleData.OCT3_1KHz, false, ToneWeighting.ZWeight, 2));
             gate.CombineOr = true;

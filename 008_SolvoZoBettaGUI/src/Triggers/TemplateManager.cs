@@ -124,7 +124,8 @@ namespace SolvoZo.Betta.GUI.Triggers
                     float threshold2 = 0.0f;
                     ThresholdCondition condition2 = ThresholdCondition.RisingAbove;
                     float threshold3 = 0.0f;
-                    ThresholdCondition condition3 = ThresholdCondition.RisingAbove;
+                    // A third threshold the rule does not hold stays off (Unused), as SaveRule wrote it.
+                    ThresholdCondition condition3 = ThresholdCondition.Unused;
 
                     // Throws if RuleCount asks for more rules than "tgr" holds.
                     TriggerRule rule = rules[ruleIndex++];
