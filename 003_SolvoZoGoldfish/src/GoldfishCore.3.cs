@@ -636,7 +636,7 @@ namespace SolvoZo.Goldfish
 				{
 					mainConn.Open();
 
-					DBCommand comm = new DBCommand("SELECT ID, Identifier, FirstNames, LastName, Department, Notes, Picture FROM Person");
+					DBCommand comm = new DBCommand("SELECT ID, Identifier, FirstNames, LastName, Department, Notes, Picture, JobTitle FROM Person");
 					DBReader reader = mainConn.ExecuteReader(comm);
 
 					while (reader.Read())
@@ -649,6 +649,7 @@ namespace SolvoZo.Goldfish
 						p.LastName = reader.GetString(3);
 						p.Department = reader.GetString(4);
 						p.Notes = reader.GetString(5);
+						p.JobTitle = reader.GetString(7);
 
 						// An empty picture is treated as having no picture, so Picture keeps its
 						// default value.

@@ -5,7 +5,8 @@ namespace SolvoZo.Betta.Database
 {
     /// <summary>
     /// The rows of a statement, read forward. A NULL column reads as null through the indexer and
-    /// GetString, and as the type's default through the other getters.
+    /// GetString, and as the type's default through the other getters; the indexer gives a
+    /// DATETIME column as a DateTime.
     /// </summary>
     public class DBReader : IDisposable
     {
@@ -20,7 +21,7 @@ namespace SolvoZo.Betta.Database
 
         public object this[int column]
         {
-            get { return this.reader.IsDBNull(column) ? null : this.reader.GetValue(column); }
+            get { return this.reader.IsDBNull(column) ? null : string.Equals(this.reader.GetDataTypeName(column), "DATETIME", StringComparison.OrdinalIgnoreCase) ? this.reader.GetDateTime(column) : this.reader.GetValue(column); }
         }
 
         public int ColumnCount

@@ -28,12 +28,12 @@ namespace SolvoZo.Betta.Data.Calculation
         /// </summary>
         private static double ExchangeFactor(Integrator integrator)
         {
-            return (int)integrator.exchangeRate / Math.Log10(2);
+            return integrator.exchangeRate == ExchangeRate.Three_dB ? 10 : (int)integrator.exchangeRate / Math.Log10(2);
         }
 
         /// <summary>
         /// The exposure level normalised to the integrator's criterion time (LEX,8h for ISO):
-        /// L + (q/log10 2)·log10(T/Tc). A Leq of 85 dB over 4 h gives 82 dB with a 3 dB exchange rate.
+        /// L + (q/log10 2)·log10(T/Tc). A Leq of 85 dB over 4 h gives 81.99 dB with a 3 dB exchange rate.
         /// </summary>
         public static double GetLexFromLeq(double leq, int durationSeconds, Integrator integrator)
         {
