@@ -102,6 +102,7 @@ namespace SolvoZo.Goldfish.Client
             // device and removes it from the main window; Close unsubscribes this handler again so
             // it fires only once per tile.
             instrument.Disconnected += instrument_Disconnected;
+            instrument.FirmwareUpdate += instrument_FirmwareUpdate;
 
             try
             {
@@ -215,6 +216,19 @@ namespace SolvoZo.Goldfish.Client
             this.Close();
         }
 
+        /// <summary>
+        /// A settings page's update button closes its window and raises FirmwareUpdate: the update
+        /// window opens with the packs of the family that the page looked them up under.
+        /// </summary>
+        void instrument_FirmwareUpdate(object sender, EventArgs e)
+        {
+            bool okToUpdate;
+            Window update = instrument is TELDAVIK
+                ? (Window)new Firmware.UpdateFirmwareIbis(core, instrument, null, instrument is NoisePen ? "NoisePen" : "Ibis", false, false, false, out okToUpdate)
+                : new Firmware.UpdateFirmware(core, instrument, null, instrument is Nova ? "Nova" : instrument is CR247 ? "Invictus" : "Optimus", false, false, false, out okToUpdate);
+            if (okToUpdate) update.Show();
+        }
+
         internal void Close()
         {
             if (timer!=null)
@@ -227,6 +241,7 @@ namespace SolvoZo.Goldfish.Client
             // drops its result.
             isClosing=true;
             if (instrument!=null) instrument.Disconnected -= instrument_Disconnected;
+            if (instrument!=null) instrument.FirmwareUpdate -= instrument_FirmwareUpdate;
             instrument=null;
             mainWindow.RemoveInstrument(this, true);
         }

@@ -185,7 +185,7 @@ namespace Goldfish.Tests
                 cmd.AddParameter("@End", start.AddSeconds(1));
                 cmd.AddParameter("@Measurement", 7);
                 Assert.Equal(1, db.Execute(cmd));
-                Assert.Equal(start.AddMilliseconds(10), Rows(db, new DBCommand("SELECT StartTime FROM THAudioMarker")).ConvertAll(r => DateTime.Parse((string)r[0], CultureInfo.InvariantCulture))[0]);
+                Assert.Equal(start.AddMilliseconds(10), Rows(db, new DBCommand("SELECT StartTime FROM THAudioMarker")).ConvertAll(r => (DateTime)r[0])[0]);
             }
         }
 

@@ -20,7 +20,14 @@ namespace SolvoZo.Betta.Database
 
         public object this[int column]
         {
-            get { return this.reader.IsDBNull(column) ? null : this.reader.GetValue(column); }
+            get { return this.reader.IsDBNull(column) ? null : IsDateTime(column) ? this.reader.GetDateTime(column) : this.reader.GetValue(column); }
+        }
+
+        // SQLite keeps a DATETIME column's values as text; like the engine the code was written
+        // for, the reader gives them as DateTime.
+        bool IsDateTime(int column)
+        {
+            return string.Equals(this.reader.GetDataTypeName(column), "DATETIME", StringComparison.OrdinalIgnoreCase);
         }
 
         public int ColumnCount
@@ -52,7 +59,7 @@ namespace SolvoZo.Betta.Database
 
         public Type GetType(int column)
         {
-            return this.reader.GetFieldType(column);
+            return IsDateTime(column) ? typeof(DateTime) : this.reader.GetFieldType(column);
         }
 
         public string GetString(int column)

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SolvoZo.Betta.Data;
+using SolvoZo.Betta.Data.ImportExport;
+using SolvoZo.Betta.Data.ImportExport.Zip;
+using SolvoZo.Betta.Database;
+using SolvoZo.Goldfish;
+using SolvoZo.Goldfish.Client.Transferring;
+using SolvoZo.Goldfish.Data;
+using SolvoZo.Goldfish.Data.ImportExport;
+using Xunit;
+
+namespace Goldfish.Tests
+{
+    /// <summary>
+    /// Measurements moved between the core's databases by the transfer (Transferring's
+    /// DatabaseToDatabase, as the Transfer window runs it), and a measurement set taken out and
+    /// brought back in as the Export and Import windows do it. Each runs on a started core
+    /// (GoldfishCoreTests.RunInCoreDomain).
+    /// </summary>
+    [Collection(GoldfishCoreTests.COLLECTION)]
+    public class TransferTests
+    {
+        private static DBCommand Command(string text, params object[] nameValues)
+        {
+            DBCommand command = new DBCommand(text);
+            for (int i = 0; i < nameValues.Length; i += 2)
+                command.AddParameter((string)nameValues[i], nameValues[i + 1]);
+            return command;
+        }
+
+        /// <summary>
+        /// Measurements in the main database taken by one instrument of one person (added as the
+        /// people window adds one), each with a level: their IDs.
+        /// </summary>
+        private static int[] AddMeasurements(GoldfishCore core, int count)
+        {
+            DateTime start = new DateTime(2024, 5, 6, 9, 0, 0);
+            List<int> ids = new List<int>();
+            Person ann = new Person { Identifier = "E7", FirstNames = "Ann", LastName = "Lee" };
+            Assert.True(core.AddPerson(ann));
+            int person = ann.Id;
+            DBConnection db = core.MainDatabase;
+            db.Open();
+            db.Execute(Command("INSERT INTO Instrument (Serial, Type) VALUES ('G1', 'CR:171C')"));
+            for (int i = 0; i < count; i++)
+            {
+                db.Execute(Command("INSERT INTO Measurement (Name, Type, StartTime, EndTime, Instrument, Person) VALUES (@N, 'BasicFlag', @S, @E, 'G1', @P)",
+                    "@N", "m" + i, "@S", start.AddHours(i), "@E", start.AddHours(i).AddMinutes(30), "@P", person));
+                int id = db.GetLastIdentifier();
+                db.Execute(Command("INSERT INTO MeasurementValue (Measurement, Name, Value, Units) VALUES (@M, 'LAeq', @V, 'dB')", "@M", id, "@V", (80 + i).ToString()));
+                ids.Add(id);
+            }
+            db.Close();
+            return ids.ToArray();
+        }
+
+        private static List<object[]> Rows(string database, string query)
+        {
+            List<object[]> rows = new List<object[]>();
+            using (DBConnection db = new DBConnection(database, true))
+            using (DBReader reader = db.ExecuteReader(new DBCommand(query)))
+            {
+                while (reader.Read())
+                {
+                    object[] row = new object[reader.ColumnCount];
+                    for (int i = 0; i < row.Length; i++)
+                        row[i] = reader[i];
+                    rows.Add(row);
+                }
+            }
+            return rows;
+        }
+
+        private static string NewDatabase(string name)
+        {
+            string path = Path.Combine((string)AppDomain.CurrentDomain.GetData("home"), name + "." + GoldfishCore.DATA_FILE_EXTENSION);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GoldfishCore.DATA_FILE_NAME), path);
+            return path;
+        }
+
+        [Fact]
+        public void DatabaseToDatabase_CopiesTheMeasurements_AndASecondRunFindsTheirPersonAndInstrumentThere()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    string other = NewDatabase("other");
+                    core.Databases = core.Databases.Concat(new[] { new DatabaseInfo(other) }).ToArray();
+                    int[] ids = AddMeasurements(core, 3);
+
+                    // the main database (-1) to the second one, one measurement at a time
+                    DatabaseToDatabase transfer = new DatabaseToDatabase(core, -1, 1);
+                    foreach (int id in ids)
+                        transfer.copy(id);
+
+                    string values = "SELECT Measurement.Name, Measurement.Instrument, Person.LastName, MeasurementValue.Value FROM Measurement"
+                        + " JOIN Person ON Person.ID = Measurement.Person JOIN MeasurementValue ON MeasurementValue.Measurement = Measurement.ID ORDER BY Measurement.ID";
+                    Assert.Equal(new[] { "m0 G1 Lee 80", "m1 G1 Lee 81", "m2 G1 Lee 82" }, Rows(other, values).Select(r => string.Join(" ", r)));
+                    Assert.Equal(3, Rows(core.MainDatabase.DatabaseFile, "SELECT ID FROM Measurement").Count);
+
+                    // again: the measurements come in once more, to the person and instrument already there
+                    foreach (int id in ids)
+                        transfer.copy(id);
+                    Assert.Equal(6, Rows(other, values).Count);
+                    Assert.Single(Rows(other, "SELECT ID FROM Person"));
+                    Assert.Single(Rows(other, "SELECT ID FROM Instrument"));
+                }
+            });
+        }
+    }
+}
