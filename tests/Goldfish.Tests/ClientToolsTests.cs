@@ -2,7 +2,10 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Collections.Generic;
+using System.Linq;
 using SolvoZo.Betta.GFData;
+using SolvoZo.Betta.GUI.Triggers;
 using SolvoZo.Goldfish.Client.Trigger;
 using Xunit;
 using WizardService = SolvoZo.Goldfish.Client.TransferWizard;
@@ -10,8 +13,8 @@ using WizardService = SolvoZo.Goldfish.Client.TransferWizard;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// The client tools of 004 (issue 14): the trigger's level window and thresholds, the transfer
-    /// service between computers. (The rule apps derive from the 008 rules, which carry WPF types.)
+    /// The client tools of 004 (issue 14): the trigger's level window and thresholds, a trigger
+    /// template's rules on level and third-octave sequences, the transfer service between computers.
     /// </summary>
     public class ClientToolsTests
     {
@@ -59,6 +62,53 @@ namespace Goldfish.Tests
 
             Assert.True(new ThresholdApp(60f, ThresholdCondition.ABOVE).Check(60f, 0f));
             Assert.False(new ThresholdApp(60f, ThresholdCondition.BELOW).Check(60.5f, 0f));
+        }
+
+        /// <summary>
+        /// One sample a second for each rule of the template, as the trigger window hands them on:
+        /// the level, and the third octaves flat at 60 dB with the band named raised to 70 dB.
+        /// </summary>
+        private static bool[] RunTemplate(TriggerTemplate template, float[] levels, string[] toneBands)
+        {
+            EventTemplateApp app = new EventTemplateApp(template, 1000f);
+            string[] names = app.GetRulesDataTypeList();
+            List<bool> states = new List<bool>();
+            for (int i = 0; i < levels.Length; i++)
+            {
+                Dictionary<string, float> sample = names.ToDictionary(n => n, n => n == "LAeq" ? levels[i] : n == toneBands[i] ? 70f : 60f);
+                app.DispatchData(sample);
+                states.Add(app.Status);
+            }
+            return states.ToArray();
+        }
+
+        [Fact]
+        public void LevelRuleFiresAfterItsMinimumDurationAndHoldsForItsSustain()
+        {
+            TriggerTemplate template = new TriggerTemplate { Tolerance = 1, SustainTime = 2 };
+            // no time constant: the level is taken as it comes; above 80 dB for more than 2 s
+            template.TemplateRulesCollection.Add(new LevelRule(RuleData.OTHER_LAeq, false, 0f, 80f, ThresholdCondition.ABOVE, 2));
+            float[] levels = { 70f, 85f, 86f, 87f, 88f, 70f, 70f, 70f, 70f };
+
+            bool[] states = RunTemplate(template, levels, new string[levels.Length]);
+
+            Assert.Equal(new[] { false, false, false, true, true, true, true, false, false }, states);
+        }
+
+        [Fact]
+        public void ToneRulesFindATone_AndATemplateOfTwoRulesWaitsForBoth()
+        {
+            TriggerTemplate template = new TriggerTemplate { Tolerance = 2, SustainTime = 0 };
+            template.TemplateRulesCollection.Add(new ToneRule(RuleData._TONE, false, ToneWeighting.A, 0));
+            template.TemplateRulesCollection.Add(new LevelRule(RuleData.OTHER_LAeq, false, 0f, 80f, ThresholdCondition.ABOVE, 0));
+            float[] levels = { 85f, 70f, 85f, 85f };
+            string[] tones = { null, "1KHz3", "1KHz3", null };
+            Assert.Equal(new[] { false, false, true, false }, RunTemplate(template, levels, tones));
+
+            // a rule on the one band: a tone there, none beside it
+            TriggerTemplate band = new TriggerTemplate { Tolerance = 1, SustainTime = 0 };
+            band.TemplateRulesCollection.Add(new ToneRule(RuleData.OCT3_1KHz, false, ToneWeighting.ZWeight, 0));
+            Assert.Equal(new[] { true, false, false }, RunTemplate(band, new float[3], new[] { "1KHz3", "800Hz3", null }));
         }
 
         private static int FreePort()

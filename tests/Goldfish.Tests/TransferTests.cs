@@ -111,5 +111,76 @@ namespace Goldfish.Tests
                 }
             });
         }
+
+        /// <summary>
+        /// The Export window's package (MtpXFile) and the Transfer window's MTP file (ToFile) of the
+        /// same measurements, each read by the Import window's branch for its kind: the preview
+        /// lists them, the import adds them to the main database again, to the person already
+        /// there, and lists them as recently imported from that file.
+        /// </summary>
+        [Fact]
+        public void MeasurementSet_ExportedToBothKinds_ComesBackThroughTheImportSteps()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    string home = (string)AppDomain.CurrentDomain.GetData("home");
+                    int[] ids = AddMeasurements(core, 2);
+                    WindowsZipFactory zip = new WindowsZipFactory();
+
+                    // Export: the package of the chosen measurements (a measurement chosen twice goes in once)
+                    string package = Path.Combine(home, "set.ampf");
+                    MtpXFile export = new MtpXFile("NoiseTools", zip);
+                    List<MtpInfo.Instrument> instruments;
+                    List<MtpInfo.Group> groups;
+                    List<MtpInfo.OrganisationObject> organisation;
+                    export.Measurements = MtpDatabaseHelper.GetFromDatabase(ids.Concat(ids).Distinct().ToArray(), out instruments, out groups, out organisation,
+                        core.MainDatabaseReadOnly, true, true, true, core.AudioPath);
+                    export.Instruments = instruments;
+                    export.Groups = groups;
+                    export.OrganisationObjects = organisation;
+                    using (FileStream fs = File.Create(package))
+                        export.Export(fs);
+
+                    // Transfer to a file: the older MTP file
+                    string mtp = Path.Combine(home, "set.mtp");
+                    using (DBConnection db = core.MainDatabase)
+                        new ToFile(core).export(mtp, db, ids.Select(id => core.LoadMeasurement(id)).ToList());
+
+                    // Import, the package's branch
+                    MtpXFile import = new MtpXFile("NoiseTools", zip);
+                    using (FileStream fs = File.OpenRead(package))
+                    {
+                        Assert.Equal(MtpInfo.Format.MTPXLEGACY, MtpXFile.Detect(fs, zip));
+                        Assert.Equal(new[] { "m0", "m1" }, import.ReadPreview(fs).Select(p => p.Name).OrderBy(n => n));
+                    }
+                    using (FileStream fs = File.OpenRead(package))
+                        import.Import(fs, MtpInfo.ImportMode.REMOVEORIGINAL);
+                    MtpDatabaseHelper.SendToDatabase(import.Instruments, import.Groups, import.OrganisationObjects, import.Measurements, core.MainDatabase, core, "set.ampf");
+
+                    // Import, the MTP file's branch
+                    using (FileStream fs = File.OpenRead(mtp))
+                        Assert.Equal(MtpInfo.Format.MTP, MtpXFile.Detect(fs, zip));
+                    Mtp2File old = new Mtp2File { Database = core.MainDatabase, FileName = mtp, AudioPath = core.AudioPath };
+                    Assert.Equal(new[] { "m0", "m1" }, old.ReadPreview().Select(p => p.Name).OrderBy(n => n));
+                    old.DoImport();
+                    core.AddRecentlyImported("NoiseTools", "set.mtp", old.measIdLookup.Values.ToArray());
+
+                    string main = core.MainDatabase.DatabaseFile;
+                    Assert.Equal(new[] { "m0 Lee 80", "m0 Lee 80", "m0 Lee 80", "m1 Lee 81", "m1 Lee 81", "m1 Lee 81" },
+                        Rows(main, "SELECT Measurement.Name, Person.LastName, MeasurementValue.Value FROM Measurement JOIN Person ON Person.ID = Measurement.Person"
+                            + " JOIN MeasurementValue ON MeasurementValue.Measurement = Measurement.ID ORDER BY Measurement.Name").Select(r => string.Join(" ", r)));
+                    Assert.Single(Rows(main, "SELECT ID FROM Person"));
+                    foreach (string file in new[] { "set.ampf", "set.mtp" })
+                    {
+                        string category = Assert.Single(core.LoadRecentImportedCategories(), c => c.Contains(file));
+                        IList<GoldfishMeasurement> recent = core.LoadRecentImportedMeasurements(category);
+                        Assert.Equal(new[] { "m0", "m1" }, recent.Select(m => m.Name));
+                        Assert.DoesNotContain(recent, m => ids.Contains(m.Id));
+                    }
+                }
+            });
+        }
     }
 }

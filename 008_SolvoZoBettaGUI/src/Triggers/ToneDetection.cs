@@ -31,6 +31,9 @@ namespace SolvoZo.Betta.GUI.Triggers
             // A-Weighting
             if (toneSettings.weighting == ToneWeighting.A)
             {
+                // The caller's spectrum is weighted in a copy: a rule that tests each band in turn
+                // hands the same array again.
+                thirdData = (float[])thirdData.Clone();
                 for (int i = 0; i < thirdData.Length; i++)
                 {
                     thirdData[i] = thirdData[i] + (float)OctaveHelper.A_WEIGHTING_THIRD[i];
