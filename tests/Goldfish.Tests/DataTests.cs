@@ -30,9 +30,9 @@ namespace Goldfish.Tests
         [Fact]
         public void Exposure_DoseAndTwa_FollowTheIntegratorsExchangeRateAndCriterion()
         {
-            // ISO: 85 dB over 8 h is a 100 % dose; over 4 h the exposure is 3 dB lower.
+            // ISO: 85 dB over 8 h is a 100 % dose; over 4 h the exposure is 10 lg(4/8) = 3.01 dB lower.
             Assert.Equal(100, CalcHelper.GetDoseFromLavg(85, 28800, Integrator.ISO_LAEQ), 3);
-            Assert.Equal(82, CalcHelper.GetLexFromLeq(85, 14400, Integrator.ISO_LAEQ), 2);
+            Assert.Equal(81.99, CalcHelper.GetLexFromLeq(85, 14400, Integrator.ISO_LAEQ), 2);
             Assert.Equal(85 + 10 * Math.Log10(3600), CalcHelper.GetLeFromLeq(85, 3600), 6);
             // OSHA: 5 dB exchange rate, 90 dB criterion: 95 dB for 4 h is 100 %, 90 dB for 4 h is
             // 50 % and a TWA of 85 dB.

@@ -500,6 +500,15 @@ namespace SolvoZo.Goldfish.Client.Group
                 tabGroup.Items.Remove(tabHearingDefenders);
             }
 
+            // The analysis modules that ask for this group add their tab, as for a measurement.
+            foreach (IAnalysisModuleTab module in analysisTabModules)
+            {
+                if (module.AddTabToGroup(this.measurements, HasOctave, HasThirdOctave))
+                {
+                    tabGroup.Items.Add(new TabItem { Header = module.TabText, Content = module.GetTabContent(group, this.measurements) });
+                }
+            }
+
             hasPositions = false;
             // One positioned measurement is enough to keep the map, so the loop stops at the first
             // one it finds.
