@@ -59,7 +59,7 @@ namespace SolvoZo.Betta.PeriodicCalculation
 				foreach (MeasurementBase measurement in measurements)
 				{
 					double rate;
-					IList<Tuple<DateTime, IList<float>>> blocks = core.GetTimeHistory(measurement, DataTypeOf(calculation), out rate, null);
+					IList<Tuple<DateTime, IList<float>>> blocks = GetTimeHistory(measurement, DataTypeOf(calculation), out rate);
 					if (blocks == null)
 						continue;
 					if (rate > 0)
@@ -81,6 +81,28 @@ namespace SolvoZo.Betta.PeriodicCalculation
 			}
 
 			Results = results.ToArray();
+		}
+
+		/// <summary>
+		/// The time history of a data type. A band, named as the band lists name it ("1 kHz", or
+		/// "1 kHz (1/3)" for a third-octave band), is read from the measurement's octave or
+		/// third-octave time history; any other type is the core's time history of that name.
+		/// </summary>
+		private IList<Tuple<DateTime, IList<float>>> GetTimeHistory(MeasurementBase measurement, string type, out double rate)
+		{
+			bool third = OctaveHelper.GetThirdOctaveBands().Any(b => b.FullName3 == type);
+			if (!third && !OctaveHelper.GetOctaveBands().Any(b => b.FullName == type))
+				return core.GetTimeHistory(measurement, type, out rate, null);
+			string parameterData;
+			IList<Tuple<DateTime, byte[]>> blocks = third
+				? core.GetThirdOctaveTimeHistory(measurement, out rate, out parameterData)
+				: core.GetOctaveTimeHistory(measurement, out rate, out parameterData);
+			int band = third
+				? Array.FindIndex(OctaveHelper.GetThirdOctaveBands(parameterData), b => b.FullName3 == type)
+				: Array.FindIndex(OctaveHelper.GetOctaveBands(parameterData), b => b.FullName == type);
+			if (blocks == null || band < 0)
+				return null;
+			return blocks.Select(b => Tuple.Create(b.Item1, OctaveTHHelper.ReadLevels(band, b.Item2, parameterData))).ToList();
 		}
 
 		/// <summary>
