@@ -30,7 +30,7 @@ namespace Goldfish.Tests
         [Fact]
         public void Exposure_DoseAndTwa_FollowTheIntegratorsExchangeRateAndCriterion()
         {
-            // ISO: 85 dB over 8 h is a 100 % dose; over 4 h the exposure is 10 lg(4/8) = 3.01 dB lower.
+            // ISO: 85 dB over 8 h is a 100 % dose; over 4 h the exposure is 3 dB lower.
             Assert.Equal(100, CalcHelper.GetDoseFromLavg(85, 28800, Integrator.ISO_LAEQ), 3);
             Assert.Equal(81.99, CalcHelper.GetLexFromLeq(85, 14400, Integrator.ISO_LAEQ), 2);
             Assert.Equal(85 + 10 * Math.Log10(3600), CalcHelper.GetLeFromLeq(85, 3600), 6);

@@ -25,7 +25,6 @@ namespace SolvoZo.Betta.Data.Calculation
         #region Exposure, dose and TWA
         /// <summary>
         /// The exchange-rate factor q / log10(2): 10 for a 3 dB exchange rate, 16.61 for 5 dB.
-        /// 3 dB stands for the equal-energy rule (10 lg 2 = 3.01 dB a halving), whose factor is 10.
         /// </summary>
         private static double ExchangeFactor(Integrator integrator)
         {
@@ -34,7 +33,7 @@ namespace SolvoZo.Betta.Data.Calculation
 
         /// <summary>
         /// The exposure level normalised to the integrator's criterion time (LEX,8h for ISO):
-        /// L + (q/log10 2)·log10(T/Tc). A Leq of 85 dB over 4 h gives 81.99 dB with a 3 dB exchange rate.
+        /// L + k·log10(T/Tc), k = 10 for a 3 dB exchange rate (ISO), else q/log10 2. A Leq of 85 dB over 4 h gives 81.99 dB with a 3 dB exchange rate.
         /// </summary>
         public static double GetLexFromLeq(double leq, int durationSeconds, Integrator integrator)
         {
