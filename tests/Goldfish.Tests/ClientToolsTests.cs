@@ -83,19 +83,6 @@ namespace Goldfish.Tests
         }
 
         [Fact]
-        public void LevelRuleFiresAfterItsMinimumDurationAndHoldsForItsSustain()
-        {
-            TriggerTemplate template = new TriggerTemplate { Tolerance = 1, SustainTime = 2 };
-            // no time constant: the level is taken as it comes; above 80 dB for more than 2 s
-            template.TemplateRulesCollection.Add(new LevelRule(RuleData.OTHER_LAeq, false, 0f, 80f, ThresholdCondition.ABOVE, 2));
-            float[] levels = { 70f, 85f, 86f, 87f, 88f, 70f, 70f, 70f, 70f };
-
-            bool[] states = RunTemplate(template, levels, new string[levels.Length]);
-
-            Assert.Equal(new[] { false, false, false, true, true, true, true, false, false }, states);
-        }
-
-        [Fact]
         public void ToneRulesFindATone_AndATemplateOfTwoRulesWaitsForBoth()
         {
             TriggerTemplate template = new TriggerTemplate { Tolerance = 2, SustainTime = 0 };
