@@ -22,7 +22,7 @@ namespace Goldfish.Tests
         private const string Definition = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <Report Name=""Defenders"">
   <DataSources>
-    <ObjectDataSource Name=""defenders"" DataSource=""SolvoZo.Goldfish.Report.GroupDefenderReportData, Goldfish"" DataMember=""SuitableDefenderList"" />
+    <ObjectDataSource Name=""defenders"" DataSource=""SolvoZo.Goldfish.Report.GroupDefenderReportData, AnalyzerPlus"" DataMember=""SuitableDefenderList"" />
   </DataSources>
   <ReportParameters>
     <ReportParameter Name=""Title"" Text=""Title"" Visible=""True"" />

@@ -15,7 +15,7 @@ namespace Goldfish.Tests.Host
         {
             if (args.Length == 1 && args[0] == "modules")
             {
-                Type controller = Type.GetType("SolvoZo.Goldfish.Client.Analysis.ModuleController, Goldfish", true);
+                Type controller = Type.GetType("SolvoZo.Goldfish.Client.Analysis.ModuleController, AnalyzerPlus", true);
                 object modules = Activator.CreateInstance(controller);
                 controller.GetMethod("Load").Invoke(modules, null);
                 foreach (Type module in (IList<Type>)controller.GetProperty("Modules").GetValue(modules, null))
