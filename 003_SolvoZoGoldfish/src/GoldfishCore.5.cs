@@ -51,8 +51,41 @@ namespace SolvoZo.Goldfish
                             linkedInstruments = gps.ToList();
                         }
                     });
+                    // The sync runs once the core has an account (a second Start does nothing).
+                    cloudSync?.Start();
                 }
             }
+        }
+
+        /// <summary>
+        /// Restores the account that the cloud settings saved (the Settings row "CloudAccount") as
+        /// their older window read it: only an account that the server confirms is taken.
+        /// </summary>
+        private void RestoreCloudAccount()
+        {
+            string accountString = "";
+            using (DBConnection connection = SettingsDatabase)
+            {
+                try
+                {
+                    connection.Open();
+                    DBCommand command = new DBCommand("SELECT Name, Value FROM Settings");
+                    using (DBReader reader = connection.ExecuteReader(command))
+                    {
+                        while (reader.Read())
+                        {
+                            if (reader.GetString(0) == "CloudAccount")
+                                accountString = reader.GetString(1);
+                        }
+                    }
+                }
+                catch (DBException) { }
+            }
+
+            // Checked off this thread: the start's thread holds the window's context.
+            OptimusCloudAccount oca = OptimusCloudAccount.Decode(accountString);
+            if (oca != null && System.Threading.Tasks.Task.Run(() => oca.Check()).GetAwaiter().GetResult())
+                CloudAccount = oca;
         }
 
 

@@ -172,8 +172,10 @@ namespace SolvoZo.Goldfish
             instrumentSearchTimer.Elapsed += new System.Timers.ElapsedEventHandler(instrumentSearchTimer_Elapsed);
             instrumentSearchTimer.Start();
 
-            // Cloud sync is created last, once the caches and the timer are in place.
+            // Cloud sync is created last, once the caches and the timer are in place; the account
+            // the cloud settings saved is then restored, which starts it.
             cloudSync = new CloudSync(this);
+            RestoreCloudAccount();
         }
 
 		public void Reload()

@@ -83,7 +83,7 @@ namespace SolvoZo.Goldfish.Client
             // toRemove, because the filters below pair each measurement with status[i] by index.
             var status = await core.CloudSync.CheckStatus(toRemove);
             // Remove measurements that aren't synced:
-            foreach (var meas in toRemove.Where((x,i) => status[i] != CloudSync.FileStatus.Favourite))
+            foreach (var meas in toRemove.Where((x,i) => status[i] != CloudSync.FileStatus.Manual))
             {
                 // Measurements that are not synced are taken out of the tree selection, so after
                 // confirmation the selection shows only what will actually be removed from the
@@ -93,7 +93,7 @@ namespace SolvoZo.Goldfish.Client
 
             // This must run after the loop above, because both use the original list order to
             // match status[i]; filtering first would shift the indices.
-            toRemove = toRemove.Where((x, i) => status[i] == CloudSync.FileStatus.Favourite).ToList();
+            toRemove = toRemove.Where((x, i) => status[i] == CloudSync.FileStatus.Manual).ToList();
 
             // An empty list skips the prompt entirely, so nothing happens when no selected
             // measurement is synced.
@@ -127,7 +127,7 @@ namespace SolvoZo.Goldfish.Client
                         // This awaits a status check while the menu is already open, so
                         // RemoveCloud becomes enabled a moment after the menu appears. The cast is
                         // valid only because the All check above admits only measurements.
-                        if ((await core.CloudSync.CheckStatus(currentTree.SelectedItems.Select(x => (GoldfishMeasurement)x).ToList())).Contains(CloudSync.FileStatus.Favourite))
+                        if ((await core.CloudSync.CheckStatus(currentTree.SelectedItems.Select(x => (GoldfishMeasurement)x).ToList())).Contains(CloudSync.FileStatus.Manual))
                         {
                             menus.First(x => x.Tag.ToString() == "RemoveCloud").IsEnabled = true;
                         }

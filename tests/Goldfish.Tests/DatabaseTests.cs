@@ -155,6 +155,23 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void Bool_ReadsBackFromATextColumnAsTheCodeParsesIt_AndStaysAFlagInAFlagColumn()
+        {
+            using (var db = new DBConnection(NewStore("settings.goldfish")))
+            {
+                // OptimusCloudSettings.btnOK_Click stores the check boxes' bool? values; its Loaded
+                // and CloudSync.Start read them with Boolean.Parse.
+                db.Execute(Command("INSERT INTO Settings (Name, Value) VALUES ('CloudFavourites', @CloudFavourites)", "@CloudFavourites", (bool?)true));
+                db.Execute(Command("INSERT INTO Settings (Name, Value) VALUES ('CloudFavAudio', @CloudFavAudio)", "@CloudFavAudio", (bool?)false));
+                Assert.Equal(new object[] { "True", "False" }, Rows(db, Command("SELECT Value FROM Settings")).ConvertAll(r => r[0]));
+
+                db.Execute(new DBCommand("INSERT Defender VALUES ('Moldex','Comets 6420','Insert','Reusable Earplugs','EN 352-2',999,22.6,20.6,20.8,19.2,20.9,27.2,25.6,35.3,999,NULL,NULL,NULL,NULL,NULL,NULL,NULL,NULL,NULL,NULL,NULL,NULL,NULL,False);"));
+                db.Execute(Command("UPDATE Defender SET Notes = @Notes, Favourite = @Favourite WHERE Name = @Name", "@Notes", "n", "@Favourite", true, "@Name", "Comets 6420"));
+                Assert.Single(Rows(db, Command("SELECT Name FROM Defender WHERE Favourite = TRUE")));
+            }
+        }
+
+        [Fact]
         public void TempTable_MovesAGroupsMeasurementsToAnotherGroup()
         {
             using (var db = new DBConnection(NewStore("data.piapd")))

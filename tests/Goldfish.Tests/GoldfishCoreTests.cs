@@ -25,7 +25,7 @@ namespace Goldfish.Tests
         {
         }
 
-        internal static void RunInCoreDomain(CrossAppDomainDelegate test)
+        internal static void RunInCoreDomain(CrossAppDomainDelegate test, string cloudServer = null)
         {
             string home = Path.Combine(Path.GetTempPath(), "goldfishcore-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
@@ -38,6 +38,7 @@ namespace Goldfish.Tests
             {
                 domain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GoldfishCoreHost.exe"));
                 domain.SetData("home", home);
+                domain.SetData("cloud", cloudServer);
                 domain.DoCallBack(Guard(test));
                 string failure = (string)domain.GetData("failure");
                 Assert.True(failure == null, failure);
@@ -82,15 +83,17 @@ namespace Goldfish.Tests
         /// <summary>
         /// Starts the core as the Splash does on a first run: the settings name data.piapd in the
         /// data folder, copied from the template beside the program; the core updates and
-        /// initialises the databases. Runs inside RunInCoreDomain.
+        /// initialises the databases (beforeInitialise writes what an earlier run saved). Runs inside
+        /// RunInCoreDomain.
         /// </summary>
-        internal static GoldfishCore StartCore()
+        internal static GoldfishCore StartCore(Action<GoldfishCore> beforeInitialise = null)
         {
             Directory.CreateDirectory(GoldfishCore.MAIN_PATH);
             string dataFile = GoldfishCore.MAIN_PATH + GoldfishCore.DATA_FILE_NAME;
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GoldfishCore.DATA_FILE_NAME), dataFile);
             GoldfishCore core = new GoldfishCore(new Settings(new SolvoZo.Betta.Data.DatabaseInfo(dataFile), null, GoldfishCore.DEFAULT_AUDIO_PATH, GoldfishCore.TRIGGER_TEMPLATE_PATH, false));
             core.UpdateDatabases(null);
+            beforeInitialise?.Invoke(core);
             core.Initialise();
             return core;
         }

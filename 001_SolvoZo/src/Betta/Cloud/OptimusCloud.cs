@@ -269,10 +269,12 @@ namespace SolvoZo.Betta.Cloud
 
         /// <summary>
         /// Downloads the files a share link ("...://opensharedfiles?...") offers into the temp
-        /// folder and gives their paths; progress gets the percentage done.
+        /// folder and gives their paths; progress gets the percentage done, on the caller's
+        /// context (the window that shows it).
         /// </summary>
         public static async Task<string[]> GetSharedFiles(Uri url, Action<int> progress)
         {
+            IProgress<int> report = progress == null ? null : new Progress<int>(progress);
             HttpResponseMessage response = await Send(null, HttpMethod.Get, "share/files" + url.Query, null).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             JArray files = JArray.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
@@ -280,7 +282,7 @@ namespace SolvoZo.Betta.Cloud
             for (int i = 0; i < files.Count; i++)
             {
                 paths.Add(await Download(new Uri((string)files[i]["url"]), (string)files[i]["name"]).ConfigureAwait(false));
-                progress?.Invoke((i + 1) * 100 / files.Count);
+                report?.Report((i + 1) * 100 / files.Count);
             }
             return paths.ToArray();
         }
@@ -308,9 +310,13 @@ namespace SolvoZo.Betta.Cloud
 
         #region Files
 
-        /// <summary>The folder of the storage container that holds files of a type.</summary>
+        /// <summary>
+        /// The folder of the storage container that holds files of a type. A share names a file
+        /// stored as temporary or only permanently by where the uploads put it: Temp, Manual.
+        /// </summary>
         internal static string Folder(FileType type)
         {
+            type = type == FileType.StoredAsTemp ? FileType.Temp : type == FileType.OnlyStoredPermanently ? FileType.Manual : type;
             return type.ToString().ToLowerInvariant() + "/";
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Data.Sqlite;
 
@@ -321,9 +322,47 @@ namespace SolvoZo.Betta.Database
             {
                 object value;
                 if (command.Parameters != null && command.Parameters.TryGetValue(name, out value))
-                    sqlite.Parameters.AddWithValue(name, ToStored(value));
+                    sqlite.Parameters.AddWithValue(name, value is bool && IsTextColumn(text, name) ? value.ToString() : ToStored(value));
             }
             return sqlite;
+        }
+
+        /// <summary>
+        /// Whether the statement writes the parameter to a text column (INSERT INTO T (columns)
+        /// VALUES (values), UPDATE T SET column = @name): a bool goes there as "True" or "False",
+        /// as the engine the code was written for stores it and the code parses it back.
+        /// </summary>
+        bool IsTextColumn(string sql, string name)
+        {
+            string table = null, column = null;
+            Match insert = Regex.Match(sql, @"^\s*INSERT\s+INTO\s+([\w\[\]]+)\s*\(([^)]*)\)\s*VALUES\s*\(([^)]*)\)", RegexOptions.IgnoreCase);
+            Match update = Regex.Match(sql, @"^\s*UPDATE\s+([\w\[\]]+)\s+SET\s+(?:.*[\s,])?([\w\[\]]+)\s*=\s*" + Regex.Escape(name) + @"(?!\w)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (insert.Success)
+            {
+                string[] columns = insert.Groups[2].Value.Split(',');
+                int index = Array.FindIndex(insert.Groups[3].Value.Split(','), v => string.Equals(v.Trim(), name, StringComparison.OrdinalIgnoreCase));
+                if (index >= 0 && index < columns.Length)
+                {
+                    table = insert.Groups[1].Value;
+                    column = columns[index];
+                }
+            }
+            else if (update.Success)
+            {
+                table = update.Groups[1].Value;
+                column = update.Groups[2].Value;
+            }
+            if (table == null)
+                return false;
+
+            using (SqliteCommand info = this.connection.CreateCommand())
+            {
+                info.CommandText = "SELECT type FROM pragma_table_info(@Table) WHERE name = @Column COLLATE NOCASE";
+                info.Parameters.AddWithValue("@Table", table.Trim('[', ']'));
+                info.Parameters.AddWithValue("@Column", column.Trim().Trim('[', ']'));
+                string type = (info.ExecuteScalar() as string ?? "").ToUpperInvariant();
+                return type.Contains("CHAR") || type.Contains("CLOB") || type.Contains("TEXT");
+            }
         }
 
         /// <summary>
