@@ -66,7 +66,7 @@ namespace Goldfish.Tests
         }
 
         [Fact]
-        public void LiveListener_SendsTheStorageStatusToWindowsRegisteredForIt()
+        public void LiveListener_SendsTheStorageStatusToTheDownloadAndPartialDownloadWindows()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -88,25 +88,25 @@ namespace Goldfish.Tests
 
                 var received = new List<Tuple<string, float>>();
                 var audioReceived = new List<string>();
-                ManualResetEventSlim got = new ManualResetEventSlim();
+                ManualResetEventSlim got = new ManualResetEventSlim(), audioGot = new ManualResetEventSlim();
                 storage.StorageStatusChangedEvent += (status, progress) => { lock (received) received.Add(Tuple.Create(status, progress)); got.Set(); };
-                audio.StorageStatusChangedEvent += (status, progress) => { lock (audioReceived) audioReceived.Add(status); };
+                audio.StorageStatusChangedEvent += (status, progress) => { lock (audioReceived) audioReceived.Add(status); audioGot.Set(); };
 
-                // The registrations are read on the listener's threads: repeat until the first arrives.
-                for (int i = 0; i < 50 && !got.IsSet; i++)
+                // The registrations are read on the listener's threads: repeat until both have arrived.
+                for (int i = 0; i < 50 && !(got.IsSet && audioGot.IsSet); i++)
                 {
                     core.Status("Storing audio", 50f);
                     got.Wait(100);
+                    audioGot.Wait(100);
                 }
-                Assert.True(got.IsSet);
                 lock (received)
                 {
                     Assert.Equal(Tuple.Create("Storing audio", 50f), received[0]);
                 }
-                Thread.Sleep(200);
+                // PartialDownload registers AudioOnly for the same storing progress.
                 lock (audioReceived)
                 {
-                    Assert.Empty(audioReceived);
+                    Assert.Equal("Storing audio", audioReceived[0]);
                 }
                 storage.Disconnect();
                 audio.Disconnect();

@@ -637,7 +637,7 @@ namespace SolvoZo.Betta
             }
         }
 
-        /// <summary>Tells the live clients registered for Storage how the storage goes (progress in %, -1 when unknown).</summary>
+        /// <summary>Tells the live clients registered for Storage (the Download window) or AudioOnly (PartialDownload) how the storage goes (progress in %, -1 when unknown).</summary>
         protected void InvokeStorageStatusChanged(string status, float progress)
         {
             byte[] line = Encoding.UTF8.GetBytes(new LiveStorageStatusPacket(status, progress).ToLine() + "\n");
@@ -645,7 +645,7 @@ namespace SolvoZo.Betta
             {
                 foreach (LiveListener listener in liveListeners.ToList())
                 {
-                    if (!listener.Registration.Types.Contains(LiveRegisterPacket.RegistrationType.Storage))
+                    if (!listener.Registration.Types.Contains(LiveRegisterPacket.RegistrationType.Storage) && !listener.Registration.Types.Contains(LiveRegisterPacket.RegistrationType.AudioOnly))
                     {
                         continue;
                     }

@@ -22,16 +22,17 @@ namespace SolvoZo.Betta.Communication
         public event DataReceivedEventHandler DataReceived;
 
         /// <summary>
-        /// How the instrument on this connection is reached: directly over the link (Normal),
-        /// through a relay (Dynamic), through the instrument command service (Ics) or through the
-        /// cloud, where no link of its own is opened (Cloud).
+        /// How the instrument on this connection is reached: directly over the link (Normal), or
+        /// through the relay, the instrument command service, where no link of its own is opened.
+        /// The relay mode has three names: TALNERIA sets Ics, CR247 reads Dynamic and
+        /// OptimusDynamic reads Cloud.
         /// </summary>
         public enum ConnectionModeEnum
         {
             Normal,
-            Dynamic,
             Ics,
-            Cloud
+            Dynamic = Ics,
+            Cloud = Ics
         }
 
         /// <summary>

@@ -272,7 +272,8 @@ namespace SolvoZo.Betta.Instrument
 
         /// <summary>
         /// Whether an instrument found is one of those already connected: the same connection
-        /// type reaching the same port, device or host.
+        /// type reaching the same port, device or host, with the same serial number (USB devices
+        /// of one model share their description).
         /// </summary>
         public static bool AlreadyConnected(InstrumentBase instrument, IEnumerable<InstrumentBase> connected)
         {
@@ -288,7 +289,8 @@ namespace SolvoZo.Betta.Instrument
                 ConnectionInfo otherInfo = other.connection.ConnectionInfo;
                 if (other.connection.Type == instrument.connection.Type
                     && string.Equals(otherInfo.ToString(), info.ToString(), StringComparison.OrdinalIgnoreCase)
-                    && otherInfo.PortNumber == info.PortNumber)
+                    && otherInfo.PortNumber == info.PortNumber
+                    && otherInfo.SerialNumber == info.SerialNumber)
                 {
                     return true;
                 }

@@ -16,7 +16,7 @@ namespace SolvoZo.Betta.Communication.Live
         public enum RegistrationType
         {
             /// <summary>
-            /// Only what concerns audio being stored.
+            /// The progress of storing a measurement's audio or time history (PartialDownload).
             /// </summary>
             AudioOnly,
 
