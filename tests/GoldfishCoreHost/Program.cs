@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using SolvoZo.Betta;
+using SolvoZo.Betta.Communication;
+using SolvoZo.Betta.Instrument;
 
 namespace Goldfish.Tests.Host
 {
@@ -7,7 +11,10 @@ namespace Goldfish.Tests.Host
     /// Does nothing: executed in a test's application domain only to become its entry assembly.
     /// Started as a process with the argument "modules" (issue 15), it loads the analysis modules from
     /// plugins/ beside it as the Splash does (ModuleController looks beside the process's program) and
-    /// writes each module type found and its name, one a line.
+    /// writes each module type found and its name, one a line. With "drives" (issue 27) it lists the
+    /// instruments on USB mass-storage drives as the core's search does (each instrument plug-in that
+    /// takes that connection, with the connection plug-ins of its types), one "type drive" a line, and
+    /// connects the CR:100 found ("connected serial model").
     /// </summary>
     public static class Program
     {
@@ -21,6 +28,26 @@ namespace Goldfish.Tests.Host
                 foreach (Type module in (IList<Type>)controller.GetProperty("Modules").GetValue(modules, null))
                 {
                     Console.WriteLine(module.FullName + " " + controller.GetMethod("GetName").Invoke(null, new object[] { module }));
+                }
+            }
+            else if (args.Length == 1 && args[0] == "drives")
+            {
+                PluginLoader plugins = new PluginLoader(NoiseSystem.Class2);
+                plugins.Load();
+                foreach (SLM plugin in plugins.InstrumentPlugins.OfType<SLM>().Where(x => x.SupportedConnectionTypes.Contains("USB-MSD")))
+                {
+                    List<Connection> connections = plugins.ConnectionPlugins.Where(x => plugin.SupportedConnectionTypes.Contains(x.Type)).ToList();
+                    foreach (SLM found in plugin.ListInstruments(null, connections))
+                    {
+                        Console.WriteLine(found.InstrumentTypeName + " " + found.Connection.ConnectionInfo.DeviceName);
+                        if (found.InstrumentTypeName == "CR:100")
+                        {
+                            found.CurrentNoiseSystem = NoiseSystem.Class2;
+                            found.Connect();
+                            Console.WriteLine("connected " + found.SerialNumber + " " + found.ModelNumber);
+                            found.Disconnect();
+                        }
+                    }
                 }
             }
         }

@@ -18,3 +18,15 @@ namespace System.Windows.Markup
         void Connect(int connectionId, object target);
     }
 }
+
+namespace System.Windows
+{
+    public partial class Application
+    {
+        /// <summary>No application runs under the tests (issue 27: TALNERIA's GPS update names it).</summary>
+        public static Application Current
+        {
+            get { return null; }
+        }
+    }
+}
