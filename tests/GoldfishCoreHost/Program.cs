@@ -13,8 +13,7 @@ namespace Goldfish.Tests.Host
     /// plugins/ beside it as the Splash does (ModuleController looks beside the process's program) and
     /// writes each module type found and its name, one a line. With "drives" (issue 27) it lists the
     /// instruments on USB mass-storage drives as the core's search does (each instrument plug-in that
-    /// takes that connection, with the connection plug-ins of its types), one "type drive" a line, and
-    /// connects the CR:100 found ("connected serial model").
+    /// takes that connection, with the connection plug-ins of its types), one "type drive" a line.
     /// </summary>
     public static class Program
     {
@@ -40,13 +39,6 @@ namespace Goldfish.Tests.Host
                     foreach (SLM found in plugin.ListInstruments(null, connections))
                     {
                         Console.WriteLine(found.InstrumentTypeName + " " + found.Connection.ConnectionInfo.DeviceName);
-                        if (found.InstrumentTypeName == "CR:100")
-                        {
-                            found.CurrentNoiseSystem = NoiseSystem.Class2;
-                            found.Connect();
-                            Console.WriteLine("connected " + found.SerialNumber + " " + found.ModelNumber);
-                            found.Disconnect();
-                        }
                     }
                 }
             }

@@ -6,7 +6,6 @@ namespace SolvoZo.Betta
     /// </summary>
     public enum NoiseSystem
     {
-        A,
         HC,
         Fusion,
         MobileApp,
@@ -27,7 +26,6 @@ namespace SolvoZo.Betta
         Blast,
         CR298100600Badge,
         Auscultate,
-        Class2,
         Peak,
         LeqPeak,
         BettaCRM,
@@ -37,5 +35,10 @@ namespace SolvoZo.Betta
         Noise,
         X,
         Unknown,
+
+        // This program's system as the core sets it (GoldfishPluginLoader and a remote instrument: A;
+        // an instrument the search finds: Class2) is a sound-level meter's, as the instruments read it.
+        A = SoundLevelMeter,
+        Class2 = SoundLevelMeter,
     }
 }
