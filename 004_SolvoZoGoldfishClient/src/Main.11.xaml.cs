@@ -389,7 +389,8 @@ namespace SolvoZo.Goldfish.Client
 
         /// <summary>
         /// Import, People/Places/Projects/Hearing Defenders: a CSV file through CSV2File's column
-        /// dialog into the main database.
+        /// dialog into the main database (hearing defenders into the settings database, where the
+        /// Defender table is); then the core reloads its cached lists and the trees show them.
         /// </summary>
         private void ImportOrganisationCsv(string type)
         {
@@ -399,8 +400,8 @@ namespace SolvoZo.Goldfish.Client
                 return;
             }
             CSV2File import = new CSV2File();
-            import.SetupImport(new Hashtable { { "FileName", dlg.FileName }, { "Database", core.MainDatabase }, { "Type", type } });
-            import.DoImport(() => Dispatcher.BeginInvoke(new Action(RefreshOrganisationTrees)));
+            import.SetupImport(new Hashtable { { "FileName", dlg.FileName }, { "Database", type == "Defender" ? core.SettingsDatabase : core.MainDatabase }, { "Type", type } });
+            import.DoImport(() => Dispatcher.BeginInvoke(new Action(() => { core.QuickReload(false); RefreshOrganisationTrees(); })));
         }
 
         /// <summary>

@@ -269,6 +269,7 @@ namespace Goldfish.Tests
                     Measurement[] records;
                     bool errors = importer(new Dictionary<int, string> { { 0, "Identifier" }, { 1, "FirstNames" }, { 2, "LastName" }, { 3, "Department" }, { 4, "Picture" } }, out records, true, ',');
                     MeasurementManager.Store(database, records, null);
+                    // Main's callback of the import reloads the core's lists before the trees rebind them.
                     core.QuickReload(false);
 
                     Assert.False(errors);
@@ -279,6 +280,33 @@ namespace Goldfish.Tests
                     Assert.Equal(new[] { "Press shop", "", "Paint shop" }, people.Select(p => p.Department));
                     Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, people[0].Picture);
                     Assert.Null(people[2].Picture);
+                }
+            });
+        }
+
+        [Fact]
+        public void Csv2FileDefenders_GoToTheSettingsDatabase_WhereTheDefenderListReadsThem()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    string file = Path.Combine(Home, "defenders.csv");
+                    File.WriteAllLines(file, new[] { "Maker,Model,Type,1 kHz", "Ear Co,Muff 7,Earmuff,25.5" });
+                    CSV2File csv = new CSV2File();
+                    // The database Main's Import, Other, Hearing Defenders hands the import.
+                    DBConnection database = core.SettingsDatabase;
+                    csv.SetupImport(new Hashtable { { "FileName", file }, { "Database", database }, { "Type", "Defender" } });
+
+                    Importer importer = (Importer)Delegate.CreateDelegate(typeof(Importer), csv, "ImportDefender");
+                    Measurement[] records;
+                    Assert.False(importer(new Dictionary<int, string> { { 0, "Manufacturer" }, { 1, "Name" }, { 2, "Type" }, { 3, "APV1000" } }, out records, true, ','));
+                    MeasurementManager.Store(database, records, null);
+
+                    HearingDefender defender = Assert.Single(core.LoadHearingDefenders(), d => d.Name == "Muff 7");
+                    Assert.Equal("Ear Co", defender.Manufacturer);
+                    Assert.Equal("Earmuff", defender.Type);
+                    Assert.Equal(25.5f, defender.Apv1000);
                 }
             });
         }

@@ -1,7 +1,11 @@
+using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Resources;
+using System.Runtime.Serialization;
 using System.Threading;
+using System.Windows.Forms;
 using SolvoZo.Localisation;
 using Xunit;
 
@@ -26,6 +30,51 @@ namespace Goldfish.Tests
         {
             Assert.Equal("Cancel", StringManager.GetStringFromStatus("Cancel"));
             Assert.Equal("3 of 7", StringManager.GetStringFromStatus("{0} of {1};3;7"));
+        }
+
+        [Fact]
+        public void FilterTexts_AreTakenByAFileDialog_AndTheThirdImageTypeIsJpeg()
+        {
+            string[] filters =
+            {
+                SolvoZo.Goldfish.Languages.Language.MtpFileFilter,                   // Export, the transfer wizard's browse
+                SolvoZo.Goldfish.Languages.Language.CrntdFileFilter,
+                SolvoZo.Pulsar.Languages.Language.MtpFileFilter,
+                SolvoZo.Pulsar.Languages.Language.CrntdFileFilter,
+                string.Format(SolvoZo.Squid.Languages.Language.ExportFilter, "CSV"),  // AdvancedExport, ExportHelper
+                SolvoZo.Squid.Languages.Language.SaveImageFilter,                     // the image exports, the pictures
+            };
+            foreach (string filter in filters)
+            {
+                // Mono's dialog constructor opens an X display: the setter runs on a dialog built without it.
+                SaveFileDialog dialog = (SaveFileDialog)FormatterServices.GetUninitializedObject(typeof(SaveFileDialog));
+                try { dialog.Filter = filter; }
+                catch (NullReferenceException) { } // Mono then fills the dialog's file type box, which that dialog lacks
+                Assert.Equal(filter, dialog.Filter);
+            }
+            // MeasurementPicture opens pictures with FilterIndex 3 and DefaultExt jpg.
+            Assert.Equal("*.jpg", SolvoZo.Squid.Languages.Language.SaveImageFilter.Split('|')[5]);
+        }
+
+        [Fact]
+        public void FormatTexts_ShowEachOfTheirArguments()
+        {
+            var formats = new (string Text, int Arguments)[]
+            {
+                (SolvoZo.Goldfish.Languages.Language.PartitionInfoWithTimers, 3),
+                (SolvoZo.Goldfish.Languages.Language.TransferFromMtpToDatabase, 2),
+                (SolvoZo.Goldfish.Languages.Language.XOfXSpaceUsed, 2),
+                (SolvoZo.Goldfish.Languages.Language.DblinkImportErrorMessagePlural, 2),
+                (SolvoZo.Goldfish.Languages.Language.StoringAuditRecords, 2),
+                (SolvoZo.Goldfish.Languages.Language.XMinutes, 1),
+                (SolvoZo.Squid.Languages.Language.NewX, 1),
+            };
+            foreach (var format in formats)
+            {
+                string[] arguments = Enumerable.Range(1, format.Arguments).Select(i => "<" + i + ">").ToArray();
+                string text = string.Format(format.Text, arguments);
+                Assert.All(arguments, argument => Assert.Contains(argument, text));
+            }
         }
 
         [Fact]

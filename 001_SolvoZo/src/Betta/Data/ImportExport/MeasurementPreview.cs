@@ -11,5 +11,6 @@ namespace SolvoZo.Betta.Data.ImportExport
         public DateTime Start { get; set; }
         public DateTime End { get; set; }
         public string Instrument { get; set; }
+        public TimeSpan Duration { get { return End - Start; } }
     }
 }
