@@ -169,8 +169,12 @@ namespace Goldfish.Tests
             }
         }
 
+        /// <summary>
+        /// The installer is not signed by the maker (whose certificate cannot be had): the service
+        /// downloads it, refuses to run it and reports an unsuccessful install over the pipe.
+        /// </summary>
         [Fact]
-        public void Service_InstallsForSMSTaskClientAndRecordsTheDate()
+        public void Service_ReportsARefusedInstallToSMSTaskClient()
         {
             byte[] installer = MakeInstaller(0);
             using (LockPipe())
@@ -195,11 +199,12 @@ namespace Goldfish.Tests
                         Assert.True(client.Install(software));
                         Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
 
-                        Assert.True(complete.Successful);
+                        Assert.False(complete.Successful);
                         Assert.False(complete.RestartRequired);
-                        Assert.Contains(SolvoZo.AutoUpdate.Languages.AutoUpdate.BeginUpdate, statuses);
-                        Assert.Equal("installed", File.ReadAllText(marker));
-                        Assert.True(client.LastUpdated(software) > before);
+                        Assert.Contains(SolvoZo.AutoUpdate.Languages.AutoUpdate.Failed, statuses);
+                        Assert.DoesNotContain(SolvoZo.AutoUpdate.Languages.AutoUpdate.BeginUpdate, statuses);
+                        Assert.False(File.Exists(marker));
+                        Assert.True(client.LastUpdated(software) < before);
                     }
                 }
                 finally
@@ -210,24 +215,25 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
-        /// (The restart-required exit code 3010 cannot be tested here: Linux keeps 8 bits of an
-        /// exit code.)
+        /// The newest installer is downloaded and its hash checked; not signed by the maker, it is
+        /// not run.
         /// </summary>
         [Fact]
-        public void UpdaterV2_DoInstall_DownloadsAndRunsTheNewestInstaller()
+        public void UpdaterV2_DoInstall_DoesNotRunAnInstallerNotSignedByTheMaker()
         {
             byte[] installer = MakeInstaller(0);
+            SoftwareInfo software = Register("InstallTool");
             using (ServeUpdate("InstallTool", installer, Sha256(installer)))
-            using (UpdaterV2 updater = new UpdaterV2(Register("InstallTool")))
+            using (UpdaterV2 updater = new UpdaterV2(software))
             {
                 List<string> statuses = new List<string>();
                 updater.StatusChanged += (x, y) => statuses.Add(y.Status);
 
-                Assert.True(updater.DoInstall());
+                Assert.False(updater.DoInstall());
 
-                Assert.False(updater.RestartRequired);
-                Assert.Equal("installed", File.ReadAllText(marker));
-                Assert.Equal(SolvoZo.AutoUpdate.Languages.AutoUpdate.Finished, statuses[statuses.Count - 1]);
+                Assert.Equal(installer, File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "QuanoVia", software.Id.ToString(), "setup.exe")));
+                Assert.False(File.Exists(marker));
+                Assert.Equal(SolvoZo.AutoUpdate.Languages.AutoUpdate.Failed, statuses[statuses.Count - 1]);
             }
         }
 

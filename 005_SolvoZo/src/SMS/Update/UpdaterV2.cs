@@ -16,7 +16,8 @@ namespace SolvoZo.SMS.Update
     /// Updates one program from the update server: the server keeps, under
     /// &lt;UpdateServer&gt;/&lt;Name&gt;/&lt;channel&gt;/, a version file installers.json (InstallerInfo) and
     /// the installers it names. The newest installer for this Windows version that is newer than
-    /// the installed program is downloaded, checked against its SHA-256 hash and run quietly.
+    /// the installed program is downloaded, checked against its SHA-256 hash and the maker's signature
+    /// (CertificateChecker) and run quietly.
     /// </summary>
     public class UpdaterV2 : IDisposable
     {
@@ -135,7 +136,8 @@ namespace SolvoZo.SMS.Update
         }
 
         /// <summary>
-        /// Finds, downloads and runs the update; true when the installer succeeded. Reports each
+        /// Finds, downloads and runs the update; true when the installer succeeded. An installer that
+        /// CertificateChecker does not accept is not run (Failed). Reports each
         /// step through StatusChanged.
         /// </summary>
         public bool DoInstall()
@@ -156,8 +158,15 @@ namespace SolvoZo.SMS.Update
                 return false;
             }
 
-            SetStatus(AutoUpdateLanguage.BeginUpdate, 60);
             string path = InstallerPath(file);
+            if (!CertificateChecker.CertificatesMatch(path))
+            {
+                Logger.Error(Const.LOGGER_CATEGORY, "Installer is not signed by the maker", file.FileName);
+                SetStatus(AutoUpdateLanguage.Failed, 100);
+                return false;
+            }
+
+            SetStatus(AutoUpdateLanguage.BeginUpdate, 60);
             ProcessStartInfo psi = Path.GetExtension(path).Equals(".msi", StringComparison.OrdinalIgnoreCase)
                 ? new ProcessStartInfo("msiexec", "/i \"" + path + "\" /qn /norestart")
                 : new ProcessStartInfo(path, "/quiet /norestart");
