@@ -240,6 +240,12 @@ namespace Telerik.Windows.Controls
         public static readonly new RoutedEvent SelectionChangedEvent = EventManager.RegisterRoutedEvent("SelectionChanged", RoutingStrategy.Bubble, typeof(EventHandler<SelectionChangeEventArgs>), typeof(GridViewDataControl));
         private static readonly RoutedEvent CellEditEndedEvent = EventManager.RegisterRoutedEvent("CellEditEnded", RoutingStrategy.Bubble, typeof(EventHandler<GridViewCellEditEndedEventArgs>), typeof(GridViewDataControl));
 
+        /// <summary>
+        /// The selected items as a generic collection, as the callers count and query them (the
+        /// DataGrid's own list of them is one).
+        /// </summary>
+        public new ObservableCollection<object> SelectedItems { get { return (ObservableCollection<object>)base.SelectedItems; } }
+
         public GridViewDataControl()
         {
             AutoGenerateColumns = true;

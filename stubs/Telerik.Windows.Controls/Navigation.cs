@@ -1,6 +1,6 @@
 // Stand-in for Telerik UI for WPF navigation and layout controls (RadTreeView, RadPanelBar,
 // RadExpander, RadMenu, RadContextMenu, RadToolBar, RadDesktopAlert) and the visual-tree helpers
-// ParentOfType/ChildrenOfType: each derives from the WPF control that does the same job.
+// ParentOfType/ChildrenOfType/FindChildByType: each derives from the WPF control that does the same job.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,6 +49,12 @@ namespace Telerik.Windows.Controls
                 }
             }
             return found;
+        }
+
+        /// <summary>The nearest descendant of type T in the visual tree, or null.</summary>
+        public static T FindChildByType<T>(this DependencyObject element) where T : DependencyObject
+        {
+            return element.ChildrenOfType<T>().FirstOrDefault();
         }
     }
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using SolvoZo.AnalysisModules;
+using SolvoZo.AnalysisModules.ISO9612Module;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.PeriodicCalculation;
@@ -41,10 +42,53 @@ namespace Goldfish.Tests
                 Assert.True(process.WaitForExit(60000));
                 Assert.Equal(0, process.ExitCode);
 
-                // The ISO 9612 plug-in's module class is not yet in its assembly (README).
-                Assert.Equal(new[] { "SolvoZo.AnalysisModules.ThirdLnModule ThirdLn", "SolvoZo.RTModule.ReverberationModule ReverberationTime" },
+                Assert.Equal(new[] { "SolvoZo.AnalysisModules.ISO9612Module.ISO9612Module ISO9612 Exposure", "SolvoZo.AnalysisModules.ThirdLnModule ThirdLn", "SolvoZo.RTModule.ReverberationModule ReverberationTime" },
                     output.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l));
             }
+        }
+
+        /// <summary>
+        /// c1u1 of ISO 9612 Table C.4 as the job and full-day result page takes it: tabulated values,
+        /// linear between columns (from 0 dB at u1 = 0) and between rows, the table's edge beyond it.
+        /// </summary>
+        [Fact]
+        public void ISO9612_C1U1_FromTableC4()
+        {
+            Assert.Equal(3.3, ISO9612ResultsHelper.GetUncertaintyFromNandU1(5, 3.0), 6);
+            Assert.Equal(0.9, ISO9612ResultsHelper.GetUncertaintyFromNandU1(4, 1.0), 6);
+            Assert.Equal(0.15, ISO9612ResultsHelper.GetUncertaintyFromNandU1(5, 0.25), 6);
+            Assert.Equal(3.85, ISO9612ResultsHelper.GetUncertaintyFromNandU1(5, 3.25), 6);
+            Assert.Equal(0.85, ISO9612ResultsHelper.GetUncertaintyFromNandU1(11, 2.0), 6);
+            Assert.Equal(2.0, ISO9612ResultsHelper.GetUncertaintyFromNandU1(40, 9.0), 6);
+            Assert.Equal(46.5, ISO9612ResultsHelper.GetUncertaintyFromNandU1(2, 7.0), 6);
+        }
+
+        /// <summary>
+        /// The job-based expanded uncertainty of five samples, by hand from ISO 9612 (C.1 with c1u1 of
+        /// Table C.4, u2 of the instruments, u3 = 1 dB as the result page holds it): levels 84, 86, 88, 90
+        /// and 92 dB give u1 = sqrt(40 / 4) = 3.162 dB, c1u1 = 3.3 + 0.162 / 0.5 * 1.1 = 3.657 dB; on class 1
+        /// meters u2 = 0.7 dB and U = 1.65 sqrt(3.657² + 0.7² + 1²) = 6.36 dB; one class 2 meter makes u2 1.5 dB.
+        /// </summary>
+        [Fact]
+        public void ISO9612_JobBasedUncertainty_AsWorkedByHand()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                GoldfishCore core = GoldfishCoreTests.StartCore();
+                core.AllInstrumentsDict["A1"] = new GoldfishInstrument("A1", "CR:171A", false, null);
+                core.AllInstrumentsDict["B2"] = new GoldfishInstrument("B2", "CR:172B", false, null);
+                var dataManager = new DataManager(core);
+                var classOne = new List<GoldfishMeasurement> { new GoldfishMeasurement { Instrument = "A1" }, new GoldfishMeasurement { Instrument = "A1" } };
+
+                double c1u1 = ISO9612ResultsHelper.GetUncertaintyFromNandU1(5, Math.Sqrt(10));
+                double u2 = ISO9612ResultsHelper.getInstrumentUncertaintyFromMeasurements(classOne, dataManager);
+
+                Assert.Equal(3.657, c1u1, 3);
+                Assert.Equal(0.7, u2);
+                Assert.Equal(6.36, 1.65 * Math.Sqrt(c1u1 * c1u1 + u2 * u2 + 1), 2);
+                classOne.Add(new GoldfishMeasurement { Instrument = "B2" });
+                Assert.Equal(1.5, ISO9612ResultsHelper.getInstrumentUncertaintyFromMeasurements(classOne, dataManager));
+            });
         }
 
         /// <summary>
