@@ -6,7 +6,8 @@ namespace SolvoZo.AnalysisModules
     /// <summary>
     /// Written for issue 15: the Ln report of the octave bands, in its plainest form: the
     /// measurement's (or group's) name, start, duration and instrument, the table title, the Ln
-    /// rows per band and the graph points, all read from ThirdLnReportData when the report is made.
+    /// rows per band and the graph points, all read from ThirdLnReportData (the report's data source)
+    /// when the report is made.
     /// The display page relabels the start and duration boxes for a group and hides the instrument.
     /// </summary>
     public class OctaveLnReport : Report
@@ -24,6 +25,7 @@ namespace SolvoZo.AnalysisModules
         protected OctaveLnReport(string columnsMember)
         {
             DocumentName = "Ln";
+            DataSource = new ObjectDataSource(typeof(ThirdLnReportData), null);
             txtStartTime = new TextBox { Name = "txtStartTime", Value = SquidLanguage.StartTime };
             txtDuration = new TextBox { Name = "txtDuration", Value = SquidLanguage.Duration };
             txtDurationOutput = new TextBox { Name = "txtDurationOutput", Value = "=Fields.Duration" };

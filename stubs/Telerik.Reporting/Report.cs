@@ -1,7 +1,8 @@
 // Stand-in for Telerik Reporting (Telerik.Reporting): the report object model the program builds in
 // code (reports, sections, text boxes, panels, pictures, graphs, sub-reports, parameters, report
 // sources and books). A report engine is not rebuilt: items keep what they are given, and
-// ReportText lists a report's texts, parameters and data rows for the processor and the viewer.
+// ReportText lists a report's texts, parameters and data rows for the processor and the viewer; a text
+// box's "=Fields.X" shows the field X of the report's data.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -214,7 +215,7 @@ namespace Telerik.Reporting
             foreach (ReportItemBase i in Items.Find(typeof(ReportItemBase), true))
             {
                 if (i is TextItemBase t && i.Visible && !string.IsNullOrEmpty(t.Value))
-                    yield return t.Value;
+                    yield return t.Value.StartsWith(FieldPrefix) ? FieldText(DataSource, t.Value.Substring(FieldPrefix.Length)) : t.Value;
                 else if (i is SubReport s && s.ReportSource is InstanceReportSource irs && irs.ReportDocument != null)
                     foreach (string line in ReportSource.TextOf(irs.ReportDocument)) yield return line;
                 else if (i is DataItem d && i.Visible)
@@ -222,11 +223,27 @@ namespace Telerik.Reporting
             }
         }
 
-        /// <summary>The rows of a data source, one line each with the row's simple property values. An object
+        private const string FieldPrefix = "=Fields.";
+
+        /// <summary>A text box's "=Fields.X": the property X of the first row of the report's data ("" if none).</summary>
+        private static string FieldText(object source, string field)
+        {
+            object row = Rows(source).FirstOrDefault();
+            PropertyInfo property = row == null ? null : row.GetType().GetProperty(field);
+            try { return property == null ? "" : Convert.ToString(property.GetValue(row, null), System.Globalization.CultureInfo.CurrentCulture); }
+            catch (Exception) { return ""; }
+        }
+
+        private static IEnumerable<string> DataText(object source)
+        {
+            return Rows(source).Select(RowText).Where(l => l.Length > 0).ToList();
+        }
+
+        /// <summary>The rows of a data source (DataText gives one line each with the row's simple property values). An object
         /// data source whose DataSource is a type is made with the constructor its parameters fill (with no
         /// data member) or that type's parameterless constructor; its parameters are handed to the data member, and
         /// DataMember names the property or method that gives the rows; a source that cannot be read gives no lines.</summary>
-        private static IEnumerable<string> DataText(object source)
+        private static IEnumerable<object> Rows(object source)
         {
             object data = source;
             try
@@ -255,9 +272,9 @@ namespace Telerik.Reporting
                 data = null;
             }
             if (data == null || data is string)
-                return Enumerable.Empty<string>();
+                return Enumerable.Empty<object>();
             IEnumerable rows = data as IEnumerable ?? new[] { data };
-            return rows.Cast<object>().Where(r => r != null).Select(RowText).Where(l => l.Length > 0).ToList();
+            return rows.Cast<object>().Where(r => r != null);
         }
 
         /// <summary>The method whose parameters are all given by name (the one taking most of them), with its arguments.</summary>

@@ -46,5 +46,31 @@ namespace SolvoZo.Goldfish.Report
 			this.Markers = data.Markers;
 			this.Marker = data.Marker;
 		}
+
+		/// <summary>
+		/// The selected protector, as the one row of the protector report's table (none if none
+		/// is selected).
+		/// </summary>
+		public IList<HearingDefender> SelectedDefender(int reportId)
+		{
+			HearingDefender defender = Betta.Report.ReportDataManager.Get<MeasurementDefenderReportData>(reportId).Defender;
+			return defender == null ? new List<HearingDefender>() : new List<HearingDefender> { defender };
+		}
+
+		/// <summary>
+		/// The protectors found suitable (the protector list report's table).
+		/// </summary>
+		public IList<HearingDefender> SuitableDefenderList(int reportId)
+		{
+			return Betta.Report.ReportDataManager.Get<MeasurementDefenderReportData>(reportId).SuitableDefenders;
+		}
+
+		/// <summary>
+		/// The markers the protectors are judged on (the marker list report's table).
+		/// </summary>
+		public IList<Marker> MarkerList(int reportId)
+		{
+			return Betta.Report.ReportDataManager.Get<MeasurementDefenderReportData>(reportId).Markers;
+		}
 	}
 }

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Goldfish.Data;
 
@@ -32,6 +35,25 @@ namespace SolvoZo.Goldfish.Report
 			this.OctaveBands = data.OctaveBands;
 			this.ThirdBands = data.ThirdBands;
 			this.SummaryShowThirds = data.SummaryShowThirds;
+		}
+
+		/// <summary>
+		/// The measurement's level in each octave band (the octave reports' table), from the data
+		/// stored for the id.
+		/// </summary>
+		public IList<OctaveGraphItem> OctaveGraphData(int reportId)
+		{
+			MeasurementOctaveReportData data = Betta.Report.ReportDataManager.Get<MeasurementOctaveReportData>(reportId);
+			return data.OctaveBands.Select(band => new OctaveGraphItem { Series = "Octave", Band = band.FullName, Value = ValueHelper.ToSingle(data.Measurement.GetValue(band.StorageName)) }).ToList();
+		}
+
+		/// <summary>
+		/// The measurement's level in each third-octave band (the third-octave report's table).
+		/// </summary>
+		public IList<OctaveGraphItem> ThirdOctaveGraphData(int reportId)
+		{
+			MeasurementOctaveReportData data = Betta.Report.ReportDataManager.Get<MeasurementOctaveReportData>(reportId);
+			return data.ThirdBands.Select(band => new OctaveGraphItem { Series = "Third", Band = band.FullName, Value = ValueHelper.ToSingle(data.Measurement.GetValue(band.StorageName)) }).ToList();
 		}
 	}
 }

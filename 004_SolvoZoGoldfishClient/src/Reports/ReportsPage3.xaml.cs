@@ -9,17 +9,20 @@ namespace SolvoZo.Goldfish.Client.Reports
     /// <summary>
     /// The report wizard's last step (ReportsPage2 opens it): the report that the chosen generator
     /// makes with the options of the steps before, after the cover page when one is chosen, shown
-    /// to be printed or saved. Finish returns true to the wizard.
+    /// to be printed or saved. Add Combine Report adds the report to the combined report
+    /// (CombinedReport); Finish returns true to the wizard.
     /// </summary>
     internal partial class ReportsPage3 : PageFunction<bool>, IDisposable
     {
         private ReportWizardData reportWD;
+        private Telerik.Reporting.Report report;
 
         public ReportsPage3(ReportWizardData reportwd)
         {
             InitializeComponent();
             Title = SolvoZo.Squid.Languages.Language.Report + " - " + reportwd.Name;
             finishButton.Content = SolvoZo.Squid.Languages.Language.Finish;
+            btnAddCombined.Content = SolvoZo.Goldfish.Languages.Language.AddCombineReport;
             reportWD = reportwd;
         }
 
@@ -41,7 +44,7 @@ namespace SolvoZo.Goldfish.Client.Reports
         /// </summary>
         private IReportDocument CreateDocument()
         {
-            Telerik.Reporting.Report report = reportWD.Generator.Generate();
+            report = reportWD.Generator.Generate();
             CoverPageSettings cover = reportWD.CoverPage;
             if (cover == null || cover.SelectedLayout <= 0)
             {
@@ -82,6 +85,14 @@ namespace SolvoZo.Goldfish.Client.Reports
             return text.Replace("{ReportName}", reportWD.Name ?? "").Replace("{ReportDescription}", reportWD.Description ?? "");
         }
 
+        private void btnAddCombined_Click(object sender, RoutedEventArgs e)
+        {
+            if (report != null)
+            {
+                CombinedReport.AddReport(new CombinedReportItem { Name = reportWD.Name, Report = report, ReportId = reportWD.Generator.ReportId });
+            }
+        }
+
         private void finishButton_Click(object sender, RoutedEventArgs e)
         {
             OnReturn(new ReturnEventArgs<bool>(true));
@@ -91,6 +102,7 @@ namespace SolvoZo.Goldfish.Client.Reports
         {
             KeepAlive = false;
             reportViewer.ReportSource = null;
+            report = null;
             reportWD = null;
         }
     }
