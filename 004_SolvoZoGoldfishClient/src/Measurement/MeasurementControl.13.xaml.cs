@@ -344,6 +344,23 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
         #region Summary previews
 
+        /// <summary>
+        /// Another summary view picked from the list becomes the current one (kept for the
+        /// family when the control unloads), and the summary tab is built again with it.
+        /// </summary>
+        private void lstSummaryView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            SummaryViewInfo view = lstSummaryView.SelectedItem as SummaryViewInfo;
+            if (view == null || view == lblSummaryView.Tag)
+            {
+                return;
+            }
+            CurrentSummary = view;
+            summaryLoaded = false;
+            tabMain.SelectedIndex = -1;
+            tabMain.SelectedItem = tabSummary;
+        }
+
         /// <summary>Draws the time history preview again at the image's new size.</summary>
         private void imgTimeHistory_SizeChanged(object sender, SizeChangedEventArgs e)
         {

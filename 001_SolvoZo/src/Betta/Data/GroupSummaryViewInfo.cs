@@ -9,7 +9,7 @@ namespace SolvoZo.Betta.Data
     /// table lists and its graph shows for each measurement, for the instrument families named.
     /// </summary>
     [Serializable]
-    public class GroupSummaryViewInfo
+    public class GroupSummaryViewInfo : IComparable<GroupSummaryViewInfo>
     {
         public string Name { get; set; }
         public string Description { get; set; }
@@ -26,9 +26,21 @@ namespace SolvoZo.Betta.Data
             get { return Description == null ? null : StringManager.GetString(Description); }
         }
 
+        /// <summary>
+        /// The name in the current language (a shipped view's name is its key, a custom view's
+        /// name is kept as it is).
+        /// </summary>
         public override string ToString()
         {
-            return Name;
+            return Name == null ? null : StringManager.GetString(Name);
+        }
+
+        /// <summary>
+        /// Views sort by Order, so the shipped views come before the user's (Order 100 and more).
+        /// </summary>
+        public int CompareTo(GroupSummaryViewInfo other)
+        {
+            return Order.CompareTo(other.Order);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace SolvoZo.Betta.Data
     /// are shown. InstrumentFamily names the instruments it is for; Order sorts the views.
     /// </summary>
     [Serializable]
-    public class SummaryViewInfo
+    public class SummaryViewInfo : IComparable<SummaryViewInfo>
     {
         /// <summary>
         /// A panel of values under a title.
@@ -111,9 +111,21 @@ namespace SolvoZo.Betta.Data
             get { return Description == null ? null : StringManager.GetString(Description); }
         }
 
+        /// <summary>
+        /// The name in the current language (a shipped view's name is its key, a custom view's
+        /// name is kept as it is).
+        /// </summary>
         public override string ToString()
         {
-            return Name;
+            return Name == null ? null : StringManager.GetString(Name);
+        }
+
+        /// <summary>
+        /// Views sort by Order, so the shipped views come before the user's (Order 100 and more).
+        /// </summary>
+        public int CompareTo(SummaryViewInfo other)
+        {
+            return Order.CompareTo(other.Order);
         }
     }
 }
