@@ -27,7 +27,7 @@ namespace Goldfish.Tests
         private static readonly DateTime T0 = new DateTime(2024, 3, 5, 8, 0, 0);
 
         /// <summary>A downloaded measurement record, as an instrument hands it to the core.</summary>
-        private static BasicMeasurement Download(int number, DateTime start, TimeSpan duration, float laeq)
+        internal static BasicMeasurement Download(int number, DateTime start, TimeSpan duration, float laeq)
         {
             BasicMeasurement record = new BasicMeasurement();
             record.TypeName = "Measurement";
@@ -45,7 +45,7 @@ namespace Goldfish.Tests
         /// Stores the records as the download window does (StoreMeasurementsNow, then the storage
         /// thread) and gives their new IDs, in order.
         /// </summary>
-        private static int[] Store(GoldfishCore core, params BasicMeasurement[] records)
+        internal static int[] Store(GoldfishCore core, params BasicMeasurement[] records)
         {
             using (ManualResetEventSlim stored = new ManualResetEventSlim())
             {
