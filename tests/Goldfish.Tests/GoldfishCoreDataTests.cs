@@ -59,7 +59,7 @@ namespace Goldfish.Tests
         }
 
         /// <summary>Main's "add to group": a GroupLink row through the core's database.</summary>
-        private static void Link(GoldfishCore core, GoldfishGroup group, int measurementId)
+        internal static void Link(GoldfishCore core, GoldfishGroup group, int measurementId)
         {
             DBCommand command = new DBCommand("INSERT INTO GroupLink (GroupID, Measurement) VALUES (@Group, @ID)");
             command.AddParameter("@Group", group.Id);
