@@ -160,7 +160,7 @@ namespace Goldfish.Tests
             archive.Position = 0;
             Assert.Equal(MtpInfo.Format.MTPXLEGACY, MtpXFile.Detect(archive, zip));
 
-            Assert.Equal(MtpInfo.Format.Xml, MtpXFile.Detect(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("\uFEFF  <NoiseToolsMTP/>")), zip));
+            Assert.Equal(MtpInfo.Format.Unknown, MtpXFile.Detect(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("\uFEFF  <NoiseToolsMTP/>")), zip));
             Assert.Equal(MtpInfo.Format.Unknown, MtpXFile.Detect(new MemoryStream(new byte[] { 0x50, 0x4B, 0x03, 0x04, 0, 0 }), zip));
         }
             [Fact]

@@ -81,6 +81,60 @@ namespace Goldfish.Tests
             return path;
         }
 
+        /// <summary>
+        /// The package of the measurements, written as the Export window writes it.
+        /// </summary>
+        private static string Export(GoldfishCore core, int[] ids, string package)
+        {
+            MtpXFile export = new MtpXFile("NoiseTools", new WindowsZipFactory());
+            List<MtpInfo.Instrument> instruments;
+            List<MtpInfo.Group> groups;
+            List<MtpInfo.OrganisationObject> organisation;
+            export.Measurements = MtpDatabaseHelper.GetFromDatabase(ids, out instruments, out groups, out organisation,
+                core.MainDatabaseReadOnly, true, true, true, core.AudioPath);
+            export.Instruments = instruments;
+            export.Groups = groups;
+            export.OrganisationObjects = organisation;
+            using (FileStream fs = File.Create(package))
+                export.Export(fs);
+            return package;
+        }
+
+        /// <summary>
+        /// The transfer wizard's MTP file to another database (TansferPage4.RunTransferFromMtpToNotMain)
+        /// on a package the Export window wrote: Detect names it Xml, so MtpXFile reads it and its
+        /// measurements go to the other database with their person and values.
+        /// </summary>
+        [Fact]
+        public void TransferWizard_MovesAPackageTheExportWindowWrote_ToAnotherDatabase()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    string other = NewDatabase("other");
+                    string package = Export(core, AddMeasurements(core, 2), Path.Combine((string)AppDomain.CurrentDomain.GetData("home"), "set.ampf"));
+
+                    MtpInfo.Format format;
+                    using (FileStream fs = File.OpenRead(package))
+                        format = MtpXFile.Detect(fs, new WindowsZipFactory());
+                    Assert.Equal(MtpInfo.Format.Xml, format);
+                    MtpXFile newMtp = new MtpXFile("NoiseTools", new WindowsZipFactory());
+                    using (FileStream fs = File.OpenRead(package))
+                        newMtp.Import(fs, MtpInfo.ImportMode.ModifyMeasurementManagement);
+                    using (DBConnection db = new DBConnection(other))
+                    {
+                        db.Open();
+                        MtpDatabaseHelper.SendToDatabase(newMtp.Instruments, newMtp.Groups, newMtp.OrganisationObjects, newMtp.Measurements, db, core, null);
+                        db.Close();
+                    }
+
+                    Assert.Equal(new[] { "m0 G1 Lee 80", "m1 G1 Lee 81" }, Rows(other, "SELECT Measurement.Name, Measurement.Instrument, Person.LastName, MeasurementValue.Value FROM Measurement"
+                        + " JOIN Person ON Person.ID = Measurement.Person JOIN MeasurementValue ON MeasurementValue.Measurement = Measurement.ID ORDER BY Measurement.Name").Select(r => string.Join(" ", r)));
+                }
+            });
+        }
+
         [Fact]
         public void DatabaseToDatabase_CopiesTheMeasurements_AndASecondRunFindsTheirPersonAndInstrumentThere()
         {
@@ -130,18 +184,7 @@ namespace Goldfish.Tests
                     WindowsZipFactory zip = new WindowsZipFactory();
 
                     // Export: the package of the chosen measurements (a measurement chosen twice goes in once)
-                    string package = Path.Combine(home, "set.ampf");
-                    MtpXFile export = new MtpXFile("NoiseTools", zip);
-                    List<MtpInfo.Instrument> instruments;
-                    List<MtpInfo.Group> groups;
-                    List<MtpInfo.OrganisationObject> organisation;
-                    export.Measurements = MtpDatabaseHelper.GetFromDatabase(ids.Concat(ids).Distinct().ToArray(), out instruments, out groups, out organisation,
-                        core.MainDatabaseReadOnly, true, true, true, core.AudioPath);
-                    export.Instruments = instruments;
-                    export.Groups = groups;
-                    export.OrganisationObjects = organisation;
-                    using (FileStream fs = File.Create(package))
-                        export.Export(fs);
+                    string package = Export(core, ids.Concat(ids).Distinct().ToArray(), Path.Combine(home, "set.ampf"));
 
                     // Transfer to a file: the older MTP file
                     string mtp = Path.Combine(home, "set.mtp");

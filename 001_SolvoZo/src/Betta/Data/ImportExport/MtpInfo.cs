@@ -18,10 +18,10 @@ namespace SolvoZo.Betta.Data.ImportExport
             Unknown,
             /// <summary>A gzip stream: the XML's length, the XML, then the audio files.</summary>
             MTP,
-            /// <summary>A zip archive.</summary>
+            /// <summary>A zip archive: the measurement package that MtpXFile writes and reads.</summary>
             MTPXLEGACY,
-            /// <summary>A plain XML file.</summary>
-            Xml,
+            /// <summary>The same package: the Import window names it MTPXLEGACY, the transfer wizard Xml.</summary>
+            Xml = MTPXLEGACY,
         }
 
         /// <summary>

@@ -66,8 +66,8 @@ namespace SolvoZo.Betta.Data.ImportExport
         #region Detect
         /// <summary>
         /// The kind of package in the stream, read from its start: a gzip stream is MTP, a zip
-        /// archive that opens is MTPXLEGACY, text starting with '&lt;' is Xml; anything else is
-        /// Unknown. The stream's position is put back.
+        /// archive that opens is MTPXLEGACY (the package, also named Xml); anything else (a plain
+        /// XML file too, which no reader reads) is Unknown. The stream's position is put back.
         /// </summary>
         public static MtpInfo.Format Detect(Stream stream, WindowsZipFactory zipFactory)
         {
@@ -99,17 +99,7 @@ namespace SolvoZo.Betta.Data.ImportExport
                         return MtpInfo.Format.Unknown;
                     }
                 }
-                int i = 0;
-                if (read >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF)
-                {
-                    i = 3;
-                }
-                stream.Position = start + i;
-                int c;
-                while ((c = stream.ReadByte()) >= 0 && char.IsWhiteSpace((char)c))
-                {
-                }
-                return c == '<' ? MtpInfo.Format.Xml : MtpInfo.Format.Unknown;
+                return MtpInfo.Format.Unknown;
             }
             finally
             {
