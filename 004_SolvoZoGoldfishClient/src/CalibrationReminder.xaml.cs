@@ -48,6 +48,24 @@ namespace SolvoZo.Goldfish.Client
             chkDoNotShow.IsChecked = formState.State.ContainsKey("HideCalReminder") && formState.State["HideCalReminder"] == "True";
         }
 
+        /// <summary>
+        /// An instrument's calibration is due a year after its last factory calibration (the
+        /// date it gives as LastFactoryCalibration, CR800C's being a year before its
+        /// recalibration date); one that gives no date, or cannot be read, is not due.
+        /// </summary>
+        internal static bool IsDue(SLM instrument, DateTime today)
+        {
+            try
+            {
+                DateTime last;
+                return DateTime.TryParse(instrument.GetSettings("LastFactoryCalibration"), out last) && last.AddYears(1) <= today;
+            }
+            catch (Betta.Communication.CommunicationException)
+            {
+                return false;
+            }
+        }
+
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             ObservableCollection<Object> displayList = new ObservableCollection<Object>();

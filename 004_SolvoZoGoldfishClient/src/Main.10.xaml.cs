@@ -51,16 +51,30 @@ namespace SolvoZo.Goldfish.Client
         }
 
         /// <summary>
-        /// /task Download: the download window of the first connected instrument; none is shown
-        /// when no instrument is connected.
+        /// /task Download or Configure that found no instrument connected (on a cold start the
+        /// core's first search runs 5 s after it starts): the start page's poll runs it when it
+        /// gets the first instrument.
+        /// </summary>
+        private System.Action taskOnInstrument;
+
+        /// <summary>
+        /// /task Download: the download window of the first connected instrument; with none
+        /// connected yet, once one is.
         /// </summary>
         private void DoDownloadTask()
         {
-            Download.ShowWindow(this, core, core.ConnectedInstrumentsList.FirstOrDefault());
+            SLM instrument = core.ConnectedInstrumentsList.FirstOrDefault();
+            if (instrument == null)
+            {
+                taskOnInstrument = DoDownloadTask;
+                return;
+            }
+            Download.ShowWindow(this, core, instrument);
         }
 
         /// <summary>
-        /// /task Configure: the configure window of the first connected instrument, behind the
+        /// /task Configure: the configure window of the first connected instrument (with none
+        /// connected yet, once one is), behind the
         /// instrument configuration password when one is set, with the settings page of the plug-in
         /// whose type is the instrument's.
         /// </summary>
@@ -69,6 +83,7 @@ namespace SolvoZo.Goldfish.Client
             SLM instrument = core.ConnectedInstrumentsList.FirstOrDefault();
             if (instrument == null)
             {
+                taskOnInstrument = DoConfigureTask;
                 return;
             }
             if (!string.IsNullOrEmpty(core.Settings.InstrumentConfigPassword))

@@ -53,20 +53,38 @@ namespace SolvoZo.Goldfish.Client
         }
 
         /// <summary>
-        /// The poll started once the core is open: the start page's instrument list follows the
-        /// instruments the core has connected.
+        /// The poll started once the core is open: the start page's tiles follow the core's
+        /// docks (ContainerBullet), the instruments it has connected that no dock holds
+        /// (InstrumentBullet; a docked one shows in its dock's tile) and the remote instruments
+        /// (RemoteInstrumentBullet). A new instrument tile may raise the calibration reminder, and
+        /// a /task Download or Configure that found no instrument yet runs on the first one.
         /// </summary>
         private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             SLM[] connected = core.ConnectedInstrumentsList;
-            Dispatcher.BeginInvoke(new Action(() =>
+            InstrumentContainer[] containers = core.InstrumentContainers.ToArray();
+            List<InstrumentBase> docked = showInstrumentsInContainers ? containers.SelectMany(c => c.Instruments).ToList() : new List<InstrumentBase>();
+            RemoteInstrument[] remotes = core.RemoteInstrumentsList;
+            Dispatcher.BeginInvoke(new Action(async () =>
             {
                 bool changed = false;
-                foreach (SLM slm in connected)
+                List<SLM> added = new List<SLM>();
+                foreach (InstrumentContainer container in containers.Where(c => !instruments.OfType<ContainerBullet>().Any(b => b.Container == c)))
+                {
+                    instruments.Add(new ContainerBullet(this, core, container));
+                    changed = true;
+                }
+                foreach (ContainerBullet gone in instruments.OfType<ContainerBullet>().Where(b => !containers.Contains(b.Container)).ToList())
+                {
+                    instruments.Remove(gone);
+                    changed = true;
+                }
+                foreach (SLM slm in connected.Where(i => !docked.Contains(i)))
                 {
                     if (!instruments.OfType<InstrumentBullet>().Any(b => b.Instrument == slm))
                     {
                         instruments.Add(new InstrumentBullet(this, core, slm, plugins));
+                        added.Add(slm);
                         changed = true;
                     }
                 }
@@ -75,9 +93,39 @@ namespace SolvoZo.Goldfish.Client
                     instruments.Remove(gone);
                     changed = true;
                 }
+                foreach (InstrumentBullet moved in instruments.OfType<InstrumentBullet>().Where(b => docked.Contains(b.Instrument)).ToList())
+                {
+                    moved.Close();
+                }
+                foreach (RemoteInstrument remote in remotes.Where(r => !instruments.OfType<RemoteInstrumentBullet>().Any(b => b.Instrument == r)))
+                {
+                    instruments.Add(new RemoteInstrumentBullet(this, core, remote));
+                    changed = true;
+                }
+                foreach (RemoteInstrumentBullet gone in instruments.OfType<RemoteInstrumentBullet>().Where(b => !remotes.Contains(b.Instrument)).ToList())
+                {
+                    gone.Close(false);
+                    changed = true;
+                }
                 if (changed)
                 {
                     instruments.ChangeComplete();
+                }
+                if (taskOnInstrument != null && connected.Length > 0)
+                {
+                    Action task = taskOnInstrument;
+                    taskOnInstrument = null;
+                    task();
+                }
+                // As a dock tile does for its instruments: the reminder is shown once for all.
+                bool shouldRequestCalibration = false;
+                foreach (SLM slm in added)
+                {
+                    shouldRequestCalibration = await InstrumentAdded(shouldRequestCalibration, slm);
+                }
+                if (shouldRequestCalibration)
+                {
+                    ShowCalibrationReminder();
                 }
             }));
         }
@@ -87,17 +135,28 @@ namespace SolvoZo.Goldfish.Client
         #region Instruments
 
         /// <summary>
-        /// Called for each instrument a container tile gains; gives whether the calibration
-        /// reminder should be shown, which it is unless the user chose not to see it again.
+        /// Called for each instrument a tile gains; gives whether the calibration reminder should
+        /// be shown: it is once asked for, or when the instrument's calibration is due
+        /// (CalibrationReminder.IsDue, read off the UI thread), unless the user chose not to see
+        /// it again.
         /// </summary>
-        internal Task<bool> InstrumentAdded(bool shouldRequestCalibration, SLM instrument)
+        internal async Task<bool> InstrumentAdded(bool shouldRequestCalibration, SLM instrument)
         {
             bool hidden = formState.State.ContainsKey("HideCalReminder") && formState.State["HideCalReminder"] == "True";
-            return Task.FromResult(shouldRequestCalibration || (instrument != null && !hidden));
+            if (shouldRequestCalibration || instrument == null || hidden)
+            {
+                return shouldRequestCalibration;
+            }
+            return await Task.Run(() => CalibrationReminder.IsDue(instrument, DateTime.Today));
         }
 
+        /// <summary>
+        /// The reminder: a task on the start page (TaskCalibrationReminder, which opens it again)
+        /// and the reminder window.
+        /// </summary>
         internal void ShowCalibrationReminder()
         {
+            SolvoZo.Betta.Extra.CommonTasks.AddSpecialTask("TaskCalibrationReminder", null, SolvoZo.Goldfish.Languages.Language.InstrumentCalibrationInformation, null, "warning");
             CalibrationReminder dialog = new CalibrationReminder(core.ConnectedInstrumentsList, formState);
             dialog.Owner = this;
             dialog.ShowDialog();
@@ -208,7 +267,7 @@ namespace SolvoZo.Goldfish.Client
 
         private void btnRemote_Click(object sender, RoutedEventArgs e)
         {
-            RemoteInstrumentList list = new RemoteInstrumentList(core, new List<GoldfishInstrument>());
+            RemoteInstrumentList list = new RemoteInstrumentList(core, new List<GoldfishInstrument>(core.AllInstrumentsDict.Values));
             list.Owner = this;
             list.ShowDialog();
         }

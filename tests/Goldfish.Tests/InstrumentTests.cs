@@ -227,6 +227,35 @@ namespace Goldfish.Tests
             Assert.Equal(new DateTime(2024, 3, 7, 10, 30, 0), m.Get<BasicValue>("StartTime").Value);
         }
 
+        /// <summary>
+        /// The rule of the start page's calibration reminder on a meter whose recalibration date
+        /// (EEPROM, "010126") is 1 January 2026: its last factory calibration was a year before,
+        /// so the reminder is due from that day on; a meter that gives no date is not due.
+        /// </summary>
+        [Fact]
+        public void CalibrationReminder_IsDueAYearAfterTheLastFactoryCalibration()
+        {
+            // (CalibrationReminder is a WPF window, which the tests do not compile against)
+            System.Reflection.MethodInfo isDue = typeof(CR800C).Assembly.GetType("SolvoZo.Goldfish.Client.CalibrationReminder")
+                .GetMethod("IsDue", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            foreach (string date in new[] { "303130313236", "202020202020" })
+            {
+                Dictionary<string, string[]> replies = Assessor();
+                replies["[000DM"] = new[] { "[0000DM006FC6" + date, "[0000DM Memory Block Download Ended 000000000000" };
+                CR800C instrument = new CR800C(new InstrumentStandIn(replies), null);
+                instrument.Connect();
+                try
+                {
+                    Assert.False((bool)isDue.Invoke(null, new object[] { instrument, new DateTime(2025, 12, 31) }));
+                    Assert.Equal(date == "303130313236", (bool)isDue.Invoke(null, new object[] { instrument, new DateTime(2026, 1, 1) }));
+                }
+                finally
+                {
+                    instrument.Disconnect();
+                }
+            }
+        }
+
         [Fact]
         public void RC110_DownloadsTheReadersListingAsDoseBadgeMeasurements()
         {

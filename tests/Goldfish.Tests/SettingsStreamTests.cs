@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using SolvoZo.Betta.GFData;
+using L = SolvoZo.Goldfish.Languages.Language;
 using Xunit;
 
 namespace Goldfish.Tests
@@ -76,6 +77,38 @@ namespace Goldfish.Tests
         public void SettingsBlock_WithoutItsHeaderIsRefused()
         {
             Assert.Throws<IOException>(() => new SettingsStream(new MemoryStream(Encoding.ASCII.GetBytes("RIFF\u0004\0\0\0WAVE"))));
+        }
+
+        /// <summary>
+        /// The CR:100 page's lists read as its Save writes their indexes to the settings chunks:
+        /// the timer list as a "tmr" C chunk (Load takes out "10 minutes") and as an older chunk
+        /// (Load takes out Custom), the audio qualities of firmware up to 5.0 (Load takes out
+        /// HighQuality; Save reads the second as High), the trigger buffers and the Trojan's
+        /// longest audio.
+        /// </summary>
+        [Fact]
+        public void CR100Settings_ListsReadAsSaveWritesTheirIndexes()
+        {
+            // (CR100Settings is a WPF control, which the tests do not compile against)
+            Func<string, object[], string[]> entries = (name, args) => (string[])typeof(SolvoZo.Betta.Instrument.CR800C).Assembly.GetType("SolvoZo.Betta.Instrument.CR100Settings")
+                .GetMethod(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, args);
+            Func<string, object, string> f = (format, value) => string.Format(format, value);
+            List<string> timer = entries("TimerEntries", null).ToList();
+            Assert.Equal(timer.Count, timer.Distinct().Count());
+            Assert.True(timer.Remove(f(L.XMinutes, 10)));
+            Assert.Equal(new[] { f(L.XMinute, 1), f(L.XSecond, 1), f(L.XMinutes, 5), f(L.XMinutes, 15), f(L.XMinutes, 30), f(L.XHour, 1), L.Custom, f(L.XSeconds, 10) }, timer);
+            timer = entries("TimerEntries", null).ToList();
+            Assert.True(timer.Remove(L.Custom));
+            Assert.Equal(new[] { f(L.XMinute, 1), f(L.XSecond, 1), f(L.XMinutes, 5), f(L.XMinutes, 10), f(L.XMinutes, 15), f(L.XMinutes, 30), f(L.XHour, 1) }, timer.Take(7));
+
+            List<string> quality = entries("AudioQualityEntries", null).ToList();
+            Assert.True(quality.Remove(L.HighQuality));
+            Assert.Equal(new[] { L.StandardQuality, L.StudioQuality }, quality);
+
+            Assert.Equal(new[] { L.Off, f(L.XSeconds, 5), f(L.XSeconds, 10), f(L.XSeconds, 20), f(L.XSeconds, 30) }, entries("TriggerEntries", new object[] { false }));
+            Assert.Equal(f(L.XSeconds, 60), entries("TriggerEntries", new object[] { true })[5]);
+            Assert.Equal(new[] { 120, 300, 600, 1800, 3600, 7200, 10800, 14400 }.Select(s => s < 3600 ? f(L.XMinutes, s / 60) : f(s == 3600 ? L.XHour : L.XHours, s / 3600)),
+                entries("MaxAudioTrojanEntries", null));
         }
     }
 }

@@ -10,7 +10,8 @@ namespace SolvoZo.Betta.Instrument
 {
     /// <summary>
     /// The members of CR100Settings that its versions call and none of them holds: the
-    /// constructor Create uses, the SMS number buttons and the custom timer limit.
+    /// constructor Create uses (with the entries of its lists), the SMS number buttons and the
+    /// custom timer limit.
     /// </summary>
     public partial class CR100Settings : InstrumentSettings
     {
@@ -45,6 +46,81 @@ namespace SolvoZo.Betta.Instrument
                 cmbScreenSaver.Items.Add(time);
             foreach (string time in new[] { string.Format(Goldfish.Languages.Language.XMinutes, "2"), fiveMinutes, tenMinutes, Goldfish.Languages.Language.Unlimited })
                 cmbMaxAudioOptimus.Items.Add(time);
+            // The lists that Load picks by index or trims by text, in the order Save reads them.
+            foreach (string entry in TimerEntries())
+                cmbTimer.Items.Add(entry);
+            foreach (string entry in DetectionTypeEntries())
+                cmbDetectionType.Items.Add(entry);
+            foreach (string entry in AudioQualityEntries())
+                cmbAudioQuality.Items.Add(entry);
+            foreach (string entry in TriggerEntries(false))
+                cmbPreTrigger.Items.Add(entry);
+            foreach (string entry in TriggerEntries(true))
+                cmbPostTrigger.Items.Add(entry);
+            foreach (string entry in MaxAudioTrojanEntries())
+                cmbMaxAudioTrojan.Items.Add(entry);
+        }
+
+        /// <summary>
+        /// The timer intervals as Save writes them for a "tmr" C chunk (1 min, 1 s, 5 min, 15 min,
+        /// 30 min, 1 h, the user's length, 10 s), with 10 min after 5 min: Load removes
+        /// "10 minutes" for a C chunk and Custom for an older one, which leaves the older
+        /// chunk's order (1 min ... 1 h).
+        /// </summary>
+        internal static string[] TimerEntries()
+        {
+            return new[]
+            {
+                string.Format(Goldfish.Languages.Language.XMinute, "1"), string.Format(Goldfish.Languages.Language.XSecond, "1"),
+                string.Format(Goldfish.Languages.Language.XMinutes, "5"), string.Format(Goldfish.Languages.Language.XMinutes, "10"),
+                string.Format(Goldfish.Languages.Language.XMinutes, "15"), string.Format(Goldfish.Languages.Language.XMinutes, "30"),
+                string.Format(Goldfish.Languages.Language.XHour, "1"), Goldfish.Languages.Language.Custom,
+                string.Format(Goldfish.Languages.Language.XSeconds, "10"),
+            };
+        }
+
+        /// <summary>
+        /// The tone detection methods: the default thresholds (18/15/8/5/5 dB, those of the
+        /// one-third octave method) and the thresholds set on the page; the texts of CR247Settings.
+        /// </summary>
+        internal static string[] DetectionTypeEntries()
+        {
+            return new[] { "ISO 1996-2:2007 / BS 4142:2014", Goldfish.Languages.Language.Improved };
+        }
+
+        /// <summary>
+        /// The audio qualities, lowest first as Save writes them; Load removes HighQuality (the
+        /// second) for firmware up to 5.0, whose Save reads the second entry as the highest.
+        /// </summary>
+        internal static string[] AudioQualityEntries()
+        {
+            return new[] { Goldfish.Languages.Language.StandardQuality, Goldfish.Languages.Language.HighQuality, Goldfish.Languages.Language.StudioQuality };
+        }
+
+        /// <summary>
+        /// The audio kept before a trigger (off, 5, 10, 20, 30 s) and after it (the same and 60 s),
+        /// as Save writes them; a Trojan Lite's lists are Off and 20 s (Load).
+        /// </summary>
+        internal static string[] TriggerEntries(bool post)
+        {
+            List<string> entries = new List<string> { Goldfish.Languages.Language.Off };
+            foreach (string seconds in post ? new[] { "5", "10", "20", "30", "60" } : new[] { "5", "10", "20", "30" })
+                entries.Add(string.Format(Goldfish.Languages.Language.XSeconds, seconds));
+            return entries.ToArray();
+        }
+
+        /// <summary>
+        /// The Trojan's longest audio recording as Save writes it: 2, 5, 10, 30 min, 1, 2, 3, 4 h.
+        /// </summary>
+        internal static string[] MaxAudioTrojanEntries()
+        {
+            return new[]
+            {
+                string.Format(Goldfish.Languages.Language.XMinutes, "2"), string.Format(Goldfish.Languages.Language.XMinutes, "5"),
+                string.Format(Goldfish.Languages.Language.XMinutes, "10"), string.Format(Goldfish.Languages.Language.XMinutes, "30"),
+                string.Format(Goldfish.Languages.Language.XHour, "1"), string.Format(Goldfish.Languages.Language.XHours, "2"),
+                string.Format(Goldfish.Languages.Language.XHours, "3"), string.Format(Goldfish.Languages.Language.XHours, "4"),
+            };
         }
 
         private void btnSms1_Click(object sender, RoutedEventArgs e)
