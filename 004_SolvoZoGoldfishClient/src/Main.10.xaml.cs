@@ -74,9 +74,8 @@ namespace SolvoZo.Goldfish.Client
 
         /// <summary>
         /// /task Configure: the configure window of the first connected instrument (with none
-        /// connected yet, once one is), behind the
-        /// instrument configuration password when one is set, with the settings page of the plug-in
-        /// whose type is the instrument's.
+        /// connected yet, once one is), behind the instrument configuration password when one is
+        /// set, with the settings page of the plug-in whose type is the instrument's.
         /// </summary>
         private void DoConfigureTask()
         {
