@@ -46,8 +46,24 @@ namespace SolvoZo.Goldfish.Client
         /// </summary>
         private void OpenDatabaseFile(string file)
         {
-            core.Reload(file, null);
-            PopulateTrees();
+            if (ReloadDatabase(file, -1))
+            {
+                PopulateTrees();
+            }
+        }
+
+        /// <summary>
+        /// Opens a database (the file, or when file is null the one of that index in the settings)
+        /// once it checks as the start checks it; else shows the language's message for its state.
+        /// </summary>
+        private bool ReloadDatabase(string file, int database)
+        {
+            string message = Settings.Databases.Reload(core, file, database);
+            if (message != null)
+            {
+                MessageBox.Show(this, message, SolvoZo.Goldfish.Languages.Language.NoiseTools, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            return message == null;
         }
 
         /// <summary>
@@ -572,9 +588,8 @@ namespace SolvoZo.Goldfish.Client
         private void mnuSwitchDatabase_Click(object sender, RoutedEventArgs e)
         {
             int database = (int)((MenuItem)sender).Tag;
-            if (database != core.CurrentDatabase)
+            if (database != core.CurrentDatabase && ReloadDatabase(null, database))
             {
-                core.Reload(database, null);
                 RefreshMeasurementLists();
             }
         }
