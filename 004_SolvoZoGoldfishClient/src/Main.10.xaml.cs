@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
@@ -201,13 +202,15 @@ namespace SolvoZo.Goldfish.Client
         }
 
         /// <summary>
-        /// The organisation tab, shown and selected; its view gets the core and this window, which
-        /// it needs to list and to open what it shows.
+        /// The organisation tab, shown and selected; its view gets the core, this window, which
+        /// it needs to list and to open what it shows, and every measurement, which it sorts under
+        /// their places, people and projects.
         /// </summary>
         private void ShowOrganisationTab()
         {
             organisationView.Core = core;
             organisationView.MainWindow = this;
+            organisationView.AllMeasurements = core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero).ToList();
             tabOrg.Visibility = Visibility.Visible;
             tabMeasurements.SelectedItem = tabOrg;
             organisationView.Refresh();

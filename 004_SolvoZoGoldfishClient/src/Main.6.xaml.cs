@@ -293,7 +293,7 @@ namespace SolvoZo.Goldfish.Client
             }
         }
 
-        private void CreateGroup(List<GoldfishMeasurement> measurements)
+        internal void CreateGroup(List<GoldfishMeasurement> measurements)
         {
             EditGroup editDlg = new EditGroup(core);
             bool? dialogResult = editDlg.ShowDialog();

@@ -10,9 +10,14 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.GUI;
+using SolvoZo.Goldfish.Client.Analysis;
 using SolvoZo.Goldfish.Client.Measurement;
+using SolvoZo.Goldfish.Client.Reports;
 using SolvoZo.Goldfish.Data;
+using SolvoZo.Goldfish.Report;
+using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Graphs;
+using SolvoZo.SMS.Error;
 using Color = System.Drawing.Color;
 
 namespace SolvoZo.Goldfish.Client.Group
@@ -178,8 +183,10 @@ namespace SolvoZo.Goldfish.Client.Group
 
         /// <summary>
         /// Fills a tab the first time it is shown: the measurement list of the summary, the
-        /// measurements to drag into the exposure list, and the time history selection with its
-        /// graph. The detail tab loads itself (lstDetail_Loaded).
+        /// measurements to drag into the exposure list, the time history selection with its
+        /// graph, the comparison and the map. The detail tab loads itself (lstDetail_Loaded). The
+        /// periodic calculation, the report wizard and the analysis module tabs are set up on each
+        /// visit, as a measurement's are (MeasurementControl.4).
         /// </summary>
         private void LoadSelectedTab()
         {
@@ -193,6 +200,7 @@ namespace SolvoZo.Goldfish.Client.Group
             }
             else if (tabGroup.SelectedItem == tabExposure && !exposureLoaded)
             {
+                exposureList = new List<ExposureMeasurementItem>();
                 lstExpMeasurements.ItemsSource = measurements;
                 exposureLoaded = true;
             }
@@ -201,6 +209,174 @@ namespace SolvoZo.Goldfish.Client.Group
                 LoadTimeHistorySelection();
                 ReloadTimeHistory();
             }
+            else if (tabGroup.SelectedItem == tabComparison && !compareLoaded)
+            {
+                cmbCompare1.ItemsSource = measurements;
+                cmbCompare2.ItemsSource = measurements;
+                cmbCompare1.SelectedIndex = 0;
+                cmbCompare2.SelectedIndex = 1;
+                cmbCompareSpectrum.Items.Add(SolvoZo.Goldfish.Languages.Language._11Octave);
+                cmbCompareSpectrum.Items.Add(SolvoZo.Goldfish.Languages.Language._13Octave);
+                cmbCompareSpectrum.SelectedIndex = HasOctave ? 0 : 1;
+                compareLoaded = true;
+                radCompare_Checked(radCompareAll, null);
+            }
+            else if (tabGroup.SelectedItem == tabPeriodCalc)
+            {
+                pcw.Init(measurements.Cast<MeasurementBase>().ToList(), core);
+            }
+            else if (tabGroup.SelectedItem == tabMap && webMap.Source == null)
+            {
+                webMap.Navigate(new Uri(GoldfishCore.INSTALL_PATH + "map.html"));
+                var render = RenderMapPointsAsync();
+            }
+            else if (tabGroup.SelectedItem == tabReport)
+            {
+                if (!reportsLoaded)
+                {
+                    reportsPage1 = new ReportsPage1(core, quickReport, true, FilterReports, EnableReports,
+                        name => new GroupReportGenerator(name, core), InitReportGenerator);
+                    wizReports.Init(reportsPage1);
+                    reportsLoaded = true;
+                }
+                else
+                {
+                    reportsPage1.QuickReport = quickReport;
+                    wizReports.Reset();
+                }
+                quickReport = null;
+            }
+            else if ((tabGroup.SelectedItem as TabItem)?.Content is TabContentControl tabContent)
+            {
+                // A module that throws is logged and its tab removed, as on a measurement.
+                try
+                {
+                    tabContent.Refresh();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Exception(ex, "MODULE." + tabContent.AnalysisModule.Name);
+                    tabGroup.Items.Remove(tabGroup.SelectedItem);
+                    tabGroup.SelectedItem = tabSummary;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The comparison of all the group's measurements or of the two chosen ones, in the layout
+        /// ChangeLayout gives each.
+        /// </summary>
+        private void radCompare_Checked(object sender, RoutedEventArgs e)
+        {
+            if (!compareLoaded)
+                return;
+            bool all = radCompareAll.IsChecked == true;
+            ChangeLayout(all, hasTimeHistory, HasFilters);
+            if (all)
+                ShowCompareAll();
+            else
+                ShowCompareTwo();
+        }
+
+        private void cmbCompare_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (radCompareTwo.IsChecked == true)
+                ShowCompareTwo();
+        }
+
+        /// <summary>The comparison graph shows the time histories or the spectra.</summary>
+        private void radGraph_Checked(object sender, RoutedEventArgs e)
+        {
+            if (graphCompare == null || chartSpectrumComp == null)
+                return;
+            bool spectrum = radGraphSpectrum.IsChecked == true;
+            graphCompare.Visibility = spectrum ? Visibility.Collapsed : Visibility.Visible;
+            chartSpectrumComp.Visibility = spectrum ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// The group report: the group, its measurements and what its tabs hold (summary view,
+        /// suitable defenders, exposure list, the two compared measurements).
+        /// </summary>
+        private ReportWizardData InitReportGenerator(ReportWizardData reportWD)
+        {
+            GroupReportGenerator grg = (GroupReportGenerator)reportWD.Generator;
+            grg.Group = group;
+            grg.Measurements = measurements;
+            grg.SummaryStyle = CurrentSummary;
+            grg.SuitableDefenders = defSelector?.GetSuitableDefenders();
+            grg.ExposureMeasurements = exposureList;
+            grg.UseAssumedLevel = chkUseAssumedLevel.IsChecked == true;
+            grg.ComparisonLeft = cmbCompare1.SelectedItem as GoldfishMeasurement;
+            grg.ComparisonRight = cmbCompare2.SelectedItem as GoldfishMeasurement;
+            grg.ComparisonShowThird = (string)cmbCompareSpectrum.SelectedItem == SolvoZo.Goldfish.Languages.Language._13Octave;
+            reportWD.Notes = group.Notes;
+            return reportWD;
+        }
+
+        /// <summary>A group report is offered when the group has the data its sources need.</summary>
+        private bool FilterReports(string name, IList<string> sources)
+        {
+            return !(sources.Contains("GroupDefenderReportData") && !HasOctave)
+                && !(sources.Contains("ComparisonReportData") && measurements.Count < 2);
+        }
+
+        /// <summary>A report is enabled once the tabs that fill its sources have been shown.</summary>
+        private bool EnableReports(string name, IList<string> sources)
+        {
+            return !(sources.Contains("GroupDefenderReportData") && !defendersLoaded)
+                && !(sources.Contains("ComparisonReportData") && !compareLoaded)
+                && !(sources.Contains("ExposureReportData") && !exposureLoaded);
+        }
+
+        /// <summary>The quick report (Actions menu, report tab): the group summary report.</summary>
+        private void btnQuickReport_Click(object sender, RoutedEventArgs e)
+        {
+            quickReport = "GroupSummaryReport";
+            if (tabGroup.SelectedItem == tabReport)
+                LoadSelectedTab();
+            else
+                tabGroup.SelectedItem = tabReport;
+        }
+
+        private void mnuEditGroup_Click(object sender, RoutedEventArgs e)
+        {
+            new EditGroup(mainWindow, core, group) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
+        /// <summary>A temporary group is stored as a group of its own (Main's create group dialog).</summary>
+        private void btnSaveGroup_Click(object sender, RoutedEventArgs e)
+        {
+            mainWindow.CreateGroup(measurements);
+        }
+
+        /// <summary>Removes the group (its measurements stay) and closes its tab, as the tree's Remove Group does.</summary>
+        private void mnuRemove_Click(object sender, RoutedEventArgs e)
+        {
+            mnuClose_Click(sender, e);
+            mainWindow.RemoveGroup(group);
+        }
+
+        private void mnuClose_Click(object sender, RoutedEventArgs e)
+        {
+            (Parent as ClosableTabItem)?.Close();
+        }
+
+        private void mnuGridDelete_Click(object sender, RoutedEventArgs e)
+        {
+            List<GoldfishMeasurement> selected = lstMeasurements.SelectedItems.OfType<GoldfishMeasurement>().ToList();
+            if (selected.Count == 0)
+                return;
+            mainWindow.DeleteMeasurements(selected);
+            measurements.RemoveAll(selected.Contains);
+            lstMeasurements.ItemsSource = null;
+            lstMeasurements.ItemsSource = measurements;
+        }
+
+        /// <summary>The Export window (MTP and the other formats) for the selected measurements.</summary>
+        private void mnuGridExportmtp_Click(object sender, RoutedEventArgs e)
+        {
+            new Export(core, lstMeasurements.SelectedItems.OfType<GoldfishMeasurement>().ToArray()).Show();
         }
 
         /// <summary>

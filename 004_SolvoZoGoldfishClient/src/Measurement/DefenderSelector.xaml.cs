@@ -27,6 +27,9 @@ namespace SolvoZo.Goldfish.Client.Measurement
         public DefenderSelector()
         {
             InitializeComponent();
+            btnAddDefender.Content = SolvoZo.Squid.Languages.Language.Add + "…";
+            btnEditDefender.Content = SolvoZo.Goldfish.Languages.Language.Edit + "…";
+            btnDeleteDefender.Content = SolvoZo.Squid.Languages.Language.Delete;
         }
 
         public bool UseDeratingFactor
@@ -78,9 +81,15 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 measured[b] = value != null ? ValueHelper.ToSingle(value) : float.NaN;
             }
 
+            lstMarkers.ItemsSource = measurement.GetTHAudioMarkers(core);
+            LoadDefenders();
+        }
+
+        /// <summary>The defenders of the settings database, with the measurement's one selected.</summary>
+        private void LoadDefenders()
+        {
             defenders = core.LoadHearingDefenders();
             measurement.LoadDefender(defenders);
-            lstMarkers.ItemsSource = measurement.GetTHAudioMarkers(core);
             Calculate();
             lstDefenders.ItemsSource = defenders;
             lstDefenders.SelectedItem = measurement.SelectedDefender;
@@ -153,6 +162,34 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 return;
             measurement.SelectedDefender = SelectedDefender;
             measurement.StoreDefender(core.MainDatabase);
+        }
+
+        /// <summary>
+        /// The Defenders window adds a defender to the settings database, or edits the selected
+        /// one; the list is read again afterwards (an edit cancelled has changed the object shown).
+        /// </summary>
+        private void btnAddDefender_Click(object sender, RoutedEventArgs e)
+        {
+            if (measurement == null)
+                return;
+            new Defenders(core.SettingsDatabase) { Owner = Window.GetWindow(this) }.ShowDialog();
+            LoadDefenders();
+        }
+
+        private void btnEditDefender_Click(object sender, RoutedEventArgs e)
+        {
+            if (measurement == null || SelectedDefender == null)
+                return;
+            new Defenders(SelectedDefender, core.SettingsDatabase) { Owner = Window.GetWindow(this) }.ShowDialog();
+            LoadDefenders();
+        }
+
+        private void btnDeleteDefender_Click(object sender, RoutedEventArgs e)
+        {
+            if (measurement == null || SelectedDefender == null)
+                return;
+            Defenders.Delete(SelectedDefender, core.SettingsDatabase);
+            LoadDefenders();
         }
 
         /// <summary>Opens the quick report for the chosen defender, the markers or the whole list.</summary>
