@@ -608,10 +608,13 @@ namespace SolvoZo.Goldfish.Client.Group
 			var columns = new List<Tuple<string, string, string>>();
 
 			bool hasPos = false;
-			columns.Add(new Tuple<string, string, string>("Date", SolvoZo.Squid.Languages.Language.Date, SolvoZo.Squid.Languages.Language.General));
-			columns.Add(new Tuple<string, string, string>("Time", SolvoZo.Squid.Languages.Language.Time, SolvoZo.Squid.Languages.Language.General));
-			columns.Add(new Tuple<string, string, string>("Duration", SolvoZo.Squid.Languages.Language.Duration, SolvoZo.Squid.Languages.Language.General));
-			columns.Add(new Tuple<string, string, string>("Overload", SolvoZo.Squid.Languages.Language.Overload, SolvoZo.Squid.Languages.Language.General));
+			// Keyed as ShowCompareMeasurement and ShowCompareTwoResult fill the rows; "params" is the
+			// row heading the values, whose difference cell ShowCompareTwoResult clears.
+			columns.Add(new Tuple<string, string, string>("compoDate", SolvoZo.Squid.Languages.Language.Date, SolvoZo.Squid.Languages.Language.General));
+			columns.Add(new Tuple<string, string, string>("compoTime", SolvoZo.Squid.Languages.Language.Time, SolvoZo.Squid.Languages.Language.General));
+			columns.Add(new Tuple<string, string, string>("compoDuration", SolvoZo.Squid.Languages.Language.Duration, SolvoZo.Squid.Languages.Language.General));
+			columns.Add(new Tuple<string, string, string>("overload", SolvoZo.Squid.Languages.Language.Overload, SolvoZo.Squid.Languages.Language.General));
+			columns.Add(new Tuple<string, string, string>("params", SolvoZo.Goldfish.Languages.Language.MeasurementValues, SolvoZo.Squid.Languages.Language.General));
 
 			var integrators = GetAllIntegrators();
 			// Parse summary into list of values for easy comparision
@@ -699,9 +702,10 @@ namespace SolvoZo.Goldfish.Client.Group
 
 			if (hasPos)
 			{
-				// Position data for maps
-				columns.Add(new Tuple<string, string, string>("Latitude", SolvoZo.Squid.Languages.Language.Latitude, SolvoZo.Goldfish.Languages.Language.Position));
-				columns.Add(new Tuple<string, string, string>("Longitude", SolvoZo.Squid.Languages.Language.Longitude, SolvoZo.Goldfish.Languages.Language.Position));
+				// Position data for maps; the distance of the two compared (ShowCompareTwoResult)
+				columns.Add(new Tuple<string, string, string>("positionLat", SolvoZo.Squid.Languages.Language.Latitude, SolvoZo.Goldfish.Languages.Language.Position));
+				columns.Add(new Tuple<string, string, string>("positionLng", SolvoZo.Squid.Languages.Language.Longitude, SolvoZo.Goldfish.Languages.Language.Position));
+				columns.Add(new Tuple<string, string, string>("positionMeter", SolvoZo.Goldfish.Languages.Language.Position + " (m)", SolvoZo.Goldfish.Languages.Language.Position));
 			}
 
 			columns.Sort((x, y) => SortHelper.CompareValues(x.Item1, y.Item1));

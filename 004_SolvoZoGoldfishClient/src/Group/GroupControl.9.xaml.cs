@@ -228,7 +228,7 @@ namespace SolvoZo.Goldfish.Client.Group
             else if (tabGroup.SelectedItem == tabMap && webMap.Source == null)
             {
                 webMap.Navigate(new Uri(GoldfishCore.INSTALL_PATH + "map.html"));
-                var render = RenderMapPointsAsync();
+                _ = RenderMapPointsAsync();
             }
             else if (tabGroup.SelectedItem == tabReport)
             {
