@@ -60,7 +60,8 @@ namespace SolvoZo.Goldfish.Client.Group
         }
 
         /// <summary>
-        /// Releases the timer, the event hooks on Main and the graphs when the tab is closed.
+        /// Releases the timer, the event hooks on Main, the graphs and the report wizard when the tab
+        /// is closed.
         /// </summary>
         internal void Close()
         {
@@ -74,6 +75,7 @@ namespace SolvoZo.Goldfish.Client.Group
             graphTimeHistories.ZoomPanChanged -= graph_ZoomPanChanged;
             graphTimeHistories.Dispose();
             graphCompare.Dispose();
+            wizReports.Dispose();
         }
 
         private void ShowBusyAdorner(UIElement adornedElement, Visual parent)
