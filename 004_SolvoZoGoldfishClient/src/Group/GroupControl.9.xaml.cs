@@ -341,9 +341,12 @@ namespace SolvoZo.Goldfish.Client.Group
                 tabGroup.SelectedItem = tabReport;
         }
 
+        /// <summary>The group's name and notes, edited in EditGroup and stored by Main.RenameGroup.</summary>
         private void mnuEditGroup_Click(object sender, RoutedEventArgs e)
         {
             new EditGroup(mainWindow, core, group) { Owner = Window.GetWindow(this) }.ShowDialog();
+            // The name shown follows the group's change notice; the notes are read again.
+            txtNotes.GetBindingExpression(TextBlock.TextProperty).UpdateTarget();
         }
 
         /// <summary>A temporary group is stored as a group of its own (Main's create group dialog).</summary>
