@@ -2,44 +2,29 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
-using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Report;
 using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Report;
+using SolvoZo.GUILibrary.Resources;
 using Xunit;
 
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// What the group view and the organisation view are handed (issue 21): a group report's data
-    /// as GroupReportGenerator keeps it from what the group view's report tab sets (its measurements
-    /// and the two compared ones), and every measurement with its place, person and project as the organisation view
+    /// What the group view and the organisation view are handed (issue 21): the comparison report of
+    /// the two measurements the group view's comparison tab chose, through GroupReportGenerator as its
+    /// report tab sets it up, and every measurement with its place, person and project as the organisation view
     /// sorts them. Each runs in the core's own domain (GoldfishCoreTests).
     /// </summary>
     [Collection(GoldfishCoreTests.COLLECTION)]
     public class GroupViewTests
     {
         private static readonly DateTime T0 = new DateTime(2024, 6, 3, 9, 0, 0);
-
-        private const string Definition = @"<?xml version=""1.0"" encoding=""utf-8""?>
-<Report Name=""Group"">
-  <DataSources>
-    <ObjectDataSource Name=""list"" DataSource=""SolvoZo.Goldfish.Report.GroupBasicReportData, AnalyzerPlus"" DataMember=""MeasurementList"" />
-    <ObjectDataSource Name=""compare"" DataSource=""SolvoZo.Goldfish.Report.ComparisonReportData, AnalyzerPlus"" DataMember=""ComparisonList"" />
-  </DataSources>
-  <Items>
-    <DetailSection Name=""detail"">
-      <Items>
-        <Table Name=""measurements"" DataSource=""list"" />
-        <Table Name=""comparison"" DataSource=""compare"" />
-      </Items>
-    </DetailSection>
-  </Items>
-</Report>";
 
         /// <summary>Stores the records as the download window does and gives their IDs, in order.</summary>
         private static int[] Store(GoldfishCore core, params BasicMeasurement[] records)
@@ -79,10 +64,13 @@ namespace Goldfish.Tests
         }
 
         [Fact]
-        public void GroupReport_ListsTheGroupsMeasurements_AndTheDifferenceOfTheTwoCompared()
+        public void ComparisonReport_OfTheTwoComparedMeasurements_GivesRightMinusLeft_ForTheValuesBothHave()
         {
             GoldfishCoreTests.RunInCoreDomain(() =>
             {
+                // ImageManager reads the reports' logo beside the process's exe: here the images beside the tests.
+                typeof(ImageManager).GetField("IMAGE_DIR", BindingFlags.NonPublic | BindingFlags.Static)
+                    .SetValue(null, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images") + Path.DirectorySeparatorChar);
                 using (GoldfishCore core = GoldfishCoreTests.StartCore())
                 {
                     GoldfishGroup group = new GoldfishGroup { Name = "Line 2" };
@@ -94,45 +82,26 @@ namespace Goldfish.Tests
                         Link(core, group, id);
                     List<GoldfishMeasurement> measurements = core.LoadMeasurements(group).OrderBy(m => m.StartTime).ToList();
                     group.LoadDetails(core.MainDatabaseReadOnly, measurements);
+                    var table = new[] { "LAeq", "LCPeak" }.Select(v => new SummaryViewInfo.Panel.OptionalDataType { Primary = v }).ToList();
 
-                    string file = Path.Combine(Path.GetTempPath(), "group-" + Guid.NewGuid().ToString("N") + ".trdx");
-                    File.WriteAllText(file, Definition);
-                    try
+                    // As GroupControl's report tab sets up the generator, the comparison tab's two measurements chosen.
+                    GroupReportGenerator generator = new GroupReportGenerator(ReportGenerator.REPORTS_DIR + "ComparisonReport.trdx", core)
                     {
-                        // The data GroupReportGenerator keeps under the report id, from what GroupControl's
-                        // report tab hands it (the group, its measurements, the summary view, the two compared).
-                        GroupSummaryViewInfo summary = new GroupSummaryViewInfo
-                        {
-                            Name = "Basic",
-                            Table = new[] { "LAeq", "LCPeak" }.Select(v => new SummaryViewInfo.Panel.OptionalDataType { Primary = v }).ToList(),
-                            Graph = new List<SummaryViewInfo.Panel.OptionalDataType>()
-                        };
-                        int reportId = ReportDataManager.CreateId();
-                        ReportDataManager.Add(reportId, new GroupBasicReportData
-                        {
-                            Group = group,
-                            Measurements = measurements,
-                            SummaryView = summary,
-                            Series = measurements.ToDictionary(m => m, m => new List<SeriesBase>()),
-                            Markers = measurements.ToDictionary(m => m, m => new List<Marker>())
-                        });
-                        ReportDataManager.Add(reportId, new ComparisonReportData { MeasurementLeft = measurements[0], MeasurementRight = measurements[1], SummaryView = summary });
-                        Telerik.Reporting.Report report = ReportGenerator.LoadReportFromFile(file);
-                        ReportGenerator.SetDataSourceReportId(report, reportId);
-                        List<string> text = report.ReportText().ToList();
+                        Group = group,
+                        Measurements = measurements,
+                        SummaryStyle = new GroupSummaryViewInfo { Name = "Basic", Table = table, Graph = table },
+                        ComparisonLeft = measurements[0],
+                        ComparisonRight = measurements[1]
+                    };
+                    List<string> text = generator.Generate().ReportText().ToList();
 
-                        Assert.Contains(text, line => line.Contains("Run 1"));
-                        Assert.Contains(text, line => line.Contains("Run 2"));
-                        // LAeq is in both (right minus left: 83.5 - 80); LCPeak only on the left gives no row.
-                        string laeq = Assert.Single(text, line => line.Contains("Diff:"));
-                        Assert.Contains("Value1: 80", laeq);
-                        Assert.Contains("Value2: 83.5", laeq);
-                        Assert.Contains("Diff: 3.5", laeq);
-                    }
-                    finally
-                    {
-                        File.Delete(file);
-                    }
+                    Assert.Contains("Run 1", text);
+                    Assert.Contains("Run 2", text);
+                    // LAeq is in both (83.5 - 80); LCPeak, on the left only, gives no row.
+                    string laeq = Assert.Single(text, line => line.Contains("Diff:"));
+                    Assert.Contains("Value1: 80", laeq);
+                    Assert.Contains("Value2: 83.5", laeq);
+                    Assert.Contains("Diff: 3.5", laeq);
                 }
             });
         }
