@@ -203,14 +203,16 @@ namespace SolvoZo.Goldfish.Client
 
         /// <summary>
         /// The organisation tab, shown and selected; its view gets the core, this window, which
-        /// it needs to list and to open what it shows, and every measurement, which it sorts under
-        /// their places, people and projects.
+        /// it needs to list and to open what it shows, and every measurement not deleted, which it
+        /// sorts under their places, people and projects.
         /// </summary>
         private void ShowOrganisationTab()
         {
             organisationView.Core = core;
             organisationView.MainWindow = this;
-            organisationView.AllMeasurements = core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero).ToList();
+            IList<GoldfishMeasurement> deleted = core.GetDeletedMeasurements();
+            organisationView.AllMeasurements = core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero)
+                .Where(m => !deleted.Any(d => d.Id == m.Id)).ToList();
             tabOrg.Visibility = Visibility.Visible;
             tabMeasurements.SelectedItem = tabOrg;
             organisationView.Refresh();
