@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
@@ -46,29 +47,59 @@ namespace SolvoZo.Goldfish.Client
         /// </summary>
         private void OpenDatabaseFile(string file)
         {
-            core.Reload(file, null);
-            PopulateTrees();
+            if (ReloadDatabase(file, -1))
+            {
+                PopulateTrees();
+            }
         }
 
         /// <summary>
-        /// /task Download: the download window of the first connected instrument; none is shown
-        /// when no instrument is connected.
+        /// Opens a database (the file, or when file is null the one of that index in the settings)
+        /// once it checks as the start checks it; else shows the language's message for its state.
+        /// </summary>
+        private bool ReloadDatabase(string file, int database)
+        {
+            string message = Settings.Databases.Reload(core, file, database);
+            if (message != null)
+            {
+                MessageBox.Show(this, message, SolvoZo.Goldfish.Languages.Language.NoiseTools, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            return message == null;
+        }
+
+        /// <summary>
+        /// /task Download or Configure that found no instrument connected (on a cold start the
+        /// core's first search runs 5 s after it starts): the start page's poll runs it when it
+        /// gets the first instrument.
+        /// </summary>
+        private System.Action taskOnInstrument;
+
+        /// <summary>
+        /// /task Download: the download window of the first connected instrument; with none
+        /// connected yet, once one is.
         /// </summary>
         private void DoDownloadTask()
         {
-            Download.ShowWindow(this, core, core.ConnectedInstrumentsList.FirstOrDefault());
+            SLM instrument = core.ConnectedInstrumentsList.FirstOrDefault();
+            if (instrument == null)
+            {
+                taskOnInstrument = DoDownloadTask;
+                return;
+            }
+            Download.ShowWindow(this, core, instrument);
         }
 
         /// <summary>
-        /// /task Configure: the configure window of the first connected instrument, behind the
-        /// instrument configuration password when one is set, with the settings page of the plug-in
-        /// whose type is the instrument's.
+        /// /task Configure: the configure window of the first connected instrument (with none
+        /// connected yet, once one is), behind the instrument configuration password when one is
+        /// set, with the settings page of the plug-in whose type is the instrument's.
         /// </summary>
         private void DoConfigureTask()
         {
             SLM instrument = core.ConnectedInstrumentsList.FirstOrDefault();
             if (instrument == null)
             {
+                taskOnInstrument = DoConfigureTask;
                 return;
             }
             if (!string.IsNullOrEmpty(core.Settings.InstrumentConfigPassword))
@@ -201,13 +232,17 @@ namespace SolvoZo.Goldfish.Client
         }
 
         /// <summary>
-        /// The organisation tab, shown and selected; its view gets the core and this window, which
-        /// it needs to list and to open what it shows.
+        /// The organisation tab, shown and selected; its view gets the core, this window, which
+        /// it needs to list and to open what it shows, and every measurement not deleted, which it
+        /// sorts under their places, people and projects.
         /// </summary>
         private void ShowOrganisationTab()
         {
             organisationView.Core = core;
             organisationView.MainWindow = this;
+            IList<GoldfishMeasurement> deleted = core.GetDeletedMeasurements();
+            organisationView.AllMeasurements = core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero)
+                .Where(m => !deleted.Any(d => d.Id == m.Id)).ToList();
             tabOrg.Visibility = Visibility.Visible;
             tabMeasurements.SelectedItem = tabOrg;
             organisationView.Refresh();
@@ -572,9 +607,8 @@ namespace SolvoZo.Goldfish.Client
         private void mnuSwitchDatabase_Click(object sender, RoutedEventArgs e)
         {
             int database = (int)((MenuItem)sender).Tag;
-            if (database != core.CurrentDatabase)
+            if (database != core.CurrentDatabase && ReloadDatabase(null, database))
             {
-                core.Reload(database, null);
                 RefreshMeasurementLists();
             }
         }
