@@ -26,41 +26,13 @@ namespace Goldfish.Tests
     {
         private static readonly DateTime T0 = new DateTime(2024, 6, 3, 9, 0, 0);
 
-        /// <summary>Stores the records as the download window does and gives their IDs, in order.</summary>
-        private static int[] Store(GoldfishCore core, params BasicMeasurement[] records)
+        /// <summary>A downloaded record of 15 minutes with its LAeq and any further values.</summary>
+        private static BasicMeasurement Download(int number, DateTime start, float laeq, params AcousticValue[] values)
         {
-            using (ManualResetEventSlim stored = new ManualResetEventSlim())
-            {
-                GoldfishCore.StoringCompleteHandler done = type => { if (type == "Measurement") stored.Set(); };
-                core.StoringComplete += done;
-                core.StoreMeasurementsNow(records);
-                Assert.True(stored.Wait(30000), "the storage thread stored nothing");
-                core.StoringComplete -= done;
-            }
-            return records.Select(r => core.CurrentDownloadIdList[(int)r.Get("SequenceNum").Value]).ToArray();
-        }
-
-        private static BasicMeasurement Download(int number, DateTime start, params AcousticValue[] values)
-        {
-            BasicMeasurement record = new BasicMeasurement();
-            record.TypeName = "Measurement";
-            record.Add(new BasicValue("Name", "Run " + number));
-            record.Add(new BasicValue("StartTime", start));
-            record.Add(new BasicValue("EndTime", start.AddMinutes(15)));
-            record.Add(new BasicValue("Instrument", "G300001"));
-            record.Add(new BasicValue("SequenceNum", number));
-            record.Add(new BasicValue("Type", "Basic"));
+            BasicMeasurement record = GoldfishCoreDataTests.Download(number, start, TimeSpan.FromMinutes(15), laeq);
             foreach (AcousticValue value in values)
                 record.Add(value);
             return record;
-        }
-
-        private static void Link(GoldfishCore core, GoldfishGroup group, int measurementId)
-        {
-            DBCommand command = new DBCommand("INSERT INTO GroupLink (GroupID, Measurement) VALUES (@Group, @ID)");
-            command.AddParameter("@Group", group.Id);
-            command.AddParameter("@ID", measurementId);
-            core.ExecuteQuery(command);
         }
 
         [Fact]
@@ -75,11 +47,11 @@ namespace Goldfish.Tests
                 {
                     GoldfishGroup group = new GoldfishGroup { Name = "Line 2" };
                     core.CreateGroup(group);
-                    int[] ids = Store(core,
-                        Download(1, T0, new AcousticValue("LAeq", 80f, "dB"), new AcousticValue("LCPeak", 120f, "dB")),
-                        Download(2, T0.AddHours(1), new AcousticValue("LAeq", 83.5f, "dB")));
+                    int[] ids = GoldfishCoreDataTests.Store(core,
+                        Download(1, T0, 80f, new AcousticValue("LCPeak", 120f, "dB")),
+                        Download(2, T0.AddHours(1), 83.5f));
                     foreach (int id in ids)
-                        Link(core, group, id);
+                        GoldfishCoreDataTests.Link(core, group, id);
                     List<GoldfishMeasurement> measurements = core.LoadMeasurements(group).OrderBy(m => m.StartTime).ToList();
                     group.LoadDetails(core.MainDatabaseReadOnly, measurements);
                     var table = new[] { "LAeq", "LCPeak" }.Select(v => new SummaryViewInfo.Panel.OptionalDataType { Primary = v }).ToList();
@@ -119,14 +91,14 @@ namespace Goldfish.Tests
                     Assert.True(core.AddPerson(person));
                     Assert.True(core.AddPlace(place));
                     Assert.True(core.AddProject(project));
-                    BasicMeasurement sorted = Download(1, T0, new AcousticValue("LAeq", 80f, "dB"));
+                    BasicMeasurement sorted = Download(1, T0, 80f);
                     sorted.Add(new BasicValue("Person", person.Id));
                     sorted.Add(new BasicValue("Place", place.Id));
                     sorted.Add(new BasicValue("Project", project.Id));
-                    int[] ids = Store(core, sorted, Download(2, T0.AddHours(1), new AcousticValue("LAeq", 70f, "dB")));
+                    int[] ids = GoldfishCoreDataTests.Store(core, sorted, Download(2, T0.AddHours(1), 70f));
                     GoldfishGroup group = new GoldfishGroup { Name = "Day" };
                     core.CreateGroup(group);
-                    Link(core, group, ids[0]);
+                    GoldfishCoreDataTests.Link(core, group, ids[0]);
                     core.Reload();
 
                     // As Main's ShowOrganisationTab hands them to OrganisationView.AllMeasurements.
