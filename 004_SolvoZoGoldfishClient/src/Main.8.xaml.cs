@@ -238,6 +238,7 @@ namespace SolvoZo.Goldfish.Client
 		/// </summary>
 		public void InitializeComponent()
 		{
+			Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/AnalyzerPlus;component/004_SolvoZoGoldfishClient/src/MainResources.xaml", UriKind.Relative) });
 			Loaded += Window_Loaded;
 			Closing += Window_Closing;
 			Deactivated += Window_Deactivated;

@@ -5,6 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 
+// ClosableTabItem's default style is in this assembly's Themes/Generic.xaml.
+[assembly: ThemeInfo( ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly )]
+
 namespace SolvoZo.GUILibrary
 {
 	/// <summary>

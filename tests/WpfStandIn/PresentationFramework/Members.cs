@@ -21,6 +21,12 @@ namespace System.Windows.Markup
 
 namespace System.Windows
 {
+    public partial class ThemeInfoAttribute
+    {
+        /// <summary>GUILibraryWPF names where its default styles are.</summary>
+        public ThemeInfoAttribute(ResourceDictionaryLocation themeDictionaryLocation, ResourceDictionaryLocation genericDictionaryLocation) { }
+    }
+
     public partial class Application
     {
         /// <summary>No application runs under the tests (issue 27: TALNERIA's GPS update names it).</summary>

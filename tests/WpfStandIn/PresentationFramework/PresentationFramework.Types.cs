@@ -32,6 +32,7 @@ namespace System.Windows
     public partial class PropertyPath { }
     public enum ResizeMode : int { }
     public partial class ResourceDictionary { }
+    public enum ResourceDictionaryLocation : int { }
     public partial class RoutedPropertyChangedEventArgs<T> : global::System.Windows.RoutedEventArgs { }
     public delegate void RoutedPropertyChangedEventHandler<T>(object sender, global::System.Windows.RoutedPropertyChangedEventArgs<T> e);
     public partial class Setter : global::System.Windows.SetterBase { }
@@ -43,6 +44,7 @@ namespace System.Windows
     public partial class SystemColors { }
     public partial class SystemParameters { }
     public partial class TemplatePartAttribute : global::System.Attribute { }
+    public partial class ThemeInfoAttribute : global::System.Attribute { }
     public partial struct Thickness { }
     public partial class TriggerBase : global::System.Windows.DependencyObject { }
     public partial class TriggerCollection : global::System.Collections.ObjectModel.Collection<global::System.Windows.TriggerBase> { }
