@@ -21,6 +21,9 @@ namespace SolvoZo.Betta.Data
         public DateTime Start { get { return Marker.Start; } }
         public DateTime End { get { return Marker.End; } }
         public TimeSpan Duration { get { return Marker.Duration; } }
+        public Colour Colour { get { return Marker.Colour; } }
+        /// <summary>The marker's own flag, which the lists' include/exclude box sets and their save writes.</summary>
+        public bool Exclude { get { return Marker.Exclude; } set { Marker.Exclude = value; } }
 
         /// <summary>
         /// The i-th value as a number, NaN if there is none.
