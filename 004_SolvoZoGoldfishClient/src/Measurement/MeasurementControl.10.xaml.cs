@@ -422,7 +422,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
     private void mnuTriggers_Click(object sender, RoutedEventArgs e)
     {
-      new TriggerTest(this.core, this.measurement).Show();
+      new TriggerTest(this.core, this.measurement).ShowDialog();
     }
 
     #endregion

@@ -47,6 +47,22 @@ namespace SolvoZo.Goldfish.Client.Measurement
             if (reload)
             {
                 timeHistoryLoaded = false;
+                // The download brought time histories that the view read when it opened: they are
+                // read again, and the tab, removed when there were none, comes back in its place.
+                bool hadOctaveTimeHistory = HasOctaveTimeHistory;
+                availableTimeHistory = core.GetAvailableTimeHistory(measurement, out thSampleRate);
+                availableOctaveTimeHistory = core.GetAvailableOctaveTimeHistory(measurement, out octaveSampleRate);
+                HasTimeHistory = availableTimeHistory.Count > 0 || availableOctaveTimeHistory.Count > 0;
+                HasOctaveTimeHistory = availableOctaveTimeHistory.Count > 0;
+                if (HasOctaveTimeHistory && !hadOctaveTimeHistory)
+                {
+                    graphMainTimeHistory.GotoFrequencyClicked += new SolvoZo.Betta.GUI.Drawing.GraphUI.GotoFrequencyClickedHandler(graphMainTimeHistory_GotoFrequencyClicked);
+                }
+                if (HasTimeHistory && !tabMain.Items.Contains(tabTimeHistory))
+                {
+                    tabMain.Items.Insert(1, tabTimeHistory);
+                }
+                summaryLoaded = false;
             }
             gridDownloadTimeHist.Visibility = Visibility.Collapsed;
             // Going through -1 makes the tab load again even when it is already selected.
