@@ -231,6 +231,7 @@ namespace SolvoZo.Goldfish.Client.Group
 
             // Resource key used by the markup for the drop hint text, so it must keep this name.
             Resources.Add("DragToAdd", Goldfish.Languages.Language.DragMeasurementsHereToAdd);
+            Resources.Add("MarkerExcluded", Goldfish.Languages.Language.MarkerExcluded);
 
             lstMeasurements.Columns[0].Header = Squid.Languages.Language.Time;
             lstMeasurements.Columns[1].Header = Squid.Languages.Language.Duration;

@@ -178,6 +178,7 @@ namespace SolvoZo.Goldfish.Client.Group
 			Mouse.SetCursor(Cursors.Arrow);
 			RemoveBusyAdorner(gridTimeHistory);
 			timeHistLoaded = true;
+			ShowMarkersList();
 			graphTimeHistories.SetupScrollBar(scrPan);
 			CheckGraphApproximation();
 			// The timer is created at ApplicationIdle priority, so it starts only after the redraw

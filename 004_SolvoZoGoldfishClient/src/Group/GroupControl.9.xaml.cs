@@ -203,6 +203,13 @@ namespace SolvoZo.Goldfish.Client.Group
             else if (tabGroup.SelectedItem == tabExposure && !exposureLoaded)
             {
                 exposureList = new List<ExposureMeasurementItem>();
+                // Daily, the first shift length and LAeq (or a measurement's Lavg): their handlers read exposureList.
+                cmbExpoType.SelectedIndex = 0;
+                cmbPeriod.SelectedIndex = 0;
+                cmbDataType.Items.Add("LAeq");
+                foreach (string lavg in GetAllIntegrators().Where(i => i.IsLavgIntegrator).Select(i => i.LeqTypeString).Distinct())
+                    cmbDataType.Items.Add(lavg);
+                cmbDataType.SelectedIndex = 0;
                 lstExpMeasurements.ItemsSource = measurements;
                 exposureLoaded = true;
             }
@@ -230,7 +237,7 @@ namespace SolvoZo.Goldfish.Client.Group
             else if (tabGroup.SelectedItem == tabMap && webMap.Source == null)
             {
                 webMap.Navigate(new Uri(GoldfishCore.INSTALL_PATH + "map.html"));
-                _ = RenderMapPointsAsync();
+                webMap.LoadCompleted += (s, e) => _ = RenderMapPointsAsync();
             }
             else if (tabGroup.SelectedItem == tabReport)
             {
