@@ -78,6 +78,56 @@ namespace Goldfish.Tests
             });
         }
 
+        /// <summary>GroupControl.ExposureAdd: the item held to the shift, daily as chosen, then the list sorted, chained and set up again.</summary>
+        private static void ExposureAdd(List<ExposureMeasurementItem> list, GoldfishMeasurement measurement, bool daily, int shiftSeconds)
+        {
+            list.Add(new ExposureMeasurementItem(measurement) { Minimum = 0, Maximum = shiftSeconds, Daily = daily });
+            list.Sort();
+            for (int i = 0; i < list.Count; i++)
+            {
+                list[i].Previous = i > 0 ? list[i - 1] : null;
+                list[i].Next = i + 1 < list.Count ? list[i + 1] : null;
+            }
+            list.ForEach(item => item.Init());
+        }
+
+        [Fact]
+        public void ExposureTotal_OfTheGroup_ForTheDailyAndTheWeeklyChoice_OverTheFirstShiftLength()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    GoldfishGroup group = new GoldfishGroup { Name = "Shift" };
+                    core.CreateGroup(group);
+                    int[] ids = GoldfishCoreDataTests.Store(core,
+                        GoldfishCoreDataTests.Download(1, T0, TimeSpan.FromHours(6), 90f),
+                        GoldfishCoreDataTests.Download(2, T0.AddHours(6), TimeSpan.FromHours(4), 80f));
+                    foreach (int id in ids)
+                        GoldfishCoreDataTests.Link(core, group, id);
+                    List<GoldfishMeasurement> measurements = core.LoadMeasurements(group).ToList();
+                    group.LoadDetails(core.MainDatabaseReadOnly, measurements);
+
+                    // The tab's first choices: daily over 8 h (cmbPeriod's first, 28800 s); the later measurement dragged in first.
+                    var daily = new List<ExposureMeasurementItem>();
+                    foreach (GoldfishMeasurement measurement in measurements.OrderByDescending(m => m.StartTime))
+                        ExposureAdd(daily, measurement, true, 28800);
+                    // One after the other, the second cut at the shift's end: 6 h at 90 dB and 2 h at 80 dB.
+                    Assert.Equal(new[] { 0.0, 21600.0 }, daily.Select(i => i.Start));
+                    Assert.Equal(new[] { 21600.0, 28800.0 }, daily.Select(i => i.End));
+                    // 10 lg((21600 10^9 + 7200 10^8) / 28800) = 88.89 dB
+                    Assert.Equal(88.89, ExposureMeasurementItem.TotalExposure(true, daily), 2);
+
+                    // Weekly: each day from 0, 6 h (Lex 88.75) and 4 h (Lex 76.99); 10 lg((10^8.875 + 10^7.699) / 5) = 82.04 dB.
+                    var weekly = new List<ExposureMeasurementItem>();
+                    foreach (GoldfishMeasurement measurement in measurements)
+                        ExposureAdd(weekly, measurement, false, 28800);
+                    Assert.Equal(new[] { 21600.0, 14400.0 }, weekly.Select(i => i.End - i.Start));
+                    Assert.Equal(82.04, ExposureMeasurementItem.TotalExposure(false, weekly), 2);
+                }
+            });
+        }
+
         [Fact]
         public void EveryMeasurement_ComesWithThePlacePersonAndProjectTheOrganisationViewListsItUnder()
         {
