@@ -172,6 +172,9 @@ namespace SolvoZo.Goldfish
 			set
 			{
 				this.settings.Databases = value;
+				// The index of the open database follows it in the new list (-1 if it is left out).
+				if (this.currentDatabase != -1 && this.dataDBConn != null)
+					this.currentDatabase = Array.FindIndex(value, x => string.Equals(x.Path, this.dataDBConn.DatabaseFile, StringComparison.OrdinalIgnoreCase));
 			}
 		}
 

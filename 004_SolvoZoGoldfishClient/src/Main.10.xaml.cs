@@ -64,6 +64,10 @@ namespace SolvoZo.Goldfish.Client
             {
                 MessageBox.Show(this, message, SolvoZo.Goldfish.Languages.Language.NoiseTools, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
+            else
+            {
+                status.Text = file ?? core.Databases[database].Path;
+            }
             return message == null;
         }
 

@@ -501,8 +501,8 @@ namespace SolvoZo.Goldfish.Client
 
         private void mnuHelp_SubmenuOpened(object sender, RoutedEventArgs e)
         {
-            // The upload takes the measurements selected in a tree.
-            mnuUpload.IsEnabled = currentTree != null && currentTree.SelectedItems.OfType<GoldfishMeasurement>().Any();
+            // The upload takes the measurements selected in a tree, with a valid cloud account.
+            mnuUpload.IsEnabled = core.CloudAccount != null && core.CloudAccount.IsValid && currentTree != null && currentTree.SelectedItems.OfType<GoldfishMeasurement>().Any();
         }
 
         /// <summary>Help, error report: shows the error display with the program's state.</summary>

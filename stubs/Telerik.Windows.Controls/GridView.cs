@@ -358,6 +358,16 @@ namespace Telerik.Windows.Controls
 
         protected override DependencyObject GetContainerForItemOverride() { return new GridViewRow(); }
 
+        /// <summary>
+        /// A bound collection may be changed from another thread: the grid's view takes each change
+        /// on the grid's own thread (WPF collection synchronisation).
+        /// </summary>
+        protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
+        {
+            if (newValue is INotifyCollectionChanged) BindingOperations.EnableCollectionSynchronization(newValue, new object());
+            base.OnItemsSourceChanged(oldValue, newValue);
+        }
+
         private void Columns_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (columns.Count > 0) AutoGenerateColumns = false;

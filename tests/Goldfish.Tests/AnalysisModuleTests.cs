@@ -142,5 +142,34 @@ namespace Goldfish.Tests
                 Assert.Equal(new[] { 100f, 80f, 60f }, columns.Select(c => c.band20k));
             });
         }
+
+        /// <summary>
+        /// The band names of a stored third-octave time history that the reverberation module asks for
+        /// (with FullName3) and the periodic calculation lists: its modules take a name ending "Hz3" as a
+        /// third-octave band, its group lists "1 kHz3", and the engine reads the band of that name.
+        /// </summary>
+        [Fact]
+        public void ThirdOctaveBandNames_EndInHz3_AndTheEngineReadsThem()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                DateTime start = new DateTime(2024, 6, 1, 12, 0, 0);
+                var data = new List<byte>();
+                for (int k = 0; k < 10; k++)
+                    for (int b = 0; b < 36; b++)
+                        data.AddRange(BitConverter.GetBytes((ushort)((20 + b + k) * 100)));
+                var dataManager = new DataManager(new ThirdOctaveCore { Data = data.ToArray() });
+                var measurement = new GoldfishMeasurement { StartTime = start, EndTime = start.AddSeconds(10) };
+
+                dataManager.GetThirdOctaveTimeHistory(measurement, out string[] bands, out double rate, true);
+
+                Assert.All(bands, band => Assert.EndsWith("hz3", band.ToLower()));
+                Assert.Equal("1 kHz3", bands[22]);
+                Assert.Equal(OctaveHelper.GetThirdOctaveBands().Select(b => b.FullName3), bands);
+                var max = new Calculation { DataType = "1 kHz3", CalcType = CalculationType.Max };
+                IList<Result> results = dataManager.PeriodicCalculation(PeriodType.None, new TimeSpan(), null, new List<Calculation> { max }, new[] { measurement });
+                Assert.Equal(51f, results[0].GetValue(max));
+            });
+        }
     }
 }

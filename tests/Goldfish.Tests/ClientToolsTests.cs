@@ -108,7 +108,7 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
-        /// The program hosts its transfer service (Main.StartHost) and another computer's transfer
+        /// Main.StartHost (which nothing calls) hosts the transfer service and another computer's transfer
         /// wizard asks it for access and waits while the user answers. (Its measurement lists load
         /// GoldfishMeasurement, whose members carry WPF types.)
         /// </summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using SolvoZo.Betta.Data;
 using SolvoZo.Goldfish;
+using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Client.Settings;
 using Xunit;
 using Language = SolvoZo.Goldfish.Languages.Language;
@@ -41,6 +42,28 @@ namespace Goldfish.Tests
                     Assert.Equal(0, core.CurrentDatabase);
                     Assert.Equal(created, core.MainDatabase.DatabaseFile);
                     Assert.False(string.IsNullOrEmpty(core.Databases[0].ID));
+                }
+            });
+        }
+
+        [Fact]
+        public void OK_WithAnotherDatabaseSetAsMain_TheCoreStaysOnItsOpenFile()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                string home = (string)AppDomain.CurrentDomain.GetData("home");
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    DatabaseInfo open = core.Databases[0];
+                    List<DatabaseInfo> list = new List<DatabaseInfo>(core.Databases);
+                    list.Add(Databases.CreateDatabase(Path.Combine(home, "other." + GoldfishCore.DATA_FILE_EXTENSION)));
+                    Databases.SetMain(list, list[1]);
+
+                    core.Databases = list.ToArray();
+
+                    Assert.Equal(1, core.CurrentDatabase);
+                    Assert.Equal(core.MainDatabase.DatabaseFile, core.Databases[core.CurrentDatabase].Path);
+                    Assert.Equal("M" + open.ID + "000000FF", core.GetTrackingCode(new GoldfishMeasurement { Id = 255 }));
                 }
             });
         }

@@ -56,7 +56,7 @@ namespace SolvoZo.Goldfish.Client.Settings
         }
 
         /// <summary>
-        /// A new database file, made as the first run makes data.piapd (Splash.CreateDatabase): the
+        /// A new database file, made as Splash.CreateDatabase makes data.piapd: the
         /// schema beside the program copied to the file, with its compressed audio store beside it.
         /// </summary>
         internal static DatabaseInfo CreateDatabase(string dbFile)
@@ -208,7 +208,7 @@ namespace SolvoZo.Goldfish.Client.Settings
             DatabaseList = editList.ToList();
             if (core != null)
             {
-                core.Settings.Databases = DatabaseList.ToArray();
+                core.Databases = DatabaseList.ToArray();
                 try
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(Goldfish.Settings));

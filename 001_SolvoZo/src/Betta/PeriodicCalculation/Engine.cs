@@ -85,7 +85,7 @@ namespace SolvoZo.Betta.PeriodicCalculation
 
 		/// <summary>
 		/// The time history of a data type. A band, named as the band lists name it ("1 kHz", or
-		/// "1 kHz (1/3)" for a third-octave band), is read from the measurement's octave or
+		/// "1 kHz3" for a third-octave band), is read from the measurement's octave or
 		/// third-octave time history; any other type is the core's time history of that name.
 		/// </summary>
 		private IList<Tuple<DateTime, IList<float>>> GetTimeHistory(MeasurementBase measurement, string type, out double rate)

@@ -48,8 +48,8 @@ namespace SolvoZo.Betta.Data.Calculation
         /// </summary>
         public class ThirdOctaveBand : OctaveBand
         {
-            /// <summary>The label marked as a third-octave band, e.g. "1 kHz (1/3)".</summary>
-            public string FullName3 { get { return FullName + " (1/3)"; } }
+            /// <summary>The label marked as a third-octave band, e.g. "1 kHz3".</summary>
+            public string FullName3 { get { return FullName + "3"; } }
 
             internal ThirdOctaveBand(double frequency) : base(frequency, "3")
             {
