@@ -43,28 +43,26 @@ namespace SolvoZo.Goldfish.Data
         NoisePen             = 0x0010 | 0x0001,
 
         /// <summary>
-        /// A sound level meter measurement that holds frequency band values (octave or third octave).
+        /// The kinds the group view (SlmFrequency, Nrt) and the measurement view (Broadband,
+        /// Calculable) scan for band values: those stored with octave bands (Octave, OctaveAudio,
+        /// doseBadge2Octave) and with third octave bands (ThirdOctave, ThirdOctaveAudio).
         /// </summary>
-        SlmFrequency         = 0x0040,
+        SlmFrequency         = OctaveFlag,
+        Nrt                  = ThirdOctaveFlag,
+        Broadband            = OctaveFlag,
+        Calculable           = ThirdOctaveFlag,
 
-        /// <summary>
-        /// A noise and reverberation time (Nrt) measurement, which holds band values too.
-        /// </summary>
-        Nrt                  = 0x0080,
+        /// <summary> The kinds stored with audio (Audio, OctaveAudio, ThirdOctaveAudio). </summary>
+        AttendedLogfile      = AudioFlag,
 
         /// <summary> The dose badge measurement under the name the report checks use. </summary>
         NoiseDoseBadge       = doseBadge,
 
         /// <summary>
-        /// The kinds below are one flag each, like SlmFrequency and Nrt: an attended log file,
-        /// a measurement whose values can be recalculated, broadband levels only, an archived
-        /// measurement, an air blast (overall and octave), a statistics measurement, the
-        /// optimisation and the noise monitoring kinds, and the raw data of octave and third
-        /// octave bands.
+        /// The kinds below are one flag each: an archived measurement, an air blast (overall and
+        /// octave), a statistics measurement, the optimisation and the noise monitoring kinds,
+        /// and the raw data of octave and third octave bands.
         /// </summary>
-        AttendedLogfile      = 0x0100,
-        Calculable           = 0x0200,
-        Broadband            = 0x0400,
         Archive              = 0x0800,
         AirBlast             = 0x1000,
         AirBlastOctave       = 0x2000,

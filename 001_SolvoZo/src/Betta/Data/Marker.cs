@@ -16,15 +16,11 @@ namespace SolvoZo.Betta.Data
         public enum Type
         {
             User,
-            UserMarker,
             UserEvent,
-            Manual,
             Audio,
-            AudioMarker,
             AudioRecording,
             AudioSnippet,
             Trigger,
-            MarkerTrigger,
             Event,
             EventMarker,
             Label,
@@ -40,6 +36,13 @@ namespace SolvoZo.Betta.Data
             GroupBirth,
             VisibleArea,
             Reserved,
+            // The same kinds under the names their callers use: a user's marker is made as Manual
+            // (the marker dialog) or UserMarker (the graph) and read back as UserMarker, and the
+            // views test User.
+            UserMarker = User,
+            Manual = User,
+            AudioMarker = Audio,
+            MarkerTrigger = Trigger,
         }
 
         public enum SubType
@@ -138,17 +141,13 @@ namespace SolvoZo.Betta.Data
                 switch (MarkerType)
                 {
                     case Type.Trigger:
-                    case Type.MarkerTrigger:
                         return "Trigger";
                     case Type.Audio:
-                    case Type.AudioMarker:
                     case Type.AudioRecording:
                     case Type.AudioSnippet:
                         return "Audio";
                     case Type.User:
-                    case Type.UserMarker:
                     case Type.UserEvent:
-                    case Type.Manual:
                         return userType != null ? USER_PREFIX + userType : "User";
                     default:
                         return DATA_PREFIX + DataFlagName();

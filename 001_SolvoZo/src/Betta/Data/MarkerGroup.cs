@@ -65,19 +65,15 @@ namespace SolvoZo.Betta.Data
                 switch (m.MarkerType)
                 {
                     case Marker.Type.User:
-                    case Marker.Type.UserMarker:
                     case Marker.Type.UserEvent:
-                    case Marker.Type.Manual:
                         shown = showUserMarkers;
                         break;
                     case Marker.Type.Audio:
-                    case Marker.Type.AudioMarker:
                     case Marker.Type.AudioRecording:
                     case Marker.Type.AudioSnippet:
                         shown = showAudioMarkers;
                         break;
                     case Marker.Type.Trigger:
-                    case Marker.Type.MarkerTrigger:
                     case Marker.Type.Event:
                     case Marker.Type.EventMarker:
                         shown = showTriggerMarkers;

@@ -273,17 +273,13 @@ namespace SolvoZo.Betta.Drawing
 			switch (marker.MarkerType)
 			{
 				case Marker.Type.User:
-				case Marker.Type.UserMarker:
 				case Marker.Type.UserEvent:
-				case Marker.Type.Manual:
 					return ShowUserMarkers;
 				case Marker.Type.Audio:
-				case Marker.Type.AudioMarker:
 				case Marker.Type.AudioRecording:
 				case Marker.Type.AudioSnippet:
 					return ShowAudioMarkers;
 				case Marker.Type.Trigger:
-				case Marker.Type.MarkerTrigger:
 					return ShowTriggerMarkers;
 				case Marker.Type.Event:
 				case Marker.Type.EventMarker:
