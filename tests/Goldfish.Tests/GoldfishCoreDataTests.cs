@@ -131,6 +131,88 @@ namespace Goldfish.Tests
             });
         }
 
+        /// <summary>
+        /// MeasurementControl's checks on opening a measurement (MeasurementControl.2): audio for
+        /// an AttendedLogfile kind, and the band value names looked for in a Broadband or
+        /// Calculable kind; GroupControl looks in SlmFrequency and Nrt kinds.
+        /// </summary>
+        private static string ViewFinds(GoldfishCore core, int id)
+        {
+            GoldfishMeasurement m = core.LoadMeasurement(id);
+            m.LoadDetails(core.MainDatabaseReadOnly);
+            bool octave = false, third = false;
+            if (m.Type.HasFlag(GoldfishMeasurementType.Broadband) || m.Type.HasFlag(GoldfishMeasurementType.Calculable))
+            {
+                third = m.Detail.Keys.Any(k => k.Contains("Hz3"));
+                octave = m.Detail.Keys.Any(k => k.Contains("Hz") && !k.Contains("Hz3"));
+            }
+            Assert.Equal(octave || third, m.Type.HasFlag(GoldfishMeasurementType.SlmFrequency) || m.Type.HasFlag(GoldfishMeasurementType.Nrt));
+            return (octave ? "octave " : "") + (third ? "third " : "") + (m.Type.HasFlag(GoldfishMeasurementType.AttendedLogfile) ? "audio" : "");
+        }
+
+        [Fact]
+        public void StoredOctaveThirdOctaveAndAudioKinds_GiveTheViewTheirBandsAndAudio()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    string[] kinds = { "OctaveAudio", "ThirdOctave", "Audio", "Basic" };
+                    BasicMeasurement[] records = new BasicMeasurement[kinds.Length];
+                    for (int i = 0; i < kinds.Length; i++)
+                    {
+                        records[i] = Download(i + 1, T0.AddHours(i), TimeSpan.FromMinutes(5), 80f);
+                        records[i].Remove("Type");
+                        records[i].Add(new BasicValue("Type", kinds[i]));
+                    }
+                    records[0].Add(new AcousticValue("63Hz", 70f, "dB"));
+                    records[0].Add(new AcousticValue("1KHz", 75f, "dB"));
+                    records[1].Add(new AcousticValue("1KHz3", 72f, "dB"));
+                    int[] ids = Store(core, records);
+
+                    Assert.Equal(new[] { "octave audio", "third ", "audio", "" }, ids.Select(id => ViewFinds(core, id)));
+                }
+            });
+        }
+
+        [Fact]
+        public void MarkersStoredAsTheViewStoresThem_ComeBackAsTheKindsTheViewAndTheGraphTest()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    int id = Store(core, Download(1, T0, TimeSpan.FromMinutes(5), 80f))[0];
+                    // A new marker from the marker dialog (Manual), an audio and a trigger marker,
+                    // each stored as MeasurementControl's graph_MarkerCreated stores it.
+                    DBConnection conn = core.MainDatabase;
+                    conn.Open();
+                    foreach (Marker.Type type in new[] { Marker.Type.Manual, Marker.Type.Audio, Marker.Type.Trigger })
+                    {
+                        Marker marker = new Marker { MarkerType = type, Start = T0, End = T0.AddSeconds(10), Name = "m", Description = "" };
+                        BasicMeasurement row = new BasicMeasurement { TypeName = "THAudioMarker" };
+                        row.Add(new BasicValue("StartTime", marker.Start));
+                        row.Add(new BasicValue("EndTime", marker.End));
+                        row.Add(new BasicValue("Type", marker.StoredTypeString));
+                        row.Add(new BasicValue("Name", marker.Name));
+                        row.Add(new BasicValue("Label", marker.Description));
+                        row.Add(new BasicValue("Measurement", id));
+                        row.Add(new BasicValue("Exclude", false));
+                        MeasurementManager.QuickStore(row, conn, false);
+                    }
+                    conn.Close();
+                    conn.Dispose();
+
+                    List<Marker> read = core.LoadMeasurement(id).GetTHAudioMarkers(core, true);
+                    // The marker list (MeasurementControl.9) takes User, Audio and Trigger markers;
+                    // the graph (GraphUI) moves and removes UserMarker ones. (Numbers: xunit under
+                    // Mono tells enum sequences apart when a value has more than one name.)
+                    Assert.Equal(new[] { (int)Marker.Type.User, (int)Marker.Type.Audio, (int)Marker.Type.Trigger }, read.Select(m => (int)m.MarkerType));
+                    Assert.Equal(Marker.Type.UserMarker, read[0].MarkerType);
+                }
+            });
+        }
+
         [Fact]
         public void CopyAndBackupGroup_MovesTheGroupsMeasurementsToTheCopy_AndKeepsTheOldGroupAside()
         {
