@@ -430,7 +430,7 @@ namespace SolvoZo.Goldfish.Client
 
         private void mnuCombineReport_Click(object sender, RoutedEventArgs e)
         {
-            new Reports.CombinedReport() { Owner = this }.Show();
+            Reports.CombinedReport.Open();
         }
 
         private void mnuCustomSummary_Click(object sender, RoutedEventArgs e)

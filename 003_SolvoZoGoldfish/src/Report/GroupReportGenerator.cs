@@ -49,11 +49,12 @@ namespace SolvoZo.Goldfish.Report
 
             int reportId;
 
-            // When data for this id is already cached, only the general settings are reapplied and
-            // the method returns at once, so font overrides, axis setup and header visibility
-            // below are not run on this path.
+            // When data for this id is already cached, the report's data sources are pointed at it,
+            // only the general settings are reapplied and the method returns at once, so font
+            // overrides, axis setup and header visibility below are not run on this path.
             if (ReportId > 0 && ReportDataManager.Contains(ReportId))
             {
+                Betta.Report.ReportGenerator.SetDataSourceReportId(report, ReportId);
                 foreach (var reportData in ReportDataManager.GetAll(ReportId))
                 {
                     SetGeneralReportData(reportData);

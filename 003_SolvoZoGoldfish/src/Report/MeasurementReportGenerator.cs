@@ -203,6 +203,7 @@ namespace SolvoZo.Goldfish.Report
 			if (ReportId > 0 && ReportDataManager.Contains(ReportId))
 			{
 				// All the report data has already been added, just pass it to the generated report by setting new DataSourceIdGetter
+				ReportGenerator.SetDataSourceReportId(report, ReportId);
 				foreach (var item in ReportDataManager.GetAll(ReportId))
 				{
 					SetGeneralReportData(item);

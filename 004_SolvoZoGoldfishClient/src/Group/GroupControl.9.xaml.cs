@@ -243,8 +243,8 @@ namespace SolvoZo.Goldfish.Client.Group
                 }
                 else
                 {
-                    reportsPage1.QuickReport = quickReport;
                     wizReports.Reset();
+                    reportsPage1.QuickReport = quickReport;
                 }
                 quickReport = null;
             }

@@ -159,11 +159,13 @@ namespace SolvoZo.Goldfish.Client.Reports
 
         }
 
-        private string ProcessCoverPageText(string text)
+        internal static string ProcessCoverPageText(string text)
         {
             if (text.StartsWith("{") && text.EndsWith("}"))
             {
                 text = text.Replace("{NoiseTools}", "Northwind Acoustics NoiseTools");
+                // The product placeholder the cover page dialog offers (and puts in place of {NoiseTools}).
+                text = text.Replace("{AnalyzerPlus}", "Northwind Acoustics SoundSuite");
                 text = text.Replace("{TextDate}", DateTime.Now.ToString("dddd dd MMMM yyyy"));
                 text = text.Replace("{ShortDate}", DateTime.Now.ToShortDateString());
                 text = text.Replace("{LongDate}", DateTime.Now.ToLongDateString());

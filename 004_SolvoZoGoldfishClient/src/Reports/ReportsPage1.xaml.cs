@@ -70,6 +70,9 @@ namespace SolvoZo.Goldfish.Client.Reports
             Func<string, ReportGenerator> createGenerator, Func<ReportWizardData, ReportWizardData> initialiseGenerator)
         {
             InitializeComponent();
+            // Kept alive while the wizard runs, so that the journal takes back this instance (the
+            // page has no parameterless constructor to be made again by); Dispose lets it go.
+            KeepAlive = true;
 
             // Supply locales to controls
             Title = SolvoZo.Squid.Languages.Language.ChooseAReport;
@@ -201,10 +204,13 @@ namespace SolvoZo.Goldfish.Client.Reports
         public string QuickReport
         {
             // Write-only. The value is read back through reportWD when the page loads and when
-            // Next is pressed.
+            // Next is pressed; set while the page shows (its Loaded does not fire again), the
+            // quick report runs at once.
             set
             {
                 this.reportWD.QuickReport = value;
+                if (IsLoaded)
+                    PageFunction_Loaded(this, null);
             }
         }
 
@@ -253,17 +259,18 @@ namespace SolvoZo.Goldfish.Client.Reports
                 else
                 {
                     this.wizardPage2 = new ReportsPage2(this.reportWD);
-                    // Page 2's result is passed straight through as this page's result.
+                    // Page 2's result (Finish) brings the wizard back to this page.
                     this.wizardPage2.Return += new ReturnEventHandler<bool>(wizardPage_Return);
                     this.NavigationService.Navigate(this.wizardPage2);
                 }
             }
         }
 
-        // We should never get this called - if we are done at page one, something is very wrong
+        // Finish on the last page ends here: the wizard shows this page again, as Reset leaves it,
+        // and runs no quick report when it loads.
         public void wizardPage_Return(object sender, ReturnEventArgs<bool> e)
         {
-            OnReturn(e);
+            this.reportWD.QuickReport = null;
         }
         #endregion
         #region List Event Handlers

@@ -56,6 +56,9 @@ namespace SolvoZo.Goldfish.Client.Reports
             
             customLogo = "";
             reportWD = reportwd;
+            // Kept alive while the wizard runs, so that the journal takes back this instance (the
+            // page has no parameterless constructor to be made again by); Dispose lets it go.
+            KeepAlive = true;
             // State is loaded here so that it is ready before Loaded reads it. It is saved only in
             // Unloaded.
             formState = new FormStateStore("ReportsWizard", GoldfishCore.MAIN_PATH);

@@ -10,7 +10,8 @@ namespace SolvoZo.Goldfish.Client.Reports
     /// The report wizard's last step (ReportsPage2 opens it): the report that the chosen generator
     /// makes with the options of the steps before, after the cover page when one is chosen, shown
     /// to be printed or saved. Add Combine Report adds the report to the combined report
-    /// (CombinedReport); Finish returns true to the wizard.
+    /// (CombinedReport) and opens its window; Finish returns true to the wizard, which shows its
+    /// first page again.
     /// </summary>
     internal partial class ReportsPage3 : PageFunction<bool>, IDisposable
     {
@@ -23,7 +24,13 @@ namespace SolvoZo.Goldfish.Client.Reports
             Title = SolvoZo.Squid.Languages.Language.Report + " - " + reportwd.Name;
             finishButton.Content = SolvoZo.Squid.Languages.Language.Finish;
             btnAddCombined.Content = SolvoZo.Goldfish.Languages.Language.AddCombineReport;
+            // The viewer's Print and Save buttons take their captions from these resources.
+            Resources.Add("PrintLabel", SolvoZo.Squid.Languages.Language.Print);
+            Resources.Add("SaveLabel", SolvoZo.Squid.Languages.Language.Save);
             reportWD = reportwd;
+            // Kept alive while the wizard runs, so that the journal takes back this instance (the
+            // page has no parameterless constructor to be made again by); Dispose lets it go.
+            KeepAlive = true;
         }
 
         private void PageFunction_Loaded(object sender, RoutedEventArgs e)
@@ -31,6 +38,7 @@ namespace SolvoZo.Goldfish.Client.Reports
             try
             {
                 reportViewer.ReportSource = new InstanceReportSource { ReportDocument = CreateDocument() };
+                reportViewer.RefreshReport();
             }
             catch (Exception ex)
             {
@@ -73,16 +81,27 @@ namespace SolvoZo.Goldfish.Client.Reports
         }
 
         /// <summary>
-        /// The cover text with the report's name and description in place of {ReportName} and
-        /// {ReportDescription}.
+        /// The cover text of this report: its title is this page's (the report's name after
+        /// "Report - ").
         /// </summary>
         private string CoverText(string text)
+        {
+            return CoverText(text, Title, reportWD.Name, reportWD.Description);
+        }
+
+        /// <summary>
+        /// The cover text with the date and product placeholders replaced as the combined report's
+        /// cover page replaces them (CombinedReport.ProcessCoverPageText), and the report's title,
+        /// name and description in place of {ReportTitle}, {ReportName} and {ReportDescription}.
+        /// </summary>
+        internal static string CoverText(string text, string title, string name, string description)
         {
             if (text == null)
             {
                 return null;
             }
-            return text.Replace("{ReportName}", reportWD.Name ?? "").Replace("{ReportDescription}", reportWD.Description ?? "");
+            return CombinedReport.ProcessCoverPageText(text).Replace("{ReportTitle}", title ?? "")
+                .Replace("{ReportName}", name ?? "").Replace("{ReportDescription}", description ?? "");
         }
 
         private void btnAddCombined_Click(object sender, RoutedEventArgs e)
@@ -90,6 +109,7 @@ namespace SolvoZo.Goldfish.Client.Reports
             if (report != null)
             {
                 CombinedReport.AddReport(new CombinedReportItem { Name = reportWD.Name, Report = report, ReportId = reportWD.Generator.ReportId });
+                CombinedReport.Open();
             }
         }
 
