@@ -148,6 +148,35 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void GroupReport_GeneratedAgain_KeepsItsData()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                ImagesBesideTests();
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    GoldfishGroup group = StoredGroup(core, Download(1, T0, TimeSpan.FromHours(1), 82.5f));
+                    IList<GoldfishMeasurement> measurements = core.LoadMeasurements(group);
+                    measurements[0].LoadDetails(core.MainDatabaseReadOnly);
+                    var table = new List<SummaryViewInfo.Panel.OptionalDataType> { new SummaryViewInfo.Panel.OptionalDataType { Primary = "LAeq" } };
+                    var generator = new GroupReportGenerator(ReportGenerator.REPORTS_DIR + "GroupSummaryReport.trdx", core)
+                    {
+                        Group = group,
+                        Measurements = measurements,
+                        SummaryStyle = new GroupSummaryViewInfo { Table = table, Graph = table },
+                    };
+                    generator.Generate();
+
+                    // As the wizard's page 3 does when it loads again: the same generator, its data kept under its id.
+                    string[] lines = Pdf(generator.Generate()).Split('\n');
+
+                    Assert.Contains("(Shift B) ' ", lines);
+                    Assert.Contains(lines, l => l.StartsWith("(Name: Run 1;") && l.Contains("LAeq: 82.5;"));
+                }
+            });
+        }
+
+        [Fact]
         public void LnReport_ShowsTheNameTimesAndTitleOfItsData()
         {
             Type data = typeof(ThirdLnReportData);

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.Report;
+using SolvoZo.Goldfish;
 using SolvoZo.Goldfish.Report;
 using Xunit;
 
@@ -80,6 +82,25 @@ namespace Goldfish.Tests
                 File.Delete(file);
             }
             Assert.ThrowsAny<IOException>(() => ReportGenerator.GetDataSources(file));
+        }
+
+        [Fact]
+        public void CoverText_OfTheReportWizard_HasItsPlaceholdersReplaced()
+        {
+            // The report wizard's page 3 fills each cover page text so (the page itself needs WPF).
+            var coverText = (Func<string, string>)(text => (string)typeof(GoldfishCore).Assembly
+                .GetType("SolvoZo.Goldfish.Client.Reports.ReportsPage3")
+                .GetMethod("CoverText", BindingFlags.Static | BindingFlags.NonPublic)
+                .Invoke(null, new object[] { text, "Report - Group Summary", "Group Summary", "The group's values" }));
+
+            Assert.Equal("Group Summary", coverText("{ReportName}"));
+            Assert.Equal("Report - Group Summary", coverText("{ReportTitle}"));
+            Assert.Equal("The group's values", coverText("{ReportDescription}"));
+            Assert.Equal(DateTime.Now.ToString("dddd dd MMMM yyyy"), coverText("{TextDate}"));
+            Assert.Equal("Northwind Acoustics NoiseTools", coverText("{NoiseTools}"));
+            Assert.Equal("Northwind Acoustics SoundSuite", coverText("{AnalyzerPlus}"));
+            Assert.Equal(DateTime.Now.ToShortDateString() + " Group Summary", coverText("{ShortDate} {ReportName}"));
+            Assert.Null(coverText(null));
         }
 
         private static List<SeriesBase> Series()
