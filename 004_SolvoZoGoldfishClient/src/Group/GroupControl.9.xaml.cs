@@ -243,6 +243,7 @@ namespace SolvoZo.Goldfish.Client.Group
                 }
                 else
                 {
+                    // Reset first: a quick report that page 1 runs at once (when it shows) is not walked back.
                     wizReports.Reset();
                     reportsPage1.QuickReport = quickReport;
                 }
