@@ -250,8 +250,9 @@ namespace SolvoZo.Goldfish.Client.Group
                 }
                 else
                 {
-                    reportsPage1.QuickReport = quickReport;
+                    // Reset first: a quick report that page 1 runs at once (when it shows) is not walked back.
                     wizReports.Reset();
+                    reportsPage1.QuickReport = quickReport;
                 }
                 quickReport = null;
             }
