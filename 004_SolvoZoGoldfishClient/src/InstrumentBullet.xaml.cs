@@ -222,6 +222,15 @@ namespace SolvoZo.Goldfish.Client
         /// </summary>
         void instrument_FirmwareUpdate(object sender, EventArgs e)
         {
+            ShowFirmwareUpdate(core, instrument);
+        }
+
+        /// <summary>
+        /// Opens the firmware update window for the instrument; a docked instrument's slot
+        /// (ContainerSlotItem) opens it the same way.
+        /// </summary>
+        internal static void ShowFirmwareUpdate(GoldfishCore core, SLM instrument)
+        {
             bool okToUpdate;
             Window update = instrument is TELDAVIK
                 ? (Window)new Firmware.UpdateFirmwareIbis(core, instrument, null, instrument is NoisePen ? "NoisePen" : "Ibis", false, false, false, out okToUpdate)

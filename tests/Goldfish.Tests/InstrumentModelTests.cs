@@ -150,8 +150,8 @@ namespace Goldfish.Tests
         [Fact]
         public void OverviewSettingsRecord_GivesTheSettingsTheMeasurementsAreStoredWith()
         {
-            byte[] ln = LnSetting("ln a", LNDataType.Percent, FrequencyWeighting.A, TimeWeighting.Fast, 100f, 33.3f, 12f);
-            byte[] ln2 = LnSetting("ln2a", LNDataType.Equivalent, FrequencyWeighting.C, TimeWeighting.Slow, 1000f, 33.3f, 12f);
+            byte[] ln = LnSetting("ln a", LNDataType.DATA, FrequencyWeighting.A, TimeWeighting.Fast, 100f, 33.3f, 12f);
+            byte[] ln2 = LnSetting("ln2a", LNDataType.EQUIVALENT, FrequencyWeighting.C, TimeWeighting.Slow, 1000f, 33.3f, 12f);
             byte[] it2 = Chunk("it2a", w =>
             {
                 byte[] name = new byte[16];
@@ -179,7 +179,7 @@ namespace Goldfish.Tests
             Assert.False(set2.Equals(set1));
             Assert.False(set2.AreSettingsIdentical(set1));
             // Taken the same way but more often: the fixed percentiles are the same values.
-            LnAChunk faster = ChunkReader.FromBytes<LnAChunk>(ReadData(LnSetting("ln a", LNDataType.Percent, FrequencyWeighting.A, TimeWeighting.Fast, 50f, 33.3f, 12f)));
+            LnAChunk faster = ChunkReader.FromBytes<LnAChunk>(ReadData(LnSetting("ln a", LNDataType.DATA, FrequencyWeighting.A, TimeWeighting.Fast, 50f, 33.3f, 12f)));
             Assert.True(faster.AreSettingsIdentical(set1));
             Assert.False(faster.Equals(set1));
 

@@ -117,6 +117,9 @@ namespace SolvoZo.Goldfish.Client.Instrument
 
             this.lblNoBadge.Visibility = Visibility.Hidden;
             this.grdContent.Visibility = Visibility.Visible;
+            // A settings page's Update button raises FirmwareUpdate; a docked instrument has no
+            // tile of its own, so its slot opens the update window.
+            this.instrument.FirmwareUpdate += instrument_FirmwareUpdate;
 
             this.btnDownload.Label = Squid.Languages.Language.Download;
             this.btnConfigure.Label = Squid.Languages.Language.Configure;
@@ -175,6 +178,16 @@ namespace SolvoZo.Goldfish.Client.Instrument
             {
                 //not connected
             }
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (this.instrument != null) { this.instrument.FirmwareUpdate -= instrument_FirmwareUpdate; }
+        }
+
+        private void instrument_FirmwareUpdate(object sender, EventArgs e)
+        {
+            InstrumentBullet.ShowFirmwareUpdate(this.core, this.instrument);
         }
 
         /// <summary>

@@ -133,30 +133,22 @@ namespace SolvoZo.Betta.GFData
 		Off = 0,
 		once = 1,
 		OneSecond = 2,
-		Leq1Second = OneSecond,
-		Leq5Seconds = 3,
 		TenSeconds = 4,
 		OneMinute = 5,
-		Leq1minutes = OneMinute,
 		Minute = OneMinute,
 		TwoMin = 6,
-		Leq2minutes = TwoMin,
 		FiveMinutes = 7,
 		FiveMin = FiveMinutes,
 		FiveMinute = FiveMinutes,
-		Leq5minutes = FiveMinutes,
 		fiveMin = FiveMinutes,
 		TenMinute = 8,
-		Leq10minutes = TenMinute,
 		FifteenMinutes = 9,
 		FifteenMin = FifteenMinutes,
 		FifteenMinute = FifteenMinutes,
-		Leq15minutes = FifteenMinutes,
 		fifteenMinutes = FifteenMinutes,
 		ThirtyMinutes = 10,
 		ThirtyMin = ThirtyMinutes,
 		ThirtyMinute = ThirtyMinutes,
-		Leq30minutes = ThirtyMinutes,
 		thirtyMin = ThirtyMinutes,
 		OneHour = 11,
 		oneHour = OneHour,
@@ -164,8 +156,19 @@ namespace SolvoZo.Betta.GFData
 		OneDay = 13,
 		User = 14,
 		USER = User,
-		Custom = User,
 		userDefined = User,
+		// The names the CR:100 page's Load gives the intervals by the index of its timer lists,
+		// which is the index Save writes: the first entry (1 min) is Leq1Second, the second
+		// (1 s) Leq5Seconds ..., the last of a C chunk's list (10 s) Custom.
+		Leq1Second = OneMinute,
+		Leq5Seconds = OneSecond,
+		Leq1minutes = FiveMinutes,
+		Leq2minutes = TenMinute,
+		Leq5minutes = FifteenMinutes,
+		Leq10minutes = ThirtyMinutes,
+		Leq15minutes = OneHour,
+		Leq30minutes = User,
+		Custom = TenSeconds,
 	}
 
 	/// <summary>
@@ -189,18 +192,14 @@ namespace SolvoZo.Betta.GFData
 	}
 
 	/// <summary>
-	/// What the statistical (Ln) values are calculated from.
+	/// What the statistical (Ln) values are calculated from: time-weighted levels (DATA) or
+	/// equivalent levels. One name per value, so ToString gives the names that the settings
+	/// pages list and Enum.Parse reads back.
 	/// </summary>
 	public enum LNDataType : byte
 	{
 		DATA = 0,
-		AllValues = DATA,
-		Time_Weighted = DATA,
-		Percent = DATA,
 		EQUIVALENT = 1,
-		Equivalent = EQUIVALENT,
-		EquivalentLevels = EQUIVALENT,
-		TypeA = EQUIVALENT,
 	}
 
 	/// <summary>

@@ -80,7 +80,7 @@ namespace SolvoZo.Betta.GFData
 
         private string GetTypeString(string frequencyWeighting)
         {
-            if (eDataType == LNDataType.Equivalent)
+            if (eDataType == LNDataType.EQUIVALENT)
                 return "L" + frequencyWeighting + "eq";
             return "L" + frequencyWeighting + (eDataTypeTime == TimeWeighting.Fast ? "F" : "S");
         }
@@ -92,7 +92,7 @@ namespace SolvoZo.Betta.GFData
         public bool AreSettingsIdentical(LnAChunk other)
         {
             return other != null && eDataType == other.eDataType && eDataTypeFreq == other.eDataTypeFreq
-                && (eDataType == LNDataType.Equivalent || eDataTypeTime == other.eDataTypeTime);
+                && (eDataType == LNDataType.EQUIVALENT || eDataTypeTime == other.eDataTypeTime);
         }
 
         /// <summary>

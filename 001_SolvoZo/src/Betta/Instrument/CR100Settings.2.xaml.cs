@@ -590,12 +590,12 @@ namespace SolvoZo.Betta.Instrument
 
 		private void cmbLnDataType_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			cmbLnTimeWeighting.IsEnabled = cmbLnDataType.SelectedItem.ToString() == LNDataType.Time_Weighted.ToString();
+			cmbLnTimeWeighting.IsEnabled = cmbLnDataType.SelectedItem.ToString() == LNDataType.DATA.ToString();
 		}
 
 		private void cmbLn2DataType_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			cmbLn2TimeWeighting.IsEnabled = cmbLn2DataType.SelectedItem.ToString() == LNDataType.Time_Weighted.ToString();
+			cmbLn2TimeWeighting.IsEnabled = cmbLn2DataType.SelectedItem.ToString() == LNDataType.DATA.ToString();
 		}
 
 		private void slider1_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)

@@ -24,6 +24,12 @@ namespace SolvoZo.Betta.Instrument
             this.core = core;
             this.instrument = instrument;
             instrument.Disconnected += instrument_Disconnected;
+            // The images and texts of the trigger list's rows (lstTriggers' template).
+            Resources.Add("EditImage", new BitmapImage(new Uri(ImageManager.GetPath("misc"))));
+            Resources.Add("RemoveImage", new BitmapImage(new Uri(ImageManager.GetPath("remove"))));
+            Resources.Add("EnabledText", Goldfish.Languages.Language.TriggerEnabled);
+            Resources.Add("EditTriggerText", Goldfish.Languages.Language.EditTemplate);
+            Resources.Add("RemoveTriggerText", Squid.Languages.Language.RemoveTemplate);
 
             // The storage rates by index (2 s to 1/100 s); Load removes the 1/10 s entry by its
             // text where the instrument lacks it.
@@ -48,7 +54,10 @@ namespace SolvoZo.Betta.Instrument
                 cmbMaxAudioOptimus.Items.Add(time);
             // The lists that Load picks by index or trims by text, in the order Save reads them.
             foreach (string entry in TimerEntries())
+            {
                 cmbTimer.Items.Add(entry);
+                cmbTimerNN.Items.Add(entry);
+            }
             foreach (string entry in DetectionTypeEntries())
                 cmbDetectionType.Items.Add(entry);
             foreach (string entry in AudioQualityEntries())
@@ -62,8 +71,9 @@ namespace SolvoZo.Betta.Instrument
         }
 
         /// <summary>
-        /// The timer intervals as Save writes them for a "tmr" C chunk (1 min, 1 s, 5 min, 15 min,
-        /// 30 min, 1 h, the user's length, 10 s), with 10 min after 5 min: Load removes
+        /// The timer intervals of cmbTimer and cmbTimerNN (noise nuisance) as Save writes them for
+        /// a "tmr" or "Tmr" C chunk (1 min, 1 s, 5 min, 15 min, 30 min, 1 h, the user's length,
+        /// 10 s), with 10 min after 5 min: Load removes
         /// "10 minutes" for a C chunk and Custom for an older one, which leaves the older
         /// chunk's order (1 min ... 1 h).
         /// </summary>

@@ -1957,13 +1957,13 @@ namespace SolvoZo.Betta.Instrument
 		#region UI Code
 		private void cmbLnDataType_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 		{
-			// Time weighting applies only to TypeA data, so it is disabled for other types.
-			cmbLnTimeWeighting.IsEnabled = (cmbLnDataType.SelectedItem.ToString() == LNDataType.TypeA.ToString()); 
+			// Time weighting applies only to time-weighted (DATA) levels, so it is disabled for equivalent levels.
+			cmbLnTimeWeighting.IsEnabled = (cmbLnDataType.SelectedItem.ToString() == LNDataType.DATA.ToString()); 
 		}
 
 		private void cmbLn2DataType_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 		{
-			cmbLn2TimeWeighting.IsEnabled = (cmbLn2DataType.SelectedItem.ToString() == LNDataType.TypeA.ToString()); 
+			cmbLn2TimeWeighting.IsEnabled = (cmbLn2DataType.SelectedItem.ToString() == LNDataType.DATA.ToString()); 
 		}		
 		#endregion
 

@@ -332,7 +332,7 @@ namespace SolvoZo.Betta.Instrument
             string dataType = node["DataType"].Value<string>();
             if (dataType.EndsWith("eq"))
             {
-                ln.eDataType = LNDataType.Equivalent;
+                ln.eDataType = LNDataType.EQUIVALENT;
                 ln.eDataTypeFreq = (FrequencyWeighting)Enum.Parse(typeof(FrequencyWeighting), dataType.Substring(1, 1));
                 // Equivalent levels carry no time weighting in the JSON, so Fast is stored as a
                 // fixed value.
@@ -340,7 +340,7 @@ namespace SolvoZo.Betta.Instrument
             }
             else
             {
-                ln.eDataType = LNDataType.Percent;
+                ln.eDataType = LNDataType.DATA;
                 ln.eDataTypeFreq = (FrequencyWeighting)Enum.Parse(typeof(FrequencyWeighting), dataType.Substring(1, 1));
                 if (dataType.Substring(2, 1) == "F")
                     ln.eDataTypeTime = TimeWeighting.Fast;
@@ -810,7 +810,7 @@ namespace SolvoZo.Betta.Instrument
         private static void WriteLnSettings(JsonWriter json, LnAChunk ln)
         {
             string dataType = null;
-            if (ln.eDataType == LNDataType.Equivalent)
+            if (ln.eDataType == LNDataType.EQUIVALENT)
                 dataType = "L" + ln.eDataTypeFreq.ToString() + "eq";
             else
             {

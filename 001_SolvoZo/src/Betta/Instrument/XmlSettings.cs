@@ -217,14 +217,14 @@ namespace SolvoZo.Betta.Instrument
             // Fast and anything else means Slow. Equivalent levels always use Fast.
             if (datatype.EndsWith("eq"))
             {
-                ln.eDataType = LNDataType.EquivalentLevels;
+                ln.eDataType = LNDataType.EQUIVALENT;
                 // Only the single letter is parsed. For "LCeq", Substring(1, 1) gives "C".
                 ln.eDataTypeFreq = (FrequencyWeighting)Enum.Parse(typeof(FrequencyWeighting), datatype.Substring(1, 1));
                 ln.eDataTypeTime = TimeWeighting.Fast;
             }
             else
             {   //LAF or LAS
-                ln.eDataType = LNDataType.AllValues;
+                ln.eDataType = LNDataType.DATA;
                 ln.eDataTypeFreq = (FrequencyWeighting)Enum.Parse(typeof(FrequencyWeighting), datatype.Substring(1, 1));
                 if (datatype.Substring(2, 1) == "F")
                 {
@@ -536,7 +536,7 @@ namespace SolvoZo.Betta.Instrument
         {
             // Get the datatype
             string datatype = null;
-            if (ln.eDataType == LNDataType.EquivalentLevels)
+            if (ln.eDataType == LNDataType.EQUIVALENT)
             {
                 datatype = "L" + ln.eDataTypeFreq.ToString() + "eq";
             }
