@@ -19,6 +19,7 @@ namespace SolvoZo.Betta.Instrument {
 		private IList<Measurement> ReaderFileTodBMeasurements(GoldfishCore core, string fileName) {
 			ReaderDownloadHelper helper = new ReaderDownloadHelper();
 			List<Measurement> result = new List<Measurement>();
+			int num = 1;
 			foreach (Dictionary<string, string> record in helper.parseReaderFile(fileName)) {
 				DateTime start = DateTime.Parse(record["Measurement"], Converter.INTERNAL_CULTURE);
 				Integrator integrator = GetIntegratorObject(helper.getDictValue(record, "Settings"));
@@ -39,6 +40,9 @@ namespace SolvoZo.Betta.Instrument {
 				BasicMeasurement m = new BasicMeasurement();
 				m.TypeName = "Measurement";
 				m.Add(new BasicValue("Name", helper.getDictValue(record, "#")));
+				// The download window lists and the core stores measurements by their sequence
+				// number: the records are numbered from 1 in the reader's order, as dBLink's are.
+				m.Add(new BasicValue("SequenceNum", num++));
 				m.Add(new BasicValue("StartTime", start));
 				m.Add(new BasicValue("EndTime", end));
 				m.Add(new BasicValue("Type", "doseBadge"));

@@ -420,6 +420,36 @@ namespace Goldfish.Tests
             });
         }
 
+        /// <summary>
+        /// An RC:110 reader's download: the measurements its listing gives are stored by the core
+        /// as the download window hands them on (by their sequence numbers).
+        /// </summary>
+        [Fact]
+        public void RC110Download_IsStoredByTheCore()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    BasicMeasurement[] records = InstrumentTests.DownloadRC110(2,
+                        "RC:110A 12345 x x 2027-01-01",
+                        "#1: h A0042 x x 2026-06-01",
+                        "Measurement: 2024-03-07 10:00:00",
+                        "Settings: 85 8 80 dB Lavg (Q=3) (Slow)",
+                        "#2: h A0043 x x 2026-06-01",
+                        "Measurement: 2024-03-08 09:00:00",
+                        "Settings: 85 8 80 dB Lavg (Q=3) (Slow)").Cast<BasicMeasurement>().ToArray();
+                    int[] ids = Store(core, records);
+
+                    GoldfishMeasurement[] stored = core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero).OrderBy(m => m.StartTime).ToArray();
+                    Assert.Equal(ids, stored.Select(m => m.Id));
+                    Assert.Equal(new[] { "A0042", "A0043" }, stored.Select(m => m.Instrument));
+                    Assert.Equal(new[] { "12345", "12345" }, stored.Select(m => m.Instrument2));
+                    Assert.Equal(new DateTime(2024, 3, 8, 9, 0, 0), stored[1].StartTime);
+                }
+            });
+        }
+
         [Fact]
         public void ExposureReport_OfTwoStoredMeasurements_GivesTheExposureWorkedByHand()
         {

@@ -256,22 +256,16 @@ namespace Goldfish.Tests
             }
         }
 
-        [Fact]
-        public void RC110_DownloadsTheReadersListingAsDoseBadgeMeasurements()
+        /// <summary>
+        /// The measurements an RC:110 reader's download (ListMeasurements) gives for its "LG"
+        /// listing (the lines before "stopping") of count records.
+        /// </summary>
+        internal static IList<Measurement> DownloadRC110(int count, params string[] listing)
         {
             InstrumentStandIn device = new InstrumentStandIn(new Dictionary<string, string[]>
             {
-                { "[000NM", new[] { "[0000NM1" } },
-                { "[000LG", new[]
-                    {
-                        "RC:110A 12345 x x 2027-01-01",
-                        "#1: h A0042 x x 2026-06-01",
-                        "Measurement: 2024-03-07 10:00:00",
-                        "Settings: 85 8 80 dB Lavg (Q=3) (Slow)",
-                        "60 Second Time History Data: 90000C800C80",
-                        "stopping",
-                    }
-                },
+                { "[000NM", new[] { "[0000NM" + count } },
+                { "[000LG", listing.Concat(new[] { "stopping" }).ToArray() },
             });
             RC110 instrument = new RC110(device, null);
             instrument.Connect();
@@ -289,9 +283,20 @@ namespace Goldfish.Tests
             {
                 instrument.Disconnect();
             }
-
             Assert.True(result.Successful);
-            BasicMeasurement m = Assert.IsType<BasicMeasurement>(Assert.Single(result.Measurements));
+            return result.Measurements;
+        }
+
+        [Fact]
+        public void RC110_DownloadsTheReadersListingAsDoseBadgeMeasurements()
+        {
+            IList<Measurement> measurements = DownloadRC110(1,
+                "RC:110A 12345 x x 2027-01-01",
+                "#1: h A0042 x x 2026-06-01",
+                "Measurement: 2024-03-07 10:00:00",
+                "Settings: 85 8 80 dB Lavg (Q=3) (Slow)",
+                "60 Second Time History Data: 90000C800C80");
+            BasicMeasurement m = Assert.IsType<BasicMeasurement>(Assert.Single(measurements));
             Assert.Equal("1", m.Get<BasicValue>("Name").Value);
             Assert.Equal("A0042", m.Get<BasicValue>("Instrument").Value);
             Assert.Equal("12345", m.Get<BasicValue>("Instrument2").Value);

@@ -110,5 +110,43 @@ namespace Goldfish.Tests
             Assert.Equal(new[] { 120, 300, 600, 1800, 3600, 7200, 10800, 14400 }.Select(s => s < 3600 ? f(L.XMinutes, s / 60) : f(s == 3600 ? L.XHour : L.XHours, s / 3600)),
                 entries("MaxAudioTrojanEntries", null));
         }
+
+        /// <summary>
+        /// The CR:100 page's Ln data type and noise-nuisance timer ("Tmr", a C chunk) through the
+        /// settings block: each list entry put in the chunks as Save puts it (Enum.Parse of the
+        /// data type's text; the interval of the timer's index, the four DEN times preset) is
+        /// read back as Load selects it (by the type's name; by the case of the index).
+        /// </summary>
+        [Fact]
+        public void CR100Settings_LnDataTypeAndNNTimer_AreLoadedAsSaved()
+        {
+            // By the index of the C chunk's timer list: the interval Save writes, the case Load selects the index by.
+            TimerInterval[] saved = { TimerInterval.OneMinute, TimerInterval.OneSecond, TimerInterval.FiveMinute, TimerInterval.FifteenMinute, TimerInterval.ThirtyMinute, TimerInterval.OneHour, TimerInterval.User, TimerInterval.TenSeconds };
+            TimerInterval[] loaded = { TimerInterval.Leq1Second, TimerInterval.Leq5Seconds, TimerInterval.Leq1minutes, TimerInterval.Leq5minutes, TimerInterval.Leq10minutes, TimerInterval.Leq15minutes, TimerInterval.Leq30minutes, TimerInterval.Custom };
+            // cmbLnDataType's entries.
+            string[] dataTypes = { "DATA", "EQUIVALENT" };
+            for (int i = 0; i < saved.Length; i++)
+            {
+                MemoryStream block = new MemoryStream();
+                byte[] data = Block(Chunk("ln a", ChunkReader.ToBytes(new LnAChunk())), Chunk("Tmrc", ChunkReader.ToBytes(new TmrCChunk())));
+                block.Write(data, 0, data.Length);
+                using (SettingsStream settings = new SettingsStream(block))
+                {
+                    ((LnAChunk)settings.Chunks["ln "]).eDataType = (LNDataType)Enum.Parse(typeof(LNDataType), dataTypes[i % 2]);
+                    TmrAChunk timer = (TmrAChunk)settings.Chunks["Tmr"];
+                    timer.Interval = saved[i];
+                    for (int d = 0; d < 4; d++)
+                        timer.DayEveNightTimes[d] = 24 * 3600 + 1;
+                    settings.Flush();
+                }
+                using (SettingsStream again = new SettingsStream(new MemoryStream(block.ToArray())))
+                {
+                    Assert.Equal(dataTypes[i % 2], ((LnAChunk)again.Chunks["ln "]).eDataType.ToString());
+                    TmrCChunk timer = Assert.IsType<TmrCChunk>(again.Chunks["Tmr"]);
+                    Assert.Equal(i, Array.IndexOf(loaded, timer.Interval));
+                    Assert.Equal(24u * 3600 + 1, timer.DayEveNightTimes[3]);
+                }
+            }
+        }
     }
 }

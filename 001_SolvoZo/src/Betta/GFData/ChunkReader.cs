@@ -40,6 +40,7 @@ namespace SolvoZo.Betta.GFData
             { "iuaa", typeof(IntUserA) }, { "iuba", typeof(IntUserA) }, { "it2a", typeof(IntUserA) }, { "it3a", typeof(IntUserA) },
             { "mova", typeof(MovAChunk) }, { "movb", typeof(MovBChunk) }, { "tona", typeof(TonAChunk) },
             { "reca", typeof(RecAChunk) }, { "tmra", typeof(TmrAChunk) }, { "tmrb", typeof(TmrBChunk) }, { "tmrc", typeof(TmrCChunk) }, { "tmrd", typeof(TmrDChunk) }, { "capa", typeof(CapAChunk) },
+            { "Tmra", typeof(TmrAChunk) }, { "Tmrb", typeof(TmrBChunk) }, { "Tmrc", typeof(TmrCChunk) }, { "Tmrd", typeof(TmrDChunk) },
             { "tgra", typeof(TgRAChunk) }, { "tgrb", typeof(TgRBChunk) },
             { "io a", typeof(IOAChunk) }, { "io c", typeof(IOCChunk) }, { "io d", typeof(IODChunk) }, { "io e", typeof(IOEChunk) },
             { "sysa", typeof(SysAChunk) }, { "sysb", typeof(SysBChunk) }, { "sysc", typeof(SysCChunk) }, { "sysd", typeof(SysDChunk) },

@@ -253,17 +253,18 @@ namespace SolvoZo.Betta.GFData
     }
 
     /// <summary>
-    /// "tmra": the instrument's timers: whether they are used, the repeat interval and the times
-    /// of day (seconds from midnight) at which day, evening and night begin; more than a day is
-    /// not set.
+    /// "tmra" (and "Tmra", the noise-nuisance timer): the instrument's timers: whether they are
+    /// used, the repeat interval and the four times of day (seconds from midnight) of the
+    /// day/evening/night timer, which the CR:100 page reads and writes as DEN1 to DEN4; more
+    /// than a day is not set.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public class TmrAChunk
     {
         private byte useTimers;
         public TimerInterval Interval;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
-        public uint[] DayEveNightTimes = new uint[3];
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+        public uint[] DayEveNightTimes = new uint[4];
 
         public bool UseTimers
         {
