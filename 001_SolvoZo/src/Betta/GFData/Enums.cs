@@ -157,9 +157,9 @@ namespace SolvoZo.Betta.GFData
 		User = 14,
 		USER = User,
 		userDefined = User,
-		// The names the CR:100 page's Load gives the intervals by the index of its timer lists,
-		// which is the index Save writes: the first entry (1 min) is Leq1Second, the second
-		// (1 s) Leq5Seconds ..., the last of a C chunk's list (10 s) Custom.
+		// The names by which the CR:100 page's Load selects an index of its timer lists: each is
+		// the interval Save writes at that index (index 0 OneMinute ... index 7 of a C chunk
+		// TenSeconds), so Load selects the entry that was saved.
 		Leq1Second = OneMinute,
 		Leq5Seconds = OneSecond,
 		Leq1minutes = FiveMinutes,
