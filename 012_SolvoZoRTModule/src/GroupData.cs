@@ -739,7 +739,7 @@ namespace SolvoZo.RTModule
 
                     foreach (var tuple in lstthirdData[i])
                     {
-                        if (tuple.Item1 == labels[index])
+                        if (tuple.Item1 == labels[index].Replace(" ", ""))
                             dataOrignal = tuple.Item2;
 
                     }
@@ -751,7 +751,7 @@ namespace SolvoZo.RTModule
                         return false;
                     foreach (var tuple in lstocataveData[i])
                     {
-                        if (tuple.Item1 == labels[index])
+                        if (tuple.Item1 == labels[index].Replace(" ", ""))
                             dataOrignal = tuple.Item2;
                     }
                 }
@@ -791,7 +791,7 @@ namespace SolvoZo.RTModule
                     return false;
 
                 foreach (var tuple in lstthirdData[i])
-                    if (tuple.Item1 == labels[index])
+                    if (tuple.Item1 == labels[index].Replace(" ", ""))
                     {
                         dataOrignal = tuple.Item2;
                         break;
@@ -803,7 +803,7 @@ namespace SolvoZo.RTModule
                 if (labels.Count() == index + 1)
                     return false;
                 foreach (var tuple in lstocataveData[i])
-                    if (tuple.Item1 == labels[index])
+                    if (tuple.Item1 == labels[index].Replace(" ", ""))
                     {
                         dataOrignal = tuple.Item2;
                         break;
@@ -853,7 +853,7 @@ namespace SolvoZo.RTModule
 
                 foreach (var tuple in lstthirdData[i])
                 {
-                    if (tuple.Item1 == labels[index])
+                    if (tuple.Item1 == labels[index].Replace(" ", ""))
                         dataOrignal = tuple.Item2;
 
                 }
@@ -868,7 +868,7 @@ namespace SolvoZo.RTModule
                 }
                 foreach (var tuple in lstocataveData[i])
                 {
-                    if (tuple.Item1 == labels[index])
+                    if (tuple.Item1 == labels[index].Replace(" ", ""))
                         dataOrignal = tuple.Item2;
                 }
             }

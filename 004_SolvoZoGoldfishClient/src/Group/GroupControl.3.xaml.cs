@@ -178,7 +178,9 @@ namespace SolvoZo.Goldfish.Client.Group
 			Mouse.SetCursor(Cursors.Arrow);
 			RemoveBusyAdorner(gridTimeHistory);
 			timeHistLoaded = true;
-			ShowMarkersList();
+			// The totals under the list read the first measurement; a group emptied on another tab has none.
+			if (measurements.Count > 0)
+				ShowMarkersList();
 			graphTimeHistories.SetupScrollBar(scrPan);
 			CheckGraphApproximation();
 			// The timer is created at ApplicationIdle priority, so it starts only after the redraw

@@ -62,6 +62,9 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 {
                     tabMain.Items.Insert(1, tabTimeHistory);
                 }
+                // The time history tab's load reads the snippets, which only the summary's time history branch read.
+                snippets = core.GetAudioSnippets(measurement);
+                CheckMarkers();
                 summaryLoaded = false;
             }
             gridDownloadTimeHist.Visibility = Visibility.Collapsed;

@@ -35,6 +35,8 @@ namespace SolvoZo.Goldfish.Client.Reports
 
         private void PageFunction_Loaded(object sender, RoutedEventArgs e)
         {
+            // A later visit takes this page back from the journal for the report chosen then.
+            Title = SolvoZo.Squid.Languages.Language.Report + " - " + reportWD.Name;
             try
             {
                 reportViewer.ReportSource = new InstanceReportSource { ReportDocument = CreateDocument() };
