@@ -224,14 +224,22 @@ namespace SolvoZo.Goldfish.Client
         }
 
         /// <summary>
-        /// A feed of the news menu (its address in the item's Tag) becomes the news shown.
+        /// A feed of the news menu (its address in the item's Tag) becomes the news shown. An
+        /// address that is no URI, or a download still running, is logged as the start's is.
         /// </summary>
         private void FeedMenu_Click(object sender, RoutedEventArgs e)
         {
             currentNewsUrl = (string)((MenuItem)sender).Tag;
             if (wcNews != null)
             {
-                wcNews.DownloadFileAsync(new System.Uri(currentNewsUrl), GoldfishCore.MAIN_PATH + "news.xml.tmp");
+                try
+                {
+                    wcNews.DownloadFileAsync(new System.Uri(currentNewsUrl), GoldfishCore.MAIN_PATH + "news.xml.tmp");
+                }
+                catch (System.Exception ex)
+                {
+                    SolvoZo.SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+                }
             }
         }
 

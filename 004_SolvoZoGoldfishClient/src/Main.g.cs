@@ -315,6 +315,9 @@ namespace SolvoZo.Goldfish.Client {
             menuCreateProject.Icon = img;
             rTreeProjects.ContextMenu.Items.Add(menuCreateProject);
 
+            rTreeFav.ContextMenu = CreateTreeMenu();
+            rTreeFav.ContextMenu.Opened += rTreeFav_ContextMenu_Opened;
+
             rTreeInstruments.ContextMenu = CreateTreeMenu();
             rTreeAllDate.ContextMenu = CreateTreeMenu();
             rTreeAllGroup.ContextMenu = CreateTreeMenu();
@@ -389,6 +392,9 @@ namespace SolvoZo.Goldfish.Client {
             feedMenu.Items.Add(addCustomFeed);
 
             btnFeed.ContextMenu = feedMenu;
+
+            wcNews = new System.Net.WebClient();
+            wcNews.DownloadFileCompleted += wc_DownloadFileCompleted;
 
             // Now Download Latest News
             System.Threading.ThreadPool.QueueUserWorkItem((object state) =>

@@ -227,6 +227,15 @@ namespace SolvoZo.Goldfish.Client.Settings
             }
             Close();
         }
+
+        /// <summary>
+        /// Closes the window, also when shown with Show() (IsCancel closes only a dialog); the
+        /// list is left as it was given.
+        /// </summary>
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
     }
 
     /// <summary>
