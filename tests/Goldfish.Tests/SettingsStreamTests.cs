@@ -96,10 +96,10 @@ namespace Goldfish.Tests
             List<string> timer = entries("TimerEntries", null).ToList();
             Assert.Equal(timer.Count, timer.Distinct().Count());
             Assert.True(timer.Remove(f(L.XMinutes, 10)));
-            Assert.Equal(new[] { f(L.XMinute, 1), f(L.XSecond, 1), f(L.XMinutes, 5), f(L.XMinutes, 15), f(L.XMinutes, 30), f(L.XHour, 1), L.Custom, f(L.XSeconds, 10) }, timer);
+            Assert.Equal(new[] { f(L.XMinute, 1), f(L.XSecond, 1), f(L.XMinutes, 5), f(L.XMinutes, 15), f(L.XMinutes, 30), f(L.XHour, 1), L.DayEveningNight, L.Custom }, timer);
             timer = entries("TimerEntries", null).ToList();
             Assert.True(timer.Remove(L.Custom));
-            Assert.Equal(new[] { f(L.XMinute, 1), f(L.XSecond, 1), f(L.XMinutes, 5), f(L.XMinutes, 10), f(L.XMinutes, 15), f(L.XMinutes, 30), f(L.XHour, 1) }, timer.Take(7));
+            Assert.Equal(new[] { f(L.XMinute, 1), f(L.XSecond, 1), f(L.XMinutes, 5), f(L.XMinutes, 10), f(L.XMinutes, 15), f(L.XMinutes, 30), f(L.XHour, 1), L.DayEveningNight }, timer);
 
             List<string> quality = entries("AudioQualityEntries", null).ToList();
             Assert.True(quality.Remove(L.HighQuality));

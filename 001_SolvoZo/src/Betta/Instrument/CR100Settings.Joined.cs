@@ -71,11 +71,11 @@ namespace SolvoZo.Betta.Instrument
         }
 
         /// <summary>
-        /// The timer intervals of cmbTimer and cmbTimerNN (noise nuisance) as Save writes them for
-        /// a "tmr" or "Tmr" C chunk (1 min, 1 s, 5 min, 15 min, 30 min, 1 h, the user's length,
-        /// 10 s), with 10 min after 5 min: Load removes
-        /// "10 minutes" for a C chunk and Custom for an older one, which leaves the older
-        /// chunk's order (1 min ... 1 h).
+        /// The timer intervals of cmbTimer and cmbTimerNN (noise nuisance) at the indexes Save writes
+        /// for a "tmr" or "Tmr" C chunk (1 min, 1 s, 5 min, 15 min, 30 min, 1 h, then index 6
+        /// day/evening/night and 7 Custom, whose groups the page shows), with 10 min after 5 min:
+        /// Load removes "10 minutes" for a C chunk and Custom for an older one, which leaves the
+        /// older chunk's order (1 min ... 1 h, day/evening/night at index 7).
         /// </summary>
         internal static string[] TimerEntries()
         {
@@ -84,8 +84,8 @@ namespace SolvoZo.Betta.Instrument
                 string.Format(Goldfish.Languages.Language.XMinute, "1"), string.Format(Goldfish.Languages.Language.XSecond, "1"),
                 string.Format(Goldfish.Languages.Language.XMinutes, "5"), string.Format(Goldfish.Languages.Language.XMinutes, "10"),
                 string.Format(Goldfish.Languages.Language.XMinutes, "15"), string.Format(Goldfish.Languages.Language.XMinutes, "30"),
-                string.Format(Goldfish.Languages.Language.XHour, "1"), Goldfish.Languages.Language.Custom,
-                string.Format(Goldfish.Languages.Language.XSeconds, "10"),
+                string.Format(Goldfish.Languages.Language.XHour, "1"), Goldfish.Languages.Language.DayEveningNight,
+                Goldfish.Languages.Language.Custom,
             };
         }
 
