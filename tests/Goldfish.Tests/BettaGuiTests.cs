@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Text;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Drawing;
@@ -115,6 +117,35 @@ namespace Goldfish.Tests
                 series, 0f, out incomplete, out overallIncrease, null);
             Assert.Equal(65f, ValueHelper.ToSingle(values[1]));
             Assert.True(incomplete);
+        }
+
+        [Fact]
+        public void MarkerValues_LeaveOutCommaLabelledSeries_AsTheMarkerListsLeaveOutTheirColumns()
+        {
+            TimeHistorySeries laeq = new TimeHistorySeries("LAeq", GraphLineStyle.Line, 1, Color.Black,
+                GraphApproximationType.NoApproximation, GraphRecalculationType.Lave, null);
+            laeq.AddBlock(T0, 1, new float[] { 60, 60, 60, 60 });
+            TimeHistorySeries moving = new TimeHistorySeries("LAeq,15min", GraphLineStyle.Line, 1, Color.Green,
+                GraphApproximationType.NoApproximation, GraphRecalculationType.Lave, null);
+            moving.AddBlock(T0, 1, new float[] { 50, 50, 50, 50 });
+            OverallSeries l90 = new OverallSeries("LAF90", GraphLineStyle.Line, 2, Color.Red);
+            l90.AddValue(T0, T0.AddSeconds(4), 55f);
+            TimeHistorySeries lceq = new TimeHistorySeries("LCeq", GraphLineStyle.Line, 1, Color.Blue,
+                GraphApproximationType.NoApproximation, GraphRecalculationType.Lave, null);
+            lceq.AddBlock(T0, 1, new float[] { 70, 70, 70, 70 });
+            SeriesBase[] series = { laeq, moving, l90, lceq };
+            Marker marker = new Marker(T0, T0.AddSeconds(4), "m", Color.Blue, Marker.Type.User);
+
+            // The lists build the columns LAeq, LAF90, LCeq (dB) and bind column i to value [i].
+            bool incomplete = false, overallIncrease = false;
+            double seconds = 0;
+            var values = Graph.GetMarkerSummaryValues(marker, series, 0f, out incomplete, out overallIncrease, null);
+            var group = Graph.GetMarkerGroupSummaryValues(new List<Marker> { marker }, series, false, 0f, ref incomplete, ref overallIncrease, null, ref seconds);
+            foreach (var list in new[] { values, group })
+            {
+                Assert.Equal(new[] { "LAeq", "LAF90", "LCeq" }, list.Select(v => v.Name));
+                Assert.Equal(new[] { 60.0, 55.0, 70.0 }, list.Select(v => Math.Round(ValueHelper.ToSingle(v), 1)));
+            }
         }
     }
 }

@@ -35,9 +35,11 @@ namespace SolvoZo.Betta.GUI.Drawing
             foreach (SeriesBase sb in series)
             {
                 // The filter keeps every series that is not an OverallSeries, and keeps an
-                // OverallSeries only if its label is an Ln type, a takt-max type or "LAE". Skipped
+                // OverallSeries only if its label is an Ln type, a takt-max type or "LAE"; a label
+                // with a comma is skipped, as Graph.GetMarkerSummaryValues skips it. Skipped
                 // series do not advance viewValuesIndex, so values must hold one entry per kept
                 // series, in series order.
+                if (sb.Label != null && sb.Label.Contains(",")) { continue; }
                 if (!(!(sb is OverallSeries) || CalcHelper.IsLnType(sb.Label) || CalcHelper.IsTaktMaxType(sb.Label) || sb.Label == "LAE")) { continue; }
                 // If values has fewer entries than there are kept series, this indexer throws.
                 AcousticValue av = values[viewValuesIndex];

@@ -111,7 +111,9 @@ namespace SolvoZo.Betta.Drawing
 		/// series of Ln, takt-max and LAE values (the value of the overall period the marker lies
 		/// in). An entry is null where there is no value. incomplete is set when a value is missing
 		/// or an overall value had to be taken from one of several periods the marker spans;
-		/// overallIncrease when an overall value is of a longer period than the marker.
+		/// overallIncrease when an overall value is of a longer period than the marker. Series whose
+		/// label holds a comma (moving averages such as "LAeq,15min", corrections) are left out, as
+		/// the marker lists leave out their columns, so value i belongs to value column i.
 		/// </summary>
 		public static IList<AcousticValue> GetMarkerSummaryValues(Marker marker, IEnumerable<SeriesBase> series, float emptyValue, out bool incomplete, out bool overallIncrease, Dictionary<string, TimeHistorySeries> extraRecalculationData)
 		{
@@ -122,6 +124,8 @@ namespace SolvoZo.Betta.Drawing
 			List<AcousticValue> values = new List<AcousticValue>();
 			foreach (SeriesBase s in series)
 			{
+				if (s.Label != null && s.Label.Contains(","))
+					continue;
 				TimeHistorySeries th = s as TimeHistorySeries;
 				OverallSeries os = s as OverallSeries;
 				float? value = null;
@@ -189,6 +193,8 @@ namespace SolvoZo.Betta.Drawing
 			List<AcousticValue> values = new List<AcousticValue>();
 			foreach (SeriesBase s in series)
 			{
+				if (s.Label != null && s.Label.Contains(","))
+					continue;
 				TimeHistorySeries th = s as TimeHistorySeries;
 				OverallSeries os = s as OverallSeries;
 				float? value = null;
