@@ -62,9 +62,9 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 {
                     tabMain.Items.Insert(1, tabTimeHistory);
                 }
-                // The time history tab's load reads the snippets, which only the summary's time history branch read.
-                snippets = core.GetAudioSnippets(measurement);
-                CheckMarkers();
+                // The snippets, which only the summary's time history branch read, are read again and
+                // handed to the three snippet graphs as after an audio download.
+                DownloadAudioFinished(true);
                 summaryLoaded = false;
             }
             gridDownloadTimeHist.Visibility = Visibility.Collapsed;
