@@ -324,6 +324,14 @@ namespace SolvoZo.Goldfish.Client {
         }
 
         internal async void PopulateFavouritesTree() {
+            // Favourite groups (or groups holding a favourite), then favourite measurements in no group,
+            // as the instruments tree lists them; a group's favourites load on demand.
+            var favourites = new List<object>();
+            await Task.Run(() => {
+                favourites.AddRange(core.LoadGroups(GoldfishMeasurementLoadingType.Favourite, TimeSpan.Zero));
+                favourites.AddRange(core.LoadMeasurementsUngrouped(GoldfishMeasurementLoadingType.Favourite, TimeSpan.Zero));
+            });
+            rTreeFav.ItemsSource = favourites;
         }
 
         internal void PopulateCloudTree() {

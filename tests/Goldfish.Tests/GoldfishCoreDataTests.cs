@@ -272,6 +272,33 @@ namespace Goldfish.Tests
             });
         }
 
+        /// <summary>
+        /// The favourites tree (Main.PopulateFavouritesTree): groups holding a favourite, then the
+        /// favourite measurements in no group; a group's node loads its favourites on demand.
+        /// </summary>
+        [Fact]
+        public void Favourites_SetOnMeasurements_AreWhatTheFavouritesTreeLists()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    int[] ids = Store(core, Download(1, T0, TimeSpan.FromMinutes(5), 70f), Download(2, T0.AddHours(1), TimeSpan.FromMinutes(5), 75f), Download(3, T0.AddHours(2), TimeSpan.FromMinutes(5), 80f));
+                    GoldfishGroup group = new GoldfishGroup { Name = "Shift A", Notes = "" };
+                    core.CreateGroup(group);
+                    Link(core, group, ids[0]);
+                    Link(core, group, ids[1]);
+                    core.SetFavourite(core.LoadMeasurement(ids[1]), true);
+                    core.SetFavourite(core.LoadMeasurement(ids[2]), true);
+
+                    GoldfishGroup favouriteGroup = Assert.Single(core.LoadGroups(GoldfishMeasurementLoadingType.Favourite, TimeSpan.Zero));
+                    Assert.Equal(group.Id, favouriteGroup.Id);
+                    Assert.Equal(new[] { ids[1] }, core.LoadMeasurements(favouriteGroup, GoldfishMeasurementLoadingType.Favourite, new DateTime()).Select(m => m.Id));
+                    Assert.Equal(new[] { ids[2] }, core.LoadMeasurementsUngrouped(GoldfishMeasurementLoadingType.Favourite, TimeSpan.Zero).Select(m => m.Id));
+                }
+            });
+        }
+
         [Fact]
         public void Mtp2Export_ThenImportIntoAnotherDatabase_GivesTheSameValues()
         {
