@@ -773,13 +773,17 @@ namespace SolvoZo.Goldfish.Client
 			dtpEnd = new RadDateTimePicker();
 			lblSearchDuration = new System.Windows.Controls.Label();
 			cmbDurationType = new ComboBox();
-			cmbDuration = new ComboBox();
+			cmbDuration = new ComboBox { IsEditable = true };
 
 			grdSearchValues = new RadGridView();
 			grdSearchValues.AddingNewDataItem += grdSearchValues_AddingNewDataItem;
 			// Only the Remove column is defined here. Any other columns of grdSearchValues come
 			// from binding or auto-generation.
-			Remove = new GridViewDataColumn();
+			// Each row's Remove button takes the row out (btnRem_Click).
+			FrameworkElementFactory remButton = new FrameworkElementFactory(typeof(Button));
+			remButton.SetValue(ContentControl.ContentProperty, SolvoZo.Goldfish.Languages.Language.Remove);
+			remButton.AddHandler(Button.ClickEvent, new RoutedEventHandler(btnRem_Click));
+			Remove = new GridViewDataColumn { CellTemplate = new DataTemplate { VisualTree = remButton } };
 			grdSearchValues.Columns.Add(Remove);
 
 			chkSearchVoiceTag = new CheckBox();

@@ -272,6 +272,31 @@ namespace Goldfish.Tests
             });
         }
 
+        /// <summary>
+        /// The Search tab (Main.btnStartSearch_Click): 1800 typed as the duration, "=" chosen, goes
+        /// to the query as Main builds it; a value row (LAeq above 80) is checked on each one found.
+        /// </summary>
+        [Fact]
+        public void AdvancedSearch_ByDurationAndAValueRow_FindsTheMeasurementMeetingBoth()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    BasicMeasurement[] runs = { Download(1, T0, TimeSpan.FromMinutes(30), 85f), Download(2, T0.AddHours(1), TimeSpan.FromMinutes(10), 85f), Download(3, T0.AddHours(2), TimeSpan.FromMinutes(30), 70f) };
+                    foreach (BasicMeasurement run in runs)
+                        run.Add(new BasicValue("IntegrationDuration", (float)((DateTime)run.Get("EndTime").Value - (DateTime)run.Get("StartTime").Value).TotalSeconds));
+                    int[] ids = Store(core, runs);
+
+                    IList<GoldfishMeasurement> found = core.LoadMeasurementsSearchAdvanced(new List<string> { "IntegrationDuration = @SearchDuration" }, "", DateTime.MinValue, DateTime.MaxValue, 1800);
+                    List<AdvancedSearchValue> values = new List<AdvancedSearchValue> { new AdvancedSearchValue { Type = "LAeq", Constraint = SearchValueConstraint.GreaterThan, Value = 80 } };
+
+                    Assert.Equal(new[] { ids[0], ids[2] }, found.Select(m => m.Id));
+                    Assert.Equal(new[] { ids[0] }, found.Where(m => core.CheckMeasurementSearchValues(m, values)).Select(m => m.Id));
+                }
+            });
+        }
+
         [Fact]
         public void Mtp2Export_ThenImportIntoAnotherDatabase_GivesTheSameValues()
         {
