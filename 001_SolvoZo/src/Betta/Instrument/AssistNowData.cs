@@ -47,7 +47,7 @@ namespace SolvoZo.Betta.Instrument
                 var stamp = new DateTime(2000 + year, month, day, 12, 0, 0);
                 // Jump past the payload using the length byte, so payload bytes equal to the
                 // header are not taken for the next packet.
-                pos = start + id + 4;
+                pos = start + id + 8;
                 var end = SeekHeader(data, ref pos);
 
                 var packet = new byte[end - start];
