@@ -640,8 +640,8 @@ namespace SolvoZo.Betta.Instrument
 					this.cmbLn2DataRate.SelectedIndex = 0;
 				}
 				int num4 = 1;
-				// This list is not cleared before it is filled, so each load adds to any rows
-				// already in it.
+				// Clearing first stops a repeated load from adding the same rows twice.
+				this.customLnList2.Clear();
 				foreach (float num5 in lnaChunk2)
 				{
 					if (num5 > 0f)
