@@ -246,6 +246,7 @@ namespace SolvoZo.Betta.Instrument
 		private bool Format(out SLM newInstrument, string settingsFile, bool quick)
 		{
 			newInstrument = null;
+			bool searchPaused = false;
 
 			try
 			{
@@ -270,6 +271,7 @@ namespace SolvoZo.Betta.Instrument
 				// Instrument search stays paused for the whole wait. It resumes only after the
 				// settings file has gone, so the device is not picked up again mid-format.
 				core.PauseInstrumentSearchAndClear();
+				searchPaused = true;
 				instrument.Disconnect();
 				Thread.Sleep(1000);
 
@@ -318,11 +320,17 @@ namespace SolvoZo.Betta.Instrument
 				// After the file disappears, a further 5 s passes before search restarts.
 				Thread.Sleep(5000);
 				core.RestartInstrumentSearch();
+				searchPaused = false;
 				newInstrument = WaitForInstrument();
 				return true;
 			}
 			catch (IOException)
-			{ }
+			{
+				if (searchPaused)
+				{
+					core.RestartInstrumentSearch();
+				}
+			}
 			return false;
 		}
 
@@ -669,7 +677,7 @@ namespace SolvoZo.Betta.Instrument
 
 							if (tmrChunk is TmrDChunk) //If SD, selectable between Custom and Single Timers
 							{
-								if (chkSingleTimer.IsChecked == true)
+								if (chkSingleTimer.IsChecked == true && numSingleTimerCustom.Value.HasValue)
 								{
 									durationVal = (int)numSingleTimerCustom.Value.Value;
 									isHours = cmbSingleTimerCustom.SelectedIndex == 0;
@@ -868,7 +876,7 @@ namespace SolvoZo.Betta.Instrument
 							// Index 2 is in seconds.
 							if (tmrChunk is TmrDChunk) //If SD, selectable between Custom and Single Timers
 							{
-								if (chkSingleTimer.IsChecked == true)
+								if (chkSingleTimer.IsChecked == true && numSingleTimerCustom.Value.HasValue)
 								{
 									if (cmbSingleTimerCustom.SelectedIndex == 0)
 									{
