@@ -90,9 +90,9 @@ namespace SolvoZo.Betta.Instrument
                             triggerTemplate = item;
                         }
                     }
-                    // The flag starts as true and is only ever set to true, so the list is saved
-                    // and reloaded even when the dialog is cancelled.
-                    bool flag = true;
+                    // The flag is set only when the dialog is confirmed, so the list is saved
+                    // and reloaded only then.
+                    bool flag = false;
                     if (triggerTemplate.Type == TemplateType.Dose)
                     {
                         DoseTriggerTemplateEditor doseTriggerTemplateEditor = new DoseTriggerTemplateEditor(triggerTemplate);
