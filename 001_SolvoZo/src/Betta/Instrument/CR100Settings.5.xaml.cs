@@ -616,7 +616,7 @@ namespace SolvoZo.Betta.Instrument
 
             // Settings will be saved by virtue of the fact that changes happen when settings are made.
 
-            if (this.bshowRestart && bshowPopup && InstrumentSettings.RestartConfirmation)
+            if (this.bshowCommsError && bshowPopup && InstrumentSettings.RestartConfirmation)
             {
                 Localization local = Localization.Instance;
                 UIMisc.ShowDialog(local.TranslateFormat(Global.DIA_COM_CommsError_12, Misc.GetConnectedInstrument()),
