@@ -16,7 +16,7 @@ namespace SolvoZo.Betta.Instrument
             private string name;
             private float value;
 
-            public string Name { get => "L "; set => name = "L"; }
+            public string Name { get => name; set => name = value; }
             public float Value { get => value; set => this.value = value; }
             /// <summary>
             /// Each read loads a new image for the remove icon, and assignments are ignored.
