@@ -907,8 +907,8 @@ namespace SolvoZo.Betta.Instrument
 							numTimerCustom.Value = 1;
 							break;
 						case TimerInterval.fourHours:
-							cmbTimerCustom.SelectedIndex = 1;
-							numTimerCustom.Value = 2;
+							cmbTimerCustom.SelectedIndex = 0;
+							numTimerCustom.Value = 4;
 							break;
 						case TimerInterval.fiveMin:
 							cmbTimerCustom.SelectedIndex = 1;
@@ -1323,7 +1323,7 @@ namespace SolvoZo.Betta.Instrument
 					}
 				}
 
-				bool save = true;
+				bool save = false;
 
 				if (t.Type == TemplateType.Dose)
 				{
