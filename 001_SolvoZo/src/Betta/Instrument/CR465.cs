@@ -512,10 +512,18 @@ namespace SolvoZo.Betta.Instrument
                         {
                             System.Threading.Thread.Sleep(2000); // Give CR 2 seconds to calibrate before we check status, no need to flood the CR with message so get the
                             // calibrate? status once every 500ms.
-                            while (calibrating)
+                            try
                             {
-                                System.Threading.Thread.Sleep(500);
-                                connection.Send("CALIBRATE?\r\n");
+                                while (calibrating)
+                                {
+                                    System.Threading.Thread.Sleep(500);
+                                    connection.Send("CALIBRATE?\r\n");
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                calibrating = false;
+                                Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
                             }
                         });
                     }
@@ -653,12 +661,20 @@ namespace SolvoZo.Betta.Instrument
                     {
                         System.Threading.Thread.Sleep(1000); // Give CR 1 second to start responding before we check status
 
-                        while (IsSendingLiveBuffer)
+                        try
                         {
-                            // Send status request only once per second to avoid flooding the memory of the back-end
+                            while (IsSendingLiveBuffer)
+                            {
+                                // Send status request only once per second to avoid flooding the memory of the back-end
 
-                            System.Threading.Thread.Sleep(1000);
-                            connection.Send("LIVEBUFFER?\r\n");
+                                System.Threading.Thread.Sleep(1000);
+                                connection.Send("LIVEBUFFER?\r\n");
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            IsSendingLiveBuffer = false;
+                            Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
                         }
                     });
 
@@ -853,7 +869,7 @@ namespace SolvoZo.Betta.Instrument
         /// <summary>
         /// Blocks until the instrument sends a DIAGNOSTICS terminating line, with no timeout. The
         /// caller keeps ownership of the stream. The writer is disposed when the run ends, and
-        /// StreamWriter's Dispose also closes the stream beneath it.
+        /// the stream beneath it is left open.
         /// </summary>
         public bool GetDiagnostics(Stream stream)
         {
@@ -874,7 +890,7 @@ namespace SolvoZo.Betta.Instrument
 
             // The writer must exist before the command is sent, or the first lines of output could
             // be lost.
-            diagStream = new StreamWriter(stream);
+            diagStream = new StreamWriter(stream, new System.Text.UTF8Encoding(false, true), 1024, true);
 
             isBusy = true;
             diagnosticsSuccess = null;
@@ -1198,27 +1214,28 @@ namespace SolvoZo.Betta.Instrument
         /// Handles a LIVEINFO line. It is either a state reply (STOPPED or RUNNING) or a data line
         /// made of time, battery, input and external voltage, and a T/F flag string for preamp
         /// connected, preamp vertical and windshield fitted. Only the data path raises
-        /// LiveInfoReceived, and only if the parser's integrity check passes. Lines of two tokens
-        /// or fewer are ignored.
+        /// LiveInfoReceived, and only if the parser's integrity check passes. Lines of fewer than
+        /// two tokens are ignored.
         /// </summary>
         private void ProcessLiveinfo(string data)
         {
             var split = data.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (split.Length <= 2)
+            if (split.Length < 2)
             {
                 return;
             }
 
-            // Nothing here sets liveInfoResp, so CheckLiveInfoEnabled gets its answer only from
-            // code not defined in this class.
+            // A state reply sets liveInfoResp, which gives CheckLiveInfoEnabled its answer.
             if (split[1] == "STOPPED")
             {
                 IsLiveInfoEnabled = false;
+                liveInfoResp = false;
             }
             else if (split[1] == "RUNNING")
             {
                 IsLiveInfoEnabled = true;
+                liveInfoResp = true;
             }
             else
             {
