@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 using Newtonsoft.Json.Linq;
@@ -349,9 +350,9 @@ namespace SolvoZo.Betta.Instrument
 
             }
 
-            // DataRate is parsed from its string form with the current culture, then turned into
+            // DataRate is parsed from its string form with the invariant culture, then turned into
             // milliseconds as with TimeHistoryRate: 2 Hz gives 500 ms.
-            float dataRate = float.Parse(node["DataRate"].Value<string>());
+            float dataRate = float.Parse(node["DataRate"].Value<string>(), CultureInfo.InvariantCulture);
             ln.StorageInterval = 1000f / dataRate;
 
             // All seven slots are zeroed first. The writer emits only levels above zero, so zero
@@ -364,7 +365,7 @@ namespace SolvoZo.Betta.Instrument
             {
                 // At most seven custom values are kept. Further entries are ignored.
                 if (index >= 7) return;
-                ln[index++] = float.Parse(value.Value<string>());
+                ln[index++] = float.Parse(value.Value<string>(), CultureInfo.InvariantCulture);
             }
         }
 
