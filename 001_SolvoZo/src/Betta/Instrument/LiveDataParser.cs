@@ -159,15 +159,12 @@ namespace SolvoZo.Betta.Instrument
                     }
                     else if (item == "LEQT1")
                     {
-                        // Without moving-average settings no column is added for LEQT1, so every
-                        // later value shifts one slot down against its name.
-                        if (MovingAverageSettings != null)
-                            Data.Add(new AcousticValue(MovingAverageSettings.LeqT1DisplayName, 0, "dB"));
+                        // Without moving-average settings the column keeps the raw item name.
+                        Data.Add(new AcousticValue(MovingAverageSettings != null ? MovingAverageSettings.LeqT1DisplayName : item, 0, "dB"));
                     }
                     else if (item == "LEQT2")
                     {
-                        if (MovingAverageSettings != null)
-                            Data.Add(new AcousticValue(MovingAverageSettings.LeqT2DisplayName, 0, "dB"));
+                        Data.Add(new AcousticValue(MovingAverageSettings != null ? MovingAverageSettings.LeqT2DisplayName : item, 0, "dB"));
                     }
                     else
                     {
@@ -214,6 +211,9 @@ namespace SolvoZo.Betta.Instrument
                 if (LiveDataHasTime)
                     timestamp = GetLiveDataTime(items[LiveDataTimePos]);
 
+                if (!CheckLiveDataIntegrity(response, items))
+                    return;
+
                 var valueString = GetLiveDataValues(items, LiveDataHasTime);
                 for (int i = 0; i < valueString.Count; i++)
                 {
@@ -245,7 +245,7 @@ namespace SolvoZo.Betta.Instrument
                     else
                         Data[i] = new AcousticValue(Data[i].Name, value, Data[i].Units);
 
-                    // Time history gets every value, even if the checksum below later fails.
+                    // Time history gets every value of a line that passed the checksum.
                     AddTimeHistory?.Invoke(Data[i].Name, value);
                 }
 
