@@ -455,6 +455,7 @@ namespace SolvoZo.Betta.Instrument
                             while (continues)
                             {
                                 List<byte> accData1Buffer = null;
+                                continues = false;
 
                                 fileTransfer = FileTransferState.InProgress;
                                 FileOpen("RECORD", (uint)measurementNumber, fileOrd);
@@ -507,6 +508,7 @@ namespace SolvoZo.Betta.Instrument
 
                                             found = true;
                                             fileOrd++;
+                                            continues = true;
 
                                             TagAChunk chunk = (TagAChunk)audioStream.Chunks["tag"];
                                             // Stops at the first measurement-audio file that is
