@@ -202,7 +202,7 @@ namespace SolvoZo.Betta.Instrument
                         for (int j = 0; j < data.Length;)
                         {
                             byte[] block = new byte[blockSize];
-                            for (int k = 0; k < blockSize; k++)
+                            for (int k = 0; k < blockSize && j + k < data.Length; k++)
                             {
                                 block[k] = data[j + k];
                             }
@@ -395,9 +395,16 @@ namespace SolvoZo.Betta.Instrument
         {
             fileTransactionCounter++;
             connection.BinaryMode = true;
-            string command = string.Format("FILE UPLOAD{0:X8}{1:X8}{2:X8}\r\n",
+            string command = string.Format("FILE UPLOAD{0:X8}{1:X8}{2:X8}|[",
                 fileTransactionCounter, fileTransferBlockNo, fileTransferBlockSize);
             this.connection.Send(command);
+            byte[] block;
+            lock (fileTransferLock)
+            {
+                block = fileTransferBlockList[(int)fileTransferBlockNo];
+            }
+            this.connection.Send(block);
+            this.connection.Send("]\r\n");
         }
 
         /// <summary>
