@@ -645,6 +645,10 @@ namespace SolvoZo.Betta.Instrument
 						}
 						catch (CommunicationException)
 						{
+							isBusy = false;
+							statusMessage = "ErrorDownloadingMeasurements";
+							InvokeDownloadCompleted(type, false, null);
+							return;
 						}
 						isBusy = false;
 						statusMessage = "Done";
@@ -774,6 +778,10 @@ namespace SolvoZo.Betta.Instrument
 						}
 						catch (CommunicationException)
 						{
+							isBusy = false;
+							statusMessage = "ErrorDownloadingMeasurements";
+							InvokeDownloadCompleted(type, false, null);
+							return;
 						}
 						isBusy = false;
 						statusMessage = "Done";
