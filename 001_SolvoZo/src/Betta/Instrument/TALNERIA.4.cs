@@ -280,9 +280,9 @@ namespace SolvoZo.Betta.Instrument
                             supportedLiveData.Add("LZeq16Max");
                         }
 
-                        // This branch still reads the "mov" chunk from wav, which is never
-                        // assigned for CR465 and stays null here.
-                        if (cap.advanced.HasFlag(CapAdvancedModes.MovingAverage) && wav.Chunks.ContainsKey("mov"))
+                        // CR465 sends no settings stream, so wav is null here and no "mov" chunk
+                        // is read.
+                        if (cap.advanced.HasFlag(CapAdvancedModes.MovingAverage) && wav != null && wav.Chunks.ContainsKey("mov"))
                         {
                             movingAverage = (MovAChunk)wav.Chunks["mov"];
 
