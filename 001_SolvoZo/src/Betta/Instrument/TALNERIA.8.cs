@@ -111,10 +111,9 @@ namespace SolvoZo.Betta.Instrument
                 }
                 else
                 {
-                    // Without strict checking, files are taken in the dictionary's enumeration
-                    // order, not sorted by sub number. Callers then index them by position, so
-                    // gaps in the sub numbers just shift later files down.
-                    foreach (var subFile in sequence.Value)
+                    // Without strict checking, files are taken sorted by sub number. Callers then
+                    // index them by position, so gaps in the sub numbers just shift later files down.
+                    foreach (var subFile in sequence.Value.OrderBy(x => x.Key))
                     {
                         tempSequence.Add(subFile.Value);
                     }
@@ -186,7 +185,7 @@ namespace SolvoZo.Betta.Instrument
                                         if (job_result.LimitedJob.IdList.Intersect(job.IdList).Any())
                                         {
                                             IList<Measurement> measurements = DownloadAndExtractMtp(icsCommand.GetDownloadResults(job_result.LimitedJob).Result);
-                                            foreach (var id in job_result.LimitedJob.IdList)
+                                            foreach (var id in job_result.LimitedJob.IdList.Intersect(job.IdList).ToList())
                                             {
                                                 var matching = measurements.Where(x => x.MeasurementID == id);
                                                 if (matching.Any())
@@ -406,7 +405,9 @@ namespace SolvoZo.Betta.Instrument
                 string recordFolder = this.connection.ConnectionInfo.DeviceName + System.IO.Path.DirectorySeparatorChar + "RECORD";
                 if (!System.IO.Directory.Exists(recordFolder))
                 {
-                    // A missing RECORD folder returns without a completion event.
+                    // A missing RECORD folder completes with no measurements.
+                    this.statusMessage = "Done";
+                    InvokeDownloadCompleted("Audio", true, measurements);
                     return;
                 }
 
