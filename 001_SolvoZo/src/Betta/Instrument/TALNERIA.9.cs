@@ -30,9 +30,13 @@ namespace SolvoZo.Betta.Instrument
                 var measurements = new List<Measurement>();
                 var sessionPath = connection.ConnectionInfo.DeviceName + Path.DirectorySeparatorChar + "RECORD";
 
-                // A missing RECORD folder returns without raising the completed event.
+                // A missing RECORD folder reports completion with an empty list.
                 if (!Directory.Exists(sessionPath))
+                {
+                    statusMessage = "Done";
+                    InvokeDownloadCompleted("Audio", true, measurements);
                     return;
+                }
 
                 // Find wave sequences
                 var allSequences = FindSequences(Directory.GetFiles(sessionPath, "*.wav"), out List<int> measurementNumbers, false);
@@ -218,8 +222,7 @@ namespace SolvoZo.Betta.Instrument
                 };
 
                 // Live streams are paused during the transfer and restarted afterwards only if
-                // they were running. A cancel, a failed transfer or an exception leaves them
-                // stopped.
+                // they were running, also after a cancel, a failed transfer or an exception.
                 isLiveActive = liveEnabled;
                 isFastLiveActive = fastLiveEnabled;
 
@@ -253,16 +256,6 @@ namespace SolvoZo.Betta.Instrument
                         // Cancelling returns without raising the completed event.
                         if (cancelDownload)
                             return;
-                    }
-
-                    if(isLiveActive)
-                    {
-                        StartLiveData(currentLiveDataTypes);
-                    }
-
-                    if(isFastLiveActive)
-                    {
-                        StartFastLiveData(currentFastLiveDataTypes);
                     }
 
                     if (audioSequences.Count > 0)
@@ -302,6 +295,26 @@ namespace SolvoZo.Betta.Instrument
                 {
                     // Nothing to do here...
                     // DownloadCompeleted() Invoked - since we do not know how much was actually downloeded
+                }
+                finally
+                {
+                    // A communication failure on restart is ignored, so the audio fetched so far is
+                    // still reported.
+                    try
+                    {
+                        if(isLiveActive)
+                        {
+                            StartLiveData(currentLiveDataTypes);
+                        }
+
+                        if(isFastLiveActive)
+                        {
+                            StartFastLiveData(currentFastLiveDataTypes);
+                        }
+                    }
+                    catch (Communication.CommunicationException)
+                    {
+                    }
                 }
                 
                 statusMessage = "Done";
