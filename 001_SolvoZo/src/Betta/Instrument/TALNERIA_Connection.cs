@@ -207,6 +207,9 @@ namespace SolvoZo.Betta.Instrument
                     catch (AggregateException)
                     {
                     }
+                    catch (System.Net.WebException)
+                    {
+                    }
                     statusMessage = "Done";
                     InvokeDownloadCompleted("Measurement", false, null);
                 });
