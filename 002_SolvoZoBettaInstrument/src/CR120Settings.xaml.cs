@@ -2561,7 +2561,7 @@ namespace SolvoZo.Betta.Instrument
         private void btnEditTime_Click(object sender, RoutedEventArgs e)
         {
             var item = (ScheduleItem)((Button)sender).DataContext;
-            editedScheduleItem = item;
+            editedScheduleItem = new ScheduleItem(item);
 
             EditTimer(item);
         }
