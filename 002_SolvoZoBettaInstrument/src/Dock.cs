@@ -151,7 +151,7 @@ namespace SolvoZo.Betta.Instrument
 			{
 				// Fallback match that ignores the last two characters of both instance IDs. If
 				// that slot is already taken, Add throws and the next child is tried instead.
-				if (device.ToUpperInvariant().Substring(0, device.ToUpperInvariant().Length - 2) == hardwareAddress.ToUpperInvariant().Substring(0, device.ToUpperInvariant().Length - 2))
+				if (hardwareAddress.Length >= device.Length - 2 && device.ToUpperInvariant().Substring(0, device.ToUpperInvariant().Length - 2) == hardwareAddress.ToUpperInvariant().Substring(0, device.ToUpperInvariant().Length - 2))
 				{
 					int location = GetDeviceLocation(device);
 					if (location != -1)
