@@ -182,7 +182,7 @@ namespace SolvoZo.Betta.Instrument
                     calibrating = false;
                     // The third token is parsed as the calibration value; if it is missing or not
                     // a number the exception is caught and no completion event fires.
-                    InvokeCalibrationComplete(this, true, "", Single.Parse(tokens[2]));
+                    InvokeCalibrationComplete(this, true, "", Single.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture));
                 }
                 else if (tokens[1] == "RUNNING")
                     calibrating = true;
