@@ -2305,6 +2305,10 @@ namespace SolvoZo.Betta.Instrument
                             if (isLegacy == false)
                             {
                                 Single tsi = 1000;
+                                integrators.Clear();
+                                splTypes.Clear();
+                                peakTypes.Clear();
+                                ultTypes.Clear();
                                 GetChannelSettingsFromStream(integrators, splTypes, peakTypes, ultTypes, ref octaveEnabled, ref tsi, reader);
                             }
 
@@ -3936,7 +3940,7 @@ namespace SolvoZo.Betta.Instrument
             {
                 List<Measurement> list = DownloadOverall();
                 this.statusMessage = "Done";
-                this.InvokeDownloadCompleted("Measurement", true, list);
+                this.InvokeDownloadCompleted("Measurement", list != null, list);
             });
         }
 
@@ -3968,7 +3972,7 @@ namespace SolvoZo.Betta.Instrument
                 {
                     List<Measurement> list = DownloadTimeHistory(measurementNumbers);
                     this.statusMessage = "Done";
-                    this.InvokeDownloadCompleted("TimeHistory", true, list);
+                    this.InvokeDownloadCompleted("TimeHistory", list != null, list);
                 });
             }
         }
