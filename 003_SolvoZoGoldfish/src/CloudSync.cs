@@ -33,6 +33,7 @@ namespace SolvoZo.Goldfish
         private GoldfishCore core;
         private bool running;
         private bool forceCheck;
+        private int generation;
         private Queue<CloudSyncTask> tasks;
 
         public CloudSync(GoldfishCore core)
@@ -114,6 +115,7 @@ namespace SolvoZo.Goldfish
             // running is set before the thread starts. Run's while loop then sees true on entry,
             // even if it starts at once.
             this.running = true;
+            Interlocked.Increment(ref this.generation);
 
             var thread = new Thread(Run)
             {
@@ -136,10 +138,11 @@ namespace SolvoZo.Goldfish
         {
             // Waits 30 seconds before the first pass. The thread has not yet checked the account
             // at this point. Stop() during this delay takes effect only once the sleep returns.
+            int gen = Volatile.Read(ref this.generation);
             Thread.Sleep(30000);
 
             int count = 0;
-            while (this.running)
+            while (this.running && gen == Volatile.Read(ref this.generation))
             {
                 this.HasError = false;
                 this.IsSyncing = true;
@@ -197,7 +200,7 @@ namespace SolvoZo.Goldfish
                 // minutes), so that Stop() ends the wait within about a second and ForceCheck()
                 // begins the next pass early. The pass counter is checked before it is
                 // incremented, so i++ < 300 gives 300 iterations.
-                for (int i = 0; this.running && i++ < SYNC_INTERVAL && !this.forceCheck;)
+                for (int i = 0; this.running && gen == Volatile.Read(ref this.generation) && i++ < SYNC_INTERVAL && !this.forceCheck;)
                 {
                     Thread.Sleep(1000);
                 }
@@ -224,9 +227,14 @@ namespace SolvoZo.Goldfish
             Logger.Information("CloudSync.Verbose", "Syncing Measurements");
             // Handle local task queue
 
-            while(this.tasks.Count > 0)
+            while(true)
             {
-                CloudSyncTask task = this.tasks.Dequeue();
+                CloudSyncTask task;
+                lock (this.tasks)
+                {
+                    if (this.tasks.Count == 0) break;
+                    task = this.tasks.Dequeue();
+                }
                 switch(task.Task)
                 {
                     case CloudSyncTask.TaskType.UnsetFavourite:
@@ -1102,6 +1110,7 @@ namespace SolvoZo.Goldfish
             if (!this.UseFavourites)
                 return;
 
+            lock (this.tasks)
             tasks.Enqueue(new CloudSyncTask()
             {
                 Task = isFavourite ? CloudSyncTask.TaskType.SetFavourite : CloudSyncTask.TaskType.UnsetFavourite,
@@ -1115,6 +1124,7 @@ namespace SolvoZo.Goldfish
         {
             foreach (GoldfishMeasurement measurement in measurements)
             {
+                lock (this.tasks)
                 tasks.Enqueue(new CloudSyncTask()
                 {
                     Task = CloudSyncTask.TaskType.AddManual,
@@ -1130,6 +1140,7 @@ namespace SolvoZo.Goldfish
         {
             foreach (GoldfishMeasurement measurement in measurements)
             {
+                lock (this.tasks)
                 tasks.Enqueue(new CloudSyncTask()
                 {
                     Task = CloudSyncTask.TaskType.RemoveManual,
@@ -1309,6 +1320,7 @@ namespace SolvoZo.Goldfish
             if (!this.UseFavourites)
                 return;
 
+            lock (this.tasks)
             tasks.Enqueue(new CloudSyncTask()
             {
                 Task = isFavourite ? CloudSyncTask.TaskType.SetFavourite : CloudSyncTask.TaskType.UnsetFavourite,
