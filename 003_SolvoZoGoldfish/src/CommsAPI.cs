@@ -58,9 +58,15 @@ namespace SolvoZo.Goldfish
             // The timer is stopped while the search runs so a slow search cannot overlap the next
             // tick; after the first 100 ms run the interval becomes 5000 ms.
             instrumentSearchTimer.Stop();
-            GetAvailableInstruments();
-            instrumentSearchTimer.Interval = 5000;
-            instrumentSearchTimer.Start();
+            try
+            {
+                GetAvailableInstruments();
+            }
+            finally
+            {
+                instrumentSearchTimer.Interval = 5000;
+                instrumentSearchTimer.Start();
+            }
 
         }
 
@@ -138,6 +144,11 @@ namespace SolvoZo.Goldfish
                 }
                 if (!found)
                     newInstruments.Add(a);
+            }
+            foreach (SLM b in connectedInstruments)
+            {
+                if (!b.IsConnected)
+                    removeInstruments.Add(b);
             }
             // New meters are added before dropped ones are removed, all after the loop, because
             // connectedInstruments is being enumerated inside it.
