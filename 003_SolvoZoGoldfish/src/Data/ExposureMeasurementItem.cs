@@ -300,7 +300,7 @@ namespace SolvoZo.Goldfish.Data
                 double q = 8.5;
                 double prefExp = t0 * Math.Pow(10, q);
 
-                val = (End - Start) * Math.Pow(10, 0.1*Lex);
+                val = t0 * Math.Pow(10, 0.1*Lex);
                 val /= prefExp;
                 return Math.Round(val, 3);
             }
