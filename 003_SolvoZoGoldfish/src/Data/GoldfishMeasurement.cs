@@ -1160,7 +1160,7 @@ namespace SolvoZo.Goldfish.Data
                 // DOP is the text between "DOP=" (4 characters) and the next ';'. For example,
                 // "DOP=1.5;" gives 1.5. With no ';' after it, the length goes negative, and the
                 // resulting ArgumentOutOfRangeException is caught as ArgumentException, giving 0.
-                if (this.paramData.Contains("DOP="))
+                if (this.paramData != null && this.paramData.Contains("DOP="))
                 {
                     try
                     {
@@ -1179,7 +1179,7 @@ namespace SolvoZo.Goldfish.Data
                 float altitude = 0f;
                 // Same extraction as DOP, with the 9-character "Altitude=" prefix. An unparsable
                 // or unterminated value gives 0.
-                if (this.paramData.Contains("Altitude="))
+                if (this.paramData != null && this.paramData.Contains("Altitude="))
                 {
                     try
                     {
