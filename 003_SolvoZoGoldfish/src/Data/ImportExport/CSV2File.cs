@@ -290,10 +290,9 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                 // record, including blank lines and lines with fewer columns than mapped.
                 while (!file.EndOfStream)
                 {
-                    // Splitting on the separator alone ignores quoting, so a quoted field that
-                    // contains the separator is split across columns. Trim then removes only the
-                    // outer quote characters of each piece.
-                    string[] line = file.ReadLine().Split(separator);
+                    // A separator inside double quotes does not split the field. Trim then removes
+                    // only the outer quote characters of each piece.
+                    string[] line = SplitLine(file.ReadLine(), separator);
                     if (!skip)
                     {
                         BasicMeasurement person = new BasicMeasurement();
@@ -438,7 +437,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                 StreamReader file = File.OpenText(this.filename);
                 while (!file.EndOfStream)
                 {
-                    string[] line = file.ReadLine().Split(separator);
+                    string[] line = SplitLine(file.ReadLine(), separator);
                     if (!skip)
                     {
                         BasicMeasurement place = new BasicMeasurement();
@@ -563,7 +562,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                 StreamReader file = File.OpenText(this.filename);
                 while (!file.EndOfStream)
                 {
-                    string[] line = file.ReadLine().Split(separator);
+                    string[] line = SplitLine(file.ReadLine(), separator);
                     if (!skip)
                     {
                         BasicMeasurement project = new BasicMeasurement();
@@ -734,7 +733,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                 StreamReader file = File.OpenText(this.filename);
                 while (!file.EndOfStream)
                 {
-                    string[] line = file.ReadLine().Split(separator);
+                    string[] line = SplitLine(file.ReadLine(), separator);
                     if (!skip)
                     {
                         BasicMeasurement defender = new BasicMeasurement();
@@ -763,6 +762,27 @@ namespace SolvoZo.Goldfish.Data.ImportExport
             }
             defenders = list.ToArray();
             return errors;
+        }
+
+        private string[] SplitLine(string text, char separator)
+        {
+            List<string> parts = new List<string>();
+            bool quoted = false;
+            int start = 0;
+            for (int i = 0; i < text.Length; ++i)
+            {
+                if (text[i] == '"')
+                {
+                    quoted = !quoted;
+                }
+                else if (text[i] == separator && !quoted)
+                {
+                    parts.Add(text.Substring(start, i - start));
+                    start = i + 1;
+                }
+            }
+            parts.Add(text.Substring(start));
+            return parts.ToArray();
         }
 
         private string Trim(string value)
