@@ -140,9 +140,9 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                         }
                         else
                             // some instrument types can be RC:110L and then have an extra modifier; i.e. 94.0 dB(L)
-                            if (conv.getDictValue(dict, "Peak").Split(' ').Count() > 2)
+                            if (conv.getDictValue(dict, "Peak").Split(' ').Count() > 2 || conv.getDictValue(dict, "ReaderType") == "RC:110L")
                             {
-                                if (conv.getDictValue(dict, "Peak").Split(' ')[2] == "dB(L)" || conv.getDictValue(dict, "ReaderType") == "RC:110L")
+                                if (conv.getDictValue(dict, "ReaderType") == "RC:110L" || conv.getDictValue(dict, "Peak").Split(' ')[2] == "dB(L)")
                                 {
                                     deviceType = "CR:110AL";
                                     instType = "RC:110L";
@@ -343,7 +343,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                                     m.Add(new AcousticValue("LAE" + integrator.AppendTypeString, dummy, "dB", integrator.ToDBParamData(), 1));
                                 }
                             if (conv.getDictValue(dict, "Exp. Pa2h") != "")
-                                if (float.TryParse(conv.getDictValue(dict, "Exp.Pa2h"), out dummy))
+                                if (float.TryParse(conv.getDictValue(dict, "Exp. Pa2h"), out dummy))
                                 {
                                     m.Add(new AcousticValue("Exposure" + integrator.AppendTypeString, dummy, "Pa2h", 3));
                                 }
@@ -682,9 +682,10 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             }
                             if (conv.getDictValue(dict, "THPeak") != "")
                             {
-                                // The peak history is passed token 1 of Peak as its reference
-                                // value.
-                                DoseBadgeDataHelper.TimeHistory(conv.getDictValue(dict, "THPeak"), timeHistory, peakType, null, null, false, float.Parse(conv.getDictValue(dict, "Peak").Split(' ')[1]));
+                                // The peak history is passed the value token of Peak as its
+                                // reference value.
+                                string[] peakTokens = conv.getDictValue(dict, "Peak").Split(' ');
+                                DoseBadgeDataHelper.TimeHistory(conv.getDictValue(dict, "THPeak"), timeHistory, peakType, null, null, false, float.Parse(peakTokens[peakTokens.Length == 3 ? 1 : 0]));
                             }
                         }
                         
