@@ -75,9 +75,9 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             last[last.Length - 1] += Environment.NewLine + line[0];
                         }
                         else
-                            if (line.Length != 34)
                             {
-                                // Lines of exactly 34 fields are never kept as broadband records.
+                                // Any other line starts a broadband record: 34 fields when it
+                                // ends with ';', 33 when its notes go on over the next lines.
                                 stuff.Add(line);
                             }
                 }
