@@ -70,6 +70,9 @@ namespace SolvoZo.Goldfish.Data.ImportExport
         {
             ThreadPool.QueueUserWorkItem(a =>
             {
+                var ls5Database = core.MainDatabase;
+                try
+                {
                 status = string.Format(SolvoZo.Goldfish.Languages.Language.Importing_,
                     SolvoZo.Squid.Languages.Language.Measurements);
                 progress = 10;
@@ -83,8 +86,6 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                 var data = OrganiseData(csv);
 
                 IterateMeasIds(data, core);
-
-                var ls5Database = core.MainDatabase;
 
                 MeasurementManager.Store(ls5Database, calibrations, core, true);
 
@@ -141,11 +142,19 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 
                 MeasurementManager.Store(ls5Database, tempTimeHistories, core, true);
                 MeasurementManager.Store(ls5Database, tempMarkers, core, true);
-                ls5Database.Dispose();
+                }
+                catch (Exception e)
+                {
+                    SolvoZo.SMS.Error.Logger.Exception(e, "DeafDefy Import");
+                }
+                finally
+                {
+                    ls5Database.Dispose();
 
-                progress = 100;
+                    progress = 100;
 
-                callback();
+                    callback();
+                }
             });
         }
 
@@ -362,7 +371,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             {
                                 found = true;
                                 tuple = t;
-                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(), "dB", 2,
+                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(Converter.INTERNAL_CULTURE), "dB", 2,
                                     valueList, overload);
                                 break;
                             }
@@ -405,7 +414,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             {
                                 found = true;
                                 tuple = t;
-                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(), "dB", 2,
+                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(Converter.INTERNAL_CULTURE), "dB", 2,
                                     valueList, overload);
                                 break;
                             }
@@ -448,7 +457,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             {
                                 found = true;
                                 tuple = t;
-                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(), "dB", 2,
+                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(Converter.INTERNAL_CULTURE), "dB", 2,
                                     valueList, overload);
                                 break;
                             }
@@ -491,7 +500,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             {
                                 found = true;
                                 tuple = t;
-                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(), "dB", 2,
+                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(Converter.INTERNAL_CULTURE), "dB", 2,
                                     valueList, overload);
                                 break;
                             }
@@ -534,7 +543,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             {
                                 found = true;
                                 tuple = t;
-                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(), "dB", 2,
+                                GetValue("L" + weighting + modifier + val.Item2, t.Item2.ToString(Converter.INTERNAL_CULTURE), "dB", 2,
                                     valueList, overload);
                                 break;
                             }
