@@ -140,12 +140,16 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 			
 			// Do this on another thread so the UI still responds.
 			ThreadPool.QueueUserWorkItem((object foo) => {
+				string tmp = null;
+				GZipStream zipStream = null;
+				FileStream outStream = null;
+				XmlTextReader xml = null;
 				try {
 					// Create the path for the GZipped data to be decompresssed to.
-					string tmp = System.IO.Path.GetTempFileName();
+					tmp = System.IO.Path.GetTempFileName();
 					
 					// Open and decompress to the temp file.
-					GZipStream zipStream = new GZipStream(File.OpenRead(this.fileName), CompressionMode.Decompress);
+					zipStream = new GZipStream(File.OpenRead(this.fileName), CompressionMode.Decompress);
 					
 					// Read the first 8 bytes of the zip file to get the length of the data inside.
 					byte[] length = new byte[8];
@@ -153,13 +157,13 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 					long dataLength = BitConverter.ToInt64(length, 0);
 					
 					// Copy the first set of data to the decompressed file.
-					FileStream outStream = File.Create(tmp);
+					outStream = File.Create(tmp);
 					MTPFile.CopyFromGZip(zipStream, dataLength, outStream);
 					outStream.Close();
 					outStream.Dispose();
 					
 					// Open the XML file we have temporarlity decompressed and create lookup tables for IDs.
-					XmlTextReader xml = new XmlTextReader(File.OpenRead(tmp));
+					xml = new XmlTextReader(File.OpenRead(tmp));
 					xml.XmlResolver = null;
 					
 					Dictionary<int, int> lastGroupTabId = new Dictionary<int, int>();
@@ -314,6 +318,23 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 				} catch(InvalidDataException) {
 				} catch(IOException) {
 				} catch(UnauthorizedAccessException) {
+				} catch(XmlException) {
+				} catch(FormatException) {
+				} catch(InvalidCastException) {
+				} finally {
+					// Release the streams and the temporary file whether or not the import completed.
+					if (outStream != null)
+						outStream.Dispose();
+					if (xml != null)
+						xml.Close();
+					if (zipStream != null)
+						zipStream.Dispose();
+					if (tmp != null) {
+						try {
+							File.Delete(tmp);
+						} catch(ArgumentException) {
+						} catch (IOException) {}
+					}
 				}
 				// Perform the callback.
 				callback();
@@ -331,13 +352,14 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 				throw new FormatException("Not a valid NoiseTools MTP file.");
 			
 			List<MeasurementPreview> previews = new List<MeasurementPreview>();
+			GZipStream zipStream = null;
 			
 			try {
 				// Create the path for the GZipped data to be decompresssed to.
 				string tmp = System.IO.Path.GetTempFileName();
 				
 				// Open and decompress to the temp file.
-				GZipStream zipStream = new GZipStream(File.OpenRead(this.fileName), CompressionMode.Decompress);
+				zipStream = new GZipStream(File.OpenRead(this.fileName), CompressionMode.Decompress);
 				
 				// Read the first 8 bytes of the zip file to get the length of the data inside.
 				byte[] length = new byte[8];
@@ -407,6 +429,10 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 			} catch(InvalidDataException) {
 			} catch(IOException) {
 			} catch(UnauthorizedAccessException) {
+			} finally {
+				// Close out the source zip file.
+				if (zipStream != null)
+					zipStream.Dispose();
 			}
 			
 			return previews;
@@ -599,6 +625,8 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 				try {
 					connection.Execute(dbCmd);
 				} catch(DBException) {
+					// The row was not inserted so there is no identifier to track.
+					return;
 				}
 				
 				// If this was the root table, track inserted ID compared to current document ID.
@@ -769,6 +797,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 			try {
 				connection.Execute(dbCmd);
 			} catch(DBException) {
+				return;
 			}
 			
 			// Record inserted ID.
@@ -868,6 +897,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 				xml.WriteStartDocument();
 				xml.WriteStartElement("NoiseToolsMTP");
 				
+				bool exportFailed = false;
 				// Export instruments, groups, person, place, project and calibration data.
 				try {
 					// Open the connection inside the try and catch everything incase of an import failure.
@@ -929,6 +959,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 							}, xml, "Measurement");
 					}
 				} catch(DBException) {
+					exportFailed = true;
 				} finally {
 					// Disconnect and remove the database connection.
 					connection.Close();
@@ -942,11 +973,16 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 				xml.Close();
 				
 				// Compress and attach any audio files to the decompressed XML MTP and save it as the MTP file.
-				try {
-					GZipStream zipStream = new GZipStream(File.Create(fileName), CompressionMode.Compress);
+				GZipStream zipStream = null;
+				FileStream xmlStream = null;
+				if (exportFailed) {
+					progress = 0;
+					status = "Error: Database error, export aborted.";
+				} else try {
+					zipStream = new GZipStream(File.Create(fileName), CompressionMode.Compress);
 					
 					// Read the original uncompressed XML file and copy it to the zip file.
-					FileStream xmlStream = File.OpenRead(tmp);
+					xmlStream = File.OpenRead(tmp);
 					// Write a little-endian Int64 that tells the import how long the first stream of data is.
 					byte[] length = System.BitConverter.GetBytes(xmlStream.Length);
 					zipStream.Write(length, 0, length.Length);
@@ -975,6 +1011,21 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 					progress = 0;
 					status = "Error: File too large, export aborted.";
 					System.Threading.Thread.Sleep(10000);
+				} catch(IOException) {
+					progress = 0;
+					status = "Error: File could not be written, export aborted.";
+				} catch(UnauthorizedAccessException) {
+					progress = 0;
+					status = "Error: File could not be written, export aborted.";
+				} finally {
+					if (xmlStream != null)
+						xmlStream.Dispose();
+					if (zipStream != null) {
+						try {
+							zipStream.Dispose();
+						} catch(IOException) {
+						}
+					}
 				}
 				// Delete the MTP uncompressed XML tempoary file.
 				try {
