@@ -653,14 +653,16 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 			{
 				dbCommand.CommandText = "INSERT INTO " + tableName + " (" + fieldNames.TrimEnd(',') + ")";
 				dbCommand.CommandText += " VALUES (" + paramNames.TrimEnd(',') + ")";
+				bool inserted = false;
 				try
 				{
 					Database.Execute(dbCommand);
+					inserted = true;
 				}
 				catch (DBException) { }
 
 				// Assign a new ID to the object if there is an ID lookup
-				if (idLookup != null && id != 0)
+				if (inserted && idLookup != null && id != 0)
 				{
 					try
 					{
@@ -869,9 +871,11 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 				dbCommand.AddParameter("@Project", null);
 			}
 
+			bool inserted = false;
 			try
 			{
 				Database.Execute(dbCommand);
+				inserted = true;
 			}
 			catch (DBException) { }
 
@@ -879,8 +883,11 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 			int measId = 0;
 			try
 			{
-				measId = Database.GetLastIdentifier(null);
-				idLookup.Add(measurementId, measId);
+				if (inserted)
+				{
+					measId = Database.GetLastIdentifier(null);
+					idLookup.Add(measurementId, measId);
+				}
 			}
 			catch (DBException) { }
 			catch (ArgumentException) { }
@@ -933,6 +940,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 			xml.WriteStartElement("NoiseToolsMTP");
 
 			// Write instruments
+			bool exportFailed = false;
 			try
 			{
 				Database.Open();
@@ -1007,7 +1015,10 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 					}
 				}
 			}
-			catch (DBException) { }
+			catch (DBException)
+			{
+				exportFailed = true;
+			}
 			finally
 			{
 				Database.Close();
@@ -1021,7 +1032,12 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 			xml.Close();
 
 			// Copy file to MTP file
-			try
+			if (exportFailed)
+			{
+				Progress = 0;
+				Status = "Error: Database error, export aborted.";
+			}
+			else try
 			{
 				GZipStream gzipStream = new GZipStream(File.Create(FileName), CompressionMode.Compress, false);
 				using (FileStream input = File.OpenRead(tempFileName))
