@@ -275,7 +275,7 @@ namespace SolvoZo.Goldfish.Data
             if (r.Any())
             {
                 newProject = false;
-                return r.First();
+                return r.FirstOrDefault(x => string.Equals(x.Name, project.Name, StringComparison.CurrentCultureIgnoreCase)) ?? r.First();
             }
             else
             {
