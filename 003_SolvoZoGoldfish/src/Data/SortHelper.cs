@@ -136,7 +136,8 @@ namespace SolvoZo.Goldfish.Data
             foreach (string index in projlexIndexes)
             {
                 valueOrder.Add("ProjLex" + index, projlexAccum);
-                valueOrder.Add(StringManager.GetString("ProjLex" + index), projlexAccum);
+                if (StringManager.GetString("ProjLex" + index) != "ProjLex" + index)
+                    valueOrder.Add(StringManager.GetString("ProjLex" + index), projlexAccum);
                 projlexAccum++;
             }
 
