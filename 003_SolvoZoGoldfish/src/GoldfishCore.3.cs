@@ -15,13 +15,20 @@ namespace SolvoZo.Goldfish
 	{
 		#region Methods
 		#region Pause/Restart
+		private readonly object instrumentSearchLock = new object();
+		private bool instrumentSearchPaused;
+
 		public override void Pause(bool sleep = false)
 		{
 			base.Pause(sleep);
 
 			// Stopped before the connections are disposed so a search tick cannot start against a
 			// connection being torn down.
-			this.instrumentSearchTimer.Stop();
+			lock (this.instrumentSearchLock)
+			{
+				this.instrumentSearchPaused = true;
+				this.instrumentSearchTimer.Stop();
+			}
 
 			if (settingsDBConn != null)
 				settingsDBConn.Dispose();
@@ -54,14 +61,23 @@ namespace SolvoZo.Goldfish
 
 			// Started last so the first search runs only after Reload has rebuilt the in-memory
 			// lists.
-			this.instrumentSearchTimer.Start();
+			lock (this.instrumentSearchLock)
+			{
+				this.instrumentSearchPaused = false;
+				this.instrumentSearchTimer.Start();
+			}
 		}
 
 		private void instrumentSearchTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
 			// The timer is stopped while a search runs so a slow search cannot overlap the next
 			// tick; it is restarted only after the work finishes.
-			this.instrumentSearchTimer.Stop();
+			lock (this.instrumentSearchLock)
+			{
+				if (this.instrumentSearchPaused)
+					return;
+				this.instrumentSearchTimer.Stop();
+			}
 			this.GetAvailableInstruments();
 
 			// Remote instruments are checked on every fourth tick only, starting with the first
@@ -70,23 +86,39 @@ namespace SolvoZo.Goldfish
 				this.CheckRemoteInstruments();
 
 			this.instrumentSearchCount++;
-			this.instrumentSearchTimer.Start();
+			lock (this.instrumentSearchLock)
+			{
+				if (!this.instrumentSearchPaused)
+					this.instrumentSearchTimer.Start();
+			}
 		}
 
 		public override void PauseInstrumentSearch()
 		{
-			this.instrumentSearchTimer.Stop();
+			lock (this.instrumentSearchLock)
+			{
+				this.instrumentSearchPaused = true;
+				this.instrumentSearchTimer.Stop();
+			}
 		}
 
 		public override void PauseInstrumentSearchAndClear()
 		{
-			this.instrumentSearchTimer.Stop();
+			lock (this.instrumentSearchLock)
+			{
+				this.instrumentSearchPaused = true;
+				this.instrumentSearchTimer.Stop();
+			}
 			this.connectedInstruments.Clear();
 		}
 
 		public override void RestartInstrumentSearch()
 		{
-			this.instrumentSearchTimer.Start();
+			lock (this.instrumentSearchLock)
+			{
+				this.instrumentSearchPaused = false;
+				this.instrumentSearchTimer.Start();
+			}
 		}
 		#endregion
 
