@@ -149,6 +149,10 @@ namespace SolvoZo.Goldfish
                 {
                     qc.CommandText += " AND Measurement.Favourite = TRUE AND Deleted = FALSE ORDER BY StartTime";
                 }
+                else if (gmlt == GoldfishMeasurementLoadingType.Favourite)
+                {
+                    qc.CommandText += " AND Deleted = FALSE ORDER BY StartTime";
+                }
                 // Parameters are bound by name, so adding @GroupID after the text is built is
                 // fine.
                 qc.AddParameter("@GroupID", group.Id);
