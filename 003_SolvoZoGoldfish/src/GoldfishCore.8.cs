@@ -259,13 +259,13 @@ namespace SolvoZo.Goldfish
                 sb.Append(':');
             }
             //complete full blocks of 60 minutes
-            if (meas.Duration.Minutes > 0)
+            if ((int)meas.Duration.TotalHours > 0 || meas.Duration.Minutes > 0)
             {
-                sb.Append(meas.Duration.Minutes);
+                sb.Append(meas.Duration.Minutes.ToString((int)meas.Duration.TotalHours > 0 ? "00" : "0", Converter.INTERNAL_CULTURE));
                 sb.Append(':');
             }
 
-            sb.Append(meas.Duration.Seconds);
+            sb.Append(meas.Duration.Seconds.ToString((int)meas.Duration.TotalMinutes > 0 ? "00" : "0", Converter.INTERNAL_CULTURE));
             sb.Append(' ');
 
             //leq in db(A)
@@ -381,8 +381,10 @@ namespace SolvoZo.Goldfish
                 insert.AddParameter("@ID", groupId);
                 db.Execute(insert);
             }
-            catch (DBException)
+            catch (DBException dbError)
             {
+                Logger.Exception(dbError, LOGGER_CATEGORY_ERROR);
+                throw;
             }
             finally
             {
