@@ -213,7 +213,7 @@ namespace SolvoZo.Goldfish.Report
                 string dataSourceTypeName = dataSourceType.Name;
                 string dataMember = (loopGraph.DataSource as Telerik.Reporting.ObjectDataSource).DataMember;
 
-                if (dataSourceTypeName == "GroupBasicReportData" && dataMember == "SummaryGraphData")
+                if (dataSourceTypeName == "GroupBasicReportData" && dataMember == "SummaryGraphData" && Measurements != null && Measurements.Count > 0)
                 {
                     var xAxis = ((Telerik.Reporting.CartesianCoordinateSystem)loopGraph.CoordinateSystems[0]).XAxis;
                     var xAxisScale = (Telerik.Reporting.DateTimeScale)xAxis.Scale;
