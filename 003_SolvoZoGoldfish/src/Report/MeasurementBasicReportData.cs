@@ -119,7 +119,7 @@ namespace SolvoZo.Goldfish.Report
 
 		public string MeasurementCodeQR
 		{
-			get { return QRCodeData.PadRight(100 - this.QRCodeData.Length, ' '); }
+			get { return QRCodeData.PadRight(100, ' '); }
 		}
 
         /// <summary>
