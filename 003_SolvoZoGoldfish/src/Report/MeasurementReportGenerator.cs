@@ -853,7 +853,7 @@ namespace SolvoZo.Goldfish.Report
 									: MovingAverageHelper.GetTypeName_Display("LeqT1", "Period=900");
 								Integrator integrator = null;
 								GraphLineStyle lineStyle = GraphLineStyle.Graphed;
-								if(availableTypes.Contains(MATH))
+								if (MATH == "LeqT1" || MATH == "LeqT2")
                                 {
 									// Add time history series
 									TimeHistorySeries timeHistorySeries = new TimeHistorySeries(type, lineStyle,
@@ -963,7 +963,7 @@ namespace SolvoZo.Goldfish.Report
 			var client = new RestClient("https://mapservice.example/");
 
 			// Get the map
-			var request = new RestRequest($"GetStaticMap?code=YOUR_FUNCTION_KEY&type=NoiseTools-MeasurementReport&lat={position.Latitude}&lon={position.Longitude}");
+			var request = new RestRequest(FormattableString.Invariant($"GetStaticMap?code=YOUR_FUNCTION_KEY&type=NoiseTools-MeasurementReport&lat={position.Latitude}&lon={position.Longitude}"));
 			IRestResponse response = client.Get(request);
 			// On a failed response, the image and address are left unset and no exception is
 			// thrown.
