@@ -27,6 +27,8 @@ namespace SolvoZo.Goldfish.Report
 
         public Image graphImg { get; set; }
 
+        private Image mainGraphImg;
+
         public int peak135_137Count = 0;
         public int peak137Count = 0;
         public int peak140Count = 0;
@@ -50,8 +52,7 @@ namespace SolvoZo.Goldfish.Report
             this.peak140Count = data.peak140Count;
         }
         /// <summary>
-        /// Drawn once and cached in graphImg. MainGraph uses the same field, so whichever of the
-        /// two is read first decides the image the other returns.
+        /// Drawn once and cached in graphImg. MainGraph caches its own image separately.
         /// </summary>
         public Image SummaryGraph
         {
@@ -84,7 +85,7 @@ namespace SolvoZo.Goldfish.Report
                         }
 
                         // Every read that draws a graph gives each series a new palette colour.
-                        // Because graphImg is cached, this only happens once per instance.
+                        // Because graphImg is cached, this only happens once per instance for this graph.
                         foreach (SeriesBase seriesItem in this.Series)
                         {
                             seriesItem.ChangeColour(graph.GetNextPalletteColour());
@@ -110,7 +111,7 @@ namespace SolvoZo.Goldfish.Report
         {
             get
             {
-                if (this.graphImg == null)
+                if (this.mainGraphImg == null)
                 {
                     using (Graph graph = new Graph(700, 350))
                     {
@@ -137,11 +138,11 @@ namespace SolvoZo.Goldfish.Report
                             graph.Series.Add(seriesItem);
                         }
 
-                        this.graphImg = graph.DrawBitmap(300);
+                        this.mainGraphImg = graph.DrawBitmap(300);
                     }
                 }
 
-                return this.graphImg;
+                return this.mainGraphImg;
             }
         }
 
