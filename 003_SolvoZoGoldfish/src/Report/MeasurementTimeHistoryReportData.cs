@@ -26,6 +26,8 @@ namespace SolvoZo.Goldfish.Report
 
         public Image graphImg { get; set; }
 
+        private Image largeGraphImg;
+
         public List<Marker> markers { get; set; }
 
         public Dictionary<Marker, List<AcousticValue>> markerValues { get; set; }
@@ -213,8 +215,7 @@ namespace SolvoZo.Goldfish.Report
         }
 
         /// <summary>
-        /// Drawn once and cached in graphImg, which LargeGraph shares. Whichever of the two is read
-        /// first fixes the image for both.
+        /// Drawn once and cached in graphImg. LargeGraph keeps its own image.
         /// </summary>
         public Image MainGraph
         {
@@ -253,7 +254,7 @@ namespace SolvoZo.Goldfish.Report
         {
             get
             {
-                if (this.graphImg == null)
+                if (this.largeGraphImg == null)
                 {
                     using (Graph graph = new Graph(1000, 500))
                     {
@@ -275,11 +276,11 @@ namespace SolvoZo.Goldfish.Report
 
                         graph.Shift(TimeHistoryStart, TimeHistoryEnd, false);
                         
-                        this.graphImg = graph.DrawBitmap(300);
+                        this.largeGraphImg = graph.DrawBitmap(300);
                     }
                 }
 
-                return this.graphImg;
+                return this.largeGraphImg;
             }
         }
 
