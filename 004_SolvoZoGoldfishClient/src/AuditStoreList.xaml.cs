@@ -41,10 +41,11 @@ namespace SolvoZo.Goldfish.Client
 		/// </summary>
 		private bool loading = true;
 		/// <summary>
-		/// Holds at most one adorner; Refresh overwrites it without removing the previous one, so
-		/// two loads that overlap can leave an overlay in place.
+		/// Holds at most one adorner; ShowBusyAdorner removes the previous one before adding a
+		/// new one.
 		/// </summary>
 		private BusyAdorner busyAdorner;
+		private BackgroundWorker currentWorker;
 
 		public AuditStoreList(GoldfishCore core)
 		{
@@ -147,6 +148,7 @@ namespace SolvoZo.Goldfish.Client
 			graphAudit.LegendItems.Clear();
 
 			BackgroundWorker bw = new BackgroundWorker();
+			currentWorker = bw;
 			bw.DoWork += new System.ComponentModel.DoWorkEventHandler(
 				delegate (object sender, DoWorkEventArgs e)
 				{
@@ -210,6 +212,15 @@ namespace SolvoZo.Goldfish.Client
 			bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
 				delegate (object sender, RunWorkerCompletedEventArgs e)
 				{
+					if (bw != currentWorker)
+						return;
+					if (e.Error != null)
+					{
+						Mouse.SetCursor(Cursors.Arrow);
+						RemoveBusyAdorner(gridMain);
+						return;
+					}
+
 					lstData.ItemsSource = data;
 
 					// At least two points are needed for a line; a single measurement still gives
@@ -268,6 +279,7 @@ namespace SolvoZo.Goldfish.Client
 
 		private void ShowBusyAdorner(UIElement adornedElement, Visual parent)
 		{
+			RemoveBusyAdorner(parent);
 			busyAdorner = new BusyAdorner(adornedElement);
 			// The 25 top offset leaves the tab headers uncovered by the busy overlay.
 			busyAdorner.Margin = new Thickness(0, 25, 0, 0);
