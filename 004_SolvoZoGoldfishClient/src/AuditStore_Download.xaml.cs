@@ -81,6 +81,7 @@ namespace SolvoZo.Goldfish.Client
 
         private void btnDownload_Click(object sender, RoutedEventArgs e)
         {
+            if (bw.IsBusy) return;
             // Read on the UI thread because the worker must not touch the combo box; DoWork uses
             // only this copy.
             selectedInstrument = (string)cmbInstrument.SelectedItem;
