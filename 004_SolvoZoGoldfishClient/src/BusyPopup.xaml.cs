@@ -39,8 +39,10 @@ namespace SolvoZo.Goldfish.Client
             // 30 px from the top.
             double left = parent.Left + 10;
             double top = parent.Top + 30;
-            double width = parent.ActualWidth - 20;
-            double height = parent.ActualHeight - 40;
+            double parentWidth = parent.ActualWidth;
+            double parentHeight = parent.ActualHeight;
+            double width = parentWidth - 20;
+            double height = parentHeight - 40;
 
             // The popup is hidden while the parent is inactive, so it does not float over other
             // applications.
@@ -72,10 +74,10 @@ namespace SolvoZo.Goldfish.Client
                     popup.VerticalOffset = top;
                     // A parent too small for the insets gets a popup at its full size.
                     if ( height < 0 ) {
-                        height = parent.ActualHeight;
+                        height = parentHeight;
                     }
                     if ( width < 0 ) {
-                        width = parent.ActualWidth;
+                        width = parentWidth;
                     }
                     popup.Width = width;
                     popup.Height = height;
