@@ -136,13 +136,13 @@ namespace SolvoZo.Goldfish.Client {
         }
 
         /// <summary>
-        /// A ratio above zero turns the graphics card on and shows it to one decimal, e.g. 2.5
+        /// A ratio above one turns the graphics card on and shows it to one decimal, e.g. 2.5
         /// gives "2.5x"; otherwise it is turned off.
         /// </summary>
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
             this.txtResCpu.Text = String.Format(SolvoZo.Goldfish.Languages.Language.CPUScore, this.cpuScore);
             this.txtResGpu.Text = String.Format(SolvoZo.Goldfish.Languages.Language.GPUScore, this.gpuScore);
-            if (this.result > 0) {
+            if (this.result > 1) {
                 this.chkEnableCUDA.IsChecked = true;
                 this.txtResult.Text = String.Format(SolvoZo.Goldfish.Languages.Language.GraphicsCardFaster, this.result.ToString("0.0") + "x");
             } else {
@@ -215,7 +215,7 @@ namespace SolvoZo.Goldfish.Client {
                     CalculateScore(data.Length, testRepeatCount, sw.Elapsed.TotalSeconds, scoreScaleFactor);
             (sender as BackgroundWorker).ReportProgress(100);
 
-            // A CPU score of 0 gives an infinite or NaN ratio; NaN fails the positive test and
+            // A CPU score of 0 gives an infinite or NaN ratio; NaN fails the faster test and
             // counts as slower.
             this.result = ((float)this.gpuScore / (float)this.cpuScore);
         }
@@ -236,8 +236,8 @@ namespace SolvoZo.Goldfish.Client {
             int N = Octave3D.FFT_BLOCK_SIZE_16[2];
             int batchCount = 10;
 
-            CudaContext context = new CudaContext(0, false);
-            CudaFFTPlan1D fft = new CudaFFTPlan1D(N, cufftType.R2C, batchCount);
+            using (CudaContext context = new CudaContext(0, false))
+            using (CudaFFTPlan1D fft = new CudaFFTPlan1D(N, cufftType.R2C, batchCount)) {
             CUdeviceptr d_timeSignal = context.AllocateMemory(N * batchCount * cuFloatReal.SizeOf);
             CUdeviceptr d_freqSignal = context.AllocateMemory(N * batchCount * cuFloatComplex.SizeOf);
 
@@ -267,6 +267,7 @@ namespace SolvoZo.Goldfish.Client {
             context.FreeMemory(d_timeSignal);
             context.FreeMemory(d_freqSignal);
             fft.Dispose();
+            }
 
             return true;
         }
