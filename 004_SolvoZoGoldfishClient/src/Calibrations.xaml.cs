@@ -34,6 +34,11 @@ namespace SolvoZo.Goldfish.Client
 
         private IList<Calibration> data;
 
+        // Numbers each refresh; the ids of the latest requested reload and of the reload held in data.
+        private int refreshCount;
+        private int lastReloadId;
+        private int dataReloadId;
+
         private bool loading = true;
 
         public Calibrations()
@@ -89,8 +94,8 @@ namespace SolvoZo.Goldfish.Client
 
         /// <summary>
         /// Reloads the table and chart for the selected instrument. reloadData=true queries the
-        /// core for the picked date range; false only re-filters the cached data, so an instrument
-        /// change costs no database call. Returns early while loading is set or no instrument is
+        /// core for the picked date range; false re-filters the cached data, reloading only when the
+        /// cache is empty or a reload is still running. Returns early while loading is set or no instrument is
         /// chosen.
         /// </summary>
         public async void Refresh(bool reloadData)
@@ -131,6 +136,17 @@ namespace SolvoZo.Goldfish.Client
                 return;
             }
 
+            int refreshId = ++refreshCount;
+            if (data == null || lastReloadId != dataReloadId)
+            {
+                reloadData = true;
+            }
+            if (reloadData)
+            {
+                lastReloadId = refreshId;
+            }
+            IList<Calibration> source = data;
+
             Mouse.SetCursor(Cursors.Wait);
             ShowBusyAdorner(gridMain, gridMain);
 
@@ -145,15 +161,14 @@ namespace SolvoZo.Goldfish.Client
             {
                 if (reloadData)
                 {
-                    // Replaces the cached calibrations for all instruments. A later call with
-                    // reloadData=false filters this cache, so it must have been filled by a reload
-                    // first.
-                    data = core.LoadCalibrations(start, end);
+                    // Loads the calibrations for all instruments; they replace the cache on the UI
+                    // thread if this is still the latest refresh.
+                    source = core.LoadCalibrations(start, end);
                 }
 
                 // This query is deferred; it is enumerated here for the chart and again by the
                 // grid on the UI thread.
-                instrumentCal = data.Where(x => x.Instrument == instrument);
+                instrumentCal = source.Where(x => x.Instrument == instrument);
 
                 chartData = new List<DateValuePoint>();
                 foreach (Calibration cal in instrumentCal)
@@ -171,6 +186,16 @@ namespace SolvoZo.Goldfish.Client
                     }
                 }
             });
+
+            if (refreshId != refreshCount)
+            {
+                return;
+            }
+            if (reloadData)
+            {
+                data = source;
+                dataReloadId = refreshId;
+            }
 
             lstCalibrations.ItemsSource = instrumentCal;
 
@@ -201,6 +226,7 @@ namespace SolvoZo.Goldfish.Client
 
         private void ShowBusyAdorner(UIElement adornedElement, Visual parent)
         {
+            RemoveBusyAdorner(parent);
             busyAdorner = new BusyAdorner(adornedElement);
             // The 25 pixel top margin leaves the top row of controls uncovered while busy.
             busyAdorner.Margin = new Thickness(0, 25, 0, 0);
