@@ -74,7 +74,20 @@ namespace SolvoZo.Goldfish.Client
             btnCancel.IsEnabled = false;
 
             // upload
-            await core.CloudSync.AddTemporary(measurements, chkAudio.IsChecked.Value);
+            try
+            {
+                await core.CloudSync.AddTemporary(measurements, chkAudio.IsChecked.Value);
+            }
+            catch (Exception ex)
+            {
+                grdProgress.Visibility = Visibility.Collapsed;
+                btnOk.IsEnabled = true;
+                btnOk_Temp.IsEnabled = true;
+                btnCancel.IsEnabled = true;
+                System.Windows.Forms.MessageBox.Show(ex.Message,
+                    Languages.Language.NoiseTools, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                return;
+            }
 
             // done
             this.StoredAsTemp = true;
