@@ -164,6 +164,7 @@ namespace SolvoZo.Goldfish.Client
                 if (this.Container.UsedSlotCount == 0)
                 {
                     this.Container.InstrumentRemoved -= this.Container_InstrumentRemoved;
+                    this.Container.InstrumentAdded -= this.Container_InstrumentAdded;
                     mainWindow.RemoveInstrument(this, true);
 
                     if (this.view != null)
