@@ -58,11 +58,9 @@ namespace SolvoZo.Goldfish.Client.CustomSummaryView
                         System.Windows.Controls.CheckBox cb = new System.Windows.Controls.CheckBox();
                         cb.Content = "  " + instrument.DisplayName;
                         cb.Height = 28;
-                        // The box starts checked when the list holds the display label with spaces
-                        // and parentheses removed, while cb_Checked stores the box Name
-                        // (BackgroundName), so the two spellings must match for a stored family to
-                        // show as ticked.
-                        cb.IsChecked = data.measData.instrumentFamily.Contains(instrument.DisplayName.Replace(" ", "").Replace("(", "").Replace(")", ""));
+                        // The box starts checked when the list holds the box Name (BackgroundName),
+                        // which is what cb_Checked stores, so a stored family shows as ticked.
+                        cb.IsChecked = data.measData.instrumentFamily.Contains(instrument.BackgroundName);
                         // A WPF element Name must be a valid identifier (letters, digits,
                         // underscore, not starting with a digit); setting anything else throws, so
                         // BackgroundName values must follow that rule.
@@ -86,7 +84,7 @@ namespace SolvoZo.Goldfish.Client.CustomSummaryView
                         System.Windows.Controls.CheckBox cb = new System.Windows.Controls.CheckBox();
                         cb.Content = "  " + instrument.DisplayName;
                         cb.Height = 28;
-                        cb.IsChecked = data.groupData.instrumentFamily.Contains(instrument.DisplayName.Replace(" ", "").Replace("(", "").Replace(")", ""));
+                        cb.IsChecked = data.groupData.instrumentFamily.Contains(instrument.BackgroundName);
                         cb.Name = instrument.BackgroundName;
                         cb.Checked += this.cb_Checked;
                         cb.Unchecked += this.cb_Unchecked;
@@ -426,12 +424,11 @@ namespace SolvoZo.Goldfish.Client.CustomSummaryView
                         {
                             string a = data.measData.instrumentFamily[i];
 
-                            // Any family containing "Dose" is mapped to the dose display label
-                            // with spaces and parentheses removed before it is compared with box
-                            // names.
+                            // Any family containing "Dose" is mapped to the dose box name before
+                            // it is compared with box names.
                             if (a.Contains("Dose"))
                             {
-                                a = SolvoZo.Goldfish.Languages.Language.NoiseAtWorkDose_Name.Replace(" ", "").Replace("(", "").Replace(")", "");
+                                a = "DoseMeter";
                             }
 
                             foreach (System.Windows.Controls.CheckBox ch in staInstFam.Children)
@@ -542,7 +539,7 @@ namespace SolvoZo.Goldfish.Client.CustomSummaryView
 
                             if (a.Contains("Dose"))
                             {
-                                a = SolvoZo.Goldfish.Languages.Language.NoiseAtWorkDose_Name.Replace(" ", "").Replace("(", "").Replace(")", "");
+                                a = "DoseMeter";
                             }
 
                             foreach (System.Windows.Controls.CheckBox ch in staInstFam.Children)
