@@ -270,6 +270,12 @@ namespace SolvoZo.Goldfish.Client.CustomSummaryView {
             //Lets remove any summary view with this name. 
             if (p1Data.edit){
                 string nameOfSVI = main.SummaryViews[p1Data.index].Name;
+                foreach (string instrument in new string[] {"Environmental", "NoiseNuisance", "DoseMeter", "NoiseAtWork"}){
+                    string oldFile = GoldfishCore.MAIN_PATH + "summary" + Path.DirectorySeparatorChar + 
+                                    nameOfSVI + instrument + ".measurement.json";
+                    if (File.Exists(oldFile))
+                        File.Delete(oldFile);
+                }
                 for (int index = 11; index < main.SummaryViews.Count; index++){
                     if (nameOfSVI == main.SummaryViews[index].Name){
                         main.SummaryViews.RemoveAt(index);
@@ -412,6 +418,13 @@ namespace SolvoZo.Goldfish.Client.CustomSummaryView {
             try
             {
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(gsvi); //Serialize to jsonn
+                //Remove the file under the old name, so a renamed view does not come back.
+                if (p1Data.edit && p1Data.index >= 4){
+                    string oldFile = GoldfishCore.MAIN_PATH + "summary" + Path.DirectorySeparatorChar + 
+                                    p1Data.gsvi.Name + p1Data.gsvi.InstrumentFamily + ".group.json";
+                    if (File.Exists(oldFile))
+                        File.Delete(oldFile);
+                }
                 //Remove file and reaplce - if it alredy exist
                 if (File.Exists(GoldfishCore.MAIN_PATH + "summary" + Path.DirectorySeparatorChar + 
                                 gsvi.Name + gsvi.InstrumentFamily + ".group.json")){
@@ -536,30 +549,6 @@ namespace SolvoZo.Goldfish.Client.CustomSummaryView {
                 groupData.graph.Add(odt.Primary);
             }
         
-            try{
-                string json = Newtonsoft.Json.JsonConvert.SerializeObject(data); //Serialize to jsonn
-                //Remove file and reaplce - if it alredy exist
-                if (File.Exists(GoldfishCore.MAIN_PATH + "summary" + Path.DirectorySeparatorChar + 
-                                data.Name + data.InstrumentFamily + ".group.json")){
-                    File.Delete(GoldfishCore.MAIN_PATH + "summary" + Path.DirectorySeparatorChar + 
-                                    data.Name + data.InstrumentFamily + ".group.json");
-                }
-                    
-                //Save file to the harddrive.
-                File.WriteAllText(GoldfishCore.MAIN_PATH + "summary" + Path.DirectorySeparatorChar + 
-                                data.Name + data.InstrumentFamily + ".group.json", json);
-
-                data.Order = data.Order + 100;
-
-                if (p1Data.edit){                    
-                    main.GroupSummaryViews[p1Data.index] = data; //Replace it
-                }else{
-                    main.GroupSummaryViews.Add(data);
-                }
-                
-            }catch (Exception ex){
-                SolvoZo.SMS.Error.Logger.Exception(ex, "Create summary view json");
-            }
         }
         #endregion
 
