@@ -138,7 +138,7 @@ namespace SolvoZo.Goldfish.Client.CustomSummaryView {
                 case "Lavg":
                     cb.Content =  Languages.Language.Lavg;
                     break;
-                case "Exposure1":
+                case "Exposure":
                     cb.Content =  Languages.Language.Exposure;
                     break;
                 case "LEPd":
@@ -277,7 +277,7 @@ namespace SolvoZo.Goldfish.Client.CustomSummaryView {
         /// </summary>
         private string ConvertFromScreen(string val) {
             if (val == Languages.Language.Exposure)
-                return "Exposure1";
+                return "Exposure";
             if (val == Languages.Language.Lavg)
                 return "Lavg";
             if (val == Languages.Language.LEPd)
