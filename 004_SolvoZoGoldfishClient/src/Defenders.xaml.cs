@@ -93,8 +93,8 @@ namespace SolvoZo.Goldfish.Client
                     return;
             }
 
-            // A database error leaves the window open with no message and DialogResult unset; the
-            // connection is not closed on that path.
+            // A database error closes the connection, shows the error and leaves the window open
+            // with DialogResult unset, so the user can save again.
             try
             {
                 connection.Open();
@@ -132,8 +132,11 @@ namespace SolvoZo.Goldfish.Client
                 // Setting DialogResult also closes the window, since it was shown as a dialog.
                 DialogResult = true;
             }
-            catch (DBException)
-            { }           
+            catch (DBException ex)
+            {
+                connection.Close();
+                System.Windows.Forms.MessageBox.Show(ex.Message, SolvoZo.Goldfish.Languages.Language.NoiseTools, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            }
         }
 
         /// <summary>
