@@ -1026,6 +1026,7 @@ namespace SolvoZo.Goldfish.Client
             downloadingOctaves = false;
             downloadingVoiceTag = false;
             waitForSecondTHDownload = false;
+            downloadCancelled = false;
 
             foreach (var sel in lstMeasurements.SelectedItems)
             {
