@@ -122,6 +122,7 @@ namespace SolvoZo.Goldfish.Client
 
                 timer.Start();
 
+                Exception exportError = null;
                 await Task.Run(() =>
                 {
                     try
@@ -150,11 +151,16 @@ namespace SolvoZo.Goldfish.Client
                     }
                     catch (Exception ex)
                     {
-                        // Failures are only logged; the window still closes below with no message
-                        // to the user.
+                        // Failures are logged and shown to the user below before the window closes.
                         Logger.Error(ex, "Export.Error", "Error exporting to mtp", null);
+                        exportError = ex;
                     }
                 });
+
+                if (exportError != null)
+                {
+                    MessageBox.Show(this, exportError.Message, Squid.Languages.Language.Export, MessageBoxButton.OK, MessageBoxImage.Error);
+                }
 
                 // Closing also stops the timer through Window_Closing.
                 Close();
