@@ -78,6 +78,7 @@ namespace SolvoZo.Goldfish.Client.Firmware
                         }
 
                         System.IO.Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+                        if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) continue;
 
                         using (FileStream fileStream = System.IO.File.Create(entryPath))
                         {
