@@ -297,6 +297,7 @@ namespace SolvoZo.Goldfish.Client.Firmware
                     }
 
                     Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+                    if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) continue;
 
                     using (FileStream fs = File.Create(entryPath))
                     using (Stream file = entry.Open())
@@ -485,14 +486,14 @@ namespace SolvoZo.Goldfish.Client.Firmware
             }
             catch (Exception ex)
             {
-                // On any exception okToUpdate is false, but UpdateInProgress stays true if it was
-                // already set after InitializeComponent.
+                // On any exception okToUpdate is false and UpdateInProgress is cleared.
                 Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
 
                 Console.WriteLine(ex);
                 Console.WriteLine("Firmware update failed.");
 
                 okToUpdate = false;
+                UpdateInProgress = false;
             }
         }
 
@@ -619,6 +620,10 @@ namespace SolvoZo.Goldfish.Client.Firmware
                             catch (FormatException)
                             {
                             }
+                        }
+                        else
+                        {
+                            lines++;
                         }
 
                         // Only lines starting with ':' are counted. The same filter is used in
