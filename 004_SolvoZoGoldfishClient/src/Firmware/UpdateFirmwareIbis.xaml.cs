@@ -184,6 +184,7 @@ namespace SolvoZo.Goldfish.Client.Firmware
                 {
                     string entryPath = GetEntryPath(firmwarePath, entry.FullName);
                     Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+                    if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) continue;
                     using (FileStream writer = File.Create(entryPath))
                     {
                         using (Stream entryStream = entry.Open())
@@ -811,7 +812,7 @@ namespace SolvoZo.Goldfish.Client.Firmware
                                 arguments = ((updateStagesRun)updateStages.Items[i]).arguments;
                             }
 
-                            arguments = arguments + " " + path + " " + currentVersion;
+                            arguments = arguments + " \"" + path + "\\\" " + currentVersion;
 
                             currentState.ProgressText = StringManager.GetString(runMessage);
                             bw.ReportProgress(0, currentState);
