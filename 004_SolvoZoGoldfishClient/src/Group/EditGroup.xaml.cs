@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
@@ -44,6 +45,17 @@ namespace SolvoZo.Goldfish.Client.Group
             // Snapshot taken before the window loads, because the TextChanged handlers write every
             // keystroke straight into group; Cancel copies Name and Notes back from it.
             backup = new GoldfishGroup(group);
+            Closing += EditGroup_Closing;
+        }
+
+        private void EditGroup_Closing(object sender, CancelEventArgs e)
+        {
+            // Closing without OK (including the title-bar button) restores the snapshot.
+            if (!create && DialogResult != true)
+            {
+                group.Name = backup.Name;
+                group.Notes = backup.Notes;
+            }
         }
 
         public GoldfishGroup Group
