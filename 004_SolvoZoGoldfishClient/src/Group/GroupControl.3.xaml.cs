@@ -172,6 +172,12 @@ namespace SolvoZo.Goldfish.Client.Group
 		{
 			if (graphTimeHistories == null)
 				return;
+			if (e.Error != null)
+			{
+				Mouse.SetCursor(Cursors.Arrow);
+				RemoveBusyAdorner(gridTimeHistory);
+				return;
+			}
 			graphTimeHistories.Visibility = Visibility.Visible;
 			graphTimeHistories.Draw();
 			lstTimeHistorySelected.Items.Refresh();
@@ -187,6 +193,11 @@ namespace SolvoZo.Goldfish.Client.Group
 			// has settled. The selection list is then hidden 4000 ms later.
 			Action doHideControlDelayed = new Action(() =>
 			{
+				if (hideTimeHistoryTimer != null)
+				{
+					hideTimeHistoryTimer.Stop();
+					hideTimeHistoryTimer.Dispose();
+				}
 				hideTimeHistoryTimer = new Timer();
 				hideTimeHistoryTimer.Elapsed += new ElapsedEventHandler(hideTimeHistoryTimer_Elapsed);
 				hideTimeHistoryTimer.Interval = 4000;
