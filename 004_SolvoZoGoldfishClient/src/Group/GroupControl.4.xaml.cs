@@ -495,12 +495,12 @@ namespace SolvoZo.Goldfish.Client.Group
 					if (skipped)
 						continue;
 
-					// Columns are keyed by the converted name, but the cell shows the unconverted
+					// Columns are keyed by the converted name, and the cell shows the converted
 					// value through ShowValue.
 					int index = columns.FindIndex(c => c.Item1 == newVal.Name);
 					if (index >= 0)
 					{
-						row[index] = ShowValue(val);
+						row[index] = ShowValue(newVal);
 					}
 				}
 
