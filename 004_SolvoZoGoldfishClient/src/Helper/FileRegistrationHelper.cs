@@ -88,8 +88,8 @@ namespace SolvoZo.Goldfish.Client.Helper
 			bool reg = false;
 			try
 			{
-				var key = Registry.ClassesRoot.OpenSubKey(Path.Combine(".crnta", "OpenWithProgIds"));
-				if (key.GetValue(OpenAProgID, null) is string)
+				var key = Registry.ClassesRoot.OpenSubKey(Path.Combine(".piapd", "OpenWithProgIds"));
+				if (key.GetValue(OpenProgID, null) is string)
 				{
 					reg = true;
 				}
