@@ -123,13 +123,17 @@ namespace SolvoZo.Goldfish.Client
                 catch (IOException ex)
                 {
                     // A file that fails here keeps a null value, and btnImport_Click then skips it
-                    // because neither cast matches. Exceptions other than IOException and
-                    // FormatException leave bw_DoWork, and this handler does not see them.
+                    // because neither cast matches. Other exceptions are logged by the last
+                    // handler, and the loop goes on to the remaining files.
                     Logger.Error(ex, "Error.Import", "Unable to read file", null);
                 }
                 catch (FormatException ex)
                 {
                     Logger.Error(ex, "Error.Import", "File not valid", null);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, "Error.Import", "Error while importing", null);
                 }
             }
         }
