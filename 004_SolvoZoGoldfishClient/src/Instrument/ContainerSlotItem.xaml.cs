@@ -196,6 +196,8 @@ namespace SolvoZo.Goldfish.Client.Instrument
         /// </summary>
         private void Bw_DoWork(object sender, DoWorkEventArgs e)
         {
+            try
+            {
             // Must be set before SetStatus("") below, which shows capabilitiesText when no other
             // status is given.
             if (this.instrument.GetSettings("Capabilities").Contains("OCTAVE"))
@@ -271,9 +273,17 @@ namespace SolvoZo.Goldfish.Client.Instrument
                 });
             }
 
-            // Set from the worker thread; only after this do user selection changes mark the slot
-            // as having pending edits.
-            this.loading = false;
+            }
+            catch (CommunicationException)
+            {
+                //not connected
+            }
+            finally
+            {
+                // Set from the worker thread; only after this do user selection changes mark the slot
+                // as having pending edits.
+                this.loading = false;
+            }
         }
 
         /// <summary>
@@ -501,7 +511,18 @@ namespace SolvoZo.Goldfish.Client.Instrument
 
             // The selections are read above on the UI thread because SetPPP runs on the thread
             // pool and must not touch the combo boxes.
-            await Task.Run(() => this.SetPPP(place, person, project));
+            try
+            {
+                await Task.Run(() => this.SetPPP(place, person, project));
+            }
+            catch (CommunicationException)
+            {
+                //not connected
+                this.IsEnabled = true;
+                this.Cursor = Cursors.Arrow;
+                this.SetStatus("");
+                return;
+            }
 
             this.IsEnabled = true;
             this.Cursor = Cursors.Arrow;
