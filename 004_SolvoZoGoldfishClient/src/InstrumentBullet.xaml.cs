@@ -178,9 +178,9 @@ namespace SolvoZo.Goldfish.Client
 
                 this.ContextMenu.Items.Add(new Separator());
 
-                // Major and Minor are tested separately, so a 3.0 or 3.1 firmware gets no
-                // Reconnect item even though 2.2 does.
-                if (instrument.ConnectionTypeName == "USB-MSD" && instrument.FirmwareVersion.Major >= 2 && instrument.FirmwareVersion.Minor >= 2)
+                // Major and Minor are tested together as one version, so firmware 2.2 and any
+                // later version get the Reconnect item.
+                if (instrument.ConnectionTypeName == "USB-MSD" && (instrument.FirmwareVersion.Major > 2 || (instrument.FirmwareVersion.Major == 2 && instrument.FirmwareVersion.Minor >= 2)))
                 {
                     MenuItem mnuReconnect = new MenuItem();
                     mnuReconnect.Header = SolvoZo.Goldfish.Languages.Language.Reconnect;
