@@ -535,6 +535,10 @@ namespace SolvoZo.Goldfish.Client
 				SLM instrument = downloadList.FirstOrDefault();
 				instrument?.CancelCommand();
 				downloadList.Clear();
+				downloadInProgress = false;
+				core.StoreMeasurementCalled -= Core_StoreMeasurementCalled;
+				core.StoreTimeHistoryCalled -= Core_StoreTimeHistoryCalled;
+				core.StoringComplete -= Core_StoringComplete;
 			}
 
 			container.InstrumentAdded -= Container_InstrumentAdded;
