@@ -910,6 +910,7 @@ namespace SolvoZo.Goldfish.Client
                 catch (NullReferenceException) { }
                 catch (IndexOutOfRangeException) { }
                 catch (NotSupportedException) { }
+                catch (CommunicationException) { }
                 // Runs even when the block above threw one of the caught exceptions, so the graph
                 // redraws on every tick while live data exists.
                 graph.reloaded();
@@ -1023,7 +1024,7 @@ namespace SolvoZo.Goldfish.Client
             {
                 // Switching to the history tab starts the graph afresh; samples are fed to the
                 // graph only while that tab is selected.
-                this.graph.Clear();
+                this.graph?.Clear();
             }
         }
 
