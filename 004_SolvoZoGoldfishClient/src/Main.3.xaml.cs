@@ -415,6 +415,11 @@ namespace SolvoZo.Goldfish.Client
         {
             // Runs on the UI thread, so assigning ItemsSource here is the only place the tree is
             // touched; results left null give the node no children.
+            if (e.Error != null)
+            {
+                Logger.Exception(e.Error, LOGGER_CATEGORY_ERROR);
+                return;
+            }
             RadTreeViewItem item = ((BackgroundLoadData)e.Result).item;
             item.ItemsSource = ((BackgroundLoadData)e.Result).results;
 
