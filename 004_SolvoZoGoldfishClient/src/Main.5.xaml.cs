@@ -394,7 +394,7 @@ namespace SolvoZo.Goldfish.Client
                         // The group is read from the tree parent rather than m.Group, because the
                         // same measurement can appear under several groups. A measurement under a
                         // non-group node has a null parent, and nothing happens.
-                        GoldfishGroup parent = currentTree.SelectedContainer.ParentItem.Item as GoldfishGroup;
+                        GoldfishGroup parent = currentTree.SelectedContainer.ParentItem?.Item as GoldfishGroup;
                         string path = currentTree.SelectedContainer.FullPath;
                         if (parent != null)
                         {
