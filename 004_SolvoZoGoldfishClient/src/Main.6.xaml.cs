@@ -525,7 +525,7 @@ namespace SolvoZo.Goldfish.Client
                 {
                     // Every subfolder at any depth that holds a DeafDefy.abs file is queued. The
                     // chosen folder itself is checked afterwards, so it is imported last.
-                    foreach (string d in System.IO.Directory.GetDirectories(dlg.SelectedPath, "*", System.IO.SearchOption.AllDirectories))
+                    foreach (string d in GetReadableSubdirectories(dlg.SelectedPath))
                     {
                         if (System.IO.File.Exists(d + System.IO.Path.DirectorySeparatorChar + "DeafDefy.abs"))
                         {
@@ -550,6 +550,30 @@ namespace SolvoZo.Goldfish.Client
                     System.Windows.Forms.MessageBox.Show (Languages.Language.NoDeafDefierDatabasesFound, Languages.Language.NoiseTools, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk   );
                 }
             }
+        }
+
+        /// <summary>
+        /// Every subfolder at any depth, depth first; below a folder that cannot be read, such as
+        /// a system junction under Documents, nothing is listed.
+        /// </summary>
+        private static List<string> GetReadableSubdirectories(string path)
+        {
+            List<string> result = new List<string>();
+            string[] subdirectories;
+            try
+            {
+                subdirectories = System.IO.Directory.GetDirectories(path);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return result;
+            }
+            foreach (string d in subdirectories)
+            {
+                result.Add(d);
+                result.AddRange(GetReadableSubdirectories(d));
+            }
+            return result;
         }
 
         private void StartDeafDefierImport(string pathContatingDatabase)
