@@ -358,7 +358,7 @@ namespace SolvoZo.Goldfish.Client
                 GoldfishMeasurement gmitem = dropTarget.Item as GoldfishMeasurement;
                 // For a measurement target, the hint names that measurement's place. The dragged
                 // measurements take on both its place and, if it has one, its group.
-                string name = gmitem.Place.Name;
+                string name = gmitem.Place != null ? gmitem.Place.Name : "";
                 options.DropAction = DropAction.Copy;
                 options.UpdateDragVisual();
                 TreeViewDragVisual dragVisual = options.DragVisual as TreeViewDragVisual;
@@ -536,7 +536,7 @@ namespace SolvoZo.Goldfish.Client
             else if (dropTarget.Item is GoldfishMeasurement)
             {
                 GoldfishMeasurement gmitem = dropTarget.Item as GoldfishMeasurement;
-                string name = gmitem.Project.Name;
+                string name = gmitem.Project != null ? gmitem.Project.Name : "";
                 options.DropAction = DropAction.Copy;
                 options.UpdateDragVisual();
                 TreeViewDragVisual dragVisual = options.DragVisual as TreeViewDragVisual;
