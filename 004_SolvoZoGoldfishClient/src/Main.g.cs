@@ -444,6 +444,10 @@ namespace SolvoZo.Goldfish.Client {
             {
                 Error.Logger.Exception(ex, "Main.Warning");
             }
+            catch (JsonException ex)
+            {
+                Error.Logger.Exception(ex, "Main.Warning");
+            }
             #endregion
 
             #region Group Summary Views
