@@ -547,9 +547,9 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
             if (!foundSummary)
             {
-                // This throws if no summary view exists for the family, because the list would be
-                // empty.
-                CurrentSummary = summaryViews[0];
+                // An empty view, showing no panels, stands in if no summary view exists for the
+                // family, because the list would be empty.
+                CurrentSummary = summaryViews.Count > 0 ? summaryViews[0] : new SolvoZo.Betta.Data.SummaryViewInfo { TimeHistoryTypes = new List<SolvoZo.Betta.Data.SummaryViewInfo.TimeHistoryDisplay>() };
             }
 
             #endregion
