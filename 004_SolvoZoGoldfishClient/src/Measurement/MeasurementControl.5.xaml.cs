@@ -702,6 +702,8 @@ namespace SolvoZo.Goldfish.Client.Measurement
 			//persist result of annotation
 			if (measurement.Notes != txtNotes.Text)
 			{
+				var oldNotes = measurement.Notes;
+				var oldModified = measurement.LastModified;
 				measurement.Notes = txtNotes.Text;
 				measurement.LastModified = DateTime.UtcNow;
 
@@ -716,8 +718,11 @@ namespace SolvoZo.Goldfish.Client.Measurement
 					cmd.AddParameter("@Modified", measurement.LastModified);
 					db.Execute(cmd);
 				}
-				catch (DBException)
+				catch (DBException ex)
 				{
+					measurement.Notes = oldNotes;
+					measurement.LastModified = oldModified;
+					Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
 				}
 				finally
 				{
