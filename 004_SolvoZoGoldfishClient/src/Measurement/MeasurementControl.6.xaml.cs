@@ -280,6 +280,9 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 catch (IndexOutOfRangeException)
                 {
                 }
+                catch (ArgumentOutOfRangeException)
+                {
+                }
 
                 try
                 {
@@ -290,6 +293,9 @@ namespace SolvoZo.Goldfish.Client.Measurement
                         aoi[x].IsToneA = octaveGraphData.Tone_A[x];
                 }
                 catch (IndexOutOfRangeException)
+                {
+                }
+                catch (ArgumentOutOfRangeException)
                 {
                 }
 
