@@ -50,11 +50,11 @@ namespace SolvoZo.Goldfish.Client.Measurement
             double octaveSampleRate;
             string octaveParameterData;
             IList<Tuple<DateTime, byte[]>> octaveTHData = core.GetOctaveTimeHistory(measurement, out octaveSampleRate, out octaveParameterData);
-            // No octave data at all disables the detail button. This setter runs on the worker
-            // thread, not the UI thread.
+            // No octave data at all disables the detail button. This setter is run on the UI
+            // thread through the Dispatcher.
             if (octaveTHData == null)
             {
-                btnLoadOTHDetail.IsEnabled = false;
+                this.Dispatcher.Invoke(() => { btnLoadOTHDetail.IsEnabled = false; });
                 return;
             }
 
@@ -62,8 +62,8 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
             DateTime recordDateTime = measurement.StartTime;
             // The sample period is rounded to four decimals, so a rate of 3 Hz gives 0.3333 s. The
-            // same rounded period sets the gap count and moves the running time forward, so the
-            // two stay consistent.
+            // gap count and the running time use the exact sample rate instead, so the two stay
+            // consistent.
             double secondsPerSample = Math.Round(1 / octaveSampleRate, 4);
             int index = 0;
             foreach (Tuple<DateTime, byte[]> blockItem in octaveTHData)
@@ -74,7 +74,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 // Whole number of sample slots between the last written sample and this block's
                 // end time. Example: 2.5 s gap at 0.125 s per sample gives 20 filler rows. A zero
                 // or negative gap adds no filler, so overlapping blocks are written straight on.
-                double diff = (blockEndTime.Subtract(recordDateTime).TotalSeconds / secondsPerSample);
+                double diff = (blockEndTime.Subtract(recordDateTime).TotalSeconds * octaveSampleRate);
                 if (diff > 0)
                 {
                     // The loop runs for a fractional gap too: a gap of 20.3 runs 21 times because
@@ -137,7 +137,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
                 // The next expected sample time is this block's end time plus one period per
                 // sample read. A block with no samples leaves the block end time as the reference.
-                recordDateTime = Converter.AddSecondsAccurately(blockEndTime, (secondsPerSample * levels.Count));
+                recordDateTime = Converter.AddSecondsAccurately(blockEndTime, (levels.Count / octaveSampleRate));
             }
 
             // Columns are built in the same order as the row cells: date, time, one per band, then
@@ -173,7 +173,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
             IList<Tuple<DateTime, byte[]>> thirdOctaveTHData = core.GetThirdOctaveTimeHistory(measurement, out thirdOctaveSampleRate, out thirdOctaveParameterData);
             if (thirdOctaveTHData == null)
             {
-                btnLoadTOTHDetail.IsEnabled = false;
+                this.Dispatcher.Invoke(() => { btnLoadTOTHDetail.IsEnabled = false; });
                 return;
             }
 
@@ -189,7 +189,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
                 // Same gap rule as the octave table: whole sample slots between blocks are filled
                 // with zero levels.
-                double diff = (blockEndTime.Subtract(recordDateTime).TotalSeconds / secondsPerSample);
+                double diff = (blockEndTime.Subtract(recordDateTime).TotalSeconds * thirdOctaveSampleRate);
                 if (diff > 0)
                 {
                     for (int i = 0; i < diff; i++)
@@ -238,7 +238,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                     index++;
                 }
 
-                recordDateTime = Converter.AddSecondsAccurately(blockEndTime, (secondsPerSample * levels.Count));
+                recordDateTime = Converter.AddSecondsAccurately(blockEndTime, (levels.Count / thirdOctaveSampleRate));
             }
 
             detailTHColumns = new List<String>();
