@@ -71,7 +71,7 @@ namespace SolvoZo.Goldfish.Client.Measurement {
                 // or two decimals.
                 if (av.Units == "dB") {
                     value = core.ShowDecimalPlaces(av.ToSingle());
-                } else if (av.Name.EndsWith("MaxTime")) {
+                } else if (av.Name.EndsWith("MaxTime") || (integrator != null && av.Name.EndsWith("MaxTime" + integrator.AppendTypeString))) {
                     DateTime dt;
                     if (DateTime.TryParse((string)av.Value, Betta.Extra.Converter.INTERNAL_CULTURE, System.Globalization.DateTimeStyles.None, out dt)) {
                         value = dt.ToShortTimeString();
