@@ -338,6 +338,8 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
             // Exclusion changes are saved here, after the footers are drawn, so every refresh of
             // the list also saves any Exclude flags toggled since the previous refresh.
+            bool saveFailed = false;
+
             if (this.markers != null && this.markers.Count > 0)
             {
                 // A copy of the connection is opened and always closed and disposed in the finally
@@ -375,7 +377,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                     catch (IndexOutOfRangeException) { }
                     catch (ArgumentOutOfRangeException) { }
                 }
-                catch (DBException) { }
+                catch (DBException) { saveFailed = true; }
                 finally
                 {
                     communicationConnection.Close();
@@ -383,8 +385,11 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 }
             }
 
-            // The snapshot is rebuilt even when the database update failed or was skipped, so an
-            // exclusion change that did not save is not retried on the next refresh.
+            // The snapshot is kept when the database update failed, so an exclusion change that
+            // did not save is retried on the next refresh.
+            if (saveFailed)
+                return;
+
             this.prevMarkers.Clear();
 
             for (int i = 0; i < this.markers.Count; i++)
