@@ -1098,9 +1098,9 @@ public partial class Octave3D : UserControl, IDisposable
                     float max = 0;
                     for (var j = 0; j < count; j++)
                     {
-                        if ((block.Data[startBlock][bandC]) > max)
+                        if ((block.Data[startBlock + j][bandC]) > max)
                         {
-                            max = block.Data[startBlock][bandC];
+                            max = block.Data[startBlock + j][bandC];
                         }
 
                         dataPos++;
