@@ -52,14 +52,19 @@ namespace SolvoZo.Goldfish.Client
             lblName.Content=this.measurement.Name;
             lblTime.Content=this.measurement.StartTime.ToString();
             lblDuration.Content=this.measurement.Duration.ToString();
-            // Place, Person and Project may be null; a null leaves that label showing the value
-            // from an earlier measurement.
+            // Place, Person and Project may be null; a null clears that label.
             if(this.measurement.Place!=null)
                 lblPlace.Content=this.measurement.Place.ToString();
+            else
+                lblPlace.Content=null;
             if(this.measurement.Person!=null)
                 lblPerson.Content=this.measurement.Person.ToString();
+            else
+                lblPerson.Content=null;
             if(this.measurement.Project!=null)
                 lblProject.Content=this.measurement.Project.ToString();
+            else
+                lblProject.Content=null;
             lblInstrument.Content=this.measurement.Instrument;
 
 
@@ -129,11 +134,13 @@ namespace SolvoZo.Goldfish.Client
 
         private static void MeasurementChangedCallBack(DependencyObject obj, DependencyPropertyChangedEventArgs args)
         {
-            ((MeasurementPreview)obj).Measurement=(GoldfishMeasurement)args.NewValue;
+            var preview=(MeasurementPreview)obj;
+            preview.Load(preview.core, (GoldfishMeasurement)args.NewValue);
         }
         private static void CoreChangedCallBack(DependencyObject obj, DependencyPropertyChangedEventArgs args)
         {
-            ((MeasurementPreview)obj).Core=(GoldfishCore)args.NewValue;
+            var preview=(MeasurementPreview)obj;
+            preview.Load((GoldfishCore)args.NewValue, preview.measurement);
         }
         #endregion
     }
