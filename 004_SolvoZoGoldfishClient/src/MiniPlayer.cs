@@ -180,7 +180,10 @@ namespace SolvoZo.Goldfish.Client
 		{
 			tmrUpdate.Stop();
 			Update();
-			tmrUpdate.Start();
+			if (isOpen)
+			{
+				tmrUpdate.Start();
+			}
 		}
 		/// <summary>
 		/// Runs on a timer thread, so it re-enters itself through the Dispatcher before touching
@@ -345,7 +348,7 @@ namespace SolvoZo.Goldfish.Client
 						}
 						else if (showVolume == true)
 						{
-							((AmplifyPlaybackStream)stream).ScaleFactor = (float)Math.Pow(10, sldVolume.Value / 10);
+							((AmplifyPlaybackStream)stream).ScaleFactor = (float)Math.Pow(10, sldVolume.Value / 20);
 						}
 						else
 						{
@@ -464,7 +467,7 @@ namespace SolvoZo.Goldfish.Client
 			{
 				if ((showVolume == true) && (stream is AmplifyPlaybackStream))
 				{
-					((AmplifyPlaybackStream)stream).ScaleFactor = (float)Math.Pow(10, sldVolume.Value / 10);
+					((AmplifyPlaybackStream)stream).ScaleFactor = (float)Math.Pow(10, sldVolume.Value / 20);
 				}
 				lblVolume.Text = Math.Round(sldVolume.Value).ToString("+0 dB;-0 dB");
 			}
