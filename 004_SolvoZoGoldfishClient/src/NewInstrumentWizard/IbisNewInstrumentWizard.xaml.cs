@@ -229,6 +229,14 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
 							img.Opacity = 0.7;
 							nameControl.Opacity = 0.7;
 							img.ToolTip = xLanguage.AlreadyConfigured;
+
+							if (badgePages.ContainsKey(slot))
+							{
+								pages.Remove(badgePages[slot]);
+								badgePages.Remove(slot);
+							}
+							data.descriptions.Remove(slot);
+							data.integrators.Remove(slot);
 						}
 					}
 					else
@@ -326,9 +334,15 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
 					}
 				}
 
-				InstrumentBase inst = container.GetInstrument(selectedSlot);
-				if (inst != null && inst.IsIdentifySupported)
-					inst.Identify();
+				try
+				{
+					InstrumentBase inst = container.GetInstrument(selectedSlot);
+					if (inst != null && inst.IsIdentifySupported)
+						inst.Identify();
+				}
+				catch (CommunicationException)
+				{
+				}
 
 				if (loadPage == -1 && selectedSlot != -1)
 				{
