@@ -28,7 +28,7 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
             // Each code is both the image key for ImageManager.GetPath and the key for the tooltip
             // text. A flag's position in this list is the index that Page_Loaded and
             // lstLanguage_SelectionChanged switch on.
-            PopulateLanguageList(new string[] { "gb", "fr", "de", "es", "us", "eu", "it" });
+            PopulateLanguageList(new string[] { "gb", "us", "fr", "de", "it", "eu", "es" });
 
             // The combo holds the enum member names, so cmbLanguage_SelectionChanged can turn the
             // selected text back into a value with Enum.Parse.
@@ -166,10 +166,13 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
 
         /// <summary>
         /// Applies the preset for the clicked flag, then pushes it into the combos. Index -1, when
-        /// the selection is cleared, falls to the default case.
+        /// the selection is cleared, leaves the stored values as they are.
         /// </summary>
         private void lstLanguage_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (lstLanguage.SelectedIndex == -1)
+                return;
+
             switch (lstLanguage.SelectedIndex)
             {
                 case 0:
