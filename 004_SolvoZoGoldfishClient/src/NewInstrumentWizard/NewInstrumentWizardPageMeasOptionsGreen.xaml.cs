@@ -132,8 +132,10 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
                     data.triggerLevel = int.Parse(this.txtTriggerLevel.Text);
                 }
                 catch (FormatException) { }
+                catch (OverflowException) { }
 
                 this.sldTriggerLevel.Value = data.triggerLevel;
+                data.triggerLevel = (int)this.sldTriggerLevel.Value;
             }
             catch (NullReferenceException) { } //fails on initial load
         }
