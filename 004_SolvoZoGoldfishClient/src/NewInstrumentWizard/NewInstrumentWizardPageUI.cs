@@ -152,7 +152,11 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
                 catch (System.FormatException) // leave value where it is if invalid string
                 {
                 }
+                catch (System.OverflowException) // leave value where it is if number out of range
+                {
+                }
                 sldLevel1.Value = data.level1;
+                data.level1 = (int)sldLevel1.Value;
             }
             catch (System.NullReferenceException) // will be thrown on start as components initialised after events wired up
             {
@@ -193,7 +197,11 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
                 catch (System.FormatException) // leave value where it is if invalid string
                 {
                 }
+                catch (System.OverflowException) // leave value where it is if number out of range
+                {
+                }
                 sldLevel2.Value = data.level2;
+                data.level2 = (int)sldLevel2.Value;
             }
             catch (System.NullReferenceException) // will be thrown on start as components initialised after events wired up
             {
