@@ -232,8 +232,14 @@ namespace SolvoZo.Goldfish.Client.Organisation
                 // The flag stays set only for the duration of this call, so any call back into
                 // Refresh from the main window returns at once.
                 refreshingMain = true;
-                mainWindow.RefreshOrganisationTrees();
-                refreshingMain = false;
+                try
+                {
+                    mainWindow.RefreshOrganisationTrees();
+                }
+                finally
+                {
+                    refreshingMain = false;
+                }
             }
             catch (NullReferenceException)
             {
