@@ -422,9 +422,15 @@ namespace SolvoZo.Goldfish.Client.Reports
                     DBCommand command = new DBCommand();
                     // Both name and file name must match, so another row with the same name but a
                     // different file is kept.
-                    command.CommandText = "DELETE FROM Report WHERE Name=@Name AND Filename=@Filename";
+                    command.CommandText = "DELETE FROM Report WHERE Name=@Name AND (Filename=@Filename OR Filename=@RelativeFilename)";
                     command.AddParameter("@Name", reportListItem.Name);
                     command.AddParameter("@Filename", reportListItem.FileName);
+                    // Rows may store the file name relative to REPORTS_DIR, as read back when the list loads
+                    string relativeFilename = reportListItem.FileName;
+                    string reportsDir = SolvoZo.Betta.Report.ReportGenerator.REPORTS_DIR;
+                    if (relativeFilename.StartsWith(reportsDir, StringComparison.OrdinalIgnoreCase))
+                        relativeFilename = relativeFilename.Substring(reportsDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                    command.AddParameter("@RelativeFilename", relativeFilename);
                     this.connection.Execute(command);
                 }
                 catch (DBException)
