@@ -237,7 +237,7 @@ namespace SolvoZo.Goldfish.Client.Reports
 
 
             //if it's a quick report, just skip through this page and go to the next.
-            if(reportWD.QuickReport != null)
+            if(reportWD.QuickReport != null && !NavigationService.CanGoForward)
             {
                 // The handler never reads its event args, so passing null is fine. It runs after
                 // the saved choices are restored, so a quick report still uses them.
