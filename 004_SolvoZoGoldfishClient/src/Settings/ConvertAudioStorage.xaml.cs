@@ -127,6 +127,7 @@ namespace SolvoZo.Goldfish.Client.Settings
                     }
                 }
                 catch (ArgumentException) { }
+                catch (IOException) { }
             }
             if (this.radShared.IsChecked.Value)
             {
