@@ -356,7 +356,7 @@ namespace SolvoZo.Goldfish.Client {
             } catch (UnauthorizedAccessException) { }
 
             // create the database file in an empty setup
-            if (!File.Exists(GoldfishCore.MAIN_PATH + "data.piapd")) {
+            if (!rv && !File.Exists(GoldfishCore.MAIN_PATH + "data.piapd")) {
                 // A missing data store is seeded by copying the template data.piapd shipped beside
                 // the executable.
                 string goldfishPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
