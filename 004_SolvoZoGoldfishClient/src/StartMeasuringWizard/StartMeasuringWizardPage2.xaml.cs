@@ -14,6 +14,7 @@ namespace SolvoZo.Goldfish.Client.StartMeasuringWizard
         StartMeasuringWizard wizard;
         SolvoZo.Betta.Instrument.SLM[] instruments;
         bool loaded;
+        bool pagesAdded;
 
         public StartMeasuringWizardPage2(StartMeasuringWizard.StartMeasWizardData data, StartMeasuringWizard wizard, GoldfishCore core)
         {
@@ -53,11 +54,15 @@ namespace SolvoZo.Goldfish.Client.StartMeasuringWizard
             // SelectedItem is null if the selection is cleared, and that null is then stored.
             data.instrument = (SolvoZo.Betta.Instrument.SLM)this.lstLanguage.SelectedItem;
 
-            // Every selection change appends another three pages, so changing the selection
-            // repeatedly keeps growing the page list.
-            wizard.AddPage(new StartMeasuringWizardPage3(data));
-            wizard.AddPage(new StartMeasuringWizardPage4(data));
-            wizard.AddPage(new StartMeasuringWizardPage5(data, wizard));
+            // The following three pages are appended only on the first selection change; they
+            // share the same data object, so later selections are visible to them.
+            if (!pagesAdded)
+            {
+                wizard.AddPage(new StartMeasuringWizardPage3(data));
+                wizard.AddPage(new StartMeasuringWizardPage4(data));
+                wizard.AddPage(new StartMeasuringWizardPage5(data, wizard));
+                pagesAdded = true;
+            }
 
             // Preloads from index 2, the first added page, then rewinds and steps forward once,
             // which lands back on this page.
