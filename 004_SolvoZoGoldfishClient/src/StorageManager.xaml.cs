@@ -385,8 +385,8 @@ namespace SolvoZo.Goldfish.Client
                             try
                             {
                                 // success is set only when the whole copy returns without an
-                                // IOException or UnauthorizedAccessException. CopyAll itself skips
-                                // single files that fail, so those do not block the delete below.
+                                // IOException or UnauthorizedAccessException. CopyAll also throws
+                                // when a single file fails, so the old files are then kept.
                                 CopyDirectory(core.AudioPath, newPath);
                                 success = true;
                             }
@@ -401,6 +401,10 @@ namespace SolvoZo.Goldfish.Client
                                 // The old folder is deleted recursively, including any subfolders
                                 // copied along with the audio.
                                 System.IO.Directory.Delete(core.AudioPath, true);
+                            }
+                            else
+                            {
+                                return;
                             }
 
                             // Update
@@ -442,8 +446,8 @@ namespace SolvoZo.Goldfish.Client
 
         /// <summary>
         /// Copies recursively and overwrites files that already exist in the target. A file that
-        /// throws an IOException, UnauthorizedAccessException or ArgumentException is skipped and
-        /// the rest are still copied.
+        /// throws an IOException, UnauthorizedAccessException or ArgumentException stops the copy
+        /// and the exception is passed on to the caller.
         /// </summary>
         private static void CopyAll(DirectoryInfo source, DirectoryInfo target)
         {
@@ -461,11 +465,11 @@ namespace SolvoZo.Goldfish.Client
                     fi.CopyTo(System.IO.Path.Combine(target.ToString(), fi.Name), true);
                 }
                 catch (IOException)
-                { }
+                { throw; }
                 catch (UnauthorizedAccessException)
-                { }
+                { throw; }
                 catch (ArgumentException)
-                { }
+                { throw; }
             }
 
             // Copy each subdirectory using recursion.
@@ -612,7 +616,11 @@ namespace SolvoZo.Goldfish.Client
             else
             {
                 forms.MessageBox.Show(e.ExceptionObject.ToString(), "NoiseTools", forms.MessageBoxButtons.OK, forms.MessageBoxIcon.Error);
+                // Restart core
+                core.Restart();
+
                 progPopup.Close();
+                Refresh();
             }
         }
 
