@@ -148,6 +148,8 @@ namespace SolvoZo.Goldfish.Client {
         /// </summary>
         private void Bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
             this.timer.Stop();
+            if (e.Error != null)
+                MessageBox.Show(this, e.Error.Message, this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
             this.Close();
         }
 
