@@ -296,6 +296,20 @@ namespace SolvoZo.Goldfish.Client
                 dateTime.Kind);
         }
 
+        // The list of Databazes leaves out the current database and any file that no longer
+        // exists, so an index into it is mapped to the core's list by path.
+        private int CoreDatabaseIndex(int databazesIndex)
+        {
+            for (int i = 0; i < core.Databases.Length; i++)
+            {
+                if (core.Databases[i].Path.Trim() == databazes[databazesIndex].path)
+                {
+                    return i;
+                }
+            }
+            return databazesIndex;
+        }
+
         /// <summary>
         /// transfers measurements from one database to another
         /// </summary>
@@ -413,10 +427,7 @@ namespace SolvoZo.Goldfish.Client
             }));
 
 
-            if (core.CurrentDatabase <= DatabaseLocationId && core.CurrentDatabase != -1)
-            {
-                DatabaseLocationId++;
-            }
+            DatabaseLocationId = CoreDatabaseIndex(DatabaseLocationId);
 
             DBConnection db = new DBConnection(core.Databases[DatabaseLocationId].Path, false);
 
@@ -1094,13 +1105,8 @@ namespace SolvoZo.Goldfish.Client
                         {
                             start = (DateTime)dtStartDate.SelectedDate;
                             end = (DateTime)dtEndDate.SelectedDate;
-                            start.AddSeconds(-start.Second);
-                            start.AddMinutes(-start.Minute);
-                            start.AddHours(-start.Hour);
-
-                            end.AddSeconds(60 - start.Minute);
-                            end.AddMinutes(60 - start.Minute);
-                            end.AddHours(24 - start.Minute);
+                            start = start.Date;
+                            end = end.Date.AddDays(1);
                         }
 
 
@@ -1184,10 +1190,7 @@ namespace SolvoZo.Goldfish.Client
                 {
                     return;
                 }
-                if (core.CurrentDatabase <= sourceId && core.CurrentDatabase != -1)
-                {
-                    sourceId++;
-                }
+                sourceId = CoreDatabaseIndex(sourceId);
 
 
 
@@ -1301,10 +1304,11 @@ namespace SolvoZo.Goldfish.Client
 
             DBReader dReader1 = db1.ExecuteReader(command);
 
-            ForeignReferenceObtainer foreign = new ForeignReferenceObtainer(core.Databases[sourceId].Path);
+            string path = sourceId == -1 ? core.MainDatabase.DatabaseFile : core.Databases[sourceId].Path;
+            ForeignReferenceObtainer foreign = new ForeignReferenceObtainer(path);
 
             // ADO.NET DataTable holds the results
-            ad.SetUp(core.Databases[sourceId].Path,
+            ad.SetUp(path,
                       foreign.GetPersonReferance(),
                       "*");
 
@@ -1390,15 +1394,8 @@ namespace SolvoZo.Goldfish.Client
             }
             else
             {
-                start = (DateTime)dtStartDate.DisplayDate;
-                end = (DateTime)dtEndDate.DisplayDate;
-                start.AddSeconds(-start.Second);
-                start.AddMinutes(-start.Minute);
-                start.AddHours(-start.Hour);
-
-                end.AddSeconds(60 - end.Second);
-                end.AddMinutes(60 - end.Minute);
-                end.AddHours(24 - end.Hour);
+                start = ((DateTime)dtStartDate.SelectedDate).Date;
+                end = ((DateTime)dtEndDate.SelectedDate).Date.AddDays(1);
 
             }
 
@@ -1458,6 +1455,7 @@ namespace SolvoZo.Goldfish.Client
                 }
                 else
                 {
+                    command.CommandText += " where Place = -1";
                     listMeasurements.ItemsSource = null;
                 }
             }
@@ -1483,6 +1481,7 @@ namespace SolvoZo.Goldfish.Client
                 }
                 else
                 {
+                    command.CommandText += " where Project = -1";
                     listMeasurements.ItemsSource = null;
                 }
             }
@@ -1780,16 +1779,16 @@ namespace SolvoZo.Goldfish.Client
 
                     //### f i l e : c o r e c t   d a t a b a s e _ n u m b e r###########################################################################################
                     // fixes the database index for databases models
-                    // the list of Databazes leaves out the current database, so every index at or after
-                    // the current database is one lower than its location in the core
+                    // the list of Databazes leaves out the current database and any missing file, so
+                    // each index is mapped to its location in the core by path
 
-                    if (ccore.CurrentDatabase <= destinationId && ccore.CurrentDatabase != -1)
+                    if (destinationId != -1)
                     {
-                        destinationId++;
+                        destinationId = CoreDatabaseIndex(destinationId);
                     }
-                    if (ccore.CurrentDatabase <= sourceId && ccore.CurrentDatabase != -1)
+                    if (sourceId != -1)
                     {
-                        sourceId++;
+                        sourceId = CoreDatabaseIndex(sourceId);
                     }
                     //### f i l e : c o r e c t   d a t a b a s e _ n u m b e r########################################################################## e n d #################
 
@@ -2050,6 +2049,7 @@ namespace SolvoZo.Goldfish.Client
             catch (Exception er)
             {
                 Logger.Exception(er, "wcf connection");
+                throw;
             }
         }
         #endregion
