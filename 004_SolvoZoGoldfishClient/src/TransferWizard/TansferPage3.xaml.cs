@@ -301,8 +301,8 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
                 this.placeGrid.Visibility = Visibility.Hidden;
                 this.projectGrid.Visibility = Visibility.Hidden;
 
-                // This handler fills the grid through the local filter methods only, and it does
-                // not consult tw.p1.source.
+                // This handler fills the grid through the local filter methods, and leaves a
+                // remote source to SearchAndFilter.
                 this.meas = new List<GoldfishMeasurement>();
 
                 if (this.rbDates.IsChecked.Value)
@@ -329,7 +329,14 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
                 // Setting the source to null first makes the grid rebind fully and drop its old
                 // selection.
                 this.listMeasurements.ItemsSource = null;
-                this.listMeasurements.ItemsSource = this.meas;
+                if (tw.p1.source != DatabaseType.Wcf)
+                {
+                    this.listMeasurements.ItemsSource = this.meas;
+                }
+                else
+                {
+                    this.SearchAndFilter();
+                }
             }
             catch (Exception)
             {
