@@ -198,9 +198,12 @@ namespace SolvoZo.Goldfish.Client.Transferring
                             
                         else if (ty.Name == "Byte[]")
                         {
-                            // GetBytes returns the number of bytes copied, so the cell holds that
-                            // count and not the data itself.
-                            temprow[columns[i]] = reader.GetBytes(i, 0, buffer, 0, 20000000);
+                            // GetBytes returns the number of bytes copied, so that many bytes are
+                            // copied out of the shared buffer into the cell.
+                            long n = reader.GetBytes(i, 0, buffer, 0, 20000000);
+                            byte[] data = new byte[n];
+                            Array.Copy(buffer, data, n);
+                            temprow[columns[i]] = data;
                         }
                            
                         else if (ty.Name == "Double")
@@ -208,7 +211,7 @@ namespace SolvoZo.Goldfish.Client.Transferring
                             temprow[columns[i]] = reader.GetDouble(i);
                         }
                             
-                        else if (ty.Name == "Float")
+                        else if (ty.Name == "Single")
                         {
                             temprow[columns[i]] = reader.GetFloat(i);
                         }
