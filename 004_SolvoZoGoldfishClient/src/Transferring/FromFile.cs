@@ -81,7 +81,10 @@ namespace SolvoZo.Goldfish.Client.Transferring
             reader.Dispose();
             db.Close();
             db.Dispose();
-            max = Convert.ToInt32(previewValues[0].ItemArray[0]);
+            if (!(previewValues[0].ItemArray[0] is DBNull))
+            {
+                max = Convert.ToInt32(previewValues[0].ItemArray[0]);
+            }
             // DoImport completes through a callback, so this polls until the flag is set.
             mtp.DoImport();
             finished = true;
@@ -106,10 +109,10 @@ namespace SolvoZo.Goldfish.Client.Transferring
             for (int i = 0; i < previewValues.Count(); i++)
             {
                 bool found = false;
-                // Columns 8 and 6 are compared as name and instrument, by position in the schema
+                // Columns 8 and 3 are compared as name and instrument, by position in the schema
                 // order.
                 string name2 = previewValues[i].ItemArray[8].ToString();
-                string instru2 = previewValues[i].ItemArray[6].ToString();
+                string instru2 = previewValues[i].ItemArray[3].ToString();
                 for (int j = 0; j < measu.Count; j++)
                 {
                     if (measu[j].name == name2 && measu[j].Instrument == instru2)
@@ -181,7 +184,7 @@ namespace SolvoZo.Goldfish.Client.Transferring
             db.Dispose();
             for (int i = 0; i < previewValues.Count(); i++)
             {
-                max.Add(Convert.ToInt32(previewValues[i].ItemArray[0]));
+                max.Add(previewValues[i].ItemArray[0] is DBNull ? -1 : Convert.ToInt32(previewValues[i].ItemArray[0]));
             }
 
             mtp.DoImport();
@@ -203,7 +206,7 @@ namespace SolvoZo.Goldfish.Client.Transferring
             List<int> found = new List<int>();
             // Removes rows whose ID equals the recorded maximum, so that pre-existing row is
             // dropped from the new set.
-            for (int i = 0; i < max.Count; i++)
+            for (int i = 0; i < max.Count && i < previewValues.Count(); i++)
             {
                 if (Convert.ToInt32(previewValues[i].ItemArray[0]) == max[i])
                 {
@@ -223,7 +226,7 @@ namespace SolvoZo.Goldfish.Client.Transferring
             for (int i = 0; i < values.Count(); i++)
             {
                 string name2 = values[i].ItemArray[8].ToString();
-                string instru2 = values[i].ItemArray[6].ToString();
+                string instru2 = values[i].ItemArray[3].ToString();
                 for (int j = 0; j < measu.Count; j++)
                 {
                     if (measu[j].name == name2 && measu[j].Instrument == instru2)
