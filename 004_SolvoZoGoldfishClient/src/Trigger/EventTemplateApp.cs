@@ -26,7 +26,7 @@ namespace SolvoZo.Goldfish.Client.Trigger
 
         // Public
         public bool Status { get { 
-                if(rules.Count == 0)
+                if(rules == null || rules.Count == 0)
                 {
                     return false;
                 }
