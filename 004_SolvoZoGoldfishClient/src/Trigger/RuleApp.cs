@@ -133,7 +133,7 @@ namespace SolvoZo.Goldfish.Client.Trigger
             this.sustainDuration = setSustainDuration;
             // With a 1000 ms time constant and 125 ms rate: 1 - 1/(8 + 1) ≈ 0.889 weight on the
             // previous level.
-            filterCoeff = 1.0f - (1.0f / (this.timeConstant / 1000 / (setRate / 1000) + 1.0f));
+            filterCoeff = 1.0f - (1.0f / (this.timeConstant / 1000 / (this.Rate / 1000) + 1.0f));
         }
 
         public override void Reset()
@@ -278,6 +278,7 @@ namespace SolvoZo.Goldfish.Client.Trigger
 
         float Value;
         float PrevValue;
+        float FilteredValue;
 
         public RoCRuleApp(RoCRule roc, float setRate, int setSustainDuration) : base()
         {
@@ -295,12 +296,12 @@ namespace SolvoZo.Goldfish.Client.Trigger
             Initialised = false;
             // Number of samples covering period seconds: period 2 at 125 ms gives 16 samples
             // before evaluation starts.
-            InitCounter = (int)((((float)period) * 1000) / setRate);
+            InitCounter = (int)((((float)period) * 1000) / this.Rate);
             // id,SamplePerSec,period
             buffer = new RoCBuffer(roc.Type, SamplePerSec, period);
             // Unlike LevelRuleApp, the time constant is not divided by 1000 here, so it is taken
             // in other units.
-            filterCoeff = 1.0f - (1.0f / ((float)this.timeConstant / (setRate / 1000) + 1.0f));
+            filterCoeff = 1.0f - (1.0f / ((float)this.timeConstant / (this.Rate / 1000) + 1.0f));
         }
 
         public override void Reset()
@@ -413,9 +414,10 @@ namespace SolvoZo.Goldfish.Client.Trigger
 
             //Apply filter coeff
             PrevValue = Value;
-            // PrevValue holds the last rate of change, not the last filtered level, so the
-            // smoothing mixes in that difference.
-            float filteredVal = 10 * (float)Math.Log10((1 - filterCoeff) * (float)Math.Pow(10, (inputVal / 10)) + (filterCoeff) * (float)Math.Pow(10, (PrevValue / 10)));
+            // PrevValue holds the last rate of change; the smoothing mixes in the last filtered
+            // level kept in FilteredValue.
+            float filteredVal = 10 * (float)Math.Log10((1 - filterCoeff) * (float)Math.Pow(10, (inputVal / 10)) + (filterCoeff) * (float)Math.Pow(10, (FilteredValue / 10)));
+            FilteredValue = filteredVal;
 
             //Add to buffer            
             buffer.Add(filteredVal);
