@@ -36,6 +36,7 @@ namespace SolvoZo.Goldfish.Client.Trigger
 			set
             {
                 this.template = value;
+                this.lstRules.ItemsSource = this.template.TemplateRulesCollection;
             }
 		}
 
