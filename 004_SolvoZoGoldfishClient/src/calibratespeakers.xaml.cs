@@ -383,6 +383,7 @@ namespace SolvoZo.Goldfish.Client
 						}));
 
 						this.Dispatcher.Invoke(new Action(ChangeStage));
+						return;
 					}
 					else
 						timer.Start();
