@@ -17,6 +17,7 @@ namespace SolvoZo.Goldfish.Client
 		private GoldfishCore core;
 		private GoldfishGroup group;
 		private IList<GoldfishMeasurement> measurements;
+		private readonly List<UIElement> rowControls = new List<UIElement>();
 
 		public GroupPreview()
 		{
@@ -50,8 +51,10 @@ namespace SolvoZo.Goldfish.Client
 			
 
 			// Only the first ten measurements are shown, one for each row defined in gridList.
-			// Rows added earlier are not cleared, so a second Load places new controls over the
-			// old ones.
+			// Rows added by an earlier Load are removed first.
+			foreach (UIElement old in rowControls)
+				gridList.Children.Remove(old);
+			rowControls.Clear();
 			for (int i = 0; i < 10 && i < measurements.Count; i++)
 			{
 				Image img = new Image();
@@ -61,6 +64,7 @@ namespace SolvoZo.Goldfish.Client
 				img.SetValue(Grid.RowProperty, pos);
 				img.SetValue(Grid.ColumnProperty, 0);
 				gridList.Children.Add(img);
+				rowControls.Add(img);
 
 				
 
@@ -70,6 +74,7 @@ namespace SolvoZo.Goldfish.Client
 				lbl.SetValue(Grid.RowProperty, pos);
 				lbl.SetValue(Grid.ColumnProperty, 1);
 				gridList.Children.Add(lbl);
+				rowControls.Add(lbl);
 
 				lbl = new Label();
 				lbl.Content = measurements[i].StartTime;
@@ -77,6 +82,7 @@ namespace SolvoZo.Goldfish.Client
 				lbl.SetValue(Grid.RowProperty, pos);
 				lbl.SetValue(Grid.ColumnProperty, 2);
 				gridList.Children.Add(lbl);
+				rowControls.Add(lbl);
 			}
 		}
 
