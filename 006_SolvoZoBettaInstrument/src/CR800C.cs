@@ -560,6 +560,10 @@ namespace SolvoZo.Betta.Instrument
             {
                 throw new BusyException();
             }
+            if (type != "TimeHistory")
+            {
+                throw new ArgumentException("Measurement type not supported");
+            }
             ThreadPool.QueueUserWorkItem(delegate (object state)
             {
                 currentDownloadType = type;
@@ -589,9 +593,8 @@ namespace SolvoZo.Betta.Instrument
                         }
                     }
 
-                    // With no headers or no matches, the mobile app stores fake data and finishes
-                    // here. The desktop falls through with nothing sent, so busy is not cleared on
-                    // this path.
+                    // With no headers or no matches, the mobile app stores fake data and the
+                    // desktop reports an empty result. Both finish here.
                     if (timeHistoryHeadersList.Count == 0 || downloadMeasurements.Count == 0)
                     {
                         // No time histories exist in the instrument -- add some fake data
@@ -608,6 +611,14 @@ namespace SolvoZo.Betta.Instrument
                             CleanUp();
                             return;
                         }
+
+                        statusMessage = "Done";
+                        InvokeDownloadCompleted(currentDownloadType, true, timeHistoryMeasList);
+                        if (wasLiveDataEnabled)
+                        {
+                            StartLiveData(currentLiveDataTypes);
+                        }
+                        CleanUp();
                     }
                     else
                     {
@@ -1393,11 +1404,10 @@ namespace SolvoZo.Betta.Instrument
                 {
                     if (timeHistoryBlocks.Count > 0)
                     {
-                        // The block goes to the header at the current position in
-                        // downloadMeasurements. This stays aligned with GetNextTimeHistoryHeader
-                        // only while both use the same index.
-                        var currentKVP = downloadMeasurements.ElementAt(currentTimeHistoryRecord);
-                        TimeHistoryHeader currentTimeHistoryHeader = currentKVP.Key;
+                        // The block goes to the header that GetNextTimeHistoryHeader gives for the
+                        // current position.
+                        var currentKVP = CurrentNoiseSystem == NoiseSystem.MobileApp ? downloadMeasurements.ElementAt(currentTimeHistoryRecord) : default(KeyValuePair<TimeHistoryHeader, Measurement>);
+                        TimeHistoryHeader currentTimeHistoryHeader = GetNextTimeHistoryHeader();
                         string stringList = "";
                         foreach (string hex in timeHistoryBlocks)
                         {
