@@ -431,7 +431,7 @@ namespace SolvoZo.Betta.Instrument
 					try
 					{
                         // ReadMemory is called at most twice: once here, and once more below after
-                        // a busy or timeout result. There is no further retry loop.
+                        // a busy, timeout or connection error. There is no further retry loop.
                         block = instrument.ReadMemory(startPosition, blockLength);
 					}
 					catch (BusyException)
@@ -443,14 +443,17 @@ namespace SolvoZo.Betta.Instrument
 				    catch (RemotingException ex)
 				    {
 				        Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+				        busy = true;
 				    }
 				    catch (WebException ex)
 				    {
 				        Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+				        busy = true;
 				    }
 				    catch (SocketException ex)
 				    {
 				        Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+				        busy = true;
 				    }
 				}
 				catch (TimeoutException)
@@ -483,9 +486,8 @@ namespace SolvoZo.Betta.Instrument
                         SolvoZo.SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
                     }
 
-					// The message is shown only after the second attempt fails. If the first
-					// attempt throws a remoting, web or socket exception, block stays empty and
-					// nothing is shown.
+					// The message is shown only after the second attempt fails. A remoting, web or
+					// socket exception on the first attempt also leads to the second attempt.
 					if (block == "")
 					{
 						MessageBox.Show(Squid.Languages.Language.CannotLoadInstrumentSettings, instrument.Name, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -853,6 +855,12 @@ namespace SolvoZo.Betta.Instrument
 		/// </summary>
 		private void SaveToInstrument()
 		{
+			if (StorageChanged && !IsDurationText(txtDuration.Text))
+			{
+				MessageBox.Show(Squid.Languages.Language.ErrorSavingSettings, "CR:800C", MessageBoxButton.OK, MessageBoxImage.Error);
+				return;
+			}
+
 			this.Cursor = Cursors.Wait;
 			lblStatus.Content = Squid.Languages.Language.SavingChanges;
 			proStatus.Value = 0;
@@ -1024,6 +1032,25 @@ namespace SolvoZo.Betta.Instrument
 				data = data.Substring(2);
 				cycle++;
 			}
+		}
+
+		/// <summary>
+		/// This tells whether the text is a duration of the form hh:mm:ss with two digits each.
+		/// </summary>
+		private static bool IsDurationText(string text)
+		{
+			if (text == null || text.Length != 8 || text[2] != ':' || text[5] != ':')
+			{
+				return false;
+			}
+			foreach (int i in new[] { 0, 1, 3, 4, 6, 7 })
+			{
+				if (text[i] < '0' || text[i] > '9')
+				{
+					return false;
+				}
+			}
+			return true;
 		}
 
 		/// <summary>
