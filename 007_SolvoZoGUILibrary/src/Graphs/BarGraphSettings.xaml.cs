@@ -66,11 +66,14 @@ namespace SolvoZo.GUILibrary.Graphs
 		}
 
 		/// <summary>
-		/// If either number box is cleared, Value is null and .Value throws
-		/// InvalidOperationException.
+		/// If either number box is cleared, Value is null and the dialog stays open
+		/// without applying anything.
 		/// </summary>
 		private void btnOK_Click(object sender, RoutedEventArgs e)
 		{
+			if (!numMin.Value.HasValue || !numMax.Value.HasValue)
+				return;
+
 			float min = (float)numMin.Value.Value;
 			float max = (float)numMax.Value.Value;
 
