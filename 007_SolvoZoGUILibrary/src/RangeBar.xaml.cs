@@ -56,13 +56,13 @@ namespace SolvoZo.GUILibrary
 		}
 		private static void Changed( DependencyObject obj, DependencyPropertyChangedEventArgs e )
 		{
-			// Minimum changes never redraw here, and Maximum redraws only when set to something
-			// other than 100. The next resize redraws in any case.
+			// Start, End, Minimum and Maximum changes all redraw here.
+			// The next resize redraws in any case.
 			if( e.Property == StartProperty || e.Property == EndProperty )
 			{
 				( (RangeBar)obj ).Redraw();
 			}
-			else if( e.Property == MaximumProperty && (double)e.NewValue != 100 )
+			else if( e.Property == MaximumProperty || e.Property == MinimumProperty )
 			{
 				( (RangeBar)obj ).Redraw();
 			}
