@@ -66,6 +66,8 @@ namespace SolvoZo.GUILibrary
             if (columnHiding)
             {
                 ((GridView)this.View).ColumnHeaderTemplate = this.Resources["HeaderTemplate"] as DataTemplate;
+                foreach (GridViewColumn column in ((GridView)this.View).Columns)
+                    column.Width = double.NaN;
 
                 // Widening waits 50 ms so that layout has produced ActualWidth. The timer fires on
                 // a pool thread, hence the dispatcher call. Each call makes a new timer.
@@ -88,8 +90,8 @@ namespace SolvoZo.GUILibrary
 
         private void ResizeColumns()
         {
-            // Adds 30 to each width to leave room for the close glyph. Repeated refreshes keep
-            // adding 30 each time.
+            // Adds 30 to each width to leave room for the close glyph. RefreshView first resets
+            // widths to auto, so repeated refreshes do not accumulate.
             foreach (GridViewColumn column in ((GridView)View).Columns)
                 column.Width = column.ActualWidth + 30;
         }
@@ -163,7 +165,9 @@ namespace SolvoZo.GUILibrary
                 this.Items.SortDescriptions.Add(sd);
             }
             catch (System.InvalidOperationException)
-            { }
+            {
+                this.Items.SortDescriptions.Clear();
+            }
             this.Items.Refresh();
         }
 
