@@ -119,9 +119,9 @@ namespace SolvoZo.Betta.GUI
             {
                 // Fill day based on appointments
                 day.items.Clear();
-                // The slots are written back in collection order, each with its duration taken
+                // The slots are written back in start-time order, each with its duration taken
                 // from its edited start and end.
-                foreach (CalendarDayItem cdi in appointments)
+                foreach (CalendarDayItem cdi in appointments.OrderBy(item => item.Start))
                 {
                     CalendarSlot cs = cdi.Item;
                     cs.Duration = cdi.End - cdi.Start;
