@@ -416,14 +416,14 @@ namespace SolvoZo.Betta.GUI
                     // The weekday order here is the same Monday..Sunday order that GetTemplates
                     // uses.
                     DayOfWeek day = (DayOfWeek)((i + 1) % 7);
-                    if (cwi.GetDay(day))
+                    if (cwi.GetDay(day) && !all.Contains(day))
                     {
                         all.Add(day);
                     }
                 }
             }
 
-            // Weekday flags are counted across all weekly templates. The dialog only closes with
+            // Distinct weekdays are counted across all weekly templates. The dialog only closes with
             // OK once at least seven are counted.
             if (all.Count < 7)
             {
