@@ -36,7 +36,15 @@ namespace SolvoZo.Betta.GUI.Data
 
         public override int GetHashCode()
         {
-            return unchecked(17 * 23) + (items != null ? items.GetHashCode() : 0);
+            int hash = 17;
+            if (items != null)
+            {
+                foreach (CalendarSlot slot in items)
+                {
+                    hash = unchecked(hash * 23 + slot.GetHashCode());
+                }
+            }
+            return hash;
         }
 
 
