@@ -60,6 +60,7 @@ public partial class GraphUI : UserControl, IDisposable {
 	DateTime playMarker;
 	Marker movingMarker;
 	Marker movingMarkerOriginal;
+	double selectionAnchor;
 
 	#region Public Properties
 
@@ -640,14 +641,15 @@ public partial class GraphUI : UserControl, IDisposable {
 				if(adjustedMouseX > graph.GraphAreaRight) {
 					adjustedMouseX = graph.GraphAreaRight;
 				}
-				// When the mouse is left of the selection's left edge, the width becomes the
-				// distance and the left edge moves back by that amount.
-				double relativePos = adjustedMouseX - selection.Margin.Left;
+				// When the mouse is left of the point where the selection started, the width
+				// becomes the distance and the left edge moves back from that point by that amount.
+				double relativePos = adjustedMouseX - selectionAnchor;
 				if(relativePos < 0) {
 					selection.Width = Math.Abs(relativePos);
-					selection.Margin = new Thickness(selection.Margin.Left - selection.Width, selection.Margin.Top, 0, 0);
+					selection.Margin = new Thickness(selectionAnchor - selection.Width, selection.Margin.Top, 0, 0);
 				} else {
 					selection.Width = relativePos;
+					selection.Margin = new Thickness(selectionAnchor, selection.Margin.Top, 0, 0);
 				}
 				return;
 			}
@@ -720,6 +722,7 @@ public partial class GraphUI : UserControl, IDisposable {
 					// The selection starts one pixel below the plot top and is one pixel shorter,
 					// so it stays inside the plot height.
 					selection.Margin = new Thickness(adjustedMouseX, graph.GraphAreaTop + 1, 0, 0);
+					selectionAnchor = adjustedMouseX;
 					selection.Width = 0;
 					selection.Height = graph.GraphAreaHeight - 1;
 					selection.Visibility = Visibility.Visible;
@@ -751,7 +754,7 @@ public partial class GraphUI : UserControl, IDisposable {
 				} else if(e.GetPosition(this).Y >= graph.GraphAreaTop) { // GRAPH AREA
 					if(e.GetPosition(this).X <= graph.GraphAreaRight) {
 						if(e.GetPosition(this).X >= graph.GraphAreaLeft && selection.Visibility == Visibility.Visible) {
-							double width = e.GetPosition(this).X - selection.Margin.Left;
+							double width = e.GetPosition(this).X - selectionAnchor;
 							// Zero width means press and release at the same X, so no span is
 							// selected.
 							if(width == 0) {	//just a click
@@ -759,9 +762,10 @@ public partial class GraphUI : UserControl, IDisposable {
 								break;
 							} else if(width < 0) { //select in reverse
 								selection.Width = Math.Abs(width);
-								selection.Margin = new Thickness(selection.Margin.Left - selection.Width, selection.Margin.Top, 0, 0);
+								selection.Margin = new Thickness(selectionAnchor - selection.Width, selection.Margin.Top, 0, 0);
 							} else {
 								selection.Width = width;
+								selection.Margin = new Thickness(selectionAnchor, selection.Margin.Top, 0, 0);
 							}
 							DateTime selectionStart = graph.PositionToTime(graph.ViewStartTime, (int)selection.Margin.Left - graph.GraphAreaLeft);
 							// The end time is taken one pixel past the selection's right edge.
