@@ -179,7 +179,7 @@ namespace SolvoZo.Betta.GUI.Drawing
         public bool SetSnippets(IList<AudioSnippet> value, AudioManager manager)
         {
             // Returns false both for the same list instance and for null. Null leaves Snippets
-            // null, which later drawing and lookup code does not all guard against.
+            // empty.
             if (Snippets == value)
             {
                 return false;
@@ -187,7 +187,7 @@ namespace SolvoZo.Betta.GUI.Drawing
 
             if (value == null)
             {
-                Snippets = null;
+                Snippets = new List<AudioSnippet>();
                 return false;
             }
 
@@ -626,7 +626,7 @@ namespace SolvoZo.Betta.GUI.Drawing
             }
 
             // Fix first sample
-            if (refVals[0] > 80)
+            if (refVals.Count > 0 && refVals[0] > 80)
             {
                 refVals[0] = (int)(refVals[0] * 0.75f);
             }
@@ -1074,9 +1074,9 @@ namespace SolvoZo.Betta.GUI.Drawing
 
                 if (point.X >= left && point.X <= right)
                 {
-                    // Distance to the nearer padded edge. A smaller value means the point is
+                    // Distance to the nearer snippet edge. A smaller value means the point is
                     // nearer that edge.
-                    double distance = Math.Min(point.X - left, right - point.X);
+                    double distance = Math.Min(Math.Abs(point.X - (left + 5)), Math.Abs(right - 5 - point.X));
                     if (distance < nearestDistance)
                     {
                         nearestDistance = distance;
