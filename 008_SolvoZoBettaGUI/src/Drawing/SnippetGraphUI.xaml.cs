@@ -49,6 +49,7 @@ namespace SolvoZo.Betta.GUI.Drawing
         private bool running;
         private AudioManager manager;
         private int selectedSnippet = -1;
+        private double selectionAnchor;
         private DateTime prevStart;
         private DateTime prevEnd;
         private bool alreadyUpdated;
@@ -318,7 +319,7 @@ namespace SolvoZo.Betta.GUI.Drawing
 
         private void contextMenu_Opened(object sender, RoutedEventArgs e)
         {
-            if (selectedSnippet != -1 && SelectedSnippet.NotDownloaded)
+            if (SelectedSnippet != null && SelectedSnippet.NotDownloaded)
             {
                 menuExport.Visibility = Visibility.Collapsed;
                 menuDownload.Visibility = Visibility.Visible;
@@ -575,16 +576,17 @@ namespace SolvoZo.Betta.GUI.Drawing
                 {
                     // When dragging left of the start point, the width is flipped to positive and
                     // the left edge is moved, because a Grid cannot have a negative width.
-                    double dist = e.GetPosition(gridGraphArea).X - this.selection.Margin.Left;
+                    double dist = e.GetPosition(gridGraphArea).X - this.selectionAnchor;
                     if (dist < 0)
                     {
                         this.selection.Width = dist * -1;
-                        this.selection.Margin = new Thickness(this.selection.Margin.Left - this.selection.Width, this.selection.Margin.Top, 0, 0);
+                        this.selection.Margin = new Thickness(this.selectionAnchor - this.selection.Width, this.selection.Margin.Top, 0, 0);
                         return;
                     }
                     else
                     {
                         this.selection.Width = dist;
+                        this.selection.Margin = new Thickness(this.selectionAnchor, this.selection.Margin.Top, 0, 0);
                         return;
                     }
 
@@ -614,6 +616,7 @@ namespace SolvoZo.Betta.GUI.Drawing
                 // Start selection
                 this.selection.Visibility = Visibility.Collapsed;
                 this.selection.Margin = new Thickness(e.GetPosition(gridGraphArea).X, graph.GraphAreaTop + 1, 0, 0);
+                this.selectionAnchor = e.GetPosition(gridGraphArea).X;
                 this.selection.Width = 0;
                 this.selection.Height = graph.GraphAreaHeight - 1;
                 this.selection.Visibility = Visibility.Visible;
@@ -633,7 +636,7 @@ namespace SolvoZo.Betta.GUI.Drawing
             if (e.ChangedButton == MouseButton.Left)
             {
                 // End of selection
-                double dist = e.GetPosition(gridGraphArea).X - this.selection.Margin.Left;
+                double dist = e.GetPosition(gridGraphArea).X - this.selectionAnchor;
                 // A press and release at the same x is a click, not a selection. It hides the
                 // rectangle and falls through to choosing the nearest snippet.
                 if (dist == 0)
@@ -646,11 +649,12 @@ namespace SolvoZo.Betta.GUI.Drawing
                     if (dist < 0)
                     {
                         this.selection.Width = dist * -1;
-                        this.selection.Margin = new Thickness(this.selection.Margin.Left - this.selection.Width, this.selection.Margin.Top, 0, 0);
+                        this.selection.Margin = new Thickness(this.selectionAnchor - this.selection.Width, this.selection.Margin.Top, 0, 0);
                     }
                     else
                     {
                         this.selection.Width = dist;
+                        this.selection.Margin = new Thickness(this.selectionAnchor, this.selection.Margin.Top, 0, 0);
                     }
                     return;
                 }
