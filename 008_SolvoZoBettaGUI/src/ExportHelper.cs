@@ -289,7 +289,7 @@ namespace SolvoZo.Betta.GUI
                             }
                             for (int i = start; i < start + count2; i++)
                             {
-                                DateTime lastTime = timeIncrementing;
+                                DateTime lastTime = Converter.AddSecondsAccurately(block.StartTime, Math.Round(1 / block.SampleRate, 4) * i);
                                 times.Add(lastTime);
 
                                 // The sample interval is rounded to 4 decimals so that times
@@ -423,7 +423,13 @@ namespace SolvoZo.Betta.GUI
                                 if (dateIndex.ContainsKey(time))
                                 {
                                     int row = dateIndex[time] + 1;
+                                    for (int blankRow = seriesRow; blankRow < row; blankRow++)
+                                    {
+                                        exportData[blankRow].Add("");
+                                        progressCount3++;
+                                    }
                                     exportData[row].Add(values[i].ToString());
+                                    seriesRow = row + 1;
                                     progressCount3++;
 
                                     if (progress != null)
@@ -433,14 +439,12 @@ namespace SolvoZo.Betta.GUI
                                 }
                             }
 
-                            // seriesRow advances by the number of samples in the block, assuming
-                            // each sample occupied one consecutive row.
-                            seriesRow += count2;
+                            // seriesRow already points at the row after the last filled sample.
                         }
                     }
 
                     //Add the blank columns if there isn't data.
-                    for (int row = seriesRow; row < exportData.Count - 1; row++)
+                    for (int row = seriesRow; row < exportData.Count; row++)
                     {
                         exportData[row].Add("");
                         progressCount3++;
