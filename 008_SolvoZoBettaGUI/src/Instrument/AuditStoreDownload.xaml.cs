@@ -117,6 +117,9 @@ namespace SolvoZo.Betta.GUI.Instrument
         /// </summary>
         private void btnDownload_Click(object sender, RoutedEventArgs e)
         {
+            // ignore the click while a download is still running
+            if (bw.IsBusy)
+                return;
             // store the selected instrument
             selectedInstrument = (string)cmbInstrument.SelectedItem;
             // start the work
@@ -144,8 +147,8 @@ namespace SolvoZo.Betta.GUI.Instrument
                 if (item.Name != selectedInstrument || item.Connection.Type != "USB2")
                     continue;
 
-                // Only IOException is caught here; any other exception ends DoWork and reaches
-                // RunWorkerCompleted, which ignores e.Error.
+                // Only IOException is caught here and passed on as the result; any other exception
+                // ends DoWork and reaches RunWorkerCompleted as e.Error.
                 try
                 {
                     // TELL THE USER
@@ -211,7 +214,7 @@ namespace SolvoZo.Betta.GUI.Instrument
                         }, ref cancel, timeStart, timeEnd);
                     }
                 }
-                catch (IOException) { }
+                catch (IOException ex) { e.Result = ex; }
             }
         }
         /// <summary>
@@ -246,6 +249,12 @@ namespace SolvoZo.Betta.GUI.Instrument
         {
             // turn off the progress bar
             gridProgress.Visibility = Visibility.Collapsed;
+            // report any failure of the work
+            Exception error = e.Error;
+            if (error == null && !e.Cancelled)
+                error = e.Result as Exception;
+            if (error != null)
+                MessageBox.Show(this, error.Message, this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
 
