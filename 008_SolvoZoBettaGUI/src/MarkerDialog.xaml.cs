@@ -196,6 +196,9 @@ namespace SolvoZo.Betta.GUI
             // These bounds come from the marker passed in, not from minStart/maxEnd. On the
             // marker's own start day the earliest selectable time is its start time, and on its
             // end day the latest is its end time. Any other day allows the whole day.
+            if (radDatePicker.SelectedDate == null)
+                return;
+
             if (radDatePicker.SelectedDate.Value.Date == start.Date)
             {
                 radTimePicker.StartTime = start.TimeOfDay;
@@ -225,6 +228,9 @@ namespace SolvoZo.Betta.GUI
             catch (NullReferenceException)
             {
             }
+
+            if (radDatePicker1.SelectedDate == null)
+                return;
 
             if (radDatePicker1.SelectedDate.Value.Date == start.Date)
             {
@@ -266,9 +272,9 @@ namespace SolvoZo.Betta.GUI
             // Each clamp sets SelectedTime again, so this handler runs once more with a value that
             // is now in range.
             Telerik.Windows.Controls.RadTimePicker rtp = sender as Telerik.Windows.Controls.RadTimePicker;
-            if (rtp.SelectedTime.Value < rtp.StartTime)
+            if (rtp.SelectedTime < rtp.StartTime)
                 rtp.SelectedTime = rtp.StartTime;
-            else if (rtp.SelectedTime.Value > rtp.EndTime)
+            else if (rtp.SelectedTime > rtp.EndTime)
                 rtp.SelectedTime = rtp.EndTime;
         }
 
@@ -289,9 +295,9 @@ namespace SolvoZo.Betta.GUI
             {
             }
             Telerik.Windows.Controls.RadTimePicker rtp = sender as Telerik.Windows.Controls.RadTimePicker;
-            if (rtp.SelectedTime.Value < rtp.StartTime)
+            if (rtp.SelectedTime < rtp.StartTime)
                 rtp.SelectedTime = rtp.StartTime;
-            else if (rtp.SelectedTime.Value > rtp.EndTime)
+            else if (rtp.SelectedTime > rtp.EndTime)
                 rtp.SelectedTime = rtp.EndTime;
         }
 
