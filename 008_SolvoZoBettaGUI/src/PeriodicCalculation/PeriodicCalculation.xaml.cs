@@ -749,7 +749,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
             // Only string leaves may be selected. A RadTreeViewItem is a group header ("Leq",
             // "SPL", octave groups…), so its selection is cancelled here. Because of this, the
             // (string) cast in SelectionChangedForlistOrTree holds.
-            if (e.AddedItems != null && e.AddedItems[0] is RadTreeViewItem)
+            if (e.AddedItems != null && e.AddedItems.Count > 0 && e.AddedItems[0] is RadTreeViewItem)
             {
                 e.Handled = true;
             }
