@@ -143,8 +143,7 @@ namespace SolvoZo.Betta.GUI.Report
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            AddToDatabase(connection, ReportName, Description, Details, Category, filename, system);
-            DialogResult = true;
+            DialogResult = AddToDatabase(connection, ReportName, Description, Details, Category, filename, system);
             Close();
         }
 
@@ -231,7 +230,13 @@ namespace SolvoZo.Betta.GUI.Report
                         // subfolders. Other entries overwrite existing files of the same name.
                         if (!entry.FullName.EndsWith("info.json"))
                         {
-                            using (FileStream output = File.Create(GetPackageEntryPath(path, entry.FullName)))
+                            string target = GetPackageEntryPath(path, entry.FullName);
+                            Directory.CreateDirectory(Path.GetDirectoryName(target));
+                            if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\"))
+                            {
+                                continue;
+                            }
+                            using (FileStream output = File.Create(target))
                             {
                                 using (Stream input = entry.Open())
                                 {
