@@ -198,9 +198,12 @@ namespace SolvoZo.Betta.GUI
                     }
                 }
             }
-            catch (Exception) { }
-            // Closes whether the user saved, cancelled or hit an exception. Errors are swallowed,
-            // so nothing is reported.
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            // Closes whether the user saved, cancelled or hit an exception. An error is shown to
+            // the user before the window closes.
             Close();
         }
 
