@@ -192,8 +192,11 @@ namespace SolvoZo.Betta.GUI
                     }
                 }
             }
-            catch (Exception) { }
-            // Closes on save, cancel or any swallowed exception alike.
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            // Closes on save, cancel or after a reported exception alike.
             Close();
         }
 
