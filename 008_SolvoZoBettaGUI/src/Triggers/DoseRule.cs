@@ -157,9 +157,9 @@ namespace SolvoZo.Betta.GUI.Triggers
                 description.Append("% ");
                 // Both ends use the same "hh:mm" format, so an 08:00 start with a 600-minute
                 // period gives "08:00-18:00".
-                description.Append(this.StartTime.ToString("hh:mm"));
+                description.Append(this.StartTime.ToString(@"hh\:mm"));
                 description.Append("-");
-                description.Append(this.EndTime.ToString("hh:mm"));
+                description.Append(this.EndTime.ToString(@"hh\:mm"));
                 return description.ToString();
             }
         }
@@ -177,9 +177,9 @@ namespace SolvoZo.Betta.GUI.Triggers
             description.Append("%+");
             description.Append(this.StepPercent);
             description.Append("% ");
-            description.Append(this.StartTime.ToString("hh:mm"));
+            description.Append(this.StartTime.ToString(@"hh\:mm"));
             description.Append("-");
-            description.Append(this.EndTime.ToString("hh:mm"));
+            description.Append(this.EndTime.ToString(@"hh\:mm"));
             return description.ToString();
         }
 
