@@ -513,9 +513,9 @@ namespace SolvoZo.Betta.GUI.Triggers
                     int ruleNumber = 0;
                     foreach (OldTriggerRule rule in rulE.rules)
                     {
-                        // This range is shifted by one compared with the newer layout, and the old
+                        // This range matches the newer layout, and the old
                         // rule array shrinks instead of being padded.
-                        if (ruleNumber <= triggerStart || ruleNumber > (triggerStart + numberOfRules))
+                        if (ruleNumber < triggerStart || ruleNumber >= (triggerStart + numberOfRules))
                         {
                             newRules.Add(rule);
                         }
