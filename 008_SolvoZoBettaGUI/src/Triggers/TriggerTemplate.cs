@@ -334,7 +334,7 @@ namespace SolvoZo.Betta.GUI.Triggers
 			hash = hash * 23 + (Name != null ? Name.GetHashCode() : 0);
 			hash = hash * 23 + Tolerance.GetHashCode();
 			hash = hash * 23 + MaxEventPerTimer.GetHashCode();
-			hash = hash * 23 + (templateRules != null ? templateRules.GetHashCode() : 0);
+			hash = hash * 23 + (templateRules != null ? templateRules.Count.GetHashCode() : 0);
 			hash = hash * 23 + SustainTime.GetHashCode();
 			hash = hash * 23 + ActionSMS.GetHashCode();
 			hash = hash * 23 + ActionEmail.GetHashCode();
