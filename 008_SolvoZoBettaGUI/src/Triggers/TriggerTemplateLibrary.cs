@@ -577,8 +577,8 @@ namespace SolvoZo.Betta.GUI.Triggers
 			}
 
 			// Saving is delete-then-rewrite: every .oafp under TriggerPath, including subfolders,
-			// is removed first. A template that fails to write below is then gone from disk with
-			// no message to the user.
+			// is removed first. A template that fails to write below is then gone from disk, so
+			// the user is told and the window stays open with the templates still in memory.
 			try {
 				foreach (String file in Directory.GetFiles(core.TriggerPath, "*.oafp", SearchOption.AllDirectories)) {
 					File.Delete(file);
@@ -589,6 +589,7 @@ namespace SolvoZo.Betta.GUI.Triggers
 			} catch (UnauthorizedAccessException) {
 			}
 
+			bool writeFailed = false;
 			try {
 				XmlSerializer xmlSer = new XmlSerializer(typeof(TriggerTemplate));
 				int i = 1;
@@ -608,14 +609,23 @@ namespace SolvoZo.Betta.GUI.Triggers
 						xmlSer.Serialize(writer, tt);
 						writer.Close();
 						writer.Dispose();
-					} catch (IOException) {
-					} catch (UnauthorizedAccessException) {
+					} catch (IOException ex) {
+						Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+						writeFailed = true;
+					} catch (UnauthorizedAccessException ex) {
+						Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+						writeFailed = true;
 					}
 					i++;
 				}
 			} catch (ArgumentException) {
 			} catch (IOException) {
 			} catch (UnauthorizedAccessException) {
+			}
+
+			if (writeFailed) {
+				System.Windows.Forms.MessageBox.Show(GoldfishLanguage.AFPFailed, SquidLanguage.Error, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+				return;
 			}
 
 			this.Close();
