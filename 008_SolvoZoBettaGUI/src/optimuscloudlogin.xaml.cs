@@ -37,7 +37,7 @@ namespace SolvoZo.Betta.GUI {
 
 		public OptimusCloudAccount Account { get; set; }
 
-		private const string EMAIL_REGEX = "[a-z]+@[a-z0-9.-]+\\.[a-z]{2,4}";
+		private const string EMAIL_REGEX = "[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\\.[a-zA-Z]{2,4}";
 
 		private void cancel_Click(object sender, RoutedEventArgs e) {
 			this.Close();
