@@ -344,7 +344,9 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
             // when the pointer comes back.
             if (leftControl)
             {
+                this.RemoveAdorner();
                 e.Action = DragAction.Cancel;
+                System.Windows.Forms.Cursor.Clip = Rectangle.Empty;
             }
 
 
