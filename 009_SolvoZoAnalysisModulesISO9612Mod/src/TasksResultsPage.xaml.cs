@@ -172,12 +172,12 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
             double combinedStandardUncertainty = 0.0;
             double combinedStandardUncertaintyDuration = 0.0;
 
-            // The calculation runs off the UI thread, but it clears and fills taskInfoOC, which is
-            // bound to gvTaskLEX8h. The charts and text boxes are filled only after the await
-            // returns to the UI thread.
+            // The calculation runs off the UI thread; taskInfoOC, which is bound to gvTaskLEX8h, is
+            // cleared and filled through the dispatcher. The charts and text boxes are filled only
+            // after the await returns to the UI thread.
             await Task.Run(() =>
             {
-                taskInfoOC.Clear();
+                Dispatcher.Invoke(() => taskInfoOC.Clear());
                 List<Tuple<Single, float>> leqsWithDurations = new List<Tuple<Single, float>>();
                 List<GoldfishMeasurement> measurementsInGroup = new List<GoldfishMeasurement>();
                 List<MarkerAndMeasurement> markersInGroup = new List<MarkerAndMeasurement>();
@@ -263,7 +263,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
                     }
                     var sensitivityCoefficient = 0;
                     var instrumentUncertainty = ISO9612ResultsHelper.getInstrumentUncertaintyFromMeasurements(measurementsInGroup, dataManager);
-                    taskInfoOC.Add(new TaskInfo(group.GroupName, Math.Round(lcpeak, 1), Math.Round(overallLaeq, 1), Math.Round(lexTaskDuration, 1), standardUncertainty, 0, standardUncertaintyDuration, sensitivityCoefficient, avgDuration, instrumentUncertainty));
+                    Dispatcher.Invoke(() => taskInfoOC.Add(new TaskInfo(group.GroupName, Math.Round(lcpeak, 1), Math.Round(overallLaeq, 1), Math.Round(lexTaskDuration, 1), standardUncertainty, 0, standardUncertaintyDuration, sensitivityCoefficient, avgDuration, instrumentUncertainty)));
                 }
                 // Energetic sum of the per-task LEX,8h values. Example: 85 and 82 dB give
                 // 10·log10(10^8.5 + 10^8.2) ≈ 86.8 dB. With no tasks the sum is 0 and Log10
@@ -293,7 +293,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
                 // Same sum as the line above, plus a duration term built from each task's duration
                 // coefficient and duration uncertainty.
                 combinedStandardUncertaintyDuration = 1.65 * Math.Sqrt(taskInfoOC.Sum(x => (Math.Pow(x.SensitivityCoefficient, 2) * (Math.Pow(x.StandardUncertainty, 2) + Math.Pow(instrumentation, 2) + Math.Pow(distance, 2)))) +
-                                     taskInfoOC.Sum(y => y.SensitivityCoefficientDuration * y.StandardUncertaintyDuration));
+                                     taskInfoOC.Sum(y => Math.Pow(y.SensitivityCoefficientDuration * y.StandardUncertaintyDuration, 2)));
 
                 var valueData = new List<ReportTableDataItem>();
                 foreach (var taskInfo in taskInfoOC)
