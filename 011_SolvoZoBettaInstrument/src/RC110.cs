@@ -289,10 +289,15 @@ namespace SolvoZo.Betta.Instrument {
 			// Addresses are four uppercase hex digits and the end address is start plus length.
 			// For example, start 0x0010 with length 32 sends "0010" then "0030".
 			this.connection.Send("[000DM" + startAddress.ToString("X4") + (startAddress + length).ToString("X4") + "\n");
-			// This waits with no timeout. Only a DM reply clears gettingMemory, and that happens
-			// whether the reply is BUSY or not. A BUSY reply returns the empty string.
+			// This waits for up to 10 s. Only a DM reply clears gettingMemory, and that happens
+			// whether the reply is BUSY or not. A BUSY reply or a timeout returns the empty string.
+			int count = 0;
 			while (gettingMemory) {
 				Thread.Sleep(100);
+				count += 100;
+				if (count >= 10000) {
+					break;
+				}
 			}
 			return memory;
 		}
@@ -367,7 +372,6 @@ namespace SolvoZo.Betta.Instrument {
 				this.InvokeDownloadCompleted("Measurement", false, null);
 				return;
 			}
-			this.downloadFile = new StreamWriter(tempDownloadFile);
 			this.connection.Send("[000NM\n");
 
 			// This loop has no timeout. It ends only when ProcessData gets an NM reply, and a BUSY
@@ -379,10 +383,17 @@ namespace SolvoZo.Betta.Instrument {
 				this.InvokeDownloadCompleted("Measurement", true, new Measurement[0]);
 				return;
 			}
+			this.downloadFile = new StreamWriter(tempDownloadFile);
 			// The flag is raised before LG is sent, so every line that arrives afterwards goes to
 			// StoreDownload and not to the prefix handlers.
 			this.downloadInProgress = true;
-			this.connection.Send("[000LG\n");
+			try {
+				this.connection.Send("[000LG\n");
+			} catch {
+				this.downloadInProgress = false;
+				this.downloadFile.Close();
+				throw;
+			}
 			// The download ends only when the reader sends a "stopping" line. StoreDownload closes
 			// the file and clears the flag, so the file is complete before it is parsed.
 			while (this.downloadInProgress) {
