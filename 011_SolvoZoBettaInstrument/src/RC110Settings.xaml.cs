@@ -332,14 +332,17 @@ namespace SolvoZo.Betta.Instrument
 					catch (RemotingException ex)
 					{
 						SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+						timeout = true;
 					}
 					catch (System.Net.WebException ex)
 					{
 						SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+						timeout = true;
 					}
 					catch (SocketException ex)
 					{
 						SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+						timeout = true;
 					}
 				}
 				catch (TimeoutException)
@@ -764,11 +767,18 @@ namespace SolvoZo.Betta.Instrument
 
 		private void btnSetClock_Click(object sender, RoutedEventArgs e)
 		{
-			DateTime newClock = instrument.SetClock(System.DateTime.Now);
-			// The offset is recomputed from the time the instrument returns, rather than assumed
-			// to be zero.
-			this.timeOffset = newClock.Subtract(System.DateTime.Now);
-			this.Update();
+			try
+			{
+				DateTime newClock = instrument.SetClock(System.DateTime.Now);
+				// The offset is recomputed from the time the instrument returns, rather than assumed
+				// to be zero.
+				this.timeOffset = newClock.Subtract(System.DateTime.Now);
+				this.Update();
+			}
+			catch (TimeoutException ex) { SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR); }
+			catch (RemotingException ex) { SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR); }
+			catch (System.Net.WebException ex) { SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR); }
+			catch (SocketException ex) { SMS.Error.Logger.Exception(ex, LOGGER_CATEGORY_ERROR); }
 		}
 
 		private void GetClock()
