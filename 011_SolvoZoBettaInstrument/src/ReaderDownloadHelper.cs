@@ -362,7 +362,7 @@ namespace SolvoZo.Betta.Instrument
                     cal = float.Parse(new string(
                     measurement["First Cal"].Split(new char[] { ' ' })[0]
                     .Where(c => Char.IsDigit(c) || c == '.' || c == ',' ).ToArray()
-                    ));
+                    ), CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -429,9 +429,8 @@ namespace SolvoZo.Betta.Instrument
             if (measurement.ContainsKey("60 Second Thre Data") && measurement.ContainsKey("60 Second Time History Data"))
             {
                 // The first bucket, taken from the main history data, is put in front of the
-                // second-channel data. In that data the leading '0' characters are trimmed instead
-                // of a fixed 4 being cut.
-                csSettings = measurement["60 Second Time History Data"].Substring(0, 4) + measurement["60 Second Thre Data"].TrimStart(new char[] { '0', '0', '0', '0' });
+                // second-channel data. In that data a fixed 4 digits are cut from the start.
+                csSettings = measurement["60 Second Time History Data"].Substring(0, 4) + measurement["60 Second Thre Data"].Substring(4);
             }
             else if (measurement.ContainsKey("60 Second Dual Data") && measurement.ContainsKey("60 Second Time History Data"))
             {
@@ -448,7 +447,7 @@ namespace SolvoZo.Betta.Instrument
                     cal = float.Parse(new string(
                     measurement["First Cal"].Split(new char[] { ' ' })[0]
                     .Where(c => Char.IsDigit(c) || c == '.' || c == ',').ToArray()
-                    ));
+                    ), CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -534,7 +533,7 @@ namespace SolvoZo.Betta.Instrument
                     cal = float.Parse(new string(
                     measurement["First Cal"].Split(new char[] { ' ' })[0]
                     .Where(c => Char.IsDigit(c) || c == '.' || c == ',').ToArray()
-                    ));
+                    ), CultureInfo.InvariantCulture);
                 }
                 catch
                 {
