@@ -104,7 +104,11 @@ namespace SolvoZo.RTModule {
                 };
 
                 worker.RunWorkerCompleted += (sender, e) => {
-                    loaded = true;
+                    loaded = e.Error == null;
+                    if (e.Error != null) {
+                        Invalid.Text = RTModule.Language.InvalidMeasurement + Environment.NewLine + e.Error.Message;
+                        Valid.Visibility = Visibility.Collapsed;
+                    }
                     Mouse.SetCursor(Cursors.Arrow);
                     // The adorner is looked up through the parent TabItem and TabControl, so this
                     // control has to be hosted inside a TabItem or the cast yields null and the
