@@ -187,6 +187,10 @@ namespace SolvoZo.RTModule
 
 				backgroundWorker.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
 				{
+					if (e.Error != null)
+					{
+						Invalid.Text = RTModule.Language.InvalidMeasurement + Environment.NewLine + e.Error.Message;
+					}
 					// Assumes this control sits in a TabItem inside a TabControl; the adorner is
 					// attached to that TabControl.
 					RemoveBusyAdorner((TabControl)((TabItem)Parent).Parent);
@@ -582,7 +586,7 @@ namespace SolvoZo.RTModule
 			}
 			leqDataList.RemoveAll(d => (((d.Source - 35) <= d.Background) || d.T20 == null));
 
-			FillPanel(thirdDataList, ocataveDataList, leqDataList);
+			FillPanel(leqDataList, ocataveDataList, thirdDataList);
 
 			UpdateUncertity();
 		}
