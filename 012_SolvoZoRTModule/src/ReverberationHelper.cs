@@ -277,9 +277,9 @@ namespace SolvoZo.RTModule
             for (int i = 0; i < tmp.Count(); i++)
             {
                 current += tmp[i];
-                // At the final sample total - current is about 0, so Log10 gives -infinity or NaN.
-                // The clamp below turns a negative result into 0, but it does not catch NaN.
-                result[i] = Energy2dB(total - current);
+                // At the final sample total - current is about 0 and may dip below it, so it is held
+                // at 0 and Log10 gives -infinity. The clamp below turns that result into 0.
+                result[i] = Energy2dB(Math.Max(total - current, 0f));
                 // Levels are floored at 0 dB. Any remaining energy below 1 unit therefore reads as
                 // 0, not as a negative level.
                 if(result[i]<0)
