@@ -96,7 +96,7 @@ namespace SolvoZo.Betta.Communication
 
                     int counter = 0;
                     data = base.GetData();
-                    // Leaves only when carrier detect is held and the latest received text
+                    // Leaves only when carrier detect is held and the text received since dialing
                     // contains CONNECT. Failure replies end it early.
                     while (!carrierDetect || data.IndexOf("CONNECT") < 0)
                     {
@@ -122,7 +122,7 @@ namespace SolvoZo.Betta.Communication
                         }
                         counter += 100;
                         System.Threading.Thread.Sleep(100);
-                        data = base.GetData();
+                        data += base.GetData();
                     }
 
                     // Subscribed only after dialing succeeds, so NO CARRIER during the dial itself
@@ -134,6 +134,7 @@ namespace SolvoZo.Betta.Communication
             }
             catch (CommunicationException ce)
             {
+                Disconnect();
                 // A dial timeout, including a Timeout from Send, is swallowed here and reported
                 // below as ModemNotAvailable. Other failures keep their own message.
                 if (ce.Message != "Timeout")
