@@ -136,6 +136,10 @@ namespace SolvoZo.Betta.Communication
                 {
                     err = true;
                 }
+                catch (ArgumentNullException)
+                {
+                    err = true;
+                }
 
                 if (err)
                     return null;
