@@ -56,9 +56,8 @@ namespace SolvoZo.Betta.Communication
 
                 try
                 {
-					// An invalid value throws ArgumentException, which is ignored. That property
-					// and every one after it keep the SerialPort defaults, and the open still goes
-					// ahead.
+					// An invalid value throws ArgumentException, which is passed on to the outer
+					// handler, so the port is not opened.
 					sPort.PortName = ConnectionInfo.PortName;
 
 					sPort.BaudRate = ConnectionInfo.BaudRate;
@@ -68,7 +67,7 @@ namespace SolvoZo.Betta.Communication
                     sPort.StopBits = ConnectionInfo.StopBits;
                 }
                 catch (ArgumentException)
-                { }
+                { throw; }
 
                 sPort.ReadTimeout = 300;
                 sPort.WriteTimeout = 300;
