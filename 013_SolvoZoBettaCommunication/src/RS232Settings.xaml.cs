@@ -132,6 +132,10 @@ namespace SolvoZo.Betta.Communication
                 {
                     err = true;
                 }
+                catch (ArgumentNullException)
+                {
+                    err = true;
+                }
 
                 if (err)
                     return null;
