@@ -123,12 +123,11 @@ namespace SolvoZo.Betta.Communication
 			{
 				// Blocks on the async lookup. An unknown host throws from here, and an empty
 				// result throws on addresses[0].
-				var addresses = Dns.GetHostAddressesAsync(ConnectionInfo.IPAddress).Result;
+				var addresses = Dns.GetHostAddressesAsync(ConnectionInfo.IPAddress).GetAwaiter().GetResult();
 
-				// When exactly two addresses come back and the first is IPv6, the second is used,
-				// because the socket is IPv4 only.
-				if (addresses.Length == 2 && addresses[0].AddressFamily == AddressFamily.InterNetworkV6)
-					 ipaddress = addresses[1];
+				// When an IPv4 address comes back it is used, because the socket is IPv4 only.
+				if (addresses.Any(a => a.AddressFamily == AddressFamily.InterNetwork))
+					 ipaddress = addresses.First(a => a.AddressFamily == AddressFamily.InterNetwork);
 				else
 					ipaddress = addresses[0];
 			}
@@ -304,6 +303,10 @@ namespace SolvoZo.Betta.Communication
 						byte[] block = new byte[blockSize];
 						int bytesReceived = socket.Receive(block);
 
+						// A read of zero bytes means the peer closed the connection
+						if (bytesReceived == 0)
+							throw new SocketException((int)SocketError.ConnectionReset);
+
 						// Adds bytes received from the comms port to the StringBuilder
 						for(int i=0;i<bytesReceived;i++)
 						{
@@ -423,8 +426,9 @@ namespace SolvoZo.Betta.Communication
 
 			Console.WriteLine("Waiting for client...");
 
-			// Accept blocks until a client arrives. The listening socket is never closed here.
+			// Accept blocks until a client arrives, and the listening socket is then closed.
 			socket = newsock.Accept();
+			newsock.Close();
 			socket.ReceiveTimeout = 5000;
             socket.SendTimeout = 5000;
 
