@@ -71,11 +71,15 @@ namespace SolvoZo.Betta.Communication
 
                 try
                 {
-                    // Only a FormatException is caught. A number too large for int throws
-                    // OverflowException, and negative or out-of-range ports are not rejected here.
+                    // FormatException and OverflowException are caught. Negative or out-of-range
+                    // ports are not rejected here.
                     port = int.Parse(txtPort.Text.Trim());
                 }
                 catch(System.FormatException)
+                {
+                    invalid = true;
+                }
+                catch(System.OverflowException)
                 {
                     invalid = true;
                 }
