@@ -274,6 +274,8 @@ namespace SolvoZo.AnalysisModules {
 
 		private void btnCalculate_Click(object sender, RoutedEventArgs e) {
 			// Calculation is blocked unless at least one Ln, standard or custom, is selected.
+			grdCustmLn1.CommitEdit();
+			GetChosenLns();
 			if(settings.ChosenLns.Count > 0) {
 				settings.recalculate = true;
 				wizard.fraPages.GoForward();
