@@ -76,6 +76,39 @@ namespace Goldfish.Tests
             Assert.False(parser.IsLastLiveDataValid);
         }
 
+        [Fact]
+        public void LiveData_ALineThatFailsItsChecksumLeavesTheValuesAndTimeHistoryAsTheyWere()
+        {
+            LiveDataParser parser = new LiveDataParser(true);
+            parser.SupportedDataTypes = new List<string> { "LAeq" };
+            List<float> history = new List<float>();
+            parser.AddTimeHistory = (name, value) => history.Add(value);
+            bool enabled = false;
+            parser.ProcessLiveData("LD RUNNING LAEQ", ref enabled);
+
+            string line = "LD 61.0 3.0 TTTFF ";
+            parser.ProcessLiveData(line + Fletcher16(line).ToString("X4"), ref enabled);
+            parser.ProcessLiveData("LD 99.0 3.0 TTTFF " + Fletcher16(line).ToString("X4"), ref enabled);
+
+            Assert.Equal(new[] { 61.0f }, history);
+            Assert.Equal(new[] { 61.0f }, parser.Data.Select(v => (float)v.Value));
+        }
+
+        [Fact]
+        public void LiveData_ALeqT1ColumnWithoutMovingAverageSettingsKeepsTheLaterValuesUnderTheirNames()
+        {
+            LiveDataParser parser = new LiveDataParser();
+            parser.SupportedDataTypes = new List<string> { "LAeq", "LCpk" };
+            List<AcousticValue> values = null;
+            parser.DataReceived = (time, data) => values = data.ToList();
+            bool enabled = false;
+            parser.ProcessLiveData("LD RUNNING LAEQ LEQT1 LCPK", ref enabled);
+            parser.ProcessLiveData("LD 55.3 60.0 90.1 12.5 FFTFF", ref enabled);
+
+            Assert.Equal(new[] { "LAeq", "LEQT1", "LCpk" }, values.Select(v => v.Name));
+            Assert.Equal(new[] { 55.3f, 60.0f, 90.1f }, values.Select(v => (float)v.Value));
+        }
+
         private static ushort Fletcher16(string data)
         {
             int a = 0xff, b = 0xff;
