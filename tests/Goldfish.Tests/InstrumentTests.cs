@@ -261,6 +261,39 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
+        /// The time histories asked for after a download, of an instrument that holds none: the
+        /// download completes with none and the instrument is free again.
+        /// </summary>
+        [Fact]
+        public void CR800C_TimeHistoryDownloadOfAnInstrumentWithoutTimeHistoriesCompletes()
+        {
+            CR800C instrument = new CR800C(new InstrumentStandIn(Assessor(GOOD_RECORD)), null);
+            instrument.Connect();
+            DownloadCompletedEventArgs result = null;
+            try
+            {
+                using (ManualResetEvent done = new ManualResetEvent(false))
+                {
+                    instrument.DownloadCompleted += (sender, e) => { result = e; done.Set(); };
+                    instrument.GetMeasurements(DateTime.MinValue, DateTime.MaxValue, "Measurement");
+                    Assert.True(done.WaitOne(10000), "no download completed");
+                    Assert.True(SpinWait.SpinUntil(() => !instrument.IsBusy, 5000));
+                    done.Reset();
+                    instrument.GetMeasurements(new[] { 1 }, "TimeHistory");
+                    Assert.True(done.WaitOne(10000), "no time history download completed");
+                }
+            }
+            finally
+            {
+                instrument.Disconnect();
+            }
+            Assert.True(result.Successful);
+            Assert.Equal("TimeHistory", result.MeasurementType);
+            Assert.Empty(result.Measurements);
+            Assert.True(SpinWait.SpinUntil(() => !instrument.IsBusy, 5000));
+        }
+
+        /// <summary>
         /// The rule of the start page's calibration reminder on a meter whose recalibration date
         /// (EEPROM, "010126") is 1 January 2026: its last factory calibration was a year before,
         /// so the reminder is due from that day on; a meter that gives no date is not due.
