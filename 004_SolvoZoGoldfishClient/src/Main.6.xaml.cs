@@ -382,11 +382,12 @@ namespace SolvoZo.Goldfish.Client
 
         internal void RemoveFromGroup(IList<GoldfishMeasurement> measurements, GoldfishGroup group)
         {
-            // The group is backed up before any of its links are deleted.
-            core.CopyAndBackupGroup(group);
+            // The group is backed up before any of its links are deleted; a failed backup
+            // deletes none.
             DBConnection conn = core.MainDatabase;
             try
             {
+                core.CopyAndBackupGroup(group);
                 conn.Open();
                 foreach (GoldfishMeasurement meas in measurements)
                 {
