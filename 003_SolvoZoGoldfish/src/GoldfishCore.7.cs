@@ -83,7 +83,11 @@ namespace SolvoZo.Goldfish
         {
             if (disposing)
             {
-                instrumentSearchTimer.Stop();
+                lock (instrumentSearchLock)
+                {
+                    instrumentSearchPaused = true;
+                    instrumentSearchTimer.Stop();
+                }
 
                 foreach (SLM slm in connectedInstruments.ToList())
                 {
