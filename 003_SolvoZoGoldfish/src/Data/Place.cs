@@ -310,12 +310,12 @@ namespace SolvoZo.Goldfish.Data
                     && x.Site.StartsWith(place.Site, StringComparison.CurrentCultureIgnoreCase)
                     select x;
 
-            // The first match in list order wins. When nothing matches, the returned place has Id
-            // 0 and is not added to existing.
+            // An exactly named match wins, else the first match in list order. When nothing matches, the
+            // returned place has Id 0 and is not added to existing.
             if (r.Any())
             {
                 newPlace = false;
-                return r.First();
+                return r.FirstOrDefault(x => string.Equals(x.Name, place.Name, StringComparison.CurrentCultureIgnoreCase)) ?? r.First();
             }
             else
             {
