@@ -335,9 +335,13 @@ namespace SolvoZo.Goldfish.Data
 
             // An existing person matches when each of their fields starts with the parsed one,
             // case-insensitively in the current culture. This lets a string truncated by
-            // ToInstrumentString still match, and an empty part matches anything. The first match
-            // in list order wins.
-            var existingPerson = existing.FirstOrDefault(x => x.FirstNames.StartsWith(person.FirstNames, StringComparison.CurrentCultureIgnoreCase) &&
+            // ToInstrumentString still match, and an empty part matches anything. A match with
+            // exactly the same names wins, else the first match in list order.
+            var existingPerson = existing.FirstOrDefault(x => string.Equals(x.FirstNames, person.FirstNames, StringComparison.CurrentCultureIgnoreCase) &&
+                                                             string.Equals(x.LastName, person.LastName, StringComparison.CurrentCultureIgnoreCase) &&
+                                                             x.JobTitle.StartsWith(person.JobTitle, StringComparison.CurrentCultureIgnoreCase) &&
+                                                             x.Department.StartsWith(person.Department, StringComparison.CurrentCultureIgnoreCase))
+                                 ?? existing.FirstOrDefault(x => x.FirstNames.StartsWith(person.FirstNames, StringComparison.CurrentCultureIgnoreCase) &&
                                                              x.LastName.StartsWith(person.LastName, StringComparison.CurrentCultureIgnoreCase) &&
                                                              x.JobTitle.StartsWith(person.JobTitle, StringComparison.CurrentCultureIgnoreCase) &&
                                                              x.Department.StartsWith(person.Department, StringComparison.CurrentCultureIgnoreCase));
