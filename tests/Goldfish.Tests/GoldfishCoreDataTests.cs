@@ -512,6 +512,26 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void DeafDefierBroadband_StoresARecordWhoseLineEndsWithTheSeparator()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    // A one-line record ends with ';' and so splits into 34 fields.
+                    string file = Path.Combine(Home, "broadband.txt");
+                    File.WriteAllLines(file, new[] { "Date;Time;Duration", DeafDefierRecord("2014-03-05", "13:07:09", "85.3", "") + ";" });
+
+                    DeafDefier.ImportBroadband(core, file, true);
+                    core.QuickReload(false);
+
+                    GoldfishMeasurement stored = Assert.Single(core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero));
+                    Assert.Equal(85.3f, Value(core, stored, "LAeq"));
+                }
+            });
+        }
+
+        [Fact]
         public void DbLinkImportFromTheToolsMenu_StoresTheGoodRecords_AndSkipsOneWithABadTime()
         {
             GoldfishCoreTests.RunInCoreDomain(() =>
