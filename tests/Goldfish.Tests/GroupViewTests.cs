@@ -117,6 +117,8 @@ namespace Goldfish.Tests
                     Assert.Equal(new[] { 21600.0, 28800.0 }, daily.Select(i => i.End));
                     // 10 lg((21600 10^9 + 7200 10^8) / 28800) = 88.89 dB
                     Assert.Equal(88.89, ExposureMeasurementItem.TotalExposure(true, daily), 2);
+                    // Fractional exposure 10^((Lex - 85) / 10): Lex 88.75 gives 2.371, Lex 73.98 (2 h at 80 dB) 0.079.
+                    Assert.Equal(new[] { 2.371, 0.079 }, daily.Select(i => i.FracExposure));
 
                     // Weekly: each day from 0, 6 h (Lex 88.75) and 4 h (Lex 76.99); 10 lg((10^8.875 + 10^7.699) / 5) = 82.04 dB.
                     var weekly = new List<ExposureMeasurementItem>();
