@@ -70,6 +70,7 @@ namespace SolvoZo.Goldfish.Client.Firmware
           {
             string entryPath = GetEntryPath(dirPath, entry.FullName);
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(entryPath)); // we need to create sub-folders
+            if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) continue;
             using (System.IO.FileStream fs = System.IO.File.Create(entryPath))
             {
               using (System.IO.Stream s = entry.Open())
