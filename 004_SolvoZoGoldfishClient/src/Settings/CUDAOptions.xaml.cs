@@ -315,7 +315,7 @@ namespace SolvoZo.Goldfish.Client.Settings
 
 
             // First define a Cuda context. In this example we use the device with id 0.
-            CudaContext ctx = new CudaContext(0, false);
+            using CudaContext ctx = new CudaContext(0, false);
 
             // Now allocate some device memory for the input
 
