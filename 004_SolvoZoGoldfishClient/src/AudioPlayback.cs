@@ -109,7 +109,7 @@ namespace SolvoZo.Goldfish.Client
                 if (wave != null)
                 {
                     if (stream is AmplifyPlaybackStream)
-                        ((AmplifyPlaybackStream)stream).ScaleFactor = (float)Math.Pow(10d, volume / 10f);
+                        ((AmplifyPlaybackStream)stream).ScaleFactor = (float)Math.Pow(10d, volume / 20f);
                 }
             }
         }
@@ -167,7 +167,7 @@ namespace SolvoZo.Goldfish.Client
                     }
                     else
                     {
-                        ((AmplifyPlaybackStream)stream).ScaleFactor = (float)Math.Pow(10d, volume / 10f);
+                        ((AmplifyPlaybackStream)stream).ScaleFactor = (float)Math.Pow(10d, volume / 20f);
                     }
 
                     if (startPos != -1)
