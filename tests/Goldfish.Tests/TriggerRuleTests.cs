@@ -85,6 +85,16 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void RoCRule_WithATimeConstant_SmoothsTheLevel_SoThatAOneSecondSpikeDoesNotFire()
+        {
+            // time constant 1 at one sample a second: each level weighs half against the smoothed one
+            float[] spike = Enumerable.Repeat(60f, 12).Concat(new[] { 71f, 60f, 60f }).ToArray();
+            Assert.DoesNotContain(true, Run(new RoCRule { Type = RuleData.OTHER_LAeq, TimeConstant = 1f }, Levels(spike)));
+            float[] rise = Enumerable.Repeat(60f, 12).Concat(new[] { 71f, 71f, 71f }).ToArray();
+            Assert.Contains(true, Run(new RoCRule { Type = RuleData.OTHER_LAeq, TimeConstant = 1f }, Levels(rise)));
+        }
+
+        [Fact]
         public void ToneRule_OverAllBands_FiresOnABandStandingAboveItsNeighboursAfterAWeighting()
         {
             // Z levels of 50 dB with one at 1 kHz. A-weighted, 800 Hz is 49.2 and 1.25 kHz 50.6 dB:
