@@ -335,6 +335,11 @@ namespace SolvoZo.Goldfish.Client
 
             // The earliest selectable time is limited only on the day of StartTime, and the latest
             // only on the day of EndTime. Any other day allows 00:00:00 to 23:59:59.
+            if (radDatePicker.SelectedDate == null)
+            {
+                return;
+            }
+
             if (radDatePicker.SelectedDate.Value.Date == StartTime.Date)
             {
                 radTimePicker.StartTime = StartTime.TimeOfDay;
@@ -365,6 +370,11 @@ namespace SolvoZo.Goldfish.Client
             }
             catch (NullReferenceException)
             { }
+
+            if (radDatePicker1.SelectedDate == null)
+            {
+                return;
+            }
 
             if (radDatePicker1.SelectedDate.Value.Date == StartTime.Date)
             {
@@ -407,11 +417,11 @@ namespace SolvoZo.Goldfish.Client
             var picker = sender as RadTimePicker;
             // Clamps the edited picker into its StartTime to EndTime window, which the date
             // handlers set.
-            if (picker.SelectedTime.Value < picker.StartTime)
+            if (picker.SelectedTime < picker.StartTime)
             {
                 picker.SelectedTime = picker.StartTime;
             }
-            else if (picker.SelectedTime.Value > picker.EndTime)
+            else if (picker.SelectedTime > picker.EndTime)
             {
                 picker.SelectedTime = picker.EndTime;
             }
@@ -437,11 +447,11 @@ namespace SolvoZo.Goldfish.Client
             { }
 
             var picker = sender as RadTimePicker;
-            if (picker.SelectedTime.Value < picker.StartTime)
+            if (picker.SelectedTime < picker.StartTime)
             {
                 picker.SelectedTime = picker.StartTime;
             }
-            else if (picker.SelectedTime.Value > picker.EndTime)
+            else if (picker.SelectedTime > picker.EndTime)
             {
                 picker.SelectedTime = picker.EndTime;
             }
