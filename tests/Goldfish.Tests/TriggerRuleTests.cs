@@ -160,6 +160,25 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void TemplateManager_RemovingATriggerOfTheOlderLayout_RemovesItsOwnRules()
+        {
+            byte[] header = Encoding.ASCII.GetBytes("RIFF").Concat(BitConverter.GetBytes(4u)).Concat(Encoding.ASCII.GetBytes("SET ")).ToArray();
+            using (SettingsStream settings = new SettingsStream(new MemoryStream(header)))
+            {
+                // triggers with 2, 1 and 2 rules; each rule marked by its Param1
+                settings.Chunks["at1"] = new ATAChunk { cName = "A", bTriggerRulesNb = 2 };
+                settings.Chunks["at2"] = new ATAChunk { cName = "B", bTriggerRulesNb = 1 };
+                settings.Chunks["at3"] = new ATAChunk { cName = "C", bTriggerRulesNb = 2 };
+                settings.Chunks["rul"] = new RulAChunk { rules = Enumerable.Range(1, 5).Select(i => new OldTriggerRule { Param1 = (ushort)i }).ToArray() };
+
+                TemplateManager.RemoveTrigger(settings, 2);
+
+                Assert.Equal(new ushort[] { 1, 2, 4, 5 }, ((RulAChunk)settings.Chunks["rul"]).rules.Select(r => r.Param1));
+                Assert.Equal("C", ((ATAChunk)settings.Chunks["at2"]).cName);
+            }
+        }
+
+        [Fact]
         public void Library_LoadsTheTemplateFilesOfItsFolderAndDeletesARepeatedOne()
         {
             // written as the library's OK writes them
