@@ -81,6 +81,26 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void TimeHistoryExport_GivesEveryRowACellForEachSeries_AlsoWhereASeriesEndsEarly()
+        {
+            TimeHistorySeries laeq = new TimeHistorySeries("LAeq", GraphLineStyle.Line, 1, Color.Black,
+                GraphApproximationType.NoApproximation, GraphRecalculationType.Lave, null);
+            laeq.AddBlock(T0, 1, new float[] { 60, 61, 62, 63 });
+            TimeHistorySeries lceq = new TimeHistorySeries("LCeq", GraphLineStyle.Line, 1, Color.Blue,
+                GraphApproximationType.NoApproximation, GraphRecalculationType.Lave, null);
+            lceq.AddBlock(T0, 1, new float[] { 70, 71 });
+
+            var rows = SolvoZo.Betta.GUI.ExportHelper.GetTimeHistoryExportData(new SeriesBase[] { laeq, lceq }, new List<Marker>(), T0, T0.AddSeconds(4));
+
+            // The header (date, time, LAeq, LCeq, status) and 10:00:00 .. 10:00:03; LCeq ends after
+            // 2 s, so its last two cells are empty, and the status stays in its own column.
+            Assert.Equal(5, rows.Count);
+            Assert.All(rows, row => Assert.Equal(5, row.Count));
+            Assert.Equal(new[] { "61", "71", "" }, rows[2].Skip(2));
+            Assert.Equal(new[] { "63", "", "" }, rows[4].Skip(2));
+        }
+
+        [Fact]
         public void MarkerValues_AreTheLeqOverTheMarker_AndTheLnOfTheOverallPeriodItLiesIn()
         {
             TimeHistorySeries laeq = new TimeHistorySeries("LAeq", GraphLineStyle.Line, 1, Color.Black,
