@@ -145,6 +145,9 @@ namespace SolvoZo.RTModule
         /// </summary>
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
+            if (!NumebrOfSources.Value.HasValue || !NumebrOfRepeasts.Value.HasValue || !NumebrOfMicsPositions.Value.HasValue)
+                return;
+
             bool changed = false;
 
             if (Impulse.IsChecked.Value)
@@ -166,7 +169,7 @@ namespace SolvoZo.RTModule
                     }
                 }
 
-                // Value.Value throws if a numeric box has been cleared to null. Minimum="1" keeps
+                // A numeric box cleared to null keeps the dialog open (checked above). Minimum="1" keeps
                 // entered values at 1 or more, and the cast drops any fraction.
                 group.groupData.NumberOfSourcePosition = (int)NumebrOfSources.Value.Value;
                 group.groupData.NumberOfDecaysInEachPosition = (int)NumebrOfRepeasts.Value.Value;
