@@ -52,5 +52,18 @@ namespace Goldfish.Tests
             Assert.True(ReverberationHelper.ReliableCheck("1KHz", (float)T60From20(t20), true));
             Assert.False(ReverberationHelper.ReliableCheck("63Hz3", (float)T60From20(t20), true));
         }
+
+        [Fact]
+        public void Reverberation_Impulse_BackwardIntegrationEndsAtZeroNotNaN()
+        {
+            // 70 dB decaying 120 dB a second for half a second: near the end the float running sum
+            // passes the total, and the energy left there reads 0 dB, not NaN.
+            float[] response = Enumerable.Range(0, Rate / 2).Select(i => 70f - i * 2 * DecayPerSample).ToArray();
+
+            float[] decay = ReverberationHelper.IntegerationOfTheImpulseResponce(response);
+
+            Assert.DoesNotContain(decay, float.IsNaN);
+            Assert.Equal(0f, decay[decay.Length - 1]);
+        }
     }
 }
