@@ -1,4 +1,4 @@
-// Members of the PresentationFramework stand-in that the issue 10 tests reach (t10).
+// Members of the PresentationFramework stand-in that the GoldfishCore data tests reach.
 
 namespace System.Windows
 {
