@@ -8,7 +8,7 @@ using System.Windows.Media;
 namespace SolvoZo.AnalysisModules.ISO9612Module
 {
     /// <summary>
-    /// Written for issue 15: the adorner the task page shows under the cursor while measurements and
+    /// Written for the plug-in: the adorner the task page shows under the cursor while measurements and
     /// markers are dragged onto a task; it shows them in a DragDropAdornerMarkersControl, as the
     /// program's DragDropAdorner does for measurements.
     /// </summary>

@@ -7,7 +7,7 @@ using SolvoZo.Goldfish.Data;
 namespace SolvoZo.AnalysisModules.ISO9612Module
 {
     /// <summary>
-    /// Written for issue 15: a task (or the one job or full day) of the ISO 9612 wizard: its name,
+    /// Written for the plug-in: a task (or the one job or full day) of the ISO 9612 wizard: its name,
     /// the measurements and markers sampled for it and the durations the user entered, in hours
     /// (and as the "hh:mm" text the task list shows).
     /// </summary>

@@ -11,7 +11,7 @@ using SolvoZo.Goldfish.Data;
 namespace SolvoZo.AnalysisModules.ISO9612Module
 {
     /// <summary>
-    /// Written for issues 15 and 29: what the two ISO 9612 result pages share: the busy overlay, the
+    /// Written for the plug-in: what the two ISO 9612 result pages share: the busy overlay, the
     /// levels of a chosen marker, c1u1 of Table C.4, the instrument uncertainty and the cover page text.
     /// </summary>
     public static class ISO9612ResultsHelper

@@ -3,7 +3,7 @@ using System;
 namespace SolvoZo.AnalysisModules.ISO9612Module
 {
     /// <summary>
-    /// Written for issue 15: one row of the ISO 9612 report tables, either a measurement or marker
+    /// Written for the plug-in: one row of the ISO 9612 report tables, either a measurement or marker
     /// (name, levels, duration, task header) or a task (its levels, LEX,8h, uncertainty and duration
     /// in hours), as the result pages fill them into ReportData.
     /// </summary>
@@ -45,7 +45,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
     }
 
     /// <summary>
-    /// Written for issue 15: one row of the report's instrument list (instrument and its type).
+    /// One row of the report's instrument list (instrument and its type).
     /// </summary>
     public class InstrumentDetailsTableItem
     {

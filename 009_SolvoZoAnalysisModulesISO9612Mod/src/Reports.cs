@@ -3,7 +3,7 @@ using Telerik.Reporting;
 namespace SolvoZo.AnalysisModules.ISO9612Module
 {
     /// <summary>
-    /// Written for issue 15: the ISO 9612 reports, in their plainest form. Each reads ReportData
+    /// Written for the plug-in: the ISO 9612 reports, in their plainest form. Each reads ReportData
     /// (made through its parameterless constructor when the report is rendered, so it shows what the
     /// result page set last): the overview figures, then the tables; the instruments stand in the
     /// report footer, which the result page shows or hides.
@@ -32,7 +32,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
         }
     }
 
-    /// <summary>Written for issue 15: the report of the task-based strategy.</summary>
+    /// <summary>The report of the task-based strategy.</summary>
     public class TasksReport : ISO9612Report
     {
         public SubReport subReport1;
@@ -46,7 +46,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
         }
     }
 
-    /// <summary>Written for issue 15: the measurements of each task, the first sub-report of TasksReport.</summary>
+    /// <summary>The measurements of each task, the first sub-report of TasksReport.</summary>
     public class SubReportGrouping : Report
     {
         public SubReportGrouping()
@@ -56,7 +56,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
         }
     }
 
-    /// <summary>Written for issue 15: the markers of each task, the second sub-report of TasksReport.</summary>
+    /// <summary>The markers of each task, the second sub-report of TasksReport.</summary>
     public class SubReportGroupingMarkers : Report
     {
         public SubReportGroupingMarkers()
@@ -66,7 +66,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
         }
     }
 
-    /// <summary>Written for issue 15: the report of the job-based and full-day strategies.</summary>
+    /// <summary>The report of the job-based and full-day strategies.</summary>
     public class FullDayOrJobReport : ISO9612Report
     {
         public Table MarkerTable;

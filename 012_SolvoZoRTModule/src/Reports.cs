@@ -3,7 +3,7 @@ using Telerik.Reporting;
 namespace SolvoZo.RTModule
 {
     /// <summary>
-    /// Written for issue 15: the report of an interrupted-noise reverberation measurement, in its
+    /// Written for the plug-in: the report of an interrupted-noise reverberation measurement, in its
     /// plainest form: it shows what InterruptedReverberationReportData holds (the report data object
     /// is made through its parameterless constructor, which takes the values last set).
     /// </summary>
@@ -17,7 +17,7 @@ namespace SolvoZo.RTModule
     }
 
     /// <summary>
-    /// Written for issue 15: the report of an impulse reverberation measurement, from
+    /// The report of an impulse reverberation measurement, from
     /// ImpulseReverberationReportData, in the same plainest form.
     /// </summary>
     public class ImpulseReport : Report

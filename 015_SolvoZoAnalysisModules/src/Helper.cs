@@ -1,7 +1,7 @@
 namespace SolvoZo.AnalysisModules
 {
     /// <summary>
-    /// Written for issue 15: reads a string of the module's language by its key, as the other
+    /// Written for the plug-in: reads a string of the module's language by its key, as the other
     /// plug-ins' Localise does.
     /// </summary>
     public static class Helper

@@ -4,7 +4,7 @@ using SquidLanguage = SolvoZo.Squid.Languages.Language;
 namespace SolvoZo.AnalysisModules
 {
     /// <summary>
-    /// Written for issue 15: the Ln report of the octave bands, in its plainest form: the
+    /// Written for the plug-in: the Ln report of the octave bands, in its plainest form: the
     /// measurement's (or group's) name, start, duration and instrument, the table title, the Ln
     /// rows per band and the graph points, all read from ThirdLnReportData (the report's data source)
     /// when the report is made.
@@ -48,7 +48,7 @@ namespace SolvoZo.AnalysisModules
     }
 
     /// <summary>
-    /// Written for issue 15: the same Ln report for the third-octave bands.
+    /// The same Ln report for the third-octave bands.
     /// </summary>
     public class ThirdOctaveLnReport : OctaveLnReport
     {

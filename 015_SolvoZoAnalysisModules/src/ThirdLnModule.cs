@@ -9,7 +9,7 @@ using SolvoZo.GUILibrary.Resources;
 namespace SolvoZo.AnalysisModules
 {
     /// <summary>
-    /// Written for issue 15: the tab module of the third-octave Ln plug-in, through which
+    /// Written for the plug-in: the tab module of the third-octave Ln plug-in, through which
     /// ModuleController finds it; it opens the plug-in's WizardControl.
     /// </summary>
     class ThirdLnModule : IAnalysisModuleTab

@@ -16,7 +16,7 @@ using Xunit;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// The analysis plug-ins (issue 15) as the program loads them: the Splash has ModuleController
+    /// The analysis plug-ins as the program loads them: the Splash has ModuleController
     /// load every dll in plugins/ beside the program, and Main initialises each module type found.
     /// The build copies the plug-ins from bin/Debug/plugins to plugins/ beside the tests. The loader
     /// looks beside the process's program, so it runs in a process of GoldfishCoreHost, which stands

@@ -13,7 +13,7 @@ using WizardService = SolvoZo.Goldfish.Client.TransferWizard;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// The client tools of 004 (issue 14): the trigger's level window and thresholds, a trigger
+    /// The client tools of 004: the trigger's level window and thresholds, a trigger
     /// template's rules on level and third-octave sequences, the transfer service between computers.
     /// </summary>
     public class ClientToolsTests

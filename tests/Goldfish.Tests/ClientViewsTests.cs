@@ -7,7 +7,7 @@ using Xunit;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// Issue 13: the rules under the client's data views that need no WPF type. (The grid's
+    /// The rules under the client's data views that need no WPF type. (The grid's
     /// Leq and Lavg sums run over GoldfishMeasurement, which holds WPF images, so they are not
     /// run here; the integrator equality their Lavg sum rests on is.)
     /// </summary>

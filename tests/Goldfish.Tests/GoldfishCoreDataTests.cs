@@ -16,7 +16,7 @@ using Xunit;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// The data jobs of a started GoldfishCore (issue 10): what the windows save through it and read
+    /// The data jobs of a started GoldfishCore: what the windows save through it and read
     /// back, a group's measurements moved to its copy, deleted measurements restored, the MTP 2
     /// package, the imports of the Tools menu on small files of their own, and an exposure report
     /// from stored measurements. Each runs in the core's own domain (GoldfishCoreTests).

@@ -16,7 +16,7 @@ using Xunit;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// What the group view and the organisation view are handed (issue 21): the comparison report of
+    /// What the group view and the organisation view are handed: the comparison report of
     /// the two measurements the group view's comparison tab chose, through GroupReportGenerator as its
     /// report tab sets it up, and every measurement with its place, person and project as the organisation view
     /// sorts them. Each runs in the core's own domain (GoldfishCoreTests).

@@ -6,7 +6,7 @@ using Xunit;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// The analysis plug-ins (issue 15). Reverberation time: decays made for the test, 60 dB a second
+    /// The analysis plug-ins. Reverberation time: decays made for the test, 60 dB a second
     /// (T60 = 1 s) sampled 1000 times a second, go the way the measurement tab takes them: the T20
     /// slice from ReverberationHelper, its length in seconds (points - 1 over the rate) times 3.
     /// By hand: the slice starts at the first sample 5 dB down (0.084 s) and ends at the first

@@ -20,7 +20,7 @@ using static Goldfish.Tests.GoldfishCoreDataTests;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// The report jobs (issue 22) as the report wizard joins them: the reports ReportsPage1 lists from
+    /// The report jobs as the report wizard joins them: the reports ReportsPage1 lists from
     /// the settings database, a measurement's quick report and a group's report made by their
     /// generators from the shipped definitions and rendered to PDF, and the Ln module's report data.
     /// </summary>

@@ -11,7 +11,7 @@ using Xunit;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// The summary views (issue 20): the shipped ones, read from summary/ beside the program as Main
+    /// The summary views: the shipped ones, read from summary/ beside the program as Main
     /// reads them, give every instrument family the views the measurement and group windows pick
     /// from, and a view saved as the view editor saves it comes back after them. Each runs in the
     /// core's own domain (GoldfishCoreTests), whose program folder is the tests' and whose data

@@ -13,7 +13,7 @@ using Xunit;
 namespace Goldfish.Tests
 {
     /// <summary>
-    /// The trigger templates of 008 (issue 11): their rules evaluated on levels by the trigger apps
+    /// The trigger templates of 008: their rules evaluated on levels by the trigger apps
     /// (EventTemplateApp, one sample a second), and the templates kept in an instrument's settings
     /// (TemplateManager) and in the library folder.
     /// </summary>

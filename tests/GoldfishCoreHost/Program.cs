@@ -9,9 +9,9 @@ namespace Goldfish.Tests.Host
 {
     /// <summary>
     /// Does nothing: executed in a test's application domain only to become its entry assembly.
-    /// Started as a process with the argument "modules" (issue 15), it loads the analysis modules from
+    /// Started as a process with the argument "modules", it loads the analysis modules from
     /// plugins/ beside it as the Splash does (ModuleController looks beside the process's program) and
-    /// writes each module type found and its name, one a line. With "drives" (issue 27) it lists the
+    /// writes each module type found and its name, one a line. With "drives" it lists the
     /// instruments on USB mass-storage drives as the core's search does (each instrument plug-in that
     /// takes that connection, with the connection plug-ins of its types), one "type drive" a line.
     /// </summary>

@@ -1,4 +1,4 @@
-// Written for issue 15: the language class that 015 (SetupPage, DisplayPage, Helper) reads is missing; its keys are the ones those read.
+// Written for the plug-in: the language class that 015 (SetupPage, DisplayPage, Helper) reads is missing; its keys are the ones those read.
 namespace SolvoZo.AnalysisModules.Languages {
     public class Language {
         private static global::System.Resources.ResourceManager resourceMan;

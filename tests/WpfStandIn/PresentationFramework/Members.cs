@@ -29,7 +29,7 @@ namespace System.Windows
 
     public partial class Application
     {
-        /// <summary>No application runs under the tests (issue 27: TALNERIA's GPS update names it).</summary>
+        /// <summary>No application runs under the tests (TALNERIA's GPS update names it).</summary>
         public static Application Current
         {
             get { return null; }

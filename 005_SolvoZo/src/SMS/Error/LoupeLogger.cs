@@ -66,7 +66,7 @@ namespace SolvoZo.SMS.Error
 
         /// <summary>
         /// Registers the embedded database engine's messages with the log. That engine cannot be
-        /// had (shared/PLAN.md, Database: SQLite stands in its place and sends nothing to the log),
+        /// had (SQLite stands in its place and sends nothing to the log),
         /// so there is nothing to register.
         /// </summary>
         public static void RegisterVistaDB()

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace SolvoZo.Betta.Data.Calculation
 {
     /// <summary>
-    /// Written for issue 15 (DataManager's octave and third-octave time histories): reads the band
+    /// Written for DataManager's octave and third-octave time histories: reads the band
     /// levels of an octave or third-octave time-history block. The block holds, for each sample, one
     /// stored level per band of the bands its parameter data names ("Band:first+count"), encoded as
     /// a broadband time history is (Core.ConvertTimeHistoryData).
