@@ -132,7 +132,7 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
-        /// MeasurementControl's checks on opening a measurement (MeasurementControl.2): audio for
+        /// MeasurementControl's checks on opening a measurement (MeasurementControl.Constructor): audio for
         /// an AttendedLogfile kind, and the band value names looked for in a Broadband or
         /// Calculable kind; GroupControl looks in SlmFrequency and Nrt kinds.
         /// </summary>
@@ -204,7 +204,7 @@ namespace Goldfish.Tests
                     conn.Dispose();
 
                     List<Marker> read = core.LoadMeasurement(id).GetTHAudioMarkers(core, true);
-                    // The marker list (MeasurementControl.9) takes User, Audio and Trigger markers;
+                    // The marker list (MeasurementControl.Markers) takes User, Audio and Trigger markers;
                     // the graph (GraphUI) moves and removes UserMarker ones. (Numbers: xunit under
                     // Mono tells enum sequences apart when a value has more than one name.)
                     Assert.Equal(new[] { (int)Marker.Type.User, (int)Marker.Type.Audio, (int)Marker.Type.Trigger }, read.Select(m => (int)m.MarkerType));

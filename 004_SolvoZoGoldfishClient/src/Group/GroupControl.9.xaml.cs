@@ -188,7 +188,7 @@ namespace SolvoZo.Goldfish.Client.Group
         /// measurements to drag into the exposure list, the time history selection with its
         /// graph, the comparison and the map. The detail tab loads itself (lstDetail_Loaded). The
         /// periodic calculation, the report wizard and the analysis module tabs are set up on each
-        /// visit, as a measurement's are (MeasurementControl.4).
+        /// visit, as a measurement's are (MeasurementControl.TabSelection).
         /// </summary>
         private void LoadSelectedTab()
         {
