@@ -240,7 +240,7 @@ namespace SolvoZo.Goldfish.Client.Reports
                     this.reportWD.Name = item.Name;
                     this.reportWD.Description = item.Description;
                 }
-                // Issues 3476 : Add safety code to prevent blowing up
+                // Add safety code to prevent blowing up
                 catch (Exception ex)
                 {
                     Logger.Exception(ex, "Error.Report");
