@@ -1,7 +1,7 @@
 // Stand-in for FTD2XX_NET.FTDI, the .NET wrapper of the FTDI D2XX USB driver, which no registry
 // serves. A device driver is not rebuilt: this plain stand-in finds no device, so opening fails and
 // every call on the closed device reports FT_DEVICE_NOT_OPENED. Members are those that
-// SolvoZo.Betta.Communication.USB (016) calls.
+// SolvoZo.Betta.Communication.USB calls.
 namespace FTD2XX_NET
 {
     public class FTDI
