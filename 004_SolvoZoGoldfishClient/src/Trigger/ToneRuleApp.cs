@@ -27,8 +27,8 @@ namespace SolvoZo.Goldfish.Client.Trigger
 
         #region methods
         /// <summary>
-        /// setRate is chunks per second and setSustainDuration is in milliseconds; both feed the
-        /// millisecond conversions in UpdateStatus.
+        /// setRate is the chunk period in milliseconds; UpdateStatus converts chunk counts to
+        /// seconds with it and compares them with the minimum duration and setSustainDuration.
         /// </summary>
         public ToneRuleApp(ToneRule ton, float setRate, Int32 setSustainDuration)
 		{
@@ -96,9 +96,9 @@ namespace SolvoZo.Goldfish.Client.Trigger
                     {
                         this.minDurationCounter++;
                         
-                        // Converts counted chunks to milliseconds by dividing by the chunk period
-                        // 1000/Rate. Example: Rate 8 gives 125 ms per chunk, so with minDuration
-                        // 300 the third chunk (3 chunks is 375 ms) passes. The comparison is
+                        // Converts counted chunks to seconds by dividing by the chunks per second
+                        // 1000/Rate. Example: Rate 125 (ms per chunk) gives 8 chunks per second, so
+                        // with minDuration 1 the ninth chunk (1.125 s) passes. The comparison is
                         // strict, so exactly reaching minDuration is not enough.
                         if (this.minDurationCounter / (1000.0f/Rate) > minDuration)
                         {
@@ -145,8 +145,8 @@ namespace SolvoZo.Goldfish.Client.Trigger
                     else
                     {
                         sustainCounter++;
-                        // Same chunk-to-millisecond conversion as the minimum duration; with Rate
-                        // 8 and sustainDuration 1000, the ninth silent chunk releases the trigger.
+                        // Same chunk-to-second conversion as the minimum duration; with Rate
+                        // 125 and sustainDuration 1, the ninth silent chunk releases the trigger.
                         if (sustainCounter / (1000f/Rate) > sustainDuration)
                         {
                             status			= AudioEventTriggerStatus.NOT_TRIGGERED;
