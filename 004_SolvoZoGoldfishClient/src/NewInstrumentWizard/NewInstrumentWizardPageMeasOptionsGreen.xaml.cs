@@ -119,9 +119,11 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
         }
 
         /// <summary>
-        /// A non-numeric entry keeps the previous level, and the slider is reset to it. The slider
-        /// also clamps typed values to its 0–140 range, and its ValueChanged handler then writes
-        /// the clamped value back to the text box.
+        /// A non-numeric entry, or one too large for an int, keeps the previous level, and the
+        /// slider is reset to it. The slider also clamps typed values to its 0–140 range and the
+        /// level is read back from it. Its ValueChanged handler writes the clamped value back to
+        /// the text box only when the slider value changes, so typing 200 with the slider already
+        /// at 140 leaves 200 in the box.
         /// </summary>
         private void txtTriggerLevel_TextChanged(object sender, TextChangedEventArgs e)
         {

@@ -137,9 +137,10 @@ namespace SolvoZo.Goldfish.Client.NewInstrumentWizard
         }
 
         /// <summary>
-        /// Typed text drives the slider. The slider keeps its value within 0 to 140, and its
-        /// ValueChanged handler rewrites data.level1 and this text. For example, typing 200 ends
-        /// with 140 in both.
+        /// Typed text drives the slider. The slider keeps its value within 0 to 140, and data.level1
+        /// is read back from it. Its ValueChanged handler rewrites this text only when the slider
+        /// value changes: typing 200 with the slider at 100 ends with 140 in both, but with the
+        /// slider already at 140 the text keeps 200 while data.level1 is 140.
         /// </summary>
         private void txtAction1_TextChanged(object sender, TextChangedEventArgs e)
         {
