@@ -61,10 +61,8 @@ namespace SolvoZo.Goldfish.Client.Measurement
             OctaveBand[] octaveBands = OctaveHelper.GetOctaveBands(octaveParameterData);
 
             DateTime recordDateTime = measurement.StartTime;
-            // The sample period is rounded to four decimals, so a rate of 3 Hz gives 0.3333 s. The
-            // gap count and the running time use the exact sample rate instead, so the two stay
+            // The gap count and the running time both use the exact sample rate, so the two stay
             // consistent.
-            double secondsPerSample = Math.Round(1 / octaveSampleRate, 4);
             int index = 0;
             foreach (Tuple<DateTime, byte[]> blockItem in octaveTHData)
             {
@@ -180,7 +178,6 @@ namespace SolvoZo.Goldfish.Client.Measurement
             ThirdOctaveBand[] thirdOctaveBands = OctaveHelper.GetThirdOctaveBands(thirdOctaveParameterData);
 
             DateTime recordDateTime = measurement.StartTime;
-            double secondsPerSample = Math.Round(1 / thirdOctaveSampleRate, 4);
             int index = 0;
             foreach (Tuple<DateTime, byte[]> blockItem in thirdOctaveTHData)
             {
