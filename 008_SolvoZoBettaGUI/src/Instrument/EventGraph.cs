@@ -208,7 +208,7 @@ namespace SolvoZo.Betta.GUI.Instrument
             {
                 int hY = (int)(hScale * (valueHeight - (decimal)y));
                 offscreenGraphics.DrawLine(pen, 20, hY, yAxisWidth, hY);
-                offscreenGraphics.DrawString(y.ToString(), font, fontBrush, (25 - offscreenGraphics.MeasureString(y.ToString(),
+                offscreenGraphics.DrawString(y.ToString(), font, fontBrush, (yAxisWidth - offscreenGraphics.MeasureString(y.ToString(),
                     font).Width), hY);
             }
 
