@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using UIProvider = System.Windows.Controls.Control;
 
 namespace SolvoZo.GUILibrary
 {
@@ -23,9 +22,9 @@ namespace SolvoZo.GUILibrary
 		static readonly Color errorBorderColor = Color.FromRgb( 0xFF, 0x42, 0x2F );
 		public void DisplayError( UIElement element, String errorMessage )
 		{
-			if( element is UIProvider )
+			if( element is Control )
 			{
-				UIProvider control = (UIProvider)element;
+				Control control = (Control)element;
 				// Only the first DisplayError records the originals. Repeated calls just replace
 				// the message, so clearing still restores the pre-error look.
 				if( !savedBrushes.ContainsKey( control ) )
@@ -48,9 +47,9 @@ namespace SolvoZo.GUILibrary
 		}
 		public void ClearError( UIElement element )
 		{
-			if( element is UIProvider )
+			if( element is Control )
 			{
-				UIProvider control = (UIProvider)element;
+				Control control = (Control)element;
 				if( savedBrushes.ContainsKey( control ) )
 				{
 					control.BorderBrush = savedBrushes[control];
