@@ -13,7 +13,7 @@ using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Goldfish.Data;
-using g = SolvoZo.Squid.Languages.Language;
+using SquidLanguage = SolvoZo.Squid.Languages.Language;
 
 namespace SolvoZo.Goldfish.Client.Group
 {
@@ -41,17 +41,17 @@ namespace SolvoZo.Goldfish.Client.Group
                 lstMarkers.Columns.Add(colourBoxColumn);
 
                 GridViewDataColumn ColumnName = new GridViewDataColumn();
-                ColumnName.Header = g.Label;
+                ColumnName.Header = SquidLanguage.Label;
                 ColumnName.DataMemberBinding = new System.Windows.Data.Binding("Name");
                 lstMarkers.Columns.Add(ColumnName);
 
                 GridViewDataColumn ColumnDuration = new GridViewDataColumn();
-                ColumnDuration.Header = g.Duration;
+                ColumnDuration.Header = SquidLanguage.Duration;
                 ColumnDuration.DataMemberBinding = new System.Windows.Data.Binding("Duration");
                 lstMarkers.Columns.Add(ColumnDuration);
 
                 GridViewDataColumn ColumnCount = new GridViewDataColumn();
-                ColumnCount.Header = g.Count;
+                ColumnCount.Header = SquidLanguage.Count;
                 ColumnCount.DataMemberBinding = new System.Windows.Data.Binding("Count");
                 lstMarkers.Columns.Add(ColumnCount);
 
@@ -148,31 +148,31 @@ namespace SolvoZo.Goldfish.Client.Group
                 lstMarkers.Columns.Add(colourBoxColumn);
 
                 GridViewDataColumn columnStartDate = new GridViewDataColumn();
-                columnStartDate.Header = g.StartDate;
+                columnStartDate.Header = SquidLanguage.StartDate;
                 columnStartDate.DataMemberBinding = new System.Windows.Data.Binding("Start");
                 columnStartDate.DataFormatString = "{0:d}";
                 lstMarkers.Columns.Add(columnStartDate);
 
                 GridViewDataColumn columnStart = new GridViewDataColumn();
-                columnStart.Header = g.Start;
+                columnStart.Header = SquidLanguage.Start;
                 columnStart.DataMemberBinding = new System.Windows.Data.Binding("Start");
                 columnStart.DataFormatString = "{0:T}";
                 lstMarkers.Columns.Add(columnStart);
 
                 GridViewDataColumn columnEndDate = new GridViewDataColumn();
-                columnEndDate.Header = g.EndDate;
+                columnEndDate.Header = SquidLanguage.EndDate;
                 columnEndDate.DataMemberBinding = new System.Windows.Data.Binding("End");
                 columnEndDate.DataFormatString = "{0:d}";
                 lstMarkers.Columns.Add(columnEndDate);
 
                 GridViewDataColumn columnEnd = new GridViewDataColumn();
-                columnEnd.Header = g.End;
+                columnEnd.Header = SquidLanguage.End;
                 columnEnd.DataMemberBinding = new System.Windows.Data.Binding("End");
                 columnEnd.DataFormatString = "{0:T}";
                 lstMarkers.Columns.Add(columnEnd);
 
                 GridViewDataColumn columnName = new GridViewDataColumn();
-                columnName.Header = g.Label;
+                columnName.Header = SquidLanguage.Label;
                 columnName.DataMemberBinding = new System.Windows.Data.Binding("Name");
                 lstMarkers.Columns.Add(columnName);
 
@@ -317,7 +317,7 @@ namespace SolvoZo.Goldfish.Client.Group
                 stackPanelFooterRow.Margin = new Thickness(2);
                 stackPanelFooterRow.ToolTip = Goldfish.Languages.Language.MarkerDetailsFooterTooltip;
                 stackPanelFooterRow.Children.Add(new TextBlock() { Text = Goldfish.Languages.Language.Remainder });
-                stackPanelFooterRow.Children.Add(new TextBlock() { Text = g.Total, Margin = new Thickness(0, 5, 0, 0) });
+                stackPanelFooterRow.Children.Add(new TextBlock() { Text = SquidLanguage.Total, Margin = new Thickness(0, 5, 0, 0) });
                 lstMarkers.Columns[1].Footer = stackPanelFooterRow;
 
                 StackPanel stackPanelFooterRowDurations = new StackPanel();
@@ -354,7 +354,7 @@ namespace SolvoZo.Goldfish.Client.Group
                 stackPanelFooterRow.Margin = new Thickness(2);
                 stackPanelFooterRow.ToolTip = Goldfish.Languages.Language.MarkerDetailsFooterTooltip;
                 stackPanelFooterRow.Children.Add(new TextBlock() { Text = Goldfish.Languages.Language.Remainder });
-                stackPanelFooterRow.Children.Add(new TextBlock() { Text = g.Total, Margin = new Thickness(0, 5, 0, 0) });
+                stackPanelFooterRow.Children.Add(new TextBlock() { Text = SquidLanguage.Total, Margin = new Thickness(0, 5, 0, 0) });
                 lstMarkers.Columns[offset].Footer = stackPanelFooterRow;
 
                 for (int i = 0; i < remainingValues.Count; i++)
