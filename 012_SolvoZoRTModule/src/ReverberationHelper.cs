@@ -466,7 +466,7 @@ namespace SolvoZo.RTModule
             var sources = numberOfIndependateReciverpositions * numberOfDecaysInEachPosition;
             if (!impulse)
             {
-                bw = (float)bandWidth;
+                bw = bandWidth;
                 npk = numberOfDecaysInEachPosition;
                 M = numebrOfIndependateSourcePostions + numberOfIndependateReciverpositions;
             }
@@ -505,13 +505,13 @@ namespace SolvoZo.RTModule
             var sources = numberOfIndependateReciverpositions * numberOfDecaysInEachPosition;
             if (!impulse)
             {
-                bw = (float)bandWidth;
+                bw = bandWidth;
                 npk = numberOfDecaysInEachPosition;
                 M = numebrOfIndependateSourcePostions + numberOfIndependateReciverpositions;
             }
             else
             {
-                bw = (float)bandWidth;
+                bw = bandWidth;
                 npk = 10;
                 M = 2;
             }

@@ -277,18 +277,18 @@ namespace SolvoZo.AnalysisModules
                 // LnData has one row per band. Column 0 holds the band name and columns
                 // 1..numberOfLnValues hold the values for each chosen Ln, in ChosenLns order.
                 this.LnData = new object[NUMBER_OF_THIRD_BANDS][];
-                for (int i = 0; i < (int)NUMBER_OF_THIRD_BANDS; i = i + 1)
+                for (int i = 0; i < NUMBER_OF_THIRD_BANDS; i = i + 1)
                 {
-                    LnData[i] = new object[(int)numberOfLnValues + (int)1];
+                    LnData[i] = new object[numberOfLnValues + 1];
                     this.LnData[i][0] = this.BandsThirds[i].FullName;
                 }
             }
             else
             {
                 this.LnData = new object[NUMBER_OF_OCTAVE_BANDS][];
-                for (int i = 0; i < (int)NUMBER_OF_OCTAVE_BANDS; i = i + 1)
+                for (int i = 0; i < NUMBER_OF_OCTAVE_BANDS; i = i + 1)
                 {
-                    LnData[i] = new object[(int)numberOfLnValues + (int)1];
+                    LnData[i] = new object[numberOfLnValues + 1];
                     this.LnData[i][0] = this.BandsOctaves[i].FullName;
                 }
             }

@@ -301,7 +301,7 @@ namespace SolvoZo.Goldfish.Client.Trigger
             buffer = new RoCBuffer(roc.Type, SamplePerSec, period);
             // Unlike LevelRuleApp, the time constant is not divided by 1000 here, so it is taken
             // in other units.
-            filterCoeff = 1.0f - (1.0f / ((float)this.timeConstant / (this.Rate / 1000) + 1.0f));
+            filterCoeff = 1.0f - (1.0f / (this.timeConstant / (this.Rate / 1000) + 1.0f));
         }
 
         public override void Reset()
