@@ -109,11 +109,11 @@ namespace SolvoZo.Goldfish.Client.Reports
             // import and is written into packages as "Category".
             if (group)
             {
-                this.category = 2;
+                this.category = (int)ReportCategoryType.GroupReport;
             }
             else
             {
-                this.category = 1;
+                this.category = (int)ReportCategoryType.RegularReport;
             }
 
             // Remember the connection
