@@ -40,8 +40,8 @@ namespace SolvoZo.Betta.GUI.Helper
                     this.lblPercent.Visibility = Visibility.Hidden;
              return;
             }
-               SetProgressDelegate cudadel = new SetProgressDelegate(SetProgress);
-              lblPercent.Dispatcher.Invoke(cudadel, percent);
+               SetProgressDelegate progressDelegate = new SetProgressDelegate(SetProgress);
+              lblPercent.Dispatcher.Invoke(progressDelegate, percent);
         }
 
         delegate void SetCUDADelegate(string message);
