@@ -26,8 +26,8 @@ namespace SolvoZo.Goldfish.Client.StartMeasuringWizard
             // shown.
             this.instruments = core.ConnectedInstrumentsList;
             this.Title = SolvoZo.Squid.Languages.Language.Instrument;
-            lblFlag.Text = SolvoZo.Squid.Languages.Language.SelectInstrument;
-            lstLanguage.ItemsSource = instruments;
+            lblSelectInstrument.Text = SolvoZo.Squid.Languages.Language.SelectInstrument;
+            lstInstrument.ItemsSource = instruments;
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
@@ -41,7 +41,7 @@ namespace SolvoZo.Goldfish.Client.StartMeasuringWizard
                 {
                     if (!loaded)
                     {
-                        lstLanguage.SelectedIndex = 0;
+                        lstInstrument.SelectedIndex = 0;
                         wizard.GoForward();
                         loaded = true;
                     }
@@ -49,10 +49,10 @@ namespace SolvoZo.Goldfish.Client.StartMeasuringWizard
             }
         }
 
-        private void lstLanguage_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void lstInstrument_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectedItem is null if the selection is cleared, and that null is then stored.
-            data.instrument = (SolvoZo.Betta.Instrument.SLM)this.lstLanguage.SelectedItem;
+            data.instrument = (SolvoZo.Betta.Instrument.SLM)this.lstInstrument.SelectedItem;
 
             // The following three pages are appended only on the first selection change; they
             // share the same data object, so later selections are visible to them.
