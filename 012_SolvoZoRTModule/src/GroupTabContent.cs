@@ -223,22 +223,22 @@ namespace SolvoZo.RTModule {
         }
 
         private void PopulateDataLists() {
-            var test = ReverberationHelper.GetAvailableTimeHistoryByCategory(groupData);
+            var availableData = ReverberationHelper.GetAvailableTimeHistoryByCategory(groupData);
             var leqTypes = new List<GraphData>();
             var octaveTypes = new List<GraphData>();
             var thirdTypes = new List<GraphData>();
 
-            foreach (var item in test.Item1) {
+            foreach (var item in availableData.Item1) {
                 if (ValidCheck(item.Name)) {
                     leqTypes.Add(item);
                 }
             }
-            foreach (var item in test.Item2) {
+            foreach (var item in availableData.Item2) {
                 if (ValidCheck(item.Name)) {
                     octaveTypes.Add(item);
                 }
             }
-            foreach (var item in test.Item3) {
+            foreach (var item in availableData.Item3) {
                 if (ValidCheck(item.Name)) {
                     thirdTypes.Add(item);
                 }
@@ -534,16 +534,16 @@ namespace SolvoZo.RTModule {
             itemsControl.ItemTemplate = (DataTemplate)this.Resources["THEditItemTemplate"];
             itemsControl.ItemsSource = types;
             Expander expander = new Expander() { Header = label, IsExpanded = true, Margin = new Thickness(5), Content = itemsControl };
-            var test = new ContextMenu();
+            var menu = new ContextMenu();
             var SelectAll = new MenuItem();
             SelectAll.Header = String.Format(RTModule.Language.SelectAll_Values, label);
             SelectAll.Click += select_Click;
-            test.Items.Add(SelectAll);
+            menu.Items.Add(SelectAll);
             var DeSelectAll = new MenuItem();
             DeSelectAll.Header = String.Format(RTModule.Language.DeselectAll_Values, label);
             DeSelectAll.Click += deselect_Click;
-            test.Items.Add(DeSelectAll);
-            expander.ContextMenu = test;
+            menu.Items.Add(DeSelectAll);
+            expander.ContextMenu = menu;
             return expander;
         }
 
