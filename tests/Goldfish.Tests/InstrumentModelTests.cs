@@ -302,7 +302,7 @@ namespace Goldfish.Tests
             OvsAChunk record = Assert.IsType<OvsAChunk>(ChunkReader.Read("ovsa", Concat(io, sys)));
 
             IOEChunk ports = Assert.IsType<IOEChunk>(record.Chunks["io"]);
-            Assert.Equal(SerialModule.Modem, ((IOAChunk)ports).sComs0);
+            Assert.Equal(SerialModule.Modem, ports.sComs0);
             Assert.True(ports.ACOutOn);
             Assert.False(ports.ACOutPlus20);
             Assert.True(ports.ACOutLowLevels);
@@ -366,7 +366,7 @@ namespace Goldfish.Tests
             // The instrument answers a GET with the record's data in Base64.
             byte[] io = { (byte)SerialModule.None, (byte)SerialModule.Modem, 0, (byte)SerialModule.None };
             SettingsChunk<IOEChunk> ports = new SettingsChunk<IOEChunk>(Convert.ToBase64String(io));
-            Assert.Equal(SerialModule.Modem, ((IOAChunk)ports.Value).sComs1);
+            Assert.Equal(SerialModule.Modem, ports.Value.sComs1);
 
             // Nothing received (a timeout or a bad checksum), not Base64, or another version's size.
             Assert.Throws<ArgumentException>(() => new SettingsChunk<IOEChunk>(""));

@@ -54,7 +54,7 @@ namespace SolvoZo.Localisation
             }
             if (obj != null)
             {
-                return (string)obj;
+                return obj;
             }
             // A missing key in both sources returns the key itself, so callers never receive null.
             return name;

@@ -1038,7 +1038,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
             {
                 // Main Measurement
                 measurement = new BasicMeasurement();
-                ((Measurement)measurement).TypeName = "Measurement";
+                measurement.TypeName = "Measurement";
                 measurement.Add(new BasicValue("Type", "Basic"));
                 measurement.Add(new BasicValue("StartTime", startTime));
                 measurement.Add(new BasicValue("EndTime", endTime));
@@ -1075,7 +1075,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 
                 // SPL and 3rd Band
                 measurement = new BasicMeasurement();
-                ((Measurement)measurement).TypeName = "Measurement";
+                measurement.TypeName = "Measurement";
                 measurement.Add(new BasicValue("Type", "Basic"));
                 measurement.Add(new BasicValue("StartTime", startTime));
                 measurement.Add(new BasicValue("EndTime", endTime));
@@ -1089,7 +1089,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 
                 // Summary
                 measurement = new BasicMeasurement();
-                ((Measurement)measurement).TypeName = "Measurement";
+                measurement.TypeName = "Measurement";
                 measurement.Add(new BasicValue("Instrument", instName));
                 measurement.Add(new BasicValue("LastFactoryCal", instName));
                 foreach (var item in valueList)
@@ -1101,7 +1101,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
             else
             {
                 measurement = new BasicMeasurement();
-                ((Measurement)measurement).TypeName = "Calibration";
+                measurement.TypeName = "Calibration";
                 measurement.Add(new BasicValue("Instrument", instName));
                 measurement.Add(new BasicValue("LastFactoryCal", nextRecalTime.AddYears(-1)));
                 measurement.Add(new BasicValue("Time", startTime));
