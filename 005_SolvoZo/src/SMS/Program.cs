@@ -52,7 +52,7 @@ namespace SolvoZo.SMS {
           }
           // Firewall rules are added even when InstallUtil fails, because they sit outside the
           // exit code check.
-          NetworkHelper.AddFirewallServiceRule("QuanoVia", Const.SMS_PATH + @"QuanoVia.exe", "QuanoVia", false);
+          NetworkHelper.AddFirewallServiceRule("QuanoVia", Const.SMS_PATH + @"QuanoVia.exe", Const.SERVICE_NAME, false);
           NetworkHelper.AddFirewallApplicationRule("QuanoVia", Const.SMS_PATH + @"QuanoVia.exe", false);
           Environment.Exit(0);
         }
@@ -118,7 +118,7 @@ namespace SolvoZo.SMS {
         else if (args[0] == "Service") {
           SoftwareInfo sw = SMSManager.GetSoftwareInfo(Guid.Parse(args[1]));
           using (UpdaterV2 u = new UpdaterV2(sw)) {
-            Logger.Information("Trace.SMS", "Installing update", null);
+            Logger.Information(Const.LOGGER_CATEGORY, "Installing update", null);
             if (u.DoInstall()) {
               SMSManager.SetLastUpdated(sw, DateTime.Now);
             }
@@ -127,7 +127,7 @@ namespace SolvoZo.SMS {
             using (ServiceController c = new ServiceController(sw.ServiceName)) {
               try {
                 if (c.Status != ServiceControllerStatus.Running && c.Status != ServiceControllerStatus.StartPending) {
-                  Logger.Information("Trace.SMS", "Restarting service", sw.ServiceName);
+                  Logger.Information(Const.LOGGER_CATEGORY, "Restarting service", sw.ServiceName);
                   c.Start();
                 }
               }

@@ -46,7 +46,7 @@ namespace SolvoZo.SMS.Update
         {
             try
             {
-                npcs = new NamedPipeClientStream(".", "SolvoZo_SMS_Pipe", PipeDirection.InOut, PipeOptions.Asynchronous);
+                npcs = new NamedPipeClientStream(".", Const.PIPE_NAME, PipeDirection.InOut, PipeOptions.Asynchronous);
                 npcs.Connect(2000);
                 if(!npcs.IsConnected)
                 {
