@@ -290,7 +290,7 @@ namespace SolvoZo.Goldfish.Report
 							MeasurementSummaryTimeHistoryReportData reportData = new MeasurementSummaryTimeHistoryReportData();
 							// SummaryTimeHistory report data
 
-							List<string> availableTypes = new List<string>(core.GetAvailableTimeHistory(Measurement, out double dummy));
+							List<string> availableTypes = new List<string>(core.GetAvailableTimeHistory(Measurement, out double sampleRate));
 							List<Marker> markers = new List<Marker>();
 							List<SeriesBase> series = new List<SeriesBase>();
 
@@ -378,9 +378,9 @@ namespace SolvoZo.Goldfish.Report
 										Color.Black, approxType, recalculationType, integrator);
 									// GetTimeHistory also appends markers to the shared list, so
 									// markers from every series collect in one place.
-									foreach (var block in core.GetTimeHistory(Measurement, rootType, out dummy, markers))
+									foreach (var block in core.GetTimeHistory(Measurement, rootType, out sampleRate, markers))
 									{
-										timeHistorySeries.AddBlock(block.Item1, dummy, block.Item2);
+										timeHistorySeries.AddBlock(block.Item1, sampleRate, block.Item2);
 									}
 									series.Add(timeHistorySeries);
 								}
@@ -453,7 +453,7 @@ namespace SolvoZo.Goldfish.Report
 								// Only do the calculation when time history is set and custom data types are not empty
 								MeasurementTimeHistoryReportData reportData = new MeasurementTimeHistoryReportData();
 
-								List<string> availableTypes = new List<string>(core.GetAvailableTimeHistory(Measurement, out double dummy));
+								List<string> availableTypes = new List<string>(core.GetAvailableTimeHistory(Measurement, out double sampleRate));
 
 								List<SeriesBase> series = new List<SeriesBase>();
 								List<Marker> markers = new List<Marker>();
@@ -461,10 +461,10 @@ namespace SolvoZo.Goldfish.Report
 								OctaveHelper.ThirdOctaveBand[] thirdBands = new OctaveHelper.ThirdOctaveBand[0];
 								List<SeriesBase> overallSeries = new List<SeriesBase>();
 								Dictionary<string, TimeHistorySeries> lnSeries = new Dictionary<string, TimeHistorySeries>();
-								double dummy2;
+								double octaveSampleRate;
 
 					// Get the list of octave bands that are actually available
-					foreach (var availableTimeHistory in new List<string>(core.GetAvailableOctaveTimeHistory(Measurement, out dummy2)))
+					foreach (var availableTimeHistory in new List<string>(core.GetAvailableOctaveTimeHistory(Measurement, out octaveSampleRate)))
 					{
 						if (availableTimeHistory.Contains("thirdoctave"))
 						{
@@ -523,9 +523,9 @@ namespace SolvoZo.Goldfish.Report
 													Graph.LineWidthTimeHistory, Color.Black, GraphApproximationType.Average,
 													GraphRecalculationType.NoRecalculation, null);
 
-												foreach (var block in core.GetTimeHistory(Measurement, lnType, out dummy, markers))
+												foreach (var block in core.GetTimeHistory(Measurement, lnType, out sampleRate, markers))
 												{
-													lnTHSeries.AddBlock(block.Item1, dummy, block.Item2);
+													lnTHSeries.AddBlock(block.Item1, sampleRate, block.Item2);
 												}
 												lnSeries.Add(lnType, lnTHSeries);
 											}
@@ -541,9 +541,9 @@ namespace SolvoZo.Goldfish.Report
 													Graph.LineWidthTimeHistory, Color.Black, GraphApproximationType.Average,
 													GraphRecalculationType.NoRecalculation, null);
 
-												foreach (var block in core.GetTimeHistory(Measurement, type, out dummy, markers))
+												foreach (var block in core.GetTimeHistory(Measurement, type, out sampleRate, markers))
 												{
-													takts.AddBlock(block.Item1, dummy, block.Item2);
+													takts.AddBlock(block.Item1, sampleRate, block.Item2);
 												}
 
 												lnSeries.Add(type, takts);
@@ -571,9 +571,9 @@ namespace SolvoZo.Goldfish.Report
 										}
 										TimeHistorySeries timeHistorySeries = new TimeHistorySeries(rootType, lineStyle,
 											Graph.LineWidthTimeHistory, Color.Black, approxType, recalculationType, integrator);
-										foreach (var block in core.GetTimeHistory(Measurement, origType, out dummy, markers))
+										foreach (var block in core.GetTimeHistory(Measurement, origType, out sampleRate, markers))
 										{
-											timeHistorySeries.AddBlock(block.Item1, dummy, block.Item2);
+											timeHistorySeries.AddBlock(block.Item1, sampleRate, block.Item2);
 										}
 										series.Add(timeHistorySeries);
 									}
@@ -591,13 +591,13 @@ namespace SolvoZo.Goldfish.Report
 												// The full octave time history is loaded for each
 												// matching band. Only the one band at bandIndex is
 												// read from each block.
-												var blocksOct = core.GetOctaveTimeHistory(Measurement, out dummy2, out string octaveFormat);
+												var blocksOct = core.GetOctaveTimeHistory(Measurement, out octaveSampleRate, out string octaveFormat);
 												// Get the current oct values
 												var bandIndex = OctaveHelper.GetBandIndex(x => x == oct, octaveBands);
 												foreach (var block in blocksOct)
 												{
 													var levels = OctaveTHHelper.ReadLevels(bandIndex, block.Item2, octaveFormat);
-													timeHistorySeries.AddBlock(block.Item1, dummy2, levels);
+													timeHistorySeries.AddBlock(block.Item1, octaveSampleRate, levels);
 												}
 												series.Add(timeHistorySeries);
 												break;
@@ -612,13 +612,13 @@ namespace SolvoZo.Goldfish.Report
 												Integrator integrator = null;
 												TimeHistorySeries timeHistorySeries = new TimeHistorySeries(rootType,
 													lineStyle, Graph.LineWidthTimeHistory, Color.Black, GraphApproximationType.NoApproximation, GraphRecalculationType.Lave, integrator);
-												var blocksOct = core.GetThirdOctaveTimeHistory(Measurement, out var dummy41, out string thirdFormat);
+												var blocksOct = core.GetThirdOctaveTimeHistory(Measurement, out var thirdSampleRate, out string thirdFormat);
 												// Get the current oct values
 												var bandIndex = OctaveHelper.GetBandIndex(x => x == oct, thirdBands);
 												foreach (var block in blocksOct)
 												{
 													var levels = OctaveTHHelper.ReadLevels(bandIndex, block.Item2, thirdFormat);
-													timeHistorySeries.AddBlock(block.Item1, dummy41, levels);
+													timeHistorySeries.AddBlock(block.Item1, thirdSampleRate, levels);
 												}
 
 												series.Add(timeHistorySeries);
@@ -840,7 +840,7 @@ namespace SolvoZo.Goldfish.Report
 					{
 						MovingAverageReport mar = new MovingAverageReport();
 						mar.Measurement = Measurement;
-						List<string> availableTypes = new List<string>(core.GetAvailableTimeHistory(Measurement, out double dummy));
+						List<string> availableTypes = new List<string>(core.GetAvailableTimeHistory(Measurement, out double sampleRate));
 						List<SeriesBase> series = new List<SeriesBase>();
 						foreach (string MATH in availableTypes)
 						{
@@ -858,9 +858,9 @@ namespace SolvoZo.Goldfish.Report
 									// Add time history series
 									TimeHistorySeries timeHistorySeries = new TimeHistorySeries(type, lineStyle,
 										Graph.LineWidthTimeHistory, Color.Black, approxType, recalculationType, integrator);
-									foreach (var block in core.GetTimeHistory(Measurement, MATH, out dummy, null))
+									foreach (var block in core.GetTimeHistory(Measurement, MATH, out sampleRate, null))
 									{
-										timeHistorySeries.AddBlock(block.Item1, dummy, block.Item2);
+										timeHistorySeries.AddBlock(block.Item1, sampleRate, block.Item2);
 									}
 									series.Add(timeHistorySeries);
 								}
