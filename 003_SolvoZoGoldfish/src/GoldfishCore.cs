@@ -265,7 +265,7 @@ namespace SolvoZo.Goldfish
 					// I'm going to say that all trigger libraries aren't valid databases :)
 					//
 					if ((checkFileInfo.Length == 0) || (dbPath.Contains(INSTALL_PATH)) || 
-	                    (Path.GetExtension(dbPath) != ".piapd"))
+	                    (Path.GetExtension(dbPath) != "." + DATA_FILE_EXTENSION))
 						return DatabaseStatus.NotDatabase;
 
 					// Check whether the database file is read/write
