@@ -555,9 +555,9 @@ namespace SolvoZo.Betta.Instrument
             catch (ArgumentException)
             { }
 
-            WirelessCommunicationStatus m1 = new WirelessCommunicationStatus();
-            WirelessCommunicationStatus m2 = new WirelessCommunicationStatus();
-            CommunicationStatus modulec = new CommunicationStatus();
+            WirelessCommunicationStatus modem = new WirelessCommunicationStatus();
+            WirelessCommunicationStatus wiFi = new WirelessCommunicationStatus();
+            CommunicationStatus ethernet = new CommunicationStatus();
 
             // Module status
             try
@@ -567,7 +567,7 @@ namespace SolvoZo.Betta.Instrument
                 SettingsChunk<IOEChunk> io = new SettingsChunk<IOEChunk>(GetSettings("io "));
                 if (((IOAChunk)io.Value).sComs1 == SerialModule.Modem)
                 {
-                    m1 = pr.Modem;
+                    modem = pr.Modem;
                 }
                 else if (((IOAChunk)io.Value).sComs1 == SerialModule.WiFiAccessPoint)
                 {
@@ -588,21 +588,21 @@ namespace SolvoZo.Betta.Instrument
                     {
                         strength = 100 - ((cmi.Value.wConnectionType - 50) * 2);
                     }
-                    m2 = new WirelessCommunicationStatus(true, "WiFi", strength);
+                    wiFi = new WirelessCommunicationStatus(true, "WiFi", strength);
                 }
                 else if (((IOAChunk)io.Value).sComs1 == SerialModule.Ethernet)
                 {
-                    modulec = new CommunicationStatus(true);
+                    ethernet = new CommunicationStatus(true);
                 }
             }
             catch (ArgumentException)
             { }
 
             // Always false for this instrument.
-            bool signalInputUsed = false;
+            bool isCaseOpen = false;
 
             PeripheralStatus ps = new PeripheralStatus(pow, pr.Memory, pr.Gps,
-                m1, m2, modulec, mic, signalInputUsed);
+                modem, wiFi, ethernet, mic, isCaseOpen);
             return ps;
         }
 
