@@ -988,7 +988,7 @@ namespace SolvoZo.Betta.Instrument
         internal GroupBox grpCustomLns2 = new GroupBox();
         internal Telerik.Windows.Controls.RadGridView grdCustmLn2 = new Telerik.Windows.Controls.RadGridView();
         internal Telerik.Windows.Controls.GridViewDataColumn LnName2 = new Telerik.Windows.Controls.GridViewDataColumn();
-        internal Telerik.Windows.Controls.GridViewDataColumn LnValu2e = new Telerik.Windows.Controls.GridViewDataColumn();
+        internal Telerik.Windows.Controls.GridViewDataColumn LnValue2 = new Telerik.Windows.Controls.GridViewDataColumn();
         internal Telerik.Windows.Controls.GridViewDataColumn lnRemove2 = new Telerik.Windows.Controls.GridViewDataColumn();
 
         // Noise nuisance tab.
@@ -1335,7 +1335,7 @@ namespace SolvoZo.Betta.Instrument
             grdCustmLn2.AddingNewDataItem += grdCustmLn1_AddingNewDataItem;
             grdCustmLn2.CellEditEnded += grdCustmLn2_CellEditEnded;
             grdCustmLn2.Columns.Add(LnName2);
-            grdCustmLn2.Columns.Add(LnValu2e);
+            grdCustmLn2.Columns.Add(LnValue2);
             grdCustmLn2.Columns.Add(lnRemove2);
             grpCustomLns2.Content = grdCustmLn2;
             grpLnSet2.Content = VerticalPanel(

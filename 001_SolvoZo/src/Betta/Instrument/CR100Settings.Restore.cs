@@ -558,7 +558,7 @@ namespace SolvoZo.Betta.Instrument
         {
             RadNumericUpDown rad = (RadNumericUpDown)sender;
             // Same as above, for the second list's label.
-            LnValu2e.DataContext = rad.Value;
+            LnValue2.DataContext = rad.Value;
         }
     }
 }

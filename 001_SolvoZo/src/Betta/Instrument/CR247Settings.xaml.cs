@@ -2741,7 +2741,7 @@ namespace SolvoZo.Betta.Instrument
 		private void num1_ValueChanged_1(object sender, RadRangeBaseValueChangedEventArgs e)
 		{
 			RadNumericUpDown num = (RadNumericUpDown)sender;
-			LnValu2e.DataContext = num.Value;
+			LnValue2.DataContext = num.Value;
 		}
 
 		private void num1_LostFocus(object sender, RoutedEventArgs e)
