@@ -292,7 +292,7 @@ namespace SolvoZo.Betta.Communication
 			}
 
 			StringBuilder sbBlock = new StringBuilder();
-			int data_race= 0;
+			int readsWithoutNewline= 0;
 
 			try
 			{
@@ -329,13 +329,13 @@ namespace SolvoZo.Betta.Communication
 								sbBlock.Length = 0;
 								// Each completed line resets the count of reads made without a
 								// newline.
-								data_race = 0;
+								readsWithoutNewline = 0;
 							}
 						}
 						
 						// count the reads since the last terminator
 						if(bytesReceived > 0)
-							data_race++;
+							readsWithoutNewline++;
 					}
 					catch (SocketException e)
 					{
@@ -379,7 +379,7 @@ namespace SolvoZo.Betta.Communication
 					if (sbBlock.Length > 0)
 					{
 						// In binary mode, or after more than 3 reads without the terminator character, return our bytes
-						if (BinaryMode || data_race > 3)
+						if (BinaryMode || readsWithoutNewline > 3)
 						{
 							lock (bufferLock)
 							{
@@ -391,7 +391,7 @@ namespace SolvoZo.Betta.Communication
                             LogComms("TCPIP-RX: " + sbBlock.ToString());
 
 							sbBlock.Length = 0;
-							data_race = 0;
+							readsWithoutNewline = 0;
 						}
 					}
 					else
