@@ -503,7 +503,7 @@ namespace SolvoZo.Betta.Instrument
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             Button button = (Button)sender;
-            Object dataContext = ((Button)button).DataContext;
+            Object dataContext = button.DataContext;
             var dataGrid = button.ParentOfType<RadGridView>();
             // Any row being edited is committed first, so the pending edit finishes before the row
             // is taken out of Items.
@@ -519,7 +519,7 @@ namespace SolvoZo.Betta.Instrument
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
             Button button = (Button)sender;
-            Object dataContext = ((Button)button).DataContext;
+            Object dataContext = button.DataContext;
             var dataGrid = button.ParentOfType<RadGridView>();
             if (dataGrid.RowInEditMode != null)
             {

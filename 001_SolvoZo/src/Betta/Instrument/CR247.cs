@@ -1244,13 +1244,13 @@ namespace SolvoZo.Betta.Instrument
 
                     // The busy file is copied to the per-instrument cache and its header is
                     // restored there, leaving the device copy untouched.
-                    TALNERIA.RetryCopy((String)busy_files[0], (String)local_filename);
+                    TALNERIA.RetryCopy(busy_files[0], local_filename);
                     GFWaveStream.RestoreHeader(local_filename);
 
                     sequences.Add(new List<string>(new String[] { local_filename }));
 
                     // Extract sequence number from log
-                    String filename = Path.GetFileNameWithoutExtension((String)busy_files[0]);
+                    String filename = Path.GetFileNameWithoutExtension(busy_files[0]);
 
                     // The sequence number is parsed from the text between '(' and the next space.
                     // A name without '(' gives idx -1, and the search then starts at 0.
@@ -1586,14 +1586,14 @@ namespace SolvoZo.Betta.Instrument
                     Directory.CreateDirectory(user_cache_path);
                     String local_filename = user_cache_path + "log_busy.dat";
 
-                    TALNERIA.RetryCopy((String)busy_files[0], (String)local_filename);
+                    TALNERIA.RetryCopy(busy_files[0], local_filename);
                     GFWaveStream.RestoreHeader(local_filename);
 
                     sequences.Add(new List<string>(new String[] { local_filename }));
 
                     // Extract sequence number from log
                     String filename = Path.GetFileNameWithoutExtension(
-                        (String)busy_files[0]);
+                        busy_files[0]);
 
                     int idx = filename.IndexOf('(');
                     int idx2 = filename.IndexOf(' ', idx);

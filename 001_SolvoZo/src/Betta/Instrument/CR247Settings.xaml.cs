@@ -611,20 +611,20 @@ namespace SolvoZo.Betta.Instrument
 			if (settings.Chunks.ContainsKey("cap") && !file)
 			{
 				CapAChunk caps = (CapAChunk)settings.Chunks["cap"];
-				_hasAudio = ((CapBasicModes)(caps.basic)).HasFlag(CapBasicModes.audio);
-				_hasSingleTimer = ((CapBasicModes)(caps.basic)).HasFlag(CapBasicModes.singleTimer);
-				_hasRepeatTimer = ((CapAdvancedModes)(caps.advanced)).HasFlag(CapAdvancedModes.repeatTimer);
-				_hasLns = ((CapAdvancedModes)(caps.advanced)).HasFlag(CapAdvancedModes.LNControl);
-				_hasLns2 = ((CapAdvancedModes)(caps.advanced)).HasFlag(CapAdvancedModes.LNControl2);
-				_hasStorage = ((CapBasicModes)(caps.basic)).HasFlag(CapBasicModes.storageControl);
-				_hasVoiceTag = ((CapBasicModes)(caps.basic)).HasFlag(CapBasicModes.voiceTagging);
-				_hasIntegrating = ((CapBasicModes)(caps.basic)).HasFlag(CapBasicModes.IntegrationAveraging);
-				_hasOctave = ((CapOctaveModes)(caps.octave)).HasFlag(CapOctaveModes.octave);
-				_hasThirdOctave = ((CapOctaveModes)(caps.octave)).HasFlag(CapOctaveModes.thirdOctave);
-				_hasPrint = ((CapAdvancedModes)(caps.advanced)).HasFlag(CapAdvancedModes.print);
-				_hasTriggers = ((CapAdvancedModes)(caps.advanced)).HasFlag(CapAdvancedModes.triggers);
-				_hasModem = ((CapAdvancedModes)(caps.advanced)).HasFlag(CapAdvancedModes.modem);
-				_hasGps = ((CapAdvancedModes)(caps.advanced)).HasFlag(CapAdvancedModes.gps);
+				_hasAudio = caps.basic.HasFlag(CapBasicModes.audio);
+				_hasSingleTimer = caps.basic.HasFlag(CapBasicModes.singleTimer);
+				_hasRepeatTimer = caps.advanced.HasFlag(CapAdvancedModes.repeatTimer);
+				_hasLns = caps.advanced.HasFlag(CapAdvancedModes.LNControl);
+				_hasLns2 = caps.advanced.HasFlag(CapAdvancedModes.LNControl2);
+				_hasStorage = caps.basic.HasFlag(CapBasicModes.storageControl);
+				_hasVoiceTag = caps.basic.HasFlag(CapBasicModes.voiceTagging);
+				_hasIntegrating = caps.basic.HasFlag(CapBasicModes.IntegrationAveraging);
+				_hasOctave = caps.octave.HasFlag(CapOctaveModes.octave);
+				_hasThirdOctave = caps.octave.HasFlag(CapOctaveModes.thirdOctave);
+				_hasPrint = caps.advanced.HasFlag(CapAdvancedModes.print);
+				_hasTriggers = caps.advanced.HasFlag(CapAdvancedModes.triggers);
+				_hasModem = caps.advanced.HasFlag(CapAdvancedModes.modem);
+				_hasGps = caps.advanced.HasFlag(CapAdvancedModes.gps);
 			}
 
 			if (settings.Chunks.ContainsKey("id") && !file)

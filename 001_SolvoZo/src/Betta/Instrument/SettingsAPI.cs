@@ -923,7 +923,7 @@ namespace SolvoZo.Betta.Instrument
 						et.RuleCount = 0;
 					}
 
-					settings.Chunks[chunkId] = (ETAChunk)et;
+					settings.Chunks[chunkId] = et;
 				}
 			}
 
@@ -1273,7 +1273,7 @@ namespace SolvoZo.Betta.Instrument
 						et.RuleCount = 0;
 					}
 
-					settings.Chunks[chunkId] = (ETAChunk)et;
+					settings.Chunks[chunkId] = et;
 				}
 			}
 

@@ -44,7 +44,7 @@ namespace SolvoZo.Betta.Instrument
 
             // Records must be handled in file order, because OvsA and OvcA records change the
             // state that later OvrA records depend on.
-            foreach (object o in (List<object>)overview.Content)
+            foreach (object o in overview.Content)
             {
                 if (o is OvsAChunk)
                 {
