@@ -192,7 +192,7 @@ namespace SolvoZo.Betta.Instrument
 					{
 						// The same status value that Format treats as a failure means the format
 						// did not take.
-						if (CommandResponse(settingsFile, 0x171) == 100000)
+						if (CommandResponse(settingsFile, TALNERIA.CMD_STATUS_FILE_SYSTEM) == TALNERIA.RESOURCE_STATE_FAILED)
 						{
 							success = false;
 						}
@@ -252,8 +252,8 @@ namespace SolvoZo.Betta.Instrument
 			{
 				// These status values mean there is no card, or only the internal card was
 				// requested; formatting is refused.
-				uint status = CommandResponse(settingsFile, 0x163);
-				if (status == 100004 || status == 100000) //No card - Internal card requested
+				uint status = CommandResponse(settingsFile, TALNERIA.CMD_STATUS_CFCARD);
+				if (status == TALNERIA.RESOURCE_STATE_DISCONNECTED || status == TALNERIA.RESOURCE_STATE_FAILED) //No card - Internal card requested
 				{
 					Console.WriteLine("Card not connected");
 					return false;
@@ -261,8 +261,8 @@ namespace SolvoZo.Betta.Instrument
 
 				// A status of 100000 means the factory settings are unusable, and the format stops
 				// before the device is touched.
-				status = CommandResponse(settingsFile, 0x190);
-				if (status == 100000)
+				status = CommandResponse(settingsFile, TALNERIA.CMD_STATUS_FACTORY_SETTINGS);
+				if (status == TALNERIA.RESOURCE_STATE_FAILED)
 				{
 					Console.WriteLine("Factory settings are corrupt or not set");
 					return false;
@@ -279,11 +279,11 @@ namespace SolvoZo.Betta.Instrument
 				//	so write value indicating quick or custom format
 				if (quick)
 				{
-					Command(settingsFile, 0x244);
+					Command(settingsFile, TALNERIA.CMD_FILE_SYSTEM_QUICK_FORMAT);
 				}
 				else
 				{
-					Command(settingsFile, 0x21);
+					Command(settingsFile, TALNERIA.CMD_FILE_SYSTEM_FORMAT);
 				}
 
 				// Gives the device time to start the format before the settings file is polled.
