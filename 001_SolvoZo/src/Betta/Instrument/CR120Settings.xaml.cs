@@ -604,8 +604,7 @@ namespace SolvoZo.Betta.Instrument
         private void ShowBattery()
         {
             var peripheralInfo = instrument.GetPeripheralStatus();
-            int batLevel = peripheralInfo.Power.BatteryLevel;
-            batmeter.Level = batLevel;
+            batmeter.Level = peripheralInfo.Power.BatteryLevel;
             batmeter.IsCharging = peripheralInfo.Power.IsBatteryCharging;
         }
 
