@@ -1647,7 +1647,7 @@ namespace SolvoZo.Betta.Instrument
                 // The device timer table holds exactly 24 tasks. A measurement uses 2 (Start,
                 // Stop) and each pause adds 2 (Pause, Resume). Unused entries are padded with
                 // Disabled.
-                var meass = new List<ScheduledTask>(24);
+                var meass = new List<ScheduledTask>(TimAChunk.TASKS);
                 // Measurements are written in start order, each followed by its pauses in start
                 // order. Load rebuilds the pairs by walking this same sequence.
                 foreach (var meas in scheduledMeasurements.Where(x => x.StartTime != null && x.EndTime != null).OrderBy(x => x.StartTime))
@@ -1664,7 +1664,7 @@ namespace SolvoZo.Betta.Instrument
                         meass.Add(new ScheduledTask() { Command = ScheduledTaskType.Stop, TimeStamp = meas.EndTime.Value });
                     }
                 }
-                while (meass.Count < 24)
+                while (meass.Count < TimAChunk.TASKS)
                 {
                     meass.Add(new ScheduledTask() { Command = ScheduledTaskType.Disabled });
                 }
@@ -2616,7 +2616,7 @@ namespace SolvoZo.Betta.Instrument
                 }
                 total *= 2;
 
-                if (total >= 24)
+                if (total >= TimAChunk.TASKS)
                 {
                     allowInsert = false;
                 }
