@@ -1198,7 +1198,7 @@ namespace SolvoZo.Betta.Instrument
             }
 
             // The wand holds at most five pages.
-            this.btnNewPage.IsEnabled = wandPages.Count < 5;
+            this.btnNewPage.IsEnabled = wandPages.Count < WndAChunk.PAGES;
         }
 
         private async void SaveToInstrument()
@@ -1704,14 +1704,14 @@ namespace SolvoZo.Betta.Instrument
 
                 // The wand chunk always holds 5 pages. Missing pages are written as Disabled
                 // templates.
-                var pages = new List<WandDisplayPageSettings>(5);
+                var pages = new List<WandDisplayPageSettings>(WndAChunk.PAGES);
 
                 foreach (WandPage x in wandPages)
                 {
                     pages.Add(x.ToSettings());
                 }
 
-                while (pages.Count < 5)
+                while (pages.Count < WndAChunk.PAGES)
                 {
                     pages.Add(new WandDisplayPageSettings { PageTemplateType = PageTemplate.Disabled });
                 }

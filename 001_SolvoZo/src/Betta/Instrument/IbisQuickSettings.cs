@@ -98,7 +98,7 @@ namespace SolvoZo.Betta.Instrument
 			if (settings.Chunks.ContainsKey("wnd"))
 			{
                 WndAChunk chunk = (WndAChunk)settings.Chunks["wnd"];
-				for (int i = 0; i < 5; ++i)
+				for (int i = 0; i < WndAChunk.PAGES; ++i)
 				{
 					chunk.pageSettings[i] = new WandDisplayPageSettings() { PageTemplateType = PageTemplate.Disabled };
 				}
