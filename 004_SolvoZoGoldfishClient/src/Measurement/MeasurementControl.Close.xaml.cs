@@ -16,11 +16,8 @@ using Path = System.IO.Path;
 using Application = System.Windows.Application;
 using ComboBox = System.Windows.Controls.ComboBox;
 using MenuItem = System.Windows.Controls.MenuItem;
-using LB_Data= SolvoZo.Goldfish.Client.Measurement.Octave3D;
 using System.Windows.Forms.Integration;
 using SolvoZo.Betta.GUI.PeriodicCalculation;
-using PointD = System.Windows.Point;
-using RectangleD = System.Windows.Rect;
 using SolvoZo.Localisation;
 
 using SolvoZo.GUILibrary.Graphs;

@@ -27,7 +27,6 @@ using Lang = SolvoZo.Squid.Languages.Language;
 
 using FormsPoint = System.Drawing.Point;
 using FormsMessageBox = System.Windows.Forms.MessageBox;
-using WpfDialogResult = System.Windows.Forms.DialogResult;
 using SolvoZo.GUILibrary.Resources;
 
 #endregion
