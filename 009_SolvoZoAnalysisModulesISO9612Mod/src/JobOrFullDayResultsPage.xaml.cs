@@ -246,10 +246,10 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
                 LBarAeq = (measurements.Sum(x => x.LAeq) + markers.Sum(x => x.LAeq)) / (measurements.Count + markers.Count);
                 double LBarAeqStandardDeviation = 0;
 
-                // Sample standard deviation with n - 1 in the denominator. With a single
-                // measurement or marker the factor is 1/0. For the values 84, 86 and 88 around 86
+                // Sample standard deviation with n - 1 in the denominator. A single measurement or
+                // marker has no spread and gives 0. For the values 84, 86 and 88 around 86
                 // this gives sqrt((4 + 0 + 4) / 2) = 2 dB.
-                LBarAeqStandardDeviation = Math.Sqrt((1.0f / ((measurements.Count + markers.Count) - 1)) * (measurements.Sum((x) => Math.Pow(x.LAeq - LBarAeq, 2.0)) + markers.Sum((x) => Math.Pow(x.LAeq - LBarAeq, 2.0))));
+                LBarAeqStandardDeviation = Math.Sqrt((1.0f / Math.Max(1, (measurements.Count + markers.Count) - 1)) * (measurements.Sum((x) => Math.Pow(x.LAeq - LBarAeq, 2.0)) + markers.Sum((x) => Math.Pow(x.LAeq - LBarAeq, 2.0))));
                 uncertaintyContribution = ISO9612ResultsHelper.GetUncertaintyFromNandU1(measurements.Count + markers.Count, LBarAeqStandardDeviation);
                 instrumentation = ISO9612ResultsHelper.getInstrumentUncertaintyFromMeasurements(measurements, dataManager);
                 double timingUncertainty = 1;
@@ -333,7 +333,7 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
                 LBarAeq = (measurements.Sum(x => x.LAeq) + markers.Sum(x => x.LAeq)) / (measurements.Count + markers.Count);
                 double LBarAeqStandardDeviation = 0;
 
-                LBarAeqStandardDeviation = Math.Sqrt((1.0f / ((measurements.Count + markers.Count) - 1)) * (measurements.Sum((x) => Math.Pow(x.LAeq - LBarAeq, 2.0)) + markers.Sum((x) => Math.Pow(x.LAeq - LBarAeq, 2.0))));
+                LBarAeqStandardDeviation = Math.Sqrt((1.0f / Math.Max(1, (measurements.Count + markers.Count) - 1)) * (measurements.Sum((x) => Math.Pow(x.LAeq - LBarAeq, 2.0)) + markers.Sum((x) => Math.Pow(x.LAeq - LBarAeq, 2.0))));
                 uncertaintyContribution = ISO9612ResultsHelper.GetUncertaintyFromNandU1(measurements.Count + markers.Count, LBarAeqStandardDeviation);
                 instrumentation = ISO9612ResultsHelper.getInstrumentUncertaintyFromMeasurements(measurements, dataManager);
                 double timingUncertainty = 1;
