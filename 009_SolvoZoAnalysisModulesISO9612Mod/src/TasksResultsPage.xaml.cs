@@ -250,8 +250,9 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
                     // Standard uncertainty of the task's mean LAeq, taken over measurements and
                     // markers together. Example: LAeq 84, 86 and 88 dB give a mean of 86, squared
                     // deviations 4 + 0 + 4 = 8, and sqrt(8 / (3 × 2)) ≈ 1.15 dB. The averaging on
-                    // line 217 is arithmetic, in dB, not energetic.
-                    standardUncertainty = Math.Sqrt((1.0f / (measurementCount * (measurementCount - 1))) * (measurementsInGroup.Sum(x => Math.Pow(x.LAeq - averageLAeq, 2)) + markersInGroup.Sum(x => Math.Pow(x.LAeq - averageLAeq, 2)))); ;
+                    // line 217 is arithmetic, in dB, not energetic. A single
+                    // measurement or marker has no spread and gives 0.
+                    standardUncertainty = Math.Sqrt((1.0f / (measurementCount * Math.Max(1, measurementCount - 1))) * (measurementsInGroup.Sum(x => Math.Pow(x.LAeq - averageLAeq, 2)) + markersInGroup.Sum(x => Math.Pow(x.LAeq - averageLAeq, 2)))); ;
                     double standardUncertaintyDuration = 0;
                     var durationCount = group.Durations.Count;
                     if (durationCount > 1)
