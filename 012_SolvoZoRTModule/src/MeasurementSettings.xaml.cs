@@ -117,12 +117,15 @@ namespace SolvoZo.RTModule
         {
             if (measurement != null)
             {
+                if (!BackgroundStart.Value.HasValue || !BackgroundLength.Value.HasValue || !SourceLength.Value.HasValue || !sourcePoints.Value.HasValue)
+                    return;
+
                 // UpdateFromSettingsChange runs at most once per click, and only when at least one
                 // field differs from the measurement, so pressing the button with nothing changed
                 // only closes the window.
                 Boolean update = false;
-                // The numeric boxes give nullable doubles, so the explicit cast throws if a box
-                // has been cleared.
+                // The numeric boxes give nullable doubles; a box cleared to null keeps the window
+                // open (checked above), so the explicit casts below have a value.
                 if (measurement.backgroundStart != (Double) BackgroundStart.Value)
                 {
                     measurement.backgroundStart = (Double)BackgroundStart.Value;
