@@ -389,8 +389,9 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                         data.useSingle = fileContents.useSingle;
                         data.useFixed = fileContents.useFixed;
                         // The name array replaces the default 10-entry array as a whole, so its
-                        // length is whatever the file held.
-                        data.tsfixedName = fileContents.tsfixedNames;
+                        // length is whatever the file held; a file without names gives an empty
+                        // array as long as the times.
+                        data.tsfixedName = fileContents.tsfixedNames ?? new string[data.tsfixed.Length];
                         // Copies only as many slots as both arrays have; slots beyond the file's
                         // length keep their current values.
                         for (int i = 0; i < data.tsfixed.Length && i < fileContents.tsfixed.Length; i++)
