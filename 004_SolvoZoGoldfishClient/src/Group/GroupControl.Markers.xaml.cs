@@ -108,8 +108,8 @@ namespace SolvoZo.Goldfish.Client.Group
                     IList<AcousticValue> combinedValues = new List<AcousticValue>();
                     if (timeHistLoaded)
                     {
-                        // overlapsFlag is overwritten on each pass, so the warning below reflects
-                        // only the last group.
+                        // GetMarkerGroupSummaryValues only sets overlapsFlag, never clears it, so
+                        // the warning below shows when any group sets it.
                         combinedValues = Graph.GetMarkerGroupSummaryValues(
                             markersInGroup
                           , graphTimeHistories.SortedSeries
@@ -397,12 +397,14 @@ namespace SolvoZo.Goldfish.Client.Group
                 }
                 catch(IndexOutOfRangeException) {}
                 catch (ArgumentOutOfRangeException) { } // edge case where MarkerDetail.Exclude is updated before prevMarkers updates
-                catch (DBException) { }
+                catch (DBException ex) { System.Windows.Forms.MessageBox.Show(ex.Message, Goldfish.Languages.Language.NoiseTools, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error); return; }
                 finally { db.Close(); db.Dispose(); }
             }
 
             // The snapshot is rebuilt after the save so the next pass compares against what is now
-            // stored; it keeps only ID and Exclude, the two fields the comparison reads.
+            // stored; it keeps only ID and Exclude, the two fields the comparison reads. A failed
+            // save returns above and keeps the old snapshot, so the change is written on the next
+            // pass.
             prevMarkers.Clear();
             for (int i = 0; i < markers.Count; i++)
             {

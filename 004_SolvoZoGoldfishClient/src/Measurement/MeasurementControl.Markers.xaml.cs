@@ -377,7 +377,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                     catch (IndexOutOfRangeException) { }
                     catch (ArgumentOutOfRangeException) { }
                 }
-                catch (DBException) { saveFailed = true; }
+                catch (DBException ex) { saveFailed = true; Forms.MessageBox.Show(ex.Message, Goldfish.Languages.Language.NoiseTools, Forms.MessageBoxButtons.OK, Forms.MessageBoxIcon.Error); }
                 finally
                 {
                     communicationConnection.Close();
