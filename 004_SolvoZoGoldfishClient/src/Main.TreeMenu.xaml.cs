@@ -350,12 +350,13 @@ namespace SolvoZo.Goldfish.Client
                         if (o is GoldfishMeasurement)
                             items.Add((GoldfishMeasurement)o);
                     }
-                    if (items.Count > 0)
+                    // The group is read from the tree parent of the selected item, as for a single
+                    // measurement below, because a measurement can belong to several groups. All
+                    // selected items are removed from that group; under a non-group node nothing
+                    // happens.
+                    GoldfishGroup parent = currentTree.SelectedContainer?.ParentItem?.Item as GoldfishGroup;
+                    if (items.Count > 0 && parent != null)
                     {
-                        // The parent group is taken from the first selected measurement only. All
-                        // selected items are removed from that group, so the selection is expected
-                        // to come from one group.
-                        GoldfishGroup parent = items[0].Group;
                         string path = null;
                         try
                         {
