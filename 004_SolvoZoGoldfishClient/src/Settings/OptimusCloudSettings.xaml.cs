@@ -233,10 +233,9 @@ namespace SolvoZo.Goldfish.Client.Settings
             string challenge = Converter.ToBase64Url(Converter.SHA256(Encoding.ASCII.GetBytes(AuthoriseCodeVerifier)));
 
             string url = "https://portal.example/oauth/authorise?response_type=code&client_id=YOUR_CLIENT_ID&scope=" + HttpUtility.UrlEncode("account connect storage") + "&state=" + AuthoriseState + "&code_challenge_method=S256&code_challenge=" + challenge;
+            // The window stays enabled while the browser sign-in runs, so an abandoned sign-in can
+            // be started again or the window closed; FinishLogin disables it while it completes.
             lblBrowsePrompt.Visibility = Visibility.Visible;
-            // The window stays disabled until FinishLogin runs. If the browser sign-in is never
-            // completed, nothing in this window enables it again.
-            IsEnabled = false;
             try
             {
                 Process.Start(url);
@@ -257,6 +256,7 @@ namespace SolvoZo.Goldfish.Client.Settings
             Activate();
 
             Mouse.OverrideCursor = Cursors.Wait;
+            IsEnabled = false;
             
             var @params = System.Web.HttpUtility.ParseQueryString(query);
             // The state must match the one sent with this request. A query without a state gives
