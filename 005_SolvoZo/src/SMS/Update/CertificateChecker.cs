@@ -2,6 +2,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using Mono.Security.Authenticode;
 
 namespace SolvoZo.SMS.Update
 {
@@ -19,7 +20,13 @@ namespace SolvoZo.SMS.Update
 					stream.Read(bytes,0,bytes.Length);
 				}
 
-				X509Certificate fileToCheck = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(exePath);
+				//The file's Authenticode signature is checked as Mono's chktrust does: Reason 0 only when the file is unchanged since signing and its signature is valid and trusted.
+				AuthenticodeDeformatter signature = new AuthenticodeDeformatter(exePath);
+				if (signature.Reason != 0)
+				{
+					return false;
+				}
+				X509Certificate fileToCheck = new X509Certificate(signature.SigningCertificate.RawData);
 				X509Certificate myCert = new X509Certificate(bytes);
 
 
