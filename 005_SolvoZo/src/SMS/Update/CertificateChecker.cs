@@ -20,9 +20,10 @@ namespace SolvoZo.SMS.Update
 					stream.Read(bytes,0,bytes.Length);
 				}
 
-				//The file's Authenticode signature is checked as Mono's chktrust does: Reason 0 only when the file is unchanged since signing and its signature is valid and trusted.
+				//The file's Authenticode signature must hold: the file is unchanged since signing and the signature is its certificate's. Whether that certificate is trusted and current (Reason 4, 6, 8) is decided by the comparison below, as before.
 				AuthenticodeDeformatter signature = new AuthenticodeDeformatter(exePath);
-				if (signature.Reason != 0)
+				int reason = signature.Reason;
+				if (reason != 0 && reason != 4 && reason != 6 && reason != 8)
 				{
 					return false;
 				}
