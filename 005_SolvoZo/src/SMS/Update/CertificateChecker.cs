@@ -2,6 +2,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using Mono.Security.Authenticode;
 
 namespace SolvoZo.SMS.Update
 {
@@ -19,7 +20,14 @@ namespace SolvoZo.SMS.Update
 					stream.Read(bytes,0,bytes.Length);
 				}
 
-				X509Certificate fileToCheck = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(exePath);
+				//The file's Authenticode signature must hold: the file is unchanged since signing and the signature is its certificate's. Whether that certificate is trusted and current (Reason 4, 6, 8) is decided by the comparison below, as before.
+				AuthenticodeDeformatter signature = new AuthenticodeDeformatter(exePath);
+				int reason = signature.Reason;
+				if (reason != 0 && reason != 4 && reason != 6 && reason != 8)
+				{
+					return false;
+				}
+				X509Certificate fileToCheck = new X509Certificate(signature.SigningCertificate.RawData);
 				X509Certificate myCert = new X509Certificate(bytes);
 
 
