@@ -159,5 +159,21 @@ namespace Goldfish.Tests
             Assert.Equal("", rows[0]["ReaderSerial"]);
             Assert.Equal("", new ConverterHelper().getDictValue(rows[0], "Notes"));
         }
+
+        [Fact]
+        public void DbLinkImportWithoutACore_ListsEachCalibrationOnce()
+        {
+            string file = Write("export.txt",
+                "#\tMeas.Time\tRun Time\tdoseBadge\tRecal Due\t1st Cal dB\t1st Cal Time\tLast Cal dB\tLast Cal Time",
+                "1\t08.00.00 03.03.2024\t01:00:00\tB1001\t01/06/2025\t0.1\t07.55.00 03.03.2024\t0.2\t09.05.00 03.03.2024",
+                "2\t10.00.00 03.03.2024\t01:00:00\tB1001\t01/06/2025\t0.2\t09.05.00 03.03.2024\t0.3\t11.05.00 03.03.2024");
+
+            DBLink import = new DBLink();
+            import.ImportdBLink(null, file);
+
+            // Three calibrations: the one between the measurements is shared.
+            Assert.Equal(3, import.MeasurementsProperty.Count(m => m.TypeName == "Calibration"));
+            Assert.Equal(2, import.MeasurementsProperty.Count(m => m.TypeName == "Measurement"));
+        }
     }
 }

@@ -777,8 +777,6 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                                 doseBadgeMeasurement.measurement.Add(new BasicValue("CalibrationAfter", doseBadgeMeasurement.cal2.Get<BasicValue>("Time").Value));
                             }
                             
-                            // Adds the instrument calibrations for each seperate measurement
-                            theseMeasurements.AddRange(cals);
                             doseBadgeMeasurement.measurement.Add(new BasicValue("SequenceNum", num));
                             theseMeasurements.Add(doseBadgeMeasurement.measurement);
                             foreach (Measurement thMeasure in doseBadgeMeasurement.timeHistory)
