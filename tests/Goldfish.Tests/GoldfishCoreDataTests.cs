@@ -532,6 +532,38 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void DeafDefyImport_LinksTheLeqTimeHistoryToItsOwnMeasurement()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    // The first measurement has no leq file, the second has one.
+                    string file = Path.Combine(Home, "deafdefy.txt");
+                    File.WriteAllText(file,
+                        "MeasID,1,AcqDate,05/03/2014,AcqTime,13:00:00,RunTime,00:00:03,FreqWgt,A,Leq,80.1,instSerial,DD1234," +
+                        "MeasID,2,AcqDate,05/03/2014,AcqTime,14:00:00,RunTime,00:00:03,FreqWgt,A,Leq,85.3,instSerial,DD1234,LeqFile,050314 140000.leq");
+                    File.WriteAllLines(Path.Combine(Home, "050314 140000.leq"), new[] { "2014-03-05 14:00:00", "A", "85.3", "90", "72.25" });
+
+                    DeafDefyImport import = new DeafDefyImport();
+                    import.SetupImport(new Hashtable { { "Core", core }, { "FileName", file }, { "Path", Home } });
+                    using (ManualResetEventSlim finished = new ManualResetEventSlim())
+                    {
+                        import.DoImport(finished.Set);
+                        Assert.True(finished.Wait(30000), "the import did not finish");
+                    }
+                    core.QuickReload(false);
+
+                    GoldfishMeasurement[] stored = core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero).OrderBy(m => m.StartTime).ToArray();
+                    Assert.Equal(new[] { 80.1f, 85.3f }, stored.Select(m => Value(core, m, "LAeq")));
+                    double sampleRate;
+                    Assert.Empty(core.GetAvailableTimeHistory(stored[0], out sampleRate));
+                    Assert.Equal(new[] { "LAeq" }, core.GetAvailableTimeHistory(stored[1], out sampleRate));
+                }
+            });
+        }
+
+        [Fact]
         public void DbLinkImportFromTheToolsMenu_StoresTheGoodRecords_AndSkipsOneWithABadTime()
         {
             GoldfishCoreTests.RunInCoreDomain(() =>

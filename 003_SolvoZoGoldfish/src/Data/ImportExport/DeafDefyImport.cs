@@ -122,15 +122,16 @@ namespace SolvoZo.Goldfish.Data.ImportExport
 
                 for (var j = 0; j < timeHistory.Count; j++)
                 {
-                    var measId = measIds[j];
+                    var measId = measIds[timeHistory[j].MeasurementID];
 
                     if (measId <= 0) continue;
                     // fix the link
-                    if (((BasicMeasurement)timeHistory[j]).Has("Measurement"))
+                    if (timeHistory[j] is BasicMeasurement && ((BasicMeasurement)timeHistory[j]).Has("Measurement"))
                         ((BasicMeasurement)timeHistory[j]).Remove("Measurement");
 
                     timeHistory[j].MeasurementID = measId;
-                    ((BasicMeasurement)timeHistory[j]).Add(new BasicValue("Measurement", measId));
+                    if (timeHistory[j] is BasicMeasurement)
+                        ((BasicMeasurement)timeHistory[j]).Add(new BasicValue("Measurement", measId));
 
                     if (timeHistory[j].TypeName == "TimeHistory")
                         tempTimeHistories.Add(timeHistory[j]);
@@ -1064,6 +1065,9 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                         try
                         {
                             leqImporter.DoImport();
+                            // Until the measurements are stored, a time history holds the position of its measurement.
+                            foreach (var th in leqImporter.measurements)
+                                th.MeasurementID = measurements.Count - 1;
                             timeHistory.AddRange(leqImporter.measurements);
                         }
                         catch (DBException e)
