@@ -532,6 +532,38 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void DeafDefierOctaveAndThirdOctave_StoreTheFastSlowAndImpulseBandValues()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    // Band columns hold 50 plus their column number; then range, recalibration,
+                    // instrument, date, time, place and notes.
+                    string[] octave = Enumerable.Range(0, 49).Select(i => (50 + i).ToString()).ToArray();
+                    octave[0] = "00:00:03";
+                    new[] { "30-120 dB", "2015-01-01", "DD1234", "2014-03-05", "13:00:00", "", "" }.CopyTo(octave, 42);
+                    string[] third = Enumerable.Range(0, 110).Select(i => (50 + i).ToString()).ToArray();
+                    third[0] = "00:00:03";
+                    new[] { "30-120 dB", "2015-01-01", "DD1234", "2014-03-05", "14:00:00", "", "" }.CopyTo(third, 103);
+                    string octaveFile = Path.Combine(Home, "octave.txt");
+                    string thirdFile = Path.Combine(Home, "third.txt");
+                    File.WriteAllLines(octaveFile, new[] { "Duration;Bands", string.Join(";", octave) });
+                    File.WriteAllLines(thirdFile, new[] { "Duration;Bands", string.Join(";", third) });
+
+                    DeafDefier.ImportOctave(core, octaveFile, true);
+                    DeafDefier.ImportThirdOctave(core, thirdFile, true);
+                    core.QuickReload(false);
+
+                    GoldfishMeasurement[] stored = core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero).OrderBy(m => m.StartTime).ToArray();
+                    Assert.Equal(2, stored.Length);
+                    Assert.Equal(new[] { 51f, 52f, 53f, 80f }, new[] { "31.5Hz", "31.5HzS", "31.5HzI", "16KHzI" }.Select(n => Value(core, stored[0], n)));
+                    Assert.Equal(new[] { 51f, 99f, 102f, 143f }, new[] { "20Hz3", "800Hz3", "1KHz3", "20KHz3I" }.Select(n => Value(core, stored[1], n)));
+                }
+            });
+        }
+
+        [Fact]
         public void DeafDefyImport_LinksTheLeqTimeHistoryToItsOwnMeasurement()
         {
             GoldfishCoreTests.RunInCoreDomain(() =>

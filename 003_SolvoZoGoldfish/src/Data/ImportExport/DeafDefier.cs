@@ -320,6 +320,9 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                         // Removes the trailing separator. The loop always runs, so at least one
                         // ';' is there.
                         val.Length -= 1;
+                        // The fast values are stored under the band names, the slow and impulse values under
+                        // the band names with S and I.
+                        mr.Add(new AcousticValue("31.5Hz;63Hz;125Hz;250Hz;500Hz;1KHz;2KHz;4KHz;8KHz;16KHz", val.ToString(), "dB"));
                         //slowvalues
                         StringBuilder s_val = new StringBuilder();
                         // The slow value of each band is one column after its fast value.
@@ -329,6 +332,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             s_val.Append(';');
                         }
                         s_val.Length -= 1;
+                        mr.Add(new AcousticValue("31.5HzS;63HzS;125HzS;250HzS;500HzS;1KHzS;2KHzS;4KHzS;8KHzS;16KHzS", s_val.ToString(), "dB"));
                         //impulsevalues
                         StringBuilder i_val = new StringBuilder();
                         // The impulse value of each band is two columns after its fast value.
@@ -338,6 +342,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             i_val.Append(';');
                         }
                         i_val.Length -= 1;
+                        mr.Add(new AcousticValue("31.5HzI;63HzI;125HzI;250HzI;500HzI;1KHzI;2KHzI;4KHzI;8KHzI;16KHzI", i_val.ToString(), "dB"));
 
                         mr.Add(new AcousticValue("Range", Trim(entry[42]).Split(new Char[] { ' ' })[0], "dB"));
 
@@ -446,7 +451,10 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             val.Append(';');
                         }
                         val.Length -= 1;
-                        //for C and Z which dont have S and I
+                        // The fast values are stored under the band names, the slow and impulse values under
+                        // the band names with S and I.
+                        mr.Add(new AcousticValue("20Hz3;25Hz3;31.5Hz3;40Hz3;50Hz3;63Hz3;80Hz3;100Hz3;125Hz3;160Hz3;200Hz3;250Hz3;315Hz3;400Hz3;500Hz3;630Hz3;800Hz3", val.ToString(), "dB"));
+                        //fast values of the bands from 1 kHz
                         StringBuilder s_val = new StringBuilder();
                         // Columns 52 to 91 give fourteen values. At 70 and 76 the value is read
                         // one column to the right instead.
@@ -463,6 +471,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             s_val.Append(';');
                         }
                         s_val.Length -= 1;
+                        mr.Add(new AcousticValue("1KHz3;1.25KHz3;1.6KHz3;2KHz3;2.5KHz3;3.15KHz3;4KHz3;5KHz3;6.3KHz3;8KHz3;10KHz3;12.5KHz3;16KHz3;20KHz3", s_val.ToString(), "dB"));
                         //slowvalues
                         StringBuilder s2_val = new StringBuilder();
                         for (int j = 2; j <= 50; j += 3)
@@ -471,7 +480,8 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             s2_val.Append(';');
                         }
                         s2_val.Length -= 1;
-                        //for C and Z which dont have S and I
+                        mr.Add(new AcousticValue("20Hz3S;25Hz3S;31.5Hz3S;40Hz3S;50Hz3S;63Hz3S;80Hz3S;100Hz3S;125Hz3S;160Hz3S;200Hz3S;250Hz3S;315Hz3S;400Hz3S;500Hz3S;630Hz3S;800Hz3S", s2_val.ToString(), "dB"));
+                        //slow values of the bands from 1 kHz
                         StringBuilder i_val = new StringBuilder();
                         // At 71 and 77 the value is read one column to the left, matching the
                         // shift in the loop above.
@@ -488,6 +498,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             i_val.Append(';');
                         }
                         i_val.Length -= 1;
+                        mr.Add(new AcousticValue("1KHz3S;1.25KHz3S;1.6KHz3S;2KHz3S;2.5KHz3S;3.15KHz3S;4KHz3S;5KHz3S;6.3KHz3S;8KHz3S;10KHz3S;12.5KHz3S;16KHz3S;20KHz3S", i_val.ToString(), "dB"));
                         //impulsevalues
                         StringBuilder i2_val = new StringBuilder();
                         // Impulse values for the first seventeen bands, two columns after each
@@ -498,6 +509,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             i2_val.Append(';');
                         }
                         i2_val.Length -= 1;
+                        mr.Add(new AcousticValue("20Hz3I;25Hz3I;31.5Hz3I;40Hz3I;50Hz3I;63Hz3I;80Hz3I;100Hz3I;125Hz3I;160Hz3I;200Hz3I;250Hz3I;315Hz3I;400Hz3I;500Hz3I;630Hz3I;800Hz3I", i2_val.ToString(), "dB"));
                         StringBuilder i3_val = new StringBuilder();
                         // Columns 54 to 93 give fourteen more values, the third column of each
                         // later triple.
@@ -507,6 +519,7 @@ namespace SolvoZo.Goldfish.Data.ImportExport
                             i3_val.Append(';');
                         }
                         i3_val.Length -= 1;
+                        mr.Add(new AcousticValue("1KHz3I;1.25KHz3I;1.6KHz3I;2KHz3I;2.5KHz3I;3.15KHz3I;4KHz3I;5KHz3I;6.3KHz3I;8KHz3I;10KHz3I;12.5KHz3I;16KHz3I;20KHz3I", i3_val.ToString(), "dB"));
 
                         mr.Add(new AcousticValue("Range", Trim(entry[103]).Split(new Char[] { ' ' })[0], "dB"));
 
