@@ -532,6 +532,70 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void DeafDefierOctaveAndThirdOctave_StoreTheFastSlowAndImpulseBandValues()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    // Band columns hold 50 plus their column number; then range, recalibration,
+                    // instrument, date, time, place and notes.
+                    string[] octave = Enumerable.Range(0, 49).Select(i => (50 + i).ToString()).ToArray();
+                    octave[0] = "00:00:03";
+                    new[] { "30-120 dB", "2015-01-01", "DD1234", "2014-03-05", "13:00:00", "", "" }.CopyTo(octave, 42);
+                    string[] third = Enumerable.Range(0, 110).Select(i => (50 + i).ToString()).ToArray();
+                    third[0] = "00:00:03";
+                    new[] { "30-120 dB", "2015-01-01", "DD1234", "2014-03-05", "14:00:00", "", "" }.CopyTo(third, 103);
+                    string octaveFile = Path.Combine(Home, "octave.txt");
+                    string thirdFile = Path.Combine(Home, "third.txt");
+                    File.WriteAllLines(octaveFile, new[] { "Duration;Bands", string.Join(";", octave) });
+                    File.WriteAllLines(thirdFile, new[] { "Duration;Bands", string.Join(";", third) });
+
+                    DeafDefier.ImportOctave(core, octaveFile, true);
+                    DeafDefier.ImportThirdOctave(core, thirdFile, true);
+                    core.QuickReload(false);
+
+                    GoldfishMeasurement[] stored = core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero).OrderBy(m => m.StartTime).ToArray();
+                    Assert.Equal(2, stored.Length);
+                    Assert.Equal(new[] { 51f, 52f, 53f, 80f }, new[] { "31.5Hz", "31.5HzS", "31.5HzI", "16KHzI" }.Select(n => Value(core, stored[0], n)));
+                    Assert.Equal(new[] { 51f, 99f, 102f, 143f }, new[] { "20Hz3", "800Hz3", "1KHz3", "20KHz3I" }.Select(n => Value(core, stored[1], n)));
+                }
+            });
+        }
+
+        [Fact]
+        public void DeafDefyImport_LinksTheLeqTimeHistoryToItsOwnMeasurement()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    // The first measurement has no leq file, the second has one.
+                    string file = Path.Combine(Home, "deafdefy.txt");
+                    File.WriteAllText(file,
+                        "MeasID,1,AcqDate,05/03/2014,AcqTime,13:00:00,RunTime,00:00:03,FreqWgt,A,Leq,80.1,instSerial,DD1234," +
+                        "MeasID,2,AcqDate,05/03/2014,AcqTime,14:00:00,RunTime,00:00:03,FreqWgt,A,Leq,85.3,instSerial,DD1234,LeqFile,050314 140000.leq");
+                    File.WriteAllLines(Path.Combine(Home, "050314 140000.leq"), new[] { "2014-03-05 14:00:00", "A", "85.3", "90", "72.25" });
+
+                    DeafDefyImport import = new DeafDefyImport();
+                    import.SetupImport(new Hashtable { { "Core", core }, { "FileName", file }, { "Path", Home } });
+                    using (ManualResetEventSlim finished = new ManualResetEventSlim())
+                    {
+                        import.DoImport(finished.Set);
+                        Assert.True(finished.Wait(30000), "the import did not finish");
+                    }
+                    core.QuickReload(false);
+
+                    GoldfishMeasurement[] stored = core.LoadMeasurements(GoldfishMeasurementLoadingType.All, TimeSpan.Zero).OrderBy(m => m.StartTime).ToArray();
+                    Assert.Equal(new[] { 80.1f, 85.3f }, stored.Select(m => Value(core, m, "LAeq")));
+                    double sampleRate;
+                    Assert.Empty(core.GetAvailableTimeHistory(stored[0], out sampleRate));
+                    Assert.Equal(new[] { "LAeq" }, core.GetAvailableTimeHistory(stored[1], out sampleRate));
+                }
+            });
+        }
+
+        [Fact]
         public void DbLinkImportFromTheToolsMenu_StoresTheGoodRecords_AndSkipsOneWithABadTime()
         {
             GoldfishCoreTests.RunInCoreDomain(() =>
