@@ -122,6 +122,44 @@ namespace Goldfish.Tests
             return (ushort)((b << 8) | a);
         }
 
+        /// <summary>
+        /// Live audio from the command server arrives on its own thread while the caller polls
+        /// GetLiveAudio: every block received comes back once.
+        /// </summary>
+        [Fact]
+        public void CR247_LiveAudioReceivedWhileTheCallerPollsIsReturnedWhole()
+        {
+            CR247 instrument = new CR247(new InstrumentStandIn(new Dictionary<string, string[]>()), null);
+            System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            typeof(CR247).GetMethod("ProcessData", flags, null, new[] { typeof(string) }, null).Invoke(instrument, new object[] { "LIVE AUDIO" });
+            Action<byte[]> received = (Action<byte[]>)Delegate.CreateDelegate(typeof(Action<byte[]>), instrument,
+                typeof(CR247).GetMethod("LiveAudioReceived", flags));
+
+            const int BLOCKS = 200000;
+            Exception error = null;
+            Thread server = new Thread(() =>
+            {
+                try
+                {
+                    for (int i = 0; i < BLOCKS; i++)
+                        received(new byte[] { 1 });
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            server.Start();
+            long total = 0;
+            while (server.IsAlive)
+                total += instrument.GetLiveAudio().Length;
+            server.Join();
+            total += instrument.GetLiveAudio().Length;
+
+            Assert.Null(error);
+            Assert.Equal(BLOCKS, total);
+        }
+
         #endregion
 
         #region Settings files

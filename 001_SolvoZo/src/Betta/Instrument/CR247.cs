@@ -178,8 +178,9 @@ namespace SolvoZo.Betta.Instrument
                 incomingLiveAudioPacket = false;
                 startingLiveAudio = false;
 
-                // Cleared without taking the queue lock that GetLiveAudio and ProcessData use.
-                liveAudioBlocks.Clear();
+                // Cleared under the queue lock that GetLiveAudio and ProcessData use.
+                lock (liveAudioBlocks)
+                    liveAudioBlocks.Clear();
 
                 connection.BinaryMode = false;
 
@@ -227,13 +228,14 @@ namespace SolvoZo.Betta.Instrument
 
 
         /// <summary>
-        /// Enqueues without the lock that GetLiveAudio takes.
+        /// Enqueues under the lock that GetLiveAudio takes.
         /// </summary>
         protected override void LiveAudioReceived(byte[] data)
         {
             // Queue the block for returning
             if (incomingLiveAudioPacket)
-                liveAudioBlocks.Enqueue(data);
+                lock (liveAudioBlocks)
+                    liveAudioBlocks.Enqueue(data);
         }
 
         public override string GetSettings(string name)
@@ -1013,7 +1015,8 @@ namespace SolvoZo.Betta.Instrument
                     incomingLiveAudioPacket = true;
                     startingLiveAudio = false;
 
-                    liveAudioBlocks.Clear();
+                    lock (liveAudioBlocks)
+                        liveAudioBlocks.Clear();
 
                     connection.BinaryMode = true;
                 }
