@@ -332,6 +332,39 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
+        /// A TALNERIA-family meter whose link fails while the SPL files of a time history are
+        /// fetched by command (every file open is answered with a status the meter never sends):
+        /// the failure reaches the caller, which reports the download as failed.
+        /// </summary>
+        [Fact]
+        public void CR247_ALinkFailureDuringTheSplFileDownloadsReachesTheCaller()
+        {
+            Dictionary<string, string[]> replies = new Dictionary<string, string[]>();
+            for (int n = 1; n <= 6; n++)
+                replies.Add("FILE OPEN" + n.ToString("X8"), new[] { "FILE OPEN " + n.ToString("X8") + "???" });
+            InstrumentStandIn device = new InstrumentStandIn(replies);
+            CR247 instrument = new CR247(device, null);
+            System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            device.DataReceived += (SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler)Delegate.CreateDelegate(
+                typeof(SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler), instrument,
+                typeof(TALNERIA).GetMethod("ProcessData", flags, null, new[] { typeof(SolvoZo.Betta.Communication.Connection) }, null));
+            device.Connect();
+            instrument.CachePath = Path.GetTempPath();
+            instrument.CurrentDownloadExtraInfo.Add(1, "OS0");
+            try
+            {
+                System.Reflection.TargetInvocationException e = Assert.Throws<System.Reflection.TargetInvocationException>(() =>
+                    typeof(TALNERIA).GetMethod("DownloadTimeHistory", flags).Invoke(instrument, new object[] { new[] { 1 }, true, false }));
+                Assert.IsType<SolvoZo.Betta.Communication.CommunicationException>(e.InnerException);
+                Assert.NotEqual("Done", instrument.StatusMessage);
+            }
+            finally
+            {
+                device.Disconnect();
+            }
+        }
+
+        /// <summary>
         /// The rule of the start page's calibration reminder on a meter whose recalibration date
         /// (EEPROM, "010126") is 1 January 2026: its last factory calibration was a year before,
         /// so the reminder is due from that day on; a meter that gives no date is not due.

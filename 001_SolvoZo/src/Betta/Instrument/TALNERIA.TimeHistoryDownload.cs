@@ -427,6 +427,9 @@ namespace SolvoZo.Betta.Instrument
                 this.StopLiveData();
                 this.StopFastLiveData();
 
+                // A link failure during the SPL downloads is passed on once live data is restarted.
+                CommunicationException splError = null;
+
                 #region NoOctaves
                 if (getBasic)
                 {
@@ -512,9 +515,9 @@ namespace SolvoZo.Betta.Instrument
                             }
                         }
                     }
-                    catch (CommunicationException)
+                    catch (CommunicationException e)
                     {
-                        // will be thrown of have an SLM.  Ignore
+                        splError = e;
                     }
 
                     // loop over measurement numbers in dictionary
@@ -696,6 +699,11 @@ namespace SolvoZo.Betta.Instrument
                 catch (CommunicationException)
                 {
                     // will be thrown of have an SLM.  Ignore
+                }
+
+                if (splError != null)
+                {
+                    throw splError;
                 }
 
                 // This counts the files actually written, which can be fewer than the measCount
