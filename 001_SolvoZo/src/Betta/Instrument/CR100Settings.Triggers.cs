@@ -211,7 +211,9 @@ namespace SolvoZo.Betta.Instrument
             }
             catch (Exception)
             {
-                // Any failure closes the window, but the cursor is still reset afterwards.
+                // Any failure is reported and closes the window, but the cursor is still reset
+                // afterwards.
+                System.Windows.MessageBox.Show(Squid.Languages.Language.ErrorSavingSettings, Goldfish.Languages.Language.NoiseTools, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 if (base.ParentWindow != null)
                 {
                     base.ParentWindow.Close();

@@ -1300,6 +1300,7 @@ namespace SolvoZo.Betta.Instrument
             }
             catch (Exception e)
             {
+                System.Windows.Forms.MessageBox.Show(Squid.Languages.Language.ErrorSavingSettings, Goldfish.Languages.Language.NoiseTools, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 if (this.ParentWindow != null)
                 {
                     this.ParentWindow.Close();

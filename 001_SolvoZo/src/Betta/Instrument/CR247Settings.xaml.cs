@@ -1395,6 +1395,7 @@ namespace SolvoZo.Betta.Instrument
 			{
 				Logger.Information(ex, LOGGER_CATEGORY_WARNING, "Problem saving data to instrument");
 				Debugger.Break();
+				MessageBox.Show(Squid.Languages.Language.ErrorSavingSettings, "Noise-Hub", MessageBoxButton.OK, MessageBoxImage.Error);
 				if (ParentWindow != null) { ParentWindow.Close(); }
 			}
 			
