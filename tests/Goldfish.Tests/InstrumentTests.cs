@@ -122,6 +122,44 @@ namespace Goldfish.Tests
             return (ushort)((b << 8) | a);
         }
 
+        /// <summary>
+        /// Live audio from the command server arrives on its own thread while the caller polls
+        /// GetLiveAudio: every block received comes back once.
+        /// </summary>
+        [Fact]
+        public void CR247_LiveAudioReceivedWhileTheCallerPollsIsReturnedWhole()
+        {
+            CR247 instrument = new CR247(new InstrumentStandIn(new Dictionary<string, string[]>()), null);
+            System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            typeof(CR247).GetMethod("ProcessData", flags, null, new[] { typeof(string) }, null).Invoke(instrument, new object[] { "LIVE AUDIO" });
+            Action<byte[]> received = (Action<byte[]>)Delegate.CreateDelegate(typeof(Action<byte[]>), instrument,
+                typeof(CR247).GetMethod("LiveAudioReceived", flags));
+
+            const int BLOCKS = 200000;
+            Exception error = null;
+            Thread server = new Thread(() =>
+            {
+                try
+                {
+                    for (int i = 0; i < BLOCKS; i++)
+                        received(new byte[] { 1 });
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            server.Start();
+            long total = 0;
+            while (server.IsAlive)
+                total += instrument.GetLiveAudio().Length;
+            server.Join();
+            total += instrument.GetLiveAudio().Length;
+
+            Assert.Null(error);
+            Assert.Equal(BLOCKS, total);
+        }
+
         #endregion
 
         #region Settings files
@@ -291,6 +329,39 @@ namespace Goldfish.Tests
             Assert.Equal("TimeHistory", result.MeasurementType);
             Assert.Empty(result.Measurements);
             Assert.True(SpinWait.SpinUntil(() => !instrument.IsBusy, 5000));
+        }
+
+        /// <summary>
+        /// A TALNERIA-family meter whose link fails while the SPL files of a time history are
+        /// fetched by command (every file open is answered with a status the meter never sends):
+        /// the failure reaches the caller, which reports the download as failed.
+        /// </summary>
+        [Fact]
+        public void CR247_ALinkFailureDuringTheSplFileDownloadsReachesTheCaller()
+        {
+            Dictionary<string, string[]> replies = new Dictionary<string, string[]>();
+            for (int n = 1; n <= 6; n++)
+                replies.Add("FILE OPEN" + n.ToString("X8"), new[] { "FILE OPEN " + n.ToString("X8") + "???" });
+            InstrumentStandIn device = new InstrumentStandIn(replies);
+            CR247 instrument = new CR247(device, null);
+            System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            device.DataReceived += (SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler)Delegate.CreateDelegate(
+                typeof(SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler), instrument,
+                typeof(TALNERIA).GetMethod("ProcessData", flags, null, new[] { typeof(SolvoZo.Betta.Communication.Connection) }, null));
+            device.Connect();
+            instrument.CachePath = Path.GetTempPath();
+            instrument.CurrentDownloadExtraInfo.Add(1, "OS0");
+            try
+            {
+                System.Reflection.TargetInvocationException e = Assert.Throws<System.Reflection.TargetInvocationException>(() =>
+                    typeof(TALNERIA).GetMethod("DownloadTimeHistory", flags).Invoke(instrument, new object[] { new[] { 1 }, true, false }));
+                Assert.IsType<SolvoZo.Betta.Communication.CommunicationException>(e.InnerException);
+                Assert.NotEqual("Done", instrument.StatusMessage);
+            }
+            finally
+            {
+                device.Disconnect();
+            }
         }
 
         /// <summary>
