@@ -11,6 +11,7 @@ using SolvoZo.Goldfish.Client.Transferring;
 using SolvoZo.Goldfish.Data;
 using SolvoZo.Goldfish.Data.ImportExport;
 using Xunit;
+using WizardService = SolvoZo.Goldfish.Client.TransferWizard;
 
 namespace Goldfish.Tests
 {
@@ -222,6 +223,27 @@ namespace Goldfish.Tests
                         Assert.Equal(new[] { "m0", "m1" }, recent.Select(m => m.Name));
                         Assert.DoesNotContain(recent, m => ids.Contains(m.Id));
                     }
+                }
+            });
+        }
+
+        /// <summary>
+        /// The older transfer service opens only a database the core keeps: a caller naming
+        /// another file leaves it on the one the host gave it (as Main.StartHost does).
+        /// </summary>
+        [Fact]
+        public void TransferringService_KeepsToTheCoresDatabases()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    AddMeasurements(core, 1);
+                    Service1 service = new Service1();
+                    service.generateId(core.Databases[core.CurrentDatabase].Path);
+                    service.generateId(NewDatabase("other"));
+
+                    Assert.Equal(new[] { "m0" }, service.ListBoxMeasurementDetailsOther("Person", "Lee").Select().Select(r => r["Name"]));
                 }
             });
         }

@@ -38,7 +38,9 @@ namespace SolvoZo.Goldfish.Client.Transferring
         private AdapterDatabase ad = new AdapterDatabase();
         public void generateId(string name)
         {
-            path = name;
+            // only a database the core keeps
+            if (Array.Exists(((GoldfishCore)Betta.Core.CurrentCore).Databases, d => string.Equals(d.Path, name, StringComparison.OrdinalIgnoreCase)))
+                path = name;
         }
 
 
