@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Threading;
 using System.IO;
 using System.Windows;
@@ -32,6 +33,8 @@ namespace SolvoZo.Goldfish.Client.Transferring
         private List<String> attemptoingConect = new List<String>();
         [DataMember]
         private List<String> computersAllowedToConect = new List<string>();
+        [DataMember]
+        private List<String> addressesAllowedToConect = new List<string>();
         [DataMember]
         private String hostNmae = Environment.MachineName;
         [DataMember]
@@ -152,7 +155,12 @@ namespace SolvoZo.Goldfish.Client.Transferring
                 foreach (String cn in computersAllowedToConect)
                 {
                     if (cn == computerName)
+                    {
+                        // the address it asks from may download (DownloadFile)
+                        if (CallerAddress() != null && !addressesAllowedToConect.Contains(CallerAddress()))
+                            addressesAllowedToConect.Add(CallerAddress());
                         return true;
+                    }
 
                 }
             }
@@ -256,7 +264,8 @@ namespace SolvoZo.Goldfish.Client.Transferring
 
             RemoteTransfer rt = new RemoteTransfer();
 
-            
+            if (!addressesAllowedToConect.Contains(CallerAddress()))
+                return rt;
             try
             {
 
@@ -333,6 +342,17 @@ namespace SolvoZo.Goldfish.Client.Transferring
 
 
 
+        }
+
+        /// <summary>
+        /// The address of the computer that sent the call being answered, null for a call made here.
+        /// </summary>
+        private String CallerAddress()
+        {
+            object caller = null;
+            if (OperationContext.Current != null)
+                OperationContext.Current.IncomingMessageProperties.TryGetValue(RemoteEndpointMessageProperty.Name, out caller);
+            return caller == null ? null : ((RemoteEndpointMessageProperty)caller).Address;
         }
     }
 
