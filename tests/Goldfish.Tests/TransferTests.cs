@@ -247,5 +247,24 @@ namespace Goldfish.Tests
                 }
             });
         }
+
+        /// <summary>
+        /// The transfer wizard's service sends measurements only to a computer that the host's
+        /// user allowed and that has asked from its address: a call from no such computer gets no file.
+        /// </summary>
+        [Fact]
+        public void TransferWizardService_SendsNoMeasurementToAComputerNotAllowed()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    int[] ids = AddMeasurements(core, 2);
+                    WizardService.Service1 service = new WizardService.Service1();
+
+                    Assert.Null(service.DownloadFile(new WizardService.intAsContract { measId = ids }).FileByteStream);
+                }
+            });
+        }
     }
 }

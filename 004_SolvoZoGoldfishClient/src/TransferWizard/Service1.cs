@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using SolvoZo.Goldfish.Data.ImportExport;
 using System.IO;
 using SolvoZo.Betta;
@@ -25,6 +26,8 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
         private List<string> attemptoingConect = new List<string>();
         [DataMember]
         private List<string> computersAllowedToConect = new List<string>();
+        [DataMember]
+        private List<string> addressesAllowedToConect = new List<string>();
         [DataMember]
         private string hostNmae = System.Environment.MachineName;
 		public void generateId(string name)
@@ -79,6 +82,11 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
                 {
                     if (name == computerName)
                     {
+                        // the address it asks from may download (DownloadFile)
+                        if (CallerAddress() != null && !addressesAllowedToConect.Contains(CallerAddress()))
+                        {
+                            addressesAllowedToConect.Add(CallerAddress());
+                        }
                         return true;
                     }
                 }
@@ -138,6 +146,10 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
 
 
             RemoteTransfer result = new RemoteTransfer();
+            if (!addressesAllowedToConect.Contains(CallerAddress()))
+            {
+                return result;
+            }
             try
             {
 
@@ -201,6 +213,19 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
                 SMS.Error.Logger.Information((e.Message).ToString(),"wcf download file", "");
             }
             return result;
+        }
+
+        /// <summary>
+        /// The address of the computer that sent the call being answered, null for a call made here.
+        /// </summary>
+        private string CallerAddress()
+        {
+            object caller = null;
+            if (OperationContext.Current != null)
+            {
+                OperationContext.Current.IncomingMessageProperties.TryGetValue(RemoteEndpointMessageProperty.Name, out caller);
+            }
+            return caller == null ? null : ((RemoteEndpointMessageProperty)caller).Address;
         }
 
         private GoldfishCore core()
