@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 using SolvoZo.Goldfish.Data.ImportExport;
 using System.IO;
 using SolvoZo.Betta;
@@ -83,9 +82,9 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
                     if (name == computerName)
                     {
                         // the address it asks from may download (DownloadFile)
-                        if (CallerAddress() != null && !addressesAllowedToConect.Contains(CallerAddress()))
+                        if (Transferring.Service1.CallerAddress() != null && !addressesAllowedToConect.Contains(Transferring.Service1.CallerAddress()))
                         {
-                            addressesAllowedToConect.Add(CallerAddress());
+                            addressesAllowedToConect.Add(Transferring.Service1.CallerAddress());
                         }
                         return true;
                     }
@@ -146,7 +145,7 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
 
 
             RemoteTransfer result = new RemoteTransfer();
-            if (!addressesAllowedToConect.Contains(CallerAddress()))
+            if (!addressesAllowedToConect.Contains(Transferring.Service1.CallerAddress()))
             {
                 return result;
             }
@@ -213,19 +212,6 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
                 SMS.Error.Logger.Information((e.Message).ToString(),"wcf download file", "");
             }
             return result;
-        }
-
-        /// <summary>
-        /// The address of the computer that sent the call being answered, null for a call made here.
-        /// </summary>
-        private string CallerAddress()
-        {
-            object caller = null;
-            if (OperationContext.Current != null)
-            {
-                OperationContext.Current.IncomingMessageProperties.TryGetValue(RemoteEndpointMessageProperty.Name, out caller);
-            }
-            return caller == null ? null : ((RemoteEndpointMessageProperty)caller).Address;
         }
 
         private GoldfishCore core()

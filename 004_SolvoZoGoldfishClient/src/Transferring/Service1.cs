@@ -347,7 +347,7 @@ namespace SolvoZo.Goldfish.Client.Transferring
         /// <summary>
         /// The address of the computer that sent the call being answered, null for a call made here.
         /// </summary>
-        private String CallerAddress()
+        internal static String CallerAddress()
         {
             object caller = null;
             if (OperationContext.Current != null)
