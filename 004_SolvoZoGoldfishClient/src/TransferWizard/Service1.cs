@@ -26,6 +26,8 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
         [DataMember]
         private List<string> computersAllowedToConect = new List<string>();
         [DataMember]
+        private List<string> addressesAllowedToConect = new List<string>();
+        [DataMember]
         private string hostNmae = System.Environment.MachineName;
 		public void generateId(string name)
 		{
@@ -79,6 +81,11 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
                 {
                     if (name == computerName)
                     {
+                        // the address it asks from may download (DownloadFile)
+                        if (Transferring.Service1.CallerAddress() != null && !addressesAllowedToConect.Contains(Transferring.Service1.CallerAddress()))
+                        {
+                            addressesAllowedToConect.Add(Transferring.Service1.CallerAddress());
+                        }
                         return true;
                     }
                 }
@@ -138,6 +145,10 @@ namespace SolvoZo.Goldfish.Client.TransferWizard
 
 
             RemoteTransfer result = new RemoteTransfer();
+            if (!addressesAllowedToConect.Contains(Transferring.Service1.CallerAddress()))
+            {
+                return result;
+            }
             try
             {
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Threading;
 using System.IO;
 using System.Windows;
@@ -33,12 +34,16 @@ namespace SolvoZo.Goldfish.Client.Transferring
         [DataMember]
         private List<String> computersAllowedToConect = new List<string>();
         [DataMember]
+        private List<String> addressesAllowedToConect = new List<string>();
+        [DataMember]
         private String hostNmae = Environment.MachineName;
         [DataMember]
         private AdapterDatabase ad = new AdapterDatabase();
         public void generateId(string name)
         {
-            path = name;
+            // only a database the core keeps
+            if (Array.Exists(((GoldfishCore)Betta.Core.CurrentCore).Databases, d => string.Equals(d.Path, name, StringComparison.OrdinalIgnoreCase)))
+                path = name;
         }
 
 
@@ -150,7 +155,12 @@ namespace SolvoZo.Goldfish.Client.Transferring
                 foreach (String cn in computersAllowedToConect)
                 {
                     if (cn == computerName)
+                    {
+                        // the address it asks from may download (DownloadFile)
+                        if (CallerAddress() != null && !addressesAllowedToConect.Contains(CallerAddress()))
+                            addressesAllowedToConect.Add(CallerAddress());
                         return true;
+                    }
 
                 }
             }
@@ -254,7 +264,8 @@ namespace SolvoZo.Goldfish.Client.Transferring
 
             RemoteTransfer rt = new RemoteTransfer();
 
-            
+            if (!addressesAllowedToConect.Contains(CallerAddress()))
+                return rt;
             try
             {
 
@@ -331,6 +342,17 @@ namespace SolvoZo.Goldfish.Client.Transferring
 
 
 
+        }
+
+        /// <summary>
+        /// The address of the computer that sent the call being answered, null for a call made here.
+        /// </summary>
+        internal static String CallerAddress()
+        {
+            object caller = null;
+            if (OperationContext.Current != null)
+                OperationContext.Current.IncomingMessageProperties.TryGetValue(RemoteEndpointMessageProperty.Name, out caller);
+            return caller == null ? null : ((RemoteEndpointMessageProperty)caller).Address;
         }
     }
 
