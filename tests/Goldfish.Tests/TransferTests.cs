@@ -249,6 +249,33 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
+        /// The older transfer service sends an allowed caller the measurement it asks for, read
+        /// from the database's Measurement rows, as an MTP file. (A call made here has no address:
+        /// the test puts that in the service's list of allowed addresses.)
+        /// </summary>
+        [Fact]
+        public void TransferringService_SendsTheMeasurementAsked_ToAnAllowedCaller()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                using (GoldfishCore core = GoldfishCoreTests.StartCore())
+                {
+                    int[] ids = AddMeasurements(core, 2);
+                    Service1 service = new Service1();
+                    service.generateId(core.Databases[core.CurrentDatabase].Path);
+                    ((List<string>)typeof(Service1).GetField("addressesAllowedToConect", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                        .GetValue(service)).Add(Service1.CallerAddress());
+
+                    RemoteTransfer rt = service.DownloadFile(new intAsContract { measId = ids[1] });
+                    Assert.NotNull(rt.FileByteStream);
+                    rt.Dispose();
+                    Mtp2File sent = new Mtp2File { Database = core.MainDatabase, FileName = rt.FileName, AudioPath = core.AudioPath };
+                    Assert.Equal(new[] { "m1" }, sent.ReadPreview().Select(p => p.Name));
+                }
+            });
+        }
+
+        /// <summary>
         /// The transfer wizard's service sends measurements only to a computer that the host's
         /// user allowed and that has asked from its address: a call from no such computer gets no file.
         /// </summary>

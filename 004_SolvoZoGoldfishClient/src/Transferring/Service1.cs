@@ -67,13 +67,13 @@ namespace SolvoZo.Goldfish.Client.Transferring
             for (int i = 0; i < r.Length; i++)
             {
 
-                DateTime startT = (DateTime)r[i].ItemArray[1];
-                DateTime endT = (DateTime)r[i].ItemArray[2];
-                String dType = (String)(r[i].ItemArray[3] + "");
-                DateTime cDate = (DateTime)r[i].ItemArray[4];
-                String nots = r[i].ItemArray[6] + "";
-                String title = r[i].ItemArray[8] + "";
-                int id = Convert.ToInt32(r[i].ItemArray[0] + "");
+                DateTime startT = (DateTime)r[i]["StartTime"];
+                DateTime endT = (DateTime)r[i]["EndTime"];
+                String dType = (String)(r[i]["Type"] + "");
+                DateTime cDate = (DateTime)r[i]["LastFactoryCal"];
+                String nots = r[i]["Instrument"] + "";
+                String title = r[i]["Name"] + "";
+                int id = Convert.ToInt32(r[i]["ID"] + "");
                 TransferMeasurementDisplay omd = new TransferMeasurementDisplay(title, dType, startT, endT, id, cDate, nots);
 
                 l.Add(omd);
@@ -288,14 +288,14 @@ namespace SolvoZo.Goldfish.Client.Transferring
                 for (int i = 0; i < r.Length; i++)
                 {
 
-                    DateTime startT = (DateTime)r[i].ItemArray[1];
-                    DateTime endT = (DateTime)r[i].ItemArray[2];
-                    String dType = (String)(r[i].ItemArray[3]+"");
-                    DateTime cDate = (DateTime)r[i].ItemArray[4];
-                    String nots = r[i].ItemArray[6]+"";
-                    String title = r[i].ItemArray[8]+"";
+                    DateTime startT = (DateTime)r[i]["StartTime"];
+                    DateTime endT = (DateTime)r[i]["EndTime"];
+                    String dType = (String)(r[i]["Type"]+"");
+                    DateTime cDate = (DateTime)r[i]["LastFactoryCal"];
+                    String nots = r[i]["Instrument"]+"";
+                    String title = r[i]["Name"]+"";
 
-                    int id = Convert.ToInt32(r[i].ItemArray[0]+"");
+                    int id = Convert.ToInt32(r[i]["ID"]+"");
                     TransferMeasurementDisplay omd = new TransferMeasurementDisplay(title, dType, startT, endT, id, cDate, nots);
 
                     l.Add(omd);
