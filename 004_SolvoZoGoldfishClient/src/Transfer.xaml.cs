@@ -1119,14 +1119,14 @@ namespace SolvoZo.Goldfish.Client
 
                             for (int i = 0; i < table.Length; i++)
                             {
-                                DateTime t1 = (DateTime)(table[i].ItemArray[1]);
-                                DateTime t2 = (DateTime)(table[i].ItemArray[2]);
-                                string t3 = "" + (table[i].ItemArray[3]);
-                                DateTime t4 = (DateTime)(table[i].ItemArray[4]);
-                                string t5 = "" + (table[i].ItemArray[6]);
-                                string name = "" + table[i].ItemArray[8];
+                                DateTime t1 = (DateTime)(table[i]["StartTime"]);
+                                DateTime t2 = (DateTime)(table[i]["EndTime"]);
+                                string t3 = "" + (table[i]["Type"]);
+                                DateTime t4 = (DateTime)(table[i]["LastFactoryCal"]);
+                                string t5 = "" + (table[i]["Instrument"]);
+                                string name = "" + table[i]["Name"];
 
-                                int testId = Convert.ToInt32("" + table[i].ItemArray[0]);
+                                int testId = Convert.ToInt32("" + table[i]["ID"]);
                                 TransferMeasurementDisplay set = new TransferMeasurementDisplay(name, t3, t1, t2, testId, t4, t5);
                                 imWcf.Add(set);
                             }
@@ -1139,14 +1139,14 @@ namespace SolvoZo.Goldfish.Client
                             for (int i = 0; i < table2.Length; i++)
                             {
 
-                                DateTime t11 = (DateTime)(table2[i].ItemArray[1]);
-                                DateTime t22 = (DateTime)(table2[i].ItemArray[2]);
-                                string t33 = "" + (table2[i].ItemArray[3]);
-                                DateTime t44 = (DateTime)(table2[i].ItemArray[4]);
-                                string t55 = "" + (table2[i].ItemArray[6]);
-                                string name = "" + table2[i].ItemArray[8];
+                                DateTime t11 = (DateTime)(table2[i]["StartTime"]);
+                                DateTime t22 = (DateTime)(table2[i]["EndTime"]);
+                                string t33 = "" + (table2[i]["Type"]);
+                                DateTime t44 = (DateTime)(table2[i]["LastFactoryCal"]);
+                                string t55 = "" + (table2[i]["Instrument"]);
+                                string name = "" + table2[i]["Name"];
 
-                                int testId = Convert.ToInt32("" + table2[i].ItemArray[0]);
+                                int testId = Convert.ToInt32("" + table2[i]["ID"]);
                                 TransferMeasurementDisplay set = new TransferMeasurementDisplay(name, t33, t11, t22, testId, t44, t55);
                                 imWcf.Add(set);
                             }
