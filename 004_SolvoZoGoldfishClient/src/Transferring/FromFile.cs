@@ -109,10 +109,10 @@ namespace SolvoZo.Goldfish.Client.Transferring
             for (int i = 0; i < previewValues.Count(); i++)
             {
                 bool found = false;
-                // Columns 8 and 3 are compared as name and instrument, by position in the schema
-                // order.
-                string name2 = previewValues[i].ItemArray[8].ToString();
-                string instru2 = previewValues[i].ItemArray[3].ToString();
+                // The Name and Instrument columns are compared with each selected entry's name and
+                // instrument.
+                string name2 = previewValues[i]["Name"].ToString();
+                string instru2 = previewValues[i]["Instrument"].ToString();
                 for (int j = 0; j < measu.Count; j++)
                 {
                     if (measu[j].name == name2 && measu[j].Instrument == instru2)
@@ -225,8 +225,8 @@ namespace SolvoZo.Goldfish.Client.Transferring
             List<GoldfishMeasurement> measu2 = new List<GoldfishMeasurement>();
             for (int i = 0; i < values.Count(); i++)
             {
-                string name2 = values[i].ItemArray[8].ToString();
-                string instru2 = values[i].ItemArray[3].ToString();
+                string name2 = values[i]["Name"].ToString();
+                string instru2 = values[i]["Instrument"].ToString();
                 for (int j = 0; j < measu.Count; j++)
                 {
                     if (measu[j].name == name2 && measu[j].Instrument == instru2)
@@ -237,12 +237,12 @@ namespace SolvoZo.Goldfish.Client.Transferring
                             string dsf = previewValues[k].ItemArray[0].ToString();
                             if (values[i].ItemArray[0].ToString() == dsf)
                             {
-                                DateTime start = (DateTime)previewValues[k].ItemArray[1];
-                                DateTime tSampleStart = (DateTime)previewValues[k].ItemArray[2];
-                                String instru = previewValues[k].ItemArray[3].ToString();
-                                DateTime end = (DateTime)previewValues[k].ItemArray[4];
-                                String jobName = previewValues[k].ItemArray[6].ToString();
-                                String name = previewValues[k].ItemArray[8].ToString();
+                                DateTime start = (DateTime)previewValues[k]["StartTime"];
+                                DateTime tSampleStart = (DateTime)previewValues[k]["EndTime"];
+                                String instru = previewValues[k]["Instrument"].ToString();
+                                DateTime end = (DateTime)previewValues[k]["LastFactoryCal"];
+                                String jobName = previewValues[k]["Instrument"].ToString();
+                                String name = previewValues[k]["Name"].ToString();
                                 int id = Convert.ToInt32(previewValues[k].ItemArray[0].ToString());
                                 TransferMeasurementDisplay trans1 = new TransferMeasurementDisplay(name, instru, start, tSampleStart, id, end, jobName);
                                 // Loads the full measurement by ID so that it can be exported.
