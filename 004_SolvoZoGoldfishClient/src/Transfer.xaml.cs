@@ -1098,7 +1098,7 @@ namespace SolvoZo.Goldfish.Client
                         }
                         else if (rbProject.IsChecked == true)
                         {
-                            type = "Project";
+                            type = "project";
                             searchParam = txtProjectName.Text;
                         }
                         else
