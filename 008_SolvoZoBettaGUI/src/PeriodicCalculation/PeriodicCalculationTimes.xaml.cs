@@ -138,9 +138,8 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                     }
                     else
                     {
-                        // SelectedValue is assumed to hold a value here; Page_Loaded always
-                        // assigns one.
-                        this.data.overridenStartTime = this.dateStart.SelectedValue.Value;
+                        // A cleared picker keeps the stored time, as SetTimes does.
+                        this.data.overridenStartTime = this.dateStart.SelectedValue ?? this.data.overridenStartTime;
                     }
                 }
 
@@ -152,7 +151,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                     }
                     else
                     {
-                        this.data.overridenEndTime = this.dateEnd.SelectedValue.Value;
+                        this.data.overridenEndTime = this.dateEnd.SelectedValue ?? this.data.overridenEndTime;
                     }
                 }
             }
