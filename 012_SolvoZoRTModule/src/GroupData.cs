@@ -670,6 +670,7 @@ namespace SolvoZo.RTModule
                         // to the next band when the current one fails.
                         if (!CheckInterruptMeasurementsValidity(0))
                         {
+                            this.valid = false;
                             InvalidReason = Language.NotInterruptData;
                         }
                     }
@@ -677,6 +678,7 @@ namespace SolvoZo.RTModule
                     {
                         if (!CheckImpulseMeasurementValidity(0))
                         {
+                            this.valid = false;
                             InvalidReason = Language.NotInterruptData;
                         }
                     }

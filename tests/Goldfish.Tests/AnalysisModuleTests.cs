@@ -171,5 +171,41 @@ namespace Goldfish.Tests
                 Assert.Equal(51f, results[0].GetValue(max));
             });
         }
+
+        /// <summary>A core with the given third-octave time history and no octave one.</summary>
+        private class ThirdOctaveOnlyCore : ThirdOctaveCore
+        {
+            public override IList<Tuple<DateTime, byte[]>> GetOctaveTimeHistory(MeasurementBase measurement, out double sampleRate, out string parameterData)
+            {
+                sampleRate = 1;
+                parameterData = "octave";
+                return new List<Tuple<DateTime, byte[]>>();
+            }
+        }
+
+        /// <summary>
+        /// A reverberation group whose bands hold a steady 60 dB and never fall: after its settings are
+        /// overridden the group is invalid, with the reason, as the group tab reads it.
+        /// </summary>
+        [Fact]
+        public void Reverberation_SettingsOverride_GroupWithoutDecay_IsInvalid()
+        {
+            GoldfishCoreTests.RunInCoreDomain(() =>
+            {
+                DateTime start = new DateTime(2024, 6, 1, 12, 0, 0);
+                var data = new List<byte>();
+                for (int k = 0; k < 10; k++)
+                    for (int b = 0; b < 36; b++)
+                        data.AddRange(BitConverter.GetBytes((ushort)(60 * 100)));
+                var dataManager = new DataManager(new ThirdOctaveOnlyCore { Data = data.ToArray() });
+                var measurement = new GoldfishMeasurement { StartTime = start, EndTime = start.AddSeconds(10) };
+                var group = new SolvoZo.RTModule.GroupData(dataManager, new List<GoldfishMeasurement> { measurement }, false);
+
+                group.UpdateDueToSettingsOverride();
+
+                Assert.False(group.Valid);
+                Assert.Equal(SolvoZo.RTModule.Language.NotInterruptData, group.InvalidReason);
+            });
+        }
     }
 }
