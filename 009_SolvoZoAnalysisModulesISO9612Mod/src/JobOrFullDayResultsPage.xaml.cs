@@ -236,6 +236,13 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
                         highestLCPeak = measurement.LCPeak;
                     }
                 }
+                foreach (MarkerAndMeasurement marker in markers)
+                {
+                    if (marker.LCPeak > highestLCPeak)
+                    {
+                        highestLCPeak = marker.LCPeak;
+                    }
+                }
 
                 /// combined standard Uncertainty
 
@@ -324,6 +331,13 @@ namespace SolvoZo.AnalysisModules.ISO9612Module
                     if (measurement.LCPeak > highestLCPeak)
                     {
                         highestLCPeak = measurement.LCPeak;
+                    }
+                }
+                foreach (MarkerAndMeasurement marker in markers)
+                {
+                    if (marker.LCPeak > highestLCPeak)
+                    {
+                        highestLCPeak = marker.LCPeak;
                     }
                 }
 
