@@ -143,12 +143,16 @@ namespace SolvoZo.Goldfish.Client.Measurement
                         octaveGraphData.CriticalBand_NC = OctaveHelper.GetBandIndex(b => b == ncTopBand, octaveBands);
                     }
 
-                    // If a NullReferenceException is caught before this line, ItemsSource keeps
-                    // its old list. The A and C loops below still run against the partial aoi.
+                    // If a NullReferenceException is caught before this line, the handler
+                    // empties the list and the chart and stops, so no partial aoi is indexed.
                     lstOctaves.ItemsSource = aoi;
                 }
                 catch (NullReferenceException)
                 {
+                    lstOctaves.ItemsSource = null;
+                    octaveGraphData.Clear();
+                    RefreshOctaveView();
+                    return;
                 }
 
                 // Calculate A
@@ -231,6 +235,10 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 }
                 catch (NullReferenceException)
                 {
+                    lstOctaves.ItemsSource = null;
+                    octaveGraphData.Clear();
+                    RefreshOctaveView();
+                    return;
                 }
 
                 // Calculate A
