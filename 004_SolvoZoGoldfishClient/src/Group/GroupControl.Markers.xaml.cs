@@ -213,9 +213,12 @@ namespace SolvoZo.Goldfish.Client.Group
                             IList<AcousticValue> rawValues = null;
                             if (timeHistLoaded)
                             {
-                                // As in the grouped case, overlapsFlag keeps only the value from
-                                // the last marker computed.
-                                rawValues = Graph.GetMarkerSummaryValues(markers[i], graphTimeHistories.SortedSeries, 0f, out overlapsFlag, out hasAttenuatedAndNonAttenuatedChannels, extraRecalculationData);
+                                // GetMarkerSummaryValues sets its flag for this marker alone, so it
+                                // is added to overlapsFlag: the warning shows when any marker sets it,
+                                // as in the grouped case.
+                                bool markerOverlaps;
+                                rawValues = Graph.GetMarkerSummaryValues(markers[i], graphTimeHistories.SortedSeries, 0f, out markerOverlaps, out hasAttenuatedAndNonAttenuatedChannels, extraRecalculationData);
+                                overlapsFlag |= markerOverlaps;
                             }
                             MarkerDetail combinedMarker = new MarkerDetail(markers[i], rawValues);
                             combinedMarkersList.Add(combinedMarker);

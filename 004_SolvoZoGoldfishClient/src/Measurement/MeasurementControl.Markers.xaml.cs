@@ -162,6 +162,7 @@ namespace SolvoZo.Goldfish.Client.Measurement
                 this.lstMarkers.Columns.Add(new GridViewDataColumn() { Header = "", CellTemplate = (DataTemplate)this.Resources["includeButton"] });
 
                 var markerDetails = new List<MarkerDetail>(this.markers.Count);
+                bool anyOverallIncrease = false;
 
                 for (int i = 0; i < this.markers.Count; i++)
                 {
@@ -174,13 +175,14 @@ namespace SolvoZo.Goldfish.Client.Measurement
 
                         if (this.timeHistoryLoaded)
                         {
-                            // Unlike the combined branch, this flag is new for each marker, so the
-                            // banner layout ends up reflecting only the last visible marker
-                            // processed.
+                            // This flag is new for each marker, so it is added to
+                            // anyOverallIncrease: as in the combined branch, the banner stays
+                            // shown once any visible marker sets it.
                             var overallIncrease = false;
                             summaryValues = Graph.GetMarkerSummaryValues(this.markers[i], this.graphMainTimeHistory.SortedSeries, 0, out incompleteOverallSeries, out overallIncrease, this.extraRecalculationData);
+                            anyOverallIncrease |= overallIncrease;
 
-                            if (overallIncrease)
+                            if (anyOverallIncrease)
                             {
                                 this.LnAccuracy.Height = 20;
                                 this.lstMarkers.Margin = new Thickness(0, 20, 0, 25);
