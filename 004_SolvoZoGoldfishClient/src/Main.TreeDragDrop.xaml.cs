@@ -70,15 +70,16 @@ namespace SolvoZo.Goldfish.Client
             DragDropManager.AddDropHandler(rTreeAllGroup, RadTreeView_Drop, true);
             DragDropManager.AddDropHandler(rTreeCloud, RadTreeView_Drop, true);
 
-            // Favourite, Places, People and Projects have their own completion handlers. The rest
-            // only handle dropping onto a group.
+            // DragDropCompleted is raised on the tree the drag started from, so every tree has the
+            // same handler: it hands a drop on the Favourite, Places, People or Projects tree to
+            // that tree's own handler. On the rest only dropping onto a group is handled.
             DragDropManager.AddDragDropCompletedHandler(rTreeRecent, RadTreeView_DragDropCompleted, true);
 			DragDropManager.AddDragDropCompletedHandler(rTreeRecentUsed, RadTreeView_DragDropCompleted, true);
 			DragDropManager.AddDragDropCompletedHandler(rTreeRecentImported, RadTreeView_DragDropCompleted, true);
-			DragDropManager.AddDragDropCompletedHandler(rTreeFav, rTreeFav_DragDropCompleted, true);
-			DragDropManager.AddDragDropCompletedHandler(rTreePlaces, rTreePlaces_DragDropCompleted, true);
-            DragDropManager.AddDragDropCompletedHandler(rTreePeople, rTreePeople_DragDropCompleted, true);
-            DragDropManager.AddDragDropCompletedHandler(rTreeProjects, rTreeProjects_DragDropCompleted, true);
+			DragDropManager.AddDragDropCompletedHandler(rTreeFav, RadTreeView_DragDropCompleted, true);
+			DragDropManager.AddDragDropCompletedHandler(rTreePlaces, RadTreeView_DragDropCompleted, true);
+            DragDropManager.AddDragDropCompletedHandler(rTreePeople, RadTreeView_DragDropCompleted, true);
+            DragDropManager.AddDragDropCompletedHandler(rTreeProjects, RadTreeView_DragDropCompleted, true);
             DragDropManager.AddDragDropCompletedHandler(rTreeInstruments, RadTreeView_DragDropCompleted, true);
             DragDropManager.AddDragDropCompletedHandler(rTreeAllDate, RadTreeView_DragDropCompleted, true);
             DragDropManager.AddDragDropCompletedHandler(rTreeAllGroup, RadTreeView_DragDropCompleted, true);
@@ -603,7 +604,24 @@ namespace SolvoZo.Goldfish.Client
             // The target node's full path is handed to SetGroup and SetPlace.
             string fpath = dropTarget.FullPath;
 
-            if (dropTarget.Item is GoldfishGroup)
+            // A drop on a tree with its own handler is done as that tree's hint says.
+            if (dropTarget.ParentTreeView == rTreeFav)
+            {
+                rTreeFav_DragDropCompleted(sender, e);
+            }
+            else if (dropTarget.ParentTreeView == rTreePlaces)
+            {
+                rTreePlaces_DragDropCompleted(sender, e);
+            }
+            else if (dropTarget.ParentTreeView == rTreePeople)
+            {
+                rTreePeople_DragDropCompleted(sender, e);
+            }
+            else if (dropTarget.ParentTreeView == rTreeProjects)
+            {
+                rTreeProjects_DragDropCompleted(sender, e);
+            }
+            else if (dropTarget.Item is GoldfishGroup)
             {
                 SetGroup(measurements, (GoldfishGroup)dropTarget.Item, fpath);
             }
@@ -631,8 +649,14 @@ namespace SolvoZo.Goldfish.Client
             }
             string fpath = dropTarget.FullPath;
 
-            // Only group assignment happens on completion here. The conditions match the group
-            // cases in rTreeFav_DragOver.
+            // Every drop here sets the measurements favourite, as the hint in rTreeFav_DragOver
+            // says. The group cases below match those in rTreeFav_DragOver.
+            foreach (GoldfishMeasurement measurement in measurements)
+            {
+                core.SetFavourite(measurement, true);
+            }
+            PopulateFavouritesTree();
+
             if (dropTarget.Item is GoldfishGroup)
             {
                 SetGroup(measurements, (GoldfishGroup)dropTarget.Item, fpath);
