@@ -351,11 +351,21 @@ namespace SolvoZo.Goldfish.Client
             {
                 return;
             }
-            Person person = dropTarget.Item as Person ?? (dropTarget.Item as GoldfishMeasurement)?.Person;
+            // As the hint says: a group node gives its parent's person and the group, a
+            // measurement its person and its group.
+            Person person = dropTarget.Item as Person ?? (dropTarget.Item as GoldfishMeasurement)?.Person ?? (dropTarget.Item is GoldfishGroup ? dropTarget.ParentItem?.Item as Person : null);
+            GoldfishGroup group = dropTarget.Item as GoldfishGroup ?? (dropTarget.Item as GoldfishMeasurement)?.Group;
             if (person != null)
             {
                 SetOrganisation(measurements, "Person", person.Id, m => m.Person = person);
-                RefreshAfterDrop(dropTarget.FullPath);
+                if (group != null)
+                {
+                    SetGroup(measurements, group, dropTarget.FullPath);
+                }
+                else
+                {
+                    RefreshAfterDrop(dropTarget.FullPath);
+                }
             }
         }
 
@@ -368,11 +378,21 @@ namespace SolvoZo.Goldfish.Client
             {
                 return;
             }
-            Project project = dropTarget.Item as Project ?? (dropTarget.Item as GoldfishMeasurement)?.Project;
+            // As the hint says: a group node gives its parent's project and the group, a
+            // measurement its project and its group.
+            Project project = dropTarget.Item as Project ?? (dropTarget.Item as GoldfishMeasurement)?.Project ?? (dropTarget.Item is GoldfishGroup ? dropTarget.ParentItem?.Item as Project : null);
+            GoldfishGroup group = dropTarget.Item as GoldfishGroup ?? (dropTarget.Item as GoldfishMeasurement)?.Group;
             if (project != null)
             {
                 SetOrganisation(measurements, "Project", project.Id, m => m.Project = project);
-                RefreshAfterDrop(dropTarget.FullPath);
+                if (group != null)
+                {
+                    SetGroup(measurements, group, dropTarget.FullPath);
+                }
+                else
+                {
+                    RefreshAfterDrop(dropTarget.FullPath);
+                }
             }
         }
 
