@@ -152,6 +152,46 @@ namespace Goldfish.Tests
         }
 
         [Fact]
+        public void TCPIP_WithAutoReconnectKeepsDiallingWhileTheHostIsStillUnreachable()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Connection conn = new TCPIP().Create(new ConnectionInfo("127.0.0.1", port) { AutoReconnect = true });
+            conn.EnableBufferClear = false;
+            var received = new Received(conn);
+            conn.Connect();
+            try
+            {
+                // The link is reset and nothing listens on the port any more, so the first
+                // dial again (after the 5 s pause) is refused.
+                Socket first = listener.AcceptSocket();
+                listener.Stop();
+                first.LingerState = new LingerOption(true, 0);
+                first.Close();
+                Thread.Sleep(7000);
+
+                // The host is back: the connection dials it once more.
+                listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                listener.Start();
+                Assert.True(listener.Server.Poll(15 * 1000 * 1000, SelectMode.SelectRead), "no dial after the refused one");
+                using (TcpClient second = listener.AcceptTcpClient())
+                {
+                    byte[] line = Encoding.ASCII.GetBytes("BACK\n");
+                    second.GetStream().Write(line, 0, line.Length);
+                    Assert.Equal("BACK\n", received.Next());
+                }
+            }
+            finally
+            {
+                conn.Disconnect();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void UDPIP_ReceivesDatagramsOnItsPort()
         {
             int port;

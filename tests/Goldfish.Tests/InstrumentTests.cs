@@ -365,6 +365,43 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
+        /// A TALNERIA meter asked over the link for the audio of a measurement that has no extra
+        /// info (the meter would give its first, empty, file): the measurement is skipped, the
+        /// download completes, and the live data that was running is started again.
+        /// </summary>
+        [Fact]
+        public void TALNERIA_AudioOfAMeasurementWithoutExtraInfoIsSkippedAndLiveDataStartsAgain()
+        {
+            InstrumentStandIn device = new InstrumentStandIn(new Dictionary<string, string[]>
+            {
+                { "FILE OPEN00000001", new[] { "FILE OPEN 00000001RDY RECORD      000000000000000100000000" } },
+                { "FILE DOWNLOAD00000002", new[] { "FILE DOWNLOAD 00000002EOF".PadRight(52) } },
+            });
+            TALNERIA instrument = new TALNERIA(device, null);
+            System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            device.DataReceived += (SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler)Delegate.CreateDelegate(
+                typeof(SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler), instrument,
+                typeof(TALNERIA).GetMethod("ProcessData", flags, null, new[] { typeof(SolvoZo.Betta.Communication.Connection) }, null));
+            device.Connect();
+            instrument.CachePath = Path.GetTempPath();
+            DownloadCompletedEventArgs result = null;
+            instrument.DownloadCompleted += (sender, e) => result = e;
+            try
+            {
+                instrument.StartLiveData(new List<string> { "LAEQ" });
+                typeof(TALNERIA).GetMethod("DownloadAudio", flags, null, new[] { typeof(int[]) }, null).Invoke(instrument, new object[] { new[] { 1 } });
+
+                Assert.True(result.Successful);
+                Assert.Empty(result.Measurements);
+                Assert.Equal(new[] { "LIVE START TIME LAEQ", "LIVE STOP", "LIVE START TIME LAEQ" }, device.Commands);
+            }
+            finally
+            {
+                device.Disconnect();
+            }
+        }
+
+        /// <summary>
         /// The rule of the start page's calibration reminder on a meter whose recalibration date
         /// (EEPROM, "010126") is 1 January 2026: its last factory calibration was a year before,
         /// so the reminder is due from that day on; a meter that gives no date is not due.

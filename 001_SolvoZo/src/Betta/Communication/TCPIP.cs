@@ -366,8 +366,10 @@ namespace SolvoZo.Betta.Communication
 								// before the same endpoint is dialled again.
 								Thread.Sleep(5000);
 								
-								// try to reconnect straight away
-								ConnectSocket();
+								// try to reconnect straight away; while the host is still unreachable the
+								// next receive fails on the unconnected socket and brings the loop back here
+								try { ConnectSocket(); }
+								catch (SocketException) { }
 
                                 reconnecting = false;
 							}

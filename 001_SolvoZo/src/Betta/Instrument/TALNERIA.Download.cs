@@ -521,8 +521,7 @@ namespace SolvoZo.Betta.Instrument
             #region First pass. Display file progress. Find out amount of progress.
             // Each measurement's extra info may contain an "OWn" item giving the number of extra
             // files, so n+1 files are expected. For example, "OW2" means files 0, 1 and 2. A
-            // measurement without extra info is skipped in this pass, and is expected to throw in
-            // the loop below when its entry is looked up.
+            // measurement without extra info is skipped in this pass, and in the loop below.
             Dictionary<int, int> overWriteFileCount = new Dictionary<int, int>();
             foreach (var measurementNumber in measurementNumbers)
             {
@@ -558,7 +557,7 @@ namespace SolvoZo.Betta.Instrument
             #region New Numbering scheme. Acquires a unique sequence of URLS for each audio snippet.
 
             // Live data streaming is stopped during transfers and restarted afterwards only if it
-            // was running before. A cancel return skips the restart.
+            // was running before, also after a cancel or an exception.
             bool dataLoggingRestart = liveEnabled;
             bool fastDataLoggingRestart = fastLiveEnabled;
             StopLiveData();
@@ -567,6 +566,10 @@ namespace SolvoZo.Betta.Instrument
             {
                 for (int i = 0; i < measurementNumbers.Length; ++i)
                 {
+                    if (!overWriteFileCount.ContainsKey(measurementNumbers[i]))
+                    {
+                        continue;
+                    }
                     List<string> downloadedFiles = new List<string>();
 
                     bool moreFiles = true;
@@ -664,13 +667,16 @@ namespace SolvoZo.Betta.Instrument
             {
 
             }
-            if(dataLoggingRestart)
+            finally
             {
-                StartLiveData(currentLiveDataTypes);
-            }
-            if(fastDataLoggingRestart)
-            {
-                StartFastLiveData(currentFastLiveDataTypes);
+                if(dataLoggingRestart)
+                {
+                    StartLiveData(currentLiveDataTypes);
+                }
+                if(fastDataLoggingRestart)
+                {
+                    StartFastLiveData(currentFastLiveDataTypes);
+                }
             }
             this.statusMessage = "Done";
             InvokeDownloadCompleted("Audio", true, returnMeasurements);
