@@ -368,8 +368,13 @@ namespace SolvoZo.Betta.Communication
 								
 								// try to reconnect straight away; while the host is still unreachable the
 								// next receive fails on the unconnected socket and brings the loop back here
-								try { ConnectSocket(); }
-								catch (SocketException) { }
+								try
+								{
+									ConnectSocket();
+								}
+								catch (SocketException)
+								{
+								}
 
                                 reconnecting = false;
 							}
