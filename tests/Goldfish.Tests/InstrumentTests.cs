@@ -365,6 +365,95 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
+        /// A CR:247 whose link fails while the event, alarm or overview (measurement list) files are
+        /// fetched (every file open is answered with a status the meter never sends): the failure
+        /// reaches the caller, which reports the download as failed instead of handing on a partial
+        /// list as done.
+        /// </summary>
+        [Fact]
+        public void CR247_ALinkFailureDuringTheEventAlarmOrOverviewFileDownloadsReachesTheCaller()
+        {
+            foreach (string download in new[] { "DownloadEvent", "DownloadAlarm", "DownloadOverview" })
+            {
+                Dictionary<string, string[]> replies = new Dictionary<string, string[]>();
+                // (the trigger names are answered at once, with a checksum that does not match)
+                replies.Add("GET et", new[] { "GET et1  AAAAAA== FFFF" });
+                for (int n = 1; n <= 6; n++)
+                    replies.Add("FILE OPEN" + n.ToString("X8"), new[] { "FILE OPEN " + n.ToString("X8") + "???" });
+                InstrumentStandIn device = new InstrumentStandIn(replies);
+                CR247 instrument = new CR247(device, null);
+                System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+                device.DataReceived += (SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler)Delegate.CreateDelegate(
+                    typeof(SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler), instrument,
+                    typeof(TALNERIA).GetMethod("ProcessData", flags, null, new[] { typeof(SolvoZo.Betta.Communication.Connection) }, null));
+                device.Connect();
+                instrument.CachePath = Path.GetTempPath();
+                try
+                {
+                    System.Reflection.TargetInvocationException e = Assert.Throws<System.Reflection.TargetInvocationException>(() =>
+                        (download == "DownloadOverview"
+                            ? typeof(TALNERIA).GetMethod(download, flags, null, new[] { typeof(List<Measurement>), typeof(uint), typeof(uint), typeof(uint) }, null)
+                                .Invoke(instrument, new object[] { new List<Measurement>(), 1u, 1u, 1u })
+                            : typeof(CR247).GetMethod(download, flags).Invoke(instrument,
+                                new object[] { new List<Measurement>(), 1u, 1u, 1u, DateTime.MinValue, DateTime.MaxValue })));
+                    Assert.IsType<SolvoZo.Betta.Communication.CommunicationException>(e.InnerException);
+                }
+                finally
+                {
+                    device.Disconnect();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A CR:247 calibration that never completes because the link is lost: Calibrate returns
+        /// no success once the connection is gone, and its completion handler is removed.
+        /// </summary>
+        [Fact]
+        public void CR247_CalibrateEndsWhenTheConnectionIsLost()
+        {
+            InstrumentStandIn device = new InstrumentStandIn(new Dictionary<string, string[]>());
+            CR247 instrument = new CR247(device, null);
+            device.Connect();
+            bool? result = null;
+            Thread caller = new Thread(() => result = instrument.Calibrate(CalibrationType.Acoustic, CalibrationCorrectionType.None));
+            caller.IsBackground = true;
+            caller.Start();
+            Thread.Sleep(1500);
+            device.Disconnect();
+
+            Assert.True(caller.Join(5000), "Calibrate still waits");
+            Assert.False(result);
+            Assert.Null(typeof(InstrumentBase).GetField("CalibrationComplete",
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(instrument));
+        }
+
+        /// <summary>
+        /// The correction of a successful CR:247 calibration ("CALIBRATE SUCCESS -0.3") is read with a
+        /// decimal point also where the host's culture writes a decimal comma.
+        /// </summary>
+        [Fact]
+        public void CR247_TheCalibrationCorrectionIsReadTheSameOnEveryCulture()
+        {
+            CR247 instrument = new CR247(new InstrumentStandIn(new Dictionary<string, string[]>()), null);
+            float? correction = null;
+            instrument.CalibrationComplete += (sender, success, status, value) => correction = value;
+            System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                typeof(CR247).GetMethod("ProcessData", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
+                    null, new[] { typeof(string) }, null).Invoke(instrument, new object[] { "CALIBRATE SUCCESS -0.3" });
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Equal(-0.3f, correction);
+        }
+
+        /// <summary>
         /// The rule of the start page's calibration reminder on a meter whose recalibration date
         /// (EEPROM, "010126") is 1 January 2026: its last factory calibration was a year before,
         /// so the reminder is due from that day on; a meter that gives no date is not due.

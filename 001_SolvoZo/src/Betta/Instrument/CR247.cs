@@ -336,22 +336,28 @@ namespace SolvoZo.Betta.Instrument
                 throw new CommunicationException("Instrument not connected.");
 
             // null marks "no result yet". The handler below always sets a non-null status string,
-            // which ends the wait loop.
+            // which ends the wait loop. A lost link ends it too, with no success.
             calStatus = null;
+            calSuccess = false;
 
             // Subscribed before starting so a fast completion cannot be missed. It is unsubscribed
-            // once the loop exits.
+            // once the loop exits or the start throws.
             CalibrationComplete += CR247_CalibrationComplete;
-            StartCalibration(type, correctionType);
-
-            // Polls once a second with no timeout, so this blocks until a CalibrationComplete
-            // event arrives.
-            while (calStatus == null)
+            try
             {
-                Thread.Sleep(1000);
-            }
+                StartCalibration(type, correctionType);
 
-            CalibrationComplete -= CR247_CalibrationComplete;
+                // Polls once a second with no timeout, so this blocks until a CalibrationComplete
+                // event arrives or the connection is lost.
+                while (calStatus == null && IsConnected)
+                {
+                    Thread.Sleep(1000);
+                }
+            }
+            finally
+            {
+                CalibrationComplete -= CR247_CalibrationComplete;
+            }
 
             if (calSuccess)
                 return true;
@@ -1093,7 +1099,7 @@ namespace SolvoZo.Betta.Instrument
                         data.StartsWith("CALIBRATE ACOUSTIC"))
                     {
                         // STARTED or BUSY begins one background poller. It sends "CALIBRATE?"
-                        // every 500 ms until a final reply clears calibrating.
+                        // every 500 ms until a final reply clears calibrating or a send fails.
                         if (data.Contains("STARTED") || data.Contains("BUSY"))
                         {
                             // Poll instrument for calibration status if current status
@@ -1106,10 +1112,17 @@ namespace SolvoZo.Betta.Instrument
                                     // Wait because we can get status of previous calibration
                                     Thread.Sleep(2000);
 
-                                    while (calibrating)
+                                    try
                                     {
-                                        Thread.Sleep(500);
-                                        connection.Send("CALIBRATE?\r\n");
+                                        while (calibrating)
+                                        {
+                                            Thread.Sleep(500);
+                                            connection.Send("CALIBRATE?\r\n");
+                                        }
+                                    }
+                                    catch (CommunicationException)
+                                    {
+                                        calibrating = false;
                                     }
                                 });
                             }
@@ -1137,10 +1150,10 @@ namespace SolvoZo.Betta.Instrument
                         calibrating = false;
 
                         int last = data.LastIndexOf(' ');
-                        // The correction is the text after the last space, parsed with the current
+                        // The correction is the text after the last space, parsed with the internal
                         // culture. Substring keeps the leading space, which Single.Parse accepts.
                         float correction = Single.Parse(data.Substring(last,
-                            data.Length - last));
+                            data.Length - last), Converter.INTERNAL_CULTURE);
 
                         statusMessage = "CalibrationCorrection;" + correction.ToString();
                         InvokeStatusChanged(this);
@@ -1317,6 +1330,9 @@ namespace SolvoZo.Betta.Instrument
             StopLiveData();
             StopFastLiveData();
 
+            // A link failure during the downloads is passed on once live data is restarted.
+            CommunicationException linkError = null;
+
             String[] triggerNames = new String[12];
             for (int i = 1; i <= 12; ++i)
             {
@@ -1390,8 +1406,10 @@ namespace SolvoZo.Betta.Instrument
                         (float)count / (float)total * 100.0f);
                 }
             }
-            catch (CommunicationException)
-            { }
+            catch (CommunicationException e)
+            {
+                linkError = e;
+            }
             catch (IOException ex)
             {
                 Logger.Error(ex, LOGGER_CATEGORY_ERROR, "DOWNLOAD BUG - Event");
@@ -1407,6 +1425,9 @@ namespace SolvoZo.Betta.Instrument
 
             if (prevFastLiveEnabled)
                 StartFastLiveData(currentFastLiveDataTypes);
+
+            if (linkError != null)
+                throw linkError;
         }
 
         private void ProcessEventFile(List<Measurement> measurements, String file,
@@ -1650,6 +1671,9 @@ namespace SolvoZo.Betta.Instrument
             StopLiveData();
             StopFastLiveData();
 
+            // A link failure during the downloads is passed on once live data is restarted.
+            CommunicationException linkError = null;
+
             try
             {
                 int total = (int)(endOrder - startOrder) + 1;
@@ -1698,8 +1722,10 @@ namespace SolvoZo.Betta.Instrument
                         (float)count / (float)total * 100.0f);
                 }
             }
-            catch (CommunicationException)
-            { }
+            catch (CommunicationException e)
+            {
+                linkError = e;
+            }
             catch (IOException ex)
             {
                 Logger.Error(ex, LOGGER_CATEGORY_ERROR, "DOWNLOAD BUG - Alarm");
@@ -1715,6 +1741,9 @@ namespace SolvoZo.Betta.Instrument
 
             if (prevFastLiveEnabled)
                 StartFastLiveData(currentFastLiveDataTypes);
+
+            if (linkError != null)
+                throw linkError;
         }
 
         private void ProcessAlarmFile(List<Measurement> measurements, String file)

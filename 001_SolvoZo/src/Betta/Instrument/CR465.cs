@@ -199,8 +199,8 @@ namespace SolvoZo.Betta.Instrument
 
         /// <summary>
         /// Blocking wrapper around StartCalibration. It returns only after CalibrationComplete
-        /// fires with a non-null status. The wait has no timeout, so a reply that never arrives
-        /// blocks the caller forever.
+        /// fires with a non-null status or the connection is lost. The wait has no timeout, so a
+        /// reply that never arrives on a live connection blocks the caller.
         /// </summary>
         public override bool Calibrate(CalibrationType type, CalibrationCorrectionType correctionType)
         {
@@ -212,21 +212,27 @@ namespace SolvoZo.Betta.Instrument
             // This must be cleared before the handler is attached and the command sent, or a
             // status left over from an earlier run would end the wait at once.
             calStatus = null;
+            calSuccess = false;
 
             // The handler is attached before the command is sent so that a fast reply is not
             // missed.
             this.CalibrationComplete += new InstrumentBase.CalibrationCompleteEventHandler(CR465_CalibrationComplete);
 
-            this.StartCalibration(type, correctionType);
-
-            while (calStatus == null)
+            try
             {
-                System.Threading.Thread.Sleep(1000);
-            }
+                this.StartCalibration(type, correctionType);
 
-            // Removing with a new delegate instance works because delegate equality compares
-            // target and method.
-            this.CalibrationComplete -= new InstrumentBase.CalibrationCompleteEventHandler(CR465_CalibrationComplete);
+                while (calStatus == null && IsConnected)
+                {
+                    System.Threading.Thread.Sleep(1000);
+                }
+            }
+            finally
+            {
+                // Removing with a new delegate instance works because delegate equality compares
+                // target and method.
+                this.CalibrationComplete -= new InstrumentBase.CalibrationCompleteEventHandler(CR465_CalibrationComplete);
+            }
 
             if (calSuccess)
             {

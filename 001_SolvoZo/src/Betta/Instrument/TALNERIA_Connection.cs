@@ -462,6 +462,8 @@ namespace SolvoZo.Betta.Instrument
             bool hadFastLiveData = this.fastLiveEnabled;
             StopLiveData();
             StopFastLiveData();
+            // A link failure during the downloads is passed on once live data is restarted.
+            CommunicationException linkError = null;
             try
             {
                 // The range is inclusive, so 7..10 gives a total of 4.
@@ -497,8 +499,10 @@ namespace SolvoZo.Betta.Instrument
                     InvokeDownloadProgress("Measurement", DownloadStatus.DataDownloading, (float)count / total * 100f);
                 }
             }
-            catch (CommunicationException)
-            {/*Disconnected in between so we can't connect to restart live data.*/}
+            catch (CommunicationException e)
+            {
+                linkError = e;
+            }
             catch (System.IO.IOException ex)
             {
                 Logger.Error(ex, LOGGER_CATEGORY_ERROR, "DOWNLOAD BUG - Overview");
@@ -507,11 +511,11 @@ namespace SolvoZo.Betta.Instrument
             {
                 Logger.Error(ex, LOGGER_CATEGORY_ERROR, "DOWNLOAD BUG - Overview");
             }
-            // Live data is not restarted after a CommunicationException either, because the flags
-            // are read after the catch. Such an exception means the connection has already been
-            // lost.
+            // After a CommunicationException live data is restarted too (StartLiveData throws if
+            // the connection has already been lost), and the failure is then passed on.
             if (hadLiveData) { StartLiveData(this.currentLiveDataTypes); }
             if (hadFastLiveData) { StartFastLiveData(this.currentFastLiveDataTypes); }
+            if (linkError != null) { throw linkError; }
         }
 
         #endregion
