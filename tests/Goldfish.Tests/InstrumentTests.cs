@@ -406,26 +406,30 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
-        /// A CR:247 calibration that never completes because the link is lost: Calibrate returns
-        /// no success once the connection is gone, and its completion handler is removed.
+        /// A CR:247 (and CR:465) calibration that never completes because the link is lost:
+        /// Calibrate returns no success once the connection is gone, and its completion handler
+        /// is removed.
         /// </summary>
         [Fact]
         public void CR247_CalibrateEndsWhenTheConnectionIsLost()
         {
-            InstrumentStandIn device = new InstrumentStandIn(new Dictionary<string, string[]>());
-            CR247 instrument = new CR247(device, null);
-            device.Connect();
-            bool? result = null;
-            Thread caller = new Thread(() => result = instrument.Calibrate(CalibrationType.Acoustic, CalibrationCorrectionType.None));
-            caller.IsBackground = true;
-            caller.Start();
-            Thread.Sleep(1500);
-            device.Disconnect();
+            foreach (bool cr465 in new[] { false, true })
+            {
+                InstrumentStandIn device = new InstrumentStandIn(new Dictionary<string, string[]>());
+                CR247 instrument = cr465 ? new CR465(device, null) : new CR247(device, null);
+                device.Connect();
+                bool? result = null;
+                Thread caller = new Thread(() => result = instrument.Calibrate(CalibrationType.Acoustic, CalibrationCorrectionType.None));
+                caller.IsBackground = true;
+                caller.Start();
+                Thread.Sleep(1500);
+                device.Disconnect();
 
-            Assert.True(caller.Join(5000), "Calibrate still waits");
-            Assert.False(result);
-            Assert.Null(typeof(InstrumentBase).GetField("CalibrationComplete",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(instrument));
+                Assert.True(caller.Join(5000), "Calibrate still waits");
+                Assert.False(result);
+                Assert.Null(typeof(InstrumentBase).GetField("CalibrationComplete",
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(instrument));
+            }
         }
 
         /// <summary>
