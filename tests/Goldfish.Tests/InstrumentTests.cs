@@ -332,6 +332,20 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
+        /// Connects the stand-in with its replies handed to the meter's own line handler, as the
+        /// meter's connection hands them on, and gives the meter a cache folder for its files.
+        /// </summary>
+        private static void ConnectThroughTheMetersLineHandler(InstrumentStandIn device, TALNERIA instrument)
+        {
+            device.DataReceived += (SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler)Delegate.CreateDelegate(
+                typeof(SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler), instrument,
+                typeof(TALNERIA).GetMethod("ProcessData", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
+                    null, new[] { typeof(SolvoZo.Betta.Communication.Connection) }, null));
+            device.Connect();
+            instrument.CachePath = Path.GetTempPath();
+        }
+
+        /// <summary>
         /// A TALNERIA-family meter whose link fails while the SPL files of a time history are
         /// fetched by command (every file open is answered with a status the meter never sends):
         /// the failure reaches the caller, which reports the download as failed.
@@ -345,11 +359,7 @@ namespace Goldfish.Tests
             InstrumentStandIn device = new InstrumentStandIn(replies);
             CR247 instrument = new CR247(device, null);
             System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-            device.DataReceived += (SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler)Delegate.CreateDelegate(
-                typeof(SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler), instrument,
-                typeof(TALNERIA).GetMethod("ProcessData", flags, null, new[] { typeof(SolvoZo.Betta.Communication.Connection) }, null));
-            device.Connect();
-            instrument.CachePath = Path.GetTempPath();
+            ConnectThroughTheMetersLineHandler(device, instrument);
             instrument.CurrentDownloadExtraInfo.Add(1, "OS0");
             try
             {
@@ -379,11 +389,7 @@ namespace Goldfish.Tests
             });
             TALNERIA instrument = new TALNERIA(device, null);
             System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-            device.DataReceived += (SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler)Delegate.CreateDelegate(
-                typeof(SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler), instrument,
-                typeof(TALNERIA).GetMethod("ProcessData", flags, null, new[] { typeof(SolvoZo.Betta.Communication.Connection) }, null));
-            device.Connect();
-            instrument.CachePath = Path.GetTempPath();
+            ConnectThroughTheMetersLineHandler(device, instrument);
             DownloadCompletedEventArgs result = null;
             instrument.DownloadCompleted += (sender, e) => result = e;
             try
@@ -420,11 +426,7 @@ namespace Goldfish.Tests
                 InstrumentStandIn device = new InstrumentStandIn(replies);
                 CR247 instrument = new CR247(device, null);
                 System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-                device.DataReceived += (SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler)Delegate.CreateDelegate(
-                    typeof(SolvoZo.Betta.Communication.Connection.DataReceivedEventHandler), instrument,
-                    typeof(TALNERIA).GetMethod("ProcessData", flags, null, new[] { typeof(SolvoZo.Betta.Communication.Connection) }, null));
-                device.Connect();
-                instrument.CachePath = Path.GetTempPath();
+                ConnectThroughTheMetersLineHandler(device, instrument);
                 try
                 {
                     System.Reflection.TargetInvocationException e = Assert.Throws<System.Reflection.TargetInvocationException>(() =>
