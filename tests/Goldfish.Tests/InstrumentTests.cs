@@ -332,6 +332,18 @@ namespace Goldfish.Tests
         }
 
         /// <summary>
+        /// Replies of a meter whose link fails: each of the first file opens is answered with a
+        /// status the meter never sends.
+        /// </summary>
+        private static Dictionary<string, string[]> FileOpensThatFail()
+        {
+            Dictionary<string, string[]> replies = new Dictionary<string, string[]>();
+            for (int n = 1; n <= 6; n++)
+                replies.Add("FILE OPEN" + n.ToString("X8"), new[] { "FILE OPEN " + n.ToString("X8") + "???" });
+            return replies;
+        }
+
+        /// <summary>
         /// Connects the stand-in with its replies handed to the meter's own line handler, as the
         /// meter's connection hands them on, and gives the meter a cache folder for its files.
         /// </summary>
@@ -353,10 +365,7 @@ namespace Goldfish.Tests
         [Fact]
         public void CR247_ALinkFailureDuringTheSplFileDownloadsReachesTheCaller()
         {
-            Dictionary<string, string[]> replies = new Dictionary<string, string[]>();
-            for (int n = 1; n <= 6; n++)
-                replies.Add("FILE OPEN" + n.ToString("X8"), new[] { "FILE OPEN " + n.ToString("X8") + "???" });
-            InstrumentStandIn device = new InstrumentStandIn(replies);
+            InstrumentStandIn device = new InstrumentStandIn(FileOpensThatFail());
             CR247 instrument = new CR247(device, null);
             System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
             ConnectThroughTheMetersLineHandler(device, instrument);
@@ -418,11 +427,9 @@ namespace Goldfish.Tests
         {
             foreach (string download in new[] { "DownloadEvent", "DownloadAlarm", "DownloadOverview" })
             {
-                Dictionary<string, string[]> replies = new Dictionary<string, string[]>();
+                Dictionary<string, string[]> replies = FileOpensThatFail();
                 // (the trigger names are answered at once, with a checksum that does not match)
                 replies.Add("GET et", new[] { "GET et1  AAAAAA== FFFF" });
-                for (int n = 1; n <= 6; n++)
-                    replies.Add("FILE OPEN" + n.ToString("X8"), new[] { "FILE OPEN " + n.ToString("X8") + "???" });
                 InstrumentStandIn device = new InstrumentStandIn(replies);
                 CR247 instrument = new CR247(device, null);
                 System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
