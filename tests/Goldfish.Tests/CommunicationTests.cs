@@ -111,6 +111,16 @@ namespace Goldfish.Tests
             }
         }
 
+        /// <summary>A TCPIP connection to this machine's port that reconnects by itself, connected.</summary>
+        private static Connection ConnectAutoReconnecting(int port, out Received received)
+        {
+            Connection conn = new TCPIP().Create(new ConnectionInfo("127.0.0.1", port) { AutoReconnect = true });
+            conn.EnableBufferClear = false;
+            received = new Received(conn);
+            conn.Connect();
+            return conn;
+        }
+
         [Fact]
         public void TCPIP_WithAutoReconnectDialsAgainAfterTheLinkIsReset()
         {
@@ -119,10 +129,8 @@ namespace Goldfish.Tests
             try
             {
                 int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                Connection conn = new TCPIP().Create(new ConnectionInfo("127.0.0.1", port) { AutoReconnect = true });
-                conn.EnableBufferClear = false;
-                var received = new Received(conn);
-                conn.Connect();
+                Received received;
+                Connection conn = ConnectAutoReconnecting(port, out received);
                 try
                 {
                     // Closing with a zero linger resets the link.
@@ -158,10 +166,8 @@ namespace Goldfish.Tests
             listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Connection conn = new TCPIP().Create(new ConnectionInfo("127.0.0.1", port) { AutoReconnect = true });
-            conn.EnableBufferClear = false;
-            var received = new Received(conn);
-            conn.Connect();
+            Received received;
+            Connection conn = ConnectAutoReconnecting(port, out received);
             try
             {
                 // The link is reset and nothing listens on the port any more, so the first
